@@ -1,0 +1,917 @@
+using App.Credentials;
+using App.Server;
+using Codec;
+using NordeVel.KeyApi;
+using Nordevel;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace App.Server.Faults
+{
+    /// <summary>
+    /// Driver for the USB enrolment station: numbered request/response packets with retries, IR
+    /// relay to keys and locks, chunked uploads and card application commands. Instances are not
+    /// synchronised; the event queue and sequence counter assume one caller at a time.
+    /// </summary>
+    class EnrollerDevice : IFrameSource, IFrameTransport, IDeviceIdProvider, IDeviceCallbacks, ILockSession, IFrameSink
+    {
+        delegate bool EventPredicate(IrEvent ev);
+        public const int DefaultTimeoutMs = 380;
+        public const int MaxPayloadLength = 4096;
+        private const int DefaultAttempts = 3;
+        /// <summary>
+        /// Packets whose first 16 bytes equal this marker are unsolicited events rather than
+        /// command replies; the event kind and data follow right after the marker.
+        /// </summary>
+        private static readonly byte[] eventMarker = {0x86, 0x8c, 0x10, 0x57, 0xde, 0x38, 0x4e, 0x45, 0x5b, 0x02, 0x6e, 0x26, 0x80, 0x00, 0x3c, 0x9b};
+        private DeviceLink link;
+        private DeviceId enrollerSerial;
+        private CancelCallback cancelCallback;
+        private ResponseValidator responseValidator;
+        private ushort seqNum;
+        private Queue<IrEvent> eventQueue;
+        private bool debug = false; // if true, print debugging messages
+        public ReaderCallback eventSource = null;
+        private DeviceId currentKey = null;
+
+        public EnrollerDevice(DeviceLink deviceLink, CancelCallback cancel)
+        {
+            link = deviceLink;
+            cancelCallback = cancel;
+            responseValidator = new ResponseValidator(DefaultResponseCheck);
+            eventSource = new ReaderCallback(PollEvent);
+            eventQueue = new Queue<IrEvent>(8);
+
+            // empty the HID packet buffer
+            for (int i = 0; i < 500; i++) {
+                if (deviceLink.a(5) == null) {
+                    break;
+                }
+            }
+            Random random = new Random();
+            // A random starting sequence number makes a reply from a previous session unlikely to
+            // match a new request's number.
+            seqNum = (ushort)(random.Next() & 0xFFFF);
+        }
+
+        public IrEvent PollEvent() {
+            return null;
+        }
+        public void Reset()
+        {
+            link.A();
+        }
+
+        /// <summary>
+        /// Reads packet[0..15] without a length check, so a packet shorter than the marker throws
+        /// rather than returning false.
+        /// </summary>
+        private bool IsEventPacket(byte[] packet)
+        {
+            for (int i = 0; i < eventMarker.Length; i++)
+            {
+                if (packet[i] != eventMarker[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The cancel callback runs before every read so a user cancel is seen within one read
+        /// timeout.
+        /// </summary>
+        private IrReply ReadPacket(int timeoutMs)
+        {
+            cancelCallback(0);
+            byte[] packet = link.a(timeoutMs);
+            if (packet == null) {
+                return null;
+            }
+            if (IsEventPacket(packet))
+            {
+                return new IrReply {
+                    Event = new IrEvent(packet, eventMarker.Length)
+                };
+            }
+            return new IrReply {
+                Payload = packet,
+            };
+        }
+
+        /// <summary>
+        /// Sends one request and returns its decoded reply; throws NoResponseException,
+        /// MalformedResponseException or ProtocolException on timeout, bad header or bad CRC.
+        /// </summary>
+        private Packet Exchange(Packet request, int timeoutMs)
+        {
+            // clear old messages
+            int readTimeout = 0;
+            // The first drain read waits 0 ms and later ones 20 ms, so an empty buffer costs
+            // nothing while a burst of old packets is still cleared. Events found here are queued,
+            // not dropped.
+            while (true)
+            {
+                IrReply old = ReadPacket(readTimeout);
+                if (old == null) {
+                    break;
+                }
+                else if (old.Event != null) {
+                    QueueEvent(old.Event);
+                }
+                readTimeout = 20;
+            }
+
+            link.A(request.A(false), 250);
+            byte[] data = null;
+            Stopwatch w = new Stopwatch();
+            w.Start();
+            // Events that arrive before the reply are queued for WaitForEvent; the first non-event
+            // packet is taken as the reply.
+            do
+            {
+                IrReply reply = ReadPacket(100);
+                if (reply != null)
+                {
+                    if (reply.Event != null)
+                    {
+                        QueueEvent(reply.Event);
+                    }
+                    else
+                    {
+                        data = reply.Payload;
+                        break;
+                    }
+                }
+            } while (w.ElapsedMilliseconds < timeoutMs);
+            if (data == null)
+                throw new NoResponseException();
+
+            // decode HID response
+            Packet response = Packet.A(data, 0);
+            if (response == null || response.mq > MaxPayloadLength)
+            {
+                throw new MalformedResponseException();
+            }
+            if (response.mq > 0)
+            {
+                // The payload header gives the data length; the two extra bytes are the CRC that
+                // follows it, e.g. mq = 10 means 12 bytes to collect.
+                int payloadLen = (int)response.mq + 2; // have to add 2 to include the CRC
+                // The first HID packet carries a 24-byte header, so only the remainder holds
+                // payload bytes.
+                int remain = data.Length - 24;
+                byte[] payload = new byte[payloadLen];
+                if (payloadLen <= remain)
+                {
+                    // the whole response is in a single packet
+                    Array.Copy(data, 24, payload, 0, payloadLen);
+                }
+                else
+                {
+                    // read the partial packet
+                    Array.Copy(data, 24, payload, 0, remain);
+
+                    // read more HID packets until the whole payload is read
+                    w.Restart();
+                    // Continuation packets carry payload from byte 0 with no header; each read
+                    // waits up to 100 ms.
+                    while (remain < payloadLen)
+                    {
+                        data = link.a(100);
+                        if (data == null)
+                            throw new ProtocolException("timeout reading response payload");
+                        int count = payloadLen - remain;
+                        if (count > data.Length)
+                            count = data.Length;
+                        Array.Copy(data, 0, payload, remain, count);
+                        remain += count;
+                    }
+                }
+                // Running the CRC over data plus its trailing CRC gives zero when the payload is
+                // intact.
+                if (ByteConverter.a(payload, 0, -1) != 0)
+                {
+                    throw new MalformedResponseException();
+                }
+                response.mt = ByteConverter.A(payload, 0, payload.Length - 2); // the -2 is for the crc
+            }
+            else
+            {
+                response.mt = new byte[0];
+            }
+            return response;
+        }
+
+        /// <summary>
+        /// Per-attempt timeouts: IR commands (type 5) use 100 ms because the IR result arrives
+        /// later as an event; a request-specific timeout C in 1..5000 ms gets 75 ms of margin;
+        /// otherwise 400 ms.
+        /// </summary>
+        private Packet SendWithRetry(Packet request, int attempts)
+        {
+            int timeout = 400;
+            if (request.mp == 5) {
+                //special case for ir commands (because they have their own timeout that can vary greatly)
+                timeout = 100;
+            } else if (request.C > 0 && request.C <= 5000) {
+                timeout = request.C + 75;
+            }
+
+            ProtocolException lastError = new ProtocolException("all attempts failed");
+            for (int i = 0; i < attempts; i++)
+            {
+                cancelCallback(0);
+                if (i > 0) {
+                    Thread.Sleep(133);
+                    Nordevel.SupportLog.log("Retry Cmd " + request.mp + "/" + request.a + " due to: " + lastError.Message);
+                }
+
+                // Each attempt gets a fresh sequence number, so a late reply to an earlier attempt
+                // fails the sequence check and is retried instead of being accepted.
+                seqNum++;
+                request.ms = seqNum;
+                Packet response;
+                try {
+                    response = Exchange(request, timeout);
+                }
+                catch (ProtocolException e) {
+                    lastError = e;
+                    // Transport errors are always retried; only CheckResponse may stop the loop
+                    // early.
+                    continue; // retry on protocol error
+                }
+                bool retry;
+                lastError = CheckResponse(request, response, out retry);
+                if (lastError == null) {
+                    return response;
+                }
+                if (!retry) {
+                    throw lastError;
+                }
+            }
+            throw lastError;
+        }
+
+        /// <summary>
+        /// Returns null on success, or the error with retry set for sequence mismatches and
+        /// transient card errors. Type 224 carries a text error; 225 carries a code in field a and
+        /// optional text.
+        /// </summary>
+        private ProtocolException CheckResponse(Packet request, Packet response, out bool retry)
+        {
+            retry = false;
+            if (response.ms != request.ms)
+            {
+                retry = true; // mismatch of sequence numbers - retry without error
+                return new ProtocolException("seqNum mismatch");
+            }
+            if (response.mp == 32) {
+                return null;
+            }
+            if (response.mp == 224)
+            {
+                string text = Encoding.UTF8.GetString(response.mt);
+                return new ProtocolException("error \"" + text + "\"");
+            }
+            if (response.mp == 225)
+            {
+                ushort num = response.a;
+                string text2 = null;
+                if (response.mt.Length != 0)
+                {
+                    text2 = Encoding.UTF8.GetString(response.mt);
+                }
+                DesfireException error = new DesfireException(num, text2);
+                retry = error.IsTransient();
+                return error;
+            }
+            return new ProtocolException("invalid response: " + response.mp);
+        }
+
+        /// <summary>
+        /// Terminal IR events are never queued; ExecuteIr reads those directly. The queue keeps
+        /// only the newest 8 events.
+        /// </summary>
+        private void QueueEvent(IrEvent ev)
+        {
+            if (ev.IsTerminal()) return;
+
+            // discard old events
+            while (eventQueue.Count >= 8) {
+                eventQueue.Dequeue();
+            }
+
+            ev.ReceivedAt = new Stopwatch();
+            ev.ReceivedAt.Start();
+            eventQueue.Enqueue(ev);
+        }
+
+        /// <summary>
+        /// Queued events older than 500 ms or failing the condition are discarded while searching.
+        /// A negative timeout waits forever, and each read waits at most 100 ms or the timeout,
+        /// whichever is smaller.
+        /// </summary>
+        private IrEvent WaitForEvent(int timeoutMs, EventPredicate condition)
+        {
+            // see if it's in the concurrency queue
+            while (eventQueue.Count > 0) {
+                IrEvent queued = eventQueue.Dequeue();
+                if (queued.ReceivedAt.ElapsedMilliseconds < 500 && condition(queued)) { // 0.5s expiration
+                    return queued; // pull from queue
+                }
+            }
+
+            // read packets directly
+            int num = 100; // milliseconds
+            if (timeoutMs > 0 && num > timeoutMs)
+            {
+                num = timeoutMs;
+            }
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
+            do
+            {
+                // PollEvent always returns null here, so this branch never fires.
+                IrEvent polled = eventSource();
+                if (polled != null)
+                {
+                    return polled; // condition is now true
+                }
+                IrReply f = ReadPacket(num);
+                if (f != null && f.Event != null && condition(f.Event))
+                {
+                    return f.Event; // we read one that meets the condition
+                }
+            } while (timeoutMs < 0 || stopwatch.ElapsedMilliseconds < timeoutMs);
+            return null; // we timed out
+        }
+
+        public void Close()
+        {
+            // no-op for this device
+        }
+
+        public void SetEnabled(bool enabled)
+        {
+            // no-op for this device
+        }
+
+        public void Configure(LockFlags flags, int first = -1, LockFlags second = LockFlags.A, int interval = 250)
+        {
+            // no-op for this device
+        }
+
+        private bool IsNotTerminal(IrEvent ev)
+        {
+            return !ev.IsTerminal();
+        }
+
+        public IrEvent NextEvent(int timeoutMs = -1)
+        {
+            return WaitForEvent(timeoutMs, new EventPredicate(this.IsNotTerminal));
+        }
+
+        public DeviceId Fetch(int delayMs)
+        {
+            Thread.Sleep(delayMs);
+            return null;
+        }
+        public void SetCurrentKey(DeviceId key)
+        {
+            currentKey = key;
+        }
+        /// <summary>
+        /// With no current key this reports success at once; otherwise it waits delayMs and reports
+        /// failure.
+        /// </summary>
+        public bool Validate(int delayMs)
+        {
+            // match reader behavior
+            if (currentKey == null) {
+                return true;
+            }
+            Thread.Sleep(delayMs);
+            return false;
+        }
+
+        public DeviceId Fetch(bool refresh = false)
+        {
+            if (refresh) {
+                currentKey = ReadKeySerial(3);
+            }
+            return currentKey;
+        }
+
+        public string ReadName()
+        {
+            return "RFID Enroller";
+        }
+
+        public bool TryComplete()
+        {
+            return false;
+        }
+
+        public bool IsOpen()
+        {
+            return false;
+        }
+
+        public DeviceId GetVersion() {
+            if (enrollerSerial == null) {
+                enrollerSerial = ReadEnrollerSerial();
+            }
+            return enrollerSerial;
+        }
+
+        public void EchoTest(int length)
+        {
+            // set param
+            Packet param = new Packet(0, 0);
+            param.mp = 1; // echo
+            param.mt = new byte[length];
+            for (int i = 0; i < param.mt.Length; i++) {
+                // Fills the echo buffer with 1, 2, 3 … wrapping at 256, so shifted or dropped
+                // bytes show in the comparison.
+                param.mt[i] = (byte)((i + 1) & 0xFF);
+            }
+
+            // run command
+            Packet buf = SendWithRetry(param, 3);
+
+            // checks
+            if (buf.mt.Length != param.mt.Length) {
+                throw new ProtocolException("echo wrong size");
+            }
+            if (!buf.mt.SequenceEqual(param.mt)) {
+                throw new ProtocolException("echo wrong data");
+            }
+        }
+
+        public DeviceId ReadEnrollerSerial()
+        {
+            // set param
+            Packet param = new Packet(0, 0);
+            param.mp = 3; // serial
+
+            // run request
+            DeviceId ret = new DeviceId(SendWithRetry(param, 3).mt, 0);
+            if (!ret.i()) {
+                throw new ProtocolException("corrupt enroller serial");
+            }
+            return ret;
+        }
+
+        static private string DescribeIrError(byte[] data) {
+            int subMsgId = data[2];
+            int errorCode = data[3];
+            switch (subMsgId)
+            {
+                case 1:
+                return "IR SyncFail";
+                case 2:
+                return "IR RespTimeout";
+                case 3:
+                return "IR device responded with err code " + errorCode;
+                case 4:
+                return "IR CorruptResponse";
+                case 5:
+                return "IR RecvFail";
+                case 6:
+                return "IR timeout while reading payload";
+                default:
+                return "IR Err " + subMsgId;
+            }
+        }
+
+        /// <summary>
+        /// Sends the IR command, then waits up to 2.25 s for the terminal event that carries its
+        /// outcome. The event's first two bytes must equal the sequence number of the last attempt.
+        /// </summary>
+        private byte[] ExecuteIr(IrCommandRequest irCmd)
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 5; // ir command
+            // Packs command into bits 0–7, subcommand into bits 8–15 and address into bits 16–31;
+            // e.g. 0x31, 2, 0 gives 0x0231.
+            param.mr = (uint)irCmd.Command | ((uint)irCmd.Subcommand << 8) | ((uint)irCmd.Address << 16);
+            param.B = (uint)irCmd.TimeoutMs; // timeout field
+            param.mt = irCmd.Data;
+
+            // send request - with no response since it can take multiple seconds
+            Packet ignored = SendWithRetry(param, 3);
+
+            // wait for response
+            Stopwatch w = new Stopwatch();
+            IrEvent ev = null;
+            w.Start();
+            do
+            {
+                IrReply f = ReadPacket(100);
+                if (f != null && f.Event != null && f.Event.IsTerminal())
+                {
+                    ev = f.Event;
+                    break; // we read one that meets the condition
+                }
+            } while (w.ElapsedMilliseconds < 2250); // timeout = 2.25s (min timeout is 2s)
+            if (ev == null)
+                throw new ProtocolException("enroller did not respond to IR command");
+
+            //enroller response packet: seqnum, reply code, lock ID (if needed), reply payload
+            //recall that packetType/payloadLen/seqnum is processed by lower levels, not this code
+            ushort seqCheck = ByteConverter.C(ev.Data, 0);
+            if (seqCheck != seqNum)
+                throw new ProtocolException("IR event seqNum mismatch (" + seqCheck + " != " + seqNum + ")");
+            if (ev.Kind == Status.Medium) {
+                throw new EnrollerException(DescribeIrError(ev.Data));
+            }
+            byte[] payload2;
+            // Short events carry no payload, so it is fetched with a separate type-6 request keyed
+            // by the event's sequence number.
+            if (ev.Data.Length >= 4) {
+                irCmd.ResponseSeq = ByteConverter.C(ev.Data, 2);
+                payload2 = ByteConverter.A(ev.Data, 4, ev.Data.Length);
+            } else {
+                param.mp = 6; // ir event
+                param.a = seqCheck;
+                param.mr = 0; // doesn't matter
+                param.mt = null;
+                Packet ret = SendWithRetry(param, 3);
+                irCmd.ResponseSeq = ret.a;
+                payload2 = ret.mt;
+            }
+            if (payload2.Length < irCmd.MinResponseLength)
+                throw new ProtocolException("IR response too short (got " + payload2.Length + ", needed at least " + irCmd.MinResponseLength + ")");
+            return payload2;
+        }
+
+        /// <summary>
+        /// Only EnrollerException is retried; other protocol errors propagate at once. The cancel
+        /// callback gets 133 between attempts.
+        /// </summary>
+        private byte[] ExecuteIrWithRetry(IrCommandRequest irCmd, int attempts)
+        {
+            EnrollerException lastE = new EnrollerException("all attempts failed");
+            for (int i = 0; i < attempts; i++)
+            {
+                if (i > 0) {
+                    cancelCallback(133);
+                }
+                try {
+                    return ExecuteIr(irCmd);
+                } catch (EnrollerException e) {
+                    lastE = e;
+                }
+            }
+            throw lastE;
+        }
+
+        public DeviceFrame Encode(int inst, int p1, int p2, byte[] data = null, int rspLen = 0, int timeout = -1)
+        {
+            // set parameters and add it to the queue
+            IrCommandRequest p = new IrCommandRequest();
+            p.Command = (byte)(inst & 0xFF);
+            p.Subcommand = (byte)(p1 & 0xFF);
+            p.Address = (ushort)(p2 & 0xFFFF);
+            p.Data = data;
+            p.MinResponseLength = rspLen;
+            // Timeouts outside 1..3999 ms fall back to 500 ms.
+            if (timeout > 0 && timeout < 4000) {
+                p.TimeoutMs = timeout;
+            } else {
+                p.TimeoutMs = 500;
+            }
+
+            // execute
+            DeviceFrame ret = new DeviceFrame();
+            ret.Payload = ExecuteIrWithRetry(p, 3);
+            ret.Command = p.Command;
+            ret.Status = p.Subcommand;
+            ret.Address = p.ResponseSeq;
+            return ret;
+        }
+        public DeviceId ReadLockSerial(int attempts = 3)
+        {
+            IrCommandRequest p = new IrCommandRequest();
+            p.Command = 0x31;
+            p.Subcommand = 2;
+            p.TimeoutMs = 150;
+            p.MinResponseLength = 8;
+            DeviceId ret = new DeviceId(ExecuteIrWithRetry(p, attempts), 0);
+            if (!ret.i()) {
+                SupportLog.log(ByteConverter.A(ret.H(), false));
+                throw new ProtocolException("corrupt lock serial");
+            }
+            return ret;
+        }
+
+        public DeviceFrame SendCommandShort(int inst, int p1, int p2, byte[] data = null, int timeout = -1)
+        {
+            return Encode(inst, p1, p2, data, 2, timeout);
+        }
+
+        public byte[] ReadEndpoint(ConfigOption option, int offset, int length) {
+            throw new UserFacingException(I18N._T("unsupported.key.type"));
+        }
+
+        public void WriteEndpoint(ConfigOption option, int offset, byte[] data, ProgressCallback progress = null)
+        {
+            throw new UserFacingException(I18N._T("unsupported.key.type"));
+        }
+
+        private string DefaultResponseCheck(Packet request, Packet response)
+        {
+            return "setResponseCheckFunc was not called";
+        }
+
+        public void SetPollHandler(ResponseValidator validator)
+        {
+            responseValidator = validator;
+        }
+        public CancelCallback GetInvokeHandler() {
+            return cancelCallback;
+        }
+        public KeyClient Process(DeviceId key)
+        {
+            return new KeyClient(this, key);
+        }
+
+        public KeyDeviceRegisters Evaluate(DeviceId key) {
+            throw new UserFacingException(I18N._T("unsupported.key.type"));
+        }
+
+        /// <summary>
+        /// Only type 85 (SmartPacket) is carried over IR; type 80 and others fail. Retries stop
+        /// after 3 attempts or once 5 s have passed.
+        /// </summary>
+        public Packet SendWebHead(Packet request, int attempts = -1)
+        {
+            Packet retx = new Packet(0, 0);
+            Exception lastE = null;
+            if (attempts < 1) {
+                attempts = 3;
+            }
+            Stopwatch w = new Stopwatch();
+            w.Start();
+            for (int i = 0; i < attempts; i++) {
+                cancelCallback(0);
+                if (i > 0 && debug) {
+                    SupportLog.log("Enroller.sendWebHead: resending " + request.mp + " due to " + lastE);
+                }
+                try
+                {
+                    if (request.mp == 85)
+                    {
+                        retx.mt = SendSmartPacket(request.ms, request.b, request.mt, 1);
+                        ushort seqVal = ByteConverter.C(retx.mt, 0);
+                        retx.mp = 32;
+                        retx.ms = seqVal;
+                        retx.b = request.b;
+                        
+                        if (debug) {
+                            SupportLog.log("resp PT " + seqVal.ToString("X") + ", payload " + retx.mt.Length);
+                        }
+                        return retx;
+                    } else if (request.mp == 80) {
+                        throw new ProtocolException("cWFKWriteFile not supported");
+                    } else {
+                        throw new NotImplementedException("WebHead Cmd " + request.mp + " not implemented for the Encoder 10");
+                    }
+                }
+                catch (ProtocolException e) {
+                    lastE = e;
+                }
+                if (w.ElapsedMilliseconds > 5000) {
+                    break;
+                }
+            }
+            throw lastE;
+
+        }
+
+        private byte[] SendSmartPacket(ushort packetType, ushort seq, byte[] payload, int attempts)
+        {
+            if (payload == null) {
+                payload = new byte[0];
+            }
+            if (payload.Length > 2560) {
+                throw new ArgumentException("SmartPacket over IR cannot exceed " + ResponseCodes.MaxSmartPacketSize);
+            }
+            // Type 0xFF39 always sends just its own two-byte type, replacing any given payload;
+            // every other type must carry at least two bytes.
+            if (packetType == 0xFF39) {
+                payload = new byte[2];
+                ByteConverter.A(packetType, payload, 0);
+            } else if (payload.Length < 2) {
+                throw new ArgumentException("SmartPacket payload too short (packet type " + packetType + ")");
+            }
+
+
+            if (debug) {
+                SupportLog.log("SmartPacket 0x" + packetType.ToString("X") + ", seq " + seq + ", payload " + payload.Length);
+            }
+            // set parameters and add it to the queue
+            IrCommandRequest p = new IrCommandRequest();
+            p.Command = 16; // SmartPacket
+            p.Subcommand = 213; // magic value
+            p.Address = seq;
+            p.Data = payload;
+            p.MinResponseLength = 2; // len - this len is the overhead of the response packet - cmd-sy etc.
+            p.TimeoutMs = 1500; // timeout
+
+            // execute
+            byte[] ret = ExecuteIrWithRetry(p, attempts);
+            // The key echoes the request's sequence value; a different value means the reply
+            // belongs to another request.
+            if (p.ResponseSeq != seq) {
+                throw new ProtocolException("SmartPacket response has wrong seqNum");
+            }
+
+            return ret;
+        }
+        public DeviceId ReadKeySerial(int attempts = 3)
+        {
+            byte[] data = new byte[2];
+            ByteConverter.A((ushort)0xFF20, data, 0);
+            byte[] ret = SendSmartPacket(0xFF20, seqNum, data, attempts); // sptBasicInfo
+            // A valid basic-info reply starts with type 0xFF02 and has at least 10 bytes; the
+            // serial starts at offset 2.
+            if (ret.Length < 10 || ByteConverter.C(ret, 0) != 0xFF02) {
+                throw new ProtocolException("sptBasicInfo bad response");
+            }
+            DeviceId serial = new DeviceId(ret, 2);
+            if (!serial.i()) {
+                throw new ProtocolException("corrupt key serial");
+            }
+            return serial;
+        }
+
+        /// <summary>
+        /// Returns null when no key answers; sync failures, the usual no-key case, are not logged.
+        /// </summary>
+        public DeviceId TryReadKeySerial()
+        {
+            try
+            {
+                return ReadKeySerial(1);
+            }
+            catch (EnrollerException ex)
+            {
+                if (!ex.IsSyncFail())
+                {
+                    SupportLog.log(ex);
+                }
+                return null;
+            }
+        }
+
+        public bool Ping()
+        {
+            IrCommandRequest p = new IrCommandRequest();
+            p.Command = 0xFE;
+            p.TimeoutMs = 150; // timeout
+
+            try {
+                // Any IR error other than a sync failure still means something answered, so the
+                // ping counts as successful.
+                ExecuteIr(p);
+            }
+            catch (EnrollerException ex) {
+                if (ex.IsSyncFail()) {
+                    return false;
+                }
+            }
+            return true;
+            
+        }
+        public void SendBuffer(PacketBuilder builder)
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 10;
+            param.mt = builder.ToArray();
+            Packet rsp = SendWithRetry(param, 3);
+        }
+        
+        public void SetTimeoutSeconds(uint seconds)
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 13;
+            param.mr = seconds * 1000;
+            Packet rsp = SendWithRetry(param, 3);
+        }
+        /// <summary>
+        /// Sends at most MaxPayloadLength bytes starting at offset and returns the next offset;
+        /// e.g. 10000 bytes at offset 8192 sends 1808 and returns 10000. B always carries the total
+        /// length.
+        /// </summary>
+        public int WriteChunk(byte[] data, int offset)
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 7;
+            param.mr = (uint)offset;
+            param.B = (uint)data.Length;
+            param.C = 5000;
+            int count = data.Length - offset;
+            if (count > MaxPayloadLength) {
+                count = MaxPayloadLength;
+            }
+            param.mt = ByteConverter.A(data, offset, offset + count);
+            Packet rsp = SendWithRetry(param, 3);
+            return offset + count;
+        }
+        public void Finish()
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 8;
+            param.C = 1000; // timeout
+            Packet rsp = SendWithRetry(param, 3);
+        }
+
+        public string GetVersion2()
+        {
+            Packet param = new Packet(0, 0);
+            param.mp = 11;
+            Packet rsp = SendWithRetry(param, 3);
+            return Encoding.UTF8.GetString(rsp.mt);
+        }
+
+        static private bool IsValidAppId(byte[] appIdBytes) {
+            // A valid 12-byte app id has a first byte in 4..11.
+            return (appIdBytes.Length == 12 && appIdBytes[0] >= 4 && appIdBytes[0] < 12);
+        }
+
+        public void CreateApp(CreateAppRequest request)
+        {
+            // AppId must fit in 3 bytes and not be 0; file settings need at least 4 bytes only
+            // when the app id bytes are not valid.
+            if (request.AppId == 0 || request.AppId >= 0xFFFFFF
+             || request.AppKey.Length != 16
+             || (!IsValidAppId(request.AppIdBytes) && request.FileSettings.Length < 4)) {
+                throw new ArgumentException("invalid params to desfireCreateApp");
+            }
+            Packet param = new Packet(0, 0);
+            param.mp = 12; // create app
+            param.a = 3; // new param-set
+            param.mr = request.AppId;
+            // Fixed 252-byte payload; the app id, key, settings length byte and settings are
+            // written from the start and the rest stays zero.
+            byte[] payload = new byte[252];
+            int idx = 0;
+            ByteConverter.A(payload, request.AppIdBytes, ref idx);
+            ByteConverter.A(payload, request.AppKey, ref idx);
+            payload[idx++] = (byte)request.FileSettings.Length;
+            ByteConverter.A(payload, request.FileSettings, ref idx);
+            param.mt = payload;
+            Packet rsp = SendWithRetry(param, 3);
+        }
+
+        public void Authenticate(AuthenticateRequest request)
+        {
+            if (request.AppId < 1 || request.AppId >= 0xFFFFFF
+             || request.AuthKey.Length != 16
+             || !IsValidAppId(request.AppIdBytes)) {
+                throw new ArgumentException("invalid params to desfireAuthenticate");
+            }
+            Packet g = new Packet(0, 0);
+            g.mp = 12; // group/app command
+            g.a = 6; // authenticate
+            g.mr = request.AppId;
+            byte[] groupOrData = new byte[32];
+            int idx = 0;
+            ByteConverter.A(groupOrData, request.AppIdBytes, ref idx);
+            groupOrData[idx++] = request.KeyNo;
+            // Three bytes are skipped after the key number, so the auth key starts at byte 16 (12
+            // + 1 + 3).
+            idx += 3;
+            ByteConverter.A(groupOrData, request.AuthKey, ref idx);
+            g.mt = groupOrData;
+            var rsp = SendWithRetry(g, 3);
+            // The station confirms authentication with this reply code in B; any other value
+            // counts as failure even though the packet was accepted.
+            if (rsp.B != 20331) // reply code
+            {
+                throw new ProtocolException("desfireAuthenticate wrong response");
+            }
+        }
+
+        public void DeleteApp(uint appId, byte[] groupPK)
+        {
+            if (appId == 0 || appId >= 0xFFFFFF || !IsValidAppId(groupPK))
+            {
+                throw new ArgumentException("invalid params to desfireDeleteApp");
+            }
+            Packet g = new Packet(0, 0);
+            g.mp = 12; // group/app command
+            g.a = 4; // deleteApp
+            g.mr = appId;
+            g.mt = groupPK;
+            var rsp = SendWithRetry(g, 3);
+        }
+    }
+}

@@ -1,0 +1,167 @@
+using App.Credentials;
+using Codec;
+using Nordevel;
+using System;
+
+namespace App.Server.Faults
+{
+	/// <summary>
+	/// Client for the lock-management endpoints; every call goes through the base Send and fails by
+	/// exception unless noted otherwise.
+	/// </summary>
+	internal class LockServiceClient : ServiceClient
+	{
+		private string baseUrl;
+
+		public LockServiceClient(ServerHeaders headers)
+			: base(headers)
+		{
+			// DisplayName is used as the URL prefix, so it must end with a slash for the path to
+			// join correctly.
+			baseUrl = headers.DisplayName + "CyberAuditWeb/services/battlock/";
+		}
+
+		public string GetDefaultAccount()
+		{
+			// Returns the response body as text once the status check passes.
+			ServiceResponse response = Send(new ServiceRequest(baseUrl + "getDefaultAccount"));
+			response.ThrowIfFailed();
+			return response.Text;
+		}
+
+		internal void CheckAuth()
+		{
+			// Only the outcome matters here; any body is discarded.
+			Send(new ServiceRequest(baseUrl + "checkAuth")).ThrowIfFailed();
+		}
+
+		public ConfigPlan GetConfigPlan(LockReference lockRef)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "getConfigPlan");
+			// Every lock-specific call identifies the lock through this header rather than the URL
+			// or body.
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			ServiceResponse response = Send(request);
+			response.ThrowIfFailed();
+			return ConfigPlan.Parse(response.Text);
+		}
+
+		public BatteryStats GetBatteryStats(LockReference lockRef)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "batteryStats");
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			ServiceResponse response = Send(request);
+			response.ThrowIfFailed();
+			return BatteryStats.Parse(response.Text);
+		}
+
+		public void UpdateBatteryDate(LockReference lockRef, DateTime date)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "updateBatteryDate");
+			request.Method = "POST";
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			// Sent as unpadded year,month,day; for example 5 March 2024 becomes "2024,3,5". The
+			// time of day is dropped.
+			string value = date.Year.ToString() + "," + date.Month.ToString() + "," + date.Day.ToString();
+			request.SetHeader("X-NewBatteryDate", value);
+			Send(request).ThrowIfFailed();
+		}
+
+		/// <summary>
+		/// Shared round trip for challenge-response actions: the device challenge goes out Base64
+		/// in a header and the raw response bytes come back for the caller to relay to the device.
+		/// </summary>
+		private byte[] SendChallenge(string action, LockReference lockRef, byte[] challenge)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + action);
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			request.SetHeader("X-Challenge", Convert.ToBase64String(challenge));
+			ServiceResponse response = Send(request);
+			response.ThrowIfFailed();
+			return response.Bytes;
+		}
+
+		public byte[] ChangeSecrets(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("changeSecrets", lockRef, challenge);
+		}
+
+		public byte[] ClearSecrets(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("clearSecrets", lockRef, challenge);
+		}
+
+		public byte[] SetKnobClock(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("setKnobClock", lockRef, challenge);
+		}
+
+		public byte[] SyncKnobSecret(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("syncKnobSecret", lockRef, challenge);
+		}
+
+		public byte[] AuthReadEvents(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("authReadEvents", lockRef, challenge);
+		}
+
+		public byte[] SetKnobConfig(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("setKnobConfig", lockRef, challenge);
+		}
+
+		public byte[] SetOtherConfig(LockReference lockRef, byte[] challenge)
+		{
+			return SendChallenge("setOtherConfig", lockRef, challenge);
+		}
+
+		/// <summary>
+		/// Unlike the challenge actions, no challenge is sent; the server produces the clock bytes
+		/// from the lock reference alone.
+		/// </summary>
+		public byte[] AdjustKnobClock(LockReference lockRef)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "adjustKnobClock");
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			ServiceResponse response = Send(request);
+			response.ThrowIfFailed();
+			return response.Bytes;
+		}
+
+		public void UploadEvents(LockReference lockRef, byte[] events)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "uploadEvents");
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			// The events travel as a raw binary body, which is why this call needs POST.
+			request.ContentType = "application/octet-stream";
+			request.Method = "POST";
+			request.Body = events;
+			Send(request).ThrowIfFailed();
+		}
+
+		public void VerifyConfig(LockReference lockRef)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "verifyConfig");
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			Send(request).ThrowIfFailed();
+		}
+
+		public string AddLock(LockReference lockRef, string digits)
+		{
+			ServiceRequest request = new ServiceRequest(baseUrl + "addLock");
+			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
+			request.SetHeader("X-digits", digits);
+			ServiceResponse response = Send(request);
+			// A non-200 status with a body is returned as a message instead of thrown. Null means
+			// success, so callers must treat any returned string as a failure text.
+			if (response.StatusCode != 200 && response.HasText())
+			{
+				return response.Text;
+			}
+			// Reached for 200, or for a failure with no body, in which case this throws.
+			response.ThrowIfFailed();
+			return null;
+		}
+	}
+}

@@ -1,0 +1,337 @@
+using System;
+using App.Credentials;
+using DeviceProtocol;
+using NordeVel.KeyApi;
+using Nordevel;
+
+namespace App.Server.Faults
+{
+	// Summary:
+	//     lock command dispatcher that uses realtime lock
+	public class LockSession : IKnobDevice, IProgrammer
+	{
+		/// <summary>
+		/// Channel delivers the realtime lock events every command waits on; Driver is built from
+		/// it in the constructor.
+		/// </summary>
+		public UsbSmartKey Channel;
+
+		public KeyClient Driver;
+
+		private CancelCallback cancelCallback;
+
+		/// <summary>
+		/// Set through ApplyLockSummary; most Driver calls take it, so it must be applied before
+		/// any lock command.
+		/// </summary>
+		private LockSummary lockSummary;
+
+		public LockSession(UsbSmartKey rtLock, CancelCallback sn)
+		{
+			Channel = rtLock;
+			cancelCallback = sn;
+			// Driver is built from the version read off the channel at construction, so it is
+			// fixed for the life of the session.
+			Driver = rtLock.Process(rtLock.GetVersion());
+		}
+
+		public void ApplyLockSummary(LockSummary seqNumBytes)
+		{
+			lockSummary = seqNumBytes;
+		}
+
+		public DeviceId GetDeviceId()
+		{
+			return Channel.GetVersion();
+		}
+
+		public string GetName()
+		{
+			return Channel.ReadName();
+		}
+
+		public void Disconnect()
+		{
+			Channel.Reset();
+		}
+
+		/// <summary>
+		/// Any timeout below 20, including the default -1, is raised to 20 before polling.
+		/// </summary>
+		public void Pause(int timeout = -1)
+		{
+			if (timeout < 20)
+			{
+				timeout = 20;
+			}
+			Channel.PollFor(timeout);
+		}
+
+		public void Flush()
+		{
+			Driver.SetEnabled(sendExitMessage: true);
+		}
+
+		/// <summary>
+		/// Takes the next sequence number before waiting, so it must run right after the command is
+		/// sent and only once per command. An Alarm event carries the reply; a Heartbeat is logged
+		/// and treated as a communication failure; any other kind means the lock was removed.
+		/// </summary>
+		private LockCommandResult AwaitResult(LockCommandCode cmd, int responseTimeout)
+		{
+			ushort num = Driver.NextSequence();
+			RealtimeLockEvent m = Channel.WaitForLockEvent(responseTimeout);
+			if (m == null)
+			{
+				throw new ProtocolException("timeout waiting for async response");
+			}
+			if (m.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
+			{
+				LockCommandResult hx = m.Payload;
+				if (hx.Command != (int)cmd)
+				{
+					throw new ProtocolException("cmd mismatch: " + hx.Command);
+				}
+				if (hx.SeqNum != num)
+				{
+					throw new ProtocolException("seqNum mismatch: " + hx.SeqNum);
+				}
+				return hx;
+			}
+			if (m.EventKind != RealtimeLockEvent.LockEventKind.Heartbeat)
+			{
+				throw new LockException(I18N._T("lock.was.removed"));
+			}
+			SupportLog.log("Unexpected RealtimeLockEvent: " + (int)m.EventKind, logToLog: true);
+			throw new CommunicationException();
+		}
+
+		public LockCommandResult ConfigureLockWithPassword(byte[] pass, byte[] gen1PacketInfo)
+		{
+			Driver.SetLockKeys(lockSummary, pass, gen1PacketInfo);
+			return AwaitResult(LockCommandCode.Gen1ProgramLock, 3000);
+		}
+
+		public byte[] ConfigureLock(byte[] rtlSeqNumBytes, ProgressCallback signalInterface)
+		{
+			Driver.SetUnlockKey(lockSummary, rtlSeqNumBytes);
+			// Event download gets the longest wait here, 8000 ms against 2000 to 3000 for the
+			// other commands.
+			LockCommandResult oO = AwaitResult(LockCommandCode.Gen1DownloadEvents, 8000);
+			object obj = "gen1DownloadEvents result: ";
+			object obj2 = oO;
+			if (oO != null)
+			{
+				obj2 = ((object)oO).ToString();
+			}
+			SupportLog.log((string)obj + obj2, logToLog: true);
+			// Code189 is reported to the caller as a wrong password; every other non-success
+			// status is a communication failure.
+			if (oO.Status == LockCommandResult.ResultCode.Code189)
+			{
+				throw new WrongPasswordException();
+			}
+			if (oO.Status != LockCommandResult.ResultCode.Success)
+			{
+				throw new CommunicationException();
+			}
+			// The reply's sequence number selects the data to read back.
+			return Driver.ReadEvent(lockSummary, oO.SeqNum);
+		}
+
+		public ResponseData DecodeResult(byte[] pass)
+		{
+			Driver.SetAdminKey(lockSummary, pass);
+			LockCommandResult oO = AwaitResult(LockCommandCode.Gen1ReadLockStatus, 2000);
+			object obj = "gen1ReadLockStatus result: ";
+			object obj2 = oO;
+			if (oO != null)
+			{
+				obj2 = ((object)oO).ToString();
+			}
+			SupportLog.log((string)obj + obj2, logToLog: true);
+			if (oO.Status == LockCommandResult.ResultCode.Code189)
+			{
+				throw new WrongPasswordException();
+			}
+			if (oO.Status != LockCommandResult.ResultCode.Success)
+			{
+				throw new CommunicationException();
+			}
+			byte[] array = Driver.ReadEvent(lockSummary, oO.SeqNum);
+			// A lock status block must be exactly 49 bytes for ResponseData.
+			if (array.Length != 49)
+			{
+				throw new ProtocolException("wrong status size");
+			}
+			return new ResponseData(array);
+		}
+
+		public LockSummary ReadLockSummary()
+		{
+			return Driver.GetLockInfo();
+		}
+
+		public void ReloadLock()
+		{
+			Driver.Unlock();
+		}
+
+		public void Release()
+		{
+			Driver.Disconnect();
+		}
+
+		public void ApplyUnifiedConfig(byte[] jsonBytes)
+		{
+			Driver.WriteData(jsonBytes);
+			LockCommandResult oO = AwaitResult(LockCommandCode.Gen2LockUnifiedConfig, 2500);
+			object obj = "Gen2LockUnifiedConfig result: ";
+			object obj2 = oO;
+			if (oO != null)
+			{
+				obj2 = ((object)oO).ToString();
+			}
+			SupportLog.log((string)obj + obj2, logToLog: true);
+			if (oO.Status != LockCommandResult.ResultCode.Success)
+			{
+				throw new CommunicationException();
+			}
+		}
+
+		public void SendData(byte[] pass)
+		{
+			Driver.SetSecret(lockSummary, pass);
+		}
+
+		/// <summary>
+		/// Progress arrives as Tamper events carrying a value, reported against 100, until an Alarm
+		/// reply ends the loop. Every event gets a fresh 2000 ms wait, so a long transfer only
+		/// times out if a gap between events exceeds it.
+		/// </summary>
+		public void SendFirmware(ProgressCallback signalInterface)
+		{
+			Driver.ClearLock(lockSummary);
+			ushort expSeqNum = Driver.NextSequence();
+			while (true)
+			{
+				RealtimeLockEvent m = Channel.WaitForLockEvent(2000);
+				if (m == null)
+				{
+					throw new ProtocolException("timeout waiting for async response");
+				}
+				if (m.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
+				{
+					LockCommandResult hx = m.Payload;
+					// Checks against a literal command number rather than a LockCommandCode.
+					if (hx.Command != 65371)
+					{
+						throw new ProtocolException("cmd mismatch: " + hx.Command);
+					}
+					if (hx.SeqNum != expSeqNum)
+					{
+						throw new ProtocolException("seqNum mismatch: " + hx.SeqNum);
+					}
+					object obj = "Gen2SendFirmwareAsync result: ";
+					object obj2 = hx;
+					if (hx != null)
+					{
+						obj2 = ((object)hx).ToString();
+					}
+					SupportLog.log((string)obj + obj2, logToLog: true);
+					if (hx.Status != LockCommandResult.ResultCode.Success)
+					{
+						throw new CommunicationException();
+					}
+					break;
+				}
+				if (m.EventKind != RealtimeLockEvent.LockEventKind.Tamper)
+				{
+					SupportLog.log("Unexpected RealtimeLockEvent: " + (int)m.EventKind, logToLog: true);
+					throw new CommunicationException();
+				}
+				signalInterface.Invoke(m.Value, 100);
+			}
+		}
+
+		public int ReadCount()
+		{
+			// Offset -1 asks for the event count, returned as a 4-byte unsigned value. A count
+			// above int.MaxValue would turn negative in the cast.
+			byte[] array = Driver.GetLockEvents(lockSummary, -1);
+			if (array.Length != 4)
+			{
+				throw new Exception("wrong resp size");
+			}
+			return (int)ByteConverter.ToUInt32(array, 0);
+		}
+
+		public byte[] ReadEvent(int offset)
+		{
+			if (offset < 0)
+			{
+				throw new ArgumentException("negative offset");
+			}
+			// Events are read by offset with no lock summary; any reply under 10 bytes is
+			// rejected.
+			byte[] array = Driver.GetLockEvents(null, offset);
+			if (array.Length < 10)
+			{
+				throw new Exception("event response too small");
+			}
+			return array;
+		}
+
+		public byte[] ReadPayload()
+		{
+			return Driver.GetLockState(lockSummary);
+		}
+
+		public byte[] ReadData()
+		{
+			return Driver.GetLockStatus(lockSummary);
+		}
+
+		public void Flush2()
+		{
+			Driver.ActivateLock(lockSummary);
+		}
+
+		public PacketFrame SendCommandToGen2Lock(PacketFrame sendCommand, int commandTimeout)
+		{
+			throw new InvalidOperationException("SendCommandToGen2Lock not supported by this device");
+		}
+
+		/// <summary>
+		/// Waits 500 ms; anything but a Session event, including no event, gives null.
+		/// </summary>
+		public LockSummary TryReadLock()
+		{
+			RealtimeLockEvent m = Channel.WaitForLockEvent(500);
+			if (m != null && m.EventKind == RealtimeLockEvent.LockEventKind.Session)
+			{
+				return m.Details;
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Only a Heartbeat within 500 ms counts as inserted. Each probe consumes one event from
+		/// the channel.
+		/// </summary>
+		public bool IsLockInserted()
+		{
+			RealtimeLockEvent m = Channel.WaitForLockEvent(500);
+			if (m != null && m.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
+			{
+				return true;
+			}
+			return false;
+		}
+
+		public void SetClock(DateTime setTime)
+		{
+			Driver.SetClock(setTime);
+		}
+	}
+}

@@ -1,0 +1,1004 @@
+using App.Credentials;
+using App.Server.Faults;
+using Codec;
+
+namespace NordeVel.KeyApi {
+    public class KeyProvisioner : IEventWaiter {
+        private IFrameSource io;
+        private DeviceId device;
+        private Nordevel.WorkerContext workerContext;
+        private string issueOrMissionNumber;
+        private KeyServiceClient srv;
+        private KeyClient keyClient;
+        private ServerInfo serverInfo;
+        private BasicInfo deviceState = null;
+        private int numEventExports = 0;
+        private int totalEventExports = 0;
+        private int authenticationCacheSlotForInspection;
+
+        public KeyProvisioner(DeviceId d, IFrameSource i, Nordevel.WorkerContext z) {
+            this.io = i;
+            this.device = d;
+            this.issueOrMissionNumber = d.A('K');
+            this.workerContext = z;
+            this.keyClient = i.Process(d);
+            this.authenticationCacheSlotForInspection = 46414561;
+        }
+
+        /// <summary>
+        /// Busy or Idle is chosen by the inspecting flag. A lithium key adds Charging, or Linked
+        /// when paired and not charging.
+        /// </summary>
+        private void isInspecting(bool inspecting, int timeout) {
+            LockFlags flags = LockFlags.Default;
+            if (inspecting) {
+                flags |= LockFlags.Busy;
+            } else {
+                flags |= LockFlags.Idle;
+            }
+            if (deviceState != null && deviceState.IsLithium) {
+                if (deviceState.IsCharging) {
+                    flags |= LockFlags.Charging;
+                } else if (deviceState.IsPaired) {
+                    flags |= LockFlags.Linked;
+                }
+            }
+            io.Configure(flags, timeout, LockFlags.Blink, 250);
+        }
+
+        public void Provision() {
+            // 46414561 is odd, so the first call turns it into 371316488. That is even, so later
+            // calls leave it unchanged. The value is then used for the register read, the script
+            // slot calls and the password erase.
+            if ((authenticationCacheSlotForInspection & 1) != 0) {
+                authenticationCacheSlotForInspection *= 8;
+            }
+            var wui = workerContext.getWUI();
+            wui.wrkProgress(Nordevel.I18N._T("inspecting.key"), "");
+            this.updateKeyInfo(null);
+            if (wui.getSettingsFromUI().captureKeySyslog) {
+                this.doReadKeySyslog();
+                return; // No further processing.  no WebService interaction at all.
+            }
+
+            deviceState = keyClient.GetBasicInfo();
+
+            io.SetEnabled(deviceState.IsLithium);
+            // For a lithium key, an open connection counts as charging, so isInspecting sets the
+            // Charging flag.
+            if (deviceState.IsLithium && !deviceState.IsCharging && io.IsOpen()) {
+                deviceState.IsCharging = true;
+            }
+
+            isInspecting(true, 30);
+
+            var hardwareDeviceSerialNumber = device.h();
+            var coreDeviceSerialNumber = deviceState.Key.h();
+            // The serial read from the connection and the one the key reports must match before
+            // deviceState.Key replaces the device.
+            var deviceSerialMismatch = !System.Linq.Enumerable.SequenceEqual(hardwareDeviceSerialNumber, coreDeviceSerialNumber);
+            if (deviceSerialMismatch) {
+                throw new System.Exception("key serial mismatch");
+            }
+
+            device = deviceState.Key;
+
+            if (deviceState.IsAvailable) {
+                keyClient.SetEnabled(false);
+            }
+            this.updateKeyInfo(null);
+
+            // Peek at what the state of the CyberKey script is.
+            VersionInfo scriptInfo = keyClient.GetVersion();
+            bool haveKeyScript = scriptInfo.Version > 0;
+            // Stays 0 when there is no script or the account cannot be read, and is sent to the
+            // server as such.
+            int keyAccountNumber = 0;
+            if (haveKeyScript) {
+                // Only a script that has a pass and returns 1 from that register is accepted. Any
+                // other script stops provisioning with a user message.
+                bool isFenmenexScript = scriptInfo.IsEnabled && keyClient.ReadRegister(authenticationCacheSlotForInspection) == 1;
+                Nordevel.SupportLog.log(
+                    "Script Ver " + scriptInfo.Uptime + "; bytecode fnum " +
+                    scriptInfo.Version + "; bytecode CRC " +
+                    ByteConverter.A(scriptInfo.Code, false, -1, -1) + "; have SCRIPT_PASS " + scriptInfo.IsEnabled +
+                    "; is Fenmenex SCRIPT_PASS " + isFenmenexScript, true, false);
+                try {
+                    keyClient.Reset();
+                } catch (KeyScriptException r) {
+                    Nordevel.SupportLog.log("Key script was down! Reason: " + r.Message, true, false);
+                }
+                if (isFenmenexScript) {
+                    try {
+                        keyAccountNumber = keyClient.GetStatusCode();
+                        Nordevel.SupportLog.log("Key account number is " + keyAccountNumber, true, false);
+                    } catch (KeyScriptException r) {
+                        Nordevel.SupportLog.log("Unable to determine key account due to: " + r.Message, true, false);
+                    }
+                } else {
+                    throw new UserFacingException(Nordevel.I18N._T("this.key.has.an.unsupported.rd.party.script"));
+                }
+            } else {
+                Nordevel.SupportLog.log("Key has no script!", true, false);
+            }
+
+            var host = new ServerSession(workerContext, this);
+            var keyId = ((IDeviceIdProvider)io).GetVersion();
+            srv = host.CreateAuditClient(keyId);
+            serverInfo = srv.CachedServerInfo;
+            var communicatorInfo = srv.GetCommunicatorInfo();
+            var tzIdStr = srv.GetDstInfo(communicatorInfo.TimeZone);
+            Nordevel.SupportLog.log("Time Zone " + tzIdStr, true, false);
+
+            srv.ReportStatus(device, deviceState.BatteryVoltage);
+
+            wui.wrkProgress(Nordevel.I18N._T("planning"), "");
+
+            // Determine what to do with the key.
+            var plan = srv.GetKeyPlan(issueOrMissionNumber, keyAccountNumber);
+            plan.ThrowIfDenied();
+
+            Nordevel.SupportLog.log("Plan " + string.Join(",", plan.PlanCodes), true, false);
+
+            if (deviceState.IsConfigured) Nordevel.SupportLog.log("Key enforces comm-password", true, false);
+
+            this.updateKeyFirmware();
+            this.updateBluetoothRadioFirmware();
+
+            if (device.C() || device.d()) {
+                if(wui.getSettingsFromUI().forceBluetoothRadioFirmwareUpdate) {
+                    updateOldBluetoothRadio();
+                    return; // no further processing
+                }
+            }
+
+            wui.wrkProgress(Nordevel.I18N._T("checking.key.script"), "");
+            var checkScript = srv.CheckKeyScript(device, scriptInfo.Uptime, scriptInfo.Code);
+
+            // A server reported as too old cannot serve product 118 and up. For older products the
+            // script is resent only when its version or CRC differs from the server's cached
+            // values.
+            if (checkScript.IsServerTooOld) {
+                if (device.mk >= 118) {
+                    throw new UserFacingException(Nordevel.I18N._T("your.server.needs.to.be.upgraded.before.it.can.support.this.type.of.cyberkey"));
+                }
+                bool required = haveKeyScript && scriptInfo.Uptime == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Code, serverInfo.KeyScriptCrc);
+                if (!required) {
+                    wui.wrkProgress(Nordevel.I18N._T("downloading.key.script"), "v" + serverInfo.KeyScriptVersion);
+                    var script = srv.GetKeyScript();
+                    this.sendKeyScript(scriptInfo.Version, serverInfo.KeyScriptVersion, script);
+                }
+            } else if (checkScript.IsScriptAvailable) {
+                this.sendKeyScript(scriptInfo.Version, checkScript.ScriptVersion, checkScript.ScriptBytecode);
+            }
+            if(device.mk == 114) {
+                this.uploadWifiBundle();
+            }
+
+            bool didDisableCyberkey = false;
+            // The time zone is sent to the key only on the first step. After a disabling step that
+            // is not the last, the key is shown as ready and there is a 1.5 s pause before the
+            // next step.
+            for (int stepNum = 0; stepNum < plan.PlanCodes.Length; stepNum++) {
+                string cmd = plan.PlanCodes[stepNum];
+                Nordevel.SupportLog.log("Plan Step " + cmd, true, false);
+                string toBank;
+                if (cmd == "ISSUE") {
+                    toBank = this.requestIssueOrMissionNumber();
+                } else if (cmd == "DISABLE_MISSION") {
+                    wui.wrkProgress(Nordevel.I18N._T("ending.mission"), "");
+                    toBank = "DISABLE-" + issueOrMissionNumber;
+                } else if (cmd == "DISABLE") {
+                    wui.wrkProgress(Nordevel.I18N._T("disabling.key"), "");
+                    toBank = "DISABLE-" + issueOrMissionNumber;
+                } else if (cmd == "DISABLE_LOST_KEY") {
+                    wui.wrkProgress(Nordevel.I18N._T("disabling.lost.key"), "");
+                    toBank = "DISABLE-" + issueOrMissionNumber;
+                } else if (cmd == "PLEASE_RETURN_TO_VAULT") {
+                    string txt;
+                    if(plan.VaultName == null || plan.VaultName.Length == 0 || plan.VaultName == "?") {
+                        txt = Nordevel.I18N._T("this.is.a.shared.vault.key.please.return.it.to.a.vault");
+                    } else {
+                        txt = Nordevel.I18N._T("please.return.this.key.to.the.vault.named", plan.VaultName);
+                    }
+                    wui.wrkShowWarning(txt);
+                    // This step ends provisioning at once, without the memory step or
+                    // stopBeingInspected.
+                    return;
+                } else if (cmd == "CONFIGURE") {
+                    wui.wrkProgress(Nordevel.I18N._T("configuring.key"), "");
+                    toBank = issueOrMissionNumber;
+                } else {
+                    throw new System.Exception("Unsupported plan step " + cmd);
+                }
+
+                // DISABLE commands need no key lookup or PIN; every other command resolves the key
+                // and checks or creates its PIN first.
+                if (!toBank.StartsWith("DISABLE")) {
+                    var cmdInfo = srv.GetKeyInfo(toBank);
+                    this.updateKeyInfo(cmdInfo.KeyName);
+                    if (cmdInfo.MustCreateNewPin) {
+                        this.askSetNewPin(cmdInfo);
+                    } else if (cmdInfo.MustVerifyPin) {
+                        this.gotPinNumber(cmdInfo);
+                    }
+                } else {
+                    this.updateKeyInfo(null);
+                }
+
+                reconnectCoreForBluetoothCores();
+                this.unlockWifiOrBluetooth();
+
+                if (stepNum == 0) {
+                    keyClient.SetZoneConfig(tzIdStr);
+                }
+
+                // Reassigned on every step, so the final stopBeingInspected sees only the last
+                // step's result.
+                didDisableCyberkey = toBank.StartsWith("DISABLE");
+                var conn = this.configure(toBank, plan.PlanAccountId);
+                didDisableCyberkey = didDisableCyberkey || conn.IsSet;
+                if (didDisableCyberkey && stepNum < plan.PlanCodes.Length - 1) {
+                    this.stopBeingInspected(didDisableCyberkey);
+                    workerContext.CheckCancel(1500);
+                }
+            }
+
+            wui.wrkProgress(Nordevel.I18N._T("optimize.key.memory"), "");
+            System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
+            sw.Start();
+            keyClient.WaitIdle();
+            Nordevel.SupportLog.log("StorageGC took " + sw.ElapsedMilliseconds + "ms", true, false);
+            this.stopBeingInspected(didDisableCyberkey);
+        }
+
+        private void unlockWifiOrBluetooth() {
+            BasicInfo ds = keyClient.GetBasicInfo();
+            if (ds.IsConfigured && !ds.HasFeature) {
+                Nordevel.SupportLog.log("unlock-cyberkey", true, false);
+                // The first 4 bytes of the challenge must be the key's serial before the challenge
+                // goes to the server.
+                byte[] challenge = keyClient.GetInfo();
+                if (!System.Linq.Enumerable.SequenceEqual(ByteConverter.A(challenge, 0, 4), device.h()))
+                    throw new System.Exception("incorrect key serial in auth challenge");
+                byte[] unlockResult = null;
+                try {
+                    unlockResult = srv.UnlockCyberKey(challenge);
+                } catch (HttpStatusException httpEx) {
+                    // A 404 means the server lacks this call; the key is then unlocked by erasing
+                    // its passwords. Any other HTTP error propagates.
+                    if(httpEx.lq != 404) throw;
+                    Nordevel.SupportLog.log("Server too old for 'unlockCyberKey'", true, false);
+                }
+                bool unlocked = false;
+                if(unlockResult != null) {
+                    try {
+                        keyClient.SetKey(unlockResult);
+                        unlocked = true;
+                    } catch (KeyScriptException r) {
+                        // Error 119 falls through to erasing the passwords; any other key error
+                        // propagates.
+                        if (r.A != 119) throw;
+                    }
+                }
+                if (!unlocked) {
+                    Nordevel.SupportLog.log(
+                        "Cyberkey has unknown comm-password. Erasing passwords to unlock the key.",
+                        true, false);
+                    keyClient.SetPower(this.authenticationCacheSlotForInspection);
+                }
+            }
+        }
+
+        private void doReadKeySyslog() {
+            var wui = workerContext.getWUI();
+            wui.wrkProgress(Nordevel.I18N._T("readingKeySyslog"), "");
+
+            // Continuation lines are indented under the log entry.
+            string data = keyClient.ReadText().Replace("\n", "\r\n    ");
+
+            Nordevel.SupportLog.log("--- CyberKey syslog " + device.A('K') + " v" + device.J() + " PID " + device.mk + " --- ", true, false);
+            Nordevel.SupportLog.log(data, true, false);
+            Nordevel.SupportLog.log("--- END syslog ---", true, false);
+
+            wui.clearSettingsFromUIFlag("captureKeySyslog");
+            wui.wrkShowInfo(Nordevel.I18N._T("readingKeySyslog.done"));
+            this.WaitForAppEvent(Category.PrimaryValue);
+        }
+
+        private string promptForPin(string pinMessage, string prevValue) {
+            // PINs are 4 to 8 digits.
+            workerContext.getWUI().wrkPromptForDigits(pinMessage, prevValue, 4, 8, null, true, "");
+            return this.WaitForAppEvent(Category.SecondaryAltValue).Code;
+        }
+
+        private void askSetNewPin(KeyInfo cmdInfo) {
+            var ponum = "";
+            // Repeats until the confirmation equals the new PIN. After a mismatch the new-PIN
+            // prompt is pre-filled with the rejected confirmation. ponum starts as "" and prompt
+            // as null, so at least one pair of prompts always runs.
+            for (string prompt = null; ponum != prompt; ponum =
+                   this.promptForPin(Nordevel.I18N._T("please.create.a.new.digit.pin"), prompt),
+                   prompt = this.promptForPin(Nordevel.I18N._T("confirm.your.new.pin"), null)) {
+            }
+            srv.CreatePin(cmdInfo.KeyId, ponum);
+        }
+
+        private void gotPinNumber(KeyInfo cmdInfo) {
+            string entered_pin = null;
+            var wui = workerContext.getWUI();
+            wui.wrkProgress(Nordevel.I18N._T("verifying.pin"), cmdInfo.PersonName);
+            do {
+                // Before each attempt a non-empty delay text from the server aborts with that
+                // text, so a delay after a wrong PIN ends the loop.
+                var n = srv.GetPinDelay(cmdInfo.PersonId);
+                if (n != "") {
+                    throw new UserFacingException(n);
+                }
+                entered_pin = this.promptForPin(Nordevel.I18N._T("please.enter.your.pin"), entered_pin);
+            } while (!srv.VerifyPin(cmdInfo.KeyId, entered_pin));
+            wui.wrkProgress(Nordevel.I18N._T("pin.verified"), "");
+        }
+
+        private void updateKeyFirmware() {
+            if (!serverInfo.FirmwareByProductId.ContainsKey(device.mk)) {
+                Nordevel.SupportLog.log("WARNING: server has no firmware for key product #" + device.mk, true, false);
+                return;
+            }
+            FirmwareVersion target = serverInfo.FirmwareByProductId[device.mk];
+            if (device.A(target.Major, target.Minor) >= 0) {
+                Nordevel.SupportLog.log("Key already has firmware >= " + target, true, false);
+                return;
+            }
+            var wui = workerContext.getWUI();
+            wui.wrkProgress(Nordevel.I18N._T("downloading.key.firmware.from.server"), "");
+            byte[] image = srv.GetKeyFirmware(device.mk);
+            string versionText = Nordevel.I18N._T("to", device.J(), target.ToString());
+            // The image must carry the product id at offset 32 and the target major and minor at
+            // 128 and 129. The cast keeps only the low 8 bits of mk.
+            if (image[32] != (byte)device.mk || image[128] != (byte)target.Major || image[129] != (byte)target.Minor) {
+                throw new System.Exception("Server gave wrong firmware file");
+            }
+            wui.wrkProgress(Nordevel.I18N._T("upgrading.key.firmware"), versionText);
+            int pos = 0;
+            bool useSegments;
+            // Segmented writes are tried first. If the key rejects them, writing restarts from
+            // offset 0 in raw chunks.
+            try {
+                pos = keyClient.WriteSegment(image, 0);
+                useSegments = true;
+                Nordevel.SupportLog.log("Using SPT_WriteKeyFirmware", true, false);
+            } catch (BadPacketException) {
+                Nordevel.SupportLog.log("SPT_WriteKeyFirmware not supported", true, false);
+                useSegments = false;
+                pos = 0;
+            }
+            wui.wrkProgressIncrement(pos, image.Length);
+            while (pos < image.Length) {
+                workerContext.CheckCancel(0);
+                if (useSegments) {
+                    pos = keyClient.WriteSegment(image, pos);
+                } else {
+                    pos = keyClient.WriteRawChunk(image, pos);
+                }
+                wui.wrkProgressIncrement(pos, image.Length);
+            }
+            bool reconnects = io.TryComplete();
+            if (reconnects) {
+                io.Reset();
+            }
+            wui.wrkProgress(Nordevel.I18N._T("applying.firmware"), "");
+            wui.wrkProgressIncrement(0, 25);
+            DeviceId upgraded = null;
+            // Up to 25 one-second waits. A connection that reconnects is retried from attempt 11,
+            // and any other from attempt 18. The new firmware must equal the target exactly, not
+            // just be newer.
+            for (int attempt = 0; attempt < 25 && upgraded == null; attempt++) {
+                workerContext.CheckCancel(1000);
+                wui.wrkProgressIncrement(attempt + 1, 25);
+                if (reconnects && attempt > 10) {
+                    if (((UsbSmartKey)io).Reconnect()) {
+                        workerContext.CheckCancel(125);
+                        upgraded = io.Fetch(true);
+                    }
+                } else if (attempt >= 18) {
+                    upgraded = io.Fetch(true);
+                }
+            }
+            wui.wrkProgressIncrement(25, 25);
+            if (upgraded == null || upgraded.A(target.Major, target.Minor) != 0) {
+                throw new UserFacingException(Nordevel.I18N._T("firmware.upgrade.failed"));
+            }
+            device = upgraded;
+            wui.wrkShowInfo("Firmware upgrade complete");
+            this.updateKeyInfo(null);
+            workerContext.CheckCancel(1500);
+            // A new client is needed because device now holds the upgraded key.
+            keyClient = io.Process(device);
+        }
+
+        private void updateBluetoothRadioFirmware() {
+            if (!device.c()) {
+                return;
+            }
+            // Radio firmware is filed under ten times the product id, e.g. product 114 uses 1140.
+            int radioProductId = device.mk * 10;
+            if (!serverInfo.FirmwareByProductId.ContainsKey(radioProductId)) {
+                Nordevel.SupportLog.log("WARNING: server has no radio firmware for key product #" + device.mk, true, false);
+                return;
+            }
+            // A reported 0.0 means the radio version is unknown, so it cannot be compared with the
+            // target.
+            if (deviceState.HardwareRevision == 0 && deviceState.FirmwareRevision == 0) {
+                throw new System.Exception("blue4 radio version is unknown");
+            }
+            FirmwareVersion target = serverInfo.FirmwareByProductId[radioProductId];
+            if (!target.IsNewerThan(deviceState.HardwareRevision, deviceState.FirmwareRevision)) {
+                return;
+            }
+            var wui = workerContext.getWUI();
+            wui.wrkProgress(Nordevel.I18N._T("downloading.key.firmware.from.server"), "");
+            byte[] image = srv.GetKeyFirmware(radioProductId);
+            this.unlockWifiOrBluetooth();
+            string versionText = target.ToString();
+            wui.wrkProgress(Nordevel.I18N._T("btfwupd.working", versionText), "");
+            wui.wrkProgressIncrement(0, 100);
+            keyClient.UploadKcg(image, new ProgressCallback(wui.wrkProgressIncrement));
+            System.Threading.Thread.Sleep(250);
+            wui.wrkProgress(Nordevel.I18N._T("applying.firmware", versionText), "");
+            // After the upload there is a 6 s wait, then up to 6 polls one second apart, about 12
+            // s in all, until the key reports the exact target version.
+            System.Threading.Thread.Sleep(6000);
+            for (int attempt = 0; attempt < 6; attempt++) {
+                deviceState = keyClient.GetBasicInfo();
+                if (deviceState.HardwareRevision == target.Major && deviceState.FirmwareRevision == target.Minor) {
+                    return;
+                }
+                System.Threading.Thread.Sleep(1000);
+            }
+            Nordevel.SupportLog.log("BT radio update failed. Key reports version " + deviceState.HardwareRevision + "." + deviceState.FirmwareRevision, true, false);
+            Nordevel.SupportLog.log("SyslogTail:\r\n" + keyClient.ReadLastLines(8), true, false);
+            throw new UserFacingException(Nordevel.I18N._T("btfwupd.failed"));
+        }
+        
+        private void sendKeyScript(int num, int version, byte[] scriptBytes) {
+            Nordevel.WorkerUpdateUI wui = workerContext.getWUI();
+            int pnum;
+            // The script is written to whichever of slots 1 and 2 the key does not report as
+            // current; 2 gives 1, and anything else, including 0 for no script, gives 2.
+            if(num == 2) {
+                pnum = 1;
+            } else {
+                pnum = 2;
+            }
+            string verstr = "v" + version;
+            wui.wrkProgress(Nordevel.I18N._T("sending.key.script"), verstr);
+            wui.wrkProgressIncrement(0, scriptBytes.Length);
+            keyClient.SetOption(pnum, true, this.authenticationCacheSlotForInspection);
+            int pos = 0;
+            while (pos < scriptBytes.Length) {
+                workerContext.CheckCancel(0);
+                pos = keyClient.WriteChunk(scriptBytes, pos);
+                wui.wrkProgressIncrement(pos, scriptBytes.Length);
+            }
+            wui.wrkProgress(Nordevel.I18N._T("starting.key.script"), "");
+            keyClient.Restart();
+            keyClient.SetParameter(pnum, this.authenticationCacheSlotForInspection);
+            workerContext.CheckCancel(1000);
+            keyClient.Reset();
+        }
+
+        private void uploadWifiBundle() {
+            byte[] current = keyClient.ReadPending();
+            byte[] expected = serverInfo.WifiKeyVbunHeaderCrc;
+            // The bundle is reloaded only when the key's header CRC is missing or differs from the
+            // server's.
+            if (current == null || !System.Linq.Enumerable.SequenceEqual(current, expected)) {
+                var wui = workerContext.getWUI();
+                wui.wrkProgress(Nordevel.I18N._T("downloading.wifi.bundle"), "");
+                byte[] bundle = srv.GetWifiKeyVbun();
+                wui.wrkProgress(Nordevel.I18N._T("loading.wifi.bundle"), "");
+                wui.wrkProgressIncrement(0, bundle.Length);
+                keyClient.Flush();
+                int pos = 0;
+                while (pos < bundle.Length) {
+                    pos = keyClient.WriteUpdateChunk(bundle, pos);
+                    wui.wrkProgressIncrement(pos, bundle.Length);
+                }
+                keyClient.Abort();
+            }
+        }
+
+        private void stopBeingInspected(bool disabled) {
+            keyClient.RefreshInfo();
+            deviceState = keyClient.GetBasicInfo();
+            // Removable only for a lithium key on an open connection. The disabled message takes
+            // precedence over both success messages.
+            bool removable = deviceState.IsLithium && io.IsOpen();
+            string msg;
+            if (disabled) {
+                msg = Nordevel.I18N._T("key.disabled");
+            } else if (removable) {
+                msg = Nordevel.I18N._T("success.you.may.remove.the.key.at.any.time");
+            } else {
+                msg = Nordevel.I18N._T("success.please.remove.key");
+            }
+            workerContext.getWUI().wrkKeyReady(msg, disabled);
+            io.SetEnabled(removable);
+            isInspecting(false, 360);
+        }
+
+        /// <summary>
+        /// raw_req holds only the request line and headers; the body is read separately from key
+        /// memory until an empty chunk comes back.
+        /// </summary>
+        private RequestDescriptor parseRequest(byte[] raw_req) {
+            RequestDescriptor hro = new RequestDescriptor();
+            var str = System.Text.Encoding.ASCII.GetString(raw_req);
+            string[] arr = str.Split('\n');
+            var line = arr[0];
+            var mc = new System.Text.RegularExpressions.Regex("^([a-zA-Z]+) +([^ ]+) HTTP/1").Match(line);
+            if (mc == null) {
+                Nordevel.SupportLog.log(str, true, false);
+                throw new System.Exception("Unable to parse request method and URI");
+            }
+            hro.oz = mc.Groups[1].ToString();
+            hro.a = mc.Groups[2].ToString();
+            if (!hro.a.StartsWith("/")) hro.a = "/" + hro.a;
+            // Header names are lowercased, and a later duplicate overwrites an earlier one. Lines
+            // with no colon, or a colon in first position, are skipped. content-length, host and
+            // connection are not copied over.
+            for (int j = 1; j < arr.Length; j++) {
+                line = arr[j];
+                int ci = line.IndexOf(':');
+                if (ci > 0) {
+                    string key = line.Substring(0, ci).ToLower();
+                    string val = line.Substring(ci + 1).Trim();
+                    if (key != "content-length" && key != "host" && key != "connection")
+                        hro.pa[key] = val;
+                }
+            }
+            int totalBytesToRead = 0;
+            // x-filesize only drives the progress bar; the body is read to its end whatever that
+            // header says. A value that is not numeric makes Convert.ToInt32 throw.
+            if (hro.pa.ContainsKey("x-filesize")) {
+                totalBytesToRead = System.Convert.ToInt32(hro.pa["x-filesize"]);
+                if (hro.pa.ContainsKey("x-lockserial")) {
+                    string lockSerial = hro.pa["x-lockserial"];
+                    workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reading.lock.download"), lockSerial);
+                } else {
+                    workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reading.data.from.key"), null);
+                }
+                workerContext.getWUI().wrkProgressIncrement(0, totalBytesToRead);
+            }
+            System.IO.MemoryStream ms = new System.IO.MemoryStream(9216);
+            int byteOffset = 0;
+            while (true) {
+                workerContext.CheckCancel(0);
+                byte[] chunk = keyClient.ReadMemory(byteOffset);
+                if (chunk.Length == 0) break;
+                ms.Write(chunk, 0, chunk.Length);
+                byteOffset += chunk.Length;
+                if (totalBytesToRead > 0) {
+                    workerContext.getWUI().wrkProgressIncrement(byteOffset, totalBytesToRead);
+                }
+            }
+            hro.pb = ByteConverter.A(ms);
+            return hro;
+        }
+
+        /// <summary>
+        /// Builds the HTTP response header for the key, then streams the body in blocks. The key
+        /// can answer any block with its next request; that request is returned at once and the
+        /// rest of the body is not sent. An empty result means the key has no more requests, which
+        /// ends the loop in configure.
+        /// </summary>
+        private byte[] pushResponseToKeyAndReadNextRequest(RawHttpResponse hresp) {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(1024);
+            sb.Append("HTTP/1.1 ");
+            sb.Append(hresp.pd);
+            sb.Append(" ");
+            sb.Append(hresp.pf);
+            sb.Append("\r\n");
+            sb.Append("content-length: ");
+            sb.Append(hresp.ph.Length);
+            sb.Append("\r\n");
+            foreach (System.Collections.Generic.KeyValuePair<string, string> kv in hresp.pg) {
+                var key = kv.Key.ToLower();
+                if (key == "content-length" || key == "connection") continue;
+                sb.Append(key);
+                sb.Append(": ");
+                sb.Append(kv.Value);
+                sb.Append("\r\n");
+            }
+            sb.Append("\r\n");
+            keyClient.SetHeader(sb.ToString());
+            var wui = workerContext.getWUI();
+            // The progress total is the body length plus 5%, e.g. 10000 bytes gives 10500, so the
+            // bar only fills after the closing empty write below.
+            var totalBytesOut = hresp.ph.Length + (hresp.ph.Length / 20);
+            wui.wrkProgressIncrement(0, totalBytesOut);
+            int byteOffset = 0;
+            byte[] outgoingBuffer = null;
+            while (byteOffset < hresp.ph.Length) {
+                workerContext.CheckCancel(0);
+                var sendBuf = hresp.ph.Length - byteOffset;
+                if (sendBuf > 2048) sendBuf = 2048;
+                // Blocks are at most 2048 bytes; the buffer is reallocated only when the size
+                // changes, which is normally just for the last, shorter block.
+                if (outgoingBuffer == null || outgoingBuffer.Length != sendBuf)
+                    outgoingBuffer = new byte[sendBuf];
+                System.Array.Copy(hresp.ph, byteOffset, outgoingBuffer, 0, sendBuf);
+                var readreq = keyClient.WriteBlock(outgoingBuffer, byteOffset);
+                if (readreq.Length != 0)
+                    return readreq;
+                byteOffset = byteOffset + sendBuf;
+                wui.wrkProgressIncrement(byteOffset, totalBytesOut);
+            }
+            // An empty block at the final offset ends the body and collects the key's next
+            // request, or an empty array if there is none.
+            var result = keyClient.WriteBlock(new byte[0], byteOffset);
+            wui.wrkProgressIncrement(totalBytesOut, totalBytesOut);
+            return result;
+        }
+
+        /// <summary>
+        /// Called twice per request: once with a null response before forwarding, and once with the
+        /// response after. For /events, the first request is counted before its response and marked
+        /// exported after it, so every later /events request adds to the running total.
+        /// </summary>
+        private string[] formatStatusInfo(RequestDescriptor hro, RawHttpResponse hrpo) {
+            string path = hro.a;
+            string bar = "";
+            string res;
+            if (path.EndsWith("/firmware")) {
+                res = Nordevel.I18N._T("comparing.firmware");
+            } else if (path.EndsWith("/banner")) {
+                res = Nordevel.I18N._T("updating.banner");
+            } else if (path.EndsWith("/events")) {
+                if (numEventExports == 0) {
+                    if (hrpo == null) {
+                        res = Nordevel.I18N._T("processing.events.and.preparing.key.configuration");
+                        totalEventExports = this.countEvents(hro.pb);
+                        bar = Nordevel.I18N._T("audit.events", totalEventExports);
+                    } else {
+                        res = Nordevel.I18N._T("configuring.key");
+                        numEventExports++;
+                    }
+                } else {
+                    res = Nordevel.I18N._T("uploading.more.events");
+                    if (hrpo == null) totalEventExports += this.countEvents(hro.pb);
+                    bar = Nordevel.I18N._T("audit.events.total", totalEventExports);
+                }
+            } else if (path.EndsWith("/fenmenex_time")) {
+                res = Nordevel.I18N._T("checking.key.clock");
+            } else if(path.EndsWith("/lockdownload") || path.EndsWith("/Gen2LockDownload")) {
+                res = Nordevel.I18N._T("processing.lock.download");
+                bar = this.getEndpointFromKeyEventBuffer(hro.pb);
+            } else {
+                res = Nordevel.I18N._T("making.request");
+            }
+            return new string[] { res, bar };
+        }
+
+        /// <summary>
+        /// Set up the Server object and key crypto information to be able to communicate with the key.
+        /// </summary>
+        internal void EnsureSession() {
+            deviceState = keyClient.GetBasicInfo();
+            this.updateKeyInfo(null);
+            isInspecting(false, 360);
+
+            // The server client is created only once, in quiet mode; the key's status is reported
+            // on every call.
+            if(srv == null) {
+                var host = new ServerSession(workerContext, this);
+                host.QuietMode = true;
+                var comm = ((IDeviceIdProvider)io).GetVersion();
+                srv = host.CreateAuditClient(comm);
+                serverInfo = srv.CachedServerInfo;
+            }
+            srv.ReportStatus(device, deviceState.BatteryVoltage);
+        }
+
+        /// <summary>
+        /// Buffers of 14 bytes or fewer show "?". Otherwise bytes 4, 5, 6 and 8 are shown in hex
+        /// behind "L".
+        /// </summary>
+        private string getEndpointFromKeyEventBuffer(byte[] buf) {
+            if (buf.Length > 14) {
+                byte[] serialBytes = new byte[4];
+                serialBytes[0] = buf[4];
+                serialBytes[1] = buf[5];
+                serialBytes[2] = buf[6];
+                serialBytes[3] = buf[8];
+                return "L" + ByteConverter.A(serialBytes, false, -1, -1);
+            } else {
+                return "?";
+            }
+        }
+
+        /// <summary>
+        /// The event count is read from ConfigRecord.Checksum. A header that cannot be parsed is
+        /// logged and counts as 0 rather than aborting the transfer.
+        /// </summary>
+        private int countEvents(byte[] data) {
+            try {
+                return new ConfigRecord(data).Checksum;
+            } catch (System.Exception e) {
+                Nordevel.SupportLog.log("Unable to parse event upload header!", true, false);
+                Nordevel.SupportLog.log(e);
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Passes the key's requests (events, lock downloads, configuration) through to the server
+        /// and pushes each server response back down to the key.
+        /// </summary>
+        private StatusFlags configure(string configure_with, int accountNumber) {
+            StatusFlags eventResp = new StatusFlags();
+            workerContext.getWUI().wrkProgress(Nordevel.I18N._T("beginning.http.pass.through"), "");
+            byte[] raw_req = keyClient.GetStatus();
+            RequestDescriptor incomingServerResponse;
+            RawHttpResponse responseData;
+            string confError = null;
+            string hardwareError = null;
+            // The event counters are reset on every call, because Provision calls this once per
+            // plan step.
+            numEventExports = 0;
+            totalEventExports = 0;
+
+            while (raw_req.Length != 0) {
+                incomingServerResponse = this.parseRequest(raw_req);
+                string[] stat = this.formatStatusInfo(incomingServerResponse, null);
+                workerContext.getWUI().wrkProgress(stat[0], stat[1]);
+                if (incomingServerResponse.pa.ContainsKey("banner")) {
+                    // Only the first error, from a banner or an HTTP status, becomes the user
+                    // message. The loop still relays every later response so the key's exchange
+                    // runs to its end, and the error is thrown after the loop.
+                    if (incomingServerResponse.pa["banner"].StartsWith("ERROR")) {
+                        hardwareError = incomingServerResponse.pa["banner"];
+                        Nordevel.SupportLog.log("banner: " + hardwareError, true, false);
+                        if (confError == null)
+                            confError = Nordevel.I18N._T("failed.to.configure.key.key.reported", new object[] { hardwareError });
+                    }
+                }
+                // Requests under "/CyberAuditWeb/endpoint/" lose that first segment, e.g.
+                // "/CyberAuditWeb/endpoint/x" becomes "/endpoint/x".
+                if (incomingServerResponse.a.StartsWith("/CyberAuditWeb/endpoint/")) {
+                    Nordevel.SupportLog.log("Removing invalid /CyberAuditWeb/ prefix", true, false);
+                    incomingServerResponse.a = incomingServerResponse.a.Substring(
+                        "/CyberAuditWeb".Length);
+                }
+                // These headers are always set here and overwrite any value the key sent under the
+                // same name.
+                incomingServerResponse.pa["configurewith"] = configure_with;
+                incomingServerResponse.pa["account"] = accountNumber + "";
+                Nordevel.SupportLog.log("Pass-Through: " + incomingServerResponse.oz + " " + ((ServerSessionBase)srv).a() +
+                    incomingServerResponse.A().Substring(1) + 
+                    "  Content-Length " + incomingServerResponse.pb.Length + " bytes", true, false);
+                responseData = null;
+                try {
+                    responseData = srv.ExecuteRequest(incomingServerResponse);
+                    workerContext.CheckCancel(0);
+                } finally {
+                    if (responseData == null) {
+                        try {
+                            keyClient.SetName("NordeVel pass-through problem.");
+                        } catch (System.Exception e) {
+                            Nordevel.SupportLog.log("Unable to sendHttpFail: " + e.Message, true, false);
+                        }
+                    }
+                }
+                Nordevel.SupportLog.log("Response " + responseData.pd + " " + responseData.pf +
+                    " Content-Length " + responseData.ph.Length + " bytes", true, false);
+                if (responseData.pd != 200) {
+                    if (confError == null) {
+                        // A 500 that carries a message aborts at once: the key is told, and the
+                        // server text is shown to the user.
+                        if (responseData.pd == 500) {
+                            var errmsg = responseData.A();
+                            if (errmsg != null) {
+                                keyClient.SetName("error message from server");
+                                throw new UserFacingException(errmsg);
+                            }
+                        }
+                        string msg = "Server responded HTTP " + responseData.pd + " " + responseData.pf;
+                        bool logresp = true;
+                        if (responseData.pg.ContainsKey("fenmenex_err_code")) {
+                            msg += "; fenmenex_err_code=" + responseData.pg["fenmenex_err_code"];
+                            logresp = false;
+                        }
+                        if (responseData.pg.ContainsKey("fenmenex_err_message")) {
+                            msg += "; fenmenex_err_message=" + responseData.pg["fenmenex_err_message"];
+                            logresp = false;
+                        }
+                        string respbody = responseData.a();
+                        if (logresp && respbody != null && respbody.Length < 500) {
+                            msg += ": " + respbody;
+                        }
+                        Nordevel.SupportLog.log(msg, true, false);
+                        confError = Nordevel.I18N._T("failed.to.configure.key.web.service.responded.http.contact.your.system.administrator.or.technical.support", new object[] { responseData.pd });
+                    }
+                }
+                // Recieved a response from the server, so push it back to the key.
+                stat = this.formatStatusInfo(incomingServerResponse, responseData);
+                workerContext.getWUI().wrkProgress(stat[0], stat[1]);
+                raw_req = this.pushResponseToKeyAndReadNextRequest(responseData);
+                // A "telldisabled" header on any response marks the key as disabled for the
+                // caller.
+                if (responseData.pg.ContainsKey("telldisabled")) {
+                    eventResp.IsSet = true;
+                }
+            }
+            if (confError != null) throw new UserFacingException(confError);
+            return eventResp;
+        }
+
+        private string requestIssueOrMissionNumber() {
+            string entered = null;
+            string keyNumber = null;
+            // Prompts again, pre-filled with the last entry, until the server resolves the entry
+            // (a null result means not found).
+            while (keyNumber == null) {
+                workerContext.CheckCancel(0);
+                entered = this.PromptForMissionNumber(entered);
+                keyNumber = srv.FindKeyNumber(entered);
+            }
+            return keyNumber;
+        }
+
+        /// <summary>
+        /// A PrimaryValue wait gives up after 5 s with CanceledException. A key that is gone throws
+        /// AccessDeniedException unless I() is 0. Events of other categories are handled and the
+        /// wait goes on.
+        /// </summary>
+        public AppEvent WaitForAppEvent(Category category) {
+            bool keyGone = io.Fetch(false) == null;
+            bool expectsDisconnect = device.I() == 0u;
+            System.Diagnostics.Stopwatch sw = null;
+            if (category == Category.PrimaryValue) {
+                sw = new System.Diagnostics.Stopwatch();
+                sw.Start();
+            }
+            while(true) {
+                if (keyGone && !expectsDisconnect) {
+                    throw new AccessDeniedException();
+                }
+                if (sw != null && sw.ElapsedMilliseconds > 5000) {
+                    throw new CanceledException();
+                }
+                var sr = workerContext.CheckAppEvent(0);
+                if (sr != null) {
+                    if (sr.Type == category) return sr;
+                    workerContext.HandleAppEvent(sr);
+                }
+                keyGone = io.Validate(50);
+            }
+        }
+
+        private void reconnectCoreForBluetoothCores() {
+            if (io is EnrollerDevice) {
+                workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reconnectingToIRCyberKey"), "");
+                var lpio = (EnrollerDevice)io;
+                DeviceId k = lpio.Fetch(false);
+                DeviceId kd = lpio.TryReadKeySerial();
+                // Waits up to 10 s, polling every 500 ms, for the serial; the serial must match
+                // the connected key.
+                if(kd == null) {
+                    var sw = new System.Diagnostics.Stopwatch();
+                    sw.Start();
+                    while(kd == null) {
+                        workerContext.CheckCancel(500);
+                        if(sw.ElapsedMilliseconds >= 10000) throw new AccessDeniedException();
+                        kd = lpio.TryReadKeySerial();
+                    }
+                }
+                if (!System.Linq.Enumerable.SequenceEqual(kd.H(), k.H())) {
+                    Nordevel.SupportLog.log("key ID mismatch", true, false);
+                    throw new AccessDeniedException();
+                }
+            }
+        }
+
+        public string PromptForMissionNumber(string str) {
+            string promptMsg = Nordevel.I18N._T("please.enter.issue.or.mission.number");
+
+            var wui = workerContext.getWUI();
+            // Issue or mission numbers are 3 to 10 digits.
+            wui.wrkPromptForDigits(promptMsg, str, 3, 10, null, false, "");
+            return this.WaitForAppEvent(Category.SecondaryAltValue).Code;
+        }
+
+        private void updateKeyInfo(string batY) {
+            if(batY == null) {
+                batY = "";
+            }
+            // A null or empty name shows just the issue or mission number; any other name gets the
+            // number in parentheses unless it already holds it.
+            if(batY == "") {
+                batY = issueOrMissionNumber;
+            } else if (!batY.Contains(issueOrMissionNumber)) {
+                batY += " (" + issueOrMissionNumber + ")";
+            }
+            batY += System.Environment.NewLine;
+
+            Nordevel.UIBatteryInfo rb = null;
+            if(deviceState != null) {
+                // Millivolts to volts, e.g. 3712 is shown as "3.71v" using the current culture's
+                // decimal separator.
+                float voltage = (float)deviceState.BatteryVoltage/1000f; // In millivolts
+                string voltageString = voltage.ToString("0.00");
+                rb = new Nordevel.UIBatteryInfo();
+                rb.percent = deviceState.GetBatteryPercent();
+                rb.tooltipMessage = voltageString + "v";
+                if (deviceState.IsConnected) rb.tooltipMessage += " " + Nordevel.I18N._T("low");
+            }
+
+            string keyInfo = device.J();
+            if(deviceState != null) {
+                // The radio version is shown only when it is not 0.0.
+                if(deviceState.HardwareRevision != 0 || deviceState.FirmwareRevision != 0) {
+                    keyInfo += "/" + deviceState.HardwareRevision + "." + deviceState.FirmwareRevision;
+                }
+            }
+
+            string message = Nordevel.I18N._T("key_firmware_product", batY, keyInfo, device.mk);
+            var wui = workerContext.getWUI();
+            wui.wrkUpdateFooter(message, rb);
+        }
+
+        private void clearCoreBluetoothUpdateRequest() {
+            var wui = workerContext.getWUI();
+            wui.clearSettingsFromUIFlag("forceBluetoothRadioFirmwareUpdate");
+        }
+
+        private void updateOldBluetoothRadio() {
+            var wui = workerContext.getWUI();
+            byte[] newFirmware = Nordevel.Properties.Resources.RN4871_v145;
+            // The C() type needs firmware 11 or later and the d() type 6 or later. The request
+            // flag is cleared when the update is refused, declined or done, so it is not offered
+            // again.
+            if (device.C() && device.ml < 11) {
+                this.clearCoreBluetoothUpdateRequest();
+                throw new UserFacingException(Nordevel.I18N._T("btfwupd.keyFirmwareTooOld", 11 + ".0"));
+            }
+            if (device.d() && device.ml < 6) {
+                this.clearCoreBluetoothUpdateRequest();
+                throw new UserFacingException(Nordevel.I18N._T("btfwupd.keyFirmwareTooOld", 6 + ".0"));
+            }
+            string msg = Nordevel.I18N._T("btfwupd.confirmUpdateRadio");
+            wui.wrkShowConfirm(msg, Nordevel.I18N._T("upgrade"), Nordevel.I18N._T("no"));
+
+            bool update_confirmed = workerContext.WaitForAppEvent(Category.QuaternaryValue).Confirmed;
+            if (!update_confirmed) {
+                this.clearCoreBluetoothUpdateRequest();
+                return;
+            }
+            this.unlockWifiOrBluetooth();
+            var target_version = "1.45";
+            string statustxt = Nordevel.I18N._T("btfwupd.working", target_version);
+            wui.wrkProgress(statustxt, "");
+            wui.wrkProgressIncrement(0, 1);
+
+            keyClient.StopUpdate();
+            workerContext.CheckCancel(1000);
+            keyClient.CommitUpdate();
+            keyClient.VerifyUpdate();
+            workerContext.CheckCancel(0); // Check for user cancel
+
+            keyClient.UploadFirmware(newFirmware, new ProgressCallback(wui.wrkProgressIncrement));
+            keyClient.ResetUpdate();
+            keyClient.StartUpdate();
+
+            this.clearCoreBluetoothUpdateRequest();
+            wui.wrkProgressIncrement(1, 1);
+            workerContext.CheckCancel(500); // Check for user cancel
+
+            wui.wrkShowInfo(Nordevel.I18N._T("btfwupd.success"));
+
+            workerContext.CheckCancel(3000);
+        }
+    }  
+}

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Nordevel;
+using Codec;
+using App.Server;
+using App.Credentials;
+using App.Server.Faults;
+
+namespace NordeVel.KeyApi
+{
+	internal class StationUpgrader : IEventWaiter
+	{
+		public StationUpgrader(WorkerContext context)
+		{
+			this.context = context;
+			this.ui = context.getWUI();
+		}
+
+		private static Dictionary<string, string> GetRemovableDrives()
+		{
+			// Drives that throw while being queried (e.g. ejected mid-scan) are skipped rather
+			// than failing the whole scan.
+			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			foreach (DriveInfo driveInfo in DriveInfo.GetDrives())
+			{
+				try
+				{
+					if (driveInfo.DriveType == DriveType.Removable)
+					{
+						if (driveInfo.IsReady)
+						{
+							string text = driveInfo.VolumeLabel.ToUpper();
+							// Labels are upper-cased so the literal keys below match any casing. A
+							// second drive with the same label makes Add throw; the catch skips
+							// it, so the first such drive wins.
+							dictionary.Add(text, driveInfo.Name);
+						}
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			return dictionary;
+		}
+
+		/// <summary>
+		/// Returns the first device in current whose A() matches none in before, or null if every
+		/// device was already known.
+		/// </summary>
+		private DeviceInfo FindNewDevice(List<DeviceInfo> before, List<DeviceInfo> current)
+		{
+			foreach (DeviceInfo device in current)
+			{
+				bool flag = false;
+				foreach (DeviceInfo known in before)
+				{
+					if (known.A() == device.A())
+					{
+						flag = true;
+						break;
+					}
+				}
+				if (flag == false)
+				{
+					return device;
+				}
+			}
+			return null;
+		}
+
+		public void UpgradeDevices()
+		{
+			Dictionary<string, string> dictionary = StationUpgrader.GetRemovableDrives();
+			// The legacy encoder check runs first, so it aborts even when other hardware is also
+			// attached.
+			if (dictionary.ContainsKey("IR ENCODER"))
+			{
+				throw new UserFacingException(I18N._T("legacy.ir.encoder.found.this.version.of.nordevel.only.supports.the.encoder"));
+			}
+			// Only one device is handled per call, in the order USB station, then RFID reader,
+			// then web station.
+			if (dictionary.ContainsKey("USB STATION"))
+			{
+				string text = dictionary["USB STATION"];
+				this.ui.wrkShowConfirm(I18N._T("your.usb.station.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
+				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+				{
+					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.usb.station"));
+				}
+				this.ui.wrkProgress(I18N._T("preparing.to.upgrade.station"), "");
+				DeviceId stationId = UsbStation.ReadKey(text);
+				// The list is taken before the firmware write, so the device that reappears
+				// afterwards can be told apart as new.
+				int[] array = new int[] { 328 };
+				List<DeviceInfo> list = DeviceLink.A(array);
+				this.ui.wrkProgress(I18N._T("upgrading.usb.station.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
+				this.ui.wrkUpdateStationIDBeingUpdated(stationId.A(' '));
+				UsbStation.WriteFirmware(text);
+				DeviceInfo newDevice = null;
+				int num = 0;
+				// This polls about once a second with no upper limit. It ends only when a new
+				// device appears or CheckCancel throws. The hint is shown once, on the 15th try.
+				while (newDevice == null)
+				{
+					num++;
+					if (num == 15)
+					{
+						this.ui.wrkProgress(I18N._T("the.station.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
+					}
+					((CancelChecker)this.context).CheckCancel(1000);
+					newDevice = this.FindNewDevice(list, DeviceLink.A(array));
+				}
+				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
+				Thread.Sleep(500);
+				DeviceLink link = new DeviceLink(newDevice.A());
+				try
+				{
+					HidStation station = new HidStation(link, new CancelCallback(((CancelChecker)this.context).CheckCancel));
+					station.Transmit(stationId.h());
+				}
+				finally
+				{
+					link.A();
+				}
+				this.ui.wrkShowInfo(I18N._T("success"));
+				((CancelChecker)this.context).CheckCancel(2000);
+				return;
+			}
+			else if (dictionary.ContainsKey("RFID READER"))
+			{
+				string text2 = dictionary["RFID READER"];
+				this.ui.wrkShowConfirm(I18N._T("your.rfid.reader.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
+				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+				{
+					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.rfid.reader"));
+				}
+				this.ui.wrkProgress(I18N._T("preparing.to.upgrade.reader"), "");
+				DeviceId readerId = RfidReaderStation.ReadRfidKey(text2);
+				SupportLog.log("Serial before upgrade: " + readerId.A(' '), true, false);
+				int[] array2 = new int[] { 355 };
+				List<DeviceInfo> list2 = DeviceLink.A(array2);
+				this.ui.wrkProgress(I18N._T("upgrading.rfid.reader.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
+				this.ui.wrkUpdateStationIDBeingUpdated(readerId.A(' '));
+				RfidReaderStation.WriteRfidFirmware(text2);
+				DeviceInfo newReader = null;
+				int num2 = 0;
+				while (newReader == null)
+				{
+					num2++;
+					if (num2 == 25)
+					{
+						this.ui.wrkProgress(I18N._T("the.reader.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
+					}
+					((CancelChecker)this.context).CheckCancel(1000);
+					newReader = this.FindNewDevice(list2, DeviceLink.A(array2));
+				}
+				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
+				Thread.Sleep(500);
+				DeviceLink readerLink = new DeviceLink(newReader.A());
+				try
+				{
+					RfidReader reader = new RfidReader(readerLink, new CancelCallback(((CancelChecker)this.context).CheckCancel));
+					reader.Transmit(readerId.h());
+				}
+				finally
+				{
+					readerLink.A();
+				}
+				this.ui.wrkShowInfo(I18N._T("success"));
+				((CancelChecker)this.context).CheckCancel(2000);
+				return;
+			}
+			else
+			{
+				if (dictionary.ContainsKey("WEB STATION"))
+				{
+					string text3 = dictionary["WEB STATION"];
+					this.ui.wrkShowConfirm("Web Station Found. Click Configure to update the network settings in the Web Station.", "Configure", "Cancel");
+					if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+					{
+						throw new UserFacingException("Please disconnect the Web Station");
+					}
+					this.ConfigureWebStation(text3);
+				}
+				return;
+			}
+		}
+
+		private void ConfigureWebStation(string drivePath)
+		{
+			byte[] array = ByteConverter.b(drivePath + "CYBERKEY.KST");
+			byte[] array2 = new byte[16];
+			// The station ID is bytes 8 to 23 of the KST file. A file shorter than 24 bytes makes
+			// Array.Copy throw.
+			Array.Copy(array, 8, array2, 0, 16);
+			SupportLog.log("Web Station ID Hex: " + ((array2 != null) ? BitConverter.ToString(array2) : null), true, false);
+			if (array2[0] != 53 || array2[1] != 55)
+			{
+				throw new Exception("invalid ID in KST file");
+			}
+			DeviceId stationId = new DeviceId(ByteConverter.C(Encoding.UTF8.GetString(array2)), 0);
+			string text = stationId.A(' ');
+			this.ui.wrkUpdateFooter("Web Station " + text + "  Firmware " + stationId.J(), null);
+			ServerSession session = new ServerSession(this.context, this);
+			ServerClient client = session.OpenSession(stationId, false);
+			this.ui.wrkProgress("Getting Config from server", "");
+			this.ui.wrkProgress("Writing Config to station", "");
+			byte[] array3 = client.GetWebStationConfig(text);
+			// The config file is written to the drive before the server is told it was applied.
+			ByteConverter.A(drivePath + "CYBERKEY.KCG", array3);
+			Thread.Sleep(1000);
+			KstFileInfo kstInfo = new KstFileInfo();
+			kstInfo.RawHeader = array;
+			byte[] array4 = new byte[224];
+			// The 224-byte block from offset 44 of the server config goes into the confirm packet,
+			// so the config must be at least 268 bytes.
+			Array.Copy(array3, 44, array4, 0, array4.Length);
+			byte[] array5 = KeyCommandBuilder.BuildCommandPacket(32, kstInfo, array4, 153u, null);
+			this.ui.wrkProgress("Clearing change icon", "");
+			client.ConfirmWebStationConfig(text, array5);
+			Thread.Sleep(1000);
+			this.ui.wrkShowInfo("Configuration complete. Please unplug the Web Station.");
+			// The do-while checks for cancel at least once, then waits until the drive's label is
+			// gone.
+			do
+			{
+				((CancelChecker)this.context).CheckCancel(0);
+				Thread.Sleep(1000);
+			}
+			while (StationUpgrader.GetRemovableDrives().ContainsKey("WEB STATION"));
+		}
+
+		public AppEvent CheckAppEvent(Category category)
+		{
+			// The category argument is ignored, and -1 is always passed on.
+			return this.context.CheckAppEvent(-1);
+		}
+
+		private WorkerContext context;
+
+		private WorkerUpdateUI ui;
+	}
+}
