@@ -29,7 +29,7 @@ namespace NordeVel.KeyApi
     /// <summary>
     /// Derives from DeviceException so it can be caught with the other device errors.
     /// </summary>
-    public class NativeMethods : Codec.DeviceException
+    public partial class NativeMethods : Codec.DeviceException
     {
         public NativeMethods(string message) : base(message)
         {

@@ -36,16 +36,16 @@ namespace Codec
 		/// </summary>
 		internal string PollCardSession(int timeout)
 		{
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("nordevelLongpoll"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("nordevelLongpoll"));
 			httpRequest.SetParameter("sec", timeout.ToString() ?? "");
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 			
 			return httpResponse.Headers.Get("x-card-sess");
 		}
 		
-		private void addSessToHTTPRequest(HttpRequestInfo httpRequest)
+		private void addSessToHTTPRequest(ApiRequest httpRequest)
 		{
 			if (sessid == null)
 			{
@@ -57,13 +57,13 @@ namespace Codec
 		
 		internal void SignalReady()
 		{
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("ready"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("ready"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "application/octet-stream";
 			
 			addSessToHTTPRequest(httpRequest);
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 			
 			bool isOk = false;
@@ -83,20 +83,20 @@ namespace Codec
 		/// <summary>
 		/// A success with an empty body means the issue was cancelled on the server side.
 		/// </summary>
-		private static bool canceledByUser(HttpResult httpResponse)
+		private static bool canceledByUser(ServerResponse httpResponse)
 		{
 			return httpResponse.IsSuccess() == true && (httpResponse.RawBody == null || httpResponse.RawBody.Length == 0);
 		}
 		
 		internal CardScanResult ScanCard(byte[] issueUser)
 		{
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("onScan"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("onScan"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "application/octet-stream";
 			httpRequest.Body = issueUser;
 			addSessToHTTPRequest(httpRequest);
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 			
 			if (canceledByUser(httpResponse))
@@ -109,13 +109,13 @@ namespace Codec
 				return new CardScanResult(httpResponse.Text) { CardString = httpResponse.Headers.Get("x-card-str") };
 			}
 			
-			throw new HttpStatusException(httpRequest.ResponseStatus, "wrong content-type", -1);
+			throw new HttpStatusException(httpRequest.Url, "wrong content-type", -1);
 		}
 		
 		internal void ReportError(DesfireException df_ex)
 		{
 			string errorMessage = df_ex.Message;
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("onError"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("onError"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "text/plain; charset=UTF8";
 			httpRequest.Body = System.Text.Encoding.UTF8.GetBytes(errorMessage);
@@ -123,7 +123,7 @@ namespace Codec
 			
 			addSessToHTTPRequest(httpRequest);
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 		}
 		
@@ -136,24 +136,24 @@ namespace Codec
 				throw new ArgumentException("userSecretSig wrong size");
 			}
 			
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("onWriteSuccess"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("onWriteSuccess"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "application/octet-stream";
 			httpRequest.Body = ByteConverter.Concat(issueUser, uss);
 			addSessToHTTPRequest(httpRequest);
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 		}
 		
 		internal CardInfo GetCardInfo(byte[] uid)
 		{
-			HttpRequestInfo httpRequest = new HttpRequestInfo(makeServerURL("getCardInfo"));
+			ApiRequest httpRequest = new ApiRequest(makeServerURL("getCardInfo"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "application/octet-stream";
 			httpRequest.Body = uid;
 			
-			HttpResult httpResponse = session.Send(httpRequest);
+			ServerResponse httpResponse = session.Send(httpRequest);
 			httpResponse.EnsureSuccess();
 			
 			if (httpResponse.IsJson())

@@ -4,7 +4,6 @@ namespace Codec
 	using System.Collections.Generic;
 	using App.Credentials;
 	using App.Server;
-	using SimpleJson;
 	using Nordevel;
 
 	public class ServerInfo

@@ -333,9 +333,7 @@ namespace Codec
 				Nordevel.SupportLog.log("Downloading to " + chosenIncompleteFile);
 				client.DownloadFile(versionURL, chosenIncompleteFile);
 				
-				// Replace removes every occurrence of the suffix. A folder or file name that
-				// already contains "-incomplete" would therefore be changed too.
-				string chosenFile = chosenIncompleteFile.Replace(dlSuffix, "");
+				string chosenFile = chosenIncompleteFile.Substring(0, chosenIncompleteFile.Length - dlSuffix.Length);
 				// File.Move fails if the target exists, so an older installer with the same name
 				// is deleted first.
 				System.IO.File.Delete(chosenFile);
@@ -413,9 +411,9 @@ namespace Codec
 			return res;
 		}
 		
-		public DesfireServiceClient CreateDesfireClient(DeviceId aw)
+		public FobServerClient CreateDesfireClient(DeviceId aw)
 		{
-			return new DesfireServiceClient(this.GetSessionInfo(aw));
+			return new FobServerClient(this.GetSessionInfo(aw));
 		}
 		
 		public DiagnosticsUploader CreateDefaultClient()

@@ -67,14 +67,14 @@ namespace DeviceProtocol {
 			session.State.Acknowledge = true;
 			// Each command uses its own pair of numbers: 22 for reading events, 23 for status, 21
 			// for reset and 20 for configuration.
-			return programmer.ExecuteNamed("readEvents", 2, 22, 0, session.ToBytes(), progress).Data;
+			return programmer.ExecuteNamed("readEvents", 2, 22, 0, session.ToBytes(), progress).Payload;
 		}
 
 		public global::DeviceProtocol.ResponseData ReadStatus(byte[] password) {
 			global::DeviceProtocol.LockSession session = CreateSession(password);
 			session.State.Read = true;
 			session.State.Acknowledge = true;
-			byte[] response = programmer.ExecuteNamed("readStatus", 2, 23, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Data;
+			byte[] response = programmer.ExecuteNamed("readStatus", 2, 23, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload;
 			// A status reply must be exactly 49 bytes. A null reply is rejected the same way.
 			if (response == null || response.Length != 49) {
 				throw new global::App.Credentials.ProtocolException("wrong response size");
@@ -85,7 +85,7 @@ namespace DeviceProtocol {
 		public void ResetLock(byte[] password) {
 			global::DeviceProtocol.LockSession session = CreateSession(password);
 			session.State.Reset = true;
-			if (!global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Data).IsError()) {
+			if (!global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload).IsError()) {
 				throw new global::App.Credentials.LockException(global::Nordevel.I18N._T("lockprog.resetFailed"));
 			}
 			programmer.ThrowNotSupported();
@@ -109,7 +109,7 @@ namespace DeviceProtocol {
 			byte[] request = new byte[header.Length + 128];
 			System.Array.Copy((System.Array) header, (System.Array) request, header.Length);
 			System.Array.Copy((System.Array) config, 0, (System.Array) request, header.Length, 128);
-			return global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("configLock", 2, 20, 0, request, (global::App.Credentials.ProgressCallback) null).Data);
+			return global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("configLock", 2, 20, 0, request, (global::App.Credentials.ProgressCallback) null).Payload);
 		}
 	}
 }

@@ -11,9 +11,9 @@ namespace App.Server
     }
 
     /// <summary>
-    /// Called with no arguments; the returned flags describe the current reader state.
+    /// Called with no arguments; returns the next event from another source, or null.
     /// </summary>
-    delegate LockFlags ReaderCallback();
+    delegate IrEvent ReaderCallback();
 
     enum Status
     {

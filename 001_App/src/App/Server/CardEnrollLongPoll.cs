@@ -15,7 +15,7 @@ internal class CardEnrollLongPoll {
 
 	private Thread pollThread;
 
-	private MessageQueue<Boolean> wakeQueue;
+	private BlockingQueue<Boolean> wakeQueue;
 
 	private bool final;
 
@@ -32,7 +32,7 @@ internal class CardEnrollLongPoll {
 	public CardEnrollLongPoll(SettingsFromUIFetcher sfuif) {
 		settingsFetcher = sfuif;
 		// Stop pushes into this queue to cut short a back-off wait in WaitFor.
-		wakeQueue = new MessageQueue<Boolean>(2);
+		wakeQueue = new BlockingQueue<Boolean>(2);
 		servicePointId = NetworkSupport.ServicePointGuard.Acquire();
 	}
 

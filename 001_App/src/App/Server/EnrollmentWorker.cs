@@ -252,7 +252,7 @@ namespace App.Server
                 case Status.LargeAlt: // sleeping
                     this.InspectIRDevice();
                     return;
-                case Status.f: // application specific event
+                case Status.MaximumAlt: // application specific event
                     this.IssueCards((string)evt.Tag);
                     return;
                 case Status.Overflow: // exception
@@ -293,9 +293,9 @@ namespace App.Server
             // present, the user is asked to remove it first.
             SuppressRFIDCardDetectMessage = true;
             pi.SetCurrentKey(device2);
-            KeyInspector inspector = new KeyInspector(device2, pi, context);
+            KeyProvisioner inspector = new KeyProvisioner(device2, pi, context);
             try {
-                inspector.A();
+                inspector.Provision();
                 this.WaitForKeyRemoval();
                 ((Nordevel.CancelChecker)context).CheckCancel(2000);  // wait for IR module to say goodbye
                 SuppressRFIDCardDetectMessage = false;

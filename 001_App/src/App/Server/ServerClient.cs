@@ -133,7 +133,7 @@ namespace App.Server
             }
             try
             {
-                Codec.i.ServicePointGuard.A(request, 0);
+                NetworkSupport.ServicePointGuard.A(request, 0);
                 Stream stream = request.GetRequestStream();
                 stream.Write(body, 0, body.Length);
                 stream.Close();
@@ -141,7 +141,7 @@ namespace App.Server
             }
             finally
             {
-                Codec.i.ServicePointGuard.A(request);
+                NetworkSupport.ServicePointGuard.A(request);
             }
         }
 
@@ -202,7 +202,7 @@ namespace App.Server
                                 realm = "?";
                             }
                             SupportLog.log("HTTP 407! Realm: " + realm, true, false);
-                            throw new ProxyAuthException(result.RequestUrl, realm);
+                            throw new ProxyAuthRequiredException(result.RequestUrl, realm);
                         }
                         break;
                     }
@@ -319,7 +319,7 @@ namespace App.Server
                 request.ContentLength = 0L;
                 try
                 {
-                    Codec.i.ServicePointGuard.A(request, 0);
+                    NetworkSupport.ServicePointGuard.A(request, 0);
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                     int status = (int)response.StatusCode;
                     if (status != 200)
@@ -333,7 +333,7 @@ namespace App.Server
                 }
                 finally
                 {
-                    Codec.i.ServicePointGuard.A(request);
+                    NetworkSupport.ServicePointGuard.A(request);
                 }
             }
             finally

@@ -18,7 +18,7 @@ namespace NordeVel.KeyApi
         /// Blocks until an event of pCategory arrives, with no timeout. Events of other categories
         /// are handled here rather than returned.
         /// </summary>
-        public AppEvent WaitForEvent(Category pCategory)
+        public AppEvent WaitFor(Category pCategory)
         {
             while (true)
             {

@@ -226,7 +226,7 @@ namespace NordeVel.KeyApi
 
         //--
 
-        public AppEvent WaitForAppEvent(Category e)
+        public AppEvent WaitFor(Category e)
         {
             AppEvent ret = _context.WaitForAppEvent(e);
             return ret;

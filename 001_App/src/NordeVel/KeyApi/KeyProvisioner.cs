@@ -267,7 +267,7 @@ namespace NordeVel.KeyApi {
                 } catch (HttpStatusException httpEx) {
                     // A 404 means the server lacks this call; the key is then unlocked by erasing
                     // its passwords. Any other HTTP error propagates.
-                    if(httpEx.lq != 404) throw;
+                    if(httpEx.ErrorFlags != 404) throw;
                     Nordevel.SupportLog.log("Server too old for 'unlockCyberKey'", true, false);
                 }
                 bool unlocked = false;
@@ -303,13 +303,13 @@ namespace NordeVel.KeyApi {
 
             wui.clearSettingsFromUIFlag("captureKeySyslog");
             wui.wrkShowInfo(Nordevel.I18N._T("readingKeySyslog.done"));
-            this.WaitForAppEvent(Category.PrimaryValue);
+            this.WaitFor(Category.PrimaryValue);
         }
 
         private string promptForPin(string pinMessage, string prevValue) {
             // PINs are 4 to 8 digits.
             workerContext.getWUI().wrkPromptForDigits(pinMessage, prevValue, 4, 8, null, true, "");
-            return this.WaitForAppEvent(Category.SecondaryAltValue).Code;
+            return this.WaitFor(Category.SecondaryAltValue).Code;
         }
 
         private void askSetNewPin(KeyInfo cmdInfo) {
@@ -542,9 +542,9 @@ namespace NordeVel.KeyApi {
                 Nordevel.SupportLog.log(str, true, false);
                 throw new System.Exception("Unable to parse request method and URI");
             }
-            hro.oz = mc.Groups[1].ToString();
-            hro.a = mc.Groups[2].ToString();
-            if (!hro.a.StartsWith("/")) hro.a = "/" + hro.a;
+            hro.method = mc.Groups[1].ToString();
+            hro.Path = mc.Groups[2].ToString();
+            if (!hro.Path.StartsWith("/")) hro.Path = "/" + hro.Path;
             // Header names are lowercased, and a later duplicate overwrites an earlier one. Lines
             // with no colon, or a colon in first position, are skipped. content-length, host and
             // connection are not copied over.
@@ -555,16 +555,16 @@ namespace NordeVel.KeyApi {
                     string key = line.Substring(0, ci).ToLower();
                     string val = line.Substring(ci + 1).Trim();
                     if (key != "content-length" && key != "host" && key != "connection")
-                        hro.pa[key] = val;
+                        hro.headers[key] = val;
                 }
             }
             int totalBytesToRead = 0;
             // x-filesize only drives the progress bar; the body is read to its end whatever that
             // header says. A value that is not numeric makes Convert.ToInt32 throw.
-            if (hro.pa.ContainsKey("x-filesize")) {
-                totalBytesToRead = System.Convert.ToInt32(hro.pa["x-filesize"]);
-                if (hro.pa.ContainsKey("x-lockserial")) {
-                    string lockSerial = hro.pa["x-lockserial"];
+            if (hro.headers.ContainsKey("x-filesize")) {
+                totalBytesToRead = System.Convert.ToInt32(hro.headers["x-filesize"]);
+                if (hro.headers.ContainsKey("x-lockserial")) {
+                    string lockSerial = hro.headers["x-lockserial"];
                     workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reading.lock.download"), lockSerial);
                 } else {
                     workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reading.data.from.key"), null);
@@ -583,7 +583,7 @@ namespace NordeVel.KeyApi {
                     workerContext.getWUI().wrkProgressIncrement(byteOffset, totalBytesToRead);
                 }
             }
-            hro.pb = ByteConverter.A(ms);
+            hro.data = ByteConverter.A(ms);
             return hro;
         }
 
@@ -596,14 +596,14 @@ namespace NordeVel.KeyApi {
         private byte[] pushResponseToKeyAndReadNextRequest(RawHttpResponse hresp) {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(1024);
             sb.Append("HTTP/1.1 ");
-            sb.Append(hresp.pd);
+            sb.Append(hresp.httpStatus);
             sb.Append(" ");
-            sb.Append(hresp.pf);
+            sb.Append(hresp.httpStatusText);
             sb.Append("\r\n");
             sb.Append("content-length: ");
-            sb.Append(hresp.ph.Length);
+            sb.Append(hresp.data.Length);
             sb.Append("\r\n");
-            foreach (System.Collections.Generic.KeyValuePair<string, string> kv in hresp.pg) {
+            foreach (System.Collections.Generic.KeyValuePair<string, string> kv in hresp.headers) {
                 var key = kv.Key.ToLower();
                 if (key == "content-length" || key == "connection") continue;
                 sb.Append(key);
@@ -616,19 +616,19 @@ namespace NordeVel.KeyApi {
             var wui = workerContext.getWUI();
             // The progress total is the body length plus 5%, e.g. 10000 bytes gives 10500, so the
             // bar only fills after the closing empty write below.
-            var totalBytesOut = hresp.ph.Length + (hresp.ph.Length / 20);
+            var totalBytesOut = hresp.data.Length + (hresp.data.Length / 20);
             wui.wrkProgressIncrement(0, totalBytesOut);
             int byteOffset = 0;
             byte[] outgoingBuffer = null;
-            while (byteOffset < hresp.ph.Length) {
+            while (byteOffset < hresp.data.Length) {
                 workerContext.CheckCancel(0);
-                var sendBuf = hresp.ph.Length - byteOffset;
+                var sendBuf = hresp.data.Length - byteOffset;
                 if (sendBuf > 2048) sendBuf = 2048;
                 // Blocks are at most 2048 bytes; the buffer is reallocated only when the size
                 // changes, which is normally just for the last, shorter block.
                 if (outgoingBuffer == null || outgoingBuffer.Length != sendBuf)
                     outgoingBuffer = new byte[sendBuf];
-                System.Array.Copy(hresp.ph, byteOffset, outgoingBuffer, 0, sendBuf);
+                System.Array.Copy(hresp.data, byteOffset, outgoingBuffer, 0, sendBuf);
                 var readreq = keyClient.WriteBlock(outgoingBuffer, byteOffset);
                 if (readreq.Length != 0)
                     return readreq;
@@ -648,7 +648,7 @@ namespace NordeVel.KeyApi {
         /// exported after it, so every later /events request adds to the running total.
         /// </summary>
         private string[] formatStatusInfo(RequestDescriptor hro, RawHttpResponse hrpo) {
-            string path = hro.a;
+            string path = hro.Path;
             string bar = "";
             string res;
             if (path.EndsWith("/firmware")) {
@@ -659,7 +659,7 @@ namespace NordeVel.KeyApi {
                 if (numEventExports == 0) {
                     if (hrpo == null) {
                         res = Nordevel.I18N._T("processing.events.and.preparing.key.configuration");
-                        totalEventExports = this.countEvents(hro.pb);
+                        totalEventExports = this.countEvents(hro.data);
                         bar = Nordevel.I18N._T("audit.events", totalEventExports);
                     } else {
                         res = Nordevel.I18N._T("configuring.key");
@@ -667,14 +667,14 @@ namespace NordeVel.KeyApi {
                     }
                 } else {
                     res = Nordevel.I18N._T("uploading.more.events");
-                    if (hrpo == null) totalEventExports += this.countEvents(hro.pb);
+                    if (hrpo == null) totalEventExports += this.countEvents(hro.data);
                     bar = Nordevel.I18N._T("audit.events.total", totalEventExports);
                 }
             } else if (path.EndsWith("/fenmenex_time")) {
                 res = Nordevel.I18N._T("checking.key.clock");
             } else if(path.EndsWith("/lockdownload") || path.EndsWith("/Gen2LockDownload")) {
                 res = Nordevel.I18N._T("processing.lock.download");
-                bar = this.getEndpointFromKeyEventBuffer(hro.pb);
+                bar = this.getEndpointFromKeyEventBuffer(hro.data);
             } else {
                 res = Nordevel.I18N._T("making.request");
             }
@@ -753,12 +753,12 @@ namespace NordeVel.KeyApi {
                 incomingServerResponse = this.parseRequest(raw_req);
                 string[] stat = this.formatStatusInfo(incomingServerResponse, null);
                 workerContext.getWUI().wrkProgress(stat[0], stat[1]);
-                if (incomingServerResponse.pa.ContainsKey("banner")) {
+                if (incomingServerResponse.headers.ContainsKey("banner")) {
                     // Only the first error, from a banner or an HTTP status, becomes the user
                     // message. The loop still relays every later response so the key's exchange
                     // runs to its end, and the error is thrown after the loop.
-                    if (incomingServerResponse.pa["banner"].StartsWith("ERROR")) {
-                        hardwareError = incomingServerResponse.pa["banner"];
+                    if (incomingServerResponse.headers["banner"].StartsWith("ERROR")) {
+                        hardwareError = incomingServerResponse.headers["banner"];
                         Nordevel.SupportLog.log("banner: " + hardwareError, true, false);
                         if (confError == null)
                             confError = Nordevel.I18N._T("failed.to.configure.key.key.reported", new object[] { hardwareError });
@@ -766,18 +766,18 @@ namespace NordeVel.KeyApi {
                 }
                 // Requests under "/CyberAuditWeb/endpoint/" lose that first segment, e.g.
                 // "/CyberAuditWeb/endpoint/x" becomes "/endpoint/x".
-                if (incomingServerResponse.a.StartsWith("/CyberAuditWeb/endpoint/")) {
+                if (incomingServerResponse.Path.StartsWith("/CyberAuditWeb/endpoint/")) {
                     Nordevel.SupportLog.log("Removing invalid /CyberAuditWeb/ prefix", true, false);
-                    incomingServerResponse.a = incomingServerResponse.a.Substring(
+                    incomingServerResponse.Path = incomingServerResponse.Path.Substring(
                         "/CyberAuditWeb".Length);
                 }
                 // These headers are always set here and overwrite any value the key sent under the
                 // same name.
-                incomingServerResponse.pa["configurewith"] = configure_with;
-                incomingServerResponse.pa["account"] = accountNumber + "";
-                Nordevel.SupportLog.log("Pass-Through: " + incomingServerResponse.oz + " " + ((ServerSessionBase)srv).a() +
-                    incomingServerResponse.A().Substring(1) + 
-                    "  Content-Length " + incomingServerResponse.pb.Length + " bytes", true, false);
+                incomingServerResponse.headers["configurewith"] = configure_with;
+                incomingServerResponse.headers["account"] = accountNumber + "";
+                Nordevel.SupportLog.log("Pass-Through: " + incomingServerResponse.method + " " + ((ServerSessionBase)srv).a() +
+                    incomingServerResponse.Path.Substring(1) + 
+                    "  Content-Length " + incomingServerResponse.data.Length + " bytes", true, false);
                 responseData = null;
                 try {
                     responseData = srv.ExecuteRequest(incomingServerResponse);
@@ -791,27 +791,27 @@ namespace NordeVel.KeyApi {
                         }
                     }
                 }
-                Nordevel.SupportLog.log("Response " + responseData.pd + " " + responseData.pf +
-                    " Content-Length " + responseData.ph.Length + " bytes", true, false);
-                if (responseData.pd != 200) {
+                Nordevel.SupportLog.log("Response " + responseData.httpStatus + " " + responseData.httpStatusText +
+                    " Content-Length " + responseData.data.Length + " bytes", true, false);
+                if (responseData.httpStatus != 200) {
                     if (confError == null) {
                         // A 500 that carries a message aborts at once: the key is told, and the
                         // server text is shown to the user.
-                        if (responseData.pd == 500) {
+                        if (responseData.httpStatus == 500) {
                             var errmsg = responseData.A();
                             if (errmsg != null) {
                                 keyClient.SetName("error message from server");
                                 throw new UserFacingException(errmsg);
                             }
                         }
-                        string msg = "Server responded HTTP " + responseData.pd + " " + responseData.pf;
+                        string msg = "Server responded HTTP " + responseData.httpStatus + " " + responseData.httpStatusText;
                         bool logresp = true;
-                        if (responseData.pg.ContainsKey("fenmenex_err_code")) {
-                            msg += "; fenmenex_err_code=" + responseData.pg["fenmenex_err_code"];
+                        if (responseData.headers.ContainsKey("fenmenex_err_code")) {
+                            msg += "; fenmenex_err_code=" + responseData.headers["fenmenex_err_code"];
                             logresp = false;
                         }
-                        if (responseData.pg.ContainsKey("fenmenex_err_message")) {
-                            msg += "; fenmenex_err_message=" + responseData.pg["fenmenex_err_message"];
+                        if (responseData.headers.ContainsKey("fenmenex_err_message")) {
+                            msg += "; fenmenex_err_message=" + responseData.headers["fenmenex_err_message"];
                             logresp = false;
                         }
                         string respbody = responseData.a();
@@ -819,7 +819,7 @@ namespace NordeVel.KeyApi {
                             msg += ": " + respbody;
                         }
                         Nordevel.SupportLog.log(msg, true, false);
-                        confError = Nordevel.I18N._T("failed.to.configure.key.web.service.responded.http.contact.your.system.administrator.or.technical.support", new object[] { responseData.pd });
+                        confError = Nordevel.I18N._T("failed.to.configure.key.web.service.responded.http.contact.your.system.administrator.or.technical.support", new object[] { responseData.httpStatus });
                     }
                 }
                 // Recieved a response from the server, so push it back to the key.
@@ -828,7 +828,7 @@ namespace NordeVel.KeyApi {
                 raw_req = this.pushResponseToKeyAndReadNextRequest(responseData);
                 // A "telldisabled" header on any response marks the key as disabled for the
                 // caller.
-                if (responseData.pg.ContainsKey("telldisabled")) {
+                if (responseData.headers.ContainsKey("telldisabled")) {
                     eventResp.IsSet = true;
                 }
             }
@@ -854,7 +854,7 @@ namespace NordeVel.KeyApi {
         /// AccessDeniedException unless I() is 0. Events of other categories are handled and the
         /// wait goes on.
         /// </summary>
-        public AppEvent WaitForAppEvent(Category category) {
+        public AppEvent WaitFor(Category category) {
             bool keyGone = io.Fetch(false) == null;
             bool expectsDisconnect = device.I() == 0u;
             System.Diagnostics.Stopwatch sw = null;
@@ -908,7 +908,7 @@ namespace NordeVel.KeyApi {
             var wui = workerContext.getWUI();
             // Issue or mission numbers are 3 to 10 digits.
             wui.wrkPromptForDigits(promptMsg, str, 3, 10, null, false, "");
-            return this.WaitForAppEvent(Category.SecondaryAltValue).Code;
+            return this.WaitFor(Category.SecondaryAltValue).Code;
         }
 
         private void updateKeyInfo(string batY) {

@@ -235,10 +235,9 @@ namespace NordeVel.KeyApi
 			while (StationUpgrader.GetRemovableDrives().ContainsKey("WEB STATION"));
 		}
 
-		public AppEvent CheckAppEvent(Category category)
+		public AppEvent WaitFor(Category category)
 		{
-			// The category argument is ignored, and -1 is always passed on.
-			return this.context.CheckAppEvent(-1);
+			return this.context.WaitForAppEvent(category);
 		}
 
 		private WorkerContext context;

@@ -337,7 +337,7 @@ namespace App.Server.Faults
             stopwatch.Start();
             do
             {
-                // PollEvent always returns null here, so this branch never fires.
+                // Events from another source, such as the card long poll, come first.
                 IrEvent polled = eventSource();
                 if (polled != null)
                 {
@@ -630,11 +630,11 @@ namespace App.Server.Faults
             return "setResponseCheckFunc was not called";
         }
 
-        public void SetPollHandler(ResponseValidator validator)
+        public void SetValidator(ResponseValidator validator)
         {
             responseValidator = validator;
         }
-        public CancelCallback GetInvokeHandler() {
+        public CancelCallback GetStep() {
             return cancelCallback;
         }
         public KeyClient Process(DeviceId key)
@@ -650,7 +650,7 @@ namespace App.Server.Faults
         /// Only type 85 (SmartPacket) is carried over IR; type 80 and others fail. Retries stop
         /// after 3 attempts or once 5 s have passed.
         /// </summary>
-        public Packet SendWebHead(Packet request, int attempts = -1)
+        public Packet SendCommand(Packet request, int attempts = -1)
         {
             Packet retx = new Packet(0, 0);
             Exception lastE = null;

@@ -68,7 +68,7 @@ namespace App.Server.Faults
 			// The header checksum covers only the six bytes written so far, never the payload.
 			ByteConverter.A(ByteConverter.a(frame, 0, offset), frame, offset);
 			offset += 2;
-			if (payload != null)
+			if (length > 0)
 			{
 				Array.Copy(payload, 0, frame, offset, (int)length);
 				offset += length;
@@ -916,7 +916,7 @@ namespace App.Server.Faults
 		/// 333 ms before the next try. The unsupported-type exception is not caught here, so it is
 		/// never retried.
 		/// </summary>
-		public Packet ProcessWebRequest(Packet request, int attempts = -1)
+		public Packet SendCommand(Packet request, int attempts = -1)
 		{
 			Packet response = new Packet(0, 0);
 			Exception ex = null;
@@ -939,7 +939,7 @@ namespace App.Server.Faults
 							response.mp = 32;
 							response.C = request.mp;
 							response.mr = request.mr;
-							response.mr = request.B;
+							response.B = request.B;
 							response.ms = request.ms;
 							response.b = request.b;
 							return response;
@@ -980,11 +980,11 @@ namespace App.Server.Faults
 			throw ex;
 		}
 
-		public void ApplySettings(ResponseValidator validator)
+		public void SetValidator(ResponseValidator validator)
 		{
 		}
 
-		public CancelCallback GetWaiter()
+		public CancelCallback GetStep()
 		{
 			return this.waiter;
 		}

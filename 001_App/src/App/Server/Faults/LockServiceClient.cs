@@ -9,7 +9,7 @@ namespace App.Server.Faults
 	/// Client for the lock-management endpoints; every call goes through the base Send and fails by
 	/// exception unless noted otherwise.
 	/// </summary>
-	internal class LockServiceClient : ServiceClient
+	internal class LockServiceClient : ServerSessionBase
 	{
 		private string baseUrl;
 
@@ -18,13 +18,13 @@ namespace App.Server.Faults
 		{
 			// DisplayName is used as the URL prefix, so it must end with a slash for the path to
 			// join correctly.
-			baseUrl = headers.DisplayName + "CyberAuditWeb/services/battlock/";
+			baseUrl = headers.DisplayName + "services/battlock/";
 		}
 
 		public string GetDefaultAccount()
 		{
 			// Returns the response body as text once the status check passes.
-			ServiceResponse response = Send(new ServiceRequest(baseUrl + "getDefaultAccount"));
+			Codec.ServerResponse response = Send(new ApiRequest(baseUrl + "getDefaultAccount"));
 			response.ThrowIfFailed();
 			return response.Text;
 		}
@@ -32,32 +32,32 @@ namespace App.Server.Faults
 		internal void CheckAuth()
 		{
 			// Only the outcome matters here; any body is discarded.
-			Send(new ServiceRequest(baseUrl + "checkAuth")).ThrowIfFailed();
+			Send(new ApiRequest(baseUrl + "checkAuth")).ThrowIfFailed();
 		}
 
 		public ConfigPlan GetConfigPlan(LockReference lockRef)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "getConfigPlan");
+			ApiRequest request = new ApiRequest(baseUrl + "getConfigPlan");
 			// Every lock-specific call identifies the lock through this header rather than the URL
 			// or body.
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
-			ServiceResponse response = Send(request);
+			Codec.ServerResponse response = Send(request);
 			response.ThrowIfFailed();
 			return ConfigPlan.Parse(response.Text);
 		}
 
 		public BatteryStats GetBatteryStats(LockReference lockRef)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "batteryStats");
+			ApiRequest request = new ApiRequest(baseUrl + "batteryStats");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
-			ServiceResponse response = Send(request);
+			Codec.ServerResponse response = Send(request);
 			response.ThrowIfFailed();
 			return BatteryStats.Parse(response.Text);
 		}
 
 		public void UpdateBatteryDate(LockReference lockRef, DateTime date)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "updateBatteryDate");
+			ApiRequest request = new ApiRequest(baseUrl + "updateBatteryDate");
 			request.Method = "POST";
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			// Sent as unpadded year,month,day; for example 5 March 2024 becomes "2024,3,5". The
@@ -73,10 +73,10 @@ namespace App.Server.Faults
 		/// </summary>
 		private byte[] SendChallenge(string action, LockReference lockRef, byte[] challenge)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + action);
+			ApiRequest request = new ApiRequest(baseUrl + action);
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			request.SetHeader("X-Challenge", Convert.ToBase64String(challenge));
-			ServiceResponse response = Send(request);
+			Codec.ServerResponse response = Send(request);
 			response.ThrowIfFailed();
 			return response.Bytes;
 		}
@@ -122,16 +122,16 @@ namespace App.Server.Faults
 		/// </summary>
 		public byte[] AdjustKnobClock(LockReference lockRef)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "adjustKnobClock");
+			ApiRequest request = new ApiRequest(baseUrl + "adjustKnobClock");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
-			ServiceResponse response = Send(request);
+			Codec.ServerResponse response = Send(request);
 			response.ThrowIfFailed();
 			return response.Bytes;
 		}
 
 		public void UploadEvents(LockReference lockRef, byte[] events)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "uploadEvents");
+			ApiRequest request = new ApiRequest(baseUrl + "uploadEvents");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			// The events travel as a raw binary body, which is why this call needs POST.
 			request.ContentType = "application/octet-stream";
@@ -142,17 +142,17 @@ namespace App.Server.Faults
 
 		public void VerifyConfig(LockReference lockRef)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "verifyConfig");
+			ApiRequest request = new ApiRequest(baseUrl + "verifyConfig");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			Send(request).ThrowIfFailed();
 		}
 
 		public string AddLock(LockReference lockRef, string digits)
 		{
-			ServiceRequest request = new ServiceRequest(baseUrl + "addLock");
+			ApiRequest request = new ApiRequest(baseUrl + "addLock");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			request.SetHeader("X-digits", digits);
-			ServiceResponse response = Send(request);
+			Codec.ServerResponse response = Send(request);
 			// A non-200 status with a body is returned as a message instead of thrown. Null means
 			// success, so callers must treat any returned string as a failure text.
 			if (response.StatusCode != 200 && response.HasText())

@@ -74,8 +74,8 @@ namespace App.Server.Faults
 
 		/// <summary>
 		/// Takes the next sequence number before waiting, so it must run right after the command is
-		/// sent and only once per command. An Alarm event carries the reply; a Heartbeat is logged
-		/// and treated as a communication failure; any other kind means the lock was removed.
+		/// sent and only once per command. An Alarm event carries the reply; a Heartbeat means the
+		/// lock was removed; any other kind is logged and treated as a communication failure.
 		/// </summary>
 		private LockCommandResult AwaitResult(LockCommandCode cmd, int responseTimeout)
 		{
@@ -98,7 +98,7 @@ namespace App.Server.Faults
 				}
 				return hx;
 			}
-			if (m.EventKind != RealtimeLockEvent.LockEventKind.Heartbeat)
+			if (m.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
 			{
 				throw new LockException(I18N._T("lock.was.removed"));
 			}

@@ -153,7 +153,7 @@ namespace App.Server.Faults
 						// the timer to force a check right away.
 						if (waitForDismissButton.IsRunning == false || waitForDismissButton.ElapsedMilliseconds > 5000)
 						{
-							new MassStorageMonitor(this).Cleanup();
+							new StationUpgrader(this).UpgradeDevices();
 							waitForDismissButton.Restart();
 						}
 						
@@ -161,7 +161,7 @@ namespace App.Server.Faults
 						// errorHeaderHide waits only on the device that was being handled.
 						waitForErrorDismissOrKeyOutAndMassStorage = 0;
 						
-						List<UsbDeviceInfo> reg = DeviceLink.Query(workableWUSBDevices);
+						List<DeviceInfo> reg = DeviceLink.Query(workableWUSBDevices);
 						if (reg.Count == 0)
 						{
 							if (getSettingsFromUI().useUSBKeyForLockProgramming == true)
@@ -256,7 +256,7 @@ namespace App.Server.Faults
 			workerUI.wrkStopped();
 		}
 		
-		private void workerProcessHardware(UsbDeviceInfo usbhw)
+		private void workerProcessHardware(DeviceInfo usbhw)
 		{
 			workerUI.wrkShowInfo(Nordevel.I18N._T("connecting.to.usb.communicator"));
 			CheckCancel(125);
@@ -451,7 +451,7 @@ namespace App.Server.Faults
 			{
 				int affectedDeviceType = waitForErrorDismissOrKeyOutAndMassStorage;
 				waitForErrorDismissOrKeyOutAndMassStorage = 0;
-				UsbDeviceInfo findHW = DeviceLink.Find(affectedDeviceType);
+				DeviceInfo findHW = DeviceLink.Find(affectedDeviceType);
 				if (findHW != null)
 				{
 					if (keyOutCommKeyGood(affectedDeviceType))

@@ -1,0 +1,9 @@
+namespace App.Credentials
+{
+    public class BusyException : ProtocolException
+    {
+        public BusyException() : base("device busy")
+        {
+        }
+    }
+}

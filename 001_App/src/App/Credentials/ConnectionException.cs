@@ -1,0 +1,9 @@
+namespace App.Credentials
+{
+    public class ConnectionException : ProtocolException
+    {
+        public ConnectionException() : base("connection refused")
+        {
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace App.Credentials
+{
+	/// <summary>
+	/// A failed server request. ErrorFlags is the HTTP status, or -1 when no status came back.
+	/// </summary>
+	public class HttpStatusException : Exception
+	{
+		public readonly string Url;
+		public readonly int ErrorFlags;
+
+		public HttpStatusException(string url, string message, int httpStatus = -1)
+			: base(message)
+		{
+			this.Url = url;
+			this.ErrorFlags = httpStatus;
+		}
+	}
+}

@@ -1,0 +1,15 @@
+namespace App.Credentials
+{
+	/// <summary>
+	/// What a programmer reports about the lock in it: the 4-byte lock serial, whether the lock is
+	/// still unconfigured, and the lock type taken from its id.
+	/// </summary>
+	public class LockSummary
+	{
+		public byte[] jz;
+
+		public bool a;
+
+		public int ka;
+	}
+}

@@ -1,0 +1,9 @@
+namespace App.Credentials
+{
+    public class MalformedResponseException : ProtocolException
+    {
+        public MalformedResponseException() : base("malformed response")
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace App.Credentials
+{
+    public class NoResponseException : ProtocolException
+    {
+        public NoResponseException() : base("no response")
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Codec
+{
+    /// <summary>
+    /// One command of a web station 2 configuration plan: name, service id, sequence and data.
+    /// </summary>
+    public class PlanStep
+    {
+        public string qv;
+        public ushort qw;
+        public ushort qx;
+        public byte[] qy;
+    }
+}

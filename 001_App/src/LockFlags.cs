@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// Station and key LED states for IFrameSource.Configure; A is the empty set and the default
+/// blink mask. Declared outside any namespace so it does not clash with DeviceProtocol.LockFlags.
+/// </summary>
+[Flags]
+public enum LockFlags
+{
+    A = 0,
+    Default = A,
+    Busy = 1,
+    Idle = 2,
+    Charging = 4,
+    Linked = 8,
+    Blink = 16
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace NordeVel.KeyApi
+{
+    /// <summary>
+    /// An error reported by the key script; A is the key's error code.
+    /// </summary>
+    public class KeyScriptException : Exception
+    {
+        public int A;
+
+        public KeyScriptException(int code, string message) : base(message)
+        {
+            A = code;
+        }
+    }
+}

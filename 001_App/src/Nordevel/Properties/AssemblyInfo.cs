@@ -1,0 +1,5 @@
+using System.Reflection;
+
+[assembly: AssemblyTitle("NordeVel")]
+[assembly: AssemblyProduct("NordeVel")]
+[assembly: AssemblyVersion("2.44.4.0")]

@@ -1,0 +1,11 @@
+namespace Nordevel
+{
+    /// <summary>
+    /// The battery of the device in the footer.
+    /// </summary>
+    public class UIBatteryInfo
+    {
+        public int percent;
+        public string tooltipMessage;
+    }
+}
