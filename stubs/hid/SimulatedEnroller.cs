@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -254,7 +255,7 @@ namespace Stubs.Hid
                     }
                     return null;
                 case 11: // memlog
-                    string log = Text(Entry.State, "memlog") ?? "enroller " + Serial().ToString("X8") + " firmware " + Version() + "\n" + string.Join("\n", memlog);
+                    string log = Text(Entry.State, "memlog") ?? string.Join("\n", new[] { "enroller " + Serial().ToString("X8") + " firmware " + Version() }.Concat(memlog));
                     byte[] text = Encoding.UTF8.GetBytes(log);
                     reply.mt = text.Length > 4000 ? ByteConverter.A(text, text.Length - 4000, text.Length) : text;
                     return null;

@@ -9,7 +9,7 @@ namespace NordeVel.KeyApi
     /// with the reply type in ms and a payload that starts with it. The transport is the
     /// communicator the key sits on.
     /// </summary>
-    public class KeyClient
+    public partial class KeyClient
     {
         private const string Provisioning = "Key provisioning at a station: the key loop on the IR encoder, plan steps, PINs and the HTTP pass-through";
         private const string Maintenance = "Key maintenance during provisioning: firmware, key script, Wi-Fi bundle, radio firmware, syslog, unlock";

@@ -9,7 +9,7 @@ namespace App.Server.Faults
     /// USB-C key (PID 372): the key is itself the USB device, on a cable. It re-enumerates after a
     /// firmware write, so TryComplete is true and Reconnect finds it again.
     /// </summary>
-    public class UsbSmartKey : IFrameSource
+    public partial class UsbSmartKey : IFrameSource
     {
         private const string Issue = "USB station, USB-C key and legacy USB key: their drivers, stand-ins and key loops";
 

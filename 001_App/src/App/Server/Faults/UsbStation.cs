@@ -7,7 +7,7 @@ namespace App.Server.Faults
     /// The USB station's serial check, and the station as a USB drive (old firmware): its key file
     /// and the firmware written to it.
     /// </summary>
-    public static class UsbStation
+    public static partial class UsbStation
     {
         public static bool IsValidSerial(DeviceId id)
         {
