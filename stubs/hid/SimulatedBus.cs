@@ -25,6 +25,16 @@ namespace Stubs.Hid
             { 374, () => new SimulatedDevice() },
             // 380, the enroller: cards, scan buttons, IR relay, firmware upgrade.
             { 380, () => new SimulatedEnroller() },
+            // 323, the lock programmer: a lock in it, firmware upgrade.
+            { 323, () => new SimulatedProgrammer() },
+            // 328, 372, 369: the USB station with a key on it, the USB-C key, the legacy USB key.
+            { 328, () => new SimulatedUsbStation() }, { 372, () => new SimulatedUsbKey() }, { 369, () => new SimulatedUsbKey() },
+            // 324, the IR encoder: a key in front of it, firmware upgrade.
+            { 324, () => new SimulatedIrEncoder() },
+            // 355, the RFID card reader: its id, serial and card-read blocks.
+            { 355, () => new SimulatedRfidReader() },
+            // 343, the web station 2: commands, firmware, configuration, system log.
+            { 343, () => new SimulatedWebStation2() },
         };
 
         private static readonly object Sync = new object();

@@ -41,12 +41,15 @@ namespace Stubs.Hid
         /// </summary>
         private static readonly Dictionary<string, Func<IrDevice>> IrDeviceTypes = new Dictionary<string, Func<IrDevice>>
         {
+            { "fob", () => new SimulatedFob() },
+            { "batteryLock", () => new SimulatedBatteryLock() },
+            { "irKey", () => new SimulatedIrKey() },
         };
 
         private readonly object sync = new object();
         private readonly Dictionary<string, IrDevice> irDevices = new Dictionary<string, IrDevice>();
         private readonly Dictionary<string, string> seen = new Dictionary<string, string>();
-        private readonly Queue<byte[]> pending = new Queue<byte[]>();
+        private Queue<byte[]> pending = new Queue<byte[]>();
         private readonly List<string> memlog = new List<string>();
         private byte[] request;
         private int requestFilled;
@@ -133,6 +136,8 @@ namespace Stubs.Hid
             Dictionary<string, object> state = Entry.State;
             if (Changed(state, "card"))
             {
+                // A tap not reported yet goes with the card it was for.
+                pending = new Queue<byte[]>(pending.Where(e => e[16] != 2));
                 card = seen["card"] == null ? null : ReadCard(state["card"]);
                 if (card != null)
                 {

@@ -19,9 +19,27 @@ namespace Codec
 			return packet;
 		}
 		
+		/// <summary>
+		/// A command for the station of a key file: [0] command, [1..4] code, [5..28] the key
+		/// file's header, [29..30] the data length, then the data and extra (when given), and last
+		/// the CRC-16 of all before it. Numbers are little-endian.
+		/// </summary>
 		public static byte[] BuildCommandPacket(int command, KstFileInfo kstInfo, byte[] data, uint code, byte[] extra)
 		{
-			throw new NotImplementedException("Stations seen as USB drives, drive transfer, and the RFID card reader");
+			if (extra == null)
+			{
+				extra = new byte[0];
+			}
+			byte[] packet = new byte[31 + data.Length + extra.Length + 2];
+			packet[0] = (byte)command;
+			ByteConverter.A(code, packet, 1);
+			Array.Copy(kstInfo.RawHeader, 0, packet, 5, KstFileInfo.HeaderLength);
+			ByteConverter.A((ushort)data.Length, packet, 29);
+			int idx = 31;
+			ByteConverter.A(packet, data, ref idx);
+			ByteConverter.A(packet, extra, ref idx);
+			ByteConverter.A(ByteConverter.a(packet, 0, idx), packet, idx);
+			return packet;
 		}
 		
 		/// <summary>

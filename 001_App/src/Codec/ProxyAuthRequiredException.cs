@@ -1,9 +1,10 @@
 namespace Codec
 {
 	using System;
+	using System.Net;
 	
 	/// <summary>
-	/// The proxy answered 407: it wants a login for Realm before it lets requests to Host pass.
+	/// The proxy Host answered 407: it wants a login for Realm before it passes requests on.
 	/// </summary>
 	internal class ProxyAuthRequiredException : Exception
 	{
@@ -13,7 +14,9 @@ namespace Codec
 		public ProxyAuthRequiredException(string url, string realm)
 			: base("proxy authentication required (" + realm + ")")
 		{
-			this.Host = new Uri(url).Host;
+			Uri target = new Uri(url);
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			this.Host = (proxy == null || proxy.IsBypassed(target) ? target : proxy.GetProxy(target)).Host;
 			this.Realm = realm;
 		}
 	}

@@ -109,6 +109,7 @@ namespace Nordevel
             MenuStrip menu = new MenuStrip();
             menu.Items.Add(new ToolStripMenuItem(I18N._T("menu.settings"), null, (s, e) => ShowSettings()));
             menu.Items.Add(options);
+            menu.Items.Add(new ToolStripMenuItem(I18N._T("menu.checkUsbDrives"), null, (s, e) => worker.PostEvent(Category.SeptenaryAltValue)));
             menu.Items.Add(new ToolStripMenuItem(I18N._T("exit"), null, (s, e) => Close()));
             MainMenuStrip = menu;
 

@@ -24,6 +24,8 @@ namespace NordeVel.Tests.Support
         public static void Set(string devicesJson)
         {
             File.WriteAllText(StateFile, "{ \"devices\": [ " + devicesJson + " ] }");
+            // Read at once, so a device taken out here is unplugged even if nothing scans before the next Set.
+            Codec.DeviceLink.Query(new int[0]);
         }
 
         public static void None()

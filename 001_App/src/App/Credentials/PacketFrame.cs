@@ -56,12 +56,15 @@ namespace App.Credentials
         /// <summary>
         /// The error a reply stands for (null when it answers the request) and whether sending
         /// again may help. Error words: 0 success, 7 busy, 8 lock gone, 15 no answer from the lock.
+        /// Mode 0 is a command for the device itself; mode 1 one it passes on to the lock, whose
+        /// failures (lock gone or any other error word) are the lock's: CommunicationException.
         /// </summary>
         public static (Exception error, bool canRetry) A(PacketFrame request, PacketFrame response, int mode)
         {
-            if (mode != 0)
+            if (mode != 0 && response.command == request.command && response.tx != 0 && response.tx != 7 && response.tx != 15)
             {
-                throw new NotImplementedException("Lock programming: the lock programmer and the USB-C key, first- and second-generation locks");
+                Nordevel.SupportLog.log(request.tw + " failed with error " + response.tx, true, false);
+                return (new NordeVel.KeyApi.CommunicationException(), false);
             }
             if (response.command != request.command)
             {

@@ -8,11 +8,16 @@ namespace App.Server
     static class ProductCodes
     {
         /// <summary>
+        /// The battery lock models (knob locks).
+        /// </summary>
+        private static readonly int[] BatteryLocks = { 150, 151 };
+
+        /// <summary>
         /// True for the battery lock models that get the battery-lock setup at the front reader.
         /// </summary>
         public static bool IsSupportedModel(int productCode)
         {
-            throw new NotImplementedException(App.Server.Faults.DesfireTransport.Issue);
+            return Array.IndexOf(BatteryLocks, productCode) >= 0;
         }
     }
 }

@@ -25,7 +25,8 @@ namespace NordeVel.KeyApi
 
         public int GetBatteryPercent()
         {
-            throw new NotImplementedException("Key provisioning at a station: the key loop on the IR encoder, plan steps, PINs and the HTTP pass-through");
+            // 3300 mV is empty and 4100 mV full, linear in between.
+            return Math.Max(0, Math.Min(100, (BatteryVoltage - 3300) / 8));
         }
     }
 }

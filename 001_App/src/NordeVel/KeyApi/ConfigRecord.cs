@@ -1,9 +1,12 @@
 using System;
+using System.Text;
+using App.Credentials;
 
 namespace NordeVel.KeyApi
 {
     /// <summary>
     /// Header of an event upload relayed from the key; Checksum is the number of events in it.
+    /// The upload is "KEVT", the event count (u16) and the record size (u16), then the records.
     /// </summary>
     public class ConfigRecord
     {
@@ -11,7 +14,12 @@ namespace NordeVel.KeyApi
 
         public ConfigRecord(byte[] data)
         {
-            throw new NotImplementedException("Key provisioning at a station: the key loop on the IR encoder, plan steps, PINs and the HTTP pass-through");
+            if (data.Length < 8 || Encoding.ASCII.GetString(data, 0, 4) != "KEVT"
+             || data.Length != 8 + ByteConverter.C(data, 4) * ByteConverter.C(data, 6))
+            {
+                throw new FormatException("not an event upload");
+            }
+            Checksum = ByteConverter.C(data, 4);
         }
     }
 }

@@ -538,7 +538,7 @@ namespace NordeVel.KeyApi {
             string[] arr = str.Split('\n');
             var line = arr[0];
             var mc = new System.Text.RegularExpressions.Regex("^([a-zA-Z]+) +([^ ]+) HTTP/1").Match(line);
-            if (mc == null) {
+            if (!mc.Success) {
                 Nordevel.SupportLog.log(str, true, false);
                 throw new System.Exception("Unable to parse request method and URI");
             }

@@ -33,6 +33,14 @@ namespace Nordevel.Properties
             get { return Read("RN4871_v145.bin"); }
         }
 
+        /// <summary>
+        /// RFID card reader firmware.
+        /// </summary>
+        internal static byte[] RfidReaderFirmware
+        {
+            get { return Read("RfidReaderFirmware.bin"); }
+        }
+
         internal static Bitmap enroller
         {
             get { return new Bitmap(new MemoryStream(Read("enroller.png"))); }

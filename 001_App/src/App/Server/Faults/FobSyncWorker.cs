@@ -345,8 +345,8 @@ internal class FobSyncWorker : IServerSessionHost {
 
 		FobConfigResult configResult = new FobConfigResult(serial, configId);
 		AccessCode accessCode = new AccessCode();
-		accessCode.SetKey(Convert.FromBase64String(response.GetAccessCodeKey()));
-		accessCode.SetValue(Convert.FromBase64String(response.GetAccessCodeValue()));
+		accessCode.SetKey(response.GetAccessCodeKey() == null ? null : Convert.FromBase64String(response.GetAccessCodeKey()));
+		accessCode.SetValue(response.GetAccessCodeValue() == null ? null : Convert.FromBase64String(response.GetAccessCodeValue()));
 		AccessCode oldAccessCode = new AccessCode();
 		if (response.GetOldAccessCodeKey() != null && response.GetOldAccessCodeValue() != null) {
 			oldAccessCode.SetKey(Convert.FromBase64String(response.GetOldAccessCodeKey()));

@@ -1,11 +1,13 @@
 using System;
 
+using App.Credentials;
 using Nordevel;
 
 namespace App.Server.Faults {
 /// <summary>
 /// Brings a looked-up fob up to what the server's lookup reply asks before its status is read
-/// and reported.
+/// and reported: after a firmware upgrade the fob has restarted, and it must answer again as the
+/// fob that was looked up.
 /// </summary>
 internal class FobUpdater {
 
@@ -20,7 +22,18 @@ internal class FobUpdater {
 	}
 
 	public OperationResult Run(ServerResponse response) {
-		throw new NotImplementedException(DesfireTransport.Issue);
+		OperationResult result = new OperationResult();
+		FobInfo current = null;
+		try {
+			current = transport.ReadFobInfo();
+		} catch (ProtocolException ex) {
+			SupportLog.log(ex);
+		}
+		if (current == null || current.GetDeviceId().I() != fobInfo.GetDeviceId().I()) {
+			result.SetSuccess(false);
+			result.SetMessage(I18N._T("flock.fob.error.failedToSync"));
+		}
+		return result;
 	}
 
 	public static FobStatus ReadStatus(FobInfo fobInfo) {

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Text;
 using App.Credentials;
 using Codec;
 using NordeVel.KeyApi;
@@ -6,104 +8,230 @@ using NordeVel.KeyApi;
 namespace App.Server.Faults
 {
     /// <summary>
-    /// USB (HID) station (PID 328) that a key is put on.
+    /// USB (HID) station (PID 328) that a key is put on. It speaks the Packet protocol through a
+    /// ProtocolSession: its own commands, and SmartPackets (type 85) that it relays to the key on
+    /// it. It reports a key put on or taken off as an event (a = 1 or 0), repeated until acked.
     /// </summary>
     public class HidStation : IFrameSource
     {
-        private const string Issue = "USB station, USB-C key and legacy USB key: their drivers, stand-ins and key loops";
+        // Packet types of the USB station and the USB keys. Replies are 32 (done), 224 (error
+        // text) or 225 (error code in a, text in the payload), with the request's type in C and
+        // its b. Events are 64, acked with 33 carrying the event's ms.
+        private const int ReadId = 3;
+        private const int WriteSerial = 4;
+        private const int FirmwareChunk = 7;
+        private const int Reboot = 8;
+        private const int Reply = 32;
+        private const int Ack = 33;
+        private const int Event = 64;
+        private const int ErrorText = 224;
+        private const int ErrorCode = 225;
+        private const int ChunkSize = 2048;
+        private const string WrongReply = "reply to another request";
 
         private DeviceLink link;
-        private CancelCallback waiter;
+        private ProtocolSession session;
+        private DeviceId station;
+        private DeviceId key;
+        /// <summary>
+        /// Whether a key is on, from the last key event or key read; null before either.
+        /// </summary>
+        private bool? keyOn;
 
         public HidStation(DeviceLink link, CancelCallback waiter)
         {
             this.link = link;
-            this.waiter = waiter;
+            session = Connect(link, waiter, OnEvent);
         }
 
+        /// <summary>
+        /// The packet session of a USB station or key on the link; notify gets its events.
+        /// </summary>
+        internal static ProtocolSession Connect(DeviceLink link, CancelCallback step, EventNotifier notify)
+        {
+            ProtocolSession session = new ProtocolSession(link);
+            session.ResponseTimeout = 1500;
+            session.TotalTimeout = 5000;
+            session.MaxAttempts = 3;
+            session.UseCodedErrors = true;
+            session.Step = step;
+            session.Validator = (request, reply) =>
+                reply.C != request.mp || reply.b != request.b ? WrongReply : reply.mp != Reply ? "error reply " + reply.mp : null;
+            session.StatusDecoder = reply =>
+                reply.mp == ErrorText || reply.mp == ErrorCode && reply.mt.Length > 0 ? Encoding.UTF8.GetString(reply.mt)
+                : reply.mp == ErrorCode ? "error " + reply.a : null;
+            session.ShouldRetry = error => error == WrongReply;
+            session.IsEvent = packet => packet.mp == Event;
+            session.BuildAck = packet => new Packet(Ack, 0) { ms = packet.ms };
+            session.Notify = notify;
+            return session;
+        }
+
+        private Packet Send(int type, byte[] payload = null)
+        {
+            Packet request = new Packet(type, 0);
+            request.mt = payload;
+            return session.SendCommand(request);
+        }
+
+        private void OnEvent(Packet keyEvent)
+        {
+            keyOn = keyEvent.a != 0;
+            key = null;
+        }
+
+        /// <summary>
+        /// The station's own id, read once (again after Transmit).
+        /// </summary>
         public DeviceId GetVersion()
         {
-            throw new NotImplementedException(Issue);
+            if (station == null)
+            {
+                station = new DeviceId(Send(ReadId).mt, 0);
+            }
+            return station;
         }
 
+        /// <summary>
+        /// Writes the station's 4-byte serial.
+        /// </summary>
+        public void Transmit(byte[] serial)
+        {
+            Send(WriteSerial, serial);
+            station = null;
+        }
+
+        /// <summary>
+        /// Writes a firmware image, which the station runs after Reset.
+        /// </summary>
+        public void WriteFirmware(byte[] image)
+        {
+            for (int offset = 0; offset < image.Length; offset += ChunkSize)
+            {
+                Packet request = new Packet(FirmwareChunk, 0);
+                request.mr = (uint)offset;
+                request.B = (uint)image.Length;
+                request.mt = ByteConverter.A(image, offset, Math.Min(image.Length, offset + ChunkSize));
+                session.SendCommand(request);
+            }
+        }
+
+        /// <summary>
+        /// Restarts the station and closes the link: it comes back as a new device.
+        /// </summary>
         public void Reset()
         {
-            throw new NotImplementedException(Issue);
+            Send(Reboot);
+            link.A();
         }
 
         public string ReadName()
         {
-            throw new NotImplementedException(Issue);
+            return "USB Station";
         }
 
+        /// <summary>
+        /// The key on the station, or null. Force (or nothing known yet) asks the key itself.
+        /// </summary>
         public DeviceId Fetch(bool force = false)
         {
-            throw new NotImplementedException(Issue);
+            if (force || keyOn == null || keyOn == true && key == null)
+            {
+                try
+                {
+                    key = Process(null).GetBasicInfo().Key;
+                }
+                catch (CodedException)
+                {
+                    key = null;
+                }
+                catch (ProtocolException)
+                {
+                    key = null;
+                }
+                keyOn = key != null;
+            }
+            return key;
         }
 
-        public DeviceId Fetch(int index)
+        /// <summary>
+        /// Waits up to timeout ms for a key to be put on and returns it, or null.
+        /// </summary>
+        public DeviceId Fetch(int timeout)
         {
-            throw new NotImplementedException(Issue);
+            Stopwatch waited = Stopwatch.StartNew();
+            while (Fetch(false) == null && waited.ElapsedMilliseconds < timeout)
+            {
+                WaitEvent(timeout - (int)waited.ElapsedMilliseconds);
+            }
+            return key;
+        }
+
+        /// <summary>
+        /// Waits up to timeout ms for the key to be taken off; true once it is.
+        /// </summary>
+        public bool Validate(int timeout)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (keyOn != false && waited.ElapsedMilliseconds < timeout)
+            {
+                WaitEvent(timeout - (int)waited.ElapsedMilliseconds);
+            }
+            return keyOn == false;
+        }
+
+        private void WaitEvent(int timeout)
+        {
+            Packet keyEvent = session.ReceivePacket(Math.Max(timeout, 1));
+            if (keyEvent != null)
+            {
+                OnEvent(keyEvent);
+            }
         }
 
         public void Close()
         {
-            throw new NotImplementedException(Issue);
-        }
-
-        public bool Validate(int value)
-        {
-            throw new NotImplementedException(Issue);
+            link.Close();
         }
 
         public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
         {
-            throw new NotImplementedException(Issue);
+            // no-op for this device
         }
 
         public void SetEnabled(bool enabled)
         {
-            throw new NotImplementedException(Issue);
+            // no-op for this device
         }
 
         public bool IsOpen()
         {
-            throw new NotImplementedException(Issue);
+            return false;
         }
 
         public bool TryComplete()
         {
-            throw new NotImplementedException(Issue);
+            return false;
         }
 
         public KeyClient Process(DeviceId id)
         {
-            throw new NotImplementedException(Issue);
+            return new KeyClient(session, id);
         }
 
         public KeyDeviceRegisters Evaluate(DeviceId id)
         {
-            throw new NotImplementedException(Issue);
+            throw new UserFacingException(Nordevel.I18N._T("unsupported.key.type"));
         }
 
         public byte[] ReadEndpoint(ConfigOption area, int offset, int length)
         {
-            throw new NotImplementedException(Issue);
+            throw new UserFacingException(Nordevel.I18N._T("unsupported.key.type"));
         }
 
         public void WriteEndpoint(ConfigOption area, int offset, byte[] data, ProgressCallback progress = null)
         {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void Transmit(byte[] serial)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void WriteFirmware(byte[] image)
-        {
-            throw new NotImplementedException(Issue);
+            throw new UserFacingException(Nordevel.I18N._T("unsupported.key.type"));
         }
     }
 }

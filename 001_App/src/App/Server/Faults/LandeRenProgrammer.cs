@@ -587,10 +587,10 @@ namespace App.Server.Faults
 		/// An acknowledged reply is success, SubKind 14 is a wrong password, and any other reply is
 		/// reported with its SubKind.
 		/// </summary>
-		public LockCommandResult ConfigureLockWithPassword(byte[] config, byte[] password)
+		public LockCommandResult ConfigureLockWithPassword(byte[] password, byte[] config)
 		{
 			LockController controller = new LockController(this, this.GetDeviceId());
-			LockResponse response = controller.WriteConfig(config, password);
+			LockResponse response = controller.WriteConfig(password, config);
 			SupportLog.log("gen1Configure lockResp=" + response.SubKind.ToString() + "; result=" + response.Kind.ToString(), true, false);
 			if (response.IsAcknowledged())
 			{

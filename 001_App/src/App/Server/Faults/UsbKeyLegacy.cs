@@ -1,97 +1,21 @@
-using System;
-using App.Credentials;
+using System.Threading;
 using Codec;
-using NordeVel.KeyApi;
 
 namespace App.Server.Faults
 {
     /// <summary>
-    /// Legacy USB key (PID 369).
+    /// Legacy USB key (PID 369): a key that is itself the USB device, speaking the same Packet
+    /// protocol as the USB-C key. It is given no cancel check, so a resend just waits.
     /// </summary>
-    public class UsbKeyLegacy : IFrameSource
+    public class UsbKeyLegacy : UsbSmartKey
     {
-        private const string Issue = "USB station, USB-C key and legacy USB key: their drivers, stand-ins and key loops";
-
-        private DeviceLink link;
-
-        public UsbKeyLegacy(DeviceLink link)
+        public UsbKeyLegacy(DeviceLink link) : base(link, Thread.Sleep, 369)
         {
-            this.link = link;
         }
 
-        public DeviceId GetVersion()
+        public override string ReadName()
         {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void Reset()
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public string ReadName()
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public DeviceId Fetch(bool force = false)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public DeviceId Fetch(int index)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void Close()
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public bool Validate(int value)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void SetEnabled(bool enabled)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public bool IsOpen()
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public bool TryComplete()
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public KeyClient Process(DeviceId id)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public KeyDeviceRegisters Evaluate(DeviceId id)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public byte[] ReadEndpoint(ConfigOption area, int offset, int length)
-        {
-            throw new NotImplementedException(Issue);
-        }
-
-        public void WriteEndpoint(ConfigOption area, int offset, byte[] data, ProgressCallback progress = null)
-        {
-            throw new NotImplementedException(Issue);
+            return "USB Key";
         }
     }
 }

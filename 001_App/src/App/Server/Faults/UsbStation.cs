@@ -1,4 +1,3 @@
-using System;
 using App.Credentials;
 
 namespace App.Server.Faults
@@ -9,19 +8,14 @@ namespace App.Server.Faults
     /// </summary>
     public static partial class UsbStation
     {
+        /// <summary>
+        /// False for a blank serial (all 0x00 or all 0xFF), which a station has after its firmware
+        /// was written as a USB drive.
+        /// </summary>
         public static bool IsValidSerial(DeviceId id)
         {
-            throw new NotImplementedException("USB station, USB-C key and legacy USB key: their drivers, stand-ins and key loops");
-        }
-
-        public static DeviceId ReadKey(string drivePath)
-        {
-            throw new NotImplementedException("Stations seen as USB drives, drive transfer, and the RFID card reader");
-        }
-
-        public static void WriteFirmware(string drivePath)
-        {
-            throw new NotImplementedException("Stations seen as USB drives, drive transfer, and the RFID card reader");
+            uint serial = id.I();
+            return serial != 0 && serial != 0xFFFFFFFF;
         }
     }
 }
