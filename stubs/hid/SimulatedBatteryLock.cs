@@ -15,6 +15,7 @@
 // clock by at most 10 minutes). Its secret is the 20 key bytes of the EncKeyConfig it was last
 // given with changeSecrets, zeros until then.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -116,8 +117,8 @@ namespace Stubs.Hid
             EncMessageHeader header = EncMessageHeader.Parse(data, 0);
             EncMessageHeader challenge = lk.Challenge;
             bool fresh = header.Channel == BatteryLockSetup.AdjustKnobClockChannel
-                || (challenge != null && header.Channel == challenge.Channel && Same(header.Nonce, challenge.Nonce));
-            if (!fresh || !Same(ByteConverter.A(ByteConverter.a(lk.Secret, signed), 0, 16), ByteConverter.A(data, data.Length - 16, data.Length)))
+                || (challenge != null && header.Channel == challenge.Channel && header.Nonce.SequenceEqual(challenge.Nonce));
+            if (!fresh || !ByteConverter.A(ByteConverter.a(lk.Secret, signed), 0, 16).SequenceEqual(ByteConverter.A(data, data.Length - 16, data.Length)))
             {
                 return SimulatedFob.Reply(3);
             }
@@ -202,11 +203,6 @@ namespace Stubs.Hid
         private static DateTime Time(LockDateTime c)
         {
             return new DateTime(2000 + c.Year, c.Month, c.Day, c.Hour, c.Minute, c.Second, DateTimeKind.Utc);
-        }
-
-        private static bool Same(byte[] x, byte[] y)
-        {
-            return Convert.ToBase64String(x) == Convert.ToBase64String(y);
         }
     }
 }

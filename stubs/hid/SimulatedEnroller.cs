@@ -428,7 +428,7 @@ namespace Stubs.Hid
                 throw new Refusal(271);
             }
             byte[] uid = ByteConverter.A(p, 1, 1 + Math.Min((int)p[0], 11));
-            if (!Same(uid, card.Uid) && !Same(ByteConverter.C(uid), card.Uid))
+            if (!uid.SequenceEqual(card.Uid) && !ByteConverter.C(uid).SequenceEqual(card.Uid))
             {
                 throw new Refusal(272);
             }
@@ -446,7 +446,7 @@ namespace Stubs.Hid
                     {
                         throw new Refusal(275);
                     }
-                    if (app != null && !Same(app.Key, key))
+                    if (app != null && !app.Key.SequenceEqual(key))
                     {
                         throw new Refusal(277);
                     }
@@ -469,7 +469,7 @@ namespace Stubs.Hid
                     {
                         throw new Refusal(160);
                     }
-                    if (!Same(app.Key, ByteConverter.A(p, 16, 32)))
+                    if (!app.Key.SequenceEqual(ByteConverter.A(p, 16, 32)))
                     {
                         throw new Refusal(274);
                     }
@@ -517,11 +517,6 @@ namespace Stubs.Hid
         private static byte[] Hex(string text)
         {
             return ByteConverter.C(Regex.Replace(text, "[^0-9A-Fa-f]", ""));
-        }
-
-        private static bool Same(byte[] x, byte[] y)
-        {
-            return Convert.ToBase64String(x) == Convert.ToBase64String(y);
         }
     }
 

@@ -9,6 +9,7 @@
 // "otherSystem": true, it holds the access code of another system. One serial is one fob for the
 // whole process: what is written on it lasts.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -167,7 +168,7 @@ namespace Stubs.Hid
         /// </summary>
         private static bool Opens(Fob fob, byte[] code)
         {
-            return fob.Code == null || Convert.ToBase64String(fob.Code) == Convert.ToBase64String(code);
+            return fob.Code == null || fob.Code.SequenceEqual(code);
         }
 
         private static void Clear(Fob fob)

@@ -29,6 +29,7 @@
 // key changes on itself (firmware, radio, script, bundle, erased passwords) it keeps until that
 // field is edited; it logs what it does in its syslog.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -290,7 +291,7 @@ namespace Stubs.Hid
                     byte[] expected = challenge == null || password == null ? null
                         : ByteConverter.A(ByteConverter.Digest(ByteConverter.Concat(challenge, Encoding.UTF8.GetBytes(password))), 0, 16);
                     challenge = null;
-                    if (expected == null || Convert.ToBase64String(expected) != Convert.ToBase64String(args))
+                    if (expected == null || !expected.SequenceEqual(args))
                     {
                         Log("unlock refused");
                         throw new Refusal(119, "wrong unlock answer");

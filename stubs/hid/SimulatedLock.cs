@@ -8,6 +8,7 @@
 // One serial is one lock for the whole process: what it keeps (configuration, events) lasts when it
 // is taken out and put back, or put in another device.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -106,7 +107,7 @@ namespace Stubs.Hid
         public byte[] DownloadEvents(byte[] password)
         {
             MemoryStream records = new MemoryStream();
-            if (Same(password, Password))
+            if (password.SequenceEqual(Password))
             {
                 uint now = ByteConverter.a(DateTime.UtcNow);
                 for (int i = 0; i < events; i++)
@@ -152,7 +153,7 @@ namespace Stubs.Hid
             {
                 return -1;
             }
-            if (!Same(password, Password))
+            if (!password.SequenceEqual(Password))
             {
                 return 14;
             }
@@ -205,11 +206,6 @@ namespace Stubs.Hid
             Configured = true;
             events = 0;
             return true;
-        }
-
-        private static bool Same(byte[] a, byte[] b)
-        {
-            return Convert.ToBase64String(a) == Convert.ToBase64String(b);
         }
 
         private static object Field(Dictionary<string, object> fields, string name)

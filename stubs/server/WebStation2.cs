@@ -39,7 +39,7 @@ static partial class Program
                 }
                 if (station == null)
                 {
-                    return (Results.Json(new JsonObject { ["Error"] = "STATION_DOES_NOT_EXIST" }, statusCode: 404), false);
+                    return (Error(404, "STATION_DOES_NOT_EXIST"), false);
                 }
                 switch (op)
                 {

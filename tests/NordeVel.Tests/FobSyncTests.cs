@@ -228,28 +228,9 @@ namespace NordeVel.Tests
         {
             using (ServerStandIn server = Server())
             {
-                // The stand-in reports its start a moment before it listens.
-                Stopwatch watch = Stopwatch.StartNew();
-                while (!Listens(server.Port) && watch.ElapsedMilliseconds < 10000)
-                {
-                    Thread.Sleep(100);
-                }
                 ServerHeaders headers = new ServerHeaders(0) { DisplayName = server.Url + "CyberAuditWeb/", Account = "Default", AuthToken = "not-issued", CommSerial = "E0A1B2C3D" };
                 HttpStatusException error = Assert.Throws<HttpStatusException>(() => new FobServerClient(headers).LookupFob("5A0201005A000001"));
                 Assert.Equal(555, error.ErrorFlags);
-            }
-        }
-
-        private static bool Listens(int port)
-        {
-            try
-            {
-                new System.Net.Sockets.TcpClient("127.0.0.1", port).Close();
-                return true;
-            }
-            catch (System.Net.Sockets.SocketException)
-            {
-                return false;
             }
         }
     }

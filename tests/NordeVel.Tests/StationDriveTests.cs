@@ -52,7 +52,6 @@ namespace NordeVel.Tests
         [Fact]
         public void APluggedReaderIsRegisteredThroughTheSessionShownReadyAndLeftWhenUnplugged()
         {
-            Devices.ForgetCredentials();
             using (ServerStandIn server = new ServerStandIn())
             {
                 Devices.Set("{ \"pid\": 355, \"serial\": \"0A1B2C3D\", \"state\": { \"version\": \"1.02\" } }");

@@ -74,7 +74,6 @@ namespace NordeVel.Tests
         [Fact]
         public void AKeyPutOnTheStationIsProvisionedAndTakingItOffWaitsForTheNext()
         {
-            Devices.ForgetCredentials();
             using (ServerStandIn server = new ServerStandIn())
             {
                 Run(StationEntry("0A1B2C3D", "{ \"key\": " + Key + " }"), ui =>
@@ -91,7 +90,6 @@ namespace NordeVel.Tests
         [Fact]
         public void AUsbCKeyIsProvisionedAndAfterAFirmwareWriteReconnectsAtTheNewVersion()
         {
-            Devices.ForgetCredentials();
             using (ServerStandIn server = new ServerStandIn(file => File.WriteAllText(file,
                 File.ReadAllText(file).Replace("\"keyFirmware\": {}", "\"keyFirmware\": { \"p116\": [12, 4] }"))))
             {
@@ -109,7 +107,6 @@ namespace NordeVel.Tests
         [Fact]
         public void ALegacyUsbKeyIsProvisionedAfterItsSettleTime()
         {
-            Devices.ForgetCredentials();
             using (ServerStandIn server = new ServerStandIn())
             {
                 Run("{ \"pid\": 369, \"serial\": \"1A2B3C4D\", \"state\": {} }", ui =>

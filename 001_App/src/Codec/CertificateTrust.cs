@@ -1,7 +1,7 @@
 namespace Codec
 {
 	using System;
-	using System.Security.Cryptography;
+	using App.Credentials;
 	using System.Security.Cryptography.X509Certificates;
 	
 	/// <summary>
@@ -33,10 +33,7 @@ namespace Codec
 		/// </summary>
 		internal static string Fingerprint(X509Certificate certificate)
 		{
-			using (SHA256 sha = SHA256.Create())
-			{
-				return BitConverter.ToString(sha.ComputeHash(certificate.GetRawCertData())).Replace('-', ':');
-			}
+			return ByteConverter.A(ByteConverter.Digest(certificate.GetRawCertData()), true).Replace(' ', ':');
 		}
 	}
 }

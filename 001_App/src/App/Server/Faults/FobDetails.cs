@@ -6,12 +6,10 @@ namespace App.Server.Faults {
 /// </summary>
 internal class FobDetails {
 
-	private string description = "";
+	private string description;
 
 	public FobDetails(JsonObject details) {
-		if (details != null && details.ContainsKey("description") && details["description"] != null) {
-			description = details["description"].ToString();
-		}
+		description = ServerResponse.GetString(details, "description") ?? "";
 	}
 
 	public string GetDescription() {

@@ -29,9 +29,7 @@ internal class FobStatus {
 	/// current one.
 	/// </summary>
 	public void Update(JsonObject statusInfo) {
-		if (statusInfo != null && statusInfo.ContainsKey("summary") && statusInfo["summary"] != null) {
-			summary = statusInfo["summary"].ToString();
-		}
+		summary = ServerResponse.GetString(statusInfo, "summary") ?? summary;
 	}
 
 	public string GetSummary() {

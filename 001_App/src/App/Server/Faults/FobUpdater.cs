@@ -11,12 +11,10 @@ namespace App.Server.Faults {
 /// </summary>
 internal class FobUpdater {
 
-	private WorkerUpdateUI ui;
 	private DesfireTransport transport;
 	private FobInfo fobInfo;
 
 	public FobUpdater(WorkerUpdateUI ui, DesfireTransport transport, FobInfo fobInfo) {
-		this.ui = ui;
 		this.transport = transport;
 		this.fobInfo = fobInfo;
 	}

@@ -19,6 +19,7 @@ namespace App.Server.Faults {
 internal class ServerResponse {
 
 	private JsonObject root;
+	private List<FirmwareImage> firmware;
 
 	public ServerResponse(string json) {
 		try {
@@ -52,11 +53,14 @@ internal class ServerResponse {
 	}
 
 	public List<FirmwareImage> GetFirmwareList() {
-		List<FirmwareImage> images = new List<FirmwareImage>();
-		foreach (JsonObject entry in GetArray(root, "firmware")) {
-			images.Add(new FirmwareImage(GetString(entry, "type"), GetBase64(entry, "data")));
+		// Decoded once: the fob sync asks for the list three times.
+		if (firmware == null) {
+			firmware = new List<FirmwareImage>();
+			foreach (JsonObject entry in GetArray(root, "firmware")) {
+				firmware.Add(new FirmwareImage(GetString(entry, "type"), GetBase64(entry, "data")));
+			}
 		}
-		return images;
+		return firmware;
 	}
 
 	public FirmwareImage GetFirmware(string kind) {
@@ -162,7 +166,7 @@ internal class ServerResponse {
 		return array ?? new object[0];
 	}
 
-	private static string GetString(JsonObject o, string key) {
+	internal static string GetString(JsonObject o, string key) {
 		return (o != null && o.ContainsKey(key) && o[key] != null) ? o[key].ToString() : null;
 	}
 
