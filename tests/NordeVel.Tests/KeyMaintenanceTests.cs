@@ -319,6 +319,10 @@ namespace NordeVel.Tests
                     Assert.Contains("--- CyberKey syslog K4B00090C v12.03 PID 112 ---", log);
                     Assert.Contains(" boot, firmware 12.03", log);
                     Assert.True(ui.Saw("clearFlag: captureKeySyslog"));
+                    // The key stays in front of the encoder: it is left alone until taken off.
+                    ui.WaitFor("info: Please remove the key.", 10000);
+                    System.Threading.Thread.Sleep(1500);
+                    Assert.Equal(1, Count(ui, "progress: Inspecting the key..."));
                     Assert.DoesNotContain(server.Log, l => l.Contains("/endpoint/"));
                 }
                 finally

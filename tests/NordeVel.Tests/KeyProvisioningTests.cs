@@ -221,6 +221,31 @@ namespace NordeVel.Tests
         }
 
         [Fact]
+        public void CancelAtAPromptLeavesTheKeyUntilItIsTakenOff()
+        {
+            using (ServerStandIn server = new ServerStandIn())
+            {
+                Encoder("4B000108");
+                ScriptedUI ui = Start(server);
+                try
+                {
+                    ui.WaitFor("digits: Please enter the issue or mission number.", 40000);
+                    ui.Worker.PostEvent(ScriptedUI.Cancel());
+                    ui.WaitFor("info: Please remove the key.");
+                    System.Threading.Thread.Sleep(1500);
+                    Assert.Equal(1, Count(ui, "digits: Please enter the issue or mission number."));
+
+                    TakeKeyOff(ui);
+                }
+                finally
+                {
+                    ui.Stop();
+                    Devices.None();
+                }
+            }
+        }
+
+        [Fact]
         public void ARelayedRequestRefusedWithAMessageShowsItAndAnotherRefusalFailsTheConfiguration()
         {
             using (ServerStandIn server = new ServerStandIn())

@@ -1,11 +1,12 @@
 using App.Credentials;
 using App.Server.Faults;
+using Codec;
 
 namespace NordeVel.KeyApi
 {
     /// <summary>
     /// The key loop of a communicator: waits for a key, provisions it, then waits until it is
-    /// taken off. Cancel and errors go back to the caller.
+    /// taken off. Cancel leaves the key until it is taken off; errors go back to the caller.
     /// </summary>
     internal class KeyUpdateWorker
     {
@@ -40,6 +41,11 @@ namespace NordeVel.KeyApi
                 {
                     wui.wrkShowWarning(Nordevel.I18N._T("key.removed"));
                     context.CheckCancel(1500);
+                }
+                catch (CanceledException)
+                {
+                    // Cancel, or the end of a syslog capture: this key is done until it is taken off.
+                    wui.wrkShowInfo(Nordevel.I18N._T("please.remove.key"));
                 }
                 // Validate is true once the key has been taken off.
                 while (!io.Validate(125))
