@@ -6,8 +6,9 @@
 // Fields, only "serial" is required: "serial" 8 hex digits; "reader" "front" (default) or "rear";
 // "product" (default 90); "firmware" major.minor (default "2.1"); "battery" mV (default 2950);
 // "label" (default "Fob"); "events" events it recorded (default 2; each new value adds that many);
-// "otherSystem": true, it holds the access code of another system. One serial is one fob for the
-// whole process: what is written on it lasts.
+// "otherSystem": true, it holds the access code of another system: "accessCode" { "key", "value" }
+// (base64; default key 7g==, no value), which the server stand-in can send as a known fob's old
+// code. One serial is one fob for the whole process: what is written on it lasts.
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ namespace Stubs.Hid
                 if (!Fobs.TryGetValue(serial, out fob))
                 {
                     Fobs[serial] = fob = new Fob { Firmware = Text(fields, "firmware", "2.1"), OtherSystem = true.Equals(Field(fields, "otherSystem", null)) };
-                    fob.Code = fob.OtherSystem ? new byte[] { 1, 0xEE } : null;
+                    fob.Code = fob.OtherSystem ? OtherCode(Field(fields, "accessCode", null) as Dictionary<string, object>) : null;
                 }
             }
             object events = Field(fields, "events", 2);
@@ -161,6 +162,16 @@ namespace Stubs.Hid
                 default:
                     return Reply(2);
             }
+        }
+
+        /// <summary>
+        /// Another system's code as the program writes it, [key length][key][value].
+        /// </summary>
+        private static byte[] OtherCode(Dictionary<string, object> code)
+        {
+            byte[] key = code == null ? new byte[] { 0xEE } : Convert.FromBase64String(Text(code, "key", ""));
+            byte[] value = code == null ? new byte[0] : Convert.FromBase64String(Text(code, "value", ""));
+            return ByteConverter.Concat(ByteConverter.Concat(new byte[] { (byte)key.Length }, key), value);
         }
 
         /// <summary>

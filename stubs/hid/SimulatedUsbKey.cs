@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Text;
 using App.Credentials;
 
@@ -18,7 +19,9 @@ namespace Stubs.Hid
     /// (error text) or 225 (error code in a) for a refused one, with the request's type in C and
     /// its b. Events (64) are sent one at a time and repeated every 500 ms until acked (33 with the
     /// event's ms). The legacy key answers nothing for its first second after it is plugged in.
-    /// "noisy": n spoils the header CRC of every n-th reply.
+    /// "noisy": n spoils the header CRC of every n-th reply. A request that repeats the one before
+    /// it byte for byte (a resend, same sequence number) gets the reply it had again and is not
+    /// carried out twice, unless the state file was read again in between.
     /// </summary>
     internal class SimulatedUsbKey : SimulatedDevice
     {
@@ -30,6 +33,9 @@ namespace Stubs.Hid
         private int filled;
         private ushort eventSeq;
         private int replies;
+        private byte[] lastRequest;
+        private byte[] lastReply;
+        private DeviceEntry lastEntry;
 
         /// <summary>
         /// A refused request: code 0 gives the text error reply (224), another the coded one (225).
@@ -77,6 +83,14 @@ namespace Stubs.Hid
 
         private void Execute(byte[] raw)
         {
+            if (lastReply != null && Entry == lastEntry && raw.SequenceEqual(lastRequest))
+            {
+                Reply(lastReply);
+                return;
+            }
+            lastRequest = raw;
+            lastReply = null;
+            lastEntry = Entry;
             Packet req = Packet.A(raw, 0);
             if (req.mq > 0 && ByteConverter.a(raw, Packet.HeaderLength, -1) != 0)
             {
@@ -105,7 +119,13 @@ namespace Stubs.Hid
             }
             reply.C = req.mp;
             reply.b = req.b;
-            byte[] bytes = reply.A(false);
+            lastReply = reply.A(false);
+            Reply(lastReply);
+        }
+
+        private void Reply(byte[] reply)
+        {
+            byte[] bytes = (byte[])reply.Clone();
             int noisy = Entry.State.ContainsKey("noisy") ? Convert.ToInt32(Entry.State["noisy"]) : 0;
             if (noisy > 0 && ++replies % noisy == 0)
             {

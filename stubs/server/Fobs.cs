@@ -9,7 +9,9 @@
 //   "logins"        the login numbers: { "number", "name", "mayAdd": true (may add fobs and locks) };
 //   "known"         the fobs: "id" (the 8 hex digits of its serial), "holder", and set here: "configId"
 //                   (the one it holds), "firmware", "events" (uploaded in all); a tester sets
-//                   "delete": true to have the next sync delete it from the fob and then from here.
+//                   "delete": true to have the next sync delete it from the fob and then from here,
+//                   and "oldAccessCode" { "key", "value" } (base64) to send it as the old code that a
+//                   fob of another system opens with.
 // The client names a fob by its whole id (16 hex digits: product, firmware, features, serial).
 // Replies are JSON; a refusal has "reason" (missing_fob: an unknown fob) and "detail".
 using System.Text;
@@ -101,6 +103,8 @@ static partial class Program
                 ["key_enabled"] = !delete,
                 ["access_code_key"] = (string)fobs["accessCode"]["key"],
                 ["access_code_value"] = (string)fobs["accessCode"]["value"],
+                ["old_access_code_key"] = (string)fob["oldAccessCode"]?["key"],
+                ["old_access_code_value"] = (string)fob["oldAccessCode"]?["value"],
                 ["delete"] = delete,
                 ["files"] = new JsonArray(fobs["files"].AsArray().Where(file => !delete).Select(file => (JsonNode)new JsonObject
                 {

@@ -103,6 +103,31 @@ namespace NordeVel.Tests
         }
 
         [Fact]
+        public void AKnownFobOfAnotherSystemIsOpenedWithItsOldCodeAndTakenOver()
+        {
+            string code = "{ \"key\": \"AQI=\", \"value\": \"AwQ=\" }";
+            using (ServerStandIn server = Server("\"known\": [", "\"known\": [ { \"id\": \"5A000003\", \"holder\": \"Ben Example\", \"configId\": 0, \"oldAccessCode\": " + code + " },"))
+            {
+                ScriptedUI ui = AtReady(server);
+                try
+                {
+                    string fob = "\"fob\": { \"serial\": \"5A000003\", \"otherSystem\": true, \"accessCode\": " + code + " }";
+                    Enroller("{ " + fob + ", \"front\": 1 }");
+                    ui.WaitFor("fob: Fob|issued to Ben Example|2 events uploaded (2 in all)|2.95");
+                    server.WaitForLog("fob 5A000003 holds config 7");
+                    TakeAway(ui);
+                    Enroller("{ " + fob + ", \"front\": 2 }");
+                    ui.WaitFor("fob: Fob|issued to Ben Example|0 events uploaded (2 in all)|2.95");
+                    Assert.Single(server.Log, l => l.Contains("holds config"));
+                }
+                finally
+                {
+                    ui.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void AFobTheServerLacksIsAddedUnderALoginNumberAfterTheRefusalsOfAnUnknownOneAndOneWithoutPermission()
         {
             using (ServerStandIn server = Server())

@@ -88,6 +88,20 @@ namespace NordeVel.Tests
         }
 
         [Fact]
+        public void AKeyLoopThroughAStationThatSpoilsEveryThirdReplyCompletesOnResends()
+        {
+            using (ServerStandIn server = new ServerStandIn())
+            {
+                Run(StationEntry("0A1B2C3D", "{ \"noisy\": 3, \"key\": " + Key + " }"), ui =>
+                {
+                    ui.Start();
+                    ui.WaitFor("keyReady: Success. Please remove the key.", 40000);
+                    server.WaitForLog("key K1A2B3C4D configured as");
+                }, server.Url);
+            }
+        }
+
+        [Fact]
         public void AUsbCKeyIsProvisionedAndAfterAFirmwareWriteReconnectsAtTheNewVersion()
         {
             using (ServerStandIn server = new ServerStandIn(file => File.WriteAllText(file,
