@@ -169,8 +169,12 @@ namespace Stubs.Hid
         /// </summary>
         private static byte[] OtherCode(Dictionary<string, object> code)
         {
-            byte[] key = code == null ? new byte[] { 0xEE } : Convert.FromBase64String(Text(code, "key", ""));
-            byte[] value = code == null ? new byte[0] : Convert.FromBase64String(Text(code, "value", ""));
+            if (code == null)
+            {
+                return new byte[] { 1, 0xEE };
+            }
+            byte[] key = Convert.FromBase64String(Text(code, "key", ""));
+            byte[] value = Convert.FromBase64String(Text(code, "value", ""));
             return ByteConverter.Concat(ByteConverter.Concat(new byte[] { (byte)key.Length }, key), value);
         }
 
