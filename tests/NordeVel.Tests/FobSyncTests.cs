@@ -128,6 +128,25 @@ namespace NordeVel.Tests
         }
 
         [Fact]
+        public void AKnownFobOfAnotherSystemWithoutAnOldCodeIsClearedAndTakenOver()
+        {
+            using (ServerStandIn server = Server("\"known\": [", "\"known\": [ { \"id\": \"5A00000B\", \"holder\": \"Eve Example\", \"configId\": 0 },"))
+            {
+                ScriptedUI ui = AtReady(server);
+                try
+                {
+                    Enroller("{ \"fob\": { \"serial\": \"5A00000B\", \"otherSystem\": true }, \"front\": 1 }");
+                    ui.WaitFor("fob: Fob|issued to Eve Example|2 events uploaded (2 in all)|2.95");
+                    server.WaitForLog("fob 5A00000B holds config 7");
+                }
+                finally
+                {
+                    ui.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void AFobTheServerLacksIsAddedUnderALoginNumberAfterTheRefusalsOfAnUnknownOneAndOneWithoutPermission()
         {
             using (ServerStandIn server = Server())

@@ -130,10 +130,12 @@ internal class DesfireTransport {
 	}
 
 	/// <summary>
-	/// Clears the fob's code, config id and files; the fob must hold that code or none.
+	/// Clears the fob's code, config id and files; the fob must hold that code or none. Its refusal
+	/// throws, so that the caller's count of failures applies.
 	/// </summary>
 	public bool ResetFob(AccessCode accessCode) {
-		return Try(Reset, CodeBytes(accessCode));
+		Send(Reset, CodeBytes(accessCode));
+		return true;
 	}
 
 	public bool ClearConfig() {
