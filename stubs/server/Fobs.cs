@@ -11,7 +11,8 @@
 //                   (the one it holds), "firmware", "events" (uploaded in all); a tester sets
 //                   "delete": true to have the next sync delete it from the fob and then from here,
 //                   and "oldAccessCode" { "key", "value" } (base64) to send it as the old code that a
-//                   fob of another system opens with.
+//                   fob of another system opens with; "refuseStatus" a text the next status reports of
+//                   that fob are refused with.
 // The client names a fob by its whole id (16 hex digits: product, firmware, features, serial).
 // Replies are JSON; a refusal has "reason" (missing_fob: an unknown fob) and "detail".
 using System.Text;
@@ -48,7 +49,8 @@ static partial class Program
             }
             return (FobReply(reply), false);
         }));
-        Map("reportStatus", "POST", (fobs, f, body) => KnownFob(fobs, f, fob => FobStatus(fobs, f, body, fob)));
+        Map("reportStatus", "POST", (fobs, f, body) => KnownFob(fobs, f, fob => fob["refuseStatus"] != null
+            ? (FobRefusal(503, "unavailable", (string)fob["refuseStatus"]), false) : FobStatus(fobs, f, body, fob)));
         Map("add", "POST", AddFob);
         Map("reportConfig", "POST", (fobs, f, body) => KnownFob(fobs, f, fob =>
         {

@@ -48,12 +48,13 @@ namespace NordeVel.Tests
         }
 
         /// <summary>
-        /// Takes what is in front of the enroller away and waits for the ready screen that follows.
+        /// Takes what is in front of the enroller away (or takes the step given) and waits for the
+        /// ready screen that follows.
         /// </summary>
-        private static void TakeAway(ScriptedUI ui)
+        private static void TakeAway(ScriptedUI ui, Action step = null)
         {
             int ready = ui.Lines.Count(l => l.StartsWith("generic: Ready. Present"));
-            Enroller("{}");
+            (step ?? (() => Enroller("{}")))();
             Stopwatch watch = Stopwatch.StartNew();
             while (ui.Lines.Count(l => l.StartsWith("generic: Ready. Present")) == ready)
             {
@@ -94,6 +95,29 @@ namespace NordeVel.Tests
                     Enroller("{ " + fob + ", \"rear\": 2 }");
                     ui.WaitFor("fob: Ann's fob|issued to Ann Example|0 events uploaded (3 in all)|2.95");
                     Assert.Single(server.Log, l => l.Contains("holds config"));
+                }
+                finally
+                {
+                    ui.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void AFobWhoseStatusReportIsRefusedKeepsItsEventsForTheNextSync()
+        {
+            using (ServerStandIn server = Server("\"known\": [", "\"known\": [ { \"id\": \"5A00000D\", \"holder\": \"Fay Example\", \"configId\": 0, \"refuseStatus\": \"Try again later.\" },"))
+            {
+                ScriptedUI ui = AtReady(server);
+                try
+                {
+                    string fob = "\"fob\": { \"serial\": \"5A00000D\", \"events\": 3 }";
+                    Enroller("{ " + fob + ", \"front\": 1 }");
+                    ui.WaitFor("error: Try again later.");
+                    TakeAway(ui, () => ui.Worker.PostEvent(Category.QuaternaryAltValue));
+                    File.WriteAllText(server.DataFile, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(server.DataFile), ",\\s*\"refuseStatus\":\\s*\"[^\"]*\"", ""));
+                    Enroller("{ " + fob + ", \"front\": 2 }");
+                    ui.WaitFor("fob: Fob|issued to Fay Example|3 events uploaded (3 in all)|2.95");
                 }
                 finally
                 {

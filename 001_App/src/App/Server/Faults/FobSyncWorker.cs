@@ -90,14 +90,14 @@ internal class FobSyncWorker : IServerSessionHost {
 						status = FobUpdater.ReadStatus(fobInfo);
 						details = new FobDetails(syncResponse.GetFobDetails());
 						byte[] events = transport.ReadEvents();
-						// Events are cleared only when some were read, which avoids a write to the
-						// fob when there is nothing to clear.
-						if (events.Length != 0) {
-							transport.ClearEvents();
-						}
 						ui.wrkProgress(I18N._T("flock.fob.reportingFobStatus"), "");
 						ServerResponse statusResponse = session.ReportFobStatus(events, fobInfo, status);
 						if (statusResponse.IsSuccess()) {
+							// Events are cleared only once the server has them, and only when some
+							// were read, which avoids a write to the fob when there is nothing to clear.
+							if (events.Length != 0) {
+								transport.ClearEvents();
+							}
 							// The clock is synced only after the status report succeeds, because
 							// the clock values come from that same response.
 							status.Update(statusResponse.GetStatusInfo());
@@ -478,7 +478,7 @@ internal class FobSyncWorker : IServerSessionHost {
 			num++;
 			try {
 				// Flags keep steps that already succeeded from repeating when a later step throws
-				// and the loop retries.
+				// and the loop retries; a config clear undoes them, so they are set again.
 				if (!configIdSet) {
 					if (!transport.SetConfigId(configId)) {
 						throw new ProtocolException(I18N._T("flock.error.failedToSetConfigId"));
@@ -510,6 +510,8 @@ internal class FobSyncWorker : IServerSessionHost {
 						return false;
 					}
 					clearedConfig = true;
+					configIdSet = false;
+					configLoaded = false;
 					num = 0;
 				}
 				continue;
