@@ -88,6 +88,26 @@ namespace NordeVel.Tests
         }
 
         [Fact]
+        public void AStopAskedWhileAnErrorWaitsForTheKeyToBeTakenOffStopsTheWorker()
+        {
+            Devices.Set(StationEntry("0A1B2C3D", "{ \"key\": " + Key + " }"));
+            ScriptedUI ui = new ScriptedUI();
+            ui.Settings.ServerURL = "https://127.0.0.1:1/";
+            try
+            {
+                ui.Start();
+                ui.WaitFor("error:", 40000);
+                Thread.Sleep(3000);
+                ui.Stop();
+                Assert.True(ui.Saw("stopped:"));
+            }
+            finally
+            {
+                Devices.None();
+            }
+        }
+
+        [Fact]
         public void AKeyLoopThroughAStationThatSpoilsEveryThirdReplyCompletesOnResends()
         {
             using (ServerStandIn server = new ServerStandIn())

@@ -474,7 +474,8 @@ namespace App.Server.Faults
 							}
 							
 							// Waits on the key only if one is present now. Errors while
-							// reconnecting are logged and fall through to the dismissal wait.
+							// reconnecting are logged and fall through to the dismissal wait;
+							// a stop or cancel is passed on.
 							if (kpcs != null && kpcs.Fetch(true) != null)
 							{
 								while (!kpcs.Validate(125) && !isButtonPressOrEvent(10)) ;
@@ -484,6 +485,10 @@ namespace App.Server.Faults
 						}
 						catch (Exception e)
 						{
+							if (e is StopWorkException || e is CanceledException)
+							{
+								throw;
+							}
 							Nordevel.SupportLog.log("Ignoring Exception during waitForErrorDismissOrKeyOut");
 							Nordevel.SupportLog.log(e);
 						}
