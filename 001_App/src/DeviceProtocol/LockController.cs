@@ -85,7 +85,7 @@ namespace DeviceProtocol {
 		public void ResetLock(byte[] password) {
 			global::DeviceProtocol.LockSession session = CreateSession(password);
 			session.State.Reset = true;
-			if (!global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload).IsError()) {
+			if (global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload).IsError()) {
 				throw new global::App.Credentials.LockException(global::Nordevel.I18N._T("lockprog.resetFailed"));
 			}
 			programmer.ThrowNotSupported();

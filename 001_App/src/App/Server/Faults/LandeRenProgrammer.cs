@@ -19,6 +19,7 @@ namespace App.Server.Faults
 		public LandeRenProgrammer(DeviceLink link)
 		{
 			this.link = link;
+			this.waiter = Thread.Sleep;
 		}
 
 		public LandeRenProgrammer(DeviceLink link, CancelCallback waiter)

@@ -272,9 +272,9 @@ namespace App.Server.Faults
 			{
 				throw new ArgumentException("negative offset");
 			}
-			// Events are read by offset with no lock summary; any reply under 10 bytes is
-			// rejected.
-			byte[] array = Driver.GetLockEvents(null, offset);
+			// Events are read by offset with the lock summary, as the count is; any reply under
+			// 10 bytes is rejected.
+			byte[] array = Driver.GetLockEvents(lockSummary, offset);
 			if (array.Length < 10)
 			{
 				throw new Exception("event response too small");
