@@ -103,6 +103,7 @@ namespace NordeVel.Tests
             }
             finally
             {
+                ui.Stop();
                 Devices.None();
             }
         }
