@@ -2,7 +2,7 @@ namespace App.Credentials
 {
     /// <summary>
     /// A decoded reply of the 8-byte-header protocol: command and status echo, address, the result
-    /// word (DataBytes, 0 for success) and the payload.
+    /// word (0 for success) and the payload.
     /// </summary>
     public class DeviceFrame
     {

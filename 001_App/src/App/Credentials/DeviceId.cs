@@ -6,8 +6,7 @@ namespace App.Credentials
     /// The 8-byte id a device, key or lock reports: [0] product code, [1] firmware major, [2]
     /// firmware minor, [3] feature bits, [4..7] serial. A communicator's product code is the low
     /// byte of its USB product id (the lock programmer, 0x143, reports 67). An id whose bytes are
-    /// all 0x00 or all 0xFF is blank and not valid. Several members have a second, named form for
-    /// other callers; both give the same value.
+    /// all 0x00 or all 0xFF is blank and not valid.
     /// </summary>
     public class DeviceId
     {
@@ -131,7 +130,8 @@ namespace App.Credentials
         /// </summary>
         public bool c() { return (raw[3] & UpdatableRadio) != 0; }
         /// <summary>
-        /// Keys with the old radio module; C() needs key firmware 11, d() key firmware 6.
+        /// Keys with the old radio module; HasOldRadioC() needs key firmware 11, HasOldRadioD() key
+        /// firmware 6.
         /// </summary>
         public bool C() { return (raw[3] & OldRadioC) != 0; }
         public bool d() { return (raw[3] & OldRadioD) != 0; }

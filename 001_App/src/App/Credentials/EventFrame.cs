@@ -1,8 +1,8 @@
 namespace App.Credentials
 {
     /// <summary>
-    /// The header of a frame the lock programmer sends unasked: zt status (16 lock in, 17 lock
-    /// out), zu payload length, zv address and B error word, laid out as in PacketFrame.
+    /// The header of a frame the lock programmer sends unasked: Status (16 lock in, 17 lock out),
+    /// PayloadLength, Address and ErrorCode, laid out as in PacketFrame.
     /// </summary>
     public class EventFrame
     {

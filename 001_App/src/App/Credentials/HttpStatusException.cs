@@ -3,7 +3,7 @@ using System;
 namespace App.Credentials
 {
 	/// <summary>
-	/// A failed server request. ErrorFlags is the HTTP status, or -1 when no status came back.
+	/// A failed server request. HttpStatus is -1 when no status came back.
 	/// </summary>
 	public class HttpStatusException : Exception
 	{

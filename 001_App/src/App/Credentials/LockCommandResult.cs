@@ -68,24 +68,23 @@ namespace App.Credentials
 		}
 
 		/// <summary>
-		/// Layout, little or big endian per ByteConverter: command at 0, sequence at 2, status at
+		/// Layout, little-endian: command at 0, sequence at 2, status at
 		/// 4, alternate code at 6, ASCII text from 8. Under 32 bytes the result is Invalid. A
 		/// status not listed in ResultCode is kept as its number.
 		/// </summary>
 		public LockCommandResult(byte[] rawResp)
 		{
-			byte[] array = rawResp;
-			if (array.Length >= 32)
+			if (rawResp.Length >= 32)
 			{
-				Command = ByteConverter.ToUInt16(array, 0);
-				SeqNum = ByteConverter.ToUInt16(array, 2);
-				Status = (ResultCode)ByteConverter.ToUInt16(array, 4);
-				int num = ByteConverter.ToUInt16(array, 6);
-				Message = ByteConverter.ToAsciiString(array, 8);
+				Command = ByteConverter.ToUInt16(rawResp, 0);
+				SeqNum = ByteConverter.ToUInt16(rawResp, 2);
+				Status = (ResultCode)ByteConverter.ToUInt16(rawResp, 4);
+				int altCode = ByteConverter.ToUInt16(rawResp, 6);
+				Message = ByteConverter.ToAsciiString(rawResp, 8);
 				// A nonzero alternate code is added to the text, e.g. "busy altCode=7".
-				if (num != 0)
+				if (altCode != 0)
 				{
-					Message = Message + " altCode=" + num;
+					Message = Message + " altCode=" + altCode;
 				}
 			}
 			else

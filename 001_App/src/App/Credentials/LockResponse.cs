@@ -36,9 +36,9 @@ namespace App.Credentials
 		/// </summary>
 		public bool IsAcknowledged()
 		{
-			if (Kind != 20)
+			if (Kind != KindAck)
 			{
-				if (Kind == 18 && SubKind == 9)
+				if (Kind == KindPartial && SubKind == 9)
 				{
 					return Serial.IsBlank();
 				}
@@ -49,17 +49,17 @@ namespace App.Credentials
 
 		public bool IsError()
 		{
-			return Kind == 19;
+			return Kind == KindError;
 		}
 
 		public bool IsLockedReply()
 		{
-			return Kind == 16;
+			return Kind == KindLocked;
 		}
 
 		public bool HasFlag()
 		{
-			return Flags == 2;
+			return Flags == FlagValue;
 		}
 
 		/// <summary>
@@ -80,13 +80,12 @@ namespace App.Credentials
 			p.Detail = rawResp[2];
 			p.Flags = rawResp[3];
 			p.Serial = new DeviceId(rawResp, 4);
-			LockResponse p2 = p;
-			if (!p2.IsLockedReply() && !p2.Serial.IsValid())
+			if (!p.IsLockedReply() && !p.Serial.IsValid())
 			{
-				SupportLog.log("LockCmdResponse.FromBytes: corrupt lock serial: " + ByteConverter.ToHex(p2.Serial.ToBytes(), false), logToLog: true);
+				SupportLog.log("LockCmdResponse.FromBytes: corrupt lock serial: " + ByteConverter.ToHex(p.Serial.ToBytes(), false), logToLog: true);
 				throw new LockException(I18N._T("corrupt.lock.id"));
 			}
-			return p2;
+			return p;
 		}
 	}
 }

@@ -3,11 +3,11 @@ using System;
 namespace App.Credentials
 {
     /// <summary>
-    /// One request or reply of the numbered packet protocol: a 24-byte header, then mq payload
-    /// bytes and their CRC when mq is above 0. Header, little-endian: 0 mp type, 2 a status or
-    /// sub-command, 4 ms sequence (SmartPacket type for type 85), 6 b SmartPacket sequence, 8 mr
-    /// and 12 B parameters, 16 mq payload length, 20 C timeout (LastCmd in replies), 22 CRC of
-    /// bytes 0 to 21.
+    /// One request or reply of the numbered packet protocol: a 24-byte header, then PayloadLength
+    /// payload bytes and their CRC when PayloadLength is above 0. Header, little-endian: 0 Type, 2
+    /// Status (or sub-command), 4 Sequence (SmartPacket type for type 85), 6 SmartSequence, 8
+    /// Param1 and 12 Param2, 16 PayloadLength, 20 Timeout (LastCmd in replies), 22 CRC of bytes 0
+    /// to 21.
     /// </summary>
     public class Packet
     {
@@ -40,19 +40,19 @@ namespace App.Credentials
             {
                 return null;
             }
-            Packet p = new Packet(ByteConverter.C(raw, offset), ByteConverter.C(raw, offset + 2));
-            p.ms = ByteConverter.C(raw, offset + 4);
-            p.b = ByteConverter.C(raw, offset + 6);
-            p.mr = ByteConverter.A(raw, offset + 8);
-            p.B = ByteConverter.A(raw, offset + 12);
-            p.mq = ByteConverter.A(raw, offset + 16);
-            p.C = ByteConverter.C(raw, offset + 20);
-            return p;
+            Packet packet = new Packet(ByteConverter.C(raw, offset), ByteConverter.C(raw, offset + 2));
+            packet.ms = ByteConverter.C(raw, offset + 4);
+            packet.b = ByteConverter.C(raw, offset + 6);
+            packet.mr = ByteConverter.A(raw, offset + 8);
+            packet.B = ByteConverter.A(raw, offset + 12);
+            packet.mq = ByteConverter.A(raw, offset + 16);
+            packet.C = ByteConverter.C(raw, offset + 20);
+            return packet;
         }
 
         /// <summary>
-        /// Header, payload and payload CRC; mq is set from mt (null means no payload). A long
-        /// frame is zero-padded to whole 64-byte reports.
+        /// Header, payload and payload CRC; PayloadLength is set from Payload (null means no
+        /// payload). A long frame is zero-padded to whole 64-byte reports.
         /// </summary>
         public byte[] A(bool longFrame)
         {

@@ -3,9 +3,9 @@ using System;
 namespace App.Credentials
 {
     /// <summary>
-    /// A frame of the lock programmer's 8-byte-header protocol: [0] command, [1] status b, [2..3]
-    /// payload length, [4..5] address C, [6..7] the CRC of bytes 0 to 5 in a request and the error
-    /// word tx in a reply; then the payload ty and its CRC when there is one.
+    /// A frame of the lock programmer's 8-byte-header protocol: [0] command, [1] Status, [2..3]
+    /// payload length, [4..5] Address, [6..7] the CRC of bytes 0 to 5 in a request and the error
+    /// word ErrorCode in a reply; then the Payload and its CRC when there is one.
     /// </summary>
     public class PacketFrame
     {
