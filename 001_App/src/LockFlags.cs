@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Station and key LED states for IFrameSource.Configure; A is the empty set and the default
+/// Station and key LED states for IFrameSource.Configure; None is the empty set and the default
 /// blink mask. Declared outside any namespace so it does not clash with DeviceProtocol.LockFlags.
 /// </summary>
 [Flags]

@@ -15,22 +15,22 @@ namespace Codec
     {
         public static List<DeviceInfo> EnumerateDevices()
         {
-            Guid e2;
-            List<DeviceInfo> p = new List<DeviceInfo>();
-            NativeMethods.A(out e2);
+            Guid hidGuid;
+            List<DeviceInfo> devices = new List<DeviceInfo>();
+            NativeMethods.A(out hidGuid);
             // Only devices currently present that expose an interface are listed.
-            IntPtr dN = NativeMethods.A(ref e2, null, IntPtr.Zero, 2 | 16); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
-            NativeMethods.InterfaceEntry dO;
-            dO = new NativeMethods.InterfaceEntry();
+            IntPtr deviceInfoSet = NativeMethods.A(ref hidGuid, null, IntPtr.Zero, 2 | 16); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+            NativeMethods.InterfaceEntry interfaceData;
+            interfaceData = new NativeMethods.InterfaceEntry();
             // The size field must be set before the interface enumeration call accepts the struct.
-            dO.A = Marshal.SizeOf<NativeMethods.InterfaceEntry>(dO);
+            interfaceData.A = Marshal.SizeOf<NativeMethods.InterfaceEntry>(interfaceData);
             uint iMemberIndex = 0;
             // Enumeration stops when the call fails, which happens after the last index.
-            while (NativeMethods.A(dN, 0, ref e2, iMemberIndex, ref dO))
+            while (NativeMethods.A(deviceInfoSet, 0, ref hidGuid, iMemberIndex, ref interfaceData))
             {
                 short PID, VID;
 
-                string devPath = GetDevicePath(dN, ref dO);
+                string devPath = GetDevicePath(deviceInfoSet, ref interfaceData);
 
                 IntPtr devHandle = OpenDevice(devPath);
 
@@ -43,8 +43,8 @@ namespace Codec
 
                     ReadIds(devHandle, out PID, out VID);
 
-                    DeviceInfo t = new DeviceInfo(iSerial, iManuf, FRN, devPath, PID, VID);
-                    p.Add(t);
+                    DeviceInfo info = new DeviceInfo(iSerial, iManuf, FRN, devPath, PID, VID);
+                    devices.Add(info);
 
                     // Handle is closed right after the ids are read; callers open their own link
                     // by path.
@@ -55,29 +55,28 @@ namespace Codec
             }
 
             // Releases the device list handle obtained above.
-            NativeMethods.B(dN);
+            NativeMethods.B(deviceInfoSet);
 
-            return p;
+            return devices;
         }
 
         private static IntPtr OpenDevice(string devPath)
         {
             // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING, FILE_FLAG_OVERLAPPED
-            IntPtr hd = NativeMethods.A(devPath, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
-            return hd;
+            return NativeMethods.A(devPath, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
         }
 
-        private static string GetDevicePath(IntPtr dN, ref NativeMethods.InterfaceEntry dO)
+        private static string GetDevicePath(IntPtr deviceInfoSet, ref NativeMethods.InterfaceEntry interfaceData)
         {
-            NativeMethods.DeviceDetail dP;
-            dP = new NativeMethods.DeviceDetail();
-            uint iDetailLength = (uint)Marshal.SizeOf<NativeMethods.DeviceDetail>(dP);
+            NativeMethods.DeviceDetail detail;
+            detail = new NativeMethods.DeviceDetail();
+            uint iDetailLength = (uint)Marshal.SizeOf<NativeMethods.DeviceDetail>(detail);
             // The detail struct's size field differs by process bitness: 8 in a 64-bit process, 5
             // in a 32-bit one.
-            dP.A = Marshal.SizeOf(typeof(IntPtr)) == 8 ? 8 : 5;
+            detail.A = Marshal.SizeOf(typeof(IntPtr)) == 8 ? 8 : 5;
             // Path "?" marks a device whose details could not be read.
-            if (!NativeMethods.A(dN, ref dO, ref dP, iDetailLength, ref iDetailLength, IntPtr.Zero)) return "?"; // failed response
-            return dP.sk; // success
+            if (!NativeMethods.A(deviceInfoSet, ref interfaceData, ref detail, iDetailLength, ref iDetailLength, IntPtr.Zero)) return "?"; // failed response
+            return detail.sk; // success
         }
 
         private static string ReadProduct(IntPtr h)
@@ -107,22 +106,21 @@ namespace Codec
             return rs;
         }
 
-        private static void ReadIds(IntPtr cN, out short o, out short p)
+        private static void ReadIds(IntPtr handle, out short productId, out short vendorId)
         {
-            NativeMethods.DeviceAttributes dL;
-            dL = new NativeMethods.DeviceAttributes();
-            dL.A = Marshal.SizeOf<NativeMethods.DeviceAttributes>(dL);
-            bool b = NativeMethods.A(cN, ref dL);
-            if (b == false)
+            NativeMethods.DeviceAttributes attributes;
+            attributes = new NativeMethods.DeviceAttributes();
+            attributes.A = Marshal.SizeOf<NativeMethods.DeviceAttributes>(attributes);
+            if (NativeMethods.A(handle, ref attributes) == false)
             {
                 // -1 ids mark a device whose attributes could not be read; they will not match a
                 // real product id.
-                o = -1;
-                p = -1;
+                productId = -1;
+                vendorId = -1;
                 return;
             }
-            o = (short)dL.sh;
-            p = (short)dL.a;
+            productId = (short)attributes.sh;
+            vendorId = (short)attributes.a;
         }
     }
 }

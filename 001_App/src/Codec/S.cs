@@ -5,10 +5,10 @@ namespace Codec
     /// </summary>
     public enum S : ushort
     {
-        A = 1,  // getInfo
-        a = 2,  // sendFirmware
-        b = 3,  // verifyFirmware
-        C = 4,  // softReset
-        c = 5   // readSyslog
+        A = 1,
+        a = 2,
+        b = 3,
+        C = 4,
+        c = 5
     }
 }

@@ -3,7 +3,7 @@ using App.Credentials;
 namespace Codec
 {
     /// <summary>
-    /// One web station 2 command. A() gives the bytes sent: service id, sequence, data length,
+    /// One web station 2 command. Encode() gives the bytes sent: service id, sequence, data length,
     /// CRC of the data (0 when empty), each 16 bits, then the data.
     /// </summary>
     public class T

@@ -18,57 +18,57 @@ namespace Codec
             return ByteConverter.A(data, offset);
         }
 
-        public static void WriteUInt32(uint v, byte[] a, int i)
+        public static void WriteUInt32(uint value, byte[] data, int offset)
         {
-            ByteConverter.A(v, a, i);
+            ByteConverter.A(value, data, offset);
         }
 
         //--
 
-        public static ushort ReadUInt16(byte[] d, int o)
+        public static ushort ReadUInt16(byte[] data, int offset)
         {
-            return ByteConverter.C(d, o);
+            return ByteConverter.C(data, offset);
         }
 
-        public static void WriteUInt16(ushort v, byte[] a, int i)
+        public static void WriteUInt16(ushort value, byte[] data, int offset)
         {
-            ByteConverter.A(v, a, i);
-        }
-
-        //--
-
-        public static short ReadInt16(byte[] d, int o)
-        {
-            return (short)ByteConverter.C(d, o);
-        }
-
-        public static void WriteInt16(short v, byte[] a, int i)
-        {
-            ByteConverter.A((ushort)v, a, i);
+            ByteConverter.A(value, data, offset);
         }
 
         //--
 
-        public static byte ReadByte(byte[] d, int o)
+        public static short ReadInt16(byte[] data, int offset)
         {
-            return d[o];
+            return (short)ByteConverter.C(data, offset);
         }
 
-        public static void WriteByte(byte v, byte[] a, int i)
+        public static void WriteInt16(short value, byte[] data, int offset)
         {
-            a[i] = v;
+            ByteConverter.A((ushort)value, data, offset);
         }
 
         //--
 
-        public static bool ReadBool(byte[] a, int i)
+        public static byte ReadByte(byte[] data, int offset)
         {
-            return a[i] != 0;
+            return data[offset];
         }
 
-        public static void WriteBool(bool v, byte[] a, int i)
+        public static void WriteByte(byte value, byte[] data, int offset)
         {
-            a[i] = (byte)(v ? 1 : 0);
+            data[offset] = value;
+        }
+
+        //--
+
+        public static bool ReadBool(byte[] data, int offset)
+        {
+            return data[offset] != 0;
+        }
+
+        public static void WriteBool(bool value, byte[] data, int offset)
+        {
+            data[offset] = (byte)(value ? 1 : 0);
         }
     }
 
