@@ -37,10 +37,10 @@ namespace Codec
 		internal string PollCardSession(int timeout)
 		{
 			ApiRequest httpRequest = new ApiRequest(makeServerURL("nordevelLongpoll"));
-			httpRequest.SetParameter("sec", timeout.ToString() ?? "");
+			httpRequest.SetParameter("sec", timeout.ToString());
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 			
 			return httpResponse.Headers.Get("x-card-sess");
 		}
@@ -64,14 +64,14 @@ namespace Codec
 			addSessToHTTPRequest(httpRequest);
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 			
 			bool isOk = false;
 			// The server is treated as ready only if the body has at least 8 bytes and starts with
 			// 0x52. Anything else cancels the card issue.
-			if (httpResponse.IsSuccess() && httpResponse.RawBody.Length >= 8)
+			if (httpResponse.IsSuccess() && httpResponse.Data.Length >= 8)
 			{
-				isOk = (httpResponse.RawBody[0] == 0x52);
+				isOk = (httpResponse.Data[0] == 0x52);
 			}
 			
 			if (!isOk)
@@ -85,7 +85,7 @@ namespace Codec
 		/// </summary>
 		private static bool canceledByUser(ServerResponse httpResponse)
 		{
-			return httpResponse.IsSuccess() == true && (httpResponse.RawBody == null || httpResponse.RawBody.Length == 0);
+			return httpResponse.IsSuccess() == true && (httpResponse.Data == null || httpResponse.Data.Length == 0);
 		}
 		
 		internal CardScanResult ScanCard(byte[] issueUser)
@@ -97,7 +97,7 @@ namespace Codec
 			addSessToHTTPRequest(httpRequest);
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 			
 			if (canceledByUser(httpResponse))
 			{
@@ -119,19 +119,19 @@ namespace Codec
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "text/plain; charset=UTF8";
 			httpRequest.Body = System.Text.Encoding.UTF8.GetBytes(errorMessage);
-			httpRequest.SetHeader("x-desfire-error", df_ex.ErrorCode.ToString() ?? "");
+			httpRequest.SetHeader("x-desfire-error", df_ex.ErrorCode.ToString());
 			
 			addSessToHTTPRequest(httpRequest);
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 		}
 		
-		internal void ReportWriteSuccess(byte[] issueUser, byte[] uss)
+		internal void ReportWriteSuccess(byte[] issueUser, byte[] userSecretSig)
 		{
 			// The signature must be exactly 4 bytes; it is appended after issueUser in the request
 			// body.
-			if (uss.Length != 4)
+			if (userSecretSig.Length != 4)
 			{
 				throw new ArgumentException("userSecretSig wrong size");
 			}
@@ -139,11 +139,11 @@ namespace Codec
 			ApiRequest httpRequest = new ApiRequest(makeServerURL("onWriteSuccess"));
 			httpRequest.Method = "POST";
 			httpRequest.ContentType = "application/octet-stream";
-			httpRequest.Body = ByteConverter.Concat(issueUser, uss);
+			httpRequest.Body = ByteConverter.Concat(issueUser, userSecretSig);
 			addSessToHTTPRequest(httpRequest);
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 		}
 		
 		internal CardInfo GetCardInfo(byte[] uid)
@@ -154,7 +154,7 @@ namespace Codec
 			httpRequest.Body = uid;
 			
 			ServerResponse httpResponse = session.Send(httpRequest);
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 			
 			if (httpResponse.IsJson())
 			{

@@ -44,7 +44,7 @@ namespace Codec
 			ServerResponse httpResponse = session.Send(httpRequest);
 			if (!httpResponse.IsJson())
 			{
-				httpResponse.EnsureSuccess();
+				httpResponse.ThrowIfError();
 				throw new UserFacingException(Nordevel.I18N._T("cannotParseServerResponse"));
 			}
 			FobResponse reply = new FobResponse(httpResponse.Text);
@@ -52,7 +52,7 @@ namespace Codec
 			{
 				throw new ServerRequestException(reply.GetReason(), reply.GetDetail());
 			}
-			httpResponse.EnsureSuccess();
+			httpResponse.ThrowIfError();
 			return reply;
 		}
 		

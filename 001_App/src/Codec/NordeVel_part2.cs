@@ -26,12 +26,12 @@ namespace Codec
 				SimpleJson.JsonObject payload = (SimpleJson.JsonObject)SimpleJson.SimpleJson.DeserializeObject(json);
 
 				KeyScriptVersion = payload.GetInt("keyScriptVer", false, -1);
-				String f = (String)payload["keyScriptCRC"];
+				String hex = (String)payload["keyScriptCRC"];
 				// Any missing or malformed field here lands in the catch and becomes one
 				// user-facing configuration error; the raw JSON is logged first for support.
-				KeyScriptCrc = ByteConverter.FromHex(f);
-				f = (String)payload["wifikeyVbunHeaderCrc"];
-				WifiKeyVbunHeaderCrc = ByteConverter.FromHex(f);
+				KeyScriptCrc = ByteConverter.FromHex(hex);
+				hex = (String)payload["wifikeyVbunHeaderCrc"];
+				WifiKeyVbunHeaderCrc = ByteConverter.FromHex(hex);
 
 				SimpleJson.JsonObject fwDict = (SimpleJson.JsonObject)payload["keyFirmwareByProductID"];
 				foreach (String fwk in fwDict.Keys)
@@ -118,20 +118,20 @@ namespace Codec
 		{
 			// Only the first plan code decides a denial; a codes string that is empty still yields
 			// one empty element, which passes.
-			String s0 = PlanCodes[0];
-			if (s0 == "DENY_ACCOUNT_DISABLED")
+			String firstCode = PlanCodes[0];
+			if (firstCode == "DENY_ACCOUNT_DISABLED")
 			{
 				throw new UserFacingException(Nordevel.I18N._T("account.is.disabled"));
 			}
-			else if (s0 == "DENY_ACCOUNT_NOT_FOUND")
+			else if (firstCode == "DENY_ACCOUNT_NOT_FOUND")
 			{
 				throw new UserFacingException(Nordevel.I18N._T("account.not.found"));
 			}
-			else if (s0.StartsWith("DENY_"))
+			else if (firstCode.StartsWith("DENY_"))
 			{
 				// For other DENY_ codes, the text after the five-character prefix is shown to the
 				// user.
-				throw new UserFacingException(Nordevel.I18N._T("server.denied.key", s0.Substring(5)));
+				throw new UserFacingException(Nordevel.I18N._T("server.denied.key", firstCode.Substring(5)));
 			}
 		}
 	}
@@ -188,75 +188,75 @@ namespace Codec
 		{
 		}
 
-		public static ServerHeaders CreateSession(SettingsFromUI ui, int timeout)
+		public static ServerHeaders CreateSession(SettingsFromUI ui, int servicePointId)
 		{
 			// Only https server URLs are accepted, and an account must be set before any request
 			// is made.
 			if (ByteConverter.IsNullOrEmpty(ui.ServerURL) || ui.ServerURL.StartsWith("https://") == false || ByteConverter.IsNullOrEmpty(ui.ServerAccount))
 				throw new ClientSetupException("server URL or account is unknown");
 
-			CellNodeSessionFactory ta = new CellNodeSessionFactory();
+			CellNodeSessionFactory factory = new CellNodeSessionFactory();
 			// so now, do comm-serial+auth-token -> catalog
-			ServerHeaders wxconf = new ServerHeaders(timeout);
-			wxconf.DisplayName = ByteConverter.NormalizeUrl(ui.ServerURL);
-			wxconf.Account = ui.ServerAccount;
-			wxconf.CommSerial = ui.NordeVel2CommID;
+			ServerHeaders headers = new ServerHeaders(servicePointId);
+			headers.DisplayName = ByteConverter.NormalizeUrl(ui.ServerURL);
+			headers.Account = ui.ServerAccount;
+			headers.CommSerial = ui.NordeVel2CommID;
 			// The first request goes out without a token, because the token is looked up by the
 			// account GUID that this request returns.
-			wxconf.AuthToken = null;
+			headers.AuthToken = null;
 
-			ServerSessionBase nr = new ServerSessionBase(wxconf);
-			String catGuid = ta.FetchAccountGuid(nr);
-			wxconf.AuthToken = CredentialStore.GetAuthToken(catGuid);
-			if (ByteConverter.IsNullOrEmpty(wxconf.AuthToken))
+			ServerSessionBase session = new ServerSessionBase(headers);
+			String accountGuid = factory.FetchAccountGuid(session);
+			headers.AuthToken = CredentialStore.GetAuthToken(accountGuid);
+			if (ByteConverter.IsNullOrEmpty(headers.AuthToken))
 				throw new ClientSetupException("client is not issued");
 
-			ta.CheckAuthToken(nr);
-			return wxconf;
+			factory.CheckAuthToken(session);
+			return headers;
 		}
 
-		private String FetchAccountGuid(ServerSessionBase nr)
+		private String FetchAccountGuid(ServerSessionBase session)
 		{
-			ServerHeaders c = nr.GetConfig();
-			ApiRequest req = new ApiRequest(c.DisplayName + "/CyberAuditWeb/services/cellnode/getServerProperties.do");
-			req.AddParameter("catalog", c.Account);
-			ServerResponse res = nr.Send(req);
+			ServerHeaders headers = session.GetConfig();
+			ApiRequest req = new ApiRequest(headers.DisplayName + "/CyberAuditWeb/services/cellnode/getServerProperties.do");
+			req.AddParameter("catalog", headers.Account);
+			ServerResponse res = session.Send(req);
 			if (res.StatusCode != 200)
 			{
 				// Status 555 is reported through HttpResponse.ThrowIfFailed rather than the usual
 				// API error path.
-				if (res.StatusCode == 555)
+				if (res.StatusCode == HttpResponse.ServerStatusHttpCode)
 				{
-					HttpResponse l = new HttpResponse();
-					l.StatusCode = res.StatusCode;
-					l.RequestUrl = req.Url;
-					l.ThrowIfFailed();
+					HttpResponse httpResponse = new HttpResponse();
+					httpResponse.StatusCode = res.StatusCode;
+					httpResponse.RequestUrl = req.Url;
+					httpResponse.ThrowIfFailed();
 				}
 				else
 					res.ThrowIfError();  // generates error message.
 			}
-			DeviceConfig cga = new DeviceConfig(res.Text);
-			if (ByteConverter.IsNullOrEmpty(cga.AccountGuid))
+			DeviceConfig serverProps = new DeviceConfig(res.Text);
+			if (ByteConverter.IsNullOrEmpty(serverProps.AccountGuid))
 			{
 				throw new ClientSetupException("account GUID unknown");
 			}
-			return cga.AccountGuid;
+			return serverProps.AccountGuid;
 		}
 
-		private void CheckAuthToken(ServerSessionBase nr)
+		private void CheckAuthToken(ServerSessionBase session)
 		{
-			ServerHeaders c = nr.GetConfig();
-			ApiRequest req = new ApiRequest(c.DisplayName + "/CyberAuditWeb/services/cellnode/checkAuthToken.do");
+			ServerHeaders headers = session.GetConfig();
+			ApiRequest req = new ApiRequest(headers.DisplayName + "/CyberAuditWeb/services/cellnode/checkAuthToken.do");
 			req.Method = "POST";
 			req.ContentType = "application/x-www-form-urlencoded";
-			req.AddFormField("catalog", c.Account);
-			req.AddFormField("cellNodeID", c.CommSerial);
-			ServerResponse res = nr.Send(req);
+			req.AddFormField("catalog", headers.Account);
+			req.AddFormField("cellNodeID", headers.CommSerial);
+			ServerResponse res = session.Send(req);
 			if (res.StatusCode != 200)
 			{
 				// A 555 carrying CELLNODE_AUTHENTICATION_FAIL means the comm serial or token was
 				// rejected, which is a setup problem rather than a transport error.
-				if (res.StatusCode == 555 && res.Text.Contains("CELLNODE_AUTHENTICATION_FAIL"))
+				if (res.StatusCode == HttpResponse.ServerStatusHttpCode && res.Text.Contains("CELLNODE_AUTHENTICATION_FAIL"))
 				{
 					throw new ClientSetupException("comm-serial or auth-token was denied");
 				}

@@ -10,13 +10,13 @@ namespace Codec
 		public string Account;
 		public int ProtocolVersion;
 		
-		public ServerHeaders(int protocolVersion)
+		public ServerHeaders(int servicePointId)
 		{
-			ProtocolVersion = protocolVersion;
+			ProtocolVersion = servicePointId;
 		}
 		
 		/// <summary>
-		/// Sets the identity headers on each request. DisplayName and ProtocolVersion are not sent
+		/// Sets the identity headers on each request. BaseUrl and ServicePointId are not sent
 		/// as headers.
 		/// </summary>
 		public void ApplyHeaders(HttpWebRequest request)

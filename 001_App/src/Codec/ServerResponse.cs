@@ -17,16 +17,6 @@ namespace Codec
 		public byte[] Data;
 		public string Text;
 		
-		public byte[] RawBody
-		{
-			get { return this.Data; }
-		}
-		
-		public byte[] Bytes
-		{
-			get { return this.Data; }
-		}
-		
 		public bool IsSuccess()
 		{
 			return this.StatusCode >= 200 && this.StatusCode < 300;
@@ -73,16 +63,6 @@ namespace Codec
 				throw new ApiErrorException(this.Url, this.StatusCode, (string)json["Error"], json);
 			}
 			throw new HttpStatusException(this.Url, "HTTP " + this.StatusCode, this.StatusCode);
-		}
-		
-		public void EnsureSuccess()
-		{
-			this.ThrowIfError();
-		}
-		
-		public void ThrowIfFailed()
-		{
-			this.ThrowIfError();
 		}
 		
 		private bool HasContentType(string type)

@@ -57,9 +57,9 @@ namespace Codec
 			}
 		}
 		
-		private Nordevel.ProxySettings proxyPrompt(ProxyAuthRequiredException xcp, Nordevel.ProxySettings sugg)
+		private Nordevel.ProxySettings proxyPrompt(ProxyAuthRequiredException ex, Nordevel.ProxySettings suggestion)
 		{
-			this.wrkCtx.getWUI().wrkPromptProxyAuth(xcp.Host, sugg);
+			this.wrkCtx.getWUI().wrkPromptProxyAuth(ex.Host, suggestion);
 			
 			// Blocks until the UI answers the proxy dialog. The user name comes back in Extra and
 			// the password in Text.
@@ -68,31 +68,29 @@ namespace Codec
 			return new Nordevel.ProxySettings() { user = res.Extra, pass = res.Text };
 		}
 		
-		private string wrkPromptForLink(string aa)
+		private string wrkPromptForLink(string previousEntry)
 		{
 			// The entry is limited to exactly 8 digits (minimum and maximum are both 8). The
 			// previous entry is shown again so the user can correct it.
-			this.wrkCtx.getWUI().wrkPromptForDigits(Nordevel.I18N._T("pleaseIssuePortableLink"), aa, 8, 8, null, false, "");
-			AppEvent ab = eventWaiter.WaitFor(Category.SecondaryAltValue);
-			
-			return ab.Code;
+			this.wrkCtx.getWUI().wrkPromptForDigits(Nordevel.I18N._T("pleaseIssuePortableLink"), previousEntry, 8, 8, null, false, "");
+			return eventWaiter.WaitFor(Category.SecondaryAltValue).Code;
 		}
 		
-		private string getAuthToken(DeviceId aw)
+		private string getAuthToken(DeviceId device)
 		{
-			// Which auth token is used depends on the device kind. USB keys and NordeVel2 devices
+			// Which comm ID is used depends on the device kind. USB keys and NordeVel2 devices
 			// use comm IDs configured in the UI, and any other device uses its own display string.
-			if (aw.IsUsbKey() || aw.IsUsbKeyFinal())
+			if (device.IsUsbKey() || device.IsUsbKeyFinal())
 			{
 				return this.wrkCtx.getSettingsFromUI().USBKeyCommID;
 			}
-			else if (aw.IsNordeVel2())
+			else if (device.IsNordeVel2())
 			{
 				return this.wrkCtx.getSettingsFromUI().NordeVel2CommID;
 			}
 			else
 			{
-				return aw.ToDisplayString(' ');
+				return device.ToDisplayString(' ');
 			}
 		}
 		
@@ -101,7 +99,7 @@ namespace Codec
 		/// stored code, then an interactive issue. With codeIsValid set, a stored token is trusted
 		/// without a server round trip.
 		/// </summary>
-		private void deviceIssue(ServerClient client, DeviceId aw, bool codeIsValid = false)
+		private void deviceIssue(ServerClient client, DeviceId device, bool codeIsValid = false)
 		{
 			// if we have an auth token, see if it's valid
 			string authToken = CredentialStore.GetAuthToken(client.Properties.AccountGuid);
@@ -127,9 +125,9 @@ namespace Codec
 			// with it.
 			client.AuthToken = null;
 			
-			if (aw != null)
+			if (device != null)
 			{
-				string commKey = this.getAuthToken(aw);
+				string commKey = this.getAuthToken(device);
 				string transitionCode = CredentialStore.ReadToken(client.Properties.AccountGuid);
 				string authCode = client.AutoTransition(commKey, transitionCode);
 				if (authCode != null)
@@ -156,7 +154,7 @@ namespace Codec
 			Nordevel.SettingsFromUI localSettings = wrkCtx.getSettingsFromUI();
 			string uniquePortableDeviceLink = localSettings.issuePassword;
 			string issuanceCode = null;
-			AuthResponse aisr = null;
+			AuthResponse authResponse = null;
 			
 			// A preset issue password is tried once before any prompt. UpperG only means falling
 			// through to the prompt; any other status ends the method.
@@ -164,7 +162,7 @@ namespace Codec
 			{
 				try
 				{
-					aisr = client.IssueStrongKey(uniquePortableDeviceLink);
+					authResponse = client.IssueStrongKey(uniquePortableDeviceLink);
 				}
 				catch (ServerStatusException ex)
 				{
@@ -177,13 +175,13 @@ namespace Codec
 			
 			// Keeps prompting until the server issues a key. UpperG and LowerI let the user retry,
 			// and cancelling turns into a user-facing "not issued" error.
-			while (aisr == null)
+			while (authResponse == null)
 			{
-				((Nordevel.CancelChecker) wrkCtx).CheckCancel(0);
+				wrkCtx.CheckCancel(0);
 				try
 				{
 					issuanceCode = wrkPromptForLink(issuanceCode);
-					aisr = client.IssueStrongKey(issuanceCode);
+					authResponse = client.IssueStrongKey(issuanceCode);
 				}
 				catch (ServerStatusException ex)
 				{
@@ -204,8 +202,8 @@ namespace Codec
 			}
 			
 			// The token is saved under the GUID the server returned, not under client.Properties.
-			CredentialStore.SaveAuthToken(aisr.AccountGuid, aisr.AuthToken);
-			client.AuthToken = aisr.AuthToken;
+			CredentialStore.SaveAuthToken(authResponse.AccountGuid, authResponse.AuthToken);
+			client.AuthToken = authResponse.AuthToken;
 		}
 		
 		/// <summary>
@@ -220,7 +218,7 @@ namespace Codec
 			
 			while (true)
 			{
-				((Nordevel.CancelChecker) wrkCtx).CheckCancel(0);
+				wrkCtx.CheckCancel(0);
 				if (firstTime)
 				{
 					firstTime = false;
@@ -246,47 +244,47 @@ namespace Codec
 				
 				try
 				{
-					DeviceConfig Alres = client.GetServerProperties();
+					DeviceConfig serverProps = client.GetServerProperties();
 					
-					Nordevel.SupportLog.log("Server is " + Alres.Describe());
+					Nordevel.SupportLog.log("Server is " + serverProps.Describe());
 					
-					if (Alres.Nordevel2Version != null && Alres.Nordevel2Path != null)
+					if (serverProps.Nordevel2Version != null && serverProps.Nordevel2Path != null)
 					{
 						string ourVersion = wrkCtx.getNordeVelVersionString();
-						Nordevel.SupportLog.log("Server has " + Alres.Nordevel2Version + " at " + Alres.Nordevel2Path);
+						Nordevel.SupportLog.log("Server has " + serverProps.Nordevel2Version + " at " + serverProps.Nordevel2Path);
 						string skipUpdateVersion = Nordevel.Properties.Settings.Default.skipUpdate;
 						bool skipUpdateBox = Nordevel.Properties.Settings.Default.skipUpdateChkBox;
 						// Offers the update only when the server's version is newer and the user
 						// has not skipped it. Skipping can be for this run, for this exact
 						// version, or always.
-						if (ByteConverter.CompareVersions(ourVersion, Alres.Nordevel2Version) < 0 && skipServerVersionUpdate == false && !skipUpdateVersion.Equals(Alres.Nordevel2Version) && skipUpdateBox == false)
+						if (ByteConverter.CompareVersions(ourVersion, serverProps.Nordevel2Version) < 0 && skipServerVersionUpdate == false && !skipUpdateVersion.Equals(serverProps.Nordevel2Version) && skipUpdateBox == false)
 						{
-							deviceCommuniationServerUpgradeCheck(client, Alres.Nordevel2Version, Alres);
+							deviceCommuniationServerUpgradeCheck(client, serverProps.Nordevel2Version, serverProps);
 						}
 					}
 					
 					if (ByteConverter.IsNullOrEmpty(client.GetAccountName()) == true)
 					{
-						if (Alres.AccountName == null || Alres.AccountName.Length == 0)
+						if (serverProps.AccountName == null || serverProps.AccountName.Length == 0)
 						{
 							throw new UserFacingException(Nordevel.I18N._T("account.not.found"));
 						}
 						
-						Nordevel.SupportLog.log("Using default account \"" + Alres.AccountName + "\"");
+						Nordevel.SupportLog.log("Using default account \"" + serverProps.AccountName + "\"");
 						// Stores the server's default account in the UI, then loops so the next
 						// pass builds a client that uses it.
-						wrkCtx.getWUI().wrkUpdateServerAccount(Alres.AccountName);
+						wrkCtx.getWUI().wrkUpdateServerAccount(serverProps.AccountName);
 						
 						continue;
 					}
 					
-					return Alres;
+					return serverProps;
 				}
-				catch (ProxyAuthRequiredException scpt)
+				catch (ProxyAuthRequiredException ex)
 				{
 					// The previous proxy entry is passed back in as the suggestion. The
 					// credentials are applied process-wide, then the request is retried.
-					proxy = this.proxyPrompt(scpt, proxy);
+					proxy = this.proxyPrompt(ex, proxy);
 					
 					proxy.applyGlobally();
 					wrkCtx.getWUI().wrkProgress(Nordevel.I18N._T("trying.proxy.credentials"), "");
@@ -298,12 +296,12 @@ namespace Codec
 		/// Downloads to a file ending in "-incomplete" and renames it only after the download
 		/// succeeds, so an interrupted download never leaves a file that looks complete.
 		/// </summary>
-		private void deviceCommuniationServerUpgradeCheck(ServerClient client, string latestVersion, DeviceConfig Alres)
+		private void deviceCommuniationServerUpgradeCheck(ServerClient client, string latestVersion, DeviceConfig serverProps)
 		{
 			Nordevel.WorkerUpdateUI workerUI = wrkCtx.getWUI();
 			string ourVersion = wrkCtx.getNordeVelVersionString();
-			string versionURL = Alres.Nordevel2Path;
-			workerUI.wrkShowConfirmUpdate(Nordevel.I18N._T("serverHasNewerVersion", Alres.Nordevel2Version, ourVersion), Nordevel.I18N._T("download"), Nordevel.I18N._T("later"), Nordevel.I18N._T("skip.update"), latestVersion);
+			string versionURL = serverProps.Nordevel2Path;
+			workerUI.wrkShowConfirmUpdate(Nordevel.I18N._T("serverHasNewerVersion", serverProps.Nordevel2Version, ourVersion), Nordevel.I18N._T("download"), Nordevel.I18N._T("later"), Nordevel.I18N._T("skip.update"), latestVersion);
 			
 			AppEvent res = wrkCtx.WaitForAppEvent(Category.QuaternaryValue);
 			if (res.Confirmed == true)
@@ -360,41 +358,40 @@ namespace Codec
 			}
 		}
 		
-		public ServerClient OpenSession(DeviceId aw, bool codeIsValid = false)
+		public ServerClient OpenSession(DeviceId device, bool codeIsValid = false)
 		{
 			// find server and query it for limits and default status and latest version
-			DeviceConfig Alres = this.contactServer();
+			DeviceConfig serverProps = this.contactServer();
 			
 			// An empty account GUID is treated as a server too old for this client.
-			if (ByteConverter.IsNullOrEmpty(Alres.AccountGuid))
+			if (ByteConverter.IsNullOrEmpty(serverProps.AccountGuid))
 			{
 				throw new UserFacingException(Nordevel.I18N._T("serverTooOldForClient"));
 			}
 			
 			ServerClient client = new ServerClient(wrkCtx);
-			client.Properties = Alres;
+			client.Properties = serverProps;
 			
-			this.deviceIssue(client, aw, codeIsValid);
+			this.deviceIssue(client, device, codeIsValid);
 			
 			// The status report is skipped when the code is already valid, and when there is no
 			// device.
-			if (!codeIsValid && aw != null)
+			if (!codeIsValid && device != null)
 			{
-				byte[] bytesToEncrypt = KeyCommandBuilder.BuildKeyPacket(aw, (DeviceId) null);
-				client.SendStatusReport(bytesToEncrypt);
+				client.SendStatusReport(KeyCommandBuilder.BuildKeyPacket(device, null));
 			}
 			
 			return client;
 		}
 		
-		public ServerHeaders GetSessionInfo(DeviceId aw)
+		public ServerHeaders GetSessionInfo(DeviceId device)
 		{
-			return this.OpenSession(aw, false).BuildRequest();
+			return this.OpenSession(device, false).BuildRequest();
 		}
 		
-		public KeyServiceClient CreateAuditClient(DeviceId aw)
+		public KeyServiceClient CreateAuditClient(DeviceId device)
 		{
-			KeyServiceClient res = new KeyServiceClient(this.GetSessionInfo(aw));
+			KeyServiceClient res = new KeyServiceClient(this.GetSessionInfo(device));
 			// Server and communicator info are fetched right away, so a connection or auth failure
 			// shows up here rather than at first use.
 			res.CachedServerInfo = res.GetServerInfo();
@@ -404,32 +401,31 @@ namespace Codec
 			return res;
 		}
 		
-		public LockServiceClient CreateRegistrationClient(DeviceId aw)
+		public LockServiceClient CreateRegistrationClient(DeviceId device)
 		{
-			LockServiceClient res = new LockServiceClient(this.GetSessionInfo(aw));
+			LockServiceClient res = new LockServiceClient(this.GetSessionInfo(device));
 			res.CheckAuth();
 			return res;
 		}
 		
-		public FobServerClient CreateDesfireClient(DeviceId aw)
+		public FobServerClient CreateDesfireClient(DeviceId device)
 		{
-			return new FobServerClient(this.GetSessionInfo(aw));
+			return new FobServerClient(this.GetSessionInfo(device));
 		}
 		
 		public DiagnosticsUploader CreateDefaultClient()
 		{
-			return new DiagnosticsUploader(this.GetSessionInfo((DeviceId) null));
+			return new DiagnosticsUploader(this.GetSessionInfo(null));
 		}
 		
-		public void SendAuthPayload(ServerClient client, DeviceId aw)
+		public void SendAuthPayload(ServerClient client, DeviceId device)
 		{
-			byte[] bytesToEncrypt = KeyCommandBuilder.BuildKeyPacket(aw, (DeviceId) null);
-			client.SendStatusReport(bytesToEncrypt);
+			client.SendStatusReport(KeyCommandBuilder.BuildKeyPacket(device, null));
 		}
 		
-		public SessionResult OpenServerLink(DeviceId aw, bool codeIsValid)
+		public SessionResult OpenServerLink(DeviceId device, bool codeIsValid)
 		{
-			SessionResult res = new SessionResult() { Session = this.OpenSession(aw, codeIsValid) };
+			SessionResult res = new SessionResult() { Session = this.OpenSession(device, codeIsValid) };
 			res.Client = new KeyServiceClient(res.Session.BuildRequest());
 			
 			return res;

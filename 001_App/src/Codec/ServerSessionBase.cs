@@ -11,7 +11,7 @@ namespace Codec
 	
 	/// <summary>
 	/// Sends ApiRequests with the session headers of its ServerHeaders. A reply with any status is
-	/// returned; only a request that gets no reply throws. ProtocolVersion is the service-point id
+	/// returned; only a request that gets no reply throws. ServicePointId is the service-point id
 	/// the request goes through (0 = the shared one).
 	/// </summary>
 	public class ServerSessionBase
@@ -37,7 +37,7 @@ namespace Codec
 		}
 		
 		/// <summary>
-		/// The server root: DisplayName without its trailing "/" and "/CyberAuditWeb".
+		/// The server root: BaseUrl without its trailing "/" and "/CyberAuditWeb".
 		/// </summary>
 		public string GetUrlPrefix()
 		{

@@ -23,8 +23,8 @@ namespace App.Server
             this.accountName = settings.ServerAccount;
             this.baseUrl = ByteConverter.a(settings.ServerURL) + "/CyberAuditWeb/";
             this.CommId = settings.NordeVel2CommID;
-            string serverUrl;
-            if ((serverUrl = settings.ServerURL.ToLower()).Contains("/fw_upgrade/"))
+            string serverUrl = settings.ServerURL.ToLower();
+            if (serverUrl.Contains("/fw_upgrade/"))
             {
                 this.IsFirmwareUpgrade = true;
                 return;
@@ -183,7 +183,7 @@ namespace App.Server
             int attempts = 0;
             while (true)
             {
-                ((CancelChecker)this.workerContext).CheckCancel(0);
+                this.workerContext.CheckCancel(0);
                 try
                 {
                     response = this.SendPost(result.RequestUrl, body, contentType, timeoutSeconds, headers);

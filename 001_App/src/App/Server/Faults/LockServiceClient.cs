@@ -16,7 +16,7 @@ namespace App.Server.Faults
 		public LockServiceClient(ServerHeaders headers)
 			: base(headers)
 		{
-			// DisplayName is used as the URL prefix, so it must end with a slash for the path to
+			// BaseUrl is used as the URL prefix, so it must end with a slash for the path to
 			// join correctly.
 			baseUrl = headers.DisplayName + "services/battlock/";
 		}
@@ -25,14 +25,14 @@ namespace App.Server.Faults
 		{
 			// Returns the response body as text once the status check passes.
 			Codec.ServerResponse response = Send(new ApiRequest(baseUrl + "getDefaultAccount"));
-			response.ThrowIfFailed();
+			response.ThrowIfError();
 			return response.Text;
 		}
 
 		internal void CheckAuth()
 		{
 			// Only the outcome matters here; any body is discarded.
-			Send(new ApiRequest(baseUrl + "checkAuth")).ThrowIfFailed();
+			Send(new ApiRequest(baseUrl + "checkAuth")).ThrowIfError();
 		}
 
 		public ConfigPlan GetConfigPlan(LockReference lockRef)
@@ -42,7 +42,7 @@ namespace App.Server.Faults
 			// or body.
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			Codec.ServerResponse response = Send(request);
-			response.ThrowIfFailed();
+			response.ThrowIfError();
 			return ConfigPlan.Parse(response.Text);
 		}
 
@@ -51,7 +51,7 @@ namespace App.Server.Faults
 			ApiRequest request = new ApiRequest(baseUrl + "batteryStats");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			Codec.ServerResponse response = Send(request);
-			response.ThrowIfFailed();
+			response.ThrowIfError();
 			return BatteryStats.Parse(response.Text);
 		}
 
@@ -62,9 +62,8 @@ namespace App.Server.Faults
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			// Sent as unpadded year,month,day; for example 5 March 2024 becomes "2024,3,5". The
 			// time of day is dropped.
-			string value = date.Year.ToString() + "," + date.Month.ToString() + "," + date.Day.ToString();
-			request.SetHeader("X-NewBatteryDate", value);
-			Send(request).ThrowIfFailed();
+			request.SetHeader("X-NewBatteryDate", date.Year.ToString() + "," + date.Month.ToString() + "," + date.Day.ToString());
+			Send(request).ThrowIfError();
 		}
 
 		/// <summary>
@@ -77,8 +76,8 @@ namespace App.Server.Faults
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			request.SetHeader("X-Challenge", Convert.ToBase64String(challenge));
 			Codec.ServerResponse response = Send(request);
-			response.ThrowIfFailed();
-			return response.Bytes;
+			response.ThrowIfError();
+			return response.Data;
 		}
 
 		public byte[] ChangeSecrets(LockReference lockRef, byte[] challenge)
@@ -125,8 +124,8 @@ namespace App.Server.Faults
 			ApiRequest request = new ApiRequest(baseUrl + "adjustKnobClock");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
 			Codec.ServerResponse response = Send(request);
-			response.ThrowIfFailed();
-			return response.Bytes;
+			response.ThrowIfError();
+			return response.Data;
 		}
 
 		public void UploadEvents(LockReference lockRef, byte[] events)
@@ -137,14 +136,14 @@ namespace App.Server.Faults
 			request.ContentType = "application/octet-stream";
 			request.Method = "POST";
 			request.Body = events;
-			Send(request).ThrowIfFailed();
+			Send(request).ThrowIfError();
 		}
 
 		public void VerifyConfig(LockReference lockRef)
 		{
 			ApiRequest request = new ApiRequest(baseUrl + "verifyConfig");
 			request.SetHeader("X-LockInfo", lockRef.ToHeaderValue());
-			Send(request).ThrowIfFailed();
+			Send(request).ThrowIfError();
 		}
 
 		public string AddLock(LockReference lockRef, string digits)
@@ -160,7 +159,7 @@ namespace App.Server.Faults
 				return response.Text;
 			}
 			// Reached for 200, or for a failure with no body, in which case this throws.
-			response.ThrowIfFailed();
+			response.ThrowIfError();
 			return null;
 		}
 	}
