@@ -19,7 +19,7 @@ namespace App.Server
     {
         Minimal, MinimalAlt, Small, SmallAlt, Medium, MediumAlt,
         /// <summary>
-        /// Values jump to 100 and 1000, making Medium and Large adjacent names but not adjacent
+        /// Values jump to 100 and 1000, so neighbouring names are not always neighbouring
         /// numbers; avoid arithmetic across groups.
         /// </summary>
         Large=100, LargeAlt, Huge, HugeAlt,

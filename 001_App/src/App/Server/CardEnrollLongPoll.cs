@@ -29,8 +29,8 @@ internal class CardEnrollLongPoll {
 
 	private int servicePointId;
 
-	public CardEnrollLongPoll(SettingsFromUIFetcher sfuif) {
-		settingsFetcher = sfuif;
+	public CardEnrollLongPoll(SettingsFromUIFetcher fetcher) {
+		settingsFetcher = fetcher;
 		// Stop pushes into this queue to cut short a back-off wait in WaitFor.
 		wakeQueue = new BlockingQueue<Boolean>(2);
 		servicePointId = NetworkSupport.ServicePointGuard.Acquire();

@@ -34,7 +34,7 @@ namespace App.Server
         public EnrollmentWorker(Nordevel.WorkerContext workerContext, DeviceLink link)
         {
             context = workerContext;
-            pi = new EnrollerDevice(link, new CancelCallback(((Nordevel.CancelChecker)workerContext).CheckCancel));
+            pi = new EnrollerDevice(link, new CancelCallback(workerContext.CheckCancel));
             ui = workerContext.getWUI();
             
             enrollerInitializedSinceLastCtrlCence = true;
@@ -60,7 +60,7 @@ namespace App.Server
                             Nordevel.SupportLog.log(memlog, true,false);
                             logMemlog = false;
                         }
-                        ((Nordevel.CancelChecker)context).CheckCancel(0);
+                        context.CheckCancel(0);
                         this.UpdateFooter();
                         this.WaitForKeyRemovalIfNeeded();
                         pi.SetCurrentKey(null);
@@ -241,7 +241,7 @@ namespace App.Server
             switch (evt.Kind)
             {
                 case Status.Small:  // something was scanned
-                    this.ShowScannedCard((byte[])evt.Data);
+                    this.ShowScannedCard(evt.Data);
                     return;
                 case Status.Large: // user pushed front scan button
                     this.InspectFrontDevice();
@@ -279,8 +279,7 @@ namespace App.Server
             CardServiceClient client = new CardServiceClient(this.GetServerHeaders());
             ui.wrkProgress(Nordevel.I18N._T("fetchingCardInfoFromServer"), "");
             CardInfo info = client.GetCardInfo(serialNo);
-            string details = info.CardType + "\n" + info.Description;
-            ui.wrkReadyForRFID(Nordevel.I18N._T("scanned.card"), info.DisplayId, details, true);
+            ui.wrkReadyForRFID(Nordevel.I18N._T("scanned.card"), info.DisplayId, info.CardType + "\n" + info.Description, true);
             // Keeps the scanned card on screen for 10 seconds before the ready prompt comes back.
             returnToCardDetectMode = 10;
         }
@@ -288,16 +287,16 @@ namespace App.Server
         private void InspectIRDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            DeviceId device2 = pi.ReadKeySerial(3);
+            DeviceId keyId = pi.ReadKeySerial(3);
             // Set before inspection so that, if the loop is re-entered while the key is still
             // present, the user is asked to remove it first.
             SuppressRFIDCardDetectMessage = true;
-            pi.SetCurrentKey(device2);
-            KeyProvisioner inspector = new KeyProvisioner(device2, pi, context);
+            pi.SetCurrentKey(keyId);
+            KeyProvisioner inspector = new KeyProvisioner(keyId, pi, context);
             try {
                 inspector.Provision();
                 this.WaitForKeyRemoval();
-                ((Nordevel.CancelChecker)context).CheckCancel(2000);  // wait for IR module to say goodbye
+                context.CheckCancel(2000);  // wait for IR module to say goodbye
                 SuppressRFIDCardDetectMessage = false;
             }
             catch (AccessDeniedException error)
@@ -324,37 +323,34 @@ namespace App.Server
         {
             while (pi.TryReadKeySerial() != null)
             {
-                ((Nordevel.CancelChecker)context).CheckCancel(500);
+                context.CheckCancel(500);
             }
         }
 
         private void InspectFrontDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            DeviceId device2 = pi.ReadLockSerial(3);
+            DeviceId lockId = pi.ReadLockSerial(3);
             // Supported lock models get the battery-lock setup; every other device is synced as a
             // fob over DesFire mode A.
-            if (ProductCodes.IsSupportedModel(device2.mk))
+            if (ProductCodes.IsSupportedModel(lockId.mk))
             {
-                BatteryLockSetup readyForTest = new BatteryLockSetup(device2, pi, context);
-                readyForTest.Run();
+                new BatteryLockSetup(lockId, pi, context).Run();
                 return;
             }
-            FobSyncWorker deviceInspector = new FobSyncWorker(new DesfireTransport(pi, DesfireMode.A), context);
-            deviceInspector.SyncFob();
+            new FobSyncWorker(new DesfireTransport(pi, DesfireMode.A), context).SyncFob();
         }
 
         private void InspectRearDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            FobSyncWorker deviceInspection = new FobSyncWorker(new DesfireTransport(pi, DesfireMode.B), context);
-            deviceInspection.SyncFob();
+            new FobSyncWorker(new DesfireTransport(pi, DesfireMode.B), context).SyncFob();
         }
 
         private void IssueCards(string session)
         {
             // Issuing cards replaces the long poll with direct reader polling; Run starts a new
-            // long poll on its next pass because pb is null.
+            // long poll on its next pass because longPoll is null.
             pb.Stop();
             pb = null;
             pi.eventSource = new ReaderCallback(pi.PollEvent);
@@ -509,8 +505,7 @@ namespace App.Server
         private void ShowCardAccepted(string cardText)
         {
             pi.SendBuffer(DesfireScripts.BuildAuthScript());
-            string message = Nordevel.I18N._T("enroller.cardAccepted", cardText);
-            ui.wrkGeneric(message, Nordevel.Properties.Resources.key_ready);
+            ui.wrkGeneric(Nordevel.I18N._T("enroller.cardAccepted", cardText), Nordevel.Properties.Resources.key_ready);
             this.WaitWithPolling(4000, true);
         }
 
@@ -544,7 +539,7 @@ namespace App.Server
             // new card.
             while (pi.NextEvent(50) != null)
             {
-                ((Nordevel.CancelChecker)context).CheckCancel(0);
+                context.CheckCancel(0);
             }
             IrEvent evt;
             // Each pass signals the server, renews the reader timeout and waits 2 seconds; only a
@@ -554,11 +549,11 @@ namespace App.Server
                 client.SignalReady();
                 pi.SendBuffer(DesfireScripts.BuildAppCreateScript());                // invite taps
                 pi.SetTimeoutSeconds(5u);      // poll for card
-                ((Nordevel.CancelChecker)context).CheckCancel(0);
+                context.CheckCancel(0);
                 evt = pi.NextEvent(2000);
             }
             while (evt == null || evt.Kind != Status.Small);
-            return (byte[]) evt.Data;
+            return evt.Data;
         }
     }
     class DesfireScripts

@@ -21,13 +21,11 @@ namespace App.Server
                 throw new ProtocolException("corrupt enroller event");
             Data = new byte[length];
             Array.Copy(packet, offset + 2, Data, 0, length);
-            int kind = packet[offset];
-            Kind = (Status) kind;
+            Kind = (Status) packet[offset];
             // For SmallAlt events the first data byte chooses the final kind; with zero-length
             // data this read throws.
             if (Kind == Status.SmallAlt) {
-                int code = Data[0];
-                switch (code)
+                switch (Data[0])
                 {
                     case 0x45: // E
                         Kind = Status.Large;
@@ -50,7 +48,7 @@ namespace App.Server
         }
 
         /// <summary>
-        /// Terminal events end an IR command; Medium marks a failed one.
+        /// Terminal events end an IR command; IrCommandFailed marks a failed one.
         /// </summary>
         internal bool IsTerminal() {
             return Kind == Status.MediumAlt || Kind == Status.Medium;
