@@ -125,8 +125,8 @@ internal class DesfireException : ProtocolException
 	/// all other codes are treated as final.
 	/// </summary>
 	public bool IsTransient() {
-		int x = ErrorCode;
-		if (x == CommandAbortedCode || x == RespTimeoutCode || x == RespCommFailCode) {
+		int code = ErrorCode;
+		if (code == CommandAbortedCode || code == RespTimeoutCode || code == RespCommFailCode) {
 			return true;
 		}
 		return false;
@@ -136,146 +136,146 @@ internal class DesfireException : ProtocolException
 	/// Must be kept in step with the constants above. Unknown values are shown as "Code" plus the
 	/// number, for example Code999.
 	/// </summary>
-	public static string CodeName(int x) {
-		if (x == 0) {
+	public static string CodeName(int code) {
+		if (code == NoneCode) {
 			return "None";
 		}
-		if (x == 12) {
+		if (code == NoChangesCode) {
 			return "NoChanges";
 		}
-		if (x == 14) {
+		if (code == OutOfMemoryCode) {
 			return "OutOfMemory";
 		}
-		if (x == 28) {
+		if (code == IllegalCommandCode) {
 			return "IllegalCommand";
 		}
-		if (x == 30) {
+		if (code == IntegrityErrorCode) {
 			return "IntegrityError";
 		}
-		if (x == 64) {
+		if (code == KeyDoesNotExistCode) {
 			return "KeyDoesNotExist";
 		}
-		if (x == 126) {
+		if (code == WrongCommandLenCode) {
 			return "WrongCommandLen";
 		}
-		if (x == 144) {
+		if (code == ProxOKCode) {
 			return "ProxOK";
 		}
-		if (x == 157) {
+		if (code == PermissionDeniedCode) {
 			return "PermissionDenied";
 		}
-		if (x == 158) {
+		if (code == IncorrectParamCode) {
 			return "IncorrectParam";
 		}
-		if (x == 160) {
+		if (code == AppNotFoundCode) {
 			return "AppNotFound";
 		}
-		if (x == 161) {
+		if (code == AppIntegrityErrorCode) {
 			return "AppIntegrityError";
 		}
-		if (x == 174) {
+		if (code == AuthFailCode) {
 			return "AuthFail";
 		}
-		if (x == 175) {
+		if (code == AdditionalFrameCode) {
 			return "AdditionalFrame";
 		}
-		if (x == 190) {
+		if (code == LimitExceededCode) {
 			return "LimitExceeded";
 		}
-		if (x == 193) {
+		if (code == CardIntegrityErrorCode) {
 			return "CardIntegrityError";
 		}
-		if (x == 202) {
+		if (code == CommandAbortedCode) {
 			return "CommandAborted";
 		}
-		if (x == 205) {
+		if (code == CardDisabledCode) {
 			return "CardDisabled";
 		}
-		if (x == 206) {
+		if (code == InvalidAppCode) {
 			return "InvalidApp";
 		}
-		if (x == 222) {
+		if (code == FileAlreadyExistsCode) {
 			return "FileAlreadyExists";
 		}
-		if (x == 238) {
+		if (code == EepromErrorCode) {
 			return "EepromError";
 		}
-		if (x == 240) {
+		if (code == FileNotFoundCode) {
 			return "FileNotFound";
 		}
-		if (x == 241) {
+		if (code == FileIntegrityErrorCode) {
 			return "FileIntegrityError";
 		}
-		if (x == 256) {
+		if (code == SendFailCode) {
 			return "SendFail";
 		}
-		if (x == 257) {
+		if (code == RespTimeoutCode) {
 			return "RespTimeout";
 		}
-		if (x == 258) {
+		if (code == RespCommFailCode) {
 			return "RespCommFail";
 		}
-		if (x == 259) {
+		if (code == RespMalformedCode) {
 			return "RespMalformed";
 		}
-		if (x == 260) {
+		if (code == CmdBadRespCode) {
 			return "CmdBadResp";
 		}
-		if (x == 261) {
+		if (code == AuthAssertFailCode) {
 			return "AuthAssertFail";
 		}
-		if (x == 262) {
+		if (code == AssertOtherCode) {
 			return "AssertOther";
 		}
-		if (x == 263) {
+		if (code == UnitTestCode) {
 			return "UnitTest";
 		}
-		if (x == 264) {
+		if (code == RespMACFailCode) {
 			return "RespMACFail";
 		}
-		if (x == 265) {
+		if (code == NoSessionCode) {
 			return "NoSession";
 		}
-		if (x == 266) {
+		if (code == ProxMacFailCode) {
 			return "ProxMacFail";
 		}
-		if (x == 267) {
+		if (code == ProxMacRejectedCode) {
 			return "ProxMacRejected";
 		}
-		if (x == 268) {
+		if (code == WrongLegacyKeyTypeCode) {
 			return "WrongLegacyKeyType";
 		}
-		if (x == 269) {
+		if (code == NotImplementedCode) {
 			return "NotImplemented";
 		}
-		if (x == 270) {
+		if (code == FileTooLargeCode) {
 			return "FileTooLarge";
 		}
-		if (x == 271) {
+		if (code == CardGoneCode) {
 			return "CardGone";
 		}
-		if (x == 272) {
+		if (code == WrongUIDCode) {
 			return "WrongUID";
 		}
-		if (x == 273) {
+		if (code == BadWebheadCmdCode) {
 			return "BadWebheadCmd";
 		}
-		if (x == 274) {
+		if (code == AuthFailWrongKeyCode) {
 			return "AuthFailWrongKey";
 		}
-		if (x == 275) {
+		if (code == CawAppAlreadyExistsCode) {
 			return "CawAppAlreadyExists";
 		}
-		if (x == 276) {
+		if (code == ProximityDeniedCode) {
 			return "ProximityDenied";
 		}
-		if (x == 277) {
+		if (code == CawAppIncompleteWrongKeyCode) {
 			return "CawAppIncompleteWrongKey";
 		}
-		if (x == 278) {
+		if (code == FailedToDecryptKeyCode) {
 			return "FailedToDecryptKey";
 		}
-		return "Code" + x;
+		return "Code" + code;
 	}
 }
 

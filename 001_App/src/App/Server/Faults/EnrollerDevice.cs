@@ -52,10 +52,9 @@ namespace App.Server.Faults
                     break;
                 }
             }
-            Random random = new Random();
             // A random starting sequence number makes a reply from a previous session unlikely to
             // match a new request's number.
-            seqNum = (ushort)(random.Next() & 0xFFFF);
+            seqNum = (ushort)(new Random().Next() & 0xFFFF);
         }
 
         public IrEvent PollEvent() {
@@ -165,17 +164,17 @@ namespace App.Server.Faults
                 int payloadLen = (int)response.mq + 2; // have to add 2 to include the CRC
                 // The first HID packet carries a 24-byte header, so only the remainder holds
                 // payload bytes.
-                int remain = data.Length - 24;
+                int remain = data.Length - Packet.HeaderLength;
                 byte[] payload = new byte[payloadLen];
                 if (payloadLen <= remain)
                 {
                     // the whole response is in a single packet
-                    Array.Copy(data, 24, payload, 0, payloadLen);
+                    Array.Copy(data, Packet.HeaderLength, payload, 0, payloadLen);
                 }
                 else
                 {
                     // read the partial packet
-                    Array.Copy(data, 24, payload, 0, remain);
+                    Array.Copy(data, Packet.HeaderLength, payload, 0, remain);
 
                     // read more HID packets until the whole payload is read
                     w.Restart();
@@ -216,7 +215,7 @@ namespace App.Server.Faults
         private Packet SendWithRetry(Packet request, int attempts)
         {
             int timeout = 400;
-            if (request.mp == 5) {
+            if (request.mp == ResponseCodes.IrCommand) {
                 //special case for ir commands (because they have their own timeout that can vary greatly)
                 timeout = 100;
             } else if (request.C > 0 && request.C <= 5000) {
@@ -271,23 +270,21 @@ namespace App.Server.Faults
                 retry = true; // mismatch of sequence numbers - retry without error
                 return new ProtocolException("seqNum mismatch");
             }
-            if (response.mp == 32) {
+            if (response.mp == ResponseCodes.Ok) {
                 return null;
             }
-            if (response.mp == 224)
+            if (response.mp == ResponseCodes.Error)
             {
-                string text = Encoding.UTF8.GetString(response.mt);
-                return new ProtocolException("error \"" + text + "\"");
+                return new ProtocolException("error \"" + Encoding.UTF8.GetString(response.mt) + "\"");
             }
             if (response.mp == 225)
             {
-                ushort num = response.a;
-                string text2 = null;
+                string info = null;
                 if (response.mt.Length != 0)
                 {
-                    text2 = Encoding.UTF8.GetString(response.mt);
+                    info = Encoding.UTF8.GetString(response.mt);
                 }
-                DesfireException error = new DesfireException(num, text2);
+                DesfireException error = new DesfireException(response.a, info);
                 retry = error.IsTransient();
                 return error;
             }
@@ -328,10 +325,10 @@ namespace App.Server.Faults
             }
 
             // read packets directly
-            int num = 100; // milliseconds
-            if (timeoutMs > 0 && num > timeoutMs)
+            int readTimeoutMs = 100;
+            if (timeoutMs > 0 && readTimeoutMs > timeoutMs)
             {
-                num = timeoutMs;
+                readTimeoutMs = timeoutMs;
             }
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
@@ -343,10 +340,10 @@ namespace App.Server.Faults
                 {
                     return polled; // condition is now true
                 }
-                IrReply f = ReadPacket(num);
-                if (f != null && f.Event != null && condition(f.Event))
+                IrReply reply = ReadPacket(readTimeoutMs);
+                if (reply != null && reply.Event != null && condition(reply.Event))
                 {
-                    return f.Event; // we read one that meets the condition
+                    return reply.Event; // we read one that meets the condition
                 }
             } while (timeoutMs < 0 || stopwatch.ElapsedMilliseconds < timeoutMs);
             return null; // we timed out
@@ -362,7 +359,7 @@ namespace App.Server.Faults
             // no-op for this device
         }
 
-        public void Configure(LockFlags flags, int first = -1, LockFlags second = LockFlags.A, int interval = 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
         {
             // no-op for this device
         }
@@ -403,7 +400,7 @@ namespace App.Server.Faults
         public DeviceId Fetch(bool refresh = false)
         {
             if (refresh) {
-                currentKey = ReadKeySerial(3);
+                currentKey = ReadKeySerial(DefaultAttempts);
             }
             return currentKey;
         }
@@ -434,7 +431,7 @@ namespace App.Server.Faults
         {
             // set param
             Packet param = new Packet(0, 0);
-            param.mp = 1; // echo
+            param.mp = ResponseCodes.Echo;
             param.mt = new byte[length];
             for (int i = 0; i < param.mt.Length; i++) {
                 // Fills the echo buffer with 1, 2, 3 … wrapping at 256, so shifted or dropped
@@ -443,7 +440,7 @@ namespace App.Server.Faults
             }
 
             // run command
-            Packet buf = SendWithRetry(param, 3);
+            Packet buf = SendWithRetry(param, DefaultAttempts);
 
             // checks
             if (buf.mt.Length != param.mt.Length) {
@@ -458,10 +455,10 @@ namespace App.Server.Faults
         {
             // set param
             Packet param = new Packet(0, 0);
-            param.mp = 3; // serial
+            param.mp = ResponseCodes.ReadSerial;
 
             // run request
-            DeviceId ret = new DeviceId(SendWithRetry(param, 3).mt, 0);
+            DeviceId ret = new DeviceId(SendWithRetry(param, DefaultAttempts).mt, 0);
             if (!ret.i()) {
                 throw new ProtocolException("corrupt enroller serial");
             }
@@ -497,7 +494,7 @@ namespace App.Server.Faults
         private byte[] ExecuteIr(IrCommandRequest irCmd)
         {
             Packet param = new Packet(0, 0);
-            param.mp = 5; // ir command
+            param.mp = ResponseCodes.IrCommand;
             // Packs command into bits 0–7, subcommand into bits 8–15 and address into bits 16–31;
             // e.g. 0x31, 2, 0 gives 0x0231.
             param.mr = (uint)irCmd.Command | ((uint)irCmd.Subcommand << 8) | ((uint)irCmd.Address << 16);
@@ -505,7 +502,7 @@ namespace App.Server.Faults
             param.mt = irCmd.Data;
 
             // send request - with no response since it can take multiple seconds
-            Packet ignored = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
 
             // wait for response
             Stopwatch w = new Stopwatch();
@@ -513,10 +510,10 @@ namespace App.Server.Faults
             w.Start();
             do
             {
-                IrReply f = ReadPacket(100);
-                if (f != null && f.Event != null && f.Event.IsTerminal())
+                IrReply reply = ReadPacket(100);
+                if (reply != null && reply.Event != null && reply.Event.IsTerminal())
                 {
-                    ev = f.Event;
+                    ev = reply.Event;
                     break; // we read one that meets the condition
                 }
             } while (w.ElapsedMilliseconds < 2250); // timeout = 2.25s (min timeout is 2s)
@@ -531,24 +528,24 @@ namespace App.Server.Faults
             if (ev.Kind == Status.Medium) {
                 throw new EnrollerException(DescribeIrError(ev.Data));
             }
-            byte[] payload2;
+            byte[] payload;
             // Short events carry no payload, so it is fetched with a separate type-6 request keyed
             // by the event's sequence number.
             if (ev.Data.Length >= 4) {
                 irCmd.ResponseSeq = ByteConverter.C(ev.Data, 2);
-                payload2 = ByteConverter.A(ev.Data, 4, ev.Data.Length);
+                payload = ByteConverter.A(ev.Data, 4, ev.Data.Length);
             } else {
                 param.mp = 6; // ir event
                 param.a = seqCheck;
                 param.mr = 0; // doesn't matter
                 param.mt = null;
-                Packet ret = SendWithRetry(param, 3);
+                Packet ret = SendWithRetry(param, DefaultAttempts);
                 irCmd.ResponseSeq = ret.a;
-                payload2 = ret.mt;
+                payload = ret.mt;
             }
-            if (payload2.Length < irCmd.MinResponseLength)
-                throw new ProtocolException("IR response too short (got " + payload2.Length + ", needed at least " + irCmd.MinResponseLength + ")");
-            return payload2;
+            if (payload.Length < irCmd.MinResponseLength)
+                throw new ProtocolException("IR response too short (got " + payload.Length + ", needed at least " + irCmd.MinResponseLength + ")");
+            return payload;
         }
 
         /// <summary>
@@ -557,7 +554,7 @@ namespace App.Server.Faults
         /// </summary>
         private byte[] ExecuteIrWithRetry(IrCommandRequest irCmd, int attempts)
         {
-            EnrollerException lastE = new EnrollerException("all attempts failed");
+            EnrollerException lastError = new EnrollerException("all attempts failed");
             for (int i = 0; i < attempts; i++)
             {
                 if (i > 0) {
@@ -566,21 +563,21 @@ namespace App.Server.Faults
                 try {
                     return ExecuteIr(irCmd);
                 } catch (EnrollerException e) {
-                    lastE = e;
+                    lastError = e;
                 }
             }
-            throw lastE;
+            throw lastError;
         }
 
-        public DeviceFrame Encode(int inst, int p1, int p2, byte[] data = null, int rspLen = 0, int timeout = -1)
+        public DeviceFrame Encode(int command, int status, int address, byte[] data = null, int minLength = 0, int timeout = -1)
         {
             // set parameters and add it to the queue
             IrCommandRequest p = new IrCommandRequest();
-            p.Command = (byte)(inst & 0xFF);
-            p.Subcommand = (byte)(p1 & 0xFF);
-            p.Address = (ushort)(p2 & 0xFFFF);
+            p.Command = (byte)(command & 0xFF);
+            p.Subcommand = (byte)(status & 0xFF);
+            p.Address = (ushort)(address & 0xFFFF);
             p.Data = data;
-            p.MinResponseLength = rspLen;
+            p.MinResponseLength = minLength;
             // Timeouts outside 1..3999 ms fall back to 500 ms.
             if (timeout > 0 && timeout < 4000) {
                 p.TimeoutMs = timeout;
@@ -590,13 +587,13 @@ namespace App.Server.Faults
 
             // execute
             DeviceFrame ret = new DeviceFrame();
-            ret.Payload = ExecuteIrWithRetry(p, 3);
+            ret.Payload = ExecuteIrWithRetry(p, DefaultAttempts);
             ret.Command = p.Command;
             ret.Status = p.Subcommand;
             ret.Address = p.ResponseSeq;
             return ret;
         }
-        public DeviceId ReadLockSerial(int attempts = 3)
+        public DeviceId ReadLockSerial(int attempts = DefaultAttempts)
         {
             IrCommandRequest p = new IrCommandRequest();
             p.Command = 0x31;
@@ -611,9 +608,9 @@ namespace App.Server.Faults
             return ret;
         }
 
-        public DeviceFrame SendCommandShort(int inst, int p1, int p2, byte[] data = null, int timeout = -1)
+        public DeviceFrame SendCommandShort(int command, int status, int address, byte[] data = null, int timeout = -1)
         {
-            return Encode(inst, p1, p2, data, 2, timeout);
+            return Encode(command, status, address, data, 2, timeout);
         }
 
         public byte[] ReadEndpoint(ConfigOption option, int offset, int length) {
@@ -652,32 +649,32 @@ namespace App.Server.Faults
         /// </summary>
         public Packet SendCommand(Packet request, int attempts = -1)
         {
-            Packet retx = new Packet(0, 0);
-            Exception lastE = null;
+            Packet response = new Packet(0, 0);
+            Exception lastError = null;
             if (attempts < 1) {
-                attempts = 3;
+                attempts = DefaultAttempts;
             }
             Stopwatch w = new Stopwatch();
             w.Start();
             for (int i = 0; i < attempts; i++) {
                 cancelCallback(0);
                 if (i > 0 && debug) {
-                    SupportLog.log("Enroller.sendWebHead: resending " + request.mp + " due to " + lastE);
+                    SupportLog.log("Enroller.sendWebHead: resending " + request.mp + " due to " + lastError);
                 }
                 try
                 {
                     if (request.mp == 85)
                     {
-                        retx.mt = SendSmartPacket(request.ms, request.b, request.mt, 1);
-                        ushort seqVal = ByteConverter.C(retx.mt, 0);
-                        retx.mp = 32;
-                        retx.ms = seqVal;
-                        retx.b = request.b;
+                        response.mt = SendSmartPacket(request.ms, request.b, request.mt, 1);
+                        ushort seqVal = ByteConverter.C(response.mt, 0);
+                        response.mp = ResponseCodes.Ok;
+                        response.ms = seqVal;
+                        response.b = request.b;
                         
                         if (debug) {
-                            SupportLog.log("resp PT " + seqVal.ToString("X") + ", payload " + retx.mt.Length);
+                            SupportLog.log("resp PT " + seqVal.ToString("X") + ", payload " + response.mt.Length);
                         }
-                        return retx;
+                        return response;
                     } else if (request.mp == 80) {
                         throw new ProtocolException("cWFKWriteFile not supported");
                     } else {
@@ -685,13 +682,13 @@ namespace App.Server.Faults
                     }
                 }
                 catch (ProtocolException e) {
-                    lastE = e;
+                    lastError = e;
                 }
                 if (w.ElapsedMilliseconds > 5000) {
                     break;
                 }
             }
-            throw lastE;
+            throw lastError;
 
         }
 
@@ -700,7 +697,7 @@ namespace App.Server.Faults
             if (payload == null) {
                 payload = new byte[0];
             }
-            if (payload.Length > 2560) {
+            if (payload.Length > ResponseCodes.MaxSmartPacketSize) {
                 throw new ArgumentException("SmartPacket over IR cannot exceed " + ResponseCodes.MaxSmartPacketSize);
             }
             // Type 0xFF39 always sends just its own two-byte type, replacing any given payload;
@@ -735,7 +732,7 @@ namespace App.Server.Faults
 
             return ret;
         }
-        public DeviceId ReadKeySerial(int attempts = 3)
+        public DeviceId ReadKeySerial(int attempts = DefaultAttempts)
         {
             byte[] data = new byte[2];
             ByteConverter.A((ushort)0xFF20, data, 0);
@@ -795,15 +792,15 @@ namespace App.Server.Faults
             Packet param = new Packet(0, 0);
             param.mp = 10;
             param.mt = builder.ToArray();
-            Packet rsp = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
         }
         
         public void SetTimeoutSeconds(uint seconds)
         {
             Packet param = new Packet(0, 0);
-            param.mp = 13;
+            param.mp = ResponseCodes.SetTimeout;
             param.mr = seconds * 1000;
-            Packet rsp = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
         }
         /// <summary>
         /// Sends at most MaxPayloadLength bytes starting at offset and returns the next offset;
@@ -822,7 +819,7 @@ namespace App.Server.Faults
                 count = MaxPayloadLength;
             }
             param.mt = ByteConverter.A(data, offset, offset + count);
-            Packet rsp = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
             return offset + count;
         }
         public void Finish()
@@ -830,20 +827,19 @@ namespace App.Server.Faults
             Packet param = new Packet(0, 0);
             param.mp = 8;
             param.C = 1000; // timeout
-            Packet rsp = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
         }
 
         public string GetVersion2()
         {
             Packet param = new Packet(0, 0);
             param.mp = 11;
-            Packet rsp = SendWithRetry(param, 3);
-            return Encoding.UTF8.GetString(rsp.mt);
+            return Encoding.UTF8.GetString(SendWithRetry(param, DefaultAttempts).mt);
         }
 
         static private bool IsValidAppId(byte[] appIdBytes) {
             // A valid 12-byte app id has a first byte in 4..11.
-            return (appIdBytes.Length == 12 && appIdBytes[0] >= 4 && appIdBytes[0] < 12);
+            return (appIdBytes.Length == ResponseCodes.AppIdLength && appIdBytes[0] >= 4 && appIdBytes[0] < 12);
         }
 
         public void CreateApp(CreateAppRequest request)
@@ -851,7 +847,7 @@ namespace App.Server.Faults
             // AppId must fit in 3 bytes and not be 0; file settings need at least 4 bytes only
             // when the app id bytes are not valid.
             if (request.AppId == 0 || request.AppId >= 0xFFFFFF
-             || request.AppKey.Length != 16
+             || request.AppKey.Length != ResponseCodes.KeyLength
              || (!IsValidAppId(request.AppIdBytes) && request.FileSettings.Length < 4)) {
                 throw new ArgumentException("invalid params to desfireCreateApp");
             }
@@ -868,30 +864,30 @@ namespace App.Server.Faults
             payload[idx++] = (byte)request.FileSettings.Length;
             ByteConverter.A(payload, request.FileSettings, ref idx);
             param.mt = payload;
-            Packet rsp = SendWithRetry(param, 3);
+            SendWithRetry(param, DefaultAttempts);
         }
 
         public void Authenticate(AuthenticateRequest request)
         {
             if (request.AppId < 1 || request.AppId >= 0xFFFFFF
-             || request.AuthKey.Length != 16
+             || request.AuthKey.Length != ResponseCodes.KeyLength
              || !IsValidAppId(request.AppIdBytes)) {
                 throw new ArgumentException("invalid params to desfireAuthenticate");
             }
-            Packet g = new Packet(0, 0);
-            g.mp = 12; // group/app command
-            g.a = 6; // authenticate
-            g.mr = request.AppId;
-            byte[] groupOrData = new byte[32];
+            Packet param = new Packet(0, 0);
+            param.mp = 12; // group/app command
+            param.a = 6; // authenticate
+            param.mr = request.AppId;
+            byte[] payload = new byte[32];
             int idx = 0;
-            ByteConverter.A(groupOrData, request.AppIdBytes, ref idx);
-            groupOrData[idx++] = request.KeyNo;
+            ByteConverter.A(payload, request.AppIdBytes, ref idx);
+            payload[idx++] = request.KeyNo;
             // Three bytes are skipped after the key number, so the auth key starts at byte 16 (12
             // + 1 + 3).
             idx += 3;
-            ByteConverter.A(groupOrData, request.AuthKey, ref idx);
-            g.mt = groupOrData;
-            var rsp = SendWithRetry(g, 3);
+            ByteConverter.A(payload, request.AuthKey, ref idx);
+            param.mt = payload;
+            var rsp = SendWithRetry(param, DefaultAttempts);
             // The station confirms authentication with this reply code in B; any other value
             // counts as failure even though the packet was accepted.
             if (rsp.B != 20331) // reply code
@@ -906,12 +902,12 @@ namespace App.Server.Faults
             {
                 throw new ArgumentException("invalid params to desfireDeleteApp");
             }
-            Packet g = new Packet(0, 0);
-            g.mp = 12; // group/app command
-            g.a = 4; // deleteApp
-            g.mr = appId;
-            g.mt = groupPK;
-            var rsp = SendWithRetry(g, 3);
+            Packet param = new Packet(0, 0);
+            param.mp = 12; // group/app command
+            param.a = 4; // deleteApp
+            param.mr = appId;
+            param.mt = groupPK;
+            SendWithRetry(param, DefaultAttempts);
         }
     }
 }

@@ -2,7 +2,7 @@ using App.Credentials;
 
 namespace App.Server.Faults {
 /// <summary>
-/// The identity block of a fob; Serial and GetSerial() are the same id.
+/// The identity block of a fob.
 /// </summary>
 internal class FobIdentity {
 
@@ -11,10 +11,6 @@ internal class FobIdentity {
 	}
 
 	public DeviceId Serial { get; private set; }
-
-	public DeviceId GetSerial() {
-		return Serial;
-	}
 }
 
 }

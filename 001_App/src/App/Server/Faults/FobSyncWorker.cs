@@ -21,7 +21,7 @@ internal class FobSyncWorker : IServerSessionHost {
 	private WorkerContext context;
 	private WorkerUpdateUI ui;
 
-	public FobSyncWorker(DesfireTransport transport, WorkerContext context) : base() {
+	public FobSyncWorker(DesfireTransport transport, WorkerContext context) {
 		this.transport = transport;
 		this.context = context;
 		ui = context.getWUI();
@@ -263,11 +263,11 @@ internal class FobSyncWorker : IServerSessionHost {
 		int misses = 0;
 		// IR encoders need 3 consecutive misses, about 1.5 s at the 500 ms poll, before the fob
 		// counts as removed; other devices need only one miss.
-		int num = IsIrEncoder() ? 3 : 1;
+		int missesNeeded = IsIrEncoder() ? 3 : 1;
 		while (true) {
 			if (IsFobPresent()) {
 				misses = 0;
-			} else if (++misses >= num) {
+			} else if (++misses >= missesNeeded) {
 				break;
 			}
 			context.CheckCancel(500);
@@ -337,7 +337,7 @@ internal class FobSyncWorker : IServerSessionHost {
 	}
 
 	public FobConfigResult ConfigureFob(ServerResponse response, FobInfo fobInfo) {
-		string serial = ByteConverter.ToHex(fobInfo.GetIdentity().GetSerial().GetBytes(), false, -1, -1);
+		string serial = ByteConverter.ToHex(fobInfo.GetIdentity().Serial.GetBytes(), false, -1, -1);
 		String systemCode = response.GetSystemCode();
 		long configId = response.GetConfigId();
 		bool accountEnabled = response.IsAccountEnabled();
@@ -403,11 +403,11 @@ internal class FobSyncWorker : IServerSessionHost {
 		bool updateAccessCode = config.ShouldUpdateAccessCode();
 		bool isFobKnown = !fobInfo.BelongsToOtherSystem();
 		bool clearedConfig = false;
-		int num = 0;
+		int attempts = 0;
 		// If the fob belongs to another system, its existing code is tried first. With fallback
 		// allowed, a rejected old code switches to the new code and resets the attempt count.
 		while (true) {
-			num++;
+			attempts++;
 			try {
 				if (!isFobKnown) {
 					AccessCode accessCode = (!updateAccessCode) ? config.GetOldAccessCode() : config.GetAccessCode();
@@ -424,7 +424,7 @@ internal class FobSyncWorker : IServerSessionHost {
 							isFobKnown = transport.ResetFob(accessCode);
 						} else {
 							updateAccessCode = true;
-							num = 0;
+							attempts = 0;
 						}
 					}
 				} else if (transport.SetAccessCode(config.GetAccessCode(), true)) {
@@ -434,7 +434,7 @@ internal class FobSyncWorker : IServerSessionHost {
 				SupportLog.log(ex);
 				// After 3 exceptions in a row, a server-issued code allows one config clear and a
 				// fresh count; a second run of failures returns false.
-				if (num >= 3) {
+				if (attempts >= 3) {
 					if (!CanClearAndRetry(config, clearedConfig)) {
 						return false;
 					}
@@ -443,7 +443,7 @@ internal class FobSyncWorker : IServerSessionHost {
 						return false;
 					}
 					clearedConfig = true;
-					num = 0;
+					attempts = 0;
 				}
 			}
 		}
@@ -472,10 +472,10 @@ internal class FobSyncWorker : IServerSessionHost {
 		bool configLoaded = false;
 		// A reset writes config id 0 instead of the server id.
 		uint configId = (!config.IsReset()) ? ((uint) config.GetConfigId()) : 0;
-		int num = 0;
+		int attempts = 0;
 		bool clearedConfig = false;
 		while (true) {
-			num++;
+			attempts++;
 			try {
 				// Flags keep steps that already succeeded from repeating when a later step throws
 				// and the loop retries; a config clear undoes them, so they are set again.
@@ -501,7 +501,7 @@ internal class FobSyncWorker : IServerSessionHost {
 				SupportLog.log(ex);
 				// Allows 5 attempts before the single clear-and-retry, compared with 3 in
 				// UpdateAccessCode.
-				if (num >= 5) {
+				if (attempts >= 5) {
 					if (!CanClearAndRetry(config, clearedConfig)) {
 						return false;
 					}
@@ -512,7 +512,7 @@ internal class FobSyncWorker : IServerSessionHost {
 					clearedConfig = true;
 					configIdSet = false;
 					configLoaded = false;
-					num = 0;
+					attempts = 0;
 				}
 				continue;
 			}
@@ -535,14 +535,14 @@ internal class FobSyncWorker : IServerSessionHost {
 						return result;
 					}
 					ui.wrkProgress(I18N._T("flock.fob.rebooting"), "");
-					int num = 500;
+					int stepMs = 500;
 					int rebootTime = 8000;
 					// 17 steps of 500 ms, from 0 to 8000 inclusive, give about 8.5 s of wait while
 					// the fob reboots, and the user can cancel at each step.
-					for (int step = 0; step <= (rebootTime / num); step++) {
-						ui.wrkProgressIncrement((step * num), rebootTime);
-						System.Threading.Thread.Sleep(num);
-						context.CheckCancel(num);
+					for (int step = 0; step <= (rebootTime / stepMs); step++) {
+						ui.wrkProgressIncrement((step * stepMs), rebootTime);
+						System.Threading.Thread.Sleep(stepMs);
+						context.CheckCancel(stepMs);
 					}
 				} else {
 					result.SetSuccess(false);
