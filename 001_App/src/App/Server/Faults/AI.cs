@@ -8,12 +8,12 @@ namespace App.Server.Faults
         void Reset();
         string ReadName();
         /// <summary>
-        /// Passing true sets force; without it the default is false.
+        /// The key on the device, or null; force asks again instead of using what is known.
         /// </summary>
         DeviceId Fetch(bool force = false);
-        DeviceId Fetch(int index);
+        DeviceId Fetch(int timeout);
         void Close();
-        bool Validate(int value);
+        bool Validate(int timeout);
         /// <summary>
         /// Defaults: timeout -1, mask LockFlags.A, interval 250.
         /// </summary>
@@ -28,8 +28,8 @@ namespace App.Server.Faults
     public interface IFrameSink : IDeviceIdProvider
     {
         /// <summary>
-        /// data, offset and count are optional, with count defaulting to -1.
+        /// Sends one command and returns the reply; a reply shorter than minLength is an error.
         /// </summary>
-        DeviceFrame Encode(int code, int address, int length, byte[] data = null, int offset = 0, int count = -1);
+        DeviceFrame Encode(int command, int status, int address, byte[] payload = null, int minLength = 0, int timeout = -1);
     }
 }

@@ -211,14 +211,14 @@ namespace App.Server.Faults
 
         Codec.U ReadInfo()
         {
-            Codec.T c = new Codec.T("getInfoCmd", Codec.S.A);
-            CommandResponse res = Exchange(c);
+            Codec.T cmd = new Codec.T("getInfoCmd", Codec.S.A);
+            CommandResponse res = Exchange(cmd);
 
             Codec.U dc = new Codec.U();
             if (false == dc.A(res.Payload))
             {
                 Nordevel.SupportLog.log("malformed info bytes: " + ByteConverter.A(res.Payload, false, -1, -1), enclosing_event: true);
-                throw new ProtocolException(c.rd + ": malformed info bytes or corrupt serial");
+                throw new ProtocolException(cmd.rd + ": malformed info bytes or corrupt serial");
             }
 
             return dc;
@@ -238,30 +238,30 @@ namespace App.Server.Faults
 
         //------------------------------
 
-        public DeviceId Fetch(bool z = false)
+        public DeviceId Fetch(bool force = false)
         {
             return null;
         }
 
-        public DeviceId Fetch(int ms)
+        public DeviceId Fetch(int timeout)
         {
-            Thread.Sleep(ms);
+            Thread.Sleep(timeout);
             return null;
         }
 
-        public bool Validate(int ms)
+        public bool Validate(int timeout)
         {
-            Thread.Sleep(ms);
+            Thread.Sleep(timeout);
             return false;
         }
 
-        public void Configure(LockFlags eAction, int iSlotBits = -1, LockFlags eParam = LockFlags.A, int iDelayMillis= 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval= 250)
         {
         }
 
         //--
 
-        public void SetEnabled(bool z)
+        public void SetEnabled(bool enabled)
         {
         }
 
@@ -278,23 +278,23 @@ namespace App.Server.Faults
 
         //-----------------------------
 
-        public KeyClient Process(DeviceId z)
+        public KeyClient Process(DeviceId id)
         {
             // not supported
             throw new NotSupportedException();
         }
 
-        public KeyDeviceRegisters Evaluate(DeviceId i)
+        public KeyDeviceRegisters Evaluate(DeviceId id)
         {
             throw new NotSupportedException();
         }
 
-        public byte[] ReadEndpoint(ConfigOption eMemory, int iOffset, int iLength)
+        public byte[] ReadEndpoint(ConfigOption area, int offset, int length)
         {
             throw new NotSupportedException();
         }
 
-        public void WriteEndpoint(ConfigOption eMemory, int iOffset, byte[] PacketBuff, ProgressCallback type = null)
+        public void WriteEndpoint(ConfigOption area, int offset, byte[] data, ProgressCallback progress = null)
         {
             throw new NotSupportedException();
         }
@@ -368,37 +368,33 @@ namespace App.Server.Faults
 
         public void SendCommand(string action, ushort service_id, ushort iSequenceNo, byte[] data)
         {
-            Codec.S eCmd = (Codec.S)service_id;
+            Codec.T cmd = new Codec.T(action, (Codec.S)service_id);
+            cmd.rf = iSequenceNo;
+            cmd.rg = data;
 
-            Codec.T c = new Codec.T(action, eCmd);
-            c.rf = iSequenceNo;
-            c.rg = data;
-
-            Exchange(c);
+            Exchange(cmd);
         }
 
         //------------------
 
         public string ReadSyslog()
         {
-            Codec.T c = new Codec.T("readSyslog", Codec.S.c);
+            Codec.T cmd = new Codec.T("readSyslog", Codec.S.c);
 
             // Sequence 0 starts the read; later requests use 1 and the loop ends on the first
             // empty payload.
-            c.rf = 0;
-            CommandResponse res = Exchange(c);
+            cmd.rf = 0;
+            CommandResponse res = Exchange(cmd);
 
-            c.rf = 1;
+            cmd.rf = 1;
             MemoryStream data = new MemoryStream(32768);
             while (res.Payload.Length > 0)
             {
                 data.Write(res.Payload, 0, res.Payload.Length);
-                res = Exchange(c);
+                res = Exchange(cmd);
             }
 
-            byte[] buff = ByteConverter.A(data);
-
-            return Encoding.UTF8.GetString(buff);
+            return Encoding.UTF8.GetString(ByteConverter.A(data));
         }
     }
 }

@@ -102,7 +102,7 @@ namespace App.Server.Faults
         }
 
         /// <summary>
-        /// Writes a firmware image, which the station runs after Reset.
+        /// Writes a firmware image, which the station runs after it restarts (Disconnect).
         /// </summary>
         public void WriteFirmware(byte[] image)
         {

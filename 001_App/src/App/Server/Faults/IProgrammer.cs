@@ -5,7 +5,7 @@ namespace App.Server.Faults
 {
 	/// <summary>
 	/// The lock operations KeyProgrammingSession runs on either programming device. TryReadLock
-	/// gives the lock just put in, or null; IsLockInserted is true once the lock-out event is seen.
+	/// gives the lock just put in, or null; IsLockRemoved is true once the lock-out event is seen.
 	/// </summary>
 	public interface IProgrammer : IKnobDevice
 	{

@@ -35,7 +35,7 @@ namespace App.Server.Faults
 		{
 		}
 
-		public void Configure(LockFlags flags, int value = -1, LockFlags extraFlags = LockFlags.A, int timeout = 250)
+		public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
 		{
 		}
 
@@ -70,9 +70,9 @@ namespace App.Server.Faults
 			offset += 2;
 			if (length > 0)
 			{
-				Array.Copy(payload, 0, frame, offset, (int)length);
+				Array.Copy(payload, 0, frame, offset, length);
 				offset += length;
-				ByteConverter.A(ByteConverter.a(payload, 0, (int)length), frame, offset);
+				ByteConverter.A(ByteConverter.a(payload, 0, length), frame, offset);
 				offset += 2;
 			}
 			this.WritePackets(frame);
@@ -117,7 +117,7 @@ namespace App.Server.Faults
 				{
 					// Status word 8 at offset 6 means access denied. Any other unexpected reply
 					// becomes a protocol error.
-					if (ByteConverter.C(reply, 6) == 8)
+					if (ByteConverter.C(reply, 6) == StatusDenied)
 					{
 						throw new AccessDeniedException();
 					}
@@ -155,13 +155,13 @@ namespace App.Server.Faults
 			}
 			DeviceFrame frame = new DeviceFrame();
 			int offset = 0;
-			frame.Command = (int)header[offset++];
-			frame.Status = (int)header[offset++];
+			frame.Command = header[offset++];
+			frame.Status = header[offset++];
 			ushort length = ByteConverter.C(header, offset);
 			offset += 2;
-			frame.Address = (int)ByteConverter.C(header, offset);
+			frame.Address = ByteConverter.C(header, offset);
 			offset += 2;
-			frame.DataBytes = (int)ByteConverter.C(header, offset);
+			frame.DataBytes = ByteConverter.C(header, offset);
 			offset += 2;
 			// An all-zero header counts as malformed rather than as a reply to command 0.
 			bool allZero = true;
@@ -207,7 +207,7 @@ namespace App.Server.Faults
 				{
 					throw new MalformedResponseException();
 				}
-				frame.Payload = new byte[(int)length];
+				frame.Payload = new byte[length];
 				Array.Copy(body, frame.Payload, frame.Payload.Length);
 			}
 			return frame;
@@ -234,16 +234,14 @@ namespace App.Server.Faults
 		/// </summary>
 		public DeviceFrame Encode(int command, int status, int address, byte[] payload = null, int minLength = 0, int timeout = -1)
 		{
-			DeviceFrame result;
 			try
 			{
-				result = this.ExecuteCommand(command, status, address, payload, minLength, timeout, true);
+				return this.ExecuteCommand(command, status, address, payload, minLength, timeout, true);
 			}
 			catch (AccessDeniedException)
 			{
 				throw new ConnectionException();
 			}
-			return result;
 		}
 
 		/// <summary>
@@ -269,11 +267,11 @@ namespace App.Server.Faults
 			}
 			if (frame.DataBytes != 0)
 			{
-				if (frame.DataBytes == 8)
+				if (frame.DataBytes == StatusDenied)
 				{
 					throw new RejectedException();
 				}
-				if (frame.DataBytes == 15)
+				if (frame.DataBytes == StatusNoResponse)
 				{
 					throw new ProtocolException("no response from LandeRen");
 				}
@@ -313,15 +311,15 @@ namespace App.Server.Faults
 			}
 			if (frame.DataBytes != 0)
 			{
-				if (frame.DataBytes == 8)
+				if (frame.DataBytes == StatusDenied)
 				{
 					throw new AccessDeniedException();
 				}
-				if (frame.DataBytes == 15)
+				if (frame.DataBytes == StatusNoResponse)
 				{
 					throw new ProtocolException("no response from device");
 				}
-				if (frame.DataBytes == 7)
+				if (frame.DataBytes == StatusBusy)
 				{
 					throw new BusyException();
 				}
@@ -401,7 +399,7 @@ namespace App.Server.Faults
 
 		public int GetMaxPayload()
 		{
-			return 2560;
+			return MaxPayloadSize;
 		}
 
 		/// <summary>
@@ -412,9 +410,9 @@ namespace App.Server.Faults
 		{
 			int position = offset;
 			int count = firmware.Length - position;
-			if (count > 2560)
+			if (count > MaxPayloadSize)
 			{
-				count = 2560;
+				count = MaxPayloadSize;
 			}
 			byte[] chunk = new byte[count];
 			Array.Copy(firmware, position, chunk, 0, count);
@@ -446,7 +444,7 @@ namespace App.Server.Faults
 				Array.Copy(data, 0, request, 6, dataLength);
 			}
 			this.link.A(request, 0);
-			byte[] reply = this.link.a(1000);
+			byte[] reply = this.link.a(ResponseTimeout);
 			if (reply == null)
 			{
 				throw new NoResponseException();
@@ -461,11 +459,11 @@ namespace App.Server.Faults
 			byte status = reply[5];
 			if (status != 0)
 			{
-				throw new CodedException(KeyCommandBuilder.StatusToMessage((int)status), this.DescribeExchange(request, reply));
+				throw new CodedException(KeyCommandBuilder.StatusToMessage(status), this.DescribeExchange(request, reply));
 			}
 			if (read && length > 0)
 			{
-				data = new byte[(int)length];
+				data = new byte[length];
 				// Read data starts after the 6-byte reply header. Whatever did not fit in the
 				// first packet is read separately with a 250 ms limit.
 				int received = reply.Length - 6;
@@ -571,21 +569,21 @@ namespace App.Server.Faults
 			if (read)
 			{
 				command = 17;
-				status = (int)(area | 128);
-				this.SendReadFrame(command, status, (int)address, (ushort)length);
+				status = area | 128;
+				this.SendReadFrame(command, status, address, (ushort)length);
 			}
 			else
 			{
-				command = 16;
-				status = (int)(area | 128);
-				this.SendFrame(command, status, (int)address, data);
+				command = WriteCommand;
+				status = area | 128;
+				this.SendFrame(command, status, address, data);
 			}
 			DeviceFrame frame = this.ReadFrame(500);
 			if (frame == null)
 			{
 				throw new NoResponseException();
 			}
-			if (frame.Command != command || frame.Status != status || frame.Address != (int)address)
+			if (frame.Command != command || frame.Status != status || frame.Address != address)
 			{
 				string text = frame.Describe() + "; Sent Cmd 0x" + command.ToString("X") + " Sta 0x" + status.ToString("X") + " Addr " + address.ToString();
 				throw new ProtocolException("ir32key_doCmd: wrong response: " + text);
@@ -632,7 +630,7 @@ namespace App.Server.Faults
 		/// </summary>
 		public byte[] ReadMemory(ConfigOption area, int address, int length)
 		{
-			if (length <= 2048)
+			if (length <= LargeChunkSize)
 			{
 				return this.TransferLargeWithRetry((byte)area, (ushort)address, length, true, null, 5);
 			}
@@ -641,9 +639,9 @@ namespace App.Server.Faults
 			while (i < length)
 			{
 				int count = length - i;
-				if (count > 2048)
+				if (count > LargeChunkSize)
 				{
-					count = 2048;
+					count = LargeChunkSize;
 				}
 				byte[] chunk = this.TransferLargeWithRetry((byte)area, (ushort)(address + i), count, true, null, 5);
 				Array.Copy(chunk, 0, result, i, count);
@@ -654,19 +652,19 @@ namespace App.Server.Faults
 
 		private void WriteMemory(ConfigOption area, int address, byte[] data, ProgressCallback progress = null)
 		{
-			if (data.Length <= 2048)
+			if (data.Length <= LargeChunkSize)
 			{
 				this.TransferLargeWithRetry((byte)area, (ushort)address, data.Length, false, data, 5);
 				return;
 			}
-			byte[] chunk = new byte[2048];
+			byte[] chunk = new byte[LargeChunkSize];
 			int offset = 0;
 			while (offset < data.Length)
 			{
 				int count = data.Length - offset;
-				if (count > 2048)
+				if (count > LargeChunkSize)
 				{
-					count = 2048;
+					count = LargeChunkSize;
 				}
 				if (chunk.Length != count)
 				{
@@ -869,9 +867,9 @@ namespace App.Server.Faults
 		/// </summary>
 		private byte[] SendSmartPacket(ushort packetType, ushort sequence, byte[] payload)
 		{
-			if (payload.Length > 2560)
+			if (payload.Length > MaxPayloadSize)
 			{
-				throw new ArgumentException("SmartPacket over IrDA cannot exceed " + 2560.ToString());
+				throw new ArgumentException("SmartPacket over IrDA cannot exceed " + MaxPayloadSize.ToString());
 			}
 			if (packetType == 65337)
 			{
@@ -883,8 +881,8 @@ namespace App.Server.Faults
 				throw new ArgumentException("SmartPacket payload too short (packet type " + packetType.ToString() + ")");
 			}
 			byte smartCommand = 213;
-			DeviceFrame frame = this.ExecuteCommand(16, (int)smartCommand, (int)sequence, payload, 2, 1500, false);
-			if (frame.Address != (int)sequence)
+			DeviceFrame frame = this.ExecuteCommand(WriteCommand, smartCommand, sequence, payload, 2, 1500, false);
+			if (frame.Address != sequence)
 			{
 				throw new ProtocolException("FlashCmd SmartPacket response has wrong seqNum");
 			}
@@ -898,7 +896,7 @@ namespace App.Server.Faults
 		/// </summary>
 		private void SendFirmwarePacket(uint address, uint length, byte[] data)
 		{
-			if (data.Length + 8 > 2560)
+			if (data.Length + 8 > MaxPayloadSize)
 			{
 				throw new ArgumentException("Firwmare packet over IrDA cannot exceed " + 2552.ToString());
 			}
@@ -908,7 +906,7 @@ namespace App.Server.Faults
 			Array.Copy(data, 0, packet, 8, data.Length);
 			byte firmwareCommand = 208;
 			ushort sequence = (ushort)(address + 33U & 65535U);
-			this.ExecuteCommand(16, (int)firmwareCommand, (int)sequence, packet, 0, 1500, false);
+			this.ExecuteCommand(WriteCommand, firmwareCommand, sequence, packet, 0, 1500, false);
 		}
 
 		/// <summary>

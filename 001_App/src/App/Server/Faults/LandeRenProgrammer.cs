@@ -67,12 +67,12 @@ namespace App.Server.Faults
 				EventFrame frame = EventFrame.A(data, 0);
 				if (frame.zu == 12 && frame.zv == 0 && frame.B == 0)
 				{
-					if (frame.zt == 16)
+					if (frame.zt == LandeRenProgrammer.EventLockIn)
 					{
 						SupportLog.log("Ignore lock IN event", true, false);
 						return;
 					}
-					if (frame.zt == 17)
+					if (frame.zt == LandeRenProgrammer.EventLockOut)
 					{
 						SupportLog.log("Ignore lock OUT event", true, false);
 					}
@@ -90,7 +90,7 @@ namespace App.Server.Faults
 			for (;;)
 			{
 				attempts++;
-				DeviceFrame frame = this.ExecuteNamed("readLockID", 2, 18, 0, null, null);
+				DeviceFrame frame = this.ExecuteNamed("readLockID", LandeRenProgrammer.LockCommandClass, LandeRenProgrammer.CommandReadLockId, 0, null, null);
 				try
 				{
 					result = LockResponse.FromBytes(frame.Payload);
@@ -137,8 +137,7 @@ namespace App.Server.Faults
 
 		private void SendFrame(PacketFrame frame)
 		{
-			byte[] data = frame.a();
-			this.link.A(data, 0);
+			this.link.A(frame.a(), 0);
 		}
 
 		/// <summary>
@@ -152,7 +151,7 @@ namespace App.Server.Faults
 			stream.A(header, 0, header.Length);
 			PacketFrame frame = new PacketFrame("response", 0, 0);
 			int length = frame.A(header);
-			if ((int)frame.tx == 0 && length > 0)
+			if (frame.tx == 0 && length > 0)
 			{
 				byte[] body = new byte[length + 2];
 				if (stream.a > 100)
@@ -240,11 +239,6 @@ namespace App.Server.Faults
 			throw ex;
 		}
 
-		private PacketFrame SendFrameInternal(PacketFrame request, int mode)
-		{
-			return this.SendFrameWithRetry(request, mode);
-		}
-
 		/// <summary>
 		/// Five attempts, each draining input for 125 ms first. Failures are logged, and
 		/// CommunicationException is thrown after the last.
@@ -307,9 +301,9 @@ namespace App.Server.Faults
 			offset += 2;
 			if (payload != null)
 			{
-				Array.Copy(payload, 0, frame, offset, (int)length);
+				Array.Copy(payload, 0, frame, offset, length);
 				offset += length;
-				ByteConverter.A(ByteConverter.a(payload, 0, (int)length), frame, offset);
+				ByteConverter.A(ByteConverter.a(payload, 0, length), frame, offset);
 				offset += 2;
 			}
 			this.link.A(frame, 0);
@@ -330,13 +324,13 @@ namespace App.Server.Faults
 			}
 			DeviceFrame frame = new DeviceFrame();
 			int offset = 0;
-			frame.Command = (int)header[offset++];
-			frame.Status = (int)header[offset++];
+			frame.Command = header[offset++];
+			frame.Status = header[offset++];
 			ushort length = ByteConverter.C(header, offset);
 			offset += 2;
-			frame.Address = (int)ByteConverter.C(header, offset);
+			frame.Address = ByteConverter.C(header, offset);
 			offset += 2;
-			frame.DataBytes = (int)ByteConverter.C(header, offset);
+			frame.DataBytes = ByteConverter.C(header, offset);
 			offset += 2;
 			ByteConverter.A(header, true, -1, 8);
 			bool allZero = true;
@@ -376,7 +370,7 @@ namespace App.Server.Faults
 					// Other replies start filling at 56, the bytes the header packet already
 					// carries, which are copied in after the loop; the checksum is then verified.
 					int position = 56;
-					if (command == 2 && (status == 22 || status == LandeRenProgrammer.CommandSetKey))
+					if (command == LandeRenProgrammer.LockCommandClass && (status == LandeRenProgrammer.CommandReadBlock || status == LandeRenProgrammer.CommandSetKey))
 					{
 						position = 0;
 					}
@@ -391,10 +385,10 @@ namespace App.Server.Faults
 						{
 							throw new NoResponseException();
 						}
-						if (command == 2 && (status == 22 || status == LandeRenProgrammer.CommandSetKey))
+						if (command == LandeRenProgrammer.LockCommandClass && (status == LandeRenProgrammer.CommandReadBlock || status == LandeRenProgrammer.CommandSetKey))
 						{
 							Array.Copy(packet, 0, body, position, 7);
-							if ((command == 2 && status == 22 && (int)body[position] == LandeRenProgrammer.EndMarker) || (status == LandeRenProgrammer.CommandSetKey && (int)body[position] == LandeRenProgrammer.KeyEndMarker) || (status == LandeRenProgrammer.CommandSetKey && position == 42))
+							if ((command == LandeRenProgrammer.LockCommandClass && status == LandeRenProgrammer.CommandReadBlock && body[position] == LandeRenProgrammer.EndMarker) || (status == LandeRenProgrammer.CommandSetKey && body[position] == LandeRenProgrammer.KeyEndMarker) || (status == LandeRenProgrammer.CommandSetKey && position == 42))
 							{
 								frame.Payload = new byte[position + 7];
 								Array.Copy(body, frame.Payload, frame.Payload.Length);
@@ -428,7 +422,7 @@ namespace App.Server.Faults
 					{
 						throw new MalformedResponseException();
 					}
-					frame.Payload = new byte[(int)length];
+					frame.Payload = new byte[length];
 					Array.Copy(body, frame.Payload, frame.Payload.Length);
 				}
 				else
@@ -443,7 +437,7 @@ namespace App.Server.Faults
 		{
 			if (this.deviceId == null)
 			{
-				DeviceFrame frame = this.ExecuteNamed("driveStatus", 1, 0, 0, null, null);
+				DeviceFrame frame = this.ExecuteNamed("driveStatus", LandeRenProgrammer.StatusCommandClass, LandeRenProgrammer.StatusCommand, 0, null, null);
 				DeviceId id = new DeviceId(frame.Payload, 4);
 				if (!id.i())
 				{
@@ -482,8 +476,8 @@ namespace App.Server.Faults
 				throw new Exception("KCG header has wrong product ID");
 			}
 			this.DrainInput(125);
-			PacketFrame target = new PacketFrame("SendProgrammerFW", 6, 0);
-			target.ty = new byte[2560];
+			PacketFrame request = new PacketFrame("SendProgrammerFW", 6, 0);
+			request.ty = new byte[2560];
 			int offset = 0;
 			int total = firmware.Length;
 			progress(0, total);
@@ -495,14 +489,14 @@ namespace App.Server.Faults
 				{
 					count = 2560;
 				}
-				target.C = (offset & 65535);
-				target.b = (offset >> 16 & 255);
-				if (target.ty.Length != count)
+				request.C = (offset & 65535);
+				request.b = (offset >> 16 & 255);
+				if (request.ty.Length != count)
 				{
-					target.ty = new byte[count];
+					request.ty = new byte[count];
 				}
-				Array.Copy(firmware, offset, target.ty, 0, target.ty.Length);
-				this.SendFrameInternal(target, 0);
+				Array.Copy(firmware, offset, request.ty, 0, request.ty.Length);
+				this.SendFrameWithRetry(request, 0);
 				offset += count;
 				progress(offset, total);
 			}
@@ -530,8 +524,8 @@ namespace App.Server.Faults
 
 		public LockSummary TryReadLock()
 		{
-			DeviceFrame frame = this.ExecuteQuick(2, 500);
-			if (frame != null && frame.Status == 16)
+			DeviceFrame frame = this.ExecuteQuick(LandeRenProgrammer.LockCommandClass, 500);
+			if (frame != null && frame.Status == LandeRenProgrammer.EventLockIn)
 			{
 				try
 				{
@@ -543,7 +537,7 @@ namespace App.Server.Faults
 				}
 				catch (LockException)
 				{
-					this.DrainInput(LandeRenProgrammer.EndMarker);
+					this.DrainInput(50);
 					return this.ReadLockSummary();
 				}
 			}
@@ -552,8 +546,8 @@ namespace App.Server.Faults
 
 		public bool IsLockInserted()
 		{
-			DeviceFrame frame = this.ExecuteQuick(2, 500);
-			return frame != null && frame.Status == 17;
+			DeviceFrame frame = this.ExecuteQuick(LandeRenProgrammer.LockCommandClass, 500);
+			return frame != null && frame.Status == LandeRenProgrammer.EventLockOut;
 		}
 
 		public void ReloadLock()
@@ -578,10 +572,9 @@ namespace App.Server.Faults
 			this.DrainInput(timeout);
 		}
 
-		public byte[] ConfigureLock(byte[] data, ProgressCallback progress)
+		public byte[] ConfigureLock(byte[] password, ProgressCallback progress)
 		{
-			LockController controller = new LockController(this, this.GetDeviceId());
-			return controller.ReadEvents(data, progress);
+			return new LockController(this, this.GetDeviceId()).ReadEvents(password, progress);
 		}
 
 		/// <summary>
@@ -604,10 +597,9 @@ namespace App.Server.Faults
 			return new LockCommandResult(LockCommandResult.ResultCode.Code85, "lockResp=" + response.SubKind.ToString());
 		}
 
-		public ResponseData DecodeResult(byte[] data)
+		public ResponseData DecodeResult(byte[] password)
 		{
-			LockController controller = new LockController(this, this.GetDeviceId());
-			return controller.ReadStatus(data);
+			return new LockController(this, this.GetDeviceId()).ReadStatus(password);
 		}
 
 		public void SetClock(DateTime time)

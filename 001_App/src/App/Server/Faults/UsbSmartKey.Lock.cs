@@ -23,24 +23,24 @@ namespace App.Server.Faults
             Stopwatch waited = Stopwatch.StartNew();
             do
             {
-                Packet e = NextEvent(Math.Max(0, timeout - (int)waited.ElapsedMilliseconds));
-                if (e == null)
+                Packet keyEvent = NextEvent(Math.Max(0, timeout - (int)waited.ElapsedMilliseconds));
+                if (keyEvent == null)
                 {
                     return null;
                 }
-                int kind = e.a - LockEventBase;
+                int kind = keyEvent.a - LockEventBase;
                 if (kind >= 0 && kind <= (int)RealtimeLockEvent.LockEventKind.Tamper)
                 {
                     RealtimeLockEvent lockEvent = new RealtimeLockEvent();
                     lockEvent.EventKind = (RealtimeLockEvent.LockEventKind)kind;
-                    lockEvent.Value = (int)e.mr;
+                    lockEvent.Value = (int)keyEvent.mr;
                     if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
                     {
-                        lockEvent.Payload = new LockCommandResult(e.mt);
+                        lockEvent.Payload = new LockCommandResult(keyEvent.mt);
                     }
                     else if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Session)
                     {
-                        lockEvent.Details = KeyClient.ToLockSummary(e.mt);
+                        lockEvent.Details = KeyClient.ToLockSummary(keyEvent.mt);
                     }
                     return lockEvent;
                 }
@@ -54,10 +54,10 @@ namespace App.Server.Faults
         /// </summary>
         public void PollFor(int timeout)
         {
-            Packet e = session.ReceivePacket(timeout);
-            if (e != null)
+            Packet keyEvent = session.ReceivePacket(timeout);
+            if (keyEvent != null)
             {
-                events.Enqueue(e);
+                events.Enqueue(keyEvent);
             }
         }
     }

@@ -9,7 +9,7 @@ namespace App.Server.Faults
     /// USB-C key (PID 372): the key is itself the USB device, on a cable. It speaks the Packet
     /// protocol of the USB station (HidStation) without a station in between: SmartPackets go to
     /// the key, and what it reports comes as events. It re-enumerates after a firmware write, so
-    /// TryComplete is true and Reconnect finds it again.
+    /// ReconnectsAfterFirmware is true and Reconnect finds it again.
     /// </summary>
     public partial class UsbSmartKey : IFrameSource
     {
