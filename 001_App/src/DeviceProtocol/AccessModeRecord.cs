@@ -30,43 +30,43 @@ namespace DeviceProtocol {
 		}
 
 		public bool IsBitOne() {
-			return (Modes & 1) != 0;
+			return (Modes & BitOne) != 0;
 		}
 
 		public void SetBitOne(bool value) {
-			SetMode(1, value);
+			SetMode(BitOne, value);
 		}
 
 		public bool IsBitTwo() {
-			return (Modes & 2) != 0;
+			return (Modes & BitTwo) != 0;
 		}
 
 		public void SetBitTwo(bool value) {
-			SetMode(2, value);
+			SetMode(BitTwo, value);
 		}
 
 		public bool IsBitFour() {
-			return (Modes & 4) != 0;
+			return (Modes & BitFour) != 0;
 		}
 
 		public void SetBitFour(bool value) {
-			SetMode(4, value);
+			SetMode(BitFour, value);
 		}
 
 		public bool IsBitEight() {
-			return (Modes & 8) != 0;
+			return (Modes & BitEight) != 0;
 		}
 
 		public void SetBitEight(bool value) {
-			SetMode(8, value);
+			SetMode(BitEight, value);
 		}
 
 		public bool IsBitSixteen() {
-			return (Modes & 16) != 0;
+			return (Modes & BitSixteen) != 0;
 		}
 
 		public void SetBitSixteen(bool value) {
-			SetMode(16, value);
+			SetMode(BitSixteen, value);
 		}
 
 		public AccessModeRecord() {
@@ -76,7 +76,7 @@ namespace DeviceProtocol {
 		/// Reads a single uint32 at offset, so 4 bytes are needed.
 		/// </summary>
 		public static global::DeviceProtocol.AccessModeRecord Parse(byte[] data, int offset) {
-			if (data.Length - offset < 4) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for KFCLAccModeType");
 			}
 			return new global::DeviceProtocol.AccessModeRecord() {
@@ -89,7 +89,7 @@ namespace DeviceProtocol {
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[4];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

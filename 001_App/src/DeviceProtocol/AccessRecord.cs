@@ -25,7 +25,7 @@ namespace DeviceProtocol {
 		/// passes once this one has.
 		/// </summary>
 		public static global::DeviceProtocol.AccessRecord Parse(byte[] data, int offset) {
-			if (data.Length - offset < 16) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for KFCLAccType");
 			}
 			global::DeviceProtocol.AccessRecord record = new global::DeviceProtocol.AccessRecord();
@@ -37,7 +37,7 @@ namespace DeviceProtocol {
 			record.EndHour = global::Codec.ByteCodec.ReadByte(data, offset + 10);
 			record.EndMinute = global::Codec.ByteCodec.ReadByte(data, offset + 11);
 			// Reserved bytes are kept as read so that WriteTo writes them back unchanged.
-			System.Array.Copy((System.Array) data, offset + 12, (System.Array) record.Reserved, 0, record.Reserved.Length);
+			System.Array.Copy(data, offset + 12, record.Reserved, 0, record.Reserved.Length);
 			return record;
 		}
 
@@ -50,11 +50,11 @@ namespace DeviceProtocol {
 			global::Codec.ByteCodec.WriteByte(EndHour, data, offset + 10);
 			global::Codec.ByteCodec.WriteByte(EndMinute, data, offset + 11);
 			// Copies exactly 4 bytes. A Reserved array shorter than 4 throws here.
-			System.Array.Copy((System.Array) Reserved, 0, (System.Array) data, offset + 12, 4);
+			System.Array.Copy(Reserved, 0, data, offset + 12, 4);
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[16];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

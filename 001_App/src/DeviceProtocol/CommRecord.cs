@@ -30,11 +30,11 @@ namespace DeviceProtocol {
 		/// never yields a partly filled record.
 		/// </summary>
 		public static global::DeviceProtocol.CommRecord Parse(byte[] data, int offset) {
-			if (data.Length - offset < 72) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for KFCLCommType");
 			}
 			global::DeviceProtocol.CommRecord record = new global::DeviceProtocol.CommRecord();
-			System.Array.Copy((System.Array) data, offset, (System.Array) record.Header, 0, record.Header.Length);
+			System.Array.Copy(data, offset, record.Header, 0, record.Header.Length);
 			record.Id = global::Codec.ByteCodec.ReadUInt32(data, offset + 4);
 			record.Serial = global::Codec.ByteCodec.ReadUInt32(data, offset + 8);
 			for (int index = 0; index < record.Slots.Length; index++) {
@@ -46,8 +46,8 @@ namespace DeviceProtocol {
 			record.Checksum = global::Codec.ByteCodec.ReadUInt32(data, offset + 52);
 			record.Code = global::Codec.ByteCodec.ReadByte(data, offset + 56);
 			record.SubCode = global::Codec.ByteCodec.ReadByte(data, offset + 57);
-			System.Array.Copy((System.Array) data, offset + 58, (System.Array) record.Key, 0, record.Key.Length);
-			System.Array.Copy((System.Array) data, offset + 64, (System.Array) record.Token, 0, record.Token.Length);
+			System.Array.Copy(data, offset + 58, record.Key, 0, record.Key.Length);
+			System.Array.Copy(data, offset + 64, record.Token, 0, record.Token.Length);
 			return record;
 		}
 
@@ -56,7 +56,7 @@ namespace DeviceProtocol {
 		/// shorter array, Array.Copy or indexing throws. Longer arrays are cut to these counts.
 		/// </summary>
 		public void WriteTo(byte[] data, int offset) {
-			System.Array.Copy((System.Array) Header, 0, (System.Array) data, offset, 4);
+			System.Array.Copy(Header, 0, data, offset, 4);
 			global::Codec.ByteCodec.WriteUInt32(Id, data, offset + 4);
 			global::Codec.ByteCodec.WriteUInt32(Serial, data, offset + 8);
 			for (int index = 0; index < 8; index++) {
@@ -66,12 +66,12 @@ namespace DeviceProtocol {
 			global::Codec.ByteCodec.WriteUInt32(Checksum, data, offset + 52);
 			global::Codec.ByteCodec.WriteByte(Code, data, offset + 56);
 			global::Codec.ByteCodec.WriteByte(SubCode, data, offset + 57);
-			System.Array.Copy((System.Array) Key, 0, (System.Array) data, offset + 58, 6);
-			System.Array.Copy((System.Array) Token, 0, (System.Array) data, offset + 64, 8);
+			System.Array.Copy(Key, 0, data, offset + 58, 6);
+			System.Array.Copy(Token, 0, data, offset + 64, 8);
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[72];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

@@ -32,12 +32,12 @@ namespace DeviceProtocol {
 		/// later changes to data do not affect the header.
 		/// </summary>
 		public static global::DeviceProtocol.DownloadHeader Parse(byte[] data, int offset) {
-			if (data.Length - offset < 36) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for Gen2DownloadHeaderVer21");
 			}
 			global::DeviceProtocol.DownloadHeader header = new global::DeviceProtocol.DownloadHeader();
 			header.Id = global::Codec.ByteCodec.ReadUInt32(data, offset);
-			System.Array.Copy((System.Array) data, offset + 4, (System.Array) header.Mac, 0, header.Mac.Length);
+			System.Array.Copy(data, offset + 4, header.Mac, 0, header.Mac.Length);
 			header.Sequence = global::Codec.ByteCodec.ReadUInt16(data, offset + 10);
 			header.Offset = global::Codec.ByteCodec.ReadUInt32(data, offset + 12);
 			header.Length = global::Codec.ByteCodec.ReadUInt32(data, offset + 16);
@@ -60,7 +60,7 @@ namespace DeviceProtocol {
 		/// </summary>
 		public void WriteTo(byte[] data, int offset) {
 			global::Codec.ByteCodec.WriteUInt32(Id, data, offset);
-			System.Array.Copy((System.Array) Mac, 0, (System.Array) data, offset + 4, 6);
+			System.Array.Copy(Mac, 0, data, offset + 4, 6);
 			global::Codec.ByteCodec.WriteUInt16(Sequence, data, offset + 10);
 			global::Codec.ByteCodec.WriteUInt32(Offset, data, offset + 12);
 			global::Codec.ByteCodec.WriteUInt32(Length, data, offset + 16);
@@ -78,7 +78,7 @@ namespace DeviceProtocol {
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[36];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

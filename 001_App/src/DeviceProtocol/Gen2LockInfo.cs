@@ -1,7 +1,7 @@
 namespace DeviceProtocol {
 	/// <summary>
-	/// A second-generation lock as the server knows it: ug is the public info read from the lock,
-	/// sent as lockPublicInfo.
+	/// A second-generation lock as the server knows it: PublicInfo is read from the lock and sent
+	/// as lockPublicInfo.
 	/// </summary>
 	public class Gen2LockInfo {
 		public byte[] ug;

@@ -19,17 +19,17 @@ namespace DeviceProtocol {
 			clock.Minute = (byte) now.Minute;
 			clock.Hour = (byte) now.Hour;
 			clock.Month = (byte) now.Month;
-			clock.DayOfWeek = (byte) ((int) now.DayOfWeek);
+			clock.DayOfWeek = (byte) now.DayOfWeek;
 			clock.Year = (byte) (now.Year - 1996);
 			clock.Day = (byte) now.Day;
 			clock.LastByte = 0;
 			// Minute and Second are replaced by a 16-bit count of two-second steps since midnight.
 			// For 13:45:31: 23400 + 1350 + 15 = 24765, giving high byte 96 in Minute and low byte
 			// 189 in Second. The largest value, 43199 at 23:59:59, fits in 16 bits.
-			int halfSeconds = 1800 * clock.Hour;
-			halfSeconds += 30 * clock.Minute + clock.Second / 2;
-			clock.Minute = (byte) (halfSeconds >> 8);
-			clock.Second = (byte) (halfSeconds & 255);
+			int twoSecondSteps = 1800 * clock.Hour;
+			twoSecondSteps += 30 * clock.Minute + clock.Second / 2;
+			clock.Minute = (byte) (twoSecondSteps >> 8);
+			clock.Second = (byte) (twoSecondSteps & 255);
 			return clock;
 		}
 
@@ -74,7 +74,7 @@ namespace DeviceProtocol {
 			global::DeviceProtocol.LockSession session = CreateSession(password);
 			session.State.Read = true;
 			session.State.Acknowledge = true;
-			byte[] response = programmer.ExecuteNamed("readStatus", 2, 23, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload;
+			byte[] response = programmer.ExecuteNamed("readStatus", 2, 23, 0, session.ToBytes(), null).Payload;
 			// A status reply must be exactly 49 bytes. A null reply is rejected the same way.
 			if (response == null || response.Length != 49) {
 				throw new global::App.Credentials.ProtocolException("wrong response size");
@@ -85,7 +85,7 @@ namespace DeviceProtocol {
 		public void ResetLock(byte[] password) {
 			global::DeviceProtocol.LockSession session = CreateSession(password);
 			session.State.Reset = true;
-			if (global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), (global::App.Credentials.ProgressCallback) null).Payload).IsError()) {
+			if (global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("resetLock", 2, 21, 0, session.ToBytes(), null).Payload).IsError()) {
 				throw new global::App.Credentials.LockException(global::Nordevel.I18N._T("lockprog.resetFailed"));
 			}
 			programmer.ThrowNotSupported();
@@ -107,9 +107,9 @@ namespace DeviceProtocol {
 			// all.
 			byte[] header = session.ToBytes();
 			byte[] request = new byte[header.Length + 128];
-			System.Array.Copy((System.Array) header, (System.Array) request, header.Length);
-			System.Array.Copy((System.Array) config, 0, (System.Array) request, header.Length, 128);
-			return global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("configLock", 2, 20, 0, request, (global::App.Credentials.ProgressCallback) null).Payload);
+			System.Array.Copy(header, request, header.Length);
+			System.Array.Copy(config, 0, request, header.Length, 128);
+			return global::App.Credentials.LockResponse.FromBytes(programmer.ExecuteNamed("configLock", 2, 20, 0, request, null).Payload);
 		}
 	}
 }

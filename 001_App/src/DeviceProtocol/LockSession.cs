@@ -34,13 +34,13 @@ namespace DeviceProtocol {
 			Counter = global::App.Credentials.ByteConverter.ReadUInt32(data, 4);
 			Timestamp = global::App.Credentials.ByteConverter.ReadUInt32(data, 8);
 			byte[] clockBytes = new byte[8];
-			System.Array.Copy((System.Array) data, 12, (System.Array) clockBytes, 0, 8);
+			System.Array.Copy(data, 12, clockBytes, 0, 8);
 			Clock = new global::DeviceProtocol.LockTime(clockBytes);
 			// The flag word is cast to int for LockFlags. Values with the top bit set become
 			// negative but keep their bit pattern.
 			State = new global::DeviceProtocol.LockFlags((int) global::App.Credentials.ByteConverter.ReadUInt32(data, 20));
 			Key = new byte[8];
-			System.Array.Copy((System.Array) data, 24, (System.Array) Key, 0, 8);
+			System.Array.Copy(data, 24, Key, 0, 8);
 			Mode = data[32];
 			Level = data[33];
 			Stage = data[34];
@@ -58,9 +58,9 @@ namespace DeviceProtocol {
 			global::App.Credentials.ByteConverter.WriteUInt32(Id, data, 0);
 			global::App.Credentials.ByteConverter.WriteUInt32(Counter, data, 4);
 			global::App.Credentials.ByteConverter.WriteUInt32(Timestamp, data, 8);
-			System.Array.Copy((System.Array) Clock.ToBytes(), 0, (System.Array) data, 12, 8);
+			System.Array.Copy(Clock.ToBytes(), 0, data, 12, 8);
 			global::App.Credentials.ByteConverter.WriteUInt32(State.ToUInt32(), data, 20);
-			System.Array.Copy((System.Array) Key, 0, (System.Array) data, 24, 8);
+			System.Array.Copy(Key, 0, data, 24, 8);
 			data[32] = Mode;
 			data[33] = Level;
 			data[34] = Stage;

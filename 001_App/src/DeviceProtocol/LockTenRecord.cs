@@ -22,14 +22,14 @@ namespace DeviceProtocol {
 		/// into new arrays.
 		/// </summary>
 		public static global::DeviceProtocol.LockTenRecord Parse(byte[] data, int offset) {
-			if (data.Length - offset < 10) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for FCLockConTen");
 			}
 			global::DeviceProtocol.LockTenRecord record = new global::DeviceProtocol.LockTenRecord();
 			record.Code = global::Codec.ByteCodec.ReadByte(data, offset);
-			System.Array.Copy((System.Array) data, offset + 1, (System.Array) record.Primary, 0, record.Primary.Length);
+			System.Array.Copy(data, offset + 1, record.Primary, 0, record.Primary.Length);
 			record.Status = global::Codec.ByteCodec.ReadByte(data, offset + 4);
-			System.Array.Copy((System.Array) data, offset + 5, (System.Array) record.Secondary, 0, record.Secondary.Length);
+			System.Array.Copy(data, offset + 5, record.Secondary, 0, record.Secondary.Length);
 			record.Tail = global::Codec.ByteCodec.ReadByte(data, offset + 8);
 			record.Tag = global::Codec.ByteCodec.ReadByte(data, offset + 9);
 			return record;
@@ -40,15 +40,15 @@ namespace DeviceProtocol {
 		/// </summary>
 		public void WriteTo(byte[] data, int offset) {
 			global::Codec.ByteCodec.WriteByte(Code, data, offset);
-			System.Array.Copy((System.Array) Primary, 0, (System.Array) data, offset + 1, 3);
+			System.Array.Copy(Primary, 0, data, offset + 1, 3);
 			global::Codec.ByteCodec.WriteByte(Status, data, offset + 4);
-			System.Array.Copy((System.Array) Secondary, 0, (System.Array) data, offset + 5, 3);
+			System.Array.Copy(Secondary, 0, data, offset + 5, 3);
 			global::Codec.ByteCodec.WriteByte(Tail, data, offset + 8);
 			global::Codec.ByteCodec.WriteByte(Tag, data, offset + 9);
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[10];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

@@ -33,7 +33,7 @@ namespace DeviceProtocol {
 		/// identical to WriteTo, or a parse-then-write cycle will move data.
 		/// </summary>
 		public static global::DeviceProtocol.PasswordFileHeader Parse(byte[] data, int offset) {
-			if (data.Length - offset < 60) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for PWFileHeadType");
 			}
 			global::DeviceProtocol.PasswordFileHeader header = new global::DeviceProtocol.PasswordFileHeader();
@@ -50,7 +50,7 @@ namespace DeviceProtocol {
 			header.Level = global::Codec.ByteCodec.ReadByte(data, offset + 19);
 			header.Slots = global::Codec.ByteCodec.ReadByte(data, offset + 20);
 			// Salt is a raw 3-byte run, copied rather than decoded, so its bytes keep their order.
-			System.Array.Copy((System.Array) data, offset + 21, (System.Array) header.Salt, 0, header.Salt.Length);
+			System.Array.Copy(data, offset + 21, header.Salt, 0, header.Salt.Length);
 			header.Index = global::Codec.ByteCodec.ReadUInt16(data, offset + 24);
 			header.Total = global::Codec.ByteCodec.ReadUInt16(data, offset + 26);
 			for (int index = 0; index < header.Entries.Length; index++) {
@@ -72,7 +72,7 @@ namespace DeviceProtocol {
 			global::Codec.ByteCodec.WriteByte(Mode, data, offset + 18);
 			global::Codec.ByteCodec.WriteByte(Level, data, offset + 19);
 			global::Codec.ByteCodec.WriteByte(Slots, data, offset + 20);
-			System.Array.Copy((System.Array) Salt, 0, (System.Array) data, offset + 21, 3);
+			System.Array.Copy(Salt, 0, data, offset + 21, 3);
 			global::Codec.ByteCodec.WriteUInt16(Index, data, offset + 24);
 			global::Codec.ByteCodec.WriteUInt16(Total, data, offset + 26);
 			// Writes exactly 8 entries whatever Entries.Length is. A shorter array throws
@@ -83,7 +83,7 @@ namespace DeviceProtocol {
 		}
 
 		public byte[] ToBytes() {
-			byte[] data = new byte[60];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

@@ -23,7 +23,7 @@ namespace DeviceProtocol {
 		/// this check and is left to ReadByte.
 		/// </summary>
 		public static global::DeviceProtocol.RtcRecord Parse(byte[] data, int offset) {
-			if (data.Length - offset < 8) {
+			if (data.Length - offset < Size) {
 				throw new global::Codec.StateException("data too short for VdxRTCType");
 			}
 			return new global::DeviceProtocol.RtcRecord() {
@@ -57,7 +57,7 @@ namespace DeviceProtocol {
 		/// Always returns a new 8-byte array.
 		/// </summary>
 		public byte[] ToBytes() {
-			byte[] data = new byte[8];
+			byte[] data = new byte[Size];
 			WriteTo(data, 0);
 			return data;
 		}

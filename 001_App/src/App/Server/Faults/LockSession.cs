@@ -26,18 +26,18 @@ namespace App.Server.Faults
 		/// </summary>
 		private LockSummary lockSummary;
 
-		public LockSession(UsbSmartKey rtLock, CancelCallback sn)
+		public LockSession(UsbSmartKey rtLock, CancelCallback cancel)
 		{
 			Channel = rtLock;
-			cancelCallback = sn;
+			cancelCallback = cancel;
 			// Driver is built from the version read off the channel at construction, so it is
 			// fixed for the life of the session.
 			Driver = rtLock.Process(rtLock.GetVersion());
 		}
 
-		public void ApplyLockSummary(LockSummary seqNumBytes)
+		public void ApplyLockSummary(LockSummary summary)
 		{
-			lockSummary = seqNumBytes;
+			lockSummary = summary;
 		}
 
 		public DeviceId GetDeviceId()
@@ -79,30 +79,30 @@ namespace App.Server.Faults
 		/// </summary>
 		private LockCommandResult AwaitResult(LockCommandCode cmd, int responseTimeout)
 		{
-			ushort num = Driver.NextSequence();
-			RealtimeLockEvent m = Channel.WaitForLockEvent(responseTimeout);
-			if (m == null)
+			ushort expSeqNum = Driver.NextSequence();
+			RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(responseTimeout);
+			if (lockEvent == null)
 			{
 				throw new ProtocolException("timeout waiting for async response");
 			}
-			if (m.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
+			if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
 			{
-				LockCommandResult hx = m.Payload;
-				if (hx.Command != (int)cmd)
+				LockCommandResult result = lockEvent.Payload;
+				if (result.Command != (int)cmd)
 				{
-					throw new ProtocolException("cmd mismatch: " + hx.Command);
+					throw new ProtocolException("cmd mismatch: " + result.Command);
 				}
-				if (hx.SeqNum != num)
+				if (result.SeqNum != expSeqNum)
 				{
-					throw new ProtocolException("seqNum mismatch: " + hx.SeqNum);
+					throw new ProtocolException("seqNum mismatch: " + result.SeqNum);
 				}
-				return hx;
+				return result;
 			}
-			if (m.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
+			if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
 			{
 				throw new LockException(I18N._T("lock.was.removed"));
 			}
-			SupportLog.log("Unexpected RealtimeLockEvent: " + (int)m.EventKind, logToLog: true);
+			SupportLog.log("Unexpected RealtimeLockEvent: " + (int)lockEvent.EventKind, logToLog: true);
 			throw new CommunicationException();
 		}
 
@@ -112,59 +112,47 @@ namespace App.Server.Faults
 			return AwaitResult(LockCommandCode.Gen1ProgramLock, 3000);
 		}
 
-		public byte[] ConfigureLock(byte[] rtlSeqNumBytes, ProgressCallback signalInterface)
+		public byte[] ConfigureLock(byte[] password, ProgressCallback progress)
 		{
-			Driver.SetUnlockKey(lockSummary, rtlSeqNumBytes);
+			Driver.SetUnlockKey(lockSummary, password);
 			// Event download gets the longest wait here, 8000 ms against 2000 to 3000 for the
 			// other commands.
-			LockCommandResult oO = AwaitResult(LockCommandCode.Gen1DownloadEvents, 8000);
-			object obj = "gen1DownloadEvents result: ";
-			object obj2 = oO;
-			if (oO != null)
-			{
-				obj2 = ((object)oO).ToString();
-			}
-			SupportLog.log((string)obj + obj2, logToLog: true);
+			LockCommandResult result = AwaitResult(LockCommandCode.Gen1DownloadEvents, 8000);
+			SupportLog.log("gen1DownloadEvents result: " + result, logToLog: true);
 			// Code189 is reported to the caller as a wrong password; every other non-success
 			// status is a communication failure.
-			if (oO.Status == LockCommandResult.ResultCode.Code189)
+			if (result.Status == LockCommandResult.ResultCode.Code189)
 			{
 				throw new WrongPasswordException();
 			}
-			if (oO.Status != LockCommandResult.ResultCode.Success)
+			if (result.Status != LockCommandResult.ResultCode.Success)
 			{
 				throw new CommunicationException();
 			}
 			// The reply's sequence number selects the data to read back.
-			return Driver.ReadEvent(lockSummary, oO.SeqNum);
+			return Driver.ReadEvent(lockSummary, result.SeqNum);
 		}
 
 		public ResponseData DecodeResult(byte[] pass)
 		{
 			Driver.SetAdminKey(lockSummary, pass);
-			LockCommandResult oO = AwaitResult(LockCommandCode.Gen1ReadLockStatus, 2000);
-			object obj = "gen1ReadLockStatus result: ";
-			object obj2 = oO;
-			if (oO != null)
-			{
-				obj2 = ((object)oO).ToString();
-			}
-			SupportLog.log((string)obj + obj2, logToLog: true);
-			if (oO.Status == LockCommandResult.ResultCode.Code189)
+			LockCommandResult result = AwaitResult(LockCommandCode.Gen1ReadLockStatus, 2000);
+			SupportLog.log("gen1ReadLockStatus result: " + result, logToLog: true);
+			if (result.Status == LockCommandResult.ResultCode.Code189)
 			{
 				throw new WrongPasswordException();
 			}
-			if (oO.Status != LockCommandResult.ResultCode.Success)
+			if (result.Status != LockCommandResult.ResultCode.Success)
 			{
 				throw new CommunicationException();
 			}
-			byte[] array = Driver.ReadEvent(lockSummary, oO.SeqNum);
+			byte[] status = Driver.ReadEvent(lockSummary, result.SeqNum);
 			// A lock status block must be exactly 49 bytes for ResponseData.
-			if (array.Length != 49)
+			if (status.Length != 49)
 			{
 				throw new ProtocolException("wrong status size");
 			}
-			return new ResponseData(array);
+			return new ResponseData(status);
 		}
 
 		public LockSummary ReadLockSummary()
@@ -185,15 +173,9 @@ namespace App.Server.Faults
 		public void ApplyUnifiedConfig(byte[] jsonBytes)
 		{
 			Driver.WriteData(jsonBytes);
-			LockCommandResult oO = AwaitResult(LockCommandCode.Gen2LockUnifiedConfig, 2500);
-			object obj = "Gen2LockUnifiedConfig result: ";
-			object obj2 = oO;
-			if (oO != null)
-			{
-				obj2 = ((object)oO).ToString();
-			}
-			SupportLog.log((string)obj + obj2, logToLog: true);
-			if (oO.Status != LockCommandResult.ResultCode.Success)
+			LockCommandResult result = AwaitResult(LockCommandCode.Gen2LockUnifiedConfig, 2500);
+			SupportLog.log("Gen2LockUnifiedConfig result: " + result, logToLog: true);
+			if (result.Status != LockCommandResult.ResultCode.Success)
 			{
 				throw new CommunicationException();
 			}
@@ -209,48 +191,42 @@ namespace App.Server.Faults
 		/// reply ends the loop. Every event gets a fresh 2000 ms wait, so a long transfer only
 		/// times out if a gap between events exceeds it.
 		/// </summary>
-		public void SendFirmware(ProgressCallback signalInterface)
+		public void SendFirmware(ProgressCallback progress)
 		{
 			Driver.ClearLock(lockSummary);
 			ushort expSeqNum = Driver.NextSequence();
 			while (true)
 			{
-				RealtimeLockEvent m = Channel.WaitForLockEvent(2000);
-				if (m == null)
+				RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(2000);
+				if (lockEvent == null)
 				{
 					throw new ProtocolException("timeout waiting for async response");
 				}
-				if (m.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
+				if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
 				{
-					LockCommandResult hx = m.Payload;
+					LockCommandResult result = lockEvent.Payload;
 					// Checks against a literal command number rather than a LockCommandCode.
-					if (hx.Command != 65371)
+					if (result.Command != 65371)
 					{
-						throw new ProtocolException("cmd mismatch: " + hx.Command);
+						throw new ProtocolException("cmd mismatch: " + result.Command);
 					}
-					if (hx.SeqNum != expSeqNum)
+					if (result.SeqNum != expSeqNum)
 					{
-						throw new ProtocolException("seqNum mismatch: " + hx.SeqNum);
+						throw new ProtocolException("seqNum mismatch: " + result.SeqNum);
 					}
-					object obj = "Gen2SendFirmwareAsync result: ";
-					object obj2 = hx;
-					if (hx != null)
-					{
-						obj2 = ((object)hx).ToString();
-					}
-					SupportLog.log((string)obj + obj2, logToLog: true);
-					if (hx.Status != LockCommandResult.ResultCode.Success)
+					SupportLog.log("Gen2SendFirmwareAsync result: " + result, logToLog: true);
+					if (result.Status != LockCommandResult.ResultCode.Success)
 					{
 						throw new CommunicationException();
 					}
 					break;
 				}
-				if (m.EventKind != RealtimeLockEvent.LockEventKind.Tamper)
+				if (lockEvent.EventKind != RealtimeLockEvent.LockEventKind.Tamper)
 				{
-					SupportLog.log("Unexpected RealtimeLockEvent: " + (int)m.EventKind, logToLog: true);
+					SupportLog.log("Unexpected RealtimeLockEvent: " + (int)lockEvent.EventKind, logToLog: true);
 					throw new CommunicationException();
 				}
-				signalInterface.Invoke(m.Value, 100);
+				progress.Invoke(lockEvent.Value, 100);
 			}
 		}
 
@@ -258,12 +234,12 @@ namespace App.Server.Faults
 		{
 			// Offset -1 asks for the event count, returned as a 4-byte unsigned value. A count
 			// above int.MaxValue would turn negative in the cast.
-			byte[] array = Driver.GetLockEvents(lockSummary, -1);
-			if (array.Length != 4)
+			byte[] count = Driver.GetLockEvents(lockSummary, -1);
+			if (count.Length != 4)
 			{
 				throw new Exception("wrong resp size");
 			}
-			return (int)ByteConverter.ToUInt32(array, 0);
+			return (int)ByteConverter.ToUInt32(count, 0);
 		}
 
 		public byte[] ReadEvent(int offset)
@@ -274,12 +250,12 @@ namespace App.Server.Faults
 			}
 			// Events are read by offset with the lock summary, as the count is; any reply under
 			// 10 bytes is rejected.
-			byte[] array = Driver.GetLockEvents(lockSummary, offset);
-			if (array.Length < 10)
+			byte[] record = Driver.GetLockEvents(lockSummary, offset);
+			if (record.Length < 10)
 			{
 				throw new Exception("event response too small");
 			}
-			return array;
+			return record;
 		}
 
 		public byte[] ReadPayload()
@@ -307,10 +283,10 @@ namespace App.Server.Faults
 		/// </summary>
 		public LockSummary TryReadLock()
 		{
-			RealtimeLockEvent m = Channel.WaitForLockEvent(500);
-			if (m != null && m.EventKind == RealtimeLockEvent.LockEventKind.Session)
+			RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(500);
+			if (lockEvent != null && lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Session)
 			{
-				return m.Details;
+				return lockEvent.Details;
 			}
 			return null;
 		}
@@ -321,8 +297,8 @@ namespace App.Server.Faults
 		/// </summary>
 		public bool IsLockInserted()
 		{
-			RealtimeLockEvent m = Channel.WaitForLockEvent(500);
-			if (m != null && m.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
+			RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(500);
+			if (lockEvent != null && lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)
 			{
 				return true;
 			}

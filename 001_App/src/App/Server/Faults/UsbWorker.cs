@@ -158,11 +158,11 @@ namespace App.Server.Faults
 						}
 						
 						// Cleared before the query and set again in workerProcessHardware, so
-						// errorHeaderHide waits only on the device that was being handled.
+						// waitForErrorDismissOrKeyOut waits only on the device that was being handled.
 						waitForErrorDismissOrKeyOutAndMassStorage = 0;
 						
-						List<DeviceInfo> reg = DeviceLink.Query(workableWUSBDevices);
-						if (reg.Count == 0)
+						List<DeviceInfo> devices = DeviceLink.Query(workableWUSBDevices);
+						if (devices.Count == 0)
 						{
 							if (getSettingsFromUI().useUSBKeyForLockProgramming == true)
 							{
@@ -173,11 +173,11 @@ namespace App.Server.Faults
 								workerUI.wrkNoDevice(Nordevel.I18N._T("please.plug.in.a.usb.communicator"));
 							}
 						}
-						else if (reg.Count == 1)
+						else if (devices.Count == 1)
 						{
 							// Exactly one device is required, so it is never ambiguous which
 							// device is being programmed.
-							workerProcessHardware(reg[0]);
+							workerProcessHardware(devices[0]);
 							lastErrorHeaderIsTransient = true;
 						}
 						else
@@ -222,20 +222,20 @@ namespace App.Server.Faults
 					lastErrorStopwatch = new System.Diagnostics.Stopwatch();
 					lastErrorStopwatch.Start();
 				}
-				catch (CertificateMismatch tuex)
+				catch (CertificateMismatch mismatch)
 				{
-					Nordevel.SupportLog.log(String.Format("UntrustedCertificateEx: host \"{0}\", fingerprint {1}", tuex.Host, tuex.Fingerprint));
+					Nordevel.SupportLog.log(String.Format("UntrustedCertificateEx: host \"{0}\", fingerprint {1}", mismatch.Host, mismatch.Fingerprint));
 					
-					workerUI.wrkShowError(this.errToString(tuex));
+					workerUI.wrkShowError(this.errToString(mismatch));
 					clearLastErrorHeader = true;
 					
 					workerUI.wrkCloseDialogs();
 				}
-				catch (AppEventException badre)
+				catch (AppEventException eventEx)
 				{
 					// A UI action that arrived during synchronous work is handled first on the
 					// next loop pass.
-					pushWrkEvent = badre.Event;
+					pushWrkEvent = eventEx.Event;
 				}
 				catch (Exception ex)
 				{
@@ -269,14 +269,14 @@ namespace App.Server.Faults
 			}
 			
 			bool lockProgramming = getSettingsFromUI().useUSBKeyForLockProgramming;
-			if (lockProgramming && !deviceSupportsKeyOutProgramming((int) usbhw.GetProductId()))
+			if (lockProgramming && !deviceSupportsKeyOutProgramming(usbhw.GetProductId()))
 			{
 				throw new UserFacingException(Nordevel.I18N._T("usbcLockProg.notSupportedForThisDevice"));
 			}
 			
 			// The device is always closed in the finally block, including when a handler throws a
 			// cancel or stop exception.
-			DeviceLink hidmon = new DeviceLink(usbhw.GetPath());
+			DeviceLink link = new DeviceLink(usbhw.GetPath());
 			// Remembers the product ID so a later error wait can watch for this device being
 			// removed.
 			waitForErrorDismissOrKeyOutAndMassStorage = usbhw.GetProductId();
@@ -293,47 +293,47 @@ namespace App.Server.Faults
 					CheckCancel(250);
 					break;
 				case 355:
-					new CardReaderSetup(this).Install(hidmon);
+					new CardReaderSetup(this).Install(link);
 					break;
 				case 323:
-					new KeyProgrammingSession(this, new LandeRenProgrammer(hidmon, new CancelCallback(CheckCancel))).Run();
+					new KeyProgrammingSession(this, new LandeRenProgrammer(link, new CancelCallback(CheckCancel))).Run();
 					break;
 				case 343:
-					new FirmwareUpdater(this, hidmon).Execute();
+					new FirmwareUpdater(this, link).Execute();
 					break;
 				case 380:
-					new EnrollmentWorker(this, hidmon).Run();
+					new EnrollmentWorker(this, link).Run();
 					break;
 				case 369:
-					new KeyUpdateWorker(this, new UsbKeyLegacy(hidmon)).RunKeyLoop();
+					new KeyUpdateWorker(this, new UsbKeyLegacy(link)).RunKeyLoop();
 					break;
 				case 372:
-					UsbSmartKey dd = new UsbSmartKey(hidmon, new CancelCallback(CheckCancel));
+					UsbSmartKey smartKey = new UsbSmartKey(link, new CancelCallback(CheckCancel));
 					if (lockProgramming)
 					{
-						DeviceId tmpAw = dd.GetVersion();
-						if (!tmpAw.SupportsKeyProgramming() && !tmpAw.SupportsLockProgramming())
+						DeviceId keyId = smartKey.GetVersion();
+						if (!keyId.SupportsKeyProgramming() && !keyId.SupportsLockProgramming())
 						{
 							throw new UserFacingException(Nordevel.I18N._T("usbcLockProg.notSupportedForThisDevice"));
 						}
 						
-						new KeyProgrammingSession(this, new LockSession(dd, new CancelCallback(CheckCancel))).Run();
+						new KeyProgrammingSession(this, new LockSession(smartKey, new CancelCallback(CheckCancel))).Run();
 					}
 					else
 					{
-						new KeyUpdateWorker(this, dd).RunKeyLoop();
+						new KeyUpdateWorker(this, smartKey).RunKeyLoop();
 					}
 					break;
 				case 328:
-					HidStation cdd = new HidStation(hidmon, new CancelCallback(CheckCancel));
-					checkBackCustomDirectStation(cdd);
-					checkUpgradeCustomDirectStation(cdd);
-					new KeyUpdateWorker(this, cdd).RunKeyLoop();
+					HidStation station = new HidStation(link, new CancelCallback(CheckCancel));
+					checkBackCustomDirectStation(station);
+					checkUpgradeCustomDirectStation(station);
+					new KeyUpdateWorker(this, station).RunKeyLoop();
 					break;
 				case 324:
-					IrEncoderDevice hwcwbl = new IrEncoderDevice(hidmon, new CancelCallback(CheckCancel));
-					checkUpgradeIREncoder(hwcwbl);
-					new KeyUpdateWorker(this, hwcwbl).RunKeyLoop();
+					IrEncoderDevice encoder = new IrEncoderDevice(link, new CancelCallback(CheckCancel));
+					checkUpgradeIREncoder(encoder);
+					new KeyUpdateWorker(this, encoder).RunKeyLoop();
 					break;
 				default:
 					throw new Exception("Unsupported HID product ID " + usbhw.GetProductId().ToString());
@@ -341,7 +341,7 @@ namespace App.Server.Faults
 			}
 			finally
 			{
-				hidmon.Close();
+				link.Close();
 			}
 		}
 		
@@ -457,28 +457,28 @@ namespace App.Server.Faults
 					if (keyOutCommKeyGood(affectedDeviceType))
 					{
 						Nordevel.SupportLog.log("Reconnecting to USB device for key-out wait");
-						DeviceLink crc = null;
+						DeviceLink link = null;
 						try
 						{
-							crc = new DeviceLink(findHW.GetPath());
+							link = new DeviceLink(findHW.GetPath());
 							
-							IFrameSource kpcs = null;
+							IFrameSource frameSource = null;
 							
 							if (affectedDeviceType == 324)
 							{
-								kpcs = new IrEncoderDevice(crc, new CancelCallback(CheckCancel));
+								frameSource = new IrEncoderDevice(link, new CancelCallback(CheckCancel));
 							}
 							else if (affectedDeviceType == 328)
 							{
-								kpcs = new HidStation(crc, new CancelCallback(CheckCancel));
+								frameSource = new HidStation(link, new CancelCallback(CheckCancel));
 							}
 							
 							// Waits on the key only if one is present now. Errors while
 							// reconnecting are logged and fall through to the dismissal wait;
 							// a stop or cancel is passed on.
-							if (kpcs != null && kpcs.Fetch(true) != null)
+							if (frameSource != null && frameSource.Fetch(true) != null)
 							{
-								while (!kpcs.Validate(125) && !isButtonPressOrEvent(10)) ;
+								while (!frameSource.Validate(125) && !isButtonPressOrEvent(10)) ;
 								
 								return;
 							}
@@ -494,7 +494,7 @@ namespace App.Server.Faults
 						}
 						finally
 						{
-							if (crc != null) { crc.Close(); }
+							if (link != null) { link.Close(); }
 						}
 					}
 					else
@@ -508,17 +508,17 @@ namespace App.Server.Faults
 				}
 			}
 			
-			this.appEventWait(Category.QuaternaryAltValue);
+			this.WaitForAppEvent(Category.QuaternaryAltValue);
 		}
 		
 		/// <summary>
-		/// Checks for a dismissal, waiting up to usec milliseconds. TertiaryValue events are
+		/// Checks for a dismissal, waiting up to maxWaitMs milliseconds. TertiaryValue events are
 		/// dropped instead of raising UserCanceledException; other events are handled and may
 		/// throw.
 		/// </summary>
-		private bool isButtonPressOrEvent(int usec)
+		private bool isButtonPressOrEvent(int maxWaitMs)
 		{
-			AppEvent workEvent = CheckAppEvent(usec);
+			AppEvent workEvent = CheckAppEvent(maxWaitMs);
 			if (workEvent != null)
 			{
 				if (workEvent.Type == Category.QuaternaryAltValue)
@@ -547,7 +547,7 @@ namespace App.Server.Faults
 			{
 				string question = Nordevel.I18N._T("this.usb.station.has.an.invalid.serial.number.it.can.be.corrected.to", stationID);
 				workerUI.wrkShowConfirm(question, Nordevel.I18N._T("yes"), Nordevel.I18N._T("no"));
-				if (this.appEventWait(Category.QuaternaryValue).Confirmed)
+				if (this.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
 				{
 					workerUI.wrkProgress(Nordevel.I18N._T("correcting.serial"), "");
 					byte[] serial = ByteConverter.HexToBytes(stationID.Substring(1));
@@ -624,7 +624,7 @@ namespace App.Server.Faults
 		/// Blocks with no timeout until the wanted event arrives. Other events are handled as they
 		/// come, so a cancel or stop interrupts the wait.
 		/// </summary>
-		private AppEvent appEventWait(Category wantEvent)
+		public AppEvent WaitForAppEvent(Category wantEvent)
 		{
 			while (true)
 			{
@@ -640,11 +640,6 @@ namespace App.Server.Faults
 					HandleAppEvent(ev);
 				}
 			}
-		}
-		
-		public AppEvent WaitForAppEvent(Category wantEvent)
-		{
-			return appEventWait(wantEvent);
 		}
 		
 		public AppEvent CheckAppEvent(int maxWaitms)
