@@ -4,10 +4,8 @@ using App.Credentials;
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// The key's state as read by KeyClient.GetBasicInfo. HardwareRevision and FirmwareRevision
-    /// are the radio's major and minor version, 0.0 when unknown. IsConfigured means the key
-    /// enforces a comm password, HasFeature that it is unlocked, IsConnected that the battery is
-    /// low.
+    /// The key's state as read by KeyClient.GetBasicInfo. The radio version is 0.0 when
+    /// unknown.
     /// </summary>
     public class BasicInfo
     {

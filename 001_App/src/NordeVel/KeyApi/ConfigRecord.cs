@@ -5,7 +5,7 @@ using App.Credentials;
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// Header of an event upload relayed from the key; Checksum is the number of events in it.
+    /// Header of an event upload relayed from the key, with the number of events in it.
     /// The upload is "KEVT", the event count (u16) and the record size (u16), then the records.
     /// </summary>
     public class ConfigRecord

@@ -43,10 +43,10 @@ namespace NordeVel.KeyApi
 
             // --- check for upgrades or additions ---
 
-            ServerSession updater = new ServerSession(_context, this);
-            // _bootloader must exist before check_for_add and the firmware check, which both go
+            ServerSession session = new ServerSession(_context, this);
+            // _server must exist before check_for_add and the firmware check, which both go
             // through it.
-            _bootloader = updater.CreateAuditClient(_dev_info);
+            _bootloader = session.CreateAuditClient(_dev_info);
 
             // Registration comes before the firmware offer, so the station is known to the server
             // before anything is written to it.
@@ -61,15 +61,15 @@ namespace NordeVel.KeyApi
             syslog_start();
             // Syslog is read before the plan is replayed, so it reflects the device state prior to
             // reconfiguration.
-            UpdatePlan savedata = saved_config_for(_dev_info);
+            UpdatePlan plan = saved_config_for(_dev_info);
 
-            SupportLog.log(savedata.qz.Count + " plan steps", enclosing_event: true);
+            SupportLog.log(plan.qz.Count + " plan steps", enclosing_event: true);
 
             int seq_base = 1;
             // Two extra progress slots: one is already taken by the start value, the other by the
             // final completion step after the reset.
-            int seq_max = savedata.qz.Count + 2;
-            foreach( PlanStep step in savedata.qz )
+            int seq_max = plan.qz.Count + 2;
+            foreach( PlanStep step in plan.qz )
             {
                 SupportLog.log("step: " + step.qv + ", " + step.qy.Length + " bytes", enclosing_event: true);
 
@@ -157,7 +157,7 @@ namespace NordeVel.KeyApi
         DeviceSession waitForDevice()
         { 
             // Looks for the station product id; only the first match is used.
-            List<DeviceInfo> l = DeviceLink.A(new int[] { 0x157 });
+            List<DeviceInfo> l = DeviceLink.A(new int[] { DeviceSession.ProductId });
             if(0 < l.Count)
             { 
                 // Short pause before reopening, per the existing note about full-close.
@@ -218,18 +218,17 @@ namespace NordeVel.KeyApi
         UpdatePlan saved_config_for(DeviceId dev_info)
         {
             byte[] data = _bootloader.GetConfigPlan(dev_info);
-            UpdatePlan sMigPlan = new UpdatePlan();
-            sMigPlan.A(data);
+            UpdatePlan plan = new UpdatePlan();
+            plan.A(data);
 
-            return sMigPlan;
+            return plan;
         }
 
         //--
 
         public AppEvent WaitFor(Category e)
         {
-            AppEvent ret = _context.WaitForAppEvent(e);
-            return ret;
+            return _context.WaitForAppEvent(e);
         }
     }
 }

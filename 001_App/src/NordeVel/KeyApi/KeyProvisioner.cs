@@ -16,12 +16,12 @@ namespace NordeVel.KeyApi {
         private int totalEventExports = 0;
         private int authenticationCacheSlotForInspection;
 
-        public KeyProvisioner(DeviceId d, IFrameSource i, Nordevel.WorkerContext z) {
-            this.io = i;
-            this.device = d;
-            this.issueOrMissionNumber = d.A('K');
-            this.workerContext = z;
-            this.keyClient = i.Process(d);
+        public KeyProvisioner(DeviceId key, IFrameSource io, Nordevel.WorkerContext workerContext) {
+            this.io = io;
+            this.device = key;
+            this.issueOrMissionNumber = key.A('K');
+            this.workerContext = workerContext;
+            this.keyClient = io.Process(key);
             this.authenticationCacheSlotForInspection = 46414561;
         }
 
@@ -64,7 +64,7 @@ namespace NordeVel.KeyApi {
             deviceState = keyClient.GetBasicInfo();
 
             io.SetEnabled(deviceState.IsLithium);
-            // For a lithium key, an open connection counts as charging, so isInspecting sets the
+            // For a lithium key, an open connection counts as charging, so setLeds sets the
             // Charging flag.
             if (deviceState.IsLithium && !deviceState.IsCharging && io.IsOpen()) {
                 deviceState.IsCharging = true;
@@ -123,7 +123,7 @@ namespace NordeVel.KeyApi {
             }
 
             var host = new ServerSession(workerContext, this);
-            var keyId = ((IDeviceIdProvider)io).GetVersion();
+            var keyId = io.GetVersion();
             srv = host.CreateAuditClient(keyId);
             serverInfo = srv.CachedServerInfo;
             var communicatorInfo = srv.GetCommunicatorInfo();
@@ -162,8 +162,8 @@ namespace NordeVel.KeyApi {
                 if (device.mk >= 118) {
                     throw new UserFacingException(Nordevel.I18N._T("your.server.needs.to.be.upgraded.before.it.can.support.this.type.of.cyberkey"));
                 }
-                bool required = haveKeyScript && scriptInfo.Uptime == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Code, serverInfo.KeyScriptCrc);
-                if (!required) {
+                bool upToDate = haveKeyScript && scriptInfo.Uptime == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Code, serverInfo.KeyScriptCrc);
+                if (!upToDate) {
                     wui.wrkProgress(Nordevel.I18N._T("downloading.key.script"), "v" + serverInfo.KeyScriptVersion);
                     var script = srv.GetKeyScript();
                     this.sendKeyScript(scriptInfo.Version, serverInfo.KeyScriptVersion, script);
@@ -182,18 +182,18 @@ namespace NordeVel.KeyApi {
             for (int stepNum = 0; stepNum < plan.PlanCodes.Length; stepNum++) {
                 string cmd = plan.PlanCodes[stepNum];
                 Nordevel.SupportLog.log("Plan Step " + cmd, true, false);
-                string toBank;
+                string configureWith;
                 if (cmd == "ISSUE") {
-                    toBank = this.requestIssueOrMissionNumber();
+                    configureWith = this.requestIssueOrMissionNumber();
                 } else if (cmd == "DISABLE_MISSION") {
                     wui.wrkProgress(Nordevel.I18N._T("ending.mission"), "");
-                    toBank = "DISABLE-" + issueOrMissionNumber;
+                    configureWith = "DISABLE-" + issueOrMissionNumber;
                 } else if (cmd == "DISABLE") {
                     wui.wrkProgress(Nordevel.I18N._T("disabling.key"), "");
-                    toBank = "DISABLE-" + issueOrMissionNumber;
+                    configureWith = "DISABLE-" + issueOrMissionNumber;
                 } else if (cmd == "DISABLE_LOST_KEY") {
                     wui.wrkProgress(Nordevel.I18N._T("disabling.lost.key"), "");
-                    toBank = "DISABLE-" + issueOrMissionNumber;
+                    configureWith = "DISABLE-" + issueOrMissionNumber;
                 } else if (cmd == "PLEASE_RETURN_TO_VAULT") {
                     string txt;
                     if(plan.VaultName == null || plan.VaultName.Length == 0 || plan.VaultName == "?") {
@@ -207,15 +207,15 @@ namespace NordeVel.KeyApi {
                     return;
                 } else if (cmd == "CONFIGURE") {
                     wui.wrkProgress(Nordevel.I18N._T("configuring.key"), "");
-                    toBank = issueOrMissionNumber;
+                    configureWith = issueOrMissionNumber;
                 } else {
                     throw new System.Exception("Unsupported plan step " + cmd);
                 }
 
                 // DISABLE commands need no key lookup or PIN; every other command resolves the key
                 // and checks or creates its PIN first.
-                if (!toBank.StartsWith("DISABLE")) {
-                    var cmdInfo = srv.GetKeyInfo(toBank);
+                if (!configureWith.StartsWith("DISABLE")) {
+                    var cmdInfo = srv.GetKeyInfo(configureWith);
                     this.updateKeyInfo(cmdInfo.KeyName);
                     if (cmdInfo.MustCreateNewPin) {
                         this.askSetNewPin(cmdInfo);
@@ -235,9 +235,9 @@ namespace NordeVel.KeyApi {
 
                 // Reassigned on every step, so the final stopBeingInspected sees only the last
                 // step's result.
-                didDisableCyberkey = toBank.StartsWith("DISABLE");
-                var conn = this.configure(toBank, plan.PlanAccountId);
-                didDisableCyberkey = didDisableCyberkey || conn.IsSet;
+                didDisableCyberkey = configureWith.StartsWith("DISABLE");
+                var result = this.configure(configureWith, plan.PlanAccountId);
+                didDisableCyberkey = didDisableCyberkey || result.IsSet;
                 if (didDisableCyberkey && stepNum < plan.PlanCodes.Length - 1) {
                     this.stopBeingInspected(didDisableCyberkey);
                     workerContext.CheckCancel(1500);
@@ -313,15 +313,15 @@ namespace NordeVel.KeyApi {
         }
 
         private void askSetNewPin(KeyInfo cmdInfo) {
-            var ponum = "";
+            var newPin = "";
             // Repeats until the confirmation equals the new PIN. After a mismatch the new-PIN
-            // prompt is pre-filled with the rejected confirmation. ponum starts as "" and prompt
-            // as null, so at least one pair of prompts always runs.
-            for (string prompt = null; ponum != prompt; ponum =
-                   this.promptForPin(Nordevel.I18N._T("please.create.a.new.digit.pin"), prompt),
-                   prompt = this.promptForPin(Nordevel.I18N._T("confirm.your.new.pin"), null)) {
+            // prompt is pre-filled with the rejected confirmation. newPin starts as "" and
+            // confirmation as null, so at least one pair of prompts always runs.
+            for (string confirmation = null; newPin != confirmation; newPin =
+                   this.promptForPin(Nordevel.I18N._T("please.create.a.new.digit.pin"), confirmation),
+                   confirmation = this.promptForPin(Nordevel.I18N._T("confirm.your.new.pin"), null)) {
             }
-            srv.CreatePin(cmdInfo.KeyId, ponum);
+            srv.CreatePin(cmdInfo.KeyId, newPin);
         }
 
         private void gotPinNumber(KeyInfo cmdInfo) {
@@ -331,9 +331,9 @@ namespace NordeVel.KeyApi {
             do {
                 // Before each attempt a non-empty delay text from the server aborts with that
                 // text, so a delay after a wrong PIN ends the loop.
-                var n = srv.GetPinDelay(cmdInfo.PersonId);
-                if (n != "") {
-                    throw new UserFacingException(n);
+                var delayText = srv.GetPinDelay(cmdInfo.PersonId);
+                if (delayText != "") {
+                    throw new UserFacingException(delayText);
                 }
                 entered_pin = this.promptForPin(Nordevel.I18N._T("please.enter.your.pin"), entered_pin);
             } while (!srv.VerifyPin(cmdInfo.KeyId, entered_pin));
@@ -461,20 +461,20 @@ namespace NordeVel.KeyApi {
             throw new UserFacingException(Nordevel.I18N._T("btfwupd.failed"));
         }
         
-        private void sendKeyScript(int num, int version, byte[] scriptBytes) {
+        private void sendKeyScript(int currentSlot, int version, byte[] scriptBytes) {
             Nordevel.WorkerUpdateUI wui = workerContext.getWUI();
-            int pnum;
+            int slot;
             // The script is written to whichever of slots 1 and 2 the key does not report as
             // current; 2 gives 1, and anything else, including 0 for no script, gives 2.
-            if(num == 2) {
-                pnum = 1;
+            if(currentSlot == 2) {
+                slot = 1;
             } else {
-                pnum = 2;
+                slot = 2;
             }
             string verstr = "v" + version;
             wui.wrkProgress(Nordevel.I18N._T("sending.key.script"), verstr);
             wui.wrkProgressIncrement(0, scriptBytes.Length);
-            keyClient.SetOption(pnum, true, this.authenticationCacheSlotForInspection);
+            keyClient.SetOption(slot, true, this.authenticationCacheSlotForInspection);
             int pos = 0;
             while (pos < scriptBytes.Length) {
                 workerContext.CheckCancel(0);
@@ -483,7 +483,7 @@ namespace NordeVel.KeyApi {
             }
             wui.wrkProgress(Nordevel.I18N._T("starting.key.script"), "");
             keyClient.Restart();
-            keyClient.SetParameter(pnum, this.authenticationCacheSlotForInspection);
+            keyClient.SetParameter(slot, this.authenticationCacheSlotForInspection);
             workerContext.CheckCancel(1000);
             keyClient.Reset();
         }
@@ -694,7 +694,7 @@ namespace NordeVel.KeyApi {
             if(srv == null) {
                 var host = new ServerSession(workerContext, this);
                 host.QuietMode = true;
-                var comm = ((IDeviceIdProvider)io).GetVersion();
+                var comm = io.GetVersion();
                 srv = host.CreateAuditClient(comm);
                 serverInfo = srv.CachedServerInfo;
             }
@@ -719,7 +719,7 @@ namespace NordeVel.KeyApi {
         }
 
         /// <summary>
-        /// The event count is read from ConfigRecord.Checksum. A header that cannot be parsed is
+        /// The event count is read from ConfigRecord.EventCount. A header that cannot be parsed is
         /// logged and counts as 0 rather than aborting the transfer.
         /// </summary>
         private int countEvents(byte[] data) {
@@ -737,50 +737,50 @@ namespace NordeVel.KeyApi {
         /// and pushes each server response back down to the key.
         /// </summary>
         private StatusFlags configure(string configure_with, int accountNumber) {
-            StatusFlags eventResp = new StatusFlags();
+            StatusFlags result = new StatusFlags();
             workerContext.getWUI().wrkProgress(Nordevel.I18N._T("beginning.http.pass.through"), "");
             byte[] raw_req = keyClient.GetStatus();
-            RequestDescriptor incomingServerResponse;
+            RequestDescriptor keyRequest;
             RawHttpResponse responseData;
             string confError = null;
-            string hardwareError = null;
+            string bannerError = null;
             // The event counters are reset on every call, because Provision calls this once per
             // plan step.
             numEventExports = 0;
             totalEventExports = 0;
 
             while (raw_req.Length != 0) {
-                incomingServerResponse = this.parseRequest(raw_req);
-                string[] stat = this.formatStatusInfo(incomingServerResponse, null);
+                keyRequest = this.parseRequest(raw_req);
+                string[] stat = this.formatStatusInfo(keyRequest, null);
                 workerContext.getWUI().wrkProgress(stat[0], stat[1]);
-                if (incomingServerResponse.headers.ContainsKey("banner")) {
+                if (keyRequest.headers.ContainsKey("banner")) {
                     // Only the first error, from a banner or an HTTP status, becomes the user
                     // message. The loop still relays every later response so the key's exchange
                     // runs to its end, and the error is thrown after the loop.
-                    if (incomingServerResponse.headers["banner"].StartsWith("ERROR")) {
-                        hardwareError = incomingServerResponse.headers["banner"];
-                        Nordevel.SupportLog.log("banner: " + hardwareError, true, false);
+                    if (keyRequest.headers["banner"].StartsWith("ERROR")) {
+                        bannerError = keyRequest.headers["banner"];
+                        Nordevel.SupportLog.log("banner: " + bannerError, true, false);
                         if (confError == null)
-                            confError = Nordevel.I18N._T("failed.to.configure.key.key.reported", new object[] { hardwareError });
+                            confError = Nordevel.I18N._T("failed.to.configure.key.key.reported", new object[] { bannerError });
                     }
                 }
                 // Requests under "/CyberAuditWeb/endpoint/" lose that first segment, e.g.
                 // "/CyberAuditWeb/endpoint/x" becomes "/endpoint/x".
-                if (incomingServerResponse.Path.StartsWith("/CyberAuditWeb/endpoint/")) {
+                if (keyRequest.Path.StartsWith("/CyberAuditWeb/endpoint/")) {
                     Nordevel.SupportLog.log("Removing invalid /CyberAuditWeb/ prefix", true, false);
-                    incomingServerResponse.Path = incomingServerResponse.Path.Substring(
+                    keyRequest.Path = keyRequest.Path.Substring(
                         "/CyberAuditWeb".Length);
                 }
                 // These headers are always set here and overwrite any value the key sent under the
                 // same name.
-                incomingServerResponse.headers["configurewith"] = configure_with;
-                incomingServerResponse.headers["account"] = accountNumber + "";
-                Nordevel.SupportLog.log("Pass-Through: " + incomingServerResponse.method + " " + ((ServerSessionBase)srv).a() +
-                    incomingServerResponse.Path.Substring(1) + 
-                    "  Content-Length " + incomingServerResponse.data.Length + " bytes", true, false);
+                keyRequest.headers["configurewith"] = configure_with;
+                keyRequest.headers["account"] = accountNumber + "";
+                Nordevel.SupportLog.log("Pass-Through: " + keyRequest.method + " " + srv.a() +
+                    keyRequest.Path.Substring(1) + 
+                    "  Content-Length " + keyRequest.data.Length + " bytes", true, false);
                 responseData = null;
                 try {
-                    responseData = srv.ExecuteRequest(incomingServerResponse);
+                    responseData = srv.ExecuteRequest(keyRequest);
                     workerContext.CheckCancel(0);
                 } finally {
                     if (responseData == null) {
@@ -823,17 +823,17 @@ namespace NordeVel.KeyApi {
                     }
                 }
                 // Recieved a response from the server, so push it back to the key.
-                stat = this.formatStatusInfo(incomingServerResponse, responseData);
+                stat = this.formatStatusInfo(keyRequest, responseData);
                 workerContext.getWUI().wrkProgress(stat[0], stat[1]);
                 raw_req = this.pushResponseToKeyAndReadNextRequest(responseData);
                 // A "telldisabled" header on any response marks the key as disabled for the
                 // caller.
                 if (responseData.headers.ContainsKey("telldisabled")) {
-                    eventResp.IsSet = true;
+                    result.IsSet = true;
                 }
             }
             if (confError != null) throw new UserFacingException(confError);
-            return eventResp;
+            return result;
         }
 
         private string requestIssueOrMissionNumber() {
@@ -911,24 +911,24 @@ namespace NordeVel.KeyApi {
             return this.WaitFor(Category.SecondaryAltValue).Code;
         }
 
-        private void updateKeyInfo(string batY) {
-            if(batY == null) {
-                batY = "";
+        private void updateKeyInfo(string keyName) {
+            if(keyName == null) {
+                keyName = "";
             }
             // A null or empty name shows just the issue or mission number; any other name gets the
             // number in parentheses unless it already holds it.
-            if(batY == "") {
-                batY = issueOrMissionNumber;
-            } else if (!batY.Contains(issueOrMissionNumber)) {
-                batY += " (" + issueOrMissionNumber + ")";
+            if(keyName == "") {
+                keyName = issueOrMissionNumber;
+            } else if (!keyName.Contains(issueOrMissionNumber)) {
+                keyName += " (" + issueOrMissionNumber + ")";
             }
-            batY += System.Environment.NewLine;
+            keyName += System.Environment.NewLine;
 
             Nordevel.UIBatteryInfo rb = null;
             if(deviceState != null) {
                 // Millivolts to volts, e.g. 3712 is shown as "3.71v" using the current culture's
                 // decimal separator.
-                float voltage = (float)deviceState.BatteryVoltage/1000f; // In millivolts
+                float voltage = deviceState.BatteryVoltage/1000f; // In millivolts
                 string voltageString = voltage.ToString("0.00");
                 rb = new Nordevel.UIBatteryInfo();
                 rb.percent = deviceState.GetBatteryPercent();
@@ -944,7 +944,7 @@ namespace NordeVel.KeyApi {
                 }
             }
 
-            string message = Nordevel.I18N._T("key_firmware_product", batY, keyInfo, device.mk);
+            string message = Nordevel.I18N._T("key_firmware_product", keyName, keyInfo, device.mk);
             var wui = workerContext.getWUI();
             wui.wrkUpdateFooter(message, rb);
         }

@@ -3,7 +3,7 @@ using System;
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// An error reported by the key script; A is the key's error code.
+    /// An error reported by the key script, with the key's error code.
     /// </summary>
     public class KeyScriptException : Exception
     {

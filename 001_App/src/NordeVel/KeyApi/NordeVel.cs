@@ -4,7 +4,6 @@ using System.Text;
 using System.Net;
 using System.Net.Security;
 using System.Net.Cache;
-using System.Collections.Specialized;
 using System.Collections.Generic;
 using SimpleJson;
 using Nordevel;
@@ -31,8 +30,7 @@ namespace NordeVel.KeyApi
 
 		public ServerInfo GetServerInfo()
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getServerInfo");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getServerInfo");
 
 			req.AddParameter("NordeVelAPIVer", 90);
 
@@ -44,8 +42,7 @@ namespace NordeVel.KeyApi
 
 		public DateTime GetFenmenexTime()
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/wifi/fenmenex_time");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/fenmenex_time");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -59,8 +56,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetKeyScript()
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getKeyScript");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyScript");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -70,8 +66,7 @@ namespace NordeVel.KeyApi
 
 		internal KeyScriptResult CheckKeyScript(DeviceId keyInfo, int botScriptVer, byte[] botScriptCRC)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/wifi/checkKeyScript");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/checkKeyScript");
 
 			req.AddParameter("keyPID", keyInfo.ProductId);
 			req.AddParameter("keyFWMaj", keyInfo.FirmwareMajor);
@@ -111,8 +106,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetKeyFirmware(int productId)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getKeyFirmware");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyFirmware");
 
 			req.AddParameter("productId", productId.ToString() + "");
 
@@ -125,8 +119,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetWifiKeyVbun()
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getWifiKeyVbun");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getWifiKeyVbun");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -139,8 +132,7 @@ namespace NordeVel.KeyApi
 
 		public string FindKeyNumber(string digits)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/findKeyNumber");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/findKeyNumber");
 
 			req.AddParameter("digits", digits);
 
@@ -155,8 +147,7 @@ namespace NordeVel.KeyApi
 
 		public byte[] UnlockCyberKey(byte[] challenge)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/unlockCyberkey");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/unlockCyberkey");
 
 			req.Method = "POST";
 			req.AddFormField("challenge", ByteConverter.ToHex(challenge, false));
@@ -172,12 +163,12 @@ namespace NordeVel.KeyApi
 			return res.Data;
 		}
 
-		private HttpWebResponse MakeZRequest(string fullZipURL, RequestDescriptor dRequest, int timeo = -1)
+		private HttpWebResponse MakeZRequest(string fullUrl, RequestDescriptor dRequest, int timeo = -1)
 		{
 			// Turning off Expect: 100-continue avoids the extra round trip and the wait for an
 			// interim reply before the body is sent.
 			System.Net.ServicePointManager.Expect100Continue = false;
-			HttpWebRequest zwreq = (HttpWebRequest)WebRequest.Create(fullZipURL);
+			HttpWebRequest zwreq = (HttpWebRequest)WebRequest.Create(fullUrl);
 			// Zero or negative timeouts fall back to 30 seconds; the value is in seconds and is
 			// converted to milliseconds for both connect and read-write timeouts.
 			if (timeo <= 0) timeo = 30;
@@ -243,7 +234,7 @@ namespace NordeVel.KeyApi
 
 			try
 			{
-				response = MakeZRequest(url, requestObject, 180);
+				response = MakeZRequest(url, requestObject, DEFAULT_TIMEOUT);
 			}
 			catch (WebException e)
 			{
@@ -314,8 +305,7 @@ namespace NordeVel.KeyApi
 
 		public CommunicatorInfo GetCommunicatorInfo()
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getCommunicatorInfo");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getCommunicatorInfo");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -325,8 +315,7 @@ namespace NordeVel.KeyApi
 
 		public string GetDstInfo(string zone)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/wifi/dstInfo");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/dstInfo");
 
 			req.AddParameter("zone", zone);
 
@@ -338,8 +327,7 @@ namespace NordeVel.KeyApi
 
 		public KeyInfo GetKeyInfo(string serial)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getKeyInfo");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyInfo");
 
 			req.AddParameter("keyID", serial);
 
@@ -354,8 +342,7 @@ namespace NordeVel.KeyApi
 
 		public KeyPlan GetKeyPlan(string serial, int accountId)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getKeyPlan");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyPlan");
 
 			req.AddParameter("key_serial", serial);
 			req.AddParameter("key_account_id", accountId);
@@ -379,8 +366,7 @@ namespace NordeVel.KeyApi
 
 		public string GetPinDelay(int personId)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/getPINDelay");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getPINDelay");
 			req.AddParameter("personID", personId);
 			ServerResponse res = Send(req);
 			// A 404 means the server has no PIN-delay endpoint and yields an empty message instead
@@ -447,8 +433,7 @@ namespace NordeVel.KeyApi
 
 		public FirmwareInfo GetFirmware(DeviceId sta)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/websta2/getFirmware");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/getFirmware");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -461,7 +446,7 @@ namespace NordeVel.KeyApi
 			{
 				FirmwareInfo fi = new FirmwareInfo();
 				fi.FirmwareImage = res.Data;
-				fi.FirmwareVersionName = ((NameValueCollection)res.Headers)["fw-version"];
+				fi.FirmwareVersionName = res.Headers["fw-version"];
 
 				return fi;
 			}
@@ -471,8 +456,7 @@ namespace NordeVel.KeyApi
 
 		public bool CheckStationExists(DeviceId sta)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/websta2/checkExists");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/checkExists");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			// Only the STATION_DOES_NOT_EXIST API error maps to false; any other failure is
@@ -496,9 +480,8 @@ namespace NordeVel.KeyApi
 			JsonObject ws = new JsonObject();
 			ws["name"] = name;
 
-			ServerHeaders cfg = _cfg;
 			String json = SimpleJson.SimpleJson.SerializeObject(ws);
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/websta2/add");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/add");
 			req.Method = "PUT";
 			req.ContentType = "application/json";
 			AddStaInfoToWXStation(req, sta);
@@ -509,8 +492,7 @@ namespace NordeVel.KeyApi
 
 		public byte[] GetConfigPlan(DeviceId sta)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/websta2/getConfigPlan");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/getConfigPlan");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -521,8 +503,7 @@ namespace NordeVel.KeyApi
 
 		public void CompleteStation(DeviceId sta)
 		{
-			ServerHeaders cfg = _cfg;
-			ApiRequest req = new ApiRequest(cfg.DisplayName + "endpoint/services/nordevel/websta2/complete");
+			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/complete");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();

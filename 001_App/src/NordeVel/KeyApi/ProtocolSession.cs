@@ -293,16 +293,16 @@ namespace NordeVel.KeyApi
                 // 12 bytes: the checksum covers bytes 0 to 9 and is stored at offset 10.
                 byte[] iData = new byte[(int) iPacket.mq + 2];
 
-                // Bytes after the 0x18-byte header that arrived with the first read are used
-                // first. The remainder is then read with a 250 ms limit.
-                int iDataSize = rawBase.Length - 0x18;
+                // Bytes after the header that arrived with the first read are used first. The
+                // remainder is then read with a 250 ms limit.
+                int iDataSize = rawBase.Length - Packet.HeaderLength;
 
                 if (iDataSize > iData.Length)
                 {
                     iDataSize = iData.Length;
                 }
 
-                Array.Copy(rawBase, 0x18, iData, 0, iDataSize);
+                Array.Copy(rawBase, Packet.HeaderLength, iData, 0, iDataSize);
 
                 // A short read returns null without marking the stream out of sync.
                 if (!Port.A(iData, iDataSize, iData.Length - iDataSize, 250))

@@ -24,7 +24,7 @@ namespace NordeVel.KeyApi
 		{
 			// Drives that throw while being queried (e.g. ejected mid-scan) are skipped rather
 			// than failing the whole scan.
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> drives = new Dictionary<string, string>();
 			foreach (DriveInfo driveInfo in DriveInfo.GetDrives())
 			{
 				try
@@ -33,11 +33,11 @@ namespace NordeVel.KeyApi
 					{
 						if (driveInfo.IsReady)
 						{
-							string text = driveInfo.VolumeLabel.ToUpper();
+							string label = driveInfo.VolumeLabel.ToUpper();
 							// Labels are upper-cased so the literal keys below match any casing. A
 							// second drive with the same label makes Add throw; the catch skips
 							// it, so the first such drive wins.
-							dictionary.Add(text, driveInfo.Name);
+							drives.Add(label, driveInfo.Name);
 						}
 					}
 				}
@@ -45,7 +45,7 @@ namespace NordeVel.KeyApi
 				{
 				}
 			}
-			return dictionary;
+			return drives;
 		}
 
 		/// <summary>
@@ -56,16 +56,16 @@ namespace NordeVel.KeyApi
 		{
 			foreach (DeviceInfo device in current)
 			{
-				bool flag = false;
+				bool found = false;
 				foreach (DeviceInfo known in before)
 				{
 					if (known.A() == device.A())
 					{
-						flag = true;
+						found = true;
 						break;
 					}
 				}
-				if (flag == false)
+				if (found == false)
 				{
 					return device;
 				}
@@ -75,52 +75,52 @@ namespace NordeVel.KeyApi
 
 		public void UpgradeDevices()
 		{
-			Dictionary<string, string> dictionary = StationUpgrader.GetRemovableDrives();
+			Dictionary<string, string> drives = StationUpgrader.GetRemovableDrives();
 			// The legacy encoder check runs first, so it aborts even when other hardware is also
 			// attached.
-			if (dictionary.ContainsKey("IR ENCODER"))
+			if (drives.ContainsKey("IR ENCODER"))
 			{
 				throw new UserFacingException(I18N._T("legacy.ir.encoder.found.this.version.of.nordevel.only.supports.the.encoder"));
 			}
 			// Only one device is handled per call, in the order USB station, then RFID reader,
 			// then web station.
-			if (dictionary.ContainsKey("USB STATION"))
+			if (drives.ContainsKey("USB STATION"))
 			{
-				string text = dictionary["USB STATION"];
+				string stationDrive = drives["USB STATION"];
 				this.ui.wrkShowConfirm(I18N._T("your.usb.station.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
 				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
 				{
 					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.usb.station"));
 				}
 				this.ui.wrkProgress(I18N._T("preparing.to.upgrade.station"), "");
-				DeviceId stationId = UsbStation.ReadKey(text);
+				DeviceId stationId = UsbStation.ReadKey(stationDrive);
 				// The list is taken before the firmware write, so the device that reappears
 				// afterwards can be told apart as new.
-				int[] array = new int[] { 328 };
-				List<DeviceInfo> list = DeviceLink.A(array);
+				int[] stationPids = new int[] { 328 };
+				List<DeviceInfo> stationsBefore = DeviceLink.A(stationPids);
 				this.ui.wrkProgress(I18N._T("upgrading.usb.station.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
 				this.ui.wrkUpdateStationIDBeingUpdated(stationId.A(' '));
-				UsbStation.WriteFirmware(text);
+				UsbStation.WriteFirmware(stationDrive);
 				DeviceInfo newDevice = null;
-				int num = 0;
+				int attempts = 0;
 				// This polls about once a second with no upper limit. It ends only when a new
 				// device appears or CheckCancel throws. The hint is shown once, on the 15th try.
 				while (newDevice == null)
 				{
-					num++;
-					if (num == 15)
+					attempts++;
+					if (attempts == 15)
 					{
 						this.ui.wrkProgress(I18N._T("the.station.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
 					}
-					((CancelChecker)this.context).CheckCancel(1000);
-					newDevice = this.FindNewDevice(list, DeviceLink.A(array));
+					this.context.CheckCancel(1000);
+					newDevice = this.FindNewDevice(stationsBefore, DeviceLink.A(stationPids));
 				}
 				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
 				Thread.Sleep(500);
 				DeviceLink link = new DeviceLink(newDevice.A());
 				try
 				{
-					HidStation station = new HidStation(link, new CancelCallback(((CancelChecker)this.context).CheckCancel));
+					HidStation station = new HidStation(link, new CancelCallback(this.context.CheckCancel));
 					station.Transmit(stationId.h());
 				}
 				finally
@@ -128,43 +128,43 @@ namespace NordeVel.KeyApi
 					link.A();
 				}
 				this.ui.wrkShowInfo(I18N._T("success"));
-				((CancelChecker)this.context).CheckCancel(2000);
+				this.context.CheckCancel(2000);
 				return;
 			}
-			else if (dictionary.ContainsKey("RFID READER"))
+			else if (drives.ContainsKey("RFID READER"))
 			{
-				string text2 = dictionary["RFID READER"];
+				string readerDrive = drives["RFID READER"];
 				this.ui.wrkShowConfirm(I18N._T("your.rfid.reader.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
 				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
 				{
 					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.rfid.reader"));
 				}
 				this.ui.wrkProgress(I18N._T("preparing.to.upgrade.reader"), "");
-				DeviceId readerId = RfidReaderStation.ReadRfidKey(text2);
+				DeviceId readerId = RfidReaderStation.ReadRfidKey(readerDrive);
 				SupportLog.log("Serial before upgrade: " + readerId.A(' '), true, false);
-				int[] array2 = new int[] { 355 };
-				List<DeviceInfo> list2 = DeviceLink.A(array2);
+				int[] readerPids = new int[] { 355 };
+				List<DeviceInfo> readersBefore = DeviceLink.A(readerPids);
 				this.ui.wrkProgress(I18N._T("upgrading.rfid.reader.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
 				this.ui.wrkUpdateStationIDBeingUpdated(readerId.A(' '));
-				RfidReaderStation.WriteRfidFirmware(text2);
+				RfidReaderStation.WriteRfidFirmware(readerDrive);
 				DeviceInfo newReader = null;
-				int num2 = 0;
+				int readerAttempts = 0;
 				while (newReader == null)
 				{
-					num2++;
-					if (num2 == 25)
+					readerAttempts++;
+					if (readerAttempts == 25)
 					{
 						this.ui.wrkProgress(I18N._T("the.reader.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
 					}
-					((CancelChecker)this.context).CheckCancel(1000);
-					newReader = this.FindNewDevice(list2, DeviceLink.A(array2));
+					this.context.CheckCancel(1000);
+					newReader = this.FindNewDevice(readersBefore, DeviceLink.A(readerPids));
 				}
 				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
 				Thread.Sleep(500);
 				DeviceLink readerLink = new DeviceLink(newReader.A());
 				try
 				{
-					RfidReader reader = new RfidReader(readerLink, new CancelCallback(((CancelChecker)this.context).CheckCancel));
+					RfidReader reader = new RfidReader(readerLink, new CancelCallback(this.context.CheckCancel));
 					reader.Transmit(readerId.h());
 				}
 				finally
@@ -172,20 +172,20 @@ namespace NordeVel.KeyApi
 					readerLink.A();
 				}
 				this.ui.wrkShowInfo(I18N._T("success"));
-				((CancelChecker)this.context).CheckCancel(2000);
+				this.context.CheckCancel(2000);
 				return;
 			}
 			else
 			{
-				if (dictionary.ContainsKey("WEB STATION"))
+				if (drives.ContainsKey("WEB STATION"))
 				{
-					string text3 = dictionary["WEB STATION"];
+					string webStationDrive = drives["WEB STATION"];
 					this.ui.wrkShowConfirm("Web Station Found. Click Configure to update the network settings in the Web Station.", "Configure", "Cancel");
 					if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
 					{
 						throw new UserFacingException("Please disconnect the Web Station");
 					}
-					this.ConfigureWebStation(text3);
+					this.ConfigureWebStation(webStationDrive);
 				}
 				return;
 			}
@@ -193,43 +193,43 @@ namespace NordeVel.KeyApi
 
 		private void ConfigureWebStation(string drivePath)
 		{
-			byte[] array = ByteConverter.b(drivePath + "CYBERKEY.KST");
-			byte[] array2 = new byte[16];
+			byte[] kstFile = ByteConverter.b(drivePath + "CYBERKEY.KST");
+			byte[] stationIdBytes = new byte[16];
 			// The station ID is bytes 8 to 23 of the KST file. A file shorter than 24 bytes makes
 			// Array.Copy throw.
-			Array.Copy(array, 8, array2, 0, 16);
-			SupportLog.log("Web Station ID Hex: " + ((array2 != null) ? BitConverter.ToString(array2) : null), true, false);
-			if (array2[0] != 53 || array2[1] != 55)
+			Array.Copy(kstFile, 8, stationIdBytes, 0, 16);
+			SupportLog.log("Web Station ID Hex: " + ((stationIdBytes != null) ? BitConverter.ToString(stationIdBytes) : null), true, false);
+			if (stationIdBytes[0] != 53 || stationIdBytes[1] != 55)
 			{
 				throw new Exception("invalid ID in KST file");
 			}
-			DeviceId stationId = new DeviceId(ByteConverter.C(Encoding.UTF8.GetString(array2)), 0);
-			string text = stationId.A(' ');
-			this.ui.wrkUpdateFooter("Web Station " + text + "  Firmware " + stationId.J(), null);
+			DeviceId stationId = new DeviceId(ByteConverter.C(Encoding.UTF8.GetString(stationIdBytes)), 0);
+			string stationSerial = stationId.A(' ');
+			this.ui.wrkUpdateFooter("Web Station " + stationSerial + "  Firmware " + stationId.J(), null);
 			ServerSession session = new ServerSession(this.context, this);
 			ServerClient client = session.OpenSession(stationId, false);
 			this.ui.wrkProgress("Getting Config from server", "");
 			this.ui.wrkProgress("Writing Config to station", "");
-			byte[] array3 = client.GetWebStationConfig(text);
+			byte[] config = client.GetWebStationConfig(stationSerial);
 			// The config file is written to the drive before the server is told it was applied.
-			ByteConverter.A(drivePath + "CYBERKEY.KCG", array3);
+			ByteConverter.A(drivePath + "CYBERKEY.KCG", config);
 			Thread.Sleep(1000);
 			KstFileInfo kstInfo = new KstFileInfo();
-			kstInfo.RawHeader = array;
-			byte[] array4 = new byte[224];
+			kstInfo.RawHeader = kstFile;
+			byte[] configBlock = new byte[224];
 			// The 224-byte block from offset 44 of the server config goes into the confirm packet,
 			// so the config must be at least 268 bytes.
-			Array.Copy(array3, 44, array4, 0, array4.Length);
-			byte[] array5 = KeyCommandBuilder.BuildCommandPacket(32, kstInfo, array4, 153u, null);
+			Array.Copy(config, 44, configBlock, 0, configBlock.Length);
+			byte[] confirmPacket = KeyCommandBuilder.BuildCommandPacket(32, kstInfo, configBlock, 153u, null);
 			this.ui.wrkProgress("Clearing change icon", "");
-			client.ConfirmWebStationConfig(text, array5);
+			client.ConfirmWebStationConfig(stationSerial, confirmPacket);
 			Thread.Sleep(1000);
 			this.ui.wrkShowInfo("Configuration complete. Please unplug the Web Station.");
 			// The do-while checks for cancel at least once, then waits until the drive's label is
 			// gone.
 			do
 			{
-				((CancelChecker)this.context).CheckCancel(0);
+				this.context.CheckCancel(0);
 				Thread.Sleep(1000);
 			}
 			while (StationUpgrader.GetRemovableDrives().ContainsKey("WEB STATION"));

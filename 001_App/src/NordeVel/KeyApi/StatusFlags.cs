@@ -1,7 +1,7 @@
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// Result of a pass-through run; IsSet means the server told the key it is disabled.
+    /// Result of a pass-through run.
     /// </summary>
     public class StatusFlags
     {

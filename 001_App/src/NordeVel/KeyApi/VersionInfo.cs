@@ -1,8 +1,8 @@
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// The key script's state: Version is the active slot (0 for no script, else 1 or 2), Uptime
-    /// the script version, Code the bytecode CRC and IsEnabled whether the script has a pass.
+    /// The key script's state: Slot is the active slot (0 for no script, else 1 or 2) and Crc the
+    /// bytecode CRC.
     /// </summary>
     public class VersionInfo
     {
