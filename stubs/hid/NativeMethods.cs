@@ -14,7 +14,7 @@ namespace NordeVel.KeyApi
         private static readonly Dictionary<long, object> Handles = new Dictionary<long, object>();
         private static long lastHandle;
 
-        public static void A(out Guid hidGuid)
+        public static void HidD_GetHidGuid(out Guid hidGuid)
         {
             hidGuid = HidGuid;
         }
@@ -22,12 +22,12 @@ namespace NordeVel.KeyApi
         /// <summary>
         /// Lists the devices plugged in now; the state file is read again.
         /// </summary>
-        public static IntPtr A(ref Guid classGuid, string enumerator, IntPtr hwndParent, int flags)
+        public static IntPtr SetupDiGetClassDevs(ref Guid classGuid, string enumerator, IntPtr hwndParent, int flags)
         {
             return NewHandle(SimulatedBus.Enumerate());
         }
 
-        public static bool A(IntPtr deviceInfoSet, int deviceInfoData, ref Guid classGuid, uint memberIndex, ref InterfaceEntry data)
+        public static bool SetupDiEnumDeviceInterfaces(IntPtr deviceInfoSet, int deviceInfoData, ref Guid classGuid, uint memberIndex, ref InterfaceEntry data)
         {
             List<SimulatedDevice> devices = (List<SimulatedDevice>)Lookup(deviceInfoSet);
             if (memberIndex >= devices.Count)
@@ -39,55 +39,55 @@ namespace NordeVel.KeyApi
             return true;
         }
 
-        public static bool A(IntPtr deviceInfoSet, ref InterfaceEntry data, ref DeviceDetail detail, uint detailSize, ref uint requiredSize, IntPtr deviceInfoData)
+        public static bool SetupDiGetDeviceInterfaceDetail(IntPtr deviceInfoSet, ref InterfaceEntry data, ref DeviceDetail detail, uint detailSize, ref uint requiredSize, IntPtr deviceInfoData)
         {
             List<SimulatedDevice> devices = (List<SimulatedDevice>)Lookup(deviceInfoSet);
-            detail.sk = devices[data.Reserved.ToInt32()].Entry.Path;
+            detail.DevicePath = devices[data.Reserved.ToInt32()].Entry.Path;
             return true;
         }
 
-        public static bool B(IntPtr deviceInfoSet)
+        public static bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet)
         {
             return Release(deviceInfoSet);
         }
 
         /// <summary>
-        /// Opens the simulated device at the path, or gives rz when none is plugged in there.
+        /// Opens the simulated device at the path, or gives InvalidHandleValue when none is plugged in there.
         /// </summary>
-        public static IntPtr A(string fileName, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template)
+        public static IntPtr CreateFile(string fileName, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template)
         {
             SimulatedDevice device = SimulatedBus.Find(fileName);
-            return device == null ? rz : NewHandle(device);
+            return device == null ? InvalidHandleValue : NewHandle(device);
         }
 
-        public static bool A(IntPtr handle)
+        public static bool CloseHandle(IntPtr handle)
         {
             return Release(handle);
         }
 
-        public static bool A(IntPtr device, StringBuilder buffer, int bufferLength)
+        public static bool HidD_GetProductString(IntPtr device, StringBuilder buffer, int bufferLength)
         {
             buffer.Append(Device(device).Entry.Product);
             return true;
         }
 
-        public static bool a(IntPtr device, StringBuilder buffer, int bufferLength)
+        public static bool HidD_GetSerialNumberString(IntPtr device, StringBuilder buffer, int bufferLength)
         {
             buffer.Append(Device(device).Entry.Serial);
             return true;
         }
 
-        public static bool B(IntPtr device, StringBuilder buffer, int bufferLength)
+        public static bool HidD_GetManufacturerString(IntPtr device, StringBuilder buffer, int bufferLength)
         {
             buffer.Append(Device(device).Entry.Manufacturer);
             return true;
         }
 
-        public static bool A(IntPtr device, ref DeviceAttributes attributes)
+        public static bool HidD_GetAttributes(IntPtr device, ref DeviceAttributes attributes)
         {
             DeviceEntry entry = Device(device).Entry;
-            attributes.a = (ushort)entry.VendorId;
-            attributes.sh = (ushort)entry.ProductId;
+            attributes.VendorID = (ushort)entry.VendorId;
+            attributes.ProductID = (ushort)entry.ProductId;
             return true;
         }
 

@@ -17,16 +17,16 @@ namespace Codec
         {
             Guid hidGuid;
             List<DeviceInfo> devices = new List<DeviceInfo>();
-            NativeMethods.A(out hidGuid);
+            NativeMethods.HidD_GetHidGuid(out hidGuid);
             // Only devices currently present that expose an interface are listed.
-            IntPtr deviceInfoSet = NativeMethods.A(ref hidGuid, null, IntPtr.Zero, 2 | 16); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+            IntPtr deviceInfoSet = NativeMethods.SetupDiGetClassDevs(ref hidGuid, null, IntPtr.Zero, 2 | 16); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
             NativeMethods.InterfaceEntry interfaceData;
             interfaceData = new NativeMethods.InterfaceEntry();
             // The size field must be set before the interface enumeration call accepts the struct.
-            interfaceData.A = Marshal.SizeOf<NativeMethods.InterfaceEntry>(interfaceData);
+            interfaceData.cbSize = Marshal.SizeOf<NativeMethods.InterfaceEntry>(interfaceData);
             uint iMemberIndex = 0;
             // Enumeration stops when the call fails, which happens after the last index.
-            while (NativeMethods.A(deviceInfoSet, 0, ref hidGuid, iMemberIndex, ref interfaceData))
+            while (NativeMethods.SetupDiEnumDeviceInterfaces(deviceInfoSet, 0, ref hidGuid, iMemberIndex, ref interfaceData))
             {
                 short PID, VID;
 
@@ -35,7 +35,7 @@ namespace Codec
                 IntPtr devHandle = OpenDevice(devPath);
 
                 // Devices that cannot be opened are skipped and not listed.
-                if (devHandle != NativeMethods.rz)
+                if (devHandle != NativeMethods.InvalidHandleValue)
                 {
                     string FRN = "uncomment if you need this";
                     string iSerial = "uncomment if you need this";
@@ -48,14 +48,14 @@ namespace Codec
 
                     // Handle is closed right after the ids are read; callers open their own link
                     // by path.
-                    NativeMethods.A(devHandle);
+                    NativeMethods.CloseHandle(devHandle);
                 }
 
                 iMemberIndex++;
             }
 
             // Releases the device list handle obtained above.
-            NativeMethods.B(deviceInfoSet);
+            NativeMethods.SetupDiDestroyDeviceInfoList(deviceInfoSet);
 
             return devices;
         }
@@ -63,7 +63,7 @@ namespace Codec
         private static IntPtr OpenDevice(string devPath)
         {
             // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING, FILE_FLAG_OVERLAPPED
-            return NativeMethods.A(devPath, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
+            return NativeMethods.CreateFile(devPath, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
         }
 
         private static string GetDevicePath(IntPtr deviceInfoSet, ref NativeMethods.InterfaceEntry interfaceData)
@@ -73,10 +73,10 @@ namespace Codec
             uint iDetailLength = (uint)Marshal.SizeOf<NativeMethods.DeviceDetail>(detail);
             // The detail struct's size field differs by process bitness: 8 in a 64-bit process, 5
             // in a 32-bit one.
-            detail.A = Marshal.SizeOf(typeof(IntPtr)) == 8 ? 8 : 5;
+            detail.cbSize = Marshal.SizeOf(typeof(IntPtr)) == 8 ? 8 : 5;
             // Path "?" marks a device whose details could not be read.
-            if (!NativeMethods.A(deviceInfoSet, ref interfaceData, ref detail, iDetailLength, ref iDetailLength, IntPtr.Zero)) return "?"; // failed response
-            return detail.sk; // success
+            if (!NativeMethods.SetupDiGetDeviceInterfaceDetail(deviceInfoSet, ref interfaceData, ref detail, iDetailLength, ref iDetailLength, IntPtr.Zero)) return "?"; // failed response
+            return detail.DevicePath; // success
         }
 
         private static string ReadProduct(IntPtr h)
@@ -84,7 +84,7 @@ namespace Codec
             StringBuilder val = new StringBuilder(256);
             string rs = string.Empty;
 
-            if (NativeMethods.A(h, val, val.Capacity)) rs = val.ToString();
+            if (NativeMethods.HidD_GetProductString(h, val, val.Capacity)) rs = val.ToString();
             return rs;
         }
 
@@ -93,7 +93,7 @@ namespace Codec
             StringBuilder val = new StringBuilder(256);
             string rs = string.Empty;
 
-            if (NativeMethods.a(h, val, val.Capacity)) rs = val.ToString();
+            if (NativeMethods.HidD_GetSerialNumberString(h, val, val.Capacity)) rs = val.ToString();
             return rs;
         }
 
@@ -102,7 +102,7 @@ namespace Codec
             StringBuilder val = new StringBuilder(256);
             string rs = string.Empty;
 
-            if (NativeMethods.B(h, val, val.Capacity)) rs = val.ToString();
+            if (NativeMethods.HidD_GetManufacturerString(h, val, val.Capacity)) rs = val.ToString();
             return rs;
         }
 
@@ -110,8 +110,8 @@ namespace Codec
         {
             NativeMethods.DeviceAttributes attributes;
             attributes = new NativeMethods.DeviceAttributes();
-            attributes.A = Marshal.SizeOf<NativeMethods.DeviceAttributes>(attributes);
-            if (NativeMethods.A(handle, ref attributes) == false)
+            attributes.Size = Marshal.SizeOf<NativeMethods.DeviceAttributes>(attributes);
+            if (NativeMethods.HidD_GetAttributes(handle, ref attributes) == false)
             {
                 // -1 ids mark a device whose attributes could not be read; they will not match a
                 // real product id.
@@ -119,8 +119,8 @@ namespace Codec
                 vendorId = -1;
                 return;
             }
-            productId = (short)attributes.sh;
-            vendorId = (short)attributes.a;
+            productId = (short)attributes.ProductID;
+            vendorId = (short)attributes.VendorID;
         }
     }
 }

@@ -18,8 +18,8 @@ namespace Codec
         public DeviceLink(string path)
         {
             // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING, FILE_FLAG_OVERLAPPED
-            handle = NativeMethods.A(path, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
-            if (handle == NativeMethods.rz)
+            handle = NativeMethods.CreateFile(path, 0xC0000000, 3, IntPtr.Zero, 3, 0x40000000, IntPtr.Zero);
+            if (handle == NativeMethods.InvalidHandleValue)
             {
                 throw new NativeMethods("cannot open " + path);
             }
@@ -51,7 +51,7 @@ namespace Codec
         {
             if (handle != IntPtr.Zero)
             {
-                NativeMethods.A(handle);
+                NativeMethods.CloseHandle(handle);
                 handle = IntPtr.Zero;
             }
         }

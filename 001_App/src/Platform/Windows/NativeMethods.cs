@@ -15,42 +15,42 @@ namespace NordeVel.KeyApi
         private const uint WaitObject0 = 0;
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetHidGuid")]
-        public static extern void A(out Guid hidGuid);
+        public static extern void HidD_GetHidGuid(out Guid hidGuid);
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevsA", CharSet = CharSet.Ansi, SetLastError = true)]
-        public static extern IntPtr A(ref Guid classGuid, string enumerator, IntPtr hwndParent, int flags);
+        public static extern IntPtr SetupDiGetClassDevs(ref Guid classGuid, string enumerator, IntPtr hwndParent, int flags);
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInterfaces", SetLastError = true)]
         private static extern bool SetupDiEnumDeviceInterfaces(IntPtr deviceInfoSet, IntPtr deviceInfoData, ref Guid classGuid, uint memberIndex, ref InterfaceEntry data);
 
-        public static bool A(IntPtr deviceInfoSet, int deviceInfoData, ref Guid classGuid, uint memberIndex, ref InterfaceEntry data)
+        public static bool SetupDiEnumDeviceInterfaces(IntPtr deviceInfoSet, int deviceInfoData, ref Guid classGuid, uint memberIndex, ref InterfaceEntry data)
         {
             return SetupDiEnumDeviceInterfaces(deviceInfoSet, new IntPtr(deviceInfoData), ref classGuid, memberIndex, ref data);
         }
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceInterfaceDetailA", CharSet = CharSet.Ansi, SetLastError = true)]
-        public static extern bool A(IntPtr deviceInfoSet, ref InterfaceEntry data, ref DeviceDetail detail, uint detailSize, ref uint requiredSize, IntPtr deviceInfoData);
+        public static extern bool SetupDiGetDeviceInterfaceDetail(IntPtr deviceInfoSet, ref InterfaceEntry data, ref DeviceDetail detail, uint detailSize, ref uint requiredSize, IntPtr deviceInfoData);
 
         [DllImport("setupapi.dll", EntryPoint = "SetupDiDestroyDeviceInfoList", SetLastError = true)]
-        public static extern bool B(IntPtr deviceInfoSet);
+        public static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
 
         [DllImport("kernel32.dll", EntryPoint = "CreateFileA", CharSet = CharSet.Ansi, SetLastError = true)]
-        public static extern IntPtr A(string fileName, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template);
+        public static extern IntPtr CreateFile(string fileName, uint access, uint share, IntPtr security, uint disposition, uint flags, IntPtr template);
 
         [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
-        public static extern bool A(IntPtr handle);
+        public static extern bool CloseHandle(IntPtr handle);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetProductString", CharSet = CharSet.Unicode)]
-        public static extern bool A(IntPtr device, StringBuilder buffer, int bufferLength);
+        public static extern bool HidD_GetProductString(IntPtr device, StringBuilder buffer, int bufferLength);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetSerialNumberString", CharSet = CharSet.Unicode)]
-        public static extern bool a(IntPtr device, StringBuilder buffer, int bufferLength);
+        public static extern bool HidD_GetSerialNumberString(IntPtr device, StringBuilder buffer, int bufferLength);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetManufacturerString", CharSet = CharSet.Unicode)]
-        public static extern bool B(IntPtr device, StringBuilder buffer, int bufferLength);
+        public static extern bool HidD_GetManufacturerString(IntPtr device, StringBuilder buffer, int bufferLength);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetAttributes")]
-        public static extern bool A(IntPtr device, ref DeviceAttributes attributes);
+        public static extern bool HidD_GetAttributes(IntPtr device, ref DeviceAttributes attributes);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool ReadFile(IntPtr file, IntPtr buffer, uint count, out uint read, ref NativeOverlapped overlapped);
@@ -123,7 +123,7 @@ namespace NordeVel.KeyApi
             finally
             {
                 pinned.Free();
-                A(completed);
+                CloseHandle(completed);
             }
         }
     }
