@@ -113,17 +113,17 @@ namespace Stubs.Hid
             {
                 return SimulatedFob.Reply(2);
             }
-            byte[] signed = ByteConverter.A(data, 0, data.Length - 16);
+            byte[] signed = ByteConverter.Slice(data, 0, data.Length - 16);
             EncMessageHeader header = EncMessageHeader.Parse(data, 0);
             EncMessageHeader challenge = lk.Challenge;
             bool fresh = header.Channel == BatteryLockSetup.AdjustKnobClockChannel
                 || (challenge != null && header.Channel == challenge.Channel && header.Nonce.SequenceEqual(challenge.Nonce));
-            if (!fresh || !ByteConverter.A(ByteConverter.a(lk.Secret, signed), 0, 16).SequenceEqual(ByteConverter.A(data, data.Length - 16, data.Length)))
+            if (!fresh || !ByteConverter.Slice(ByteConverter.HmacSha256(lk.Secret, signed), 0, 16).SequenceEqual(ByteConverter.Slice(data, data.Length - 16, data.Length)))
             {
                 return SimulatedFob.Reply(3);
             }
             lk.Challenge = null;
-            byte[] record = ByteConverter.A(signed, EncMessageHeader.Size, signed.Length);
+            byte[] record = ByteConverter.Slice(signed, EncMessageHeader.Size, signed.Length);
             switch (header.Channel)
             {
                 case BatteryLockSetup.SetKnobClockChannel:
@@ -139,7 +139,7 @@ namespace Stubs.Hid
                     break;
                 case BatteryLockSetup.ChangeSecretsChannel:
                     EncKeyConfig keys = LockKeySector.Parse(record, 0).Config;
-                    lk.Secret = ByteConverter.A(keys.ToBytes(), 4, 24);
+                    lk.Secret = ByteConverter.Slice(keys.ToBytes(), 4, 24);
                     lk.KeyId = keys.Id;
                     lk.KnobSynced = false;
                     break;

@@ -94,13 +94,13 @@ namespace Stubs.Hid
             {
                 if (request == null)
                 {
-                    Packet header = Packet.A(report, 0);
-                    if (header == null || header.mq > MaxImage)
+                    Packet header = Packet.ParseHeader(report, 0);
+                    if (header == null || header.PayloadLength > MaxImage)
                     {
                         Console.Error.WriteLine("enroller: report without a valid header dropped");
                         return;
                     }
-                    request = new byte[Packet.HeaderLength + (header.mq > 0 ? (int)header.mq + 2 : 0)];
+                    request = new byte[Packet.HeaderLength + (header.PayloadLength > 0 ? (int)header.PayloadLength + 2 : 0)];
                     requestFilled = 0;
                 }
                 int n = Math.Min(report.Length, request.Length - requestFilled);
@@ -196,13 +196,13 @@ namespace Stubs.Hid
 
         private void Handle(byte[] raw)
         {
-            Packet req = Packet.A(raw, 0);
-            if (req.mq > 0 && ByteConverter.a(raw, Packet.HeaderLength, -1) != 0)
+            Packet req = Packet.ParseHeader(raw, 0);
+            if (req.PayloadLength > 0 && ByteConverter.Crc16(raw, Packet.HeaderLength, -1) != 0)
             {
-                Console.Error.WriteLine("enroller: request " + req.mp + " with a bad payload CRC dropped");
+                Console.Error.WriteLine("enroller: request " + req.Type + " with a bad payload CRC dropped");
                 return;
             }
-            req.mt = ByteConverter.A(raw, Packet.HeaderLength, req.mq > 0 ? raw.Length - 2 : raw.Length);
+            req.Payload = ByteConverter.Slice(raw, Packet.HeaderLength, req.PayloadLength > 0 ? raw.Length - 2 : raw.Length);
             Update();
             Packet reply = new Packet(32, 0);
             byte[] follow = null;
@@ -213,11 +213,11 @@ namespace Stubs.Hid
             catch (Refusal refusal)
             {
                 reply = new Packet(refusal.Code == 0 ? 224 : 225, refusal.Code);
-                reply.mt = Encoding.UTF8.GetBytes(refusal.Message);
+                reply.Payload = Encoding.UTF8.GetBytes(refusal.Message);
             }
-            reply.ms = req.ms;
-            reply.C = req.mp;
-            Send(reply.A(false));
+            reply.Sequence = req.Sequence;
+            reply.Timeout = req.Type;
+            Send(reply.ToBytes(false));
             if (follow != null)
             {
                 Send(follow);
@@ -229,49 +229,49 @@ namespace Stubs.Hid
         /// </summary>
         private byte[] Answer(Packet req, Packet reply)
         {
-            switch (req.mp)
+            switch (req.Type)
             {
                 case 1: // echo
-                    reply.mt = req.mt;
+                    reply.Payload = req.Payload;
                     return null;
                 case 3: // serial: the DeviceId
-                    reply.mt = DeviceIdBytes();
+                    reply.Payload = DeviceIdBytes();
                     return null;
                 case 5: // IR command, its outcome follows as an event
                     return RelayIr(req);
                 case 6: // the IR reply too long for its event
-                    if (irReply == null || req.a != irEventSeq)
+                    if (irReply == null || req.Status != irEventSeq)
                     {
-                        throw new Refusal(0, "no IR reply for " + req.a);
+                        throw new Refusal(0, "no IR reply for " + req.Status);
                     }
-                    reply.a = irReplySeq;
-                    reply.mt = irReply;
+                    reply.Status = irReplySeq;
+                    reply.Payload = irReply;
                     return null;
                 case 7: // firmware chunk
-                    WriteChunk((int)req.mr, req.B, req.mt);
+                    WriteChunk((int)req.Param1, req.Param2, req.Payload);
                     return null;
                 case 8: // firmware finish
                     FinishUpgrade();
                     return null;
                 case 10: // light and sound script of 4-byte steps
-                    if (req.mt.Length == 0 || req.mt.Length % 4 != 0)
+                    if (req.Payload.Length == 0 || req.Payload.Length % 4 != 0)
                     {
-                        throw new Refusal(0, "bad script length " + req.mt.Length);
+                        throw new Refusal(0, "bad script length " + req.Payload.Length);
                     }
                     return null;
                 case 11: // memlog
                     string log = Text(Entry.State, "memlog") ?? string.Join("\n", new[] { "enroller " + Serial().ToString("X8") + " firmware " + Version() }.Concat(memlog));
                     byte[] text = Encoding.UTF8.GetBytes(log);
-                    reply.mt = text.Length > 4000 ? ByteConverter.A(text, text.Length - 4000, text.Length) : text;
+                    reply.Payload = text.Length > 4000 ? ByteConverter.Slice(text, text.Length - 4000, text.Length) : text;
                     return null;
                 case 12:
                     Desfire(req, reply);
                     return null;
                 case 13: // card poll window
-                    windowEnd = DateTime.UtcNow.AddMilliseconds(req.mr);
+                    windowEnd = DateTime.UtcNow.AddMilliseconds(req.Param1);
                     return null;
                 default:
-                    throw new Refusal(0, "unknown command " + req.mp);
+                    throw new Refusal(0, "unknown command " + req.Type);
             }
         }
 
@@ -349,9 +349,9 @@ namespace Stubs.Hid
         /// </summary>
         private byte[] RelayIr(Packet req)
         {
-            int cmd = (int)(req.mr & 0xFF);
-            int sub = (int)(req.mr >> 8 & 0xFF);
-            int addr = (int)(req.mr >> 16);
+            int cmd = (int)(req.Param1 & 0xFF);
+            int sub = (int)(req.Param1 >> 8 & 0xFF);
+            int addr = (int)(req.Param1 >> 16);
             List<IrDevice> inFront = IrDevicesInFront();
             byte[] answer = null;
             if (cmd == 0xFE)
@@ -362,14 +362,14 @@ namespace Stubs.Hid
             {
                 if (answer == null)
                 {
-                    answer = device.OnIr(cmd, sub, addr, req.mt);
+                    answer = device.OnIr(cmd, sub, addr, req.Payload);
                 }
             }
             byte[] data;
             if (answer == null)
             {
                 data = new byte[4];
-                ByteConverter.A(req.ms, data, 0);
+                ByteConverter.WriteUInt16(req.Sequence, data, 0);
                 data[2] = 1;
                 return Event(4, data);
             }
@@ -377,14 +377,14 @@ namespace Stubs.Hid
             {
                 irReply = answer;
                 irReplySeq = (ushort)addr;
-                irEventSeq = req.ms;
+                irEventSeq = req.Sequence;
                 data = new byte[2];
-                ByteConverter.A(req.ms, data, 0);
+                ByteConverter.WriteUInt16(req.Sequence, data, 0);
                 return Event(5, data);
             }
             data = new byte[4 + answer.Length];
-            ByteConverter.A(req.ms, data, 0);
-            ByteConverter.A((ushort)addr, data, 2);
+            ByteConverter.WriteUInt16(req.Sequence, data, 0);
+            ByteConverter.WriteUInt16((ushort)addr, data, 2);
             answer.CopyTo(data, 4);
             return Event(5, data);
         }
@@ -418,8 +418,8 @@ namespace Stubs.Hid
         /// </summary>
         private void Desfire(Packet req, Packet reply)
         {
-            byte[] p = req.mt;
-            if (req.mr == 0 || req.mr >= 0xFFFFFF || p.Length < 12)
+            byte[] p = req.Payload;
+            if (req.Param1 == 0 || req.Param1 >= 0xFFFFFF || p.Length < 12)
             {
                 throw new Refusal(158);
             }
@@ -427,21 +427,21 @@ namespace Stubs.Hid
             {
                 throw new Refusal(271);
             }
-            byte[] uid = ByteConverter.A(p, 1, 1 + Math.Min((int)p[0], 11));
-            if (!uid.SequenceEqual(card.Uid) && !ByteConverter.C(uid).SequenceEqual(card.Uid))
+            byte[] uid = ByteConverter.Slice(p, 1, 1 + Math.Min((int)p[0], 11));
+            if (!uid.SequenceEqual(card.Uid) && !ByteConverter.Reversed(uid).SequenceEqual(card.Uid))
             {
                 throw new Refusal(272);
             }
             CardApp app;
-            card.Apps.TryGetValue(req.mr, out app);
-            switch (req.a)
+            card.Apps.TryGetValue(req.Param1, out app);
+            switch (req.Status)
             {
                 case 3:
                     if (p.Length < 29 || p.Length < 29 + p[28])
                     {
                         throw new Refusal(126);
                     }
-                    byte[] key = ByteConverter.A(p, 12, 28);
+                    byte[] key = ByteConverter.Slice(p, 12, 28);
                     if (app != null && !app.Incomplete)
                     {
                         throw new Refusal(275);
@@ -458,7 +458,7 @@ namespace Stubs.Hid
                     {
                         card.Free--;
                     }
-                    card.Apps[req.mr] = new CardApp { Key = key };
+                    card.Apps[req.Param1] = new CardApp { Key = key };
                     return;
                 case 6:
                     if (p.Length < 32)
@@ -469,18 +469,18 @@ namespace Stubs.Hid
                     {
                         throw new Refusal(160);
                     }
-                    if (!app.Key.SequenceEqual(ByteConverter.A(p, 16, 32)))
+                    if (!app.Key.SequenceEqual(ByteConverter.Slice(p, 16, 32)))
                     {
                         throw new Refusal(274);
                     }
-                    reply.B = 20331;
+                    reply.Param2 = 20331;
                     return;
                 case 4:
                     if (app == null)
                     {
                         throw new Refusal(160);
                     }
-                    card.Apps.Remove(req.mr);
+                    card.Apps.Remove(req.Param1);
                     card.Free++;
                     return;
                 default:
@@ -516,7 +516,7 @@ namespace Stubs.Hid
 
         private static byte[] Hex(string text)
         {
-            return ByteConverter.C(Regex.Replace(text, "[^0-9A-Fa-f]", ""));
+            return ByteConverter.FromHex(Regex.Replace(text, "[^0-9A-Fa-f]", ""));
         }
     }
 

@@ -91,8 +91,8 @@ namespace Stubs.Hid
                 case DesfireTransport.ReadInfo:
                     byte[] info = new byte[15];
                     id.CopyTo(info, 0);
-                    ByteConverter.A(fob.ConfigId, info, 8);
-                    ByteConverter.A((ushort)Convert.ToInt32(Field(fields, "battery", 2950)), info, 12);
+                    ByteConverter.WriteUInt32(fob.ConfigId, info, 8);
+                    ByteConverter.WriteUInt16((ushort)Convert.ToInt32(Field(fields, "battery", 2950)), info, 12);
                     info[14] = (byte)(fob.OtherSystem ? 1 : 0);
                     return Reply(0, ByteConverter.Concat(info, Encoding.UTF8.GetBytes(Text(fields, "label", "Fob"))));
                 case DesfireTransport.ReadEventLog:
@@ -108,7 +108,7 @@ namespace Stubs.Hid
                     fob.ClockReporting = data[0] != 0;
                     return Reply(0);
                 case DesfireTransport.WriteAccessCode:
-                    byte[] code = ByteConverter.A(data, 1, data.Length);
+                    byte[] code = ByteConverter.Slice(data, 1, data.Length);
                     if (!Opens(fob, code))
                     {
                         return Reply(1);
@@ -134,12 +134,12 @@ namespace Stubs.Hid
                     {
                         return Reply(1);
                     }
-                    fob.ConfigId = ByteConverter.A(data, 0);
+                    fob.ConfigId = ByteConverter.ToUInt32(data, 0);
                     return Reply(0);
                 case DesfireTransport.WriteConfigFile:
                     return fob.Open ? Reply(WriteFile(fob, data)) : Reply(1);
                 case DesfireTransport.WriteFirmware:
-                    int offset = (int)ByteConverter.A(data, 0);
+                    int offset = (int)ByteConverter.ToUInt32(data, 0);
                     if (offset == 0)
                     {
                         fob.Image = new MemoryStream();
@@ -201,8 +201,8 @@ namespace Stubs.Hid
         private static int WriteFile(Fob fob, byte[] data)
         {
             int index = data[0];
-            int offset = ByteConverter.C(data, 1);
-            int length = ByteConverter.C(data, 3);
+            int offset = ByteConverter.ToUInt16(data, 1);
+            int length = ByteConverter.ToUInt16(data, 3);
             if (index == 0 && offset == 0)
             {
                 fob.Files.Clear();
@@ -231,7 +231,7 @@ namespace Stubs.Hid
             {
                 new LockDateTime { Year = (byte)(now.Year - 2000), Month = (byte)now.Month, Day = (byte)now.Day, Hour = (byte)now.Hour,
                     Minute = (byte)now.Minute, Second = (byte)now.Second, IsValid = fob.Clock != null, Weekday = (byte)now.DayOfWeek }.WriteTo(log, 16 * i);
-                ByteConverter.A((uint)(i + 1), log, 16 * i + 8);
+                ByteConverter.WriteUInt32((uint)(i + 1), log, 16 * i + 8);
             }
             return log;
         }
@@ -239,7 +239,7 @@ namespace Stubs.Hid
         internal static byte[] Reply(int result, byte[] data = null)
         {
             byte[] reply = new byte[2];
-            ByteConverter.A((ushort)result, reply, 0);
+            ByteConverter.WriteUInt16((ushort)result, reply, 0);
             return data == null ? reply : ByteConverter.Concat(reply, data);
         }
 

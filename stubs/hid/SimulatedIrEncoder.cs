@@ -33,12 +33,12 @@ namespace Stubs.Hid
         {
             if (frame == null)
             {
-                if (ByteConverter.a(report, 0, 6) != ByteConverter.C(report, 6))
+                if (ByteConverter.Crc16(report, 0, 6) != ByteConverter.ToUInt16(report, 6))
                 {
                     Small(report);
                     return;
                 }
-                int length = ByteConverter.C(report, 2);
+                int length = ByteConverter.ToUInt16(report, 2);
                 frame = new byte[report[0] == 17 || length == 0 ? 8 : 10 + length];
                 filled = 0;
             }
@@ -56,13 +56,13 @@ namespace Stubs.Hid
         private void Small(byte[] request)
         {
             SimulatedKey key = SimulatedKey.On(Value("key"));
-            bool idRead = request[0] == 1 && ByteConverter.C(request, 1) == 0 && request[3] == 8;
+            bool idRead = request[0] == 1 && ByteConverter.ToUInt16(request, 1) == 0 && request[3] == 8;
             byte[] reply = new byte[6 + (idRead && key != null ? 8 : 0)];
             Array.Copy(request, reply, 4);
             reply[5] = (byte)(!idRead ? 9 : key == null ? 15 : 0);
             if (reply.Length > 6)
             {
-                key.Id.H().CopyTo(reply, 6);
+                key.Id.GetBytes().CopyTo(reply, 6);
             }
             Send(reply);
         }
@@ -71,9 +71,9 @@ namespace Stubs.Hid
         {
             int cmd = request[0];
             int status = request[1];
-            int addr = ByteConverter.C(request, 4);
-            byte[] payload = request.Length > 8 ? ByteConverter.A(request, 8, request.Length - 2) : new byte[0];
-            if (request.Length > 8 && ByteConverter.a(request, 8, -1) != 0)
+            int addr = ByteConverter.ToUInt16(request, 4);
+            byte[] payload = request.Length > 8 ? ByteConverter.Slice(request, 8, request.Length - 2) : new byte[0];
+            if (request.Length > 8 && ByteConverter.Crc16(request, 8, -1) != 0)
             {
                 Console.Error.WriteLine("IR encoder: frame with a bad payload CRC dropped");
                 return;
@@ -107,11 +107,11 @@ namespace Stubs.Hid
                     return;
                 }
                 Packet smart = new Packet(85, 0);
-                smart.ms = ByteConverter.C(payload, 0);
-                smart.b = (ushort)addr;
-                smart.mt = payload;
+                smart.Sequence = ByteConverter.ToUInt16(payload, 0);
+                smart.SmartSequence = (ushort)addr;
+                smart.Payload = payload;
                 Packet answer = key.Answer(smart);
-                Reply(request, addr, 0, answer.mt);
+                Reply(request, addr, 0, answer.Payload);
                 return;
             }
             if (cmd == 16 && status == 0xD0 && payload.Length >= 8)
@@ -119,10 +119,10 @@ namespace Stubs.Hid
                 // A raw key firmware write: [offset u32][total u32][bytes].
                 SimulatedKey key = SimulatedKey.On(Value("key"));
                 Packet raw = new Packet(80, 0);
-                raw.mr = ByteConverter.A(payload, 0);
-                raw.B = ByteConverter.A(payload, 4);
-                raw.mt = ByteConverter.A(payload, 8, payload.Length);
-                Reply(request, addr, key == null ? 8 : key.Answer(raw).mp == 32 ? 0 : 9, null);
+                raw.Param1 = ByteConverter.ToUInt32(payload, 0);
+                raw.Param2 = ByteConverter.ToUInt32(payload, 4);
+                raw.Payload = ByteConverter.Slice(payload, 8, payload.Length);
+                Reply(request, addr, key == null ? 8 : key.Answer(raw).Type == 32 ? 0 : 9, null);
                 return;
             }
             // Memory transfers get no answer from the key.
@@ -135,13 +135,13 @@ namespace Stubs.Hid
             byte[] reply = new byte[8 + (length > 0 ? length + 2 : 0)];
             reply[0] = request[0];
             reply[1] = request[1];
-            ByteConverter.A((ushort)length, reply, 2);
-            ByteConverter.A((ushort)addr, reply, 4);
-            ByteConverter.A((ushort)result, reply, 6);
+            ByteConverter.WriteUInt16((ushort)length, reply, 2);
+            ByteConverter.WriteUInt16((ushort)addr, reply, 4);
+            ByteConverter.WriteUInt16((ushort)result, reply, 6);
             if (length > 0)
             {
                 payload.CopyTo(reply, 8);
-                ByteConverter.A(ByteConverter.a(payload, 0, length), reply, 8 + length);
+                ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, length), reply, 8 + length);
             }
             Send(reply);
         }

@@ -119,7 +119,7 @@ namespace Stubs.Hid
                 key.Update(serial, fields);
                 if (!found)
                 {
-                    key.Log("boot, firmware " + key.Id.J());
+                    key.Log("boot, firmware " + key.Id.GetVersionString());
                 }
                 return key;
             }
@@ -141,29 +141,29 @@ namespace Stubs.Hid
 
         public Packet Answer(Packet request)
         {
-            if (request.mp == 80)
+            if (request.Type == 80)
             {
                 lock (this)
                 {
                     try
                     {
-                        WriteFirmware(request.mr, request.B, request.mt);
+                        WriteFirmware(request.Param1, request.Param2, request.Payload);
                         return new Packet(32, 0);
                     }
                     catch (Refusal refusal)
                     {
-                        return new Packet(225, refusal.Code) { mt = Encoding.UTF8.GetBytes(refusal.Message) };
+                        return new Packet(225, refusal.Code) { Payload = Encoding.UTF8.GetBytes(refusal.Message) };
                     }
                 }
             }
-            if (request.mp != 85)
+            if (request.Type != 85)
             {
                 return null;
             }
             Packet reply = new Packet(32, 0);
-            reply.b = request.b;
-            ushort type = ByteConverter.C(request.mt, 0);
-            byte[] args = ByteConverter.A(request.mt, 2, request.mt.Length);
+            reply.SmartSequence = request.SmartSequence;
+            ushort type = ByteConverter.ToUInt16(request.Payload, 0);
+            byte[] args = ByteConverter.Slice(request.Payload, 2, request.Payload.Length);
             ushort replyType = KeyClient.Done;
             byte[] data;
             lock (this)
@@ -176,14 +176,14 @@ namespace Stubs.Hid
                 {
                     replyType = KeyClient.Refused;
                     data = new byte[2];
-                    ByteConverter.A(refusal.Code, data, 0);
+                    ByteConverter.WriteUInt16(refusal.Code, data, 0);
                     data = ByteConverter.Concat(data, Encoding.UTF8.GetBytes(refusal.Message));
                 }
             }
-            reply.ms = replyType;
-            reply.mt = new byte[2 + data.Length];
-            ByteConverter.A(replyType, reply.mt, 0);
-            data.CopyTo(reply.mt, 2);
+            reply.Sequence = replyType;
+            reply.Payload = new byte[2 + data.Length];
+            ByteConverter.WriteUInt16(replyType, reply.Payload, 0);
+            data.CopyTo(reply.Payload, 2);
             return reply;
         }
 
@@ -198,9 +198,9 @@ namespace Stubs.Hid
                 case 0xFF20: // basic info
                     replyType = KeyClient.BasicInfoReply;
                     byte[] info = new byte[13];
-                    Id.H().CopyTo(info, 0);
+                    Id.GetBytes().CopyTo(info, 0);
                     int mv = Number("battery", 3700);
-                    ByteConverter.A((ushort)mv, info, 8);
+                    ByteConverter.WriteUInt16((ushort)mv, info, 8);
                     radioVersion.CopyTo(info, 10);
                     info[12] = (byte)((true.Equals(Value("lithium")) ? 1 : 0) | (password != null ? 16 : 0) | (unlocked ? 32 : 0) | (mv < 3400 ? 64 : 0));
                     return info;
@@ -216,8 +216,8 @@ namespace Stubs.Hid
                     {
                         state[0] = (byte)scripts.Active;
                         state[1] = 1;
-                        ByteConverter.A((uint)script, state, 2);
-                        ByteConverter.A(ByteConverter.Crc32(scripts.Slot[scripts.Active], 0), state, 6);
+                        ByteConverter.WriteUInt32((uint)script, state, 2);
+                        ByteConverter.WriteUInt32(ByteConverter.Crc32(scripts.Slot[scripts.Active], 0), state, 6);
                     }
                     return state;
                 case 0xFF24: // register: 1 for the vendor's own script
@@ -234,13 +234,13 @@ namespace Stubs.Hid
                     NeedUnlocked(password);
                     requests.Clear();
                     requests.Enqueue(EventUpload());
-                    requests.Enqueue(new Request { Head = "GET /endpoint/key/config HTTP/1.1\r\nx-key-serial: " + Id.A('K') + "\r\n\r\n", Config = true });
+                    requests.Enqueue(new Request { Head = "GET /endpoint/key/config HTTP/1.1\r\nx-key-serial: " + Id.ToSerialString('K') + "\r\n\r\n", Config = true });
                     return Next();
                 case 0xFF29: // request body from offset
-                    int offset = (int)ByteConverter.A(args, 0);
+                    int offset = (int)ByteConverter.ToUInt32(args, 0);
                     Request request = Current();
                     offset = Math.Min(offset, request.Body.Length);
-                    return ByteConverter.A(request.Body, offset, Math.Min(request.Body.Length, offset + 2048));
+                    return ByteConverter.Slice(request.Body, offset, Math.Min(request.Body.Length, offset + 2048));
                 case 0xFF2A: // response head
                     Current();
                     string head = Encoding.ASCII.GetString(args);
@@ -256,7 +256,7 @@ namespace Stubs.Hid
                     responseBody = new MemoryStream();
                     return new byte[0];
                 case 0xFF2B: // response body block; none ends it
-                    if (responseBody == null || ByteConverter.A(args, 0) != responseBody.Length)
+                    if (responseBody == null || ByteConverter.ToUInt32(args, 0) != responseBody.Length)
                     {
                         throw new Refusal(3, "response block out of order");
                     }
@@ -281,15 +281,15 @@ namespace Stubs.Hid
                         replyType = KeyClient.UnknownType;
                         return new byte[0];
                     }
-                    return U32(WriteFirmware(ByteConverter.A(args, 0), ByteConverter.A(args, 4), ByteConverter.A(args, 8, args.Length)));
+                    return U32(WriteFirmware(ByteConverter.ToUInt32(args, 0), ByteConverter.ToUInt32(args, 4), ByteConverter.Slice(args, 8, args.Length)));
                 case 0xFF31: // unlock challenge: the serial, then random bytes
                     challenge = new byte[16];
                     new RNGCryptoServiceProvider().GetBytes(challenge);
-                    Id.h().CopyTo(challenge, 0);
+                    Id.GetSerialBytes().CopyTo(challenge, 0);
                     return challenge;
                 case 0xFF32: // unlock answer: SHA-256 of the challenge and the password, first 16 bytes
                     byte[] expected = challenge == null || password == null ? null
-                        : ByteConverter.A(ByteConverter.Digest(ByteConverter.Concat(challenge, Encoding.UTF8.GetBytes(password))), 0, 16);
+                        : ByteConverter.Slice(ByteConverter.Digest(ByteConverter.Concat(challenge, Encoding.UTF8.GetBytes(password))), 0, 16);
                     challenge = null;
                     if (expected == null || !expected.SequenceEqual(args))
                     {
@@ -306,12 +306,12 @@ namespace Stubs.Hid
                     return new byte[0];
                 case 0xFF34: // syslog from offset
                     byte[] log = Encoding.UTF8.GetBytes(string.Join("\n", syslog));
-                    int from = Math.Min(log.Length, (int)ByteConverter.A(args, 0));
-                    return ByteConverter.A(log, from, Math.Min(log.Length, from + 2048));
+                    int from = Math.Min(log.Length, (int)ByteConverter.ToUInt32(args, 0));
+                    return ByteConverter.Slice(log, from, Math.Min(log.Length, from + 2048));
                 case 0xFF35: // radio firmware part, applied once whole
                     NeedUnlocked(password);
-                    Append(ref radio, ByteConverter.A(args, 0), ByteConverter.A(args, 8, args.Length));
-                    if (radio.Length == ByteConverter.A(args, 4))
+                    Append(ref radio, ByteConverter.ToUInt32(args, 0), ByteConverter.Slice(args, 8, args.Length));
+                    if (radio.Length == ByteConverter.ToUInt32(args, 4))
                     {
                         byte[] image = radio.ToArray();
                         radio = null;
@@ -325,7 +325,7 @@ namespace Stubs.Hid
                             Log("radio firmware image rejected");
                         }
                     }
-                    return U32((int)ByteConverter.A(args, 0) + args.Length - 8);
+                    return U32((int)ByteConverter.ToUInt32(args, 0) + args.Length - 8);
                 case 0xFF36: // prepare a script slot
                     int slot = args[0];
                     if ((slot != 1 && slot != 2) || slot == scripts.Active)
@@ -345,7 +345,7 @@ namespace Stubs.Hid
                     {
                         throw new Refusal(4, "no script slot prepared");
                     }
-                    Append(ref scriptWrite, ByteConverter.A(args, 0), ByteConverter.A(args, 4, args.Length));
+                    Append(ref scriptWrite, ByteConverter.ToUInt32(args, 0), ByteConverter.Slice(args, 4, args.Length));
                     return U32((int)scriptWrite.Length);
                 case 0xFF38: // end of the script write
                     if (scriptSlot != 0)
@@ -366,13 +366,13 @@ namespace Stubs.Hid
                     return new byte[0];
                 case 0xFF3B: // Wi-Fi bundle header CRC
                     byte[] have = (byte[])Own("wifiBundle", v => v == null ? null : Bundle(Convert.ToInt32(v)));
-                    return have == null ? new byte[0] : U32((int)ByteConverter.Crc32(ByteConverter.A(have, 0, 32), 0));
+                    return have == null ? new byte[0] : U32((int)ByteConverter.Crc32(ByteConverter.Slice(have, 0, 32), 0));
                 case 0xFF3C: // erase the Wi-Fi bundle
                     Keep("wifiBundle", null);
                     bundle = new MemoryStream();
                     return new byte[0];
                 case 0xFF3D: // Wi-Fi bundle part
-                    Append(ref bundle, ByteConverter.A(args, 0), ByteConverter.A(args, 4, args.Length));
+                    Append(ref bundle, ByteConverter.ToUInt32(args, 0), ByteConverter.Slice(args, 4, args.Length));
                     return U32((int)bundle.Length);
                 case 0xFF3E: // end of the bundle write
                     byte[] written = bundle == null ? new byte[0] : bundle.ToArray();
@@ -401,7 +401,7 @@ namespace Stubs.Hid
                     {
                         throw new Refusal(5, "the radio is not in its update mode");
                     }
-                    Append(ref radio, ByteConverter.A(args, 0), ByteConverter.A(args, 8, args.Length));
+                    Append(ref radio, ByteConverter.ToUInt32(args, 0), ByteConverter.Slice(args, 8, args.Length));
                     return U32((int)radio.Length);
                 case 0xFF43: // restart the radio on the image: its version is in its name
                     Match name = Regex.Match(radio == null ? "" : Encoding.ASCII.GetString(radio.ToArray()), @"RN4871_v(\d)(\d\d)");
@@ -475,12 +475,12 @@ namespace Stubs.Hid
             {
                 byte[] image = firmware.ToArray();
                 firmware = null;
-                if (image.Length > 129 && image[32] == Id.mk)
+                if (image.Length > 129 && image[32] == Id.ProductId)
                 {
                     Keep("firmware", image[128] + "." + image[129]);
                     unlocked = false;
-                    Update(Id.I(), fields);
-                    Log("restart, firmware " + Id.J());
+                    Update(Id.GetSerialNumber(), fields);
+                    Log("restart, firmware " + Id.GetVersionString());
                 }
                 else
                 {
@@ -568,16 +568,16 @@ namespace Stubs.Hid
         {
             byte[] body = new byte[8 + 8 * events];
             Encoding.ASCII.GetBytes("KEVT").CopyTo(body, 0);
-            ByteConverter.A((ushort)events, body, 4);
-            ByteConverter.A((ushort)8, body, 6);
-            uint now = ByteConverter.a(DateTime.UtcNow);
+            ByteConverter.WriteUInt16((ushort)events, body, 4);
+            ByteConverter.WriteUInt16((ushort)8, body, 6);
+            uint now = ByteConverter.ToUnixTime(DateTime.UtcNow);
             for (int i = 0; i < events; i++)
             {
-                ByteConverter.A(now - (uint)(events - i) * 60, body, 8 + 8 * i);
-                ByteConverter.A(0x4C000001u + (uint)i, body, 12 + 8 * i);
+                ByteConverter.WriteUInt32(now - (uint)(events - i) * 60, body, 8 + 8 * i);
+                ByteConverter.WriteUInt32(0x4C000001u + (uint)i, body, 12 + 8 * i);
             }
             string head = "POST /endpoint/key/events HTTP/1.1\r\ncontent-type: application/octet-stream\r\ncontent-length: " + body.Length
-                + "\r\nx-key-serial: " + Id.A('K') + "\r\nx-filesize: " + body.Length + "\r\n\r\n";
+                + "\r\nx-key-serial: " + Id.ToSerialString('K') + "\r\nx-filesize: " + body.Length + "\r\n\r\n";
             return new Request { Head = head, Body = body, Events = events };
         }
 
@@ -623,7 +623,7 @@ namespace Stubs.Hid
         private static byte[] U32(int value)
         {
             byte[] d = new byte[4];
-            ByteConverter.A((uint)value, d, 0);
+            ByteConverter.WriteUInt32((uint)value, d, 0);
             return d;
         }
 
@@ -666,10 +666,10 @@ namespace Stubs.Hid
                 return null;
             }
             Packet request = new Packet(85, 0);
-            request.ms = ByteConverter.C(data, 0);
-            request.b = (ushort)addr;
-            request.mt = data;
-            return key.Answer(request).mt;
+            request.Sequence = ByteConverter.ToUInt16(data, 0);
+            request.SmartSequence = (ushort)addr;
+            request.Payload = data;
+            return key.Answer(request).Payload;
         }
     }
 }

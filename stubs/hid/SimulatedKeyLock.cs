@@ -43,18 +43,18 @@ namespace Stubs.Hid
                     raise(inside != null ? Event(Session, Info(inside)) : Event(Heartbeat, null));
                 }
                 side.lockWasIn = inside != null;
-                if (request == null || request.mp != 85 || request.ms < 0xFF50 || request.ms > 0xFF5F)
+                if (request == null || request.Type != 85 || request.Sequence < 0xFF50 || request.Sequence > 0xFF5F)
                 {
                     return null;
                 }
-                ushort type = ByteConverter.C(request.mt, 0);
-                byte[] args = ByteConverter.A(request.mt, 2, request.mt.Length);
-                byte[] data = side.Handle(inside, type, request.b, args, raise);
+                ushort type = ByteConverter.ToUInt16(request.Payload, 0);
+                byte[] args = ByteConverter.Slice(request.Payload, 2, request.Payload.Length);
+                byte[] data = side.Handle(inside, type, request.SmartSequence, args, raise);
                 Packet reply = new Packet(32, 0);
-                reply.b = request.b;
-                reply.ms = data == null ? KeyClient.UnknownType : KeyClient.Done;
-                reply.mt = ByteConverter.Concat(new byte[2], data ?? new byte[0]);
-                ByteConverter.A(reply.ms, reply.mt, 0);
+                reply.SmartSequence = request.SmartSequence;
+                reply.Sequence = data == null ? KeyClient.UnknownType : KeyClient.Done;
+                reply.Payload = ByteConverter.Concat(new byte[2], data ?? new byte[0]);
+                ByteConverter.WriteUInt16(reply.Sequence, reply.Payload, 0);
                 return reply;
             }
         }
@@ -80,10 +80,10 @@ namespace Stubs.Hid
                         return none;
                     }
                     int status = 0;
-                    byte[] password = type == 0xFF5A ? null : ByteConverter.A(args, 4, 12);
+                    byte[] password = type == 0xFF5A ? null : ByteConverter.Slice(args, 4, 12);
                     if (type == 0xFF51)
                     {
-                        status = inside.Configure(password, ByteConverter.A(args, 12, args.Length));
+                        status = inside.Configure(password, ByteConverter.Slice(args, 12, args.Length));
                         status = status == 14 ? 189 : status;
                     }
                     else if (type == 0xFF5A)
@@ -101,27 +101,27 @@ namespace Stubs.Hid
                         return none;
                     }
                     byte[] result = new byte[32];
-                    ByteConverter.A(type, result, 0);
-                    ByteConverter.A(seq, result, 2);
-                    ByteConverter.A((ushort)status, result, 4);
+                    ByteConverter.WriteUInt16(type, result, 0);
+                    ByteConverter.WriteUInt16(seq, result, 2);
+                    ByteConverter.WriteUInt16((ushort)status, result, 4);
                     Encoding.ASCII.GetBytes(status == 0 ? "OK" : "refused").CopyTo(result, 8);
                     raise(Event(Alarm, result));
                     return none;
                 case 0xFF54: // a command's result data
                     byte[] found;
-                    return results.TryGetValue(ByteConverter.C(args, 4), out found) ? found : none;
+                    return results.TryGetValue(ByteConverter.ToUInt16(args, 4), out found) ? found : none;
                 case 0xFF55: // reload
                 case 0xFF56: // release
                 case 0xFF57: // clock
                     return none;
                 case 0xFF59: // second-generation events: count (-1) or one
-                    int index = (int)ByteConverter.A(args, 4);
+                    int index = (int)ByteConverter.ToUInt32(args, 4);
                     if (inside == null || index >= inside.EventCount)
                     {
                         return none;
                     }
                     byte[] count = new byte[4];
-                    ByteConverter.A((uint)inside.EventCount, count, 0);
+                    ByteConverter.WriteUInt32((uint)inside.EventCount, count, 0);
                     return index < 0 ? count : inside.Event(index);
                 case 0xFF5C: // public info
                     return inside == null ? none : inside.PublicInfo();
@@ -133,7 +133,7 @@ namespace Stubs.Hid
         private static byte[] Info(SimulatedLock inside)
         {
             byte[] info = new byte[9];
-            inside.Id.H().CopyTo(info, 0);
+            inside.Id.GetBytes().CopyTo(info, 0);
             info[8] = (byte)(inside.Configured ? 1 : 0);
             return info;
         }
@@ -141,7 +141,7 @@ namespace Stubs.Hid
         private static Packet Event(int kind, byte[] payload)
         {
             Packet e = new Packet(64, kind);
-            e.mt = payload;
+            e.Payload = payload;
             return e;
         }
     }

@@ -70,7 +70,7 @@ namespace Stubs.Hid
             object type = Field(fields, "type");
             Id = new DeviceId(new byte[] { (byte)(type == null ? 1 : Convert.ToInt32(type)), 1, 0, 0, (byte)(serial >> 24), (byte)(serial >> 16), (byte)(serial >> 8), (byte)serial }, 0);
             object password = Field(fields, "password");
-            Password = password == null ? new byte[8] : ByteConverter.C(Convert.ToString(password));
+            Password = password == null ? new byte[8] : ByteConverter.FromHex(Convert.ToString(password));
             loose = true.Equals(Field(fields, "loose"));
             object recorded = Field(fields, "events");
             int count = recorded == null ? 3 : Convert.ToInt32(recorded);
@@ -83,7 +83,7 @@ namespace Stubs.Hid
 
         public bool Gen2
         {
-            get { return Id.e() == 2; }
+            get { return Id.GetLockType() == 2; }
         }
 
         /// <summary>
@@ -109,13 +109,13 @@ namespace Stubs.Hid
             MemoryStream records = new MemoryStream();
             if (password.SequenceEqual(Password))
             {
-                uint now = ByteConverter.a(DateTime.UtcNow);
+                uint now = ByteConverter.ToUnixTime(DateTime.UtcNow);
                 for (int i = 0; i < events; i++)
                 {
                     byte[] record = new byte[7];
                     record[0] = 1;
-                    ByteConverter.A(now - (uint)(events - i) * 60, record, 1);
-                    ByteConverter.A((ushort)(100 + i), record, 5);
+                    ByteConverter.WriteUInt32(now - (uint)(events - i) * 60, record, 1);
+                    ByteConverter.WriteUInt16((ushort)(100 + i), record, 5);
                     records.Write(record, 0, 7);
                 }
                 events = 0;
@@ -136,11 +136,11 @@ namespace Stubs.Hid
             {
                 status[7 * i] = (byte)(i + 1);
             }
-            Id.h().CopyTo(status, 1);
+            Id.GetSerialBytes().CopyTo(status, 1);
             status[5] = (byte)(Configured ? 1 : 0);
-            status[6] = (byte)Id.e();
-            ByteConverter.A((ushort)events, status, 8);
-            ByteConverter.A(ByteConverter.a(config, 0, config.Length), status, 10);
+            status[6] = (byte)Id.GetLockType();
+            ByteConverter.WriteUInt16((ushort)events, status, 8);
+            ByteConverter.WriteUInt16(ByteConverter.Crc16(config, 0, config.Length), status, 10);
             return status;
         }
 
@@ -169,9 +169,9 @@ namespace Stubs.Hid
         public byte[] PublicInfo()
         {
             byte[] info = new byte[11];
-            Id.H().CopyTo(info, 0);
+            Id.GetBytes().CopyTo(info, 0);
             info[8] = (byte)(Configured ? 1 : 0);
-            ByteConverter.A(ByteConverter.a(config, 0, config.Length), info, 9);
+            ByteConverter.WriteUInt16(ByteConverter.Crc16(config, 0, config.Length), info, 9);
             return info;
         }
 
@@ -186,8 +186,8 @@ namespace Stubs.Hid
         public byte[] Event(int index)
         {
             byte[] record = new byte[10];
-            ByteConverter.A((uint)index, record, 0);
-            ByteConverter.A(ByteConverter.a(DateTime.UtcNow) - (uint)(events - index) * 60, record, 4);
+            ByteConverter.WriteUInt32((uint)index, record, 0);
+            ByteConverter.WriteUInt32(ByteConverter.ToUnixTime(DateTime.UtcNow) - (uint)(events - index) * 60, record, 4);
             record[8] = 1;
             return record;
         }

@@ -39,12 +39,12 @@ namespace Stubs.Hid
             {
                 if (frame == null)
                 {
-                    if (ByteConverter.a(report, 0, 6) != ByteConverter.C(report, 6))
+                    if (ByteConverter.Crc16(report, 0, 6) != ByteConverter.ToUInt16(report, 6))
                     {
                         Console.Error.WriteLine("lock programmer: report without a valid header dropped");
                         return;
                     }
-                    int length = ByteConverter.C(report, 2);
+                    int length = ByteConverter.ToUInt16(report, 2);
                     frame = new byte[length == 0 ? 8 : 10 + length];
                     filled = 0;
                 }
@@ -80,9 +80,9 @@ namespace Stubs.Hid
         {
             int cmd = request[0];
             int status = request[1];
-            int addr = ByteConverter.C(request, 4);
-            byte[] payload = request.Length > 8 ? ByteConverter.A(request, 8, request.Length - 2) : new byte[0];
-            if (request.Length > 8 && ByteConverter.a(request, 8, -1) != 0)
+            int addr = ByteConverter.ToUInt16(request, 4);
+            byte[] payload = request.Length > 8 ? ByteConverter.Slice(request, 8, request.Length - 2) : new byte[0];
+            if (request.Length > 8 && ByteConverter.Crc16(request, 8, -1) != 0)
             {
                 Console.Error.WriteLine("lock programmer: frame with a bad payload CRC dropped");
                 return;
@@ -118,7 +118,7 @@ namespace Stubs.Hid
             }
             else if (cmd == 2 && status == 20 && payload.Length == 204)
             {
-                int result = inside.Configure(ByteConverter.A(payload, 24, 32), ByteConverter.A(payload, 76, 204));
+                int result = inside.Configure(ByteConverter.Slice(payload, 24, 32), ByteConverter.Slice(payload, 76, 204));
                 if (result < 0)
                 {
                     lockWasIn = false;
@@ -131,11 +131,11 @@ namespace Stubs.Hid
             }
             else if (cmd == 2 && (status == 22 || status == 23) && payload.Length == 76)
             {
-                byte[] records = status == 22 ? inside.DownloadEvents(ByteConverter.A(payload, 24, 32)) : inside.Status();
+                byte[] records = status == 22 ? inside.DownloadEvents(ByteConverter.Slice(payload, 24, 32)) : inside.Status();
                 Reply(2, status, addr, 0, null, records.Length);
                 for (int offset = 0; offset < records.Length; offset += 7)
                 {
-                    Send(ByteConverter.A(records, offset, offset + 7));
+                    Send(ByteConverter.Slice(records, offset, offset + 7));
                 }
             }
             else if (cmd == 2 && status == 24)
@@ -160,7 +160,7 @@ namespace Stubs.Hid
                 return;
             }
             byte[] count = new byte[4];
-            ByteConverter.A((uint)inside.EventCount, count, 0);
+            ByteConverter.WriteUInt32((uint)inside.EventCount, count, 0);
             switch (operation)
             {
                 case 1:
@@ -198,7 +198,7 @@ namespace Stubs.Hid
             reply[0] = (byte)kind;
             reply[1] = (byte)subKind;
             reply[3] = (byte)(inside.Configured ? 2 : 0);
-            inside.Id.H().CopyTo(reply, 4);
+            inside.Id.GetBytes().CopyTo(reply, 4);
             return reply;
         }
 
@@ -212,13 +212,13 @@ namespace Stubs.Hid
             byte[] reply = new byte[8 + (size > 0 ? size + 2 : 0)];
             reply[0] = (byte)cmd;
             reply[1] = (byte)status;
-            ByteConverter.A((ushort)(length >= 0 ? length : size), reply, 2);
-            ByteConverter.A((ushort)addr, reply, 4);
-            ByteConverter.A((ushort)error, reply, 6);
+            ByteConverter.WriteUInt16((ushort)(length >= 0 ? length : size), reply, 2);
+            ByteConverter.WriteUInt16((ushort)addr, reply, 4);
+            ByteConverter.WriteUInt16((ushort)error, reply, 6);
             if (size > 0)
             {
                 payload.CopyTo(reply, 8);
-                ByteConverter.A(ByteConverter.a(payload, 0, size), reply, 8 + size);
+                ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, size), reply, 8 + size);
             }
             Send(reply);
         }

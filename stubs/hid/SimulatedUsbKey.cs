@@ -60,13 +60,13 @@ namespace Stubs.Hid
                 }
                 if (request == null)
                 {
-                    Packet header = Packet.A(report, 0);
-                    if (header == null || header.mq > 1 << 20)
+                    Packet header = Packet.ParseHeader(report, 0);
+                    if (header == null || header.PayloadLength > 1 << 20)
                     {
                         Console.Error.WriteLine("USB device " + Entry.ProductId + ": report without a valid header dropped");
                         return;
                     }
-                    request = new byte[Packet.HeaderLength + (header.mq > 0 ? (int)header.mq + 2 : 0)];
+                    request = new byte[Packet.HeaderLength + (header.PayloadLength > 0 ? (int)header.PayloadLength + 2 : 0)];
                     filled = 0;
                 }
                 int n = Math.Min(report.Length, request.Length - filled);
@@ -91,16 +91,16 @@ namespace Stubs.Hid
             lastRequest = raw;
             lastReply = null;
             lastEntry = Entry;
-            Packet req = Packet.A(raw, 0);
-            if (req.mq > 0 && ByteConverter.a(raw, Packet.HeaderLength, -1) != 0)
+            Packet req = Packet.ParseHeader(raw, 0);
+            if (req.PayloadLength > 0 && ByteConverter.Crc16(raw, Packet.HeaderLength, -1) != 0)
             {
                 Console.Error.WriteLine("USB device " + Entry.ProductId + ": request with a bad payload CRC dropped");
                 return;
             }
-            req.mt = ByteConverter.A(raw, Packet.HeaderLength, req.mq > 0 ? raw.Length - 2 : raw.Length);
-            if (req.mp == 33)
+            req.Payload = ByteConverter.Slice(raw, Packet.HeaderLength, req.PayloadLength > 0 ? raw.Length - 2 : raw.Length);
+            if (req.Type == 33)
             {
-                if (events.Count > 0 && events.Peek().ms == req.ms)
+                if (events.Count > 0 && events.Peek().Sequence == req.Sequence)
                 {
                     events.Dequeue();
                     sinceSent.Reset();
@@ -110,16 +110,16 @@ namespace Stubs.Hid
             Packet reply;
             try
             {
-                reply = req.mp == 85 || req.mp == 80 ? Relay(req) : Handle(req);
+                reply = req.Type == 85 || req.Type == 80 ? Relay(req) : Handle(req);
             }
             catch (Refusal refusal)
             {
                 reply = new Packet(refusal.Code == 0 ? 224 : 225, refusal.Code);
-                reply.mt = Encoding.UTF8.GetBytes(refusal.Message);
+                reply.Payload = Encoding.UTF8.GetBytes(refusal.Message);
             }
-            reply.C = req.mp;
-            reply.b = req.b;
-            lastReply = reply.A(false);
+            reply.Timeout = req.Type;
+            reply.SmartSequence = req.SmartSequence;
+            lastReply = reply.ToBytes(false);
             Reply(lastReply);
         }
 
@@ -166,7 +166,7 @@ namespace Stubs.Hid
         /// </summary>
         protected virtual Packet Handle(Packet req)
         {
-            throw new Refusal(0, "unknown request " + req.mp);
+            throw new Refusal(0, "unknown request " + req.Type);
         }
 
         /// <summary>
@@ -174,8 +174,8 @@ namespace Stubs.Hid
         /// </summary>
         protected void Raise(Packet e)
         {
-            e.mp = 64;
-            e.ms = ++eventSeq;
+            e.Type = 64;
+            e.Sequence = ++eventSeq;
             events.Enqueue(e);
         }
 
@@ -187,7 +187,7 @@ namespace Stubs.Hid
                 Update();
                 if (events.Count > 0 && (!sinceSent.IsRunning || sinceSent.ElapsedMilliseconds >= 500))
                 {
-                    Send(events.Peek().A(false));
+                    Send(events.Peek().ToBytes(false));
                     sinceSent.Restart();
                 }
             }

@@ -40,7 +40,7 @@ namespace Stubs.Hid
         protected override void Update()
         {
             SimulatedKey key = Key();
-            string on = key == null ? "" : key.Id.A('K');
+            string on = key == null ? "" : key.Id.ToSerialString('K');
             if (keyOn != null && keyOn != on)
             {
                 if (keyOn != "")
@@ -58,31 +58,31 @@ namespace Stubs.Hid
         protected override Packet Handle(Packet req)
         {
             Packet reply = new Packet(32, 0);
-            switch (req.mp)
+            switch (req.Type)
             {
                 case 3:
                     uint s = Serial();
-                    reply.mt = new byte[] { 328 & 0xFF, (byte)Version(), 0, 0, (byte)(s >> 24), (byte)(s >> 16), (byte)(s >> 8), (byte)s };
+                    reply.Payload = new byte[] { 328 & 0xFF, (byte)Version(), 0, 0, (byte)(s >> 24), (byte)(s >> 16), (byte)(s >> 8), (byte)s };
                     break;
                 case 4:
-                    if (req.mt.Length != 4)
+                    if (req.Payload.Length != 4)
                     {
                         throw new Refusal(0, "a serial is 4 bytes");
                     }
-                    serial = (uint)(req.mt[0] << 24 | req.mt[1] << 16 | req.mt[2] << 8 | req.mt[3]);
+                    serial = (uint)(req.Payload[0] << 24 | req.Payload[1] << 16 | req.Payload[2] << 8 | req.Payload[3]);
                     break;
                 case 7:
-                    if (req.mr == 0)
+                    if (req.Param1 == 0)
                     {
-                        image = new byte[req.B];
+                        image = new byte[req.Param2];
                         imageFilled = 0;
                     }
-                    if (image == null || req.mr != imageFilled || req.B != image.Length || imageFilled + req.mt.Length > image.Length)
+                    if (image == null || req.Param1 != imageFilled || req.Param2 != image.Length || imageFilled + req.Payload.Length > image.Length)
                     {
                         throw new Refusal(0, "firmware chunk out of order");
                     }
-                    req.mt.CopyTo(image, imageFilled);
-                    imageFilled += req.mt.Length;
+                    req.Payload.CopyTo(image, imageFilled);
+                    imageFilled += req.Payload.Length;
                     break;
                 case 8:
                     if (image != null && imageFilled == image.Length)

@@ -45,7 +45,7 @@ namespace Stubs.Hid
                 log.Add("boot: web station 2 " + Serial().ToString("X8") + ", firmware " + Version());
             }
             command.Write(report, 0, report.Length);
-            int length = 8 + ByteConverter.C(command.GetBuffer(), 4);
+            int length = 8 + ByteConverter.ToUInt16(command.GetBuffer(), 4);
             if (command.Length < length)
             {
                 Send(new byte[] { 1 });
@@ -53,8 +53,8 @@ namespace Stubs.Hid
             }
             byte[] cmd = command.GetBuffer();
             command.SetLength(0);
-            ushort service = ByteConverter.C(cmd, 0);
-            ushort seq = ByteConverter.C(cmd, 2);
+            ushort service = ByteConverter.ToUInt16(cmd, 0);
+            ushort seq = ByteConverter.ToUInt16(cmd, 2);
             byte[] data = new byte[length - 8];
             Array.Copy(cmd, 8, data, 0, data.Length);
 
@@ -67,7 +67,7 @@ namespace Stubs.Hid
                 return;
             }
             retried = 0;
-            if (data.Length > 0 && ByteConverter.a(data, 0, -1) != ByteConverter.C(cmd, 6))
+            if (data.Length > 0 && ByteConverter.Crc16(data, 0, -1) != ByteConverter.ToUInt16(cmd, 6))
             {
                 log.Add("command " + service + ": bad data CRC, asked to resend");
                 Send(new byte[] { 4 });
@@ -81,8 +81,8 @@ namespace Stubs.Hid
             }
             byte[] reply = new byte[5 + payload.Length];
             reply[0] = 2;
-            ByteConverter.A((ushort)payload.Length, reply, 1);
-            ByteConverter.A(ByteConverter.a(payload, 0, -1), reply, 3);
+            ByteConverter.WriteUInt16((ushort)payload.Length, reply, 1);
+            ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, -1), reply, 3);
             payload.CopyTo(reply, 5);
             if (payload.Length > 0 && Convert.ToBoolean(Field("noisy") ?? false))
             {
@@ -149,7 +149,7 @@ namespace Stubs.Hid
         {
             byte[] bytes = image == null ? new byte[0] : image.ToArray();
             Match head = Regex.Match(Encoding.ASCII.GetString(bytes, 0, Math.Min(64, bytes.Length)), @"^WEBSTA2-FIRMWARE (\d+\.\d+)\n");
-            if (data.Length < 2 || ByteConverter.a(bytes, 0, -1) != ByteConverter.C(data, 0) || !head.Success)
+            if (data.Length < 2 || ByteConverter.Crc16(bytes, 0, -1) != ByteConverter.ToUInt16(data, 0) || !head.Success)
             {
                 log.Add("firmware image of " + bytes.Length + " bytes refused");
                 return false;

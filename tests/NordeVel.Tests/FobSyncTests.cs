@@ -298,7 +298,7 @@ namespace NordeVel.Tests
             {
                 ServerHeaders headers = new ServerHeaders(0) { DisplayName = server.Url + "CyberAuditWeb/", Account = "Default", AuthToken = "not-issued", CommSerial = "E0A1B2C3D" };
                 HttpStatusException error = Assert.Throws<HttpStatusException>(() => new FobServerClient(headers).LookupFob("5A0201005A000001"));
-                Assert.Equal(555, error.ErrorFlags);
+                Assert.Equal(555, error.HttpStatus);
             }
         }
     }

@@ -305,7 +305,7 @@ namespace NordeVel.Tests
             Assert.Equal(Symbol.DoubleUpperB, failed.GetLockError());
             HttpStatusException error = Assert.Throws<HttpStatusException>(() => failed.ThrowIfFailed());
             Assert.IsNotType<ServerStatusException>(error);
-            Assert.Equal(500, error.ErrorFlags);
+            Assert.Equal(500, error.HttpStatus);
         }
 
         [Fact]

@@ -22,8 +22,8 @@ namespace NordeVel.Tests
             File.WriteAllBytes(Path.Combine(drive, "STATION.KST"), Encoding.ASCII.GetBytes("KSTHEAD1480A00000A1B2C3Drest of the file"));
             DeviceId id = UsbStation.ReadKey(drive);
             Assert.Equal(0x48, id.ProductId);
-            Assert.Equal("10.00", id.J());
-            Assert.Equal(" 0A1B2C3D", id.A(' '));
+            Assert.Equal("10.00", id.GetVersionString());
+            Assert.Equal(" 0A1B2C3D", id.ToSerialString(' '));
             Directory.Delete(drive, true);
         }
 
@@ -40,13 +40,13 @@ namespace NordeVel.Tests
 
             Assert.Equal(31 + 224 + 2, packet.Length);
             Assert.Equal(32, packet[0]);
-            Assert.Equal(153u, ByteConverter.A(packet, 1));
+            Assert.Equal(153u, ByteConverter.ToUInt32(packet, 1));
             Assert.Equal("KSTHEAD15700000A0A1B2C3D", Encoding.ASCII.GetString(packet, 5, 24));
-            Assert.Equal(224, ByteConverter.C(packet, 29));
+            Assert.Equal(224, ByteConverter.ToUInt16(packet, 29));
             Assert.Equal(new byte[] { 0x11, 0x22 }, new[] { packet[31], packet[31 + 223] });
-            Assert.Equal(0, ByteConverter.a(packet, 0, -1));
+            Assert.Equal(0, ByteConverter.Crc16(packet, 0, -1));
             packet[100] ^= 1;
-            Assert.NotEqual(0, ByteConverter.a(packet, 0, -1));
+            Assert.NotEqual(0, ByteConverter.Crc16(packet, 0, -1));
         }
 
         [Fact]

@@ -214,10 +214,10 @@ namespace NordeVel.Tests
                 Encoding.ASCII.GetBytes("HIDStation11").CopyTo(image, 4000);
                 station.WriteFirmware(image);
                 // The key's HTTP request head comes back over several reports.
-                Packet request = new Packet(85, 0) { ms = 0xFF28, b = 7, mt = new byte[] { 0x28, 0xFF } };
+                Packet request = new Packet(85, 0) { Sequence = 0xFF28, SmartSequence = 7, Payload = new byte[] { 0x28, 0xFF } };
                 Packet reply = NewSession(link).SendCommand(request);
-                Assert.StartsWith("POST /endpoint/key/events", Encoding.ASCII.GetString(reply.mt, 2, reply.mt.Length - 2));
-                Assert.True(reply.mt.Length > 40);
+                Assert.StartsWith("POST /endpoint/key/events", Encoding.ASCII.GetString(reply.Payload, 2, reply.Payload.Length - 2));
+                Assert.True(reply.Payload.Length > 40);
                 station.Reset();
                 station = Open(out link);
                 Assert.Equal(11, station.GetVersion().FirmwareVersion);
@@ -244,13 +244,13 @@ namespace NordeVel.Tests
                 ProtocolSession session = NewSession(link);
                 for (int i = 0; i < 4; i++)
                 {
-                    Assert.Equal(" 0A1B2C3D", new DeviceId(session.SendCommand(new Packet(3, 0)).mt, 0).A(' '));
+                    Assert.Equal(" 0A1B2C3D", new DeviceId(session.SendCommand(new Packet(3, 0)).Payload, 0).ToSerialString(' '));
                 }
                 Station("0A1B2C3D", "{ \"noisy\": 1 }");
                 Assert.Throws<MalformedResponseException>(() => session.SendCommand(new Packet(3, 0)));
                 // A refused request is not resent and names the station's error.
                 Station("0A1B2C3D", "{}");
-                Assert.Contains("a serial is 4 bytes", Assert.Throws<CodedException>(() => session.SendCommand(new Packet(4, 0) { mt = new byte[3] })).Message);
+                Assert.Contains("a serial is 4 bytes", Assert.Throws<CodedException>(() => session.SendCommand(new Packet(4, 0) { Payload = new byte[3] })).Message);
             }
             finally
             {
@@ -269,7 +269,7 @@ namespace NordeVel.Tests
             {
                 Assert.Null(station.Fetch(300));
                 Station("0A1B2C3D", "{ \"key\": " + Key + " }");
-                Assert.Equal("K1A2B3C4D", station.Fetch(3000).A('K'));
+                Assert.Equal("K1A2B3C4D", station.Fetch(3000).ToSerialString('K'));
                 // Acked: the station does not send it again.
                 Assert.Null(link.a(800));
                 Assert.False(station.Validate(300));

@@ -211,7 +211,7 @@ namespace NordeVel.Tests
             Station("57A0B1C2", "{ \"busy\": 2 }");
             try
             {
-                Assert.Equal("2.14", Open().GetVersion().J());
+                Assert.Equal("2.14", Open().GetVersion().GetVersionString());
                 Station("57A0B1C2", "{ \"busy\": 3 }");
                 ProtocolException ex = Assert.Throws<ProtocolException>(() => Open().GetVersion());
                 Assert.Equal("getInfoCmd: wrong response code 3", ex.Message);

@@ -33,7 +33,7 @@ namespace Codec
 		/// </summary>
 		internal static string Fingerprint(X509Certificate certificate)
 		{
-			return ByteConverter.A(ByteConverter.Digest(certificate.GetRawCertData()), true).Replace(' ', ':');
+			return ByteConverter.ToHex(ByteConverter.Digest(certificate.GetRawCertData()), true).Replace(' ', ':');
 		}
 	}
 }

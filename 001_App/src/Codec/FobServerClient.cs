@@ -125,7 +125,7 @@ namespace Codec
 		{
 			ApiRequest httpRequest = makePost("reportFirmware");
 			httpRequest.SetParameter("serial", serialOf(fobInfo));
-			httpRequest.SetParameter("firmware", fobInfo.GetDeviceId().GetFirmwareVersion());
+			httpRequest.SetParameter("firmware", fobInfo.GetDeviceId().GetVersionString());
 			return send(httpRequest);
 		}
 	}

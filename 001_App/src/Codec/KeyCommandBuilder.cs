@@ -11,10 +11,10 @@ namespace Codec
 		/// </summary>
 		public static byte[] BuildKeyPacket(DeviceId device, DeviceId key)
 		{
-			byte[] packet = device.GetFullId();
+			byte[] packet = device.GetBytes();
 			if ((object)key != null)
 			{
-				packet = ByteConverter.Concat(packet, key.GetFullId());
+				packet = ByteConverter.Concat(packet, key.GetBytes());
 			}
 			return packet;
 		}
@@ -32,13 +32,13 @@ namespace Codec
 			}
 			byte[] packet = new byte[31 + data.Length + extra.Length + 2];
 			packet[0] = (byte)command;
-			ByteConverter.A(code, packet, 1);
+			ByteConverter.WriteUInt32(code, packet, 1);
 			Array.Copy(kstInfo.RawHeader, 0, packet, 5, KstFileInfo.HeaderLength);
-			ByteConverter.A((ushort)data.Length, packet, 29);
+			ByteConverter.WriteUInt16((ushort)data.Length, packet, 29);
 			int idx = 31;
-			ByteConverter.A(packet, data, ref idx);
-			ByteConverter.A(packet, extra, ref idx);
-			ByteConverter.A(ByteConverter.a(packet, 0, idx), packet, idx);
+			ByteConverter.WriteBytes(packet, data, ref idx);
+			ByteConverter.WriteBytes(packet, extra, ref idx);
+			ByteConverter.WriteUInt16(ByteConverter.Crc16(packet, 0, idx), packet, idx);
 			return packet;
 		}
 		

@@ -90,7 +90,7 @@ namespace Codec
 			}
 			else
 			{
-				return device.ToDisplayString(' ');
+				return device.ToSerialString(' ');
 			}
 		}
 		

@@ -29,11 +29,11 @@ namespace Codec
         {
             byte[] data = rg ?? new byte[0];
             byte[] buf = new byte[8 + data.Length];
-            ByteConverter.A((ushort)re, buf, 0);
-            ByteConverter.A(rf, buf, 2);
-            ByteConverter.A((ushort)data.Length, buf, 4);
+            ByteConverter.WriteUInt16((ushort)re, buf, 0);
+            ByteConverter.WriteUInt16(rf, buf, 2);
+            ByteConverter.WriteUInt16((ushort)data.Length, buf, 4);
             if (data.Length > 0)
-                ByteConverter.A(ByteConverter.a(data, 0, -1), buf, 6);
+                ByteConverter.WriteUInt16(ByteConverter.Crc16(data, 0, -1), buf, 6);
             data.CopyTo(buf, 8);
             return buf;
         }

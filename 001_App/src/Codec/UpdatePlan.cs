@@ -26,9 +26,9 @@ namespace Codec
                 PlanStep step = new PlanStep();
                 step.qv = Encoding.ASCII.GetString(plan, pos + 1, nameLength);
                 pos += 1 + nameLength;
-                step.qw = ByteConverter.C(plan, pos);
-                step.qx = ByteConverter.C(plan, pos + 2);
-                int dataLength = ByteConverter.C(plan, pos + 4);
+                step.qw = ByteConverter.ToUInt16(plan, pos);
+                step.qx = ByteConverter.ToUInt16(plan, pos + 2);
+                int dataLength = ByteConverter.ToUInt16(plan, pos + 4);
                 pos += 6;
                 if (plan.Length - pos < dataLength)
                     throw new StateException("data too short for plan step");

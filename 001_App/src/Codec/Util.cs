@@ -15,36 +15,36 @@ namespace Codec
     {
         public static uint ReadUInt32(byte[] data, int offset)
         {
-            return ByteConverter.A(data, offset);
+            return ByteConverter.ToUInt32(data, offset);
         }
 
         public static void WriteUInt32(uint value, byte[] data, int offset)
         {
-            ByteConverter.A(value, data, offset);
+            ByteConverter.WriteUInt32(value, data, offset);
         }
 
         //--
 
         public static ushort ReadUInt16(byte[] data, int offset)
         {
-            return ByteConverter.C(data, offset);
+            return ByteConverter.ToUInt16(data, offset);
         }
 
         public static void WriteUInt16(ushort value, byte[] data, int offset)
         {
-            ByteConverter.A(value, data, offset);
+            ByteConverter.WriteUInt16(value, data, offset);
         }
 
         //--
 
         public static short ReadInt16(byte[] data, int offset)
         {
-            return (short)ByteConverter.C(data, offset);
+            return (short)ByteConverter.ToUInt16(data, offset);
         }
 
         public static void WriteInt16(short value, byte[] data, int offset)
         {
-            ByteConverter.A((ushort)value, data, offset);
+            ByteConverter.WriteUInt16((ushort)value, data, offset);
         }
 
         //--
@@ -181,7 +181,7 @@ namespace Codec
             sb.Append(indent);
             sb.Append(value_name);
             sb.Append(": ");
-            sb.Append(ByteConverter.A(value, true, -1, -1));
+            sb.Append(ByteConverter.ToHex(value, true, -1, -1));
             sb.Append('\n');
         }
     }

@@ -48,7 +48,7 @@ namespace DeviceProtocol {
 				throw new System.ArgumentException("wrong pw size");
 			}
 			global::DeviceProtocol.LockSession session = new global::DeviceProtocol.LockSession();
-			session.Id = global::App.Credentials.ByteConverter.ReadUInt32(deviceId.GetBytes(), 0);
+			session.Id = global::App.Credentials.ByteConverter.ToUInt32(deviceId.GetBytes(), 0);
 			// Stores the caller's array by reference and does not copy it.
 			session.Key = password;
 			session.Clock = CreateClock();

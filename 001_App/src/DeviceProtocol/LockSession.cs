@@ -30,27 +30,27 @@ namespace DeviceProtocol {
 		/// inside the reads or copies.
 		/// </summary>
 		public LockSession(byte[] data) {
-			Id = global::App.Credentials.ByteConverter.ReadUInt32(data, 0);
-			Counter = global::App.Credentials.ByteConverter.ReadUInt32(data, 4);
-			Timestamp = global::App.Credentials.ByteConverter.ReadUInt32(data, 8);
+			Id = global::App.Credentials.ByteConverter.ToUInt32(data, 0);
+			Counter = global::App.Credentials.ByteConverter.ToUInt32(data, 4);
+			Timestamp = global::App.Credentials.ByteConverter.ToUInt32(data, 8);
 			byte[] clockBytes = new byte[8];
 			System.Array.Copy(data, 12, clockBytes, 0, 8);
 			Clock = new global::DeviceProtocol.LockTime(clockBytes);
 			// The flag word is cast to int for LockFlags. Values with the top bit set become
 			// negative but keep their bit pattern.
-			State = new global::DeviceProtocol.LockFlags((int) global::App.Credentials.ByteConverter.ReadUInt32(data, 20));
+			State = new global::DeviceProtocol.LockFlags((int) global::App.Credentials.ByteConverter.ToUInt32(data, 20));
 			Key = new byte[8];
 			System.Array.Copy(data, 24, Key, 0, 8);
 			Mode = data[32];
 			Level = data[33];
 			Stage = data[34];
 			Reserved = data[35];
-			Challenge = global::App.Credentials.ByteConverter.ReadUInt32(data, 36);
+			Challenge = global::App.Credentials.ByteConverter.ToUInt32(data, 36);
 			Slots = new uint[8];
 			for (int index = 0; index < Slots.Length; index++) {
-				Slots[index] = global::App.Credentials.ByteConverter.ReadUInt32(data, 40 + index * 4);
+				Slots[index] = global::App.Credentials.ByteConverter.ToUInt32(data, 40 + index * 4);
 			}
-			Crc = global::App.Credentials.ByteConverter.ReadUInt32(data, 72);
+			Crc = global::App.Credentials.ByteConverter.ToUInt32(data, 72);
 		}
 
 		public byte[] ToBytes() {

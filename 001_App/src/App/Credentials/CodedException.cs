@@ -20,7 +20,7 @@ namespace App.Credentials
         /// <summary>
         /// True when the key did not answer, so reconnecting to it may help.
         /// </summary>
-        public bool A()
+        public bool IsTimeout()
         {
             return code == KeyTimeout;
         }

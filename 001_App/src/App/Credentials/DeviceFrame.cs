@@ -9,13 +9,13 @@ namespace App.Credentials
         public int Command;
         public int Status;
         public int Address;
-        public int DataBytes;
+        public int Result;
         public byte[] Payload;
 
         public string Describe()
         {
             return "Got Cmd 0x" + Command.ToString("X") + " Sta 0x" + Status.ToString("X") + " Addr " + Address
-                + " Result " + DataBytes + " Len " + (Payload == null ? 0 : Payload.Length);
+                + " Result " + Result + " Len " + (Payload == null ? 0 : Payload.Length);
         }
     }
 }

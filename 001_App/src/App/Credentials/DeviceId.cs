@@ -18,78 +18,65 @@ namespace App.Credentials
 
         private readonly byte[] raw = new byte[8];
 
-        public readonly int mk;
-        public readonly int ml;
+        public readonly int ProductId;
+        public readonly int FirmwareMajor;
         public readonly int FirmwareMinor;
 
         public DeviceId(byte[] data, int offset)
         {
             Array.Copy(data, offset, raw, 0, raw.Length);
-            mk = raw[0];
-            ml = raw[1];
+            ProductId = raw[0];
+            FirmwareMajor = raw[1];
             FirmwareMinor = raw[2];
         }
 
-        public int ProductId { get { return mk; } }
-        public int FirmwareMajor { get { return ml; } }
         /// <summary>
         /// Station firmware is counted in whole versions, so this is the major number.
         /// </summary>
-        public int FirmwareVersion { get { return ml; } }
-        public string ProductName { get { return mk.ToString(); } }
+        public int FirmwareVersion { get { return FirmwareMajor; } }
+        public string ProductName { get { return ProductId.ToString(); } }
 
         /// <summary>
         /// The type letter followed by the 8 hex digits of the serial: 'K' gives "K0A1B2C3D".
         /// </summary>
-        public string A(char typeLetter)
+        public string ToSerialString(char typeLetter)
         {
-            return typeLetter + ByteConverter.A(h(), false);
+            return typeLetter + ByteConverter.ToHex(GetSerialBytes(), false);
         }
-
-        public string ToSerialString(char typeLetter) { return A(typeLetter); }
-        public string ToDisplayString(char typeLetter) { return A(typeLetter); }
-        public string Format(char typeLetter) { return A(typeLetter); }
 
         /// <summary>
         /// Firmware as major.minor with two minor digits, e.g. "3.09".
         /// </summary>
-        public string J()
+        public string GetVersionString()
         {
-            return ml + "." + FirmwareMinor.ToString("D2");
+            return FirmwareMajor + "." + FirmwareMinor.ToString("D2");
         }
-
-        public string GetVersionString() { return J(); }
-        public string GetFirmwareVersion() { return J(); }
 
         /// <summary>
         /// Below zero when the firmware is older than major.minor, zero when equal.
         /// </summary>
-        public int A(int major, int minor)
+        public int CompareFirmware(int major, int minor)
         {
-            return ml != major ? ml.CompareTo(major) : FirmwareMinor.CompareTo(minor);
+            return FirmwareMajor != major ? FirmwareMajor.CompareTo(major) : FirmwareMinor.CompareTo(minor);
         }
 
-        public byte[] H()
+        public byte[] GetBytes()
         {
             return (byte[])raw.Clone();
         }
 
-        public byte[] GetFullId() { return H(); }
-        public byte[] GetBytes() { return H(); }
-        public byte[] ToBytes() { return H(); }
-
         /// <summary>
         /// The 4-byte serial.
         /// </summary>
-        public byte[] h()
+        public byte[] GetSerialBytes()
         {
-            return ByteConverter.A(raw, 4, 8);
+            return ByteConverter.Slice(raw, 4, 8);
         }
 
         /// <summary>
         /// The serial as one number, most significant byte first; 0 for a key with no serial.
         /// </summary>
-        public uint I()
+        public uint GetSerialNumber()
         {
             return (uint)(raw[4] << 24 | raw[5] << 16 | raw[6] << 8 | raw[7]);
         }
@@ -97,9 +84,9 @@ namespace App.Credentials
         /// <summary>
         /// The product code, read as the lock type.
         /// </summary>
-        public int e()
+        public int GetLockType()
         {
-            return mk;
+            return ProductId;
         }
 
         public bool IsBlank()
@@ -114,27 +101,25 @@ namespace App.Credentials
             return zeros || ones;
         }
 
-        public bool i()
+        public bool IsValid()
         {
             return !IsBlank();
         }
 
-        public bool IsValid() { return i(); }
-
-        public bool IsUsbKey() { return mk == (369 & 0xFF); }
-        public bool IsUsbKeyFinal() { return mk == (372 & 0xFF); }
-        public bool IsNordeVel2() { return mk == (343 & 0xFF); }
+        public bool IsUsbKey() { return ProductId == (369 & 0xFF); }
+        public bool IsUsbKeyFinal() { return ProductId == (372 & 0xFF); }
+        public bool IsNordeVel2() { return ProductId == (343 & 0xFF); }
 
         /// <summary>
         /// Keys whose radio firmware the server can update.
         /// </summary>
-        public bool c() { return (raw[3] & UpdatableRadio) != 0; }
+        public bool HasUpdatableRadio() { return (raw[3] & UpdatableRadio) != 0; }
         /// <summary>
         /// Keys with the old radio module; HasOldRadioC() needs key firmware 11, HasOldRadioD() key
         /// firmware 6.
         /// </summary>
-        public bool C() { return (raw[3] & OldRadioC) != 0; }
-        public bool d() { return (raw[3] & OldRadioD) != 0; }
+        public bool HasOldRadioC() { return (raw[3] & OldRadioC) != 0; }
+        public bool HasOldRadioD() { return (raw[3] & OldRadioD) != 0; }
         public bool SupportsKeyProgramming() { return (raw[3] & KeyProgramming) != 0; }
         public bool SupportsLockProgramming() { return (raw[3] & LockProgramming) != 0; }
     }

@@ -6,18 +6,18 @@ namespace App.Credentials
     /// </summary>
     public class EventFrame
     {
-        public int zt;
-        public int zu;
-        public int zv;
-        public int B;
+        public int Status;
+        public int PayloadLength;
+        public int Address;
+        public int ErrorCode;
 
-        public static EventFrame A(byte[] data, int offset)
+        public static EventFrame Parse(byte[] data, int offset)
         {
             EventFrame frame = new EventFrame();
-            frame.zt = data[offset + 1];
-            frame.zu = ByteConverter.C(data, offset + 2);
-            frame.zv = ByteConverter.C(data, offset + 4);
-            frame.B = ByteConverter.C(data, offset + 6);
+            frame.Status = data[offset + 1];
+            frame.PayloadLength = ByteConverter.ToUInt16(data, offset + 2);
+            frame.Address = ByteConverter.ToUInt16(data, offset + 4);
+            frame.ErrorCode = ByteConverter.ToUInt16(data, offset + 6);
             return frame;
         }
     }

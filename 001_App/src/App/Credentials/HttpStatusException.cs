@@ -8,13 +8,13 @@ namespace App.Credentials
 	public class HttpStatusException : Exception
 	{
 		public readonly string Url;
-		public readonly int ErrorFlags;
+		public readonly int HttpStatus;
 
 		public HttpStatusException(string url, string message, int httpStatus = -1)
 			: base(message)
 		{
 			this.Url = url;
-			this.ErrorFlags = httpStatus;
+			this.HttpStatus = httpStatus;
 		}
 	}
 }

@@ -82,7 +82,7 @@ namespace App.Credentials
 			p.Serial = new DeviceId(rawResp, 4);
 			if (!p.IsLockedReply() && !p.Serial.IsValid())
 			{
-				SupportLog.log("LockCmdResponse.FromBytes: corrupt lock serial: " + ByteConverter.ToHex(p.Serial.ToBytes(), false), logToLog: true);
+				SupportLog.log("LockCmdResponse.FromBytes: corrupt lock serial: " + ByteConverter.ToHex(p.Serial.GetBytes(), false), logToLog: true);
 				throw new LockException(I18N._T("corrupt.lock.id"));
 			}
 			return p;

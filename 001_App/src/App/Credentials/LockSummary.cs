@@ -6,10 +6,10 @@ namespace App.Credentials
 	/// </summary>
 	public class LockSummary
 	{
-		public byte[] jz;
+		public byte[] Serial;
 
-		public bool a;
+		public bool IsUnconfigured;
 
-		public int ka;
+		public int LockType;
 	}
 }

@@ -13,40 +13,40 @@ namespace App.Credentials
     {
         public const int HeaderLength = 24;
 
-        public ushort mp;
-        public ushort a;
-        public ushort ms;
-        public ushort b;
-        public uint mr;
-        public uint B;
-        public uint mq;
-        public ushort C;
-        public byte[] mt;
+        public ushort Type;
+        public ushort Status;
+        public ushort Sequence;
+        public ushort SmartSequence;
+        public uint Param1;
+        public uint Param2;
+        public uint PayloadLength;
+        public ushort Timeout;
+        public byte[] Payload;
 
         public Packet(int type, int status)
         {
-            mp = (ushort)type;
-            a = (ushort)status;
+            Type = (ushort)type;
+            Status = (ushort)status;
         }
 
         /// <summary>
         /// The header at offset, or null when fewer than 24 bytes follow it or its CRC is wrong.
         /// The payload is left for the caller to read.
         /// </summary>
-        public static Packet A(byte[] raw, int offset)
+        public static Packet ParseHeader(byte[] raw, int offset)
         {
             if (raw.Length - offset < HeaderLength
-             || ByteConverter.a(raw, offset, HeaderLength - 2) != ByteConverter.C(raw, offset + HeaderLength - 2))
+             || ByteConverter.Crc16(raw, offset, HeaderLength - 2) != ByteConverter.ToUInt16(raw, offset + HeaderLength - 2))
             {
                 return null;
             }
-            Packet packet = new Packet(ByteConverter.C(raw, offset), ByteConverter.C(raw, offset + 2));
-            packet.ms = ByteConverter.C(raw, offset + 4);
-            packet.b = ByteConverter.C(raw, offset + 6);
-            packet.mr = ByteConverter.A(raw, offset + 8);
-            packet.B = ByteConverter.A(raw, offset + 12);
-            packet.mq = ByteConverter.A(raw, offset + 16);
-            packet.C = ByteConverter.C(raw, offset + 20);
+            Packet packet = new Packet(ByteConverter.ToUInt16(raw, offset), ByteConverter.ToUInt16(raw, offset + 2));
+            packet.Sequence = ByteConverter.ToUInt16(raw, offset + 4);
+            packet.SmartSequence = ByteConverter.ToUInt16(raw, offset + 6);
+            packet.Param1 = ByteConverter.ToUInt32(raw, offset + 8);
+            packet.Param2 = ByteConverter.ToUInt32(raw, offset + 12);
+            packet.PayloadLength = ByteConverter.ToUInt32(raw, offset + 16);
+            packet.Timeout = ByteConverter.ToUInt16(raw, offset + 20);
             return packet;
         }
 
@@ -54,28 +54,28 @@ namespace App.Credentials
         /// Header, payload and payload CRC; PayloadLength is set from Payload (null means no
         /// payload). A long frame is zero-padded to whole 64-byte reports.
         /// </summary>
-        public byte[] A(bool longFrame)
+        public byte[] ToBytes(bool longFrame)
         {
-            mq = (uint)(mt == null ? 0 : mt.Length);
-            int length = HeaderLength + (mq > 0 ? (int)mq + 2 : 0);
+            PayloadLength = (uint)(Payload == null ? 0 : Payload.Length);
+            int length = HeaderLength + (PayloadLength > 0 ? (int)PayloadLength + 2 : 0);
             if (longFrame)
             {
                 length = (length + 63) / 64 * 64;
             }
             byte[] frame = new byte[length];
-            ByteConverter.A(mp, frame, 0);
-            ByteConverter.A(a, frame, 2);
-            ByteConverter.A(ms, frame, 4);
-            ByteConverter.A(b, frame, 6);
-            ByteConverter.A(mr, frame, 8);
-            ByteConverter.A(B, frame, 12);
-            ByteConverter.A(mq, frame, 16);
-            ByteConverter.A(C, frame, 20);
-            ByteConverter.A(ByteConverter.a(frame, 0, HeaderLength - 2), frame, HeaderLength - 2);
-            if (mq > 0)
+            ByteConverter.WriteUInt16(Type, frame, 0);
+            ByteConverter.WriteUInt16(Status, frame, 2);
+            ByteConverter.WriteUInt16(Sequence, frame, 4);
+            ByteConverter.WriteUInt16(SmartSequence, frame, 6);
+            ByteConverter.WriteUInt32(Param1, frame, 8);
+            ByteConverter.WriteUInt32(Param2, frame, 12);
+            ByteConverter.WriteUInt32(PayloadLength, frame, 16);
+            ByteConverter.WriteUInt16(Timeout, frame, 20);
+            ByteConverter.WriteUInt16(ByteConverter.Crc16(frame, 0, HeaderLength - 2), frame, HeaderLength - 2);
+            if (PayloadLength > 0)
             {
-                mt.CopyTo(frame, HeaderLength);
-                ByteConverter.A(ByteConverter.a(mt, 0, -1), frame, HeaderLength + mt.Length);
+                Payload.CopyTo(frame, HeaderLength);
+                ByteConverter.WriteUInt16(ByteConverter.Crc16(Payload, 0, -1), frame, HeaderLength + Payload.Length);
             }
             return frame;
         }

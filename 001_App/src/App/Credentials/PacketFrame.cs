@@ -9,34 +9,34 @@ namespace App.Credentials
     /// </summary>
     public class PacketFrame
     {
-        public string tw;
-        public ushort tx;
-        public byte[] ty = new byte[0];
-        public int tz = 3;
-        public int C;
-        public int b;
+        public string DebugName;
+        public ushort ErrorCode;
+        public byte[] Payload = new byte[0];
+        public int MaxAttempts = 3;
+        public int Address;
+        public int Status;
         private int command;
 
         public PacketFrame(string debugName, int command, int status)
         {
-            tw = debugName;
+            DebugName = debugName;
             this.command = command;
-            b = status;
+            Status = status;
         }
 
-        public byte[] a()
+        public byte[] ToBytes()
         {
-            int length = ty == null ? 0 : ty.Length;
+            int length = Payload == null ? 0 : Payload.Length;
             byte[] frame = new byte[8 + (length > 0 ? length + 2 : 0)];
             frame[0] = (byte)command;
-            frame[1] = (byte)b;
-            ByteConverter.A((ushort)length, frame, 2);
-            ByteConverter.A((ushort)C, frame, 4);
-            ByteConverter.A(ByteConverter.a(frame, 0, 6), frame, 6);
+            frame[1] = (byte)Status;
+            ByteConverter.WriteUInt16((ushort)length, frame, 2);
+            ByteConverter.WriteUInt16((ushort)Address, frame, 4);
+            ByteConverter.WriteUInt16(ByteConverter.Crc16(frame, 0, 6), frame, 6);
             if (length > 0)
             {
-                ty.CopyTo(frame, 8);
-                ByteConverter.A(ByteConverter.a(ty, 0, length), frame, 8 + length);
+                Payload.CopyTo(frame, 8);
+                ByteConverter.WriteUInt16(ByteConverter.Crc16(Payload, 0, length), frame, 8 + length);
             }
             return frame;
         }
@@ -44,13 +44,13 @@ namespace App.Credentials
         /// <summary>
         /// Reads a reply header into this frame and returns its payload length.
         /// </summary>
-        public int A(byte[] header)
+        public int ReadHeader(byte[] header)
         {
             command = header[0];
-            b = header[1];
-            C = ByteConverter.C(header, 4);
-            tx = ByteConverter.C(header, 6);
-            return ByteConverter.C(header, 2);
+            Status = header[1];
+            Address = ByteConverter.ToUInt16(header, 4);
+            ErrorCode = ByteConverter.ToUInt16(header, 6);
+            return ByteConverter.ToUInt16(header, 2);
         }
 
         /// <summary>
@@ -59,18 +59,18 @@ namespace App.Credentials
         /// Mode 0 is a command for the device itself; mode 1 one it passes on to the lock, whose
         /// failures (lock gone or any other error word) are the lock's: CommunicationException.
         /// </summary>
-        public static (Exception error, bool canRetry) A(PacketFrame request, PacketFrame response, int mode)
+        public static (Exception error, bool canRetry) CheckResponse(PacketFrame request, PacketFrame response, int mode)
         {
-            if (mode != 0 && response.command == request.command && response.tx != 0 && response.tx != 7 && response.tx != 15)
+            if (mode != 0 && response.command == request.command && response.ErrorCode != 0 && response.ErrorCode != 7 && response.ErrorCode != 15)
             {
-                Nordevel.SupportLog.log(request.tw + " failed with error " + response.tx, true, false);
+                Nordevel.SupportLog.log(request.DebugName + " failed with error " + response.ErrorCode, true, false);
                 return (new NordeVel.KeyApi.CommunicationException(), false);
             }
             if (response.command != request.command)
             {
                 return (new MalformedResponseException(), true);
             }
-            switch (response.tx)
+            switch (response.ErrorCode)
             {
                 case 0:
                     return (null, false);
@@ -81,7 +81,7 @@ namespace App.Credentials
                 case 15:
                     return (new NoResponseException(), true);
                 default:
-                    return (new ProtocolException(request.tw + " failed with error " + response.tx), false);
+                    return (new ProtocolException(request.DebugName + " failed with error " + response.ErrorCode), false);
             }
         }
     }

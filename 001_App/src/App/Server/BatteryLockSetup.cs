@@ -63,7 +63,7 @@ namespace App.Server
                 ReadLock();
             }
             ui.wrkProgressIncrement(plan.Steps.Count, plan.Steps.Count);
-            ui.wrkShowInfo(Nordevel.I18N._T("battlock.done", lockId.A('L'), battery));
+            ui.wrkShowInfo(Nordevel.I18N._T("battlock.done", lockId.ToSerialString('L'), battery));
             while (io.Ping())
             {
                 context.CheckCancel(500);
@@ -151,7 +151,7 @@ namespace App.Server
         {
             byte[] info = Command(ReadInfo, null);
             basic = KnobBasicInfo.Parse(info, LockInfo.Size);
-            lockRef = new LockReference(ByteConverter.A(info, 0, LockInfo.Size + KnobBasicInfo.Size));
+            lockRef = new LockReference(ByteConverter.Slice(info, 0, LockInfo.Size + KnobBasicInfo.Size));
         }
 
         /// <summary>
@@ -171,12 +171,12 @@ namespace App.Server
         private byte[] Command(int operation, byte[] data)
         {
             byte[] reply = io.SendCommandShort(LockCommand, operation, 0, data).Payload;
-            int result = ByteConverter.C(reply, 0);
+            int result = ByteConverter.ToUInt16(reply, 0);
             if (result != 0)
             {
                 throw new ProtocolException("lock refused operation " + operation + " (" + result + ")");
             }
-            return ByteConverter.A(reply, 2, reply.Length);
+            return ByteConverter.Slice(reply, 2, reply.Length);
         }
     }
 }

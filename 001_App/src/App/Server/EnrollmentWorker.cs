@@ -130,7 +130,7 @@ namespace App.Server
         {
             // Upgrades only when the device's version compares lower than the server's major.minor
             // pair; an equal or newer device is left alone.
-            if (pi.GetVersion().A(version[0], version[1]) < 0) {
+            if (pi.GetVersion().CompareFirmware(version[0], version[1]) < 0) {
                 string versionText = version[0] + "." + version[1];
                 ui.wrkProgress(Nordevel.I18N._T("enroller.downloadingFirmware",versionText), "");
                 Byte[] firmware = client.GetUsbDeviceFirmware("enroller");
@@ -227,7 +227,7 @@ namespace App.Server
         private void UpdateFooter()
         {
             DeviceId device = pi.GetVersion();
-            string footer = Nordevel.I18N._T("communicator.firmware", pi.ReadName(), device.A(' '), device.J());
+            string footer = Nordevel.I18N._T("communicator.firmware", pi.ReadName(), device.ToSerialString(' '), device.GetVersionString());
             string account = ui.getSettingsFromUI().ServerAccount;
             if (account != null && account.Length > 0) {
                 footer += "\r\n" + Nordevel.I18N._T("settings.account") + " " + account;
@@ -273,9 +273,9 @@ namespace App.Server
                 Nordevel.SupportLog.log("Reversing RFID", true, false);
                 // The bytes are reversed before they are logged and sent to the server, so the
                 // server sees the same order as the log.
-                serialNo = ByteConverter.C(serialNo);
+                serialNo = ByteConverter.Reversed(serialNo);
             }
-            Nordevel.SupportLog.log("CardScan: " + ByteConverter.A(serialNo, false, -1, -1), true, false);
+            Nordevel.SupportLog.log("CardScan: " + ByteConverter.ToHex(serialNo, false, -1, -1), true, false);
             CardServiceClient client = new CardServiceClient(this.GetServerHeaders());
             ui.wrkProgress(Nordevel.I18N._T("fetchingCardInfoFromServer"), "");
             CardInfo info = client.GetCardInfo(serialNo);
@@ -333,7 +333,7 @@ namespace App.Server
             DeviceId lockId = pi.ReadLockSerial(3);
             // Supported lock models get the battery-lock setup; every other device is synced as a
             // fob over DesFire mode A.
-            if (ProductCodes.IsSupportedModel(lockId.mk))
+            if (ProductCodes.IsSupportedModel(lockId.ProductId))
             {
                 new BatteryLockSetup(lockId, pi, context).Run();
                 return;
@@ -365,11 +365,11 @@ namespace App.Server
 
                     if (ui.getSettingsFromUI().reverseRFIDBytes) {
                         Nordevel.SupportLog.log("Reversing RFID", true, false);
-                        serialNo = ByteConverter.C(serialNo);
+                        serialNo = ByteConverter.Reversed(serialNo);
                     }
 
 
-                    Nordevel.SupportLog.log("CardScan: " + ByteConverter.A(serialNo, false, -1, -1), true, false);
+                    Nordevel.SupportLog.log("CardScan: " + ByteConverter.ToHex(serialNo, false, -1, -1), true, false);
 
                     ui.wrkProgress(Nordevel.I18N._T("sending.scan.to.server"), "");
                     result = client.ScanCard(serialNo);
@@ -439,8 +439,8 @@ namespace App.Server
             // The signature is derived from the app key only, so it is the same whether the app
             // was newly created, already present or recreated; only the first 4 bytes are kept and
             // reported to the server.
-            byte[] signature = ByteConverter.a(app.AppKey, Encoding.UTF8.GetBytes("SIG"));
-            signature = ByteConverter.A(signature, 0, 4);
+            byte[] signature = ByteConverter.HmacSha256(app.AppKey, Encoding.UTF8.GetBytes("SIG"));
+            signature = ByteConverter.Slice(signature, 0, 4);
             DesfireException failure = null;
             try
             {

@@ -26,7 +26,7 @@ namespace App.Server
         private MemoryStream stream = new MemoryStream();
         public byte[] ToArray()
         {
-            return ByteConverter.A(stream);
+            return ByteConverter.ToBytes(stream);
         }
         /// <summary>
         /// Writes four bytes: flags, command, then value low byte and high byte; bits of value

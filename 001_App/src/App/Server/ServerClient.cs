@@ -21,7 +21,7 @@ namespace App.Server
             this.workerContext = context;
             SettingsFromUI settings = context.getSettingsFromUI();
             this.accountName = settings.ServerAccount;
-            this.baseUrl = ByteConverter.a(settings.ServerURL) + "/CyberAuditWeb/";
+            this.baseUrl = ByteConverter.NormalizeUrl(settings.ServerURL) + "/CyberAuditWeb/";
             this.CommId = settings.NordeVel2CommID;
             string serverUrl = settings.ServerURL.ToLower();
             if (serverUrl.Contains("/fw_upgrade/"))
@@ -48,7 +48,7 @@ namespace App.Server
         public ServerHeaders BuildRequest()
         {
             ServerHeaders headers = new ServerHeaders(0);
-            headers.DisplayName = ByteConverter.a(this.baseUrl);
+            headers.DisplayName = ByteConverter.NormalizeUrl(this.baseUrl);
             if (!headers.DisplayName.EndsWith("/"))
             {
                 headers.DisplayName += "/";
@@ -250,7 +250,7 @@ namespace App.Server
                     }
                     MemoryStream buffer = new MemoryStream(length);
                     stream.CopyTo(buffer);
-                    result.ResponseBytes = ByteConverter.A(buffer);
+                    result.ResponseBytes = ByteConverter.ToBytes(buffer);
                 }
                 stream.Close();
             }
@@ -390,7 +390,7 @@ namespace App.Server
         internal LockRecord AddProgrammerKey(DeviceId device)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
-            parameters.Add("hwSerial", ByteConverter.A(device.H(), false, -1, -1));
+            parameters.Add("hwSerial", ByteConverter.ToHex(device.GetBytes(), false, -1, -1));
             HttpResponse result = this.Post("services/cellnode/addProgrammerKey.do", parameters);
             result.ThrowIfFailed();
             return new LockRecord(result.ResponseBytes);
@@ -398,7 +398,7 @@ namespace App.Server
 
         public byte[] GetSynchronizationCommand(string keySerial, byte[] events, byte[] lockList, byte[] status, uint expectedTime, int progCode)
         {
-            uint requestTime = ByteConverter.a(DateTime.UtcNow);
+            uint requestTime = ByteConverter.ToUnixTime(DateTime.UtcNow);
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("keySerial", keySerial);
             parameters.Add("requestTime", requestTime.ToString());

@@ -15,11 +15,11 @@ namespace NordeVel.KeyApi
         public ConfigRecord(byte[] data)
         {
             if (data.Length < 8 || Encoding.ASCII.GetString(data, 0, 4) != "KEVT"
-             || data.Length != 8 + ByteConverter.C(data, 4) * ByteConverter.C(data, 6))
+             || data.Length != 8 + ByteConverter.ToUInt16(data, 4) * ByteConverter.ToUInt16(data, 6))
             {
                 throw new FormatException("not an event upload");
             }
-            Checksum = ByteConverter.C(data, 4);
+            Checksum = ByteConverter.ToUInt16(data, 4);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace NordeVel.KeyApi
 
             _dev_info = _comm.GetVersion();
 
-            _wui.wrkUpdateFooter(I18N._T("communicator.firmware", _comm.ReadName(), _dev_info.A(' '), _dev_info.J()), null);
+            _wui.wrkUpdateFooter(I18N._T("communicator.firmware", _comm.ReadName(), _dev_info.ToSerialString(' '), _dev_info.GetVersionString()), null);
 
             // --- check for upgrades or additions ---
 
@@ -112,7 +112,7 @@ namespace NordeVel.KeyApi
 
                 WuiTextPromptParams wuip = new WuiTextPromptParams();
                 wuip.title = I18N._T("websta2.add.title");
-                wuip.detail = I18N._T("websta2.add.detail", _dev_info.A(' '));
+                wuip.detail = I18N._T("websta2.add.detail", _dev_info.ToSerialString(' '));
                 wuip.btnOK = I18N._T("websta2.add.btnAdd");
                 _wui.wrkPromptForText(wuip);
 
@@ -172,7 +172,7 @@ namespace NordeVel.KeyApi
         {
             // Negative result means the firmware is older than the version that supports reading
             // the syslog.
-            if( _dev_info.A(2, 13) < 0 )
+            if( _dev_info.CompareFirmware(2, 13) < 0 )
             {
                 SupportLog.log("Skip syslog because firmware is old", enclosing_event:true);
                 return;

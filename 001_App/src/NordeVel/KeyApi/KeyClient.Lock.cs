@@ -44,7 +44,7 @@ namespace NordeVel.KeyApi
                 return null;
             }
             DeviceId id = new DeviceId(d, 0);
-            return new LockSummary { jz = id.h(), a = d[8] == 0, ka = id.e() };
+            return new LockSummary { Serial = id.GetSerialBytes(), IsUnconfigured = d[8] == 0, LockType = id.GetLockType() };
         }
 
         public void Unlock()
@@ -64,7 +64,7 @@ namespace NordeVel.KeyApi
 
         public void SetClock(DateTime time)
         {
-            Call(0xFF57, U32((int)ByteConverter.a(time)));
+            Call(0xFF57, U32((int)ByteConverter.ToUnixTime(time)));
         }
 
         public void SetLockKeys(LockSummary summary, byte[] pass, byte[] gen1Info)
@@ -80,7 +80,7 @@ namespace NordeVel.KeyApi
         public byte[] ReadEvent(LockSummary summary, ushort seqNum)
         {
             byte[] seq = new byte[2];
-            ByteConverter.A(seqNum, seq, 0);
+            ByteConverter.WriteUInt16(seqNum, seq, 0);
             return Call(0xFF54, LockArgs(summary, seq));
         }
 
@@ -121,7 +121,7 @@ namespace NordeVel.KeyApi
 
         private static byte[] LockArgs(LockSummary summary, byte[] tail)
         {
-            byte[] serial = summary == null ? new byte[4] : summary.jz;
+            byte[] serial = summary == null ? new byte[4] : summary.Serial;
             return tail == null ? serial : ByteConverter.Concat(serial, tail);
         }
     }

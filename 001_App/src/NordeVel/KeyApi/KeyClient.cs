@@ -66,14 +66,14 @@ namespace NordeVel.KeyApi
         private byte[] Send(ushort type, byte[] args)
         {
             byte[] payload = new byte[2 + args.Length];
-            ByteConverter.A(type, payload, 0);
+            ByteConverter.WriteUInt16(type, payload, 0);
             Array.Copy(args, 0, payload, 2, args.Length);
             Packet request = new Packet(0, 0);
-            request.mp = 85;
-            request.ms = type;
-            request.b = ++sequence;
-            request.mt = payload;
-            return transport.SendCommand(request, -1).mt;
+            request.Type = 85;
+            request.Sequence = type;
+            request.SmartSequence = ++sequence;
+            request.Payload = payload;
+            return transport.SendCommand(request, -1).Payload;
         }
 
         /// <summary>
@@ -83,10 +83,10 @@ namespace NordeVel.KeyApi
         private byte[] Call(ushort type, byte[] args, ushort expected = Done)
         {
             byte[] reply = Send(type, args);
-            ushort replyType = ByteConverter.C(reply, 0);
+            ushort replyType = ByteConverter.ToUInt16(reply, 0);
             if (replyType == Refused && reply.Length >= 4)
             {
-                throw new KeyScriptException(ByteConverter.C(reply, 2), Encoding.UTF8.GetString(reply, 4, reply.Length - 4));
+                throw new KeyScriptException(ByteConverter.ToUInt16(reply, 2), Encoding.UTF8.GetString(reply, 4, reply.Length - 4));
             }
             if (replyType == UnknownType)
             {
@@ -96,13 +96,13 @@ namespace NordeVel.KeyApi
             {
                 throw new ProtocolException("SmartPacket 0x" + type.ToString("X4") + " got reply 0x" + replyType.ToString("X4"));
             }
-            return ByteConverter.A(reply, 2, reply.Length);
+            return ByteConverter.Slice(reply, 2, reply.Length);
         }
 
         private static byte[] U32(int value, byte[] tail = null)
         {
             byte[] args = new byte[4 + (tail == null ? 0 : tail.Length)];
-            ByteConverter.A((uint)value, args, 0);
+            ByteConverter.WriteUInt32((uint)value, args, 0);
             if (tail != null)
             {
                 tail.CopyTo(args, 4);
@@ -119,7 +119,7 @@ namespace NordeVel.KeyApi
             }
             BasicInfo info = new BasicInfo();
             info.Key = new DeviceId(d, 0);
-            info.BatteryVoltage = ByteConverter.C(d, 8);
+            info.BatteryVoltage = ByteConverter.ToUInt16(d, 8);
             info.HardwareRevision = d[10];
             info.FirmwareRevision = d[11];
             info.IsLithium = (d[12] & 1) != 0;
@@ -148,14 +148,14 @@ namespace NordeVel.KeyApi
             VersionInfo info = new VersionInfo();
             info.Version = d[0];
             info.IsEnabled = d[1] != 0;
-            info.Uptime = (int)ByteConverter.A(d, 2);
-            info.Code = ByteConverter.A(d, 6, d.Length);
+            info.Uptime = (int)ByteConverter.ToUInt32(d, 2);
+            info.Code = ByteConverter.Slice(d, 6, d.Length);
             return info;
         }
 
         public int ReadRegister(int authSlot)
         {
-            return (int)ByteConverter.A(Call(0xFF24, U32(authSlot)), 0);
+            return (int)ByteConverter.ToUInt32(Call(0xFF24, U32(authSlot)), 0);
         }
 
         public void Reset()
@@ -165,7 +165,7 @@ namespace NordeVel.KeyApi
 
         public int GetStatusCode()
         {
-            return (int)ByteConverter.A(Call(0xFF26, new byte[0]), 0);
+            return (int)ByteConverter.ToUInt32(Call(0xFF26, new byte[0]), 0);
         }
 
         public void SetZoneConfig(string dstInfo)
@@ -211,8 +211,8 @@ namespace NordeVel.KeyApi
         /// </summary>
         private int WritePart(ushort type, byte[] data, int offset, bool withTotal)
         {
-            byte[] part = ByteConverter.A(data, offset, Math.Min(data.Length, offset + Part));
-            return (int)ByteConverter.A(Call(type, U32(offset, withTotal ? U32(data.Length, part) : part)), 0);
+            byte[] part = ByteConverter.Slice(data, offset, Math.Min(data.Length, offset + Part));
+            return (int)ByteConverter.ToUInt32(Call(type, U32(offset, withTotal ? U32(data.Length, part) : part)), 0);
         }
 
         private void Upload(ushort type, byte[] image, ProgressCallback progress)
@@ -263,12 +263,12 @@ namespace NordeVel.KeyApi
         public int WriteRawChunk(byte[] image, int offset)
         {
             Packet request = new Packet(80, 0);
-            request.mr = (uint)offset;
-            request.B = (uint)image.Length;
-            request.b = ++sequence;
-            request.mt = ByteConverter.A(image, offset, Math.Min(image.Length, offset + Part));
+            request.Param1 = (uint)offset;
+            request.Param2 = (uint)image.Length;
+            request.SmartSequence = ++sequence;
+            request.Payload = ByteConverter.Slice(image, offset, Math.Min(image.Length, offset + Part));
             transport.SendCommand(request, -1);
-            return offset + request.mt.Length;
+            return offset + request.Payload.Length;
         }
 
         public void UploadKcg(byte[] image, ProgressCallback progress)

@@ -19,7 +19,7 @@ namespace NordeVel.KeyApi {
         public KeyProvisioner(DeviceId key, IFrameSource io, Nordevel.WorkerContext workerContext) {
             this.io = io;
             this.device = key;
-            this.issueOrMissionNumber = key.A('K');
+            this.issueOrMissionNumber = key.ToSerialString('K');
             this.workerContext = workerContext;
             this.keyClient = io.Process(key);
             this.authenticationCacheSlotForInspection = 46414561;
@@ -72,8 +72,8 @@ namespace NordeVel.KeyApi {
 
             isInspecting(true, 30);
 
-            var hardwareDeviceSerialNumber = device.h();
-            var coreDeviceSerialNumber = deviceState.Key.h();
+            var hardwareDeviceSerialNumber = device.GetSerialBytes();
+            var coreDeviceSerialNumber = deviceState.Key.GetSerialBytes();
             // The serial read from the connection and the one the key reports must match before
             // deviceState.Key replaces the device.
             var deviceSerialMismatch = !System.Linq.Enumerable.SequenceEqual(hardwareDeviceSerialNumber, coreDeviceSerialNumber);
@@ -101,7 +101,7 @@ namespace NordeVel.KeyApi {
                 Nordevel.SupportLog.log(
                     "Script Ver " + scriptInfo.Uptime + "; bytecode fnum " +
                     scriptInfo.Version + "; bytecode CRC " +
-                    ByteConverter.A(scriptInfo.Code, false, -1, -1) + "; have SCRIPT_PASS " + scriptInfo.IsEnabled +
+                    ByteConverter.ToHex(scriptInfo.Code, false, -1, -1) + "; have SCRIPT_PASS " + scriptInfo.IsEnabled +
                     "; is Fenmenex SCRIPT_PASS " + isFenmenexScript, true, false);
                 try {
                     keyClient.Reset();
@@ -145,7 +145,7 @@ namespace NordeVel.KeyApi {
             this.updateKeyFirmware();
             this.updateBluetoothRadioFirmware();
 
-            if (device.C() || device.d()) {
+            if (device.HasOldRadioC() || device.HasOldRadioD()) {
                 if(wui.getSettingsFromUI().forceBluetoothRadioFirmwareUpdate) {
                     updateOldBluetoothRadio();
                     return; // no further processing
@@ -159,7 +159,7 @@ namespace NordeVel.KeyApi {
             // script is resent only when its version or CRC differs from the server's cached
             // values.
             if (checkScript.IsServerTooOld) {
-                if (device.mk >= 118) {
+                if (device.ProductId >= 118) {
                     throw new UserFacingException(Nordevel.I18N._T("your.server.needs.to.be.upgraded.before.it.can.support.this.type.of.cyberkey"));
                 }
                 bool upToDate = haveKeyScript && scriptInfo.Uptime == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Code, serverInfo.KeyScriptCrc);
@@ -171,7 +171,7 @@ namespace NordeVel.KeyApi {
             } else if (checkScript.IsScriptAvailable) {
                 this.sendKeyScript(scriptInfo.Version, checkScript.ScriptVersion, checkScript.ScriptBytecode);
             }
-            if(device.mk == 114) {
+            if(device.ProductId == 114) {
                 this.uploadWifiBundle();
             }
 
@@ -259,7 +259,7 @@ namespace NordeVel.KeyApi {
                 // The first 4 bytes of the challenge must be the key's serial before the challenge
                 // goes to the server.
                 byte[] challenge = keyClient.GetInfo();
-                if (!System.Linq.Enumerable.SequenceEqual(ByteConverter.A(challenge, 0, 4), device.h()))
+                if (!System.Linq.Enumerable.SequenceEqual(ByteConverter.Slice(challenge, 0, 4), device.GetSerialBytes()))
                     throw new System.Exception("incorrect key serial in auth challenge");
                 byte[] unlockResult = null;
                 try {
@@ -267,7 +267,7 @@ namespace NordeVel.KeyApi {
                 } catch (HttpStatusException httpEx) {
                     // A 404 means the server lacks this call; the key is then unlocked by erasing
                     // its passwords. Any other HTTP error propagates.
-                    if(httpEx.ErrorFlags != 404) throw;
+                    if(httpEx.HttpStatus != 404) throw;
                     Nordevel.SupportLog.log("Server too old for 'unlockCyberKey'", true, false);
                 }
                 bool unlocked = false;
@@ -297,7 +297,7 @@ namespace NordeVel.KeyApi {
             // Continuation lines are indented under the log entry.
             string data = keyClient.ReadText().Replace("\n", "\r\n    ");
 
-            Nordevel.SupportLog.log("--- CyberKey syslog " + device.A('K') + " v" + device.J() + " PID " + device.mk + " --- ", true, false);
+            Nordevel.SupportLog.log("--- CyberKey syslog " + device.ToSerialString('K') + " v" + device.GetVersionString() + " PID " + device.ProductId + " --- ", true, false);
             Nordevel.SupportLog.log(data, true, false);
             Nordevel.SupportLog.log("--- END syslog ---", true, false);
 
@@ -341,22 +341,22 @@ namespace NordeVel.KeyApi {
         }
 
         private void updateKeyFirmware() {
-            if (!serverInfo.FirmwareByProductId.ContainsKey(device.mk)) {
-                Nordevel.SupportLog.log("WARNING: server has no firmware for key product #" + device.mk, true, false);
+            if (!serverInfo.FirmwareByProductId.ContainsKey(device.ProductId)) {
+                Nordevel.SupportLog.log("WARNING: server has no firmware for key product #" + device.ProductId, true, false);
                 return;
             }
-            FirmwareVersion target = serverInfo.FirmwareByProductId[device.mk];
-            if (device.A(target.Major, target.Minor) >= 0) {
+            FirmwareVersion target = serverInfo.FirmwareByProductId[device.ProductId];
+            if (device.CompareFirmware(target.Major, target.Minor) >= 0) {
                 Nordevel.SupportLog.log("Key already has firmware >= " + target, true, false);
                 return;
             }
             var wui = workerContext.getWUI();
             wui.wrkProgress(Nordevel.I18N._T("downloading.key.firmware.from.server"), "");
-            byte[] image = srv.GetKeyFirmware(device.mk);
-            string versionText = Nordevel.I18N._T("to", device.J(), target.ToString());
+            byte[] image = srv.GetKeyFirmware(device.ProductId);
+            string versionText = Nordevel.I18N._T("to", device.GetVersionString(), target.ToString());
             // The image must carry the product id at offset 32 and the target major and minor at
             // 128 and 129. The cast keeps only the low 8 bits of mk.
-            if (image[32] != (byte)device.mk || image[128] != (byte)target.Major || image[129] != (byte)target.Minor) {
+            if (image[32] != (byte)device.ProductId || image[128] != (byte)target.Major || image[129] != (byte)target.Minor) {
                 throw new System.Exception("Server gave wrong firmware file");
             }
             wui.wrkProgress(Nordevel.I18N._T("upgrading.key.firmware"), versionText);
@@ -406,7 +406,7 @@ namespace NordeVel.KeyApi {
                 }
             }
             wui.wrkProgressIncrement(25, 25);
-            if (upgraded == null || upgraded.A(target.Major, target.Minor) != 0) {
+            if (upgraded == null || upgraded.CompareFirmware(target.Major, target.Minor) != 0) {
                 throw new UserFacingException(Nordevel.I18N._T("firmware.upgrade.failed"));
             }
             device = upgraded;
@@ -418,13 +418,13 @@ namespace NordeVel.KeyApi {
         }
 
         private void updateBluetoothRadioFirmware() {
-            if (!device.c()) {
+            if (!device.HasUpdatableRadio()) {
                 return;
             }
             // Radio firmware is filed under ten times the product id, e.g. product 114 uses 1140.
-            int radioProductId = device.mk * 10;
+            int radioProductId = device.ProductId * 10;
             if (!serverInfo.FirmwareByProductId.ContainsKey(radioProductId)) {
-                Nordevel.SupportLog.log("WARNING: server has no radio firmware for key product #" + device.mk, true, false);
+                Nordevel.SupportLog.log("WARNING: server has no radio firmware for key product #" + device.ProductId, true, false);
                 return;
             }
             // A reported 0.0 means the radio version is unknown, so it cannot be compared with the
@@ -583,7 +583,7 @@ namespace NordeVel.KeyApi {
                     workerContext.getWUI().wrkProgressIncrement(byteOffset, totalBytesToRead);
                 }
             }
-            hro.data = ByteConverter.A(ms);
+            hro.data = ByteConverter.ToBytes(ms);
             return hro;
         }
 
@@ -712,7 +712,7 @@ namespace NordeVel.KeyApi {
                 serialBytes[1] = buf[5];
                 serialBytes[2] = buf[6];
                 serialBytes[3] = buf[8];
-                return "L" + ByteConverter.A(serialBytes, false, -1, -1);
+                return "L" + ByteConverter.ToHex(serialBytes, false, -1, -1);
             } else {
                 return "?";
             }
@@ -856,7 +856,7 @@ namespace NordeVel.KeyApi {
         /// </summary>
         public AppEvent WaitFor(Category category) {
             bool keyGone = io.Fetch(false) == null;
-            bool expectsDisconnect = device.I() == 0u;
+            bool expectsDisconnect = device.GetSerialNumber() == 0u;
             System.Diagnostics.Stopwatch sw = null;
             if (category == Category.PrimaryValue) {
                 sw = new System.Diagnostics.Stopwatch();
@@ -895,7 +895,7 @@ namespace NordeVel.KeyApi {
                         kd = lpio.TryReadKeySerial();
                     }
                 }
-                if (!System.Linq.Enumerable.SequenceEqual(kd.H(), k.H())) {
+                if (!System.Linq.Enumerable.SequenceEqual(kd.GetBytes(), k.GetBytes())) {
                     Nordevel.SupportLog.log("key ID mismatch", true, false);
                     throw new AccessDeniedException();
                 }
@@ -936,7 +936,7 @@ namespace NordeVel.KeyApi {
                 if (deviceState.IsConnected) rb.tooltipMessage += " " + Nordevel.I18N._T("low");
             }
 
-            string keyInfo = device.J();
+            string keyInfo = device.GetVersionString();
             if(deviceState != null) {
                 // The radio version is shown only when it is not 0.0.
                 if(deviceState.HardwareRevision != 0 || deviceState.FirmwareRevision != 0) {
@@ -944,7 +944,7 @@ namespace NordeVel.KeyApi {
                 }
             }
 
-            string message = Nordevel.I18N._T("key_firmware_product", keyName, keyInfo, device.mk);
+            string message = Nordevel.I18N._T("key_firmware_product", keyName, keyInfo, device.ProductId);
             var wui = workerContext.getWUI();
             wui.wrkUpdateFooter(message, rb);
         }
@@ -960,11 +960,11 @@ namespace NordeVel.KeyApi {
             // The C() type needs firmware 11 or later and the d() type 6 or later. The request
             // flag is cleared when the update is refused, declined or done, so it is not offered
             // again.
-            if (device.C() && device.ml < 11) {
+            if (device.HasOldRadioC() && device.FirmwareMajor < 11) {
                 this.clearCoreBluetoothUpdateRequest();
                 throw new UserFacingException(Nordevel.I18N._T("btfwupd.keyFirmwareTooOld", 11 + ".0"));
             }
-            if (device.d() && device.ml < 6) {
+            if (device.HasOldRadioD() && device.FirmwareMajor < 6) {
                 this.clearCoreBluetoothUpdateRequest();
                 throw new UserFacingException(Nordevel.I18N._T("btfwupd.keyFirmwareTooOld", 6 + ".0"));
             }

@@ -25,7 +25,7 @@ namespace NordeVel.KeyApi
             DeviceId comm = io.GetVersion();
             while (true)
             {
-                wui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", io.ReadName(), comm.A(' '), comm.J()), null);
+                wui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", io.ReadName(), comm.ToSerialString(' '), comm.GetVersionString()), null);
                 wui.wrkShowInfo(Nordevel.I18N._T("please.insert.key"));
                 DeviceId key = null;
                 while (key == null)

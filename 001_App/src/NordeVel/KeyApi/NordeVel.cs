@@ -51,7 +51,7 @@ namespace NordeVel.KeyApi
 			if (res.ContentType != "application/octet-stream" || res.Data.Length != 4)
 				throw new HttpStatusException(res.Url, "wrong content type or size");
 
-			return ByteConverter.ToDateTime(ByteConverter.ReadUInt32(res.Data, 0));
+			return ByteConverter.ToDateTime(ByteConverter.ToUInt32(res.Data, 0));
 		}
 
 		internal byte[] GetKeyScript()
@@ -96,7 +96,7 @@ namespace NordeVel.KeyApi
 			if (res.Data != null && res.Data.Length > 4)
 			{
 				candidate.IsScriptAvailable = true;
-				candidate.ScriptVersion = (int)ByteConverter.ReadUInt32(res.Data, 0);
+				candidate.ScriptVersion = (int)ByteConverter.ToUInt32(res.Data, 0);
 				candidate.ScriptBytecode = new byte[res.Data.Length - 4];
 				System.Array.Copy(res.Data, 4, candidate.ScriptBytecode, 0, candidate.ScriptBytecode.Length);
 			}
@@ -428,7 +428,7 @@ namespace NordeVel.KeyApi
 		private void AddStaInfoToWXStation(ApiRequest req, DeviceId sta)
 		{
 			req.AddParameter("StationID", sta.ToSerialString(' '));
-			req.AddParameter("StationFullID", ByteConverter.ToHex(sta.GetFullId(), false));
+			req.AddParameter("StationFullID", ByteConverter.ToHex(sta.GetBytes(), false));
 		}
 
 		public FirmwareInfo GetFirmware(DeviceId sta)

@@ -89,7 +89,7 @@ namespace NordeVel.KeyApi
 
                     if (iAck != null)
                     {
-                        Port.A(iAck.A(false));
+                        Port.A(iAck.ToBytes(false));
                     }
 
                     Notify(iPending);
@@ -121,7 +121,7 @@ namespace NordeVel.KeyApi
             }
 
             // The request is encoded once, so every resend sends the same bytes.
-            byte[] iRequestData = pRequest.A(UseLongFrame);
+            byte[] iRequestData = pRequest.ToBytes(UseLongFrame);
 
             mTimer.Restart();
             Exception iLastError = null;
@@ -161,7 +161,7 @@ namespace NordeVel.KeyApi
 
                         if (iAck != null)
                         {
-                            Port.A(iAck.A(false));
+                            Port.A(iAck.ToBytes(false));
                         }
 
                         Notify(iResponse);
@@ -224,11 +224,11 @@ namespace NordeVel.KeyApi
 
         private string DescribeExchange(Packet pSent, Packet pReceived)
         {
-            return $"Sent Cmd 0x{pSent.mp:X}, "
-            + $"Status 0x{pSent.a:X}; "
-            + $"Got Cmd 0x{pReceived.mp:X}, "
-            + $"Status 0x{pReceived.a:X}, "
-            + $"LastCmd 0x{pReceived.C:X}";
+            return $"Sent Cmd 0x{pSent.Type:X}, "
+            + $"Status 0x{pSent.Status:X}; "
+            + $"Got Cmd 0x{pReceived.Type:X}, "
+            + $"Status 0x{pReceived.Status:X}, "
+            + $"LastCmd 0x{pReceived.Timeout:X}";
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace NordeVel.KeyApi
 
             if (iAck != null)
             {
-                Port.A(iAck.A(false));
+                Port.A(iAck.ToBytes(false));
             }
 
             return iEvent;
@@ -271,7 +271,7 @@ namespace NordeVel.KeyApi
                 return null;
             }
 
-            iPacket = Packet.A(rawBase, 0);
+            iPacket = Packet.ParseHeader(rawBase, 0);
 
             if (iPacket == null)
             {
@@ -281,17 +281,17 @@ namespace NordeVel.KeyApi
 
             // Lengths above 0x00A00000 (10,485,760 bytes) are treated as a corrupt header rather
             // than allocated.
-            if (iPacket.mq > 0x00A00000)
+            if (iPacket.PayloadLength > 0x00A00000)
             {
                 mOutOfSync = true;
                 return null;
             }
 
-            if (iPacket.mq > 0)
+            if (iPacket.PayloadLength > 0)
             {
                 // The buffer holds the payload plus a 2-byte checksum trailer. With mq = 10 it has
                 // 12 bytes: the checksum covers bytes 0 to 9 and is stored at offset 10.
-                byte[] iData = new byte[(int) iPacket.mq + 2];
+                byte[] iData = new byte[(int) iPacket.PayloadLength + 2];
 
                 // Bytes after the header that arrived with the first read are used first. The
                 // remainder is then read with a 250 ms limit.
@@ -310,9 +310,9 @@ namespace NordeVel.KeyApi
                     return null;
                 }
 
-                ushort iReceivedChecksum = ByteConverter.C(iData, iData.Length - 2);
+                ushort iReceivedChecksum = ByteConverter.ToUInt16(iData, iData.Length - 2);
 
-                int iChecksum = ByteConverter.a(iData, 0, iData.Length - 2);
+                int iChecksum = ByteConverter.Crc16(iData, 0, iData.Length - 2);
 
                 if (iReceivedChecksum != iChecksum)
                 {
@@ -320,12 +320,12 @@ namespace NordeVel.KeyApi
                     return null;
                 }
 
-                iPacket.mt = new byte[(int) iPacket.mq];
-                Array.Copy(iData, iPacket.mt, iPacket.mt.Length);
+                iPacket.Payload = new byte[(int) iPacket.PayloadLength];
+                Array.Copy(iData, iPacket.Payload, iPacket.Payload.Length);
             }
             else
             {
-                iPacket.mt = new byte[0];
+                iPacket.Payload = new byte[0];
             }
 
             return iPacket;

@@ -21,7 +21,7 @@ namespace NordeVel.KeyApi
         /// </summary>
         public static void WriteRfidFirmware(string drivePath)
         {
-            ByteConverter.A(Path.Combine(drivePath, UsbStation.FirmwareFile), Nordevel.Properties.Resources.RfidReaderFirmware);
+            ByteConverter.WriteAllBytes(Path.Combine(drivePath, UsbStation.FirmwareFile), Nordevel.Properties.Resources.RfidReaderFirmware);
         }
     }
 }

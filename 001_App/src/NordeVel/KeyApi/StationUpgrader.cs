@@ -99,7 +99,7 @@ namespace NordeVel.KeyApi
 				int[] stationPids = new int[] { 328 };
 				List<DeviceInfo> stationsBefore = DeviceLink.A(stationPids);
 				this.ui.wrkProgress(I18N._T("upgrading.usb.station.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
-				this.ui.wrkUpdateStationIDBeingUpdated(stationId.A(' '));
+				this.ui.wrkUpdateStationIDBeingUpdated(stationId.ToSerialString(' '));
 				UsbStation.WriteFirmware(stationDrive);
 				DeviceInfo newDevice = null;
 				int attempts = 0;
@@ -121,7 +121,7 @@ namespace NordeVel.KeyApi
 				try
 				{
 					HidStation station = new HidStation(link, new CancelCallback(this.context.CheckCancel));
-					station.Transmit(stationId.h());
+					station.Transmit(stationId.GetSerialBytes());
 				}
 				finally
 				{
@@ -141,11 +141,11 @@ namespace NordeVel.KeyApi
 				}
 				this.ui.wrkProgress(I18N._T("preparing.to.upgrade.reader"), "");
 				DeviceId readerId = RfidReaderStation.ReadRfidKey(readerDrive);
-				SupportLog.log("Serial before upgrade: " + readerId.A(' '), true, false);
+				SupportLog.log("Serial before upgrade: " + readerId.ToSerialString(' '), true, false);
 				int[] readerPids = new int[] { 355 };
 				List<DeviceInfo> readersBefore = DeviceLink.A(readerPids);
 				this.ui.wrkProgress(I18N._T("upgrading.rfid.reader.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
-				this.ui.wrkUpdateStationIDBeingUpdated(readerId.A(' '));
+				this.ui.wrkUpdateStationIDBeingUpdated(readerId.ToSerialString(' '));
 				RfidReaderStation.WriteRfidFirmware(readerDrive);
 				DeviceInfo newReader = null;
 				int readerAttempts = 0;
@@ -165,7 +165,7 @@ namespace NordeVel.KeyApi
 				try
 				{
 					RfidReader reader = new RfidReader(readerLink, new CancelCallback(this.context.CheckCancel));
-					reader.Transmit(readerId.h());
+					reader.Transmit(readerId.GetSerialBytes());
 				}
 				finally
 				{
@@ -193,7 +193,7 @@ namespace NordeVel.KeyApi
 
 		private void ConfigureWebStation(string drivePath)
 		{
-			byte[] kstFile = ByteConverter.b(drivePath + "CYBERKEY.KST");
+			byte[] kstFile = ByteConverter.ReadAllBytes(drivePath + "CYBERKEY.KST");
 			byte[] stationIdBytes = new byte[16];
 			// The station ID is bytes 8 to 23 of the KST file. A file shorter than 24 bytes makes
 			// Array.Copy throw.
@@ -203,16 +203,16 @@ namespace NordeVel.KeyApi
 			{
 				throw new Exception("invalid ID in KST file");
 			}
-			DeviceId stationId = new DeviceId(ByteConverter.C(Encoding.UTF8.GetString(stationIdBytes)), 0);
-			string stationSerial = stationId.A(' ');
-			this.ui.wrkUpdateFooter("Web Station " + stationSerial + "  Firmware " + stationId.J(), null);
+			DeviceId stationId = new DeviceId(ByteConverter.FromHex(Encoding.UTF8.GetString(stationIdBytes)), 0);
+			string stationSerial = stationId.ToSerialString(' ');
+			this.ui.wrkUpdateFooter("Web Station " + stationSerial + "  Firmware " + stationId.GetVersionString(), null);
 			ServerSession session = new ServerSession(this.context, this);
 			ServerClient client = session.OpenSession(stationId, false);
 			this.ui.wrkProgress("Getting Config from server", "");
 			this.ui.wrkProgress("Writing Config to station", "");
 			byte[] config = client.GetWebStationConfig(stationSerial);
 			// The config file is written to the drive before the server is told it was applied.
-			ByteConverter.A(drivePath + "CYBERKEY.KCG", config);
+			ByteConverter.WriteAllBytes(drivePath + "CYBERKEY.KCG", config);
 			Thread.Sleep(1000);
 			KstFileInfo kstInfo = new KstFileInfo();
 			kstInfo.RawHeader = kstFile;

@@ -23,7 +23,7 @@ namespace App.Server.Faults
             Nordevel.WorkerUpdateUI ui = context.getWUI();
             RfidReader reader = new RfidReader(link, new CancelCallback(context.CheckCancel));
             DeviceId id = reader.GetVersion();
-            ui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", Nordevel.I18N._T("rfidReader.productName"), id.A(' '), id.J()), null);
+            ui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", Nordevel.I18N._T("rfidReader.productName"), id.ToSerialString(' '), id.GetVersionString()), null);
 
             // The session's prompts wait through EventWaiter, which keeps serving the reader.
             new ServerSession(context, new EventWaiter(context, reader)).OpenSession(id, false);

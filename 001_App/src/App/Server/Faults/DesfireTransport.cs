@@ -82,11 +82,11 @@ internal class DesfireTransport {
 			throw new MalformedResponseException();
 		}
 		DeviceId id = new DeviceId(info, 0);
-		if (!id.i()) {
+		if (!id.IsValid()) {
 			throw new ProtocolException("corrupt fob serial");
 		}
-		return new FobInfo(id, Encoding.UTF8.GetString(info, 15, info.Length - 15), ByteConverter.C(info, 12) / 1000.0,
-			ByteConverter.A(info, 8), (info[14] & 1) != 0);
+		return new FobInfo(id, Encoding.UTF8.GetString(info, 15, info.Length - 15), ByteConverter.ToUInt16(info, 12) / 1000.0,
+			ByteConverter.ToUInt32(info, 8), (info[14] & 1) != 0);
 	}
 
 	public byte[] ReadEvents() {
@@ -107,8 +107,8 @@ internal class DesfireTransport {
 			Hour = (byte)time.Hour, Minute = (byte)time.Minute, Second = (byte)time.Second, IsValid = true, Weekday = (byte)time.DayOfWeek };
 		byte[] data = new byte[12];
 		clock.WriteTo(data, 0);
-		ByteConverter.A((ushort)utcOffset, data, 8);
-		ByteConverter.A((ushort)dstOffset, data, 10);
+		ByteConverter.WriteUInt16((ushort)utcOffset, data, 8);
+		ByteConverter.WriteUInt16((ushort)dstOffset, data, 10);
 		return Try(WriteClock, data);
 	}
 
@@ -144,7 +144,7 @@ internal class DesfireTransport {
 
 	public bool SetConfigId(uint configId) {
 		byte[] data = new byte[4];
-		ByteConverter.A(configId, data, 0);
+		ByteConverter.WriteUInt32(configId, data, 0);
 		return Try(WriteConfigId, data);
 	}
 
@@ -158,11 +158,11 @@ internal class DesfireTransport {
 		for (int index = 0; index < configFiles.Count; index++) {
 			byte[] file = configFiles[index];
 			for (int offset = 0; offset < file.Length; offset += ChunkSize) {
-				byte[] chunk = ByteConverter.A(file, offset, Math.Min(file.Length, offset + ChunkSize));
+				byte[] chunk = ByteConverter.Slice(file, offset, Math.Min(file.Length, offset + ChunkSize));
 				byte[] head = new byte[5];
 				head[0] = (byte)index;
-				ByteConverter.A((ushort)offset, head, 1);
-				ByteConverter.A((ushort)file.Length, head, 3);
+				ByteConverter.WriteUInt16((ushort)offset, head, 1);
+				ByteConverter.WriteUInt16((ushort)file.Length, head, 3);
 				if (!Try(WriteConfigFile, ByteConverter.Concat(head, chunk))) {
 					result.SetSuccess(false);
 					result.SetMessage(I18N._T("flock.error.failedToLoadConfigFile"));
@@ -181,9 +181,9 @@ internal class DesfireTransport {
 	public bool UpgradeFirmware(byte[] image, WorkerUpdateUI ui) {
 		for (int offset = 0; offset < image.Length; offset += ChunkSize) {
 			byte[] head = new byte[8];
-			ByteConverter.A((uint)offset, head, 0);
-			ByteConverter.A((uint)image.Length, head, 4);
-			if (!Try(WriteFirmware, ByteConverter.Concat(head, ByteConverter.A(image, offset, Math.Min(image.Length, offset + ChunkSize))))) {
+			ByteConverter.WriteUInt32((uint)offset, head, 0);
+			ByteConverter.WriteUInt32((uint)image.Length, head, 4);
+			if (!Try(WriteFirmware, ByteConverter.Concat(head, ByteConverter.Slice(image, offset, Math.Min(image.Length, offset + ChunkSize))))) {
 				return false;
 			}
 			ui.wrkProgressIncrement(offset, image.Length);
@@ -207,15 +207,15 @@ internal class DesfireTransport {
 	/// </summary>
 	private byte[] Send(int operation, byte[] data) {
 		byte[] reply = Exchange(operation, data);
-		int result = ByteConverter.C(reply, 0);
+		int result = ByteConverter.ToUInt16(reply, 0);
 		if (result != 0) {
 			throw new ProtocolException("fob refused operation " + operation + " (" + result + ")");
 		}
-		return ByteConverter.A(reply, 2, reply.Length);
+		return ByteConverter.Slice(reply, 2, reply.Length);
 	}
 
 	private bool Try(int operation, byte[] data) {
-		return ByteConverter.C(Exchange(operation, data), 0) == 0;
+		return ByteConverter.ToUInt16(Exchange(operation, data), 0) == 0;
 	}
 }
 

@@ -156,8 +156,8 @@ namespace App.Server.Faults
 
             sRet = new CommandResponse();
 
-            iLength = ByteConverter.C(ResponseBuf, 1);
-            iChecksum = ByteConverter.C(ResponseBuf, 3);
+            iLength = ByteConverter.ToUInt16(ResponseBuf, 1);
+            iChecksum = ByteConverter.ToUInt16(ResponseBuf, 3);
 
             // fill return buff
             sRet.Payload = new byte[iLength];
@@ -190,7 +190,7 @@ namespace App.Server.Faults
                 }
                 //---------------
 
-                if (ByteConverter.a(sRet.Payload, 0, -1) != iChecksum)
+                if (ByteConverter.Crc16(sRet.Payload, 0, -1) != iChecksum)
                     throw new ProtocolException(sSend.rd + ": corrupt response");
             }
             else if (iLength == 0)
@@ -202,7 +202,7 @@ namespace App.Server.Faults
             {
                 Array.Copy(ResponseBuf, 5, sRet.Payload, 0, iLength);
 
-                if (ByteConverter.a(sRet.Payload, 0, -1) != iChecksum)
+                if (ByteConverter.Crc16(sRet.Payload, 0, -1) != iChecksum)
                     throw new ProtocolException(sSend.rd + ": corrupt response");
             }
 
@@ -217,7 +217,7 @@ namespace App.Server.Faults
             Codec.U dc = new Codec.U();
             if (false == dc.A(res.Payload))
             {
-                Nordevel.SupportLog.log("malformed info bytes: " + ByteConverter.A(res.Payload, false, -1, -1), enclosing_event: true);
+                Nordevel.SupportLog.log("malformed info bytes: " + ByteConverter.ToHex(res.Payload, false, -1, -1), enclosing_event: true);
                 throw new ProtocolException(cmd.rd + ": malformed info bytes or corrupt serial");
             }
 
@@ -310,7 +310,7 @@ namespace App.Server.Faults
             int iTransferred = 0;
 
             // calc 16-bit checksum
-            ushort iCs = ByteConverter.a(PrgBuf, 0, -1);
+            ushort iCs = ByteConverter.Crc16(PrgBuf, 0, -1);
 
             Codec.T sPacket = new Codec.T("sendFirmware", Codec.S.a);
 
@@ -350,7 +350,7 @@ namespace App.Server.Faults
             sPacket = new Codec.T("verifyFirmware", Codec.S.b);
             
             sPacket.rg = new byte[2];
-            ByteConverter.A(iCs, sPacket.rg, 0);
+            ByteConverter.WriteUInt16(iCs, sPacket.rg, 0);
 
             // Verification needs longer than the default wait for the final reply.
             sPacket.rh = 3000; // 3 sec
@@ -394,7 +394,7 @@ namespace App.Server.Faults
                 res = Exchange(cmd);
             }
 
-            return Encoding.UTF8.GetString(ByteConverter.A(data));
+            return Encoding.UTF8.GetString(ByteConverter.ToBytes(data));
         }
     }
 }

@@ -126,7 +126,7 @@ namespace App.Server.Faults
                 readTimeout = 20;
             }
 
-            link.A(request.A(false), 250);
+            link.A(request.ToBytes(false), 250);
             byte[] data = null;
             Stopwatch w = new Stopwatch();
             w.Start();
@@ -152,16 +152,16 @@ namespace App.Server.Faults
                 throw new NoResponseException();
 
             // decode HID response
-            Packet response = Packet.A(data, 0);
-            if (response == null || response.mq > MaxPayloadLength)
+            Packet response = Packet.ParseHeader(data, 0);
+            if (response == null || response.PayloadLength > MaxPayloadLength)
             {
                 throw new MalformedResponseException();
             }
-            if (response.mq > 0)
+            if (response.PayloadLength > 0)
             {
                 // The payload header gives the data length; the two extra bytes are the CRC that
                 // follows it, e.g. mq = 10 means 12 bytes to collect.
-                int payloadLen = (int)response.mq + 2; // have to add 2 to include the CRC
+                int payloadLen = (int)response.PayloadLength + 2; // have to add 2 to include the CRC
                 // The first HID packet carries a 24-byte header, so only the remainder holds
                 // payload bytes.
                 int remain = data.Length - Packet.HeaderLength;
@@ -194,15 +194,15 @@ namespace App.Server.Faults
                 }
                 // Running the CRC over data plus its trailing CRC gives zero when the payload is
                 // intact.
-                if (ByteConverter.a(payload, 0, -1) != 0)
+                if (ByteConverter.Crc16(payload, 0, -1) != 0)
                 {
                     throw new MalformedResponseException();
                 }
-                response.mt = ByteConverter.A(payload, 0, payload.Length - 2); // the -2 is for the crc
+                response.Payload = ByteConverter.Slice(payload, 0, payload.Length - 2); // the -2 is for the crc
             }
             else
             {
-                response.mt = new byte[0];
+                response.Payload = new byte[0];
             }
             return response;
         }
@@ -215,11 +215,11 @@ namespace App.Server.Faults
         private Packet SendWithRetry(Packet request, int attempts)
         {
             int timeout = 400;
-            if (request.mp == ResponseCodes.IrCommand) {
+            if (request.Type == ResponseCodes.IrCommand) {
                 //special case for ir commands (because they have their own timeout that can vary greatly)
                 timeout = 100;
-            } else if (request.C > 0 && request.C <= 5000) {
-                timeout = request.C + 75;
+            } else if (request.Timeout > 0 && request.Timeout <= 5000) {
+                timeout = request.Timeout + 75;
             }
 
             ProtocolException lastError = new ProtocolException("all attempts failed");
@@ -228,13 +228,13 @@ namespace App.Server.Faults
                 cancelCallback(0);
                 if (i > 0) {
                     Thread.Sleep(133);
-                    Nordevel.SupportLog.log("Retry Cmd " + request.mp + "/" + request.a + " due to: " + lastError.Message);
+                    Nordevel.SupportLog.log("Retry Cmd " + request.Type + "/" + request.Status + " due to: " + lastError.Message);
                 }
 
                 // Each attempt gets a fresh sequence number, so a late reply to an earlier attempt
                 // fails the sequence check and is retried instead of being accepted.
                 seqNum++;
-                request.ms = seqNum;
+                request.Sequence = seqNum;
                 Packet response;
                 try {
                     response = Exchange(request, timeout);
@@ -265,30 +265,30 @@ namespace App.Server.Faults
         private ProtocolException CheckResponse(Packet request, Packet response, out bool retry)
         {
             retry = false;
-            if (response.ms != request.ms)
+            if (response.Sequence != request.Sequence)
             {
                 retry = true; // mismatch of sequence numbers - retry without error
                 return new ProtocolException("seqNum mismatch");
             }
-            if (response.mp == ResponseCodes.Ok) {
+            if (response.Type == ResponseCodes.Ok) {
                 return null;
             }
-            if (response.mp == ResponseCodes.Error)
+            if (response.Type == ResponseCodes.Error)
             {
-                return new ProtocolException("error \"" + Encoding.UTF8.GetString(response.mt) + "\"");
+                return new ProtocolException("error \"" + Encoding.UTF8.GetString(response.Payload) + "\"");
             }
-            if (response.mp == 225)
+            if (response.Type == 225)
             {
                 string info = null;
-                if (response.mt.Length != 0)
+                if (response.Payload.Length != 0)
                 {
-                    info = Encoding.UTF8.GetString(response.mt);
+                    info = Encoding.UTF8.GetString(response.Payload);
                 }
-                DesfireException error = new DesfireException(response.a, info);
+                DesfireException error = new DesfireException(response.Status, info);
                 retry = error.IsTransient();
                 return error;
             }
-            return new ProtocolException("invalid response: " + response.mp);
+            return new ProtocolException("invalid response: " + response.Type);
         }
 
         /// <summary>
@@ -431,22 +431,22 @@ namespace App.Server.Faults
         {
             // set param
             Packet param = new Packet(0, 0);
-            param.mp = ResponseCodes.Echo;
-            param.mt = new byte[length];
-            for (int i = 0; i < param.mt.Length; i++) {
+            param.Type = ResponseCodes.Echo;
+            param.Payload = new byte[length];
+            for (int i = 0; i < param.Payload.Length; i++) {
                 // Fills the echo buffer with 1, 2, 3 … wrapping at 256, so shifted or dropped
                 // bytes show in the comparison.
-                param.mt[i] = (byte)((i + 1) & 0xFF);
+                param.Payload[i] = (byte)((i + 1) & 0xFF);
             }
 
             // run command
             Packet buf = SendWithRetry(param, DefaultAttempts);
 
             // checks
-            if (buf.mt.Length != param.mt.Length) {
+            if (buf.Payload.Length != param.Payload.Length) {
                 throw new ProtocolException("echo wrong size");
             }
-            if (!buf.mt.SequenceEqual(param.mt)) {
+            if (!buf.Payload.SequenceEqual(param.Payload)) {
                 throw new ProtocolException("echo wrong data");
             }
         }
@@ -455,11 +455,11 @@ namespace App.Server.Faults
         {
             // set param
             Packet param = new Packet(0, 0);
-            param.mp = ResponseCodes.ReadSerial;
+            param.Type = ResponseCodes.ReadSerial;
 
             // run request
-            DeviceId ret = new DeviceId(SendWithRetry(param, DefaultAttempts).mt, 0);
-            if (!ret.i()) {
+            DeviceId ret = new DeviceId(SendWithRetry(param, DefaultAttempts).Payload, 0);
+            if (!ret.IsValid()) {
                 throw new ProtocolException("corrupt enroller serial");
             }
             return ret;
@@ -494,12 +494,12 @@ namespace App.Server.Faults
         private byte[] ExecuteIr(IrCommandRequest irCmd)
         {
             Packet param = new Packet(0, 0);
-            param.mp = ResponseCodes.IrCommand;
+            param.Type = ResponseCodes.IrCommand;
             // Packs command into bits 0–7, subcommand into bits 8–15 and address into bits 16–31;
             // e.g. 0x31, 2, 0 gives 0x0231.
-            param.mr = (uint)irCmd.Command | ((uint)irCmd.Subcommand << 8) | ((uint)irCmd.Address << 16);
-            param.B = (uint)irCmd.TimeoutMs; // timeout field
-            param.mt = irCmd.Data;
+            param.Param1 = (uint)irCmd.Command | ((uint)irCmd.Subcommand << 8) | ((uint)irCmd.Address << 16);
+            param.Param2 = (uint)irCmd.TimeoutMs; // timeout field
+            param.Payload = irCmd.Data;
 
             // send request - with no response since it can take multiple seconds
             SendWithRetry(param, DefaultAttempts);
@@ -522,7 +522,7 @@ namespace App.Server.Faults
 
             //enroller response packet: seqnum, reply code, lock ID (if needed), reply payload
             //recall that packetType/payloadLen/seqnum is processed by lower levels, not this code
-            ushort seqCheck = ByteConverter.C(ev.Data, 0);
+            ushort seqCheck = ByteConverter.ToUInt16(ev.Data, 0);
             if (seqCheck != seqNum)
                 throw new ProtocolException("IR event seqNum mismatch (" + seqCheck + " != " + seqNum + ")");
             if (ev.Kind == Status.Medium) {
@@ -532,16 +532,16 @@ namespace App.Server.Faults
             // Short events carry no payload, so it is fetched with a separate type-6 request keyed
             // by the event's sequence number.
             if (ev.Data.Length >= 4) {
-                irCmd.ResponseSeq = ByteConverter.C(ev.Data, 2);
-                payload = ByteConverter.A(ev.Data, 4, ev.Data.Length);
+                irCmd.ResponseSeq = ByteConverter.ToUInt16(ev.Data, 2);
+                payload = ByteConverter.Slice(ev.Data, 4, ev.Data.Length);
             } else {
-                param.mp = 6; // ir event
-                param.a = seqCheck;
-                param.mr = 0; // doesn't matter
-                param.mt = null;
+                param.Type = 6; // ir event
+                param.Status = seqCheck;
+                param.Param1 = 0; // doesn't matter
+                param.Payload = null;
                 Packet ret = SendWithRetry(param, DefaultAttempts);
-                irCmd.ResponseSeq = ret.a;
-                payload = ret.mt;
+                irCmd.ResponseSeq = ret.Status;
+                payload = ret.Payload;
             }
             if (payload.Length < irCmd.MinResponseLength)
                 throw new ProtocolException("IR response too short (got " + payload.Length + ", needed at least " + irCmd.MinResponseLength + ")");
@@ -601,8 +601,8 @@ namespace App.Server.Faults
             p.TimeoutMs = 150;
             p.MinResponseLength = 8;
             DeviceId ret = new DeviceId(ExecuteIrWithRetry(p, attempts), 0);
-            if (!ret.i()) {
-                SupportLog.log(ByteConverter.A(ret.H(), false));
+            if (!ret.IsValid()) {
+                SupportLog.log(ByteConverter.ToHex(ret.GetBytes(), false));
                 throw new ProtocolException("corrupt lock serial");
             }
             return ret;
@@ -659,26 +659,26 @@ namespace App.Server.Faults
             for (int i = 0; i < attempts; i++) {
                 cancelCallback(0);
                 if (i > 0 && debug) {
-                    SupportLog.log("Enroller.sendWebHead: resending " + request.mp + " due to " + lastError);
+                    SupportLog.log("Enroller.sendWebHead: resending " + request.Type + " due to " + lastError);
                 }
                 try
                 {
-                    if (request.mp == 85)
+                    if (request.Type == 85)
                     {
-                        response.mt = SendSmartPacket(request.ms, request.b, request.mt, 1);
-                        ushort seqVal = ByteConverter.C(response.mt, 0);
-                        response.mp = ResponseCodes.Ok;
-                        response.ms = seqVal;
-                        response.b = request.b;
+                        response.Payload = SendSmartPacket(request.Sequence, request.SmartSequence, request.Payload, 1);
+                        ushort seqVal = ByteConverter.ToUInt16(response.Payload, 0);
+                        response.Type = ResponseCodes.Ok;
+                        response.Sequence = seqVal;
+                        response.SmartSequence = request.SmartSequence;
                         
                         if (debug) {
-                            SupportLog.log("resp PT " + seqVal.ToString("X") + ", payload " + response.mt.Length);
+                            SupportLog.log("resp PT " + seqVal.ToString("X") + ", payload " + response.Payload.Length);
                         }
                         return response;
-                    } else if (request.mp == 80) {
+                    } else if (request.Type == 80) {
                         throw new ProtocolException("cWFKWriteFile not supported");
                     } else {
-                        throw new NotImplementedException("WebHead Cmd " + request.mp + " not implemented for the Encoder 10");
+                        throw new NotImplementedException("WebHead Cmd " + request.Type + " not implemented for the Encoder 10");
                     }
                 }
                 catch (ProtocolException e) {
@@ -704,7 +704,7 @@ namespace App.Server.Faults
             // every other type must carry at least two bytes.
             if (packetType == 0xFF39) {
                 payload = new byte[2];
-                ByteConverter.A(packetType, payload, 0);
+                ByteConverter.WriteUInt16(packetType, payload, 0);
             } else if (payload.Length < 2) {
                 throw new ArgumentException("SmartPacket payload too short (packet type " + packetType + ")");
             }
@@ -735,15 +735,15 @@ namespace App.Server.Faults
         public DeviceId ReadKeySerial(int attempts = DefaultAttempts)
         {
             byte[] data = new byte[2];
-            ByteConverter.A((ushort)0xFF20, data, 0);
+            ByteConverter.WriteUInt16((ushort)0xFF20, data, 0);
             byte[] ret = SendSmartPacket(0xFF20, seqNum, data, attempts); // sptBasicInfo
             // A valid basic-info reply starts with type 0xFF02 and has at least 10 bytes; the
             // serial starts at offset 2.
-            if (ret.Length < 10 || ByteConverter.C(ret, 0) != 0xFF02) {
+            if (ret.Length < 10 || ByteConverter.ToUInt16(ret, 0) != 0xFF02) {
                 throw new ProtocolException("sptBasicInfo bad response");
             }
             DeviceId serial = new DeviceId(ret, 2);
-            if (!serial.i()) {
+            if (!serial.IsValid()) {
                 throw new ProtocolException("corrupt key serial");
             }
             return serial;
@@ -790,16 +790,16 @@ namespace App.Server.Faults
         public void SendBuffer(PacketBuilder builder)
         {
             Packet param = new Packet(0, 0);
-            param.mp = 10;
-            param.mt = builder.ToArray();
+            param.Type = 10;
+            param.Payload = builder.ToArray();
             SendWithRetry(param, DefaultAttempts);
         }
         
         public void SetTimeoutSeconds(uint seconds)
         {
             Packet param = new Packet(0, 0);
-            param.mp = ResponseCodes.SetTimeout;
-            param.mr = seconds * 1000;
+            param.Type = ResponseCodes.SetTimeout;
+            param.Param1 = seconds * 1000;
             SendWithRetry(param, DefaultAttempts);
         }
         /// <summary>
@@ -810,31 +810,31 @@ namespace App.Server.Faults
         public int WriteChunk(byte[] data, int offset)
         {
             Packet param = new Packet(0, 0);
-            param.mp = 7;
-            param.mr = (uint)offset;
-            param.B = (uint)data.Length;
-            param.C = 5000;
+            param.Type = 7;
+            param.Param1 = (uint)offset;
+            param.Param2 = (uint)data.Length;
+            param.Timeout = 5000;
             int count = data.Length - offset;
             if (count > MaxPayloadLength) {
                 count = MaxPayloadLength;
             }
-            param.mt = ByteConverter.A(data, offset, offset + count);
+            param.Payload = ByteConverter.Slice(data, offset, offset + count);
             SendWithRetry(param, DefaultAttempts);
             return offset + count;
         }
         public void Finish()
         {
             Packet param = new Packet(0, 0);
-            param.mp = 8;
-            param.C = 1000; // timeout
+            param.Type = 8;
+            param.Timeout = 1000; // timeout
             SendWithRetry(param, DefaultAttempts);
         }
 
         public string GetVersion2()
         {
             Packet param = new Packet(0, 0);
-            param.mp = 11;
-            return Encoding.UTF8.GetString(SendWithRetry(param, DefaultAttempts).mt);
+            param.Type = 11;
+            return Encoding.UTF8.GetString(SendWithRetry(param, DefaultAttempts).Payload);
         }
 
         static private bool IsValidAppId(byte[] appIdBytes) {
@@ -852,18 +852,18 @@ namespace App.Server.Faults
                 throw new ArgumentException("invalid params to desfireCreateApp");
             }
             Packet param = new Packet(0, 0);
-            param.mp = 12; // create app
-            param.a = 3; // new param-set
-            param.mr = request.AppId;
+            param.Type = 12; // create app
+            param.Status = 3; // new param-set
+            param.Param1 = request.AppId;
             // Fixed 252-byte payload; the app id, key, settings length byte and settings are
             // written from the start and the rest stays zero.
             byte[] payload = new byte[252];
             int idx = 0;
-            ByteConverter.A(payload, request.AppIdBytes, ref idx);
-            ByteConverter.A(payload, request.AppKey, ref idx);
+            ByteConverter.WriteBytes(payload, request.AppIdBytes, ref idx);
+            ByteConverter.WriteBytes(payload, request.AppKey, ref idx);
             payload[idx++] = (byte)request.FileSettings.Length;
-            ByteConverter.A(payload, request.FileSettings, ref idx);
-            param.mt = payload;
+            ByteConverter.WriteBytes(payload, request.FileSettings, ref idx);
+            param.Payload = payload;
             SendWithRetry(param, DefaultAttempts);
         }
 
@@ -875,22 +875,22 @@ namespace App.Server.Faults
                 throw new ArgumentException("invalid params to desfireAuthenticate");
             }
             Packet param = new Packet(0, 0);
-            param.mp = 12; // group/app command
-            param.a = 6; // authenticate
-            param.mr = request.AppId;
+            param.Type = 12; // group/app command
+            param.Status = 6; // authenticate
+            param.Param1 = request.AppId;
             byte[] payload = new byte[32];
             int idx = 0;
-            ByteConverter.A(payload, request.AppIdBytes, ref idx);
+            ByteConverter.WriteBytes(payload, request.AppIdBytes, ref idx);
             payload[idx++] = request.KeyNo;
             // Three bytes are skipped after the key number, so the auth key starts at byte 16 (12
             // + 1 + 3).
             idx += 3;
-            ByteConverter.A(payload, request.AuthKey, ref idx);
-            param.mt = payload;
+            ByteConverter.WriteBytes(payload, request.AuthKey, ref idx);
+            param.Payload = payload;
             var rsp = SendWithRetry(param, DefaultAttempts);
             // The station confirms authentication with this reply code in B; any other value
             // counts as failure even though the packet was accepted.
-            if (rsp.B != 20331) // reply code
+            if (rsp.Param2 != 20331) // reply code
             {
                 throw new ProtocolException("desfireAuthenticate wrong response");
             }
@@ -903,10 +903,10 @@ namespace App.Server.Faults
                 throw new ArgumentException("invalid params to desfireDeleteApp");
             }
             Packet param = new Packet(0, 0);
-            param.mp = 12; // group/app command
-            param.a = 4; // deleteApp
-            param.mr = appId;
-            param.mt = groupPK;
+            param.Type = 12; // group/app command
+            param.Status = 4; // deleteApp
+            param.Param1 = appId;
+            param.Payload = groupPK;
             SendWithRetry(param, DefaultAttempts);
         }
     }

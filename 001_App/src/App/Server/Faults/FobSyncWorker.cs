@@ -205,7 +205,7 @@ internal class FobSyncWorker : IServerSessionHost {
 	private void UpdateFooter(FobInfo fobInfo) {
 		DeviceId deviceId = fobInfo.GetDeviceId();
 
-		String formattedId = deviceId.Format('F');
+		String formattedId = deviceId.ToSerialString('F');
 		String detected = I18N._T("flock.fob.detected", formattedId);
 		detected += "\r\n";
 		UIBatteryInfo battery = new UIBatteryInfo();
@@ -214,7 +214,7 @@ internal class FobSyncWorker : IServerSessionHost {
 		// V or less gives 25.
 		battery.percent = BatteryPercent(voltage);
 		battery.tooltipMessage = voltage.ToString("0.00") + "v";
-		string footer = I18N._T("key_firmware_product", detected, deviceId.GetFirmwareVersion(), deviceId.ProductName);
+		string footer = I18N._T("key_firmware_product", detected, deviceId.GetVersionString(), deviceId.ProductName);
 		ui.wrkUpdateFooter(footer, battery);
 	}
 

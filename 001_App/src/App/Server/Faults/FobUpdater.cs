@@ -27,7 +27,7 @@ internal class FobUpdater {
 		} catch (ProtocolException ex) {
 			SupportLog.log(ex);
 		}
-		if (current == null || current.GetDeviceId().I() != fobInfo.GetDeviceId().I()) {
+		if (current == null || current.GetDeviceId().GetSerialNumber() != fobInfo.GetDeviceId().GetSerialNumber()) {
 			result.SetSuccess(false);
 			result.SetMessage(I18N._T("flock.fob.error.failedToSync"));
 		}

@@ -56,13 +56,13 @@ namespace App.Server.Faults
             session.UseCodedErrors = true;
             session.Step = step;
             session.Validator = (request, reply) =>
-                reply.C != request.mp || reply.b != request.b ? WrongReply : reply.mp != Reply ? "error reply " + reply.mp : null;
+                reply.Timeout != request.Type || reply.SmartSequence != request.SmartSequence ? WrongReply : reply.Type != Reply ? "error reply " + reply.Type : null;
             session.StatusDecoder = reply =>
-                reply.mp == ErrorText || reply.mp == ErrorCode && reply.mt.Length > 0 ? Encoding.UTF8.GetString(reply.mt)
-                : reply.mp == ErrorCode ? "error " + reply.a : null;
+                reply.Type == ErrorText || reply.Type == ErrorCode && reply.Payload.Length > 0 ? Encoding.UTF8.GetString(reply.Payload)
+                : reply.Type == ErrorCode ? "error " + reply.Status : null;
             session.ShouldRetry = error => error == WrongReply;
-            session.IsEvent = packet => packet.mp == Event;
-            session.BuildAck = packet => new Packet(Ack, 0) { ms = packet.ms };
+            session.IsEvent = packet => packet.Type == Event;
+            session.BuildAck = packet => new Packet(Ack, 0) { Sequence = packet.Sequence };
             session.Notify = notify;
             return session;
         }
@@ -70,13 +70,13 @@ namespace App.Server.Faults
         private Packet Send(int type, byte[] payload = null)
         {
             Packet request = new Packet(type, 0);
-            request.mt = payload;
+            request.Payload = payload;
             return session.SendCommand(request);
         }
 
         private void OnEvent(Packet keyEvent)
         {
-            keyOn = keyEvent.a != 0;
+            keyOn = keyEvent.Status != 0;
             key = null;
         }
 
@@ -87,7 +87,7 @@ namespace App.Server.Faults
         {
             if (station == null)
             {
-                station = new DeviceId(Send(ReadId).mt, 0);
+                station = new DeviceId(Send(ReadId).Payload, 0);
             }
             return station;
         }
@@ -109,9 +109,9 @@ namespace App.Server.Faults
             for (int offset = 0; offset < image.Length; offset += ChunkSize)
             {
                 Packet request = new Packet(FirmwareChunk, 0);
-                request.mr = (uint)offset;
-                request.B = (uint)image.Length;
-                request.mt = ByteConverter.A(image, offset, Math.Min(image.Length, offset + ChunkSize));
+                request.Param1 = (uint)offset;
+                request.Param2 = (uint)image.Length;
+                request.Payload = ByteConverter.Slice(image, offset, Math.Min(image.Length, offset + ChunkSize));
                 session.SendCommand(request);
             }
         }

@@ -61,18 +61,18 @@ namespace App.Server.Faults
 			int offset = 0;
 			frame[offset++] = (byte)command;
 			frame[offset++] = (byte)status;
-			ByteConverter.A(length, frame, offset);
+			ByteConverter.WriteUInt16(length, frame, offset);
 			offset += 2;
-			ByteConverter.A((ushort)address, frame, offset);
+			ByteConverter.WriteUInt16((ushort)address, frame, offset);
 			offset += 2;
 			// The header checksum covers only the six bytes written so far, never the payload.
-			ByteConverter.A(ByteConverter.a(frame, 0, offset), frame, offset);
+			ByteConverter.WriteUInt16(ByteConverter.Crc16(frame, 0, offset), frame, offset);
 			offset += 2;
 			if (length > 0)
 			{
 				Array.Copy(payload, 0, frame, offset, length);
 				offset += length;
-				ByteConverter.A(ByteConverter.a(payload, 0, length), frame, offset);
+				ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, length), frame, offset);
 				offset += 2;
 			}
 			this.WritePackets(frame);
@@ -117,11 +117,11 @@ namespace App.Server.Faults
 				{
 					// Status word 8 at offset 6 means access denied. Any other unexpected reply
 					// becomes a protocol error.
-					if (ByteConverter.C(reply, 6) == StatusDenied)
+					if (ByteConverter.ToUInt16(reply, 6) == StatusDenied)
 					{
 						throw new AccessDeniedException();
 					}
-					throw new ProtocolException("Got " + ByteConverter.A(reply, false, 0, 8) + " while sending");
+					throw new ProtocolException("Got " + ByteConverter.ToHex(reply, false, 0, 8) + " while sending");
 				}
 			}
 		}
@@ -132,11 +132,11 @@ namespace App.Server.Faults
 			int offset = 0;
 			frame[offset++] = (byte)command;
 			frame[offset++] = (byte)status;
-			ByteConverter.A(length, frame, offset);
+			ByteConverter.WriteUInt16(length, frame, offset);
 			offset += 2;
-			ByteConverter.A((ushort)address, frame, offset);
+			ByteConverter.WriteUInt16((ushort)address, frame, offset);
 			offset += 2;
-			ByteConverter.A(ByteConverter.a(frame, 0, offset), frame, offset);
+			ByteConverter.WriteUInt16(ByteConverter.Crc16(frame, 0, offset), frame, offset);
 			offset += 2;
 			this.WritePackets(frame);
 		}
@@ -157,11 +157,11 @@ namespace App.Server.Faults
 			int offset = 0;
 			frame.Command = header[offset++];
 			frame.Status = header[offset++];
-			ushort length = ByteConverter.C(header, offset);
+			ushort length = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
-			frame.Address = ByteConverter.C(header, offset);
+			frame.Address = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
-			frame.DataBytes = ByteConverter.C(header, offset);
+			frame.Result = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
 			// An all-zero header counts as malformed rather than as a reply to command 0.
 			bool allZero = true;
@@ -201,8 +201,8 @@ namespace App.Server.Faults
 				{
 					return null;
 				}
-				ushort expected = ByteConverter.C(body, body.Length - 2);
-				ushort actual = ByteConverter.a(body, 0, body.Length - 2);
+				ushort expected = ByteConverter.ToUInt16(body, body.Length - 2);
+				ushort actual = ByteConverter.Crc16(body, 0, body.Length - 2);
 				if (expected != actual)
 				{
 					throw new MalformedResponseException();
@@ -265,17 +265,17 @@ namespace App.Server.Faults
 			{
 				throw new MalformedResponseException();
 			}
-			if (frame.DataBytes != 0)
+			if (frame.Result != 0)
 			{
-				if (frame.DataBytes == StatusDenied)
+				if (frame.Result == StatusDenied)
 				{
 					throw new RejectedException();
 				}
-				if (frame.DataBytes == StatusNoResponse)
+				if (frame.Result == StatusNoResponse)
 				{
 					throw new ProtocolException("no response from LandeRen");
 				}
-				throw new ProtocolException("FlashCmd expected confirm but got " + frame.DataBytes.ToString());
+				throw new ProtocolException("FlashCmd expected confirm but got " + frame.Result.ToString());
 			}
 			else
 			{
@@ -309,21 +309,21 @@ namespace App.Server.Faults
 			{
 				throw new MalformedResponseException();
 			}
-			if (frame.DataBytes != 0)
+			if (frame.Result != 0)
 			{
-				if (frame.DataBytes == StatusDenied)
+				if (frame.Result == StatusDenied)
 				{
 					throw new AccessDeniedException();
 				}
-				if (frame.DataBytes == StatusNoResponse)
+				if (frame.Result == StatusNoResponse)
 				{
 					throw new ProtocolException("no response from device");
 				}
-				if (frame.DataBytes == StatusBusy)
+				if (frame.Result == StatusBusy)
 				{
 					throw new BusyException();
 				}
-				throw new ProtocolException("FlashCmd expected confirm but got " + frame.DataBytes.ToString());
+				throw new ProtocolException("FlashCmd expected confirm but got " + frame.Result.ToString());
 			}
 			else
 			{
@@ -373,7 +373,7 @@ namespace App.Server.Faults
 					Thread.Sleep(125);
 				}
 				DeviceId id = new DeviceId(frame.Payload, 4);
-				if (!id.i())
+				if (!id.IsValid())
 				{
 					throw new ProtocolException("Corrupt device ID");
 				}
@@ -394,7 +394,7 @@ namespace App.Server.Faults
 
 		private string DescribeExchange(byte[] sent, byte[] received)
 		{
-			return "Sent " + ByteConverter.A(sent, false, 0, 5) + "; Got " + ByteConverter.A(received, false, 0, 5);
+			return "Sent " + ByteConverter.ToHex(sent, false, 0, 5) + "; Got " + ByteConverter.ToHex(received, false, 0, 5);
 		}
 
 		public int GetMaxPayload()
@@ -418,9 +418,9 @@ namespace App.Server.Faults
 			Array.Copy(firmware, position, chunk, 0, count);
 			int bank = position >> 16 & 255;
 			DeviceFrame frame = this.ExecuteCommand(6, bank, position & 65535, chunk, 0, -1, false);
-			if (frame.Command != 6 || frame.DataBytes != 0)
+			if (frame.Command != 6 || frame.Result != 0)
 			{
-				throw new ProtocolException("Bad response from firmware cmd: " + frame.Command.ToString() + ", " + frame.DataBytes.ToString());
+				throw new ProtocolException("Bad response from firmware cmd: " + frame.Command.ToString() + ", " + frame.Result.ToString());
 			}
 			return position + count;
 		}
@@ -435,7 +435,7 @@ namespace App.Server.Faults
 			int dataLength = (data != null) ? data.Length : 0;
 			byte[] request = new byte[6 + dataLength];
 			request[0] = area;
-			ByteConverter.A(address, request, 1);
+			ByteConverter.WriteUInt16(address, request, 1);
 			request[3] = length;
 			request[4] = 0;
 			request[5] = 0;
@@ -512,7 +512,7 @@ namespace App.Server.Faults
 				}
 				catch (CodedException ex3)
 				{
-					if (!ex3.A() || !this.Reconnect())
+					if (!ex3.IsTimeout() || !this.Reconnect())
 					{
 						throw ex3;
 					}
@@ -553,7 +553,7 @@ namespace App.Server.Faults
 		/// </summary>
 		private bool IsFastLink()
 		{
-			return this.keyId != null && this.keyId.mk == 111;
+			return this.keyId != null && this.keyId.ProductId == 111;
 		}
 
 		/// <summary>
@@ -588,9 +588,9 @@ namespace App.Server.Faults
 				string text = frame.Describe() + "; Sent Cmd 0x" + command.ToString("X") + " Sta 0x" + status.ToString("X") + " Addr " + address.ToString();
 				throw new ProtocolException("ir32key_doCmd: wrong response: " + text);
 			}
-			if (frame.DataBytes != 0)
+			if (frame.Result != 0)
 			{
-				throw new CodedException(KeyCommandBuilder.StatusToMessage(frame.DataBytes), frame.Describe());
+				throw new CodedException(KeyCommandBuilder.StatusToMessage(frame.Result), frame.Describe());
 			}
 			if (read && frame.Payload.Length != length)
 			{
@@ -769,7 +769,7 @@ namespace App.Server.Faults
 			try
 			{
 				DeviceId id = new DeviceId(this.TransferSmall(1, 0, 8, true, null), 0);
-				if (id.i())
+				if (id.IsValid())
 				{
 					this.keyId = id;
 				}
@@ -780,7 +780,7 @@ namespace App.Server.Faults
 			}
 			catch (CodedException ex)
 			{
-				if (!ex.A())
+				if (!ex.IsTimeout())
 				{
 					Console.WriteLine("Ignoring " + ex.Message);
 				}
@@ -874,7 +874,7 @@ namespace App.Server.Faults
 			if (packetType == 65337)
 			{
 				payload = new byte[2];
-				ByteConverter.A(packetType, payload, 0);
+				ByteConverter.WriteUInt16(packetType, payload, 0);
 			}
 			else if (payload.Length < 2)
 			{
@@ -901,8 +901,8 @@ namespace App.Server.Faults
 				throw new ArgumentException("Firwmare packet over IrDA cannot exceed " + 2552.ToString());
 			}
 			byte[] packet = new byte[8 + data.Length];
-			ByteConverter.A(address, packet, 0);
-			ByteConverter.A(length, packet, 4);
+			ByteConverter.WriteUInt32(address, packet, 0);
+			ByteConverter.WriteUInt32(length, packet, 4);
 			Array.Copy(data, 0, packet, 8, data.Length);
 			byte firmwareCommand = 208;
 			ushort sequence = (ushort)(address + 33U & 65535U);
@@ -928,38 +928,38 @@ namespace App.Server.Faults
 				this.waiter(0);
 				try
 				{
-					switch (request.mp)
+					switch (request.Type)
 					{
 					case 80:
-						if (request.ms == 0)
+						if (request.Sequence == 0)
 						{
-							this.SendFirmwarePacket(request.mr, request.B, request.mt);
-							response.mp = 32;
-							response.C = request.mp;
-							response.mr = request.mr;
-							response.B = request.B;
-							response.ms = request.ms;
-							response.b = request.b;
+							this.SendFirmwarePacket(request.Param1, request.Param2, request.Payload);
+							response.Type = 32;
+							response.Timeout = request.Type;
+							response.Param1 = request.Param1;
+							response.Param2 = request.Param2;
+							response.Sequence = request.Sequence;
+							response.SmartSequence = request.SmartSequence;
 							return response;
 						}
 						break;
 					case 85:
 					{
-						if (request.mt == null)
+						if (request.Payload == null)
 						{
-							request.mt = new byte[0];
+							request.Payload = new byte[0];
 						}
-						response.mt = this.SendSmartPacket(request.ms, request.b, request.mt);
+						response.Payload = this.SendSmartPacket(request.Sequence, request.SmartSequence, request.Payload);
 						// The reply type is the payload's first two bytes; SendSmartPacket
 						// guarantees at least two.
-						ushort replyType = ByteConverter.C(response.mt, 0);
-						response.mp = 32;
-						response.ms = replyType;
-						response.b = request.b;
+						ushort replyType = ByteConverter.ToUInt16(response.Payload, 0);
+						response.Type = 32;
+						response.Sequence = replyType;
+						response.SmartSequence = request.SmartSequence;
 						return response;
 					}
 					}
-					throw new NotImplementedException("WebHead Cmd " + request.mp.ToString() + " not implemented for the Encoder 10");
+					throw new NotImplementedException("WebHead Cmd " + request.Type.ToString() + " not implemented for the Encoder 10");
 				}
 				catch (AccessDeniedException ex2)
 				{

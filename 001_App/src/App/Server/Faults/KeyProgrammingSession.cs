@@ -46,10 +46,10 @@ namespace App.Server.Faults
 		{
 			ui = context.getWUI();
 			DeviceId id = programmer.GetDeviceId();
-			string hwSerial = ByteConverter.A(id.H(), false);
+			string hwSerial = ByteConverter.ToHex(id.GetBytes(), false);
 			ServerClient server = new ServerSession(context, this).OpenSession(id);
 			LockRecord programmerKey = server.AddProgrammerKey(id);
-			ui.wrkUpdateFooter(I18N._T("communicator.firmware", programmer.GetName(), id.A(' '), id.J()), null);
+			ui.wrkUpdateFooter(I18N._T("communicator.firmware", programmer.GetName(), id.ToSerialString(' '), id.GetVersionString()), null);
 			LandeRenProgrammer landeRen = programmer as LandeRenProgrammer;
 			if (landeRen != null && UpdateFirmware(server, landeRen, id))
 			{
@@ -64,11 +64,11 @@ namespace App.Server.Faults
 				context.CheckCancel(0);
 				summary = programmer.TryReadLock();
 			}
-			string lockName = I18N._T("lockprog.lock", ByteConverter.A(summary.jz, false));
+			string lockName = I18N._T("lockprog.lock", ByteConverter.ToHex(summary.Serial, false));
 			try
 			{
 				programmer.ApplyLockSummary(summary);
-				if (summary.ka == Gen2LockType)
+				if (summary.LockType == Gen2LockType)
 				{
 					ProgramGen2(server, hwSerial, lockName);
 				}
@@ -108,11 +108,11 @@ namespace App.Server.Faults
 		private bool UpdateFirmware(ServerClient server, LandeRenProgrammer landeRen, DeviceId id)
 		{
 			byte[] image = server.GetLockProgrammerFirmware();
-			if (image.Length < 5 || id.A(image[3], image[4]) >= 0)
+			if (image.Length < 5 || id.CompareFirmware(image[3], image[4]) >= 0)
 			{
 				return false;
 			}
-			ui.wrkProgress(I18N._T("lockprog.upgradingFirmware"), I18N._T("version.to", id.J(), image[3] + "." + image[4].ToString("D2")));
+			ui.wrkProgress(I18N._T("lockprog.upgradingFirmware"), I18N._T("version.to", id.GetVersionString(), image[3] + "." + image[4].ToString("D2")));
 			landeRen.ProgramFirmware(image, ui.wrkProgressIncrement, context.CheckCancel);
 			return true;
 		}
@@ -125,9 +125,9 @@ namespace App.Server.Faults
 		private void ProgramGen1(ServerClient server, string hwSerial, LockRecord programmerKey, LockSummary summary, string lockName)
 		{
 			ui.wrkProgress(I18N._T("lockprog.reading"), lockName);
-			LockRecord record = server.GetLockConfig(ByteConverter.A(programmerKey.HeaderBytes(), false), hwSerial, ByteConverter.A(summary.jz, false), null, false);
+			LockRecord record = server.GetLockConfig(ByteConverter.ToHex(programmerKey.HeaderBytes(), false), hwSerial, ByteConverter.ToHex(summary.Serial, false), null, false);
 			byte[] password = record.HeaderBytes();
-			if (!summary.a)
+			if (!summary.IsUnconfigured)
 			{
 				byte[] events = programmer.ConfigureLock(password, ui.wrkProgressIncrement);
 				ResponseData status = programmer.DecodeResult(password);
@@ -158,7 +158,7 @@ namespace App.Server.Faults
 			Gen2LockInfo info = new Gen2LockInfo();
 			info.ug = key != null ? key.ReadPayload() : Gen2("gen2ReadInfo", Gen2ReadInfo, 0, null);
 			Gen2LockConfigPlan plan = server.GetGen2LockConfigPlan(info, null);
-			int count = key != null ? key.ReadCount() : (int)ByteConverter.A(Gen2("gen2EventCount", Gen2EventCount, 0, null), 0);
+			int count = key != null ? key.ReadCount() : (int)ByteConverter.ToUInt32(Gen2("gen2EventCount", Gen2EventCount, 0, null), 0);
 			MemoryStream events = new MemoryStream();
 			for (int i = 0; i < count; i++)
 			{
@@ -182,12 +182,12 @@ namespace App.Server.Faults
 		private byte[] Gen2(string name, int operation, int index, byte[] data)
 		{
 			PacketFrame frame = new PacketFrame(name, Gen2Command, operation);
-			frame.C = index;
+			frame.Address = index;
 			if (data != null)
 			{
-				frame.ty = data;
+				frame.Payload = data;
 			}
-			return ((LandeRenProgrammer)programmer).SendFrameWithRetry(frame, 1).ty;
+			return ((LandeRenProgrammer)programmer).SendFrameWithRetry(frame, 1).Payload;
 		}
 
 		public AppEvent WaitFor(Category category)

@@ -64,15 +64,15 @@ namespace App.Server.Faults
 		{
 			if (data[0] == 2)
 			{
-				EventFrame frame = EventFrame.A(data, 0);
-				if (frame.zu == 12 && frame.zv == 0 && frame.B == 0)
+				EventFrame frame = EventFrame.Parse(data, 0);
+				if (frame.PayloadLength == 12 && frame.Address == 0 && frame.ErrorCode == 0)
 				{
-					if (frame.zt == LandeRenProgrammer.EventLockIn)
+					if (frame.Status == LandeRenProgrammer.EventLockIn)
 					{
 						SupportLog.log("Ignore lock IN event", true, false);
 						return;
 					}
-					if (frame.zt == LandeRenProgrammer.EventLockOut)
+					if (frame.Status == LandeRenProgrammer.EventLockOut)
 					{
 						SupportLog.log("Ignore lock OUT event", true, false);
 					}
@@ -137,7 +137,7 @@ namespace App.Server.Faults
 
 		private void SendFrame(PacketFrame frame)
 		{
-			this.link.A(frame.a(), 0);
+			this.link.A(frame.ToBytes(), 0);
 		}
 
 		/// <summary>
@@ -150,8 +150,8 @@ namespace App.Server.Faults
 			byte[] header = new byte[8];
 			stream.A(header, 0, header.Length);
 			PacketFrame frame = new PacketFrame("response", 0, 0);
-			int length = frame.A(header);
-			if (frame.tx == 0 && length > 0)
+			int length = frame.ReadHeader(header);
+			if (frame.ErrorCode == 0 && length > 0)
 			{
 				byte[] body = new byte[length + 2];
 				if (stream.a > 100)
@@ -159,18 +159,18 @@ namespace App.Server.Faults
 					stream.a = 100;
 				}
 				stream.A(body, 0, body.Length);
-				ushort actual = ByteConverter.a(body, 0, length);
-				ushort expected = ByteConverter.C(body, length);
+				ushort actual = ByteConverter.Crc16(body, 0, length);
+				ushort expected = ByteConverter.ToUInt16(body, length);
 				if (actual != expected)
 				{
 					throw new MalformedResponseException();
 				}
-				frame.ty = new byte[length];
-				Array.Copy(body, 0, frame.ty, 0, length);
+				frame.Payload = new byte[length];
+				Array.Copy(body, 0, frame.Payload, 0, length);
 			}
 			else
 			{
-				frame.ty = new byte[0];
+				frame.Payload = new byte[0];
 			}
 			return frame;
 		}
@@ -182,14 +182,14 @@ namespace App.Server.Faults
 		/// </summary>
 		public PacketFrame SendFrameWithRetry(PacketFrame request, int mode)
 		{
-			if (request.tw == "")
+			if (request.DebugName == "")
 			{
 				throw new ArgumentException("DebugName was not set!");
 			}
 			Exception ex = new ProtocolException("unknown error");
 			Stopwatch stopwatch = new Stopwatch();
 			stopwatch.Restart();
-			for (int i = 0; i < request.tz; i++)
+			for (int i = 0; i < request.MaxAttempts; i++)
 			{
 				this.waiter(0);
 				if (stopwatch.ElapsedMilliseconds >= 5000L)
@@ -201,9 +201,9 @@ namespace App.Server.Faults
 				{
 					SupportLog.log(string.Format("Retrying {0} (attempt {1} of {2}) due to {3} {4}", new object[]
 					{
-						request.tw,
+						request.DebugName,
 						i + 1,
-						request.tz,
+						request.MaxAttempts,
 						ex.GetType().Name,
 						ex.Message
 					}), true, false);
@@ -221,13 +221,13 @@ namespace App.Server.Faults
 					continue;
 				}
 				bool canRetry;
-				(ex, canRetry) = PacketFrame.A(request, response, mode);
+				(ex, canRetry) = PacketFrame.CheckResponse(request, response, mode);
 				if (ex == null)
 				{
 					// The success log appears only when the third or a later attempt succeeds.
 					if (i > 1)
 					{
-						SupportLog.log(string.Format("{0} succeeded after retry", request.tw), true, false);
+						SupportLog.log(string.Format("{0} succeeded after retry", request.DebugName), true, false);
 					}
 					return response;
 				}
@@ -293,17 +293,17 @@ namespace App.Server.Faults
 			int offset = 0;
 			frame[offset++] = (byte)command;
 			frame[offset++] = (byte)status;
-			ByteConverter.A(length, frame, offset);
+			ByteConverter.WriteUInt16(length, frame, offset);
 			offset += 2;
-			ByteConverter.A((ushort)address, frame, offset);
+			ByteConverter.WriteUInt16((ushort)address, frame, offset);
 			offset += 2;
-			ByteConverter.A(ByteConverter.a(frame, 0, offset), frame, offset);
+			ByteConverter.WriteUInt16(ByteConverter.Crc16(frame, 0, offset), frame, offset);
 			offset += 2;
 			if (payload != null)
 			{
 				Array.Copy(payload, 0, frame, offset, length);
 				offset += length;
-				ByteConverter.A(ByteConverter.a(payload, 0, length), frame, offset);
+				ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, length), frame, offset);
 				offset += 2;
 			}
 			this.link.A(frame, 0);
@@ -326,13 +326,13 @@ namespace App.Server.Faults
 			int offset = 0;
 			frame.Command = header[offset++];
 			frame.Status = header[offset++];
-			ushort length = ByteConverter.C(header, offset);
+			ushort length = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
-			frame.Address = ByteConverter.C(header, offset);
+			frame.Address = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
-			frame.DataBytes = ByteConverter.C(header, offset);
+			frame.Result = ByteConverter.ToUInt16(header, offset);
 			offset += 2;
-			ByteConverter.A(header, true, -1, 8);
+			ByteConverter.ToHex(header, true, -1, 8);
 			bool allZero = true;
 			for (offset = 0; offset < 8; offset++)
 			{
@@ -346,9 +346,9 @@ namespace App.Server.Faults
 			{
 				throw new MalformedResponseException();
 			}
-			if (frame.DataBytes != 0)
+			if (frame.Result != 0)
 			{
-				if (frame.DataBytes == 15)
+				if (frame.Result == 15)
 				{
 					throw new NoResponseException();
 				}
@@ -416,8 +416,8 @@ namespace App.Server.Faults
 					{
 						throw new NoResponseException();
 					}
-					ushort expected = ByteConverter.C(body, body.Length - 2);
-					ushort actual = ByteConverter.a(body, 0, body.Length - 2);
+					ushort expected = ByteConverter.ToUInt16(body, body.Length - 2);
+					ushort actual = ByteConverter.Crc16(body, 0, body.Length - 2);
 					if (expected != actual)
 					{
 						throw new MalformedResponseException();
@@ -439,7 +439,7 @@ namespace App.Server.Faults
 			{
 				DeviceFrame frame = this.ExecuteNamed("driveStatus", LandeRenProgrammer.StatusCommandClass, LandeRenProgrammer.StatusCommand, 0, null, null);
 				DeviceId id = new DeviceId(frame.Payload, 4);
-				if (!id.i())
+				if (!id.IsValid())
 				{
 					throw new ProtocolException("Corrupt device ID");
 				}
@@ -477,7 +477,7 @@ namespace App.Server.Faults
 			}
 			this.DrainInput(125);
 			PacketFrame request = new PacketFrame("SendProgrammerFW", 6, 0);
-			request.ty = new byte[2560];
+			request.Payload = new byte[2560];
 			int offset = 0;
 			int total = firmware.Length;
 			progress(0, total);
@@ -489,13 +489,13 @@ namespace App.Server.Faults
 				{
 					count = 2560;
 				}
-				request.C = (offset & 65535);
-				request.b = (offset >> 16 & 255);
-				if (request.ty.Length != count)
+				request.Address = (offset & 65535);
+				request.Status = (offset >> 16 & 255);
+				if (request.Payload.Length != count)
 				{
-					request.ty = new byte[count];
+					request.Payload = new byte[count];
 				}
-				Array.Copy(firmware, offset, request.ty, 0, request.ty.Length);
+				Array.Copy(firmware, offset, request.Payload, 0, request.Payload.Length);
 				this.SendFrameWithRetry(request, 0);
 				offset += count;
 				progress(offset, total);
@@ -516,9 +516,9 @@ namespace App.Server.Faults
 		{
 			return new LockSummary
 			{
-				jz = response.Serial.h(),
-				a = !response.HasFlag(),
-				ka = response.Serial.e()
+				Serial = response.Serial.GetSerialBytes(),
+				IsUnconfigured = !response.HasFlag(),
+				LockType = response.Serial.GetLockType()
 			};
 		}
 

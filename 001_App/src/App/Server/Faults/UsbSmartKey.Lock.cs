@@ -28,19 +28,19 @@ namespace App.Server.Faults
                 {
                     return null;
                 }
-                int kind = keyEvent.a - LockEventBase;
+                int kind = keyEvent.Status - LockEventBase;
                 if (kind >= 0 && kind <= (int)RealtimeLockEvent.LockEventKind.Tamper)
                 {
                     RealtimeLockEvent lockEvent = new RealtimeLockEvent();
                     lockEvent.EventKind = (RealtimeLockEvent.LockEventKind)kind;
-                    lockEvent.Value = (int)keyEvent.mr;
+                    lockEvent.Value = (int)keyEvent.Param1;
                     if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Alarm)
                     {
-                        lockEvent.Payload = new LockCommandResult(keyEvent.mt);
+                        lockEvent.Payload = new LockCommandResult(keyEvent.Payload);
                     }
                     else if (lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Session)
                     {
-                        lockEvent.Details = KeyClient.ToLockSummary(keyEvent.mt);
+                        lockEvent.Details = KeyClient.ToLockSummary(keyEvent.Payload);
                     }
                     return lockEvent;
                 }

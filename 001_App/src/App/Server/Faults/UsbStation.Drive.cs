@@ -25,8 +25,8 @@ namespace App.Server.Faults
                 throw new FileNotFoundException("no key file on " + drivePath);
             }
             KstFileInfo kst = new KstFileInfo();
-            kst.RawHeader = ByteConverter.b(files[0]);
-            return new DeviceId(ByteConverter.C(kst.StationId), 0);
+            kst.RawHeader = ByteConverter.ReadAllBytes(files[0]);
+            return new DeviceId(ByteConverter.FromHex(kst.StationId), 0);
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace App.Server.Faults
         /// </summary>
         public static void WriteFirmware(string drivePath)
         {
-            ByteConverter.A(Path.Combine(drivePath, FirmwareFile), Nordevel.Properties.Resources.HIDStation10);
+            ByteConverter.WriteAllBytes(Path.Combine(drivePath, FirmwareFile), Nordevel.Properties.Resources.HIDStation10);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace App.Server.Faults
         /// </summary>
         public static bool IsValidSerial(DeviceId id)
         {
-            uint serial = id.I();
+            uint serial = id.GetSerialNumber();
             return serial != 0 && serial != 0xFFFFFFFF;
         }
     }

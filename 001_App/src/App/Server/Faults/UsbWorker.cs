@@ -417,7 +417,7 @@ namespace App.Server.Faults
 			else if (ex is HttpStatusException)
 			{
 				HttpStatusException protoEx = (HttpStatusException) ex;
-				resString = Nordevel.I18N._T("{0}. ({1})", ex.Message, ByteConverter.ToHex16(protoEx.ErrorFlags));
+				resString = Nordevel.I18N._T("{0}. ({1})", ex.Message, ByteConverter.ToHex16(protoEx.HttpStatus));
 				return resString;
 			}
 			else
@@ -550,7 +550,7 @@ namespace App.Server.Faults
 				if (this.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
 				{
 					workerUI.wrkProgress(Nordevel.I18N._T("correcting.serial"), "");
-					byte[] serial = ByteConverter.HexToBytes(stationID.Substring(1));
+					byte[] serial = ByteConverter.FromHex(stationID.Substring(1));
 					if (serial.Length != 4)
 					{
 						throw new Exception("Asssertion failed");
@@ -565,7 +565,7 @@ namespace App.Server.Faults
 				return;
 			}
 			
-			Nordevel.SupportLog.log("Station " + station.GetVersion().ToDisplayString(' ') + " is invalid but we have nothing to correct it to.");
+			Nordevel.SupportLog.log("Station " + station.GetVersion().ToSerialString(' ') + " is invalid but we have nothing to correct it to.");
 		}
 		
 		private void checkUpgradeCustomDirectStation(HidStation station)
@@ -578,7 +578,7 @@ namespace App.Server.Faults
 			{
 				workerUI.wrkProgress(Nordevel.I18N._T("upgrading.usb.station.firmware"), Nordevel.I18N._T("version.to", currentVersion, targetVersion));
 				byte[] firmware = Nordevel.Properties.Resources.HIDStation10;
-				Nordevel.SupportLog.log(ByteConverter.ToHexString(ByteConverter.Digest(firmware), false, -1, -1));
+				Nordevel.SupportLog.log(ByteConverter.ToHex(ByteConverter.Digest(firmware), false, -1, -1));
 				station.WriteFirmware(firmware);
 				workerUI.wrkProgress(Nordevel.I18N._T("waiting.for.reboot"), "");
 				station.Reset();
