@@ -7,8 +7,7 @@ using System;
 [Flags]
 public enum LockFlags
 {
-    A = 0,
-    Default = A,
+    None = 0,
     Busy = 1,
     Idle = 2,
     Charging = 4,

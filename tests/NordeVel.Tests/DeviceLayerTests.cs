@@ -24,10 +24,10 @@ namespace NordeVel.Tests
         {
             Devices.Set("{ \"pid\": 374, \"serial\": \"S1\" }");
             DeviceLink link = new DeviceLink(DeviceLink.Find(374).GetPath());
-            Assert.Null(link.a(100));
+            Assert.Null(link.ReadReport(100));
             Devices.None();
             DeviceLink.Query(new[] { 374 });
-            Assert.ThrowsAny<DeviceException>(() => link.a(100));
+            Assert.ThrowsAny<DeviceException>(() => link.ReadReport(100));
             link.Close();
         }
 

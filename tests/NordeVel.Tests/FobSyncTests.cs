@@ -114,7 +114,7 @@ namespace NordeVel.Tests
                     string fob = "\"fob\": { \"serial\": \"5A00000D\", \"events\": 3 }";
                     Enroller("{ " + fob + ", \"front\": 1 }");
                     ui.WaitFor("error: Try again later.");
-                    TakeAway(ui, () => ui.Worker.PostEvent(Category.QuaternaryAltValue));
+                    TakeAway(ui, () => ui.Worker.PostEvent(Category.ErrorDismissed));
                     File.WriteAllText(server.DataFile, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(server.DataFile), ",\\s*\"refuseStatus\":\\s*\"[^\"]*\"", ""));
                     Enroller("{ " + fob + ", \"front\": 2 }");
                     ui.WaitFor("fob: Fob|issued to Fay Example|3 events uploaded (3 in all)|2.95");

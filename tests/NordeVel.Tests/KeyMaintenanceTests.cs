@@ -97,7 +97,7 @@ namespace NordeVel.Tests
             Encoder(null);
             if (dismissError)
             {
-                ui.Worker.PostEvent(Category.QuaternaryAltValue);
+                ui.Worker.PostEvent(Category.ErrorDismissed);
             }
             System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
             while (Count(ui, "info: Please insert a key.") == before && watch.ElapsedMilliseconds < 20000)

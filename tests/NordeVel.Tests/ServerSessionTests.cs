@@ -137,13 +137,13 @@ namespace NordeVel.Tests
         {
             using (ServerStandIn server = new ServerStandIn())
             {
-                CredentialStore.WriteToken(Guid, "TRANSIT-0001");
+                CredentialStore.SaveTransitionCode(Guid, "TRANSIT-0001");
                 ScriptedUI ui = RunToReady(Window(server, null));
                 ui.Stop();
                 Assert.False(ui.Saw("digits"));
                 server.WaitForLog("autoTransition.do -> 200");
                 Assert.NotNull(CredentialStore.GetAuthToken(Guid));
-                Assert.Null(CredentialStore.ReadToken(Guid));
+                Assert.Null(CredentialStore.GetTransitionCode(Guid));
             }
         }
 
@@ -316,13 +316,13 @@ namespace NordeVel.Tests
             Assert.Equal("Default", properties.AccountName);
             Assert.Equal("2.45.0", properties.Nordevel2Version);
             Assert.Equal("downloads/a=b.exe", properties.Nordevel2Path);
-            Assert.Equal(new[] { 3, 10 }, properties.akc);
+            Assert.Equal(new[] { 3, 10 }, properties.EnrollerFirmware);
 
             DeviceConfig old = new DeviceConfig("accountGUID=\n");
             Assert.Equal("", old.AccountGuid);
             Assert.Null(old.AccountName);
             Assert.Null(old.Nordevel2Version);
-            Assert.Null(old.akc);
+            Assert.Null(old.EnrollerFirmware);
 
             AuthResponse issued = new AuthResponse("accountGUID=" + Guid + "\nauthToken=1f7daefbb71a9ae6\n");
             Assert.Equal(Guid, issued.AccountGuid);

@@ -183,7 +183,7 @@ namespace NordeVel.Tests
                 ui.WaitFor("footer: USB Station  0A1B2C3D, firmware 10.00");
                 Assert.Equal("", ui.Settings.StationIDBeingUpdated);
                 // A new pass on the same station finds the serial written.
-                ui.Worker.PostEvent(Category.TertiaryAltValue);
+                ui.Worker.PostEvent(Category.SettingsChanged);
                 WaitForCount(ui, "info: Please insert a key.", 2);
                 Assert.Equal(1, ui.Lines.Count(l => l.StartsWith("confirm:")));
 
@@ -195,7 +195,7 @@ namespace NordeVel.Tests
                 WaitForCount(ui, "confirm:", 2);
                 WaitForCount(ui, "footer: USB Station  00000000", 1);
                 Assert.Equal("", ui.Settings.StationIDBeingUpdated);
-                ui.Worker.PostEvent(Category.TertiaryAltValue);
+                ui.Worker.PostEvent(Category.SettingsChanged);
                 WaitForCount(ui, "footer: USB Station  00000000", 2);
                 Assert.Equal(2, ui.Lines.Count(l => l.StartsWith("confirm:")));
             });
@@ -271,14 +271,14 @@ namespace NordeVel.Tests
                 Station("0A1B2C3D", "{ \"key\": " + Key + " }");
                 Assert.Equal("K1A2B3C4D", station.Fetch(3000).ToSerialString('K'));
                 // Acked: the station does not send it again.
-                Assert.Null(link.a(800));
+                Assert.Null(link.ReadReport(800));
                 Assert.False(station.Validate(300));
 
                 Station("0A1B2C3D", "{}");
                 // The drain before a command takes the key-off event.
                 station.Transmit(new byte[] { 0x0A, 0x1B, 0x2C, 0x3D });
                 Assert.True(station.Validate(0));
-                Assert.Null(link.a(800));
+                Assert.Null(link.ReadReport(800));
             }
             finally
             {

@@ -10,17 +10,17 @@ namespace Codec
 
     public enum Category
     {
-        PrimaryValue, PrimaryAltValue, SecondaryValue, SecondaryAltValue, TertiaryValue, TertiaryAltValue,
-        QuaternaryValue, QuaternaryAltValue, QuinaryValue, QuinaryAltValue, SenaryValue, SenaryAltValue,
-        SeptenaryValue, SeptenaryAltValue, OctonaryValue, OctonaryAltValue, NonaryValue
+        PrimaryValue, StopRequest, Cancel, DigitsEntered, UserCancel, SettingsChanged,
+        Confirmation, ErrorDismissed, QuinaryValue, QuinaryAltValue, SenaryValue, FolderChosen,
+        ProxyLogin, CheckUsbDrives, OctonaryValue, TextEntered, NonaryValue
     }
 
     /// <summary>
     /// Numbering starts at 1, so a zero value matches no named member.
     /// </summary>
-    public enum Priority
+    public enum WebStationReply
     {
-        FirstRank=1, FirstRankAlt=2, SecondRank=3, SecondRankAlt=4, ThirdRank=5, ThirdRankAlt=6,
+        Ack=1, Done=2, Retry=3, Resend=4, ThirdRank=5, ThirdRankAlt=6,
         FourthRank=7, FourthRankAlt=8, FifthRank=9, FifthRankAlt=10, SixthRank=11
     }
 }

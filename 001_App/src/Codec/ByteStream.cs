@@ -15,25 +15,25 @@ namespace Codec
         /// <summary>
         /// How long each report is waited for, in ms.
         /// </summary>
-        public int a;
+        public int TimeoutMs;
 
         public ByteStream(DeviceLink link, int timeoutMs)
         {
             this.link = link;
-            a = timeoutMs;
+            TimeoutMs = timeoutMs;
         }
 
         /// <summary>
         /// Fills count bytes from offset; throws NoResponseException when a report does not come
         /// in time.
         /// </summary>
-        public void A(byte[] buf, int offset, int count)
+        public void Read(byte[] buf, int offset, int count)
         {
             while (count > 0)
             {
                 if (report == null || position >= report.Length)
                 {
-                    report = link.a(a);
+                    report = link.ReadReport(TimeoutMs);
                     position = 0;
                     if (report == null)
                     {

@@ -12,7 +12,7 @@ namespace Codec
 	{
 		private static readonly object sync = new object();
 		
-		public static bool A(string url, X509Certificate certificate)
+		public static bool IsTrusted(string url, X509Certificate certificate)
 		{
 			string name = "CertificateFingerprint_" + new Uri(url).Host;
 			string fingerprint = Fingerprint(certificate);

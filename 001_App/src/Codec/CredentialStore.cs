@@ -38,12 +38,12 @@ namespace Codec
 		/// <summary>
 		/// The stored transition code of the account, sent once for an auto transition.
 		/// </summary>
-		public static string ReadToken(string accountGuid)
+		public static string GetTransitionCode(string accountGuid)
 		{
 			return Read("TransitionCode_" + accountGuid);
 		}
 		
-		public static void WriteToken(string accountGuid, string value)
+		public static void SaveTransitionCode(string accountGuid, string value)
 		{
 			Write("TransitionCode_" + accountGuid, value);
 		}

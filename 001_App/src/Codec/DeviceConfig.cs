@@ -17,7 +17,7 @@ namespace Codec
 		/// <summary>
 		/// The enroller firmware on the server as { major, minor }; null when the server names none.
 		/// </summary>
-		public int[] akc;
+		public int[] EnrollerFirmware;
 		
 		public DeviceConfig(string text)
 		{
@@ -30,13 +30,13 @@ namespace Codec
 			if (values.TryGetValue("enrollerFirmware", out firmware))
 			{
 				string[] parts = firmware.Split('.');
-				this.akc = new int[] { int.Parse(parts[0]), int.Parse(parts[1]) };
+				this.EnrollerFirmware = new int[] { int.Parse(parts[0]), int.Parse(parts[1]) };
 			}
 		}
 		
 		public string Describe()
 		{
-			return "account \"" + this.AccountName + "\" (" + this.AccountGuid + "), client " + this.Nordevel2Version + ", enroller firmware " + (this.akc == null ? "none" : this.akc[0] + "." + this.akc[1]);
+			return "account \"" + this.AccountName + "\" (" + this.AccountGuid + "), client " + this.Nordevel2Version + ", enroller firmware " + (this.EnrollerFirmware == null ? "none" : this.EnrollerFirmware[0] + "." + this.EnrollerFirmware[1]);
 		}
 		
 		/// <summary>

@@ -19,11 +19,6 @@ namespace Codec
             return path;
         }
 
-        public string A()
-        {
-            return path;
-        }
-
         public int GetProductId()
         {
             return (ushort)productId;

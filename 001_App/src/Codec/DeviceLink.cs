@@ -33,11 +33,6 @@ namespace Codec
             return DeviceEnumerator.EnumerateDevices().FindAll(d => Array.IndexOf(productIds, d.GetProductId()) >= 0);
         }
 
-        public static List<DeviceInfo> A(int[] productIds)
-        {
-            return Query(productIds);
-        }
-
         /// <summary>
         /// The first present device with the product id, or null.
         /// </summary>
@@ -56,16 +51,11 @@ namespace Codec
             }
         }
 
-        public void A()
-        {
-            Close();
-        }
-
         /// <summary>
         /// One input report, or null when none came within timeoutMs (0 only takes one already
         /// there).
         /// </summary>
-        public byte[] a(int timeoutMs)
+        public byte[] ReadReport(int timeoutMs)
         {
             byte[] buf = new byte[ReportLength + 1];
             int n = NativeMethods.ReadReport(handle, buf, timeoutMs);
@@ -82,11 +72,11 @@ namespace Codec
         /// Fills count bytes from offset with the reports that follow; false when one does not
         /// come within timeoutMs.
         /// </summary>
-        public bool A(byte[] buf, int offset, int count, int timeoutMs)
+        public bool TryRead(byte[] buf, int offset, int count, int timeoutMs)
         {
             while (count > 0)
             {
-                byte[] report = a(timeoutMs);
+                byte[] report = ReadReport(timeoutMs);
                 if (report == null)
                 {
                     return false;
@@ -103,7 +93,7 @@ namespace Codec
         /// Writes data as consecutive output reports, the last one zero-padded. Each report may
         /// take timeoutMs; 0 means 1000.
         /// </summary>
-        public void A(byte[] data, int timeoutMs = 0)
+        public void Write(byte[] data, int timeoutMs = 0)
         {
             if (timeoutMs <= 0)
             {
@@ -117,7 +107,7 @@ namespace Codec
             }
         }
 
-        public void A(string message, bool logToLog)
+        public void Log(string message, bool logToLog)
         {
             Nordevel.SupportLog.log(message, logToLog, false);
         }

@@ -18,7 +18,7 @@ namespace Codec
 		/// multipart/form-data body. Binary values are sent as file parts named fileName; a null
 		/// value is sent as an empty field.
 		/// </summary>
-		public static byte[] A(Dictionary<string, object> parameters, string fileName)
+		public static byte[] EncodeMultipart(Dictionary<string, object> parameters, string fileName)
 		{
 			MemoryStream body = new MemoryStream();
 			foreach (KeyValuePair<string, object> p in parameters)
@@ -44,7 +44,7 @@ namespace Codec
 		/// <summary>
 		/// application/x-www-form-urlencoded body (UTF-8); a null value is sent empty.
 		/// </summary>
-		public static byte[] A(Dictionary<string, object> parameters)
+		public static byte[] EncodeFormUrlEncoded(Dictionary<string, object> parameters)
 		{
 			StringBuilder body = new StringBuilder();
 			foreach (KeyValuePair<string, object> p in parameters)
@@ -61,7 +61,7 @@ namespace Codec
 		/// <summary>
 		/// The realm of a 407 reply's Proxy-Authenticate header, or null.
 		/// </summary>
-		public static string A(HttpWebResponse response)
+		public static string GetProxyRealm(HttpWebResponse response)
 		{
 			string header = response.Headers["Proxy-Authenticate"];
 			if (header == null)

@@ -6,16 +6,16 @@ namespace Codec
 	/// The getKeyConfig2 reply (ServerClient.GetKeyConfig, which nothing calls). Its layout is not
 	/// in the tree.
 	/// </summary>
-	internal class M
+	internal class KeyConfigReply
 	{
-		public byte[] d;
+		public byte[] Data;
 		
-		public void A(byte[] reply)
+		public void Parse(byte[] reply)
 		{
 			throw new NotImplementedException("getKeyConfig2 reply layout");
 		}
 		
-		public byte[] a(byte[] reply)
+		public byte[] ExtractData(byte[] reply)
 		{
 			throw new NotImplementedException("getKeyConfig2 reply layout");
 		}

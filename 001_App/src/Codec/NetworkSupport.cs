@@ -44,7 +44,7 @@ namespace Codec
 			/// <summary>
 			/// Puts the request into the connection group of id, before it is sent.
 			/// </summary>
-			public static void A(HttpWebRequest request, int id)
+			public static void Assign(HttpWebRequest request, int id)
 			{
 				if (id == 0)
 				{
@@ -63,7 +63,7 @@ namespace Codec
 			/// <summary>
 			/// Called when the request is over.
 			/// </summary>
-			public static void A(HttpWebRequest request)
+			public static void Finish(HttpWebRequest request)
 			{
 				string group = request.ConnectionGroupName;
 				if (group == null)

@@ -5,9 +5,9 @@ namespace Codec
     /// </summary>
     public class PlanStep
     {
-        public string qv;
-        public ushort qw;
-        public ushort qx;
-        public byte[] qy;
+        public string Name;
+        public ushort Service;
+        public ushort Sequence;
+        public byte[] Data;
     }
 }

@@ -19,15 +19,15 @@ namespace Codec
 		/// <summary>
 		/// The message of an error reply: its body when that is plain text, else null.
 		/// </summary>
-		public string A()
+		public string GetErrorMessage()
 		{
-			return this.IsContentType("text/plain") ? this.a() : null;
+			return this.IsContentType("text/plain") ? this.GetText() : null;
 		}
 		
 		/// <summary>
 		/// The body as text, or null when it is empty or not text.
 		/// </summary>
-		public string a()
+		public string GetText()
 		{
 			if (this.data == null || this.data.Length == 0 || !(this.IsContentType("text/") || this.IsContentType("application/json")))
 			{

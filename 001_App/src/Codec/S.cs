@@ -3,12 +3,12 @@ namespace Codec
     /// <summary>
     /// Service ids of the web station 2 commands; plan steps may name others by number.
     /// </summary>
-    public enum S : ushort
+    public enum WebStationService : ushort
     {
-        A = 1,
-        a = 2,
-        b = 3,
-        C = 4,
-        c = 5
+        GetInfo = 1,
+        SendFirmware = 2,
+        VerifyFirmware = 3,
+        SoftReset = 4,
+        ReadSyslog = 5
     }
 }

@@ -63,7 +63,7 @@ namespace Codec
 			
 			// Blocks until the UI answers the proxy dialog. The user name comes back in Extra and
 			// the password in Text.
-			AppEvent res = eventWaiter.WaitFor(Category.SeptenaryValue);
+			AppEvent res = eventWaiter.WaitFor(Category.ProxyLogin);
 			
 			return new Nordevel.ProxySettings() { user = res.Extra, pass = res.Text };
 		}
@@ -73,7 +73,7 @@ namespace Codec
 			// The entry is limited to exactly 8 digits (minimum and maximum are both 8). The
 			// previous entry is shown again so the user can correct it.
 			this.wrkCtx.getWUI().wrkPromptForDigits(Nordevel.I18N._T("pleaseIssuePortableLink"), previousEntry, 8, 8, null, false, "");
-			return eventWaiter.WaitFor(Category.SecondaryAltValue).Code;
+			return eventWaiter.WaitFor(Category.DigitsEntered).Code;
 		}
 		
 		private string getAuthToken(DeviceId device)
@@ -128,7 +128,7 @@ namespace Codec
 			if (device != null)
 			{
 				string commKey = this.getAuthToken(device);
-				string transitionCode = CredentialStore.ReadToken(client.Properties.AccountGuid);
+				string transitionCode = CredentialStore.GetTransitionCode(client.Properties.AccountGuid);
 				string authCode = client.AutoTransition(commKey, transitionCode);
 				if (authCode != null)
 				{
@@ -138,7 +138,7 @@ namespace Codec
 					
 					// The transition code is cleared once it has been used, so a later session
 					// does not try it again.
-					CredentialStore.WriteToken(client.Properties.AccountGuid, null);
+					CredentialStore.SaveTransitionCode(client.Properties.AccountGuid, null);
 					
 					return;
 				}
@@ -303,12 +303,12 @@ namespace Codec
 			string versionURL = serverProps.Nordevel2Path;
 			workerUI.wrkShowConfirmUpdate(Nordevel.I18N._T("serverHasNewerVersion", serverProps.Nordevel2Version, ourVersion), Nordevel.I18N._T("download"), Nordevel.I18N._T("later"), Nordevel.I18N._T("skip.update"), latestVersion);
 			
-			AppEvent res = wrkCtx.WaitForAppEvent(Category.QuaternaryValue);
+			AppEvent res = wrkCtx.WaitForAppEvent(Category.Confirmation);
 			if (res.Confirmed == true)
 			{
 				// User wants to download the software
 				workerUI.wrkShowChooseFolderDialog(Nordevel.I18N._T("select.a.folder.to.download.the.installer.into"));
-				AppEvent fldChoiceRes = wrkCtx.WaitForAppEvent(Category.SenaryAltValue);
+				AppEvent fldChoiceRes = wrkCtx.WaitForAppEvent(Category.FolderChosen);
 				string chosenFilename;
 				int lastSlash = versionURL.LastIndexOf("/");
 				
@@ -339,7 +339,7 @@ namespace Codec
 				
 				workerUI.wrkShowConfirm(Nordevel.I18N._T("the.installer.was.downloaded.to.n.n.n.nplease.exit.nordevel.and.run.the.installer", chosenFile), Nordevel.I18N._T("exit"), Nordevel.I18N._T("cancel"));
 				
-				res = wrkCtx.WaitForAppEvent(Category.QuaternaryValue);
+				res = wrkCtx.WaitForAppEvent(Category.Confirmation);
 				if (res.Confirmed == true)
 				{
 					// User wants to exit and install new version.

@@ -51,7 +51,7 @@ namespace Codec
 		
 		protected bool _ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
 		{
-			if (errors == SslPolicyErrors.None || CertificateTrust.A(this._cfg.DisplayName, certificate))
+			if (errors == SslPolicyErrors.None || CertificateTrust.IsTrusted(this._cfg.DisplayName, certificate))
 			{
 				return true;
 			}
@@ -81,11 +81,11 @@ namespace Codec
 			request.ContentType = req.ContentType;
 			if (req.FormFields.Count > 0)
 			{
-				body = FormEncoder.A(req.FormFields);
+				body = FormEncoder.EncodeFormUrlEncoded(req.FormFields);
 				request.ContentType = req.ContentType ?? "application/x-www-form-urlencoded";
 			}
 			
-			NetworkSupport.ServicePointGuard.A(request, this._cfg.ProtocolVersion);
+			NetworkSupport.ServicePointGuard.Assign(request, this._cfg.ProtocolVersion);
 			try
 			{
 				HttpWebResponse response;
@@ -134,7 +134,7 @@ namespace Codec
 			}
 			finally
 			{
-				NetworkSupport.ServicePointGuard.A(request);
+				NetworkSupport.ServicePointGuard.Finish(request);
 			}
 		}
 	}

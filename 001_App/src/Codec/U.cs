@@ -5,17 +5,17 @@ namespace Codec
     /// <summary>
     /// Decodes the web station 2 info reply, whose first 8 bytes are the station's id.
     /// </summary>
-    public class U
+    public class WebStationInfo
     {
-        public DeviceId rj;
+        public DeviceId Id;
 
-        public bool A(byte[] payload)
+        public bool Decode(byte[] payload)
         {
             if (payload == null || payload.Length < 8)
                 return false;
 
-            rj = new DeviceId(payload, 0);
-            return rj.IsValid();
+            Id = new DeviceId(payload, 0);
+            return Id.IsValid();
         }
     }
 }

@@ -12,9 +12,9 @@ namespace Codec
     /// </summary>
     public class UpdatePlan
     {
-        public List<PlanStep> qz = new List<PlanStep>();
+        public List<PlanStep> Steps = new List<PlanStep>();
 
-        public void A(byte[] plan)
+        public void Parse(byte[] plan)
         {
             int pos = 0;
             while (pos < plan.Length)
@@ -24,19 +24,19 @@ namespace Codec
                     throw new StateException("data too short for plan step");
 
                 PlanStep step = new PlanStep();
-                step.qv = Encoding.ASCII.GetString(plan, pos + 1, nameLength);
+                step.Name = Encoding.ASCII.GetString(plan, pos + 1, nameLength);
                 pos += 1 + nameLength;
-                step.qw = ByteConverter.ToUInt16(plan, pos);
-                step.qx = ByteConverter.ToUInt16(plan, pos + 2);
+                step.Service = ByteConverter.ToUInt16(plan, pos);
+                step.Sequence = ByteConverter.ToUInt16(plan, pos + 2);
                 int dataLength = ByteConverter.ToUInt16(plan, pos + 4);
                 pos += 6;
                 if (plan.Length - pos < dataLength)
                     throw new StateException("data too short for plan step");
 
-                step.qy = new byte[dataLength];
-                System.Array.Copy(plan, pos, step.qy, 0, dataLength);
+                step.Data = new byte[dataLength];
+                System.Array.Copy(plan, pos, step.Data, 0, dataLength);
                 pos += dataLength;
-                qz.Add(step);
+                Steps.Add(step);
             }
         }
     }

@@ -78,7 +78,7 @@ namespace Nordevel
             okButton.Click += (s, e) => Answer(true);
             secondButton.Click += (s, e) => Answer(false);
             dismissButton.Text = I18N._T("ok");
-            dismissButton.Click += (s, e) => { dismissButton.Visible = false; worker.PostEvent(Category.QuaternaryAltValue); };
+            dismissButton.Click += (s, e) => { dismissButton.Visible = false; worker.PostEvent(Category.ErrorDismissed); };
             cancelButton.Text = I18N._T("cancel");
             cancelButton.Click += (s, e) => worker.PostCancel();
             AcceptButton = okButton;
@@ -109,7 +109,7 @@ namespace Nordevel
             MenuStrip menu = new MenuStrip();
             menu.Items.Add(new ToolStripMenuItem(I18N._T("menu.settings"), null, (s, e) => ShowSettings()));
             menu.Items.Add(options);
-            menu.Items.Add(new ToolStripMenuItem(I18N._T("menu.checkUsbDrives"), null, (s, e) => worker.PostEvent(Category.SeptenaryAltValue)));
+            menu.Items.Add(new ToolStripMenuItem(I18N._T("menu.checkUsbDrives"), null, (s, e) => worker.PostEvent(Category.CheckUsbDrives)));
             menu.Items.Add(new ToolStripMenuItem(I18N._T("exit"), null, (s, e) => Close()));
             MainMenuStrip = menu;
 
@@ -169,7 +169,7 @@ namespace Nordevel
                         dialog.Save();
                     }
                     // Starts the worker's pass over, with the new settings.
-                    worker.PostEvent(Category.TertiaryAltValue);
+                    worker.PostEvent(Category.SettingsChanged);
                 }
             }
         }
@@ -344,7 +344,7 @@ namespace Nordevel
             OnUI(() =>
             {
                 ShowMessage(question, SystemColors.ControlText, "");
-                Ask(okText, cancelText, ok => new AppEvent(Category.QuaternaryValue) { Confirmed = ok });
+                Ask(okText, cancelText, ok => new AppEvent(Category.Confirmation) { Confirmed = ok });
             });
         }
 
@@ -367,7 +367,7 @@ namespace Nordevel
                         }
                         Properties.Settings.Default.Save();
                     }
-                    return new AppEvent(Category.QuaternaryValue) { Confirmed = ok };
+                    return new AppEvent(Category.Confirmation) { Confirmed = ok };
                 });
                 skipBox.Text = skipText;
                 skipBox.Checked = false;
@@ -386,7 +386,7 @@ namespace Nordevel
                     dialog.Description = title;
                     if (dialog.ShowDialog(this) == DialogResult.OK)
                     {
-                        worker.PostEvent(new AppEvent(Category.SenaryAltValue) { Data = dialog.SelectedPath });
+                        worker.PostEvent(new AppEvent(Category.FolderChosen) { Data = dialog.SelectedPath });
                     }
                     else
                     {
@@ -402,7 +402,7 @@ namespace Nordevel
             {
                 ShowMessage(prompt, SystemColors.ControlText, errorText);
                 detailLabel.ForeColor = Color.Red;
-                Ask(I18N._T("ok"), null, ok => new AppEvent(Category.SecondaryAltValue) { Code = inputBox.Text });
+                Ask(I18N._T("ok"), null, ok => new AppEvent(Category.DigitsEntered) { Code = inputBox.Text });
                 ShowInput(previousValue, masked);
                 inputBox.MaxLength = maxDigits;
                 digitsPattern = new Regex("^[0-9]{" + minDigits + "," + maxDigits + "}$");
@@ -415,7 +415,7 @@ namespace Nordevel
             OnUI(() =>
             {
                 ShowMessage(p.title, SystemColors.ControlText, p.detail);
-                Ask(p.btnOK, null, ok => new AppEvent(Category.OctonaryAltValue) { Token = inputBox.Text });
+                Ask(p.btnOK, null, ok => new AppEvent(Category.TextEntered) { Token = inputBox.Text });
                 ShowInput("", false);
             });
         }
@@ -425,7 +425,7 @@ namespace Nordevel
             OnUI(() =>
             {
                 ShowMessage(I18N._T("proxy.login", proxyHost), SystemColors.ControlText, "");
-                Ask(I18N._T("ok"), null, ok => new AppEvent(Category.SeptenaryValue) { Extra = inputBox.Text, Text = passwordBox.Text });
+                Ask(I18N._T("ok"), null, ok => new AppEvent(Category.ProxyLogin) { Extra = inputBox.Text, Text = passwordBox.Text });
                 inputLabel.Text = I18N._T("proxy.user");
                 inputLabel.Visible = true;
                 ShowInput(suggestion != null ? suggestion.user : "", false);

@@ -96,12 +96,12 @@ namespace NordeVel.Tests.Support
             }
         }
 
-        public static AppEvent Digits(string code) { return new AppEvent(Category.SecondaryAltValue) { Code = code }; }
-        public static AppEvent Confirm(bool yes) { return new AppEvent(Category.QuaternaryValue) { Confirmed = yes }; }
-        public static AppEvent Folder(string path) { return new AppEvent(Category.SenaryAltValue) { Data = path }; }
-        public static AppEvent Text(string token) { return new AppEvent(Category.OctonaryAltValue) { Token = token }; }
-        public static AppEvent ProxyLogin(string user, string password) { return new AppEvent(Category.SeptenaryValue) { Extra = user, Text = password }; }
-        public static AppEvent Cancel() { return new AppEvent(Category.SecondaryValue); }
+        public static AppEvent Digits(string code) { return new AppEvent(Category.DigitsEntered) { Code = code }; }
+        public static AppEvent Confirm(bool yes) { return new AppEvent(Category.Confirmation) { Confirmed = yes }; }
+        public static AppEvent Folder(string path) { return new AppEvent(Category.FolderChosen) { Data = path }; }
+        public static AppEvent Text(string token) { return new AppEvent(Category.TextEntered) { Token = token }; }
+        public static AppEvent ProxyLogin(string user, string password) { return new AppEvent(Category.ProxyLogin) { Extra = user, Text = password }; }
+        public static AppEvent Cancel() { return new AppEvent(Category.Cancel); }
 
         public SettingsFromUI getSettingsFromUI() { return Settings; }
         public void wrkProgress(string title, string detail) { Record("progress", title, detail); }

@@ -122,7 +122,7 @@ namespace App.Server
             do
             {
                 ui.wrkPromptForDigits(Nordevel.I18N._T("flock.enterLoginNumber"), digits, 0, 8, null, false, error);
-                digits = context.WaitForAppEvent(Category.SecondaryAltValue).Code;
+                digits = context.WaitForAppEvent(Category.DigitsEntered).Code;
                 error = client.AddLock(lockRef, digits);
             }
             while (error != null);

@@ -113,7 +113,7 @@ namespace App.Server
                         ui.wrkShowError(Nordevel.I18N._T("deviceCommandFailed"));
                         // A protocol failure leaves the error on screen until the user cancels,
                         // then the loop starts over.
-                        context.WaitForAppEvent(Category.QuaternaryAltValue);  // wait for ctrl+C
+                        context.WaitForAppEvent(Category.ErrorDismissed);  // wait for ctrl+C
                     }
                 }
             }
@@ -205,11 +205,11 @@ namespace App.Server
             {
                 // A server that reports no akc version cannot be used with this device, so the
                 // session stops here.
-                if (client.Properties.akc == null)
+                if (client.Properties.EnrollerFirmware == null)
                 {
                     throw new UserFacingException(Nordevel.I18N._T("serverTooOldForDevice"));
                 }
-                this.UpgradeFirmwareIfNeeded(client.Properties.akc, client);
+                this.UpgradeFirmwareIfNeeded(client.Properties.EnrollerFirmware, client);
             }
             return client.BuildRequest();
         }

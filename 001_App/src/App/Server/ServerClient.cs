@@ -69,7 +69,7 @@ namespace App.Server
             {
                 return true;
             }
-            if (CertificateTrust.A(this.baseUrl, certificate))
+            if (CertificateTrust.IsTrusted(this.baseUrl, certificate))
             {
                 return true;
             }
@@ -133,7 +133,7 @@ namespace App.Server
             }
             try
             {
-                NetworkSupport.ServicePointGuard.A(request, 0);
+                NetworkSupport.ServicePointGuard.Assign(request, 0);
                 Stream stream = request.GetRequestStream();
                 stream.Write(body, 0, body.Length);
                 stream.Close();
@@ -141,7 +141,7 @@ namespace App.Server
             }
             finally
             {
-                NetworkSupport.ServicePointGuard.A(request);
+                NetworkSupport.ServicePointGuard.Finish(request);
             }
         }
 
@@ -172,12 +172,12 @@ namespace App.Server
             if (this.HasBinaryValue(parameters))
             {
                 contentType = "multipart/form-data; boundary=3vRpsD6Ax8OfXyhXMllt2";
-                body = FormEncoder.A(parameters, "");
+                body = FormEncoder.EncodeMultipart(parameters, "");
             }
             else
             {
                 contentType = "application/x-www-form-urlencoded";
-                body = FormEncoder.A(parameters);
+                body = FormEncoder.EncodeFormUrlEncoded(parameters);
             }
             HttpWebResponse response;
             int attempts = 0;
@@ -196,7 +196,7 @@ namespace App.Server
                     {
                         if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
                         {
-                            string realm = FormEncoder.A(response);
+                            string realm = FormEncoder.GetProxyRealm(response);
                             if (realm == null)
                             {
                                 realm = "?";
@@ -319,7 +319,7 @@ namespace App.Server
                 request.ContentLength = 0L;
                 try
                 {
-                    NetworkSupport.ServicePointGuard.A(request, 0);
+                    NetworkSupport.ServicePointGuard.Assign(request, 0);
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                     int status = (int)response.StatusCode;
                     if (status != 200)
@@ -333,7 +333,7 @@ namespace App.Server
                 }
                 finally
                 {
-                    NetworkSupport.ServicePointGuard.A(request);
+                    NetworkSupport.ServicePointGuard.Finish(request);
                 }
             }
             finally
@@ -360,7 +360,7 @@ namespace App.Server
             return result.ResponseText != null && result.ResponseText.StartsWith("1");
         }
 
-        internal M GetKeyConfig(byte[] status, int progCode, string newPin)
+        internal KeyConfigReply GetKeyConfig(byte[] status, int progCode, string newPin)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("progCode", progCode.ToString());
@@ -369,9 +369,9 @@ namespace App.Server
             parameters.Add("api2024", "-");
             HttpResponse result = this.Post("services/cellnode/getKeyConfig2.do", parameters, LongTimeoutSeconds);
             result.ThrowIfFailed();
-            M config = new M();
-            config.A(result.ResponseBytes);
-            config.d = config.a(result.ResponseBytes);
+            KeyConfigReply config = new KeyConfigReply();
+            config.Parse(result.ResponseBytes);
+            config.Data = config.ExtractData(result.ResponseBytes);
             return config;
         }
 

@@ -63,19 +63,19 @@ namespace NordeVel.KeyApi
             // reconfiguration.
             UpdatePlan plan = saved_config_for(_dev_info);
 
-            SupportLog.log(plan.qz.Count + " plan steps", enclosing_event: true);
+            SupportLog.log(plan.Steps.Count + " plan steps", enclosing_event: true);
 
             int seq_base = 1;
             // Two extra progress slots: one is already taken by the start value, the other by the
             // final completion step after the reset.
-            int seq_max = plan.qz.Count + 2;
-            foreach( PlanStep step in plan.qz )
+            int seq_max = plan.Steps.Count + 2;
+            foreach( PlanStep step in plan.Steps )
             {
-                SupportLog.log("step: " + step.qv + ", " + step.qy.Length + " bytes", enclosing_event: true);
+                SupportLog.log("step: " + step.Name + ", " + step.Data.Length + " bytes", enclosing_event: true);
 
                 // Steps are sent in plan order with their stored sequence numbers; a failed step
                 // throws and leaves later steps unsent.
-                _comm.SendCommand(step.qv, step.qw, step.qx, step.qy);
+                _comm.SendCommand(step.Name, step.Service, step.Sequence, step.Data);
 
                 seq_base++;
                 _wui.wrkProgressIncrement(seq_base, seq_max);
@@ -117,7 +117,7 @@ namespace NordeVel.KeyApi
                 _wui.wrkPromptForText(wuip);
 
                 // this should cancel wait if 'cancel' is clicked
-                AppEvent ret = _context.WaitForAppEvent(Category.OctonaryAltValue);
+                AppEvent ret = _context.WaitForAppEvent(Category.TextEntered);
                 // An empty or missing token is treated the same as a cancel click.
                 if (ret.Token == null || ret.Token == "")
                     throw new UserFacingException(I18N._T("canceled"));
@@ -157,12 +157,12 @@ namespace NordeVel.KeyApi
         DeviceSession waitForDevice()
         { 
             // Looks for the station product id; only the first match is used.
-            List<DeviceInfo> l = DeviceLink.A(new int[] { DeviceSession.ProductId });
+            List<DeviceInfo> l = DeviceLink.Query(new int[] { DeviceSession.ProductId });
             if(0 < l.Count)
             { 
                 // Short pause before reopening, per the existing note about full-close.
                 _context.CheckCancel(125);  // full-close disables connection right-away
-                return new DeviceSession(new DeviceLink(l[0].A()), new CancelCallback(_context.CheckCancel));
+                return new DeviceSession(new DeviceLink(l[0].GetPath()), new CancelCallback(_context.CheckCancel));
             }
 
             return null;
@@ -219,7 +219,7 @@ namespace NordeVel.KeyApi
         {
             byte[] data = _bootloader.GetConfigPlan(dev_info);
             UpdatePlan plan = new UpdatePlan();
-            plan.A(data);
+            plan.Parse(data);
 
             return plan;
         }

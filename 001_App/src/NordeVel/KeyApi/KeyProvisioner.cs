@@ -30,7 +30,7 @@ namespace NordeVel.KeyApi {
         /// when paired and not charging.
         /// </summary>
         private void isInspecting(bool inspecting, int timeout) {
-            LockFlags flags = LockFlags.Default;
+            LockFlags flags = LockFlags.None;
             if (inspecting) {
                 flags |= LockFlags.Busy;
             } else {
@@ -309,7 +309,7 @@ namespace NordeVel.KeyApi {
         private string promptForPin(string pinMessage, string prevValue) {
             // PINs are 4 to 8 digits.
             workerContext.getWUI().wrkPromptForDigits(pinMessage, prevValue, 4, 8, null, true, "");
-            return this.WaitFor(Category.SecondaryAltValue).Code;
+            return this.WaitFor(Category.DigitsEntered).Code;
         }
 
         private void askSetNewPin(KeyInfo cmdInfo) {
@@ -798,7 +798,7 @@ namespace NordeVel.KeyApi {
                         // A 500 that carries a message aborts at once: the key is told, and the
                         // server text is shown to the user.
                         if (responseData.httpStatus == 500) {
-                            var errmsg = responseData.A();
+                            var errmsg = responseData.GetErrorMessage();
                             if (errmsg != null) {
                                 keyClient.SetName("error message from server");
                                 throw new UserFacingException(errmsg);
@@ -814,7 +814,7 @@ namespace NordeVel.KeyApi {
                             msg += "; fenmenex_err_message=" + responseData.headers["fenmenex_err_message"];
                             logresp = false;
                         }
-                        string respbody = responseData.a();
+                        string respbody = responseData.GetText();
                         if (logresp && respbody != null && respbody.Length < 500) {
                             msg += ": " + respbody;
                         }
@@ -908,7 +908,7 @@ namespace NordeVel.KeyApi {
             var wui = workerContext.getWUI();
             // Issue or mission numbers are 3 to 10 digits.
             wui.wrkPromptForDigits(promptMsg, str, 3, 10, null, false, "");
-            return this.WaitFor(Category.SecondaryAltValue).Code;
+            return this.WaitFor(Category.DigitsEntered).Code;
         }
 
         private void updateKeyInfo(string keyName) {
@@ -971,7 +971,7 @@ namespace NordeVel.KeyApi {
             string msg = Nordevel.I18N._T("btfwupd.confirmUpdateRadio");
             wui.wrkShowConfirm(msg, Nordevel.I18N._T("upgrade"), Nordevel.I18N._T("no"));
 
-            bool update_confirmed = workerContext.WaitForAppEvent(Category.QuaternaryValue).Confirmed;
+            bool update_confirmed = workerContext.WaitForAppEvent(Category.Confirmation).Confirmed;
             if (!update_confirmed) {
                 this.clearCoreBluetoothUpdateRequest();
                 return;

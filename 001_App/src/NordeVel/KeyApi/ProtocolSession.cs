@@ -89,7 +89,7 @@ namespace NordeVel.KeyApi
 
                     if (iAck != null)
                     {
-                        Port.A(iAck.ToBytes(false));
+                        Port.Write(iAck.ToBytes(false));
                     }
 
                     Notify(iPending);
@@ -135,7 +135,7 @@ namespace NordeVel.KeyApi
                 if (iAttempt > 1)
                 {
                     Step(ResendCommand);
-                    Port.A("Preparing to resend due to " + iLastError.Message, true);
+                    Port.Log("Preparing to resend due to " + iLastError.Message, true);
                 }
                 else
                 {
@@ -145,7 +145,7 @@ namespace NordeVel.KeyApi
                 // Clearing stale input before sending keeps a late reply to an earlier attempt
                 // from being taken as the answer to this one.
                 DrainReceiveBuffer();
-                Port.A(iRequestData, 0);
+                Port.Write(iRequestData, 0);
 
                 iLastError = null;
 
@@ -161,7 +161,7 @@ namespace NordeVel.KeyApi
 
                         if (iAck != null)
                         {
-                            Port.A(iAck.ToBytes(false));
+                            Port.Write(iAck.ToBytes(false));
                         }
 
                         Notify(iResponse);
@@ -248,7 +248,7 @@ namespace NordeVel.KeyApi
 
             if (iAck != null)
             {
-                Port.A(iAck.ToBytes(false));
+                Port.Write(iAck.ToBytes(false));
             }
 
             return iEvent;
@@ -264,7 +264,7 @@ namespace NordeVel.KeyApi
 
             mOutOfSync = false;
 
-            byte[] rawBase = Port.a(pCmdWaitTimeout);
+            byte[] rawBase = Port.ReadReport(pCmdWaitTimeout);
 
             if (rawBase == null)
             {
@@ -305,7 +305,7 @@ namespace NordeVel.KeyApi
                 Array.Copy(rawBase, Packet.HeaderLength, iData, 0, iDataSize);
 
                 // A short read returns null without marking the stream out of sync.
-                if (!Port.A(iData, iDataSize, iData.Length - iDataSize, 250))
+                if (!Port.TryRead(iData, iDataSize, iData.Length - iDataSize, 250))
                 {
                     return null;
                 }

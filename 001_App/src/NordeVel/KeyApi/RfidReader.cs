@@ -57,11 +57,11 @@ namespace NordeVel.KeyApi
         private byte[] Exchange(byte command, byte[] data)
         {
             // Drops replies left over from an earlier exchange.
-            while (link.a(0) != null)
+            while (link.ReadReport(0) != null)
             {
             }
-            link.A(ByteConverter.Concat(new byte[] { command }, data), 0);
-            byte[] reply = link.a(ReplyTimeoutMs);
+            link.Write(ByteConverter.Concat(new byte[] { command }, data), 0);
+            byte[] reply = link.ReadReport(ReplyTimeoutMs);
             if (reply == null)
             {
                 throw new NoResponseException();

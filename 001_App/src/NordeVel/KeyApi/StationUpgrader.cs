@@ -59,7 +59,7 @@ namespace NordeVel.KeyApi
 				bool found = false;
 				foreach (DeviceInfo known in before)
 				{
-					if (known.A() == device.A())
+					if (known.GetPath() == device.GetPath())
 					{
 						found = true;
 						break;
@@ -88,7 +88,7 @@ namespace NordeVel.KeyApi
 			{
 				string stationDrive = drives["USB STATION"];
 				this.ui.wrkShowConfirm(I18N._T("your.usb.station.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
-				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+				if (!this.context.WaitForAppEvent(Category.Confirmation).Confirmed)
 				{
 					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.usb.station"));
 				}
@@ -97,7 +97,7 @@ namespace NordeVel.KeyApi
 				// The list is taken before the firmware write, so the device that reappears
 				// afterwards can be told apart as new.
 				int[] stationPids = new int[] { 328 };
-				List<DeviceInfo> stationsBefore = DeviceLink.A(stationPids);
+				List<DeviceInfo> stationsBefore = DeviceLink.Query(stationPids);
 				this.ui.wrkProgress(I18N._T("upgrading.usb.station.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
 				this.ui.wrkUpdateStationIDBeingUpdated(stationId.ToSerialString(' '));
 				UsbStation.WriteFirmware(stationDrive);
@@ -113,11 +113,11 @@ namespace NordeVel.KeyApi
 						this.ui.wrkProgress(I18N._T("the.station.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
 					}
 					this.context.CheckCancel(1000);
-					newDevice = this.FindNewDevice(stationsBefore, DeviceLink.A(stationPids));
+					newDevice = this.FindNewDevice(stationsBefore, DeviceLink.Query(stationPids));
 				}
 				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
 				Thread.Sleep(500);
-				DeviceLink link = new DeviceLink(newDevice.A());
+				DeviceLink link = new DeviceLink(newDevice.GetPath());
 				try
 				{
 					HidStation station = new HidStation(link, new CancelCallback(this.context.CheckCancel));
@@ -125,7 +125,7 @@ namespace NordeVel.KeyApi
 				}
 				finally
 				{
-					link.A();
+					link.Close();
 				}
 				this.ui.wrkShowInfo(I18N._T("success"));
 				this.context.CheckCancel(2000);
@@ -135,7 +135,7 @@ namespace NordeVel.KeyApi
 			{
 				string readerDrive = drives["RFID READER"];
 				this.ui.wrkShowConfirm(I18N._T("your.rfid.reader.needs.new.firmware.to.work.with.this.version.of.nordevel"), I18N._T("upgrade"), null);
-				if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+				if (!this.context.WaitForAppEvent(Category.Confirmation).Confirmed)
 				{
 					throw new UserFacingException(I18N._T("upgrade.canceled.please.unplug.rfid.reader"));
 				}
@@ -143,7 +143,7 @@ namespace NordeVel.KeyApi
 				DeviceId readerId = RfidReaderStation.ReadRfidKey(readerDrive);
 				SupportLog.log("Serial before upgrade: " + readerId.ToSerialString(' '), true, false);
 				int[] readerPids = new int[] { 355 };
-				List<DeviceInfo> readersBefore = DeviceLink.A(readerPids);
+				List<DeviceInfo> readersBefore = DeviceLink.Query(readerPids);
 				this.ui.wrkProgress(I18N._T("upgrading.rfid.reader.firmware", new object[] { I18N._T("do.not.unplug.the.usb.cable") }), "");
 				this.ui.wrkUpdateStationIDBeingUpdated(readerId.ToSerialString(' '));
 				RfidReaderStation.WriteRfidFirmware(readerDrive);
@@ -157,11 +157,11 @@ namespace NordeVel.KeyApi
 						this.ui.wrkProgress(I18N._T("the.reader.has.not.reconnected.yet"), I18N._T("try.unplug.it.and.then.reconnect.it"));
 					}
 					this.context.CheckCancel(1000);
-					newReader = this.FindNewDevice(readersBefore, DeviceLink.A(readerPids));
+					newReader = this.FindNewDevice(readersBefore, DeviceLink.Query(readerPids));
 				}
 				this.ui.wrkProgress(I18N._T("verifying.upgrade"), "");
 				Thread.Sleep(500);
-				DeviceLink readerLink = new DeviceLink(newReader.A());
+				DeviceLink readerLink = new DeviceLink(newReader.GetPath());
 				try
 				{
 					RfidReader reader = new RfidReader(readerLink, new CancelCallback(this.context.CheckCancel));
@@ -169,7 +169,7 @@ namespace NordeVel.KeyApi
 				}
 				finally
 				{
-					readerLink.A();
+					readerLink.Close();
 				}
 				this.ui.wrkShowInfo(I18N._T("success"));
 				this.context.CheckCancel(2000);
@@ -181,7 +181,7 @@ namespace NordeVel.KeyApi
 				{
 					string webStationDrive = drives["WEB STATION"];
 					this.ui.wrkShowConfirm("Web Station Found. Click Configure to update the network settings in the Web Station.", "Configure", "Cancel");
-					if (!this.context.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+					if (!this.context.WaitForAppEvent(Category.Confirmation).Confirmed)
 					{
 						throw new UserFacingException("Please disconnect the Web Station");
 					}

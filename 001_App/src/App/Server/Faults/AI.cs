@@ -17,7 +17,7 @@ namespace App.Server.Faults
         /// <summary>
         /// Defaults: timeout -1, mask LockFlags.A, interval 250.
         /// </summary>
-        void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250);
+        void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250);
         void SetEnabled(bool enabled);
         bool IsOpen();
         bool TryComplete();

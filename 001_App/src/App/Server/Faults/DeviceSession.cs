@@ -26,14 +26,14 @@ namespace App.Server.Faults
 
         public void Reset()
         {
-            com.A();
+            com.Close();
         }
 
         public void Close()
         {
             // info log
 
-            Codec.T cmd = new Codec.T("getInfoCmd", Codec.S.A);
+            Codec.WebStationCommand cmd = new Codec.WebStationCommand("getInfoCmd", Codec.WebStationService.GetInfo);
             Exchange(cmd);
         }
 
@@ -41,7 +41,7 @@ namespace App.Server.Faults
 
         void flush()
         {
-            while(com.a(50) != null)
+            while(com.ReadReport(50) != null)
             {
                 token_handler(0);
             }
@@ -51,7 +51,7 @@ namespace App.Server.Faults
         /// Sends the command in 64-byte packets, reading a status reply after each; the reply to
         /// the last packet also carries the response header.
         /// </summary>
-        CommandResponse Exchange(Codec.T sSend)
+        CommandResponse Exchange(Codec.WebStationCommand sSend)
         {
             bool bLastPacket;
             int iTimeout;
@@ -61,14 +61,14 @@ namespace App.Server.Faults
             int iCursor;
             int iResponseRetries;
 
-            CmdBuff = sSend.A();
+            CmdBuff = sSend.Encode();
 
             PacketBuff = new byte[64];
 
             ResponseBuf = null;
             
             // flush rx buff
-            if (sSend.ri)
+            if (sSend.FlushInput)
                 flush();
 
             // Intermediate packets wait 250 ms; only the last packet uses the command's own
@@ -90,35 +90,35 @@ namespace App.Server.Faults
                 else
                 {
                     bLastPacket = true;
-                    iTimeout = sSend.rh;
+                    iTimeout = sSend.ReplyTimeout;
                 }
 
                 Array.Copy(CmdBuff, iCursor, PacketBuff, 0, packet_length);
-                com.A(PacketBuff);
+                com.Write(PacketBuff);
 
-                ResponseBuf = com.a(iTimeout);
+                ResponseBuf = com.ReadReport(iTimeout);
                 if (ResponseBuf == null)
-                    throw new ProtocolException(sSend.rd + ": timeout waiting for response");
+                    throw new ProtocolException(sSend.Name + ": timeout waiting for response");
 
                 iCursor += packet_length;
 
-                Priority resp = (Priority)ResponseBuf[0];
+                WebStationReply resp = (WebStationReply)ResponseBuf[0];
                 switch (resp)
                 {
                     // 'Done' ends the command, so it is only legal once the final packet is out.
-                    case Priority.FirstRankAlt:
+                    case WebStationReply.Done:
                         // 'done' is OK, if this was the last packet
                         if (!bLastPacket)
-                            throw new ProtocolException(sSend.rd + ": unexpected 'done' response before finished sending");
+                            throw new ProtocolException(sSend.Name + ": unexpected 'done' response before finished sending");
 
                         break;
 
-                    case Priority.SecondRank:
-                    case Priority.SecondRankAlt:
-                        if (iResponseRetries < sSend.a)
+                    case WebStationReply.Retry:
+                    case WebStationReply.Resend:
+                        if (iResponseRetries < sSend.MaxAttempts)
                         {
                             iResponseRetries++;
-                            Nordevel.SupportLog.log(sSend.rd + ": retry due to response code " + resp.ToString(), enclosing_event: true);
+                            Nordevel.SupportLog.log(sSend.Name + ": retry due to response code " + resp.ToString(), enclosing_event: true);
 
                             Thread.Sleep(500);
 
@@ -128,14 +128,14 @@ namespace App.Server.Faults
                             iCursor = 0;
                         }
                         else
-                            throw new ProtocolException(sSend.rd + ": wrong response code " + ResponseBuf[0]);
+                            throw new ProtocolException(sSend.Name + ": wrong response code " + ResponseBuf[0]);
                         break;
                     
                     default:
-                        throw new ProtocolException(sSend.rd + ": wrong response code " + ResponseBuf[0]);
+                        throw new ProtocolException(sSend.Name + ": wrong response code " + ResponseBuf[0]);
                     
                     // Plain acknowledgement; keep sending.
-                    case Priority.FirstRank:
+                    case WebStationReply.Ack:
                         break;
                 }
             }
@@ -148,7 +148,7 @@ namespace App.Server.Faults
         /// Reply layout: status byte, 16-bit length at offset 1, 16-bit checksum at offset 3,
         /// payload from offset 5.
         /// </summary>
-        CommandResponse ReadResponse(Codec.T sSend, byte[] ResponseBuf)
+        CommandResponse ReadResponse(Codec.WebStationCommand sSend, byte[] ResponseBuf)
         {
             CommandResponse sRet;
             int iLength;
@@ -176,9 +176,9 @@ namespace App.Server.Faults
 
                 while (iCur < iLength)
                 {
-                    byte[] buff1 = com.a(125);
+                    byte[] buff1 = com.ReadReport(125);
                     if (buff1 == null)
-                        throw new ProtocolException(sSend.rd + ": timeout while reading payload (" + iCur + "/" + iLength + ")");
+                        throw new ProtocolException(sSend.Name + ": timeout while reading payload (" + iCur + "/" + iLength + ")");
 
                     int iCopyLength = iLength - iCur;
                     if (iCopyLength > buff1.Length)
@@ -191,7 +191,7 @@ namespace App.Server.Faults
                 //---------------
 
                 if (ByteConverter.Crc16(sRet.Payload, 0, -1) != iChecksum)
-                    throw new ProtocolException(sSend.rd + ": corrupt response");
+                    throw new ProtocolException(sSend.Name + ": corrupt response");
             }
             else if (iLength == 0)
             {
@@ -203,22 +203,22 @@ namespace App.Server.Faults
                 Array.Copy(ResponseBuf, 5, sRet.Payload, 0, iLength);
 
                 if (ByteConverter.Crc16(sRet.Payload, 0, -1) != iChecksum)
-                    throw new ProtocolException(sSend.rd + ": corrupt response");
+                    throw new ProtocolException(sSend.Name + ": corrupt response");
             }
 
             return sRet;
         }
 
-        Codec.U ReadInfo()
+        Codec.WebStationInfo ReadInfo()
         {
-            Codec.T cmd = new Codec.T("getInfoCmd", Codec.S.A);
+            Codec.WebStationCommand cmd = new Codec.WebStationCommand("getInfoCmd", Codec.WebStationService.GetInfo);
             CommandResponse res = Exchange(cmd);
 
-            Codec.U dc = new Codec.U();
-            if (false == dc.A(res.Payload))
+            Codec.WebStationInfo dc = new Codec.WebStationInfo();
+            if (false == dc.Decode(res.Payload))
             {
                 Nordevel.SupportLog.log("malformed info bytes: " + ByteConverter.ToHex(res.Payload, false, -1, -1), enclosing_event: true);
-                throw new ProtocolException(cmd.rd + ": malformed info bytes or corrupt serial");
+                throw new ProtocolException(cmd.Name + ": malformed info bytes or corrupt serial");
             }
 
             return dc;
@@ -228,7 +228,7 @@ namespace App.Server.Faults
 
         public DeviceId GetVersion()
         {
-            return ReadInfo().rj;
+            return ReadInfo().Id;
         }
 
         public string ReadName()
@@ -255,7 +255,7 @@ namespace App.Server.Faults
             return false;
         }
 
-        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval= 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval= 250)
         {
         }
 
@@ -312,7 +312,7 @@ namespace App.Server.Faults
             // calc 16-bit checksum
             ushort iCs = ByteConverter.Crc16(PrgBuf, 0, -1);
 
-            Codec.T sPacket = new Codec.T("sendFirmware", Codec.S.a);
+            Codec.WebStationCommand sPacket = new Codec.WebStationCommand("sendFirmware", Codec.WebStationService.SendFirmware);
 
             // Adds one chunk's worth to the total so the bar stays short of full until
             // verification passes.
@@ -330,30 +330,30 @@ namespace App.Server.Faults
 
                 Array.Copy(PrgBuf, iTransferred, PacketBuff, 0, PacketBuff.Length);
 
-                sPacket.rg = PacketBuff;
+                sPacket.Data = PacketBuff;
 
                 Exchange(sPacket);
 
                 // Later chunks must not flush, or replies still in flight would be discarded.
-                sPacket.ri = false; // flush on first packet only
+                sPacket.FlushInput = false; // flush on first packet only
 
                 iTransferred += iPacketSize;
 
                 // Sequence number advances per chunk; progress is updated every second chunk.
-                sPacket.rf++;
+                sPacket.Sequence++;
 
-                if (sPacket.rf % 2 == 0)
+                if (sPacket.Sequence % 2 == 0)
                     wui.wrkProgressIncrement(iTransferred, iTotal);
             }
 
             // verify: check sum
-            sPacket = new Codec.T("verifyFirmware", Codec.S.b);
+            sPacket = new Codec.WebStationCommand("verifyFirmware", Codec.WebStationService.VerifyFirmware);
             
-            sPacket.rg = new byte[2];
-            ByteConverter.WriteUInt16(iCs, sPacket.rg, 0);
+            sPacket.Data = new byte[2];
+            ByteConverter.WriteUInt16(iCs, sPacket.Data, 0);
 
             // Verification needs longer than the default wait for the final reply.
-            sPacket.rh = 3000; // 3 sec
+            sPacket.ReplyTimeout = 3000; // 3 sec
 
             Exchange(sPacket);
 
@@ -362,15 +362,15 @@ namespace App.Server.Faults
 
         public void SoftReset()
         {
-            Codec.T cmd = new Codec.T("softReset", Codec.S.C);
+            Codec.WebStationCommand cmd = new Codec.WebStationCommand("softReset", Codec.WebStationService.SoftReset);
             Exchange(cmd);
         }
 
         public void SendCommand(string action, ushort service_id, ushort iSequenceNo, byte[] data)
         {
-            Codec.T cmd = new Codec.T(action, (Codec.S)service_id);
-            cmd.rf = iSequenceNo;
-            cmd.rg = data;
+            Codec.WebStationCommand cmd = new Codec.WebStationCommand(action, (Codec.WebStationService)service_id);
+            cmd.Sequence = iSequenceNo;
+            cmd.Data = data;
 
             Exchange(cmd);
         }
@@ -379,14 +379,14 @@ namespace App.Server.Faults
 
         public string ReadSyslog()
         {
-            Codec.T cmd = new Codec.T("readSyslog", Codec.S.c);
+            Codec.WebStationCommand cmd = new Codec.WebStationCommand("readSyslog", Codec.WebStationService.ReadSyslog);
 
             // Sequence 0 starts the read; later requests use 1 and the loop ends on the first
             // empty payload.
-            cmd.rf = 0;
+            cmd.Sequence = 0;
             CommandResponse res = Exchange(cmd);
 
-            cmd.rf = 1;
+            cmd.Sequence = 1;
             MemoryStream data = new MemoryStream(32768);
             while (res.Payload.Length > 0)
             {

@@ -48,7 +48,7 @@ namespace App.Server.Faults
 
             // empty the HID packet buffer
             for (int i = 0; i < 500; i++) {
-                if (deviceLink.a(5) == null) {
+                if (deviceLink.ReadReport(5) == null) {
                     break;
                 }
             }
@@ -62,7 +62,7 @@ namespace App.Server.Faults
         }
         public void Reset()
         {
-            link.A();
+            link.Close();
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace App.Server.Faults
         private IrReply ReadPacket(int timeoutMs)
         {
             cancelCallback(0);
-            byte[] packet = link.a(timeoutMs);
+            byte[] packet = link.ReadReport(timeoutMs);
             if (packet == null) {
                 return null;
             }
@@ -126,7 +126,7 @@ namespace App.Server.Faults
                 readTimeout = 20;
             }
 
-            link.A(request.ToBytes(false), 250);
+            link.Write(request.ToBytes(false), 250);
             byte[] data = null;
             Stopwatch w = new Stopwatch();
             w.Start();
@@ -182,7 +182,7 @@ namespace App.Server.Faults
                     // waits up to 100 ms.
                     while (remain < payloadLen)
                     {
-                        data = link.a(100);
+                        data = link.ReadReport(100);
                         if (data == null)
                             throw new ProtocolException("timeout reading response payload");
                         int count = payloadLen - remain;
@@ -359,7 +359,7 @@ namespace App.Server.Faults
             // no-op for this device
         }
 
-        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250)
         {
             // no-op for this device
         }

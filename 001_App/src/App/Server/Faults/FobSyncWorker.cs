@@ -79,7 +79,7 @@ internal class FobSyncWorker : IServerSessionHost {
 						ui.wrkShowConfirm(I18N._T("flock.fob.wakeFob"), I18N._T("flock.continue"), null);
 						// Blocks until the user confirms, so the fob is awake again before
 						// FobUpdater talks to it after the reboot.
-						WaitFor(Category.QuaternaryValue);
+						WaitFor(Category.Confirmation);
 					}
 					FobUpdater updater = new FobUpdater(ui, transport, fobInfo);
 					OperationResult updateResult = updater.Run(syncResponse);
@@ -130,7 +130,7 @@ internal class FobSyncWorker : IServerSessionHost {
 				if (result.IsSuccess()) {
 					if (deleted) {
 						ui.wrkShowConfirm(I18N._T("flock.fob.deleted"), I18N._T("flock.continue"), null);
-						WaitFor(Category.QuaternaryValue);
+						WaitFor(Category.Confirmation);
 					} else {
 						// Reached only on the success path through the update branch, where status
 						// and details were assigned; in that case they are not null.
@@ -237,7 +237,7 @@ internal class FobSyncWorker : IServerSessionHost {
 	/// </summary>
 	private void ShowErrorAndCancel(string message) {
 		ui.wrkShowError(message);
-		context.WaitForAppEvent(Category.QuaternaryAltValue);
+		context.WaitForAppEvent(Category.ErrorDismissed);
 		throw new CanceledException();
 	}
 
@@ -245,7 +245,7 @@ internal class FobSyncWorker : IServerSessionHost {
 		// The last entered number and the error text are shown again, so the user can correct the
 		// entry; digits are limited to the range 0 to 8.
 		ui.wrkPromptForDigits(I18N._T("flock.enterLoginNumber"), loginNumber, 0, 8, null, false, error);
-		return WaitFor(Category.SecondaryAltValue).Code;
+		return WaitFor(Category.DigitsEntered).Code;
 	}
 
 	private bool IsIrEncoder() {

@@ -122,7 +122,7 @@ namespace App.Server.Faults
         public void Reset()
         {
             Send(Reboot);
-            link.A();
+            link.Close();
         }
 
         public string ReadName()
@@ -194,7 +194,7 @@ namespace App.Server.Faults
             link.Close();
         }
 
-        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250)
         {
             // no-op for this device
         }

@@ -28,14 +28,14 @@ namespace App.Server.Faults
 
 		public void Reset()
 		{
-			this.link.A();
+			this.link.Close();
 		}
 
 		public void SetEnabled(bool enabled)
 		{
 		}
 
-		public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
+		public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250)
 		{
 		}
 
@@ -104,7 +104,7 @@ namespace App.Server.Faults
 				Array.Copy(data, offset, packet, 0, count);
 				offset += count;
 				this.sendTimer.Restart();
-				this.link.A(packet);
+				this.link.Write(packet);
 				// A write that returns within 125 ms is taken as accepted. A slower write is
 				// checked for a reply the device sent mid-transfer, and any such reply aborts the
 				// send.
@@ -112,7 +112,7 @@ namespace App.Server.Faults
 				{
 					continue;
 				}
-				byte[] reply = this.link.a(25);
+				byte[] reply = this.link.ReadReport(25);
 				if (reply != null)
 				{
 					// Status word 8 at offset 6 means access denied. Any other unexpected reply
@@ -148,7 +148,7 @@ namespace App.Server.Faults
 		/// </summary>
 		private DeviceFrame ReadFrame(int timeout)
 		{
-			byte[] header = this.link.a(timeout);
+			byte[] header = this.link.ReadReport(timeout);
 			if (header == null)
 			{
 				throw new NoResponseException();
@@ -197,7 +197,7 @@ namespace App.Server.Faults
 					received = body.Length;
 				}
 				Array.Copy(header, 8, body, 0, received);
-				if (!this.link.A(body, received, body.Length - received, 250))
+				if (!this.link.TryRead(body, received, body.Length - received, 250))
 				{
 					return null;
 				}
@@ -220,7 +220,7 @@ namespace App.Server.Faults
 		private void Purge()
 		{
 			int attempts = 0;
-			while (this.link.a(0) != null)
+			while (this.link.ReadReport(0) != null)
 			{
 				if (attempts++ > 25)
 				{
@@ -384,7 +384,7 @@ namespace App.Server.Faults
 
 		public void Close()
 		{
-			this.link.a(1);
+			this.link.ReadReport(1);
 		}
 
 		public string ReadName()
@@ -443,8 +443,8 @@ namespace App.Server.Faults
 			{
 				Array.Copy(data, 0, request, 6, dataLength);
 			}
-			this.link.A(request, 0);
-			byte[] reply = this.link.a(ResponseTimeout);
+			this.link.Write(request, 0);
+			byte[] reply = this.link.ReadReport(ResponseTimeout);
 			if (reply == null)
 			{
 				throw new NoResponseException();
@@ -472,7 +472,7 @@ namespace App.Server.Faults
 					received = data.Length;
 				}
 				Array.Copy(reply, 6, data, 0, received);
-				if (!this.link.A(data, received, data.Length - received, 250))
+				if (!this.link.TryRead(data, received, data.Length - received, 250))
 				{
 					throw new NoResponseException();
 				}

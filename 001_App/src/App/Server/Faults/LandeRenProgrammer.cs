@@ -30,7 +30,7 @@ namespace App.Server.Faults
 
 		public void Disconnect()
 		{
-			this.link.A();
+			this.link.Close();
 		}
 
 		/// <summary>
@@ -44,7 +44,7 @@ namespace App.Server.Faults
 			do
 			{
 				this.waiter(0);
-				data = this.link.a(timeout);
+				data = this.link.ReadReport(timeout);
 				if (data != null)
 				{
 					this.HandleUnsolicited(data);
@@ -137,7 +137,7 @@ namespace App.Server.Faults
 
 		private void SendFrame(PacketFrame frame)
 		{
-			this.link.A(frame.ToBytes(), 0);
+			this.link.Write(frame.ToBytes(), 0);
 		}
 
 		/// <summary>
@@ -148,17 +148,17 @@ namespace App.Server.Faults
 		{
 			ByteStream stream = new ByteStream(this.link, timeout);
 			byte[] header = new byte[8];
-			stream.A(header, 0, header.Length);
+			stream.Read(header, 0, header.Length);
 			PacketFrame frame = new PacketFrame("response", 0, 0);
 			int length = frame.ReadHeader(header);
 			if (frame.ErrorCode == 0 && length > 0)
 			{
 				byte[] body = new byte[length + 2];
-				if (stream.a > 100)
+				if (stream.TimeoutMs > 100)
 				{
-					stream.a = 100;
+					stream.TimeoutMs = 100;
 				}
-				stream.A(body, 0, body.Length);
+				stream.Read(body, 0, body.Length);
 				ushort actual = ByteConverter.Crc16(body, 0, length);
 				ushort expected = ByteConverter.ToUInt16(body, length);
 				if (actual != expected)
@@ -306,7 +306,7 @@ namespace App.Server.Faults
 				ByteConverter.WriteUInt16(ByteConverter.Crc16(payload, 0, length), frame, offset);
 				offset += 2;
 			}
-			this.link.A(frame, 0);
+			this.link.Write(frame, 0);
 		}
 
 		/// <summary>
@@ -317,7 +317,7 @@ namespace App.Server.Faults
 		/// </summary>
 		private DeviceFrame ReadResponse(int command, int status, int timeout, ProgressCallback progress = null)
 		{
-			byte[] header = this.link.a(timeout);
+			byte[] header = this.link.ReadReport(timeout);
 			if (header == null)
 			{
 				throw new NoResponseException();
@@ -380,7 +380,7 @@ namespace App.Server.Faults
 						{
 							progress(position, body.Length);
 						}
-						byte[] packet = this.link.a(1000);
+						byte[] packet = this.link.ReadReport(1000);
 						if (packet == null)
 						{
 							throw new NoResponseException();
@@ -412,7 +412,7 @@ namespace App.Server.Faults
 						received = body.Length;
 					}
 					Array.Copy(header, 8, body, 0, received);
-					if (!this.link.A(body, received, body.Length - received, 1000))
+					if (!this.link.TryRead(body, received, body.Length - received, 1000))
 					{
 						throw new NoResponseException();
 					}

@@ -85,7 +85,7 @@ namespace App.Server.Faults
         /// </summary>
         public void Reset()
         {
-            link.A();
+            link.Close();
         }
 
         public virtual string ReadName()
@@ -128,7 +128,7 @@ namespace App.Server.Faults
             return false;
         }
 
-        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.A, int interval = 250)
+        public void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250)
         {
             // no-op for this device
         }

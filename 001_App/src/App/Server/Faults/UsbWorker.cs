@@ -65,12 +65,12 @@ namespace App.Server.Faults
 		
 		public void PostStopRequest()
 		{
-			appEvents.blockingEnqueue(new AppEvent(Category.PrimaryAltValue), 250);
+			appEvents.blockingEnqueue(new AppEvent(Category.StopRequest), 250);
 		}
 		
 		public void PostCancel()
 		{
-			this.PostEvent(Category.SecondaryValue);
+			this.PostEvent(Category.Cancel);
 		}
 		
 		public Nordevel.WorkerUpdateUI getWUI()
@@ -508,7 +508,7 @@ namespace App.Server.Faults
 				}
 			}
 			
-			this.WaitForAppEvent(Category.QuaternaryAltValue);
+			this.WaitForAppEvent(Category.ErrorDismissed);
 		}
 		
 		/// <summary>
@@ -521,11 +521,11 @@ namespace App.Server.Faults
 			AppEvent workEvent = CheckAppEvent(maxWaitMs);
 			if (workEvent != null)
 			{
-				if (workEvent.Type == Category.QuaternaryAltValue)
+				if (workEvent.Type == Category.ErrorDismissed)
 				{
 					return true;
 				}
-				else if (workEvent.Type != Category.TertiaryValue)
+				else if (workEvent.Type != Category.UserCancel)
 				{
 					HandleAppEvent(workEvent);
 				}
@@ -547,7 +547,7 @@ namespace App.Server.Faults
 			{
 				string question = Nordevel.I18N._T("this.usb.station.has.an.invalid.serial.number.it.can.be.corrected.to", stationID);
 				workerUI.wrkShowConfirm(question, Nordevel.I18N._T("yes"), Nordevel.I18N._T("no"));
-				if (this.WaitForAppEvent(Category.QuaternaryValue).Confirmed)
+				if (this.WaitForAppEvent(Category.Confirmation).Confirmed)
 				{
 					workerUI.wrkProgress(Nordevel.I18N._T("correcting.serial"), "");
 					byte[] serial = ByteConverter.FromHex(stationID.Substring(1));
@@ -664,12 +664,12 @@ namespace App.Server.Faults
 				Nordevel.SupportLog.log("AppEvent " + e.Type.ToString());
 				switch (e.Type)
 				{
-				case Category.SecondaryValue:
+				case Category.Cancel:
 					throw new CanceledException();
-				case Category.PrimaryAltValue:
+				case Category.StopRequest:
 					throw new StopWorkException();
 				
-				case Category.TertiaryAltValue:
+				case Category.SettingsChanged:
 					if (isAsync)
 					{
 						Thread.Sleep(250);
@@ -679,17 +679,17 @@ namespace App.Server.Faults
 				
 				// Confirmation events can be handled here during synchronous work. A confirm just
 				// continues, and a decline cancels.
-				case Category.QuaternaryValue:
+				case Category.Confirmation:
 					if (e.Confirmed == true)
 					{
 						return;
 					}
 					throw new CanceledException();
 				
-				case Category.TertiaryValue:
+				case Category.UserCancel:
 					throw new UserCanceledException();
 				
-				case Category.SeptenaryAltValue:
+				case Category.CheckUsbDrives:
 					if (isAsync)
 					{
 						new DriveTransferWorker(this).RunDriveTransfer();
@@ -697,7 +697,7 @@ namespace App.Server.Faults
 					}
 					throw new AppEventException(e);
 				
-				case Category.SecondaryAltValue:
+				case Category.DigitsEntered:
 					break;
 				}
 				
