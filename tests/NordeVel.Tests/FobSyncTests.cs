@@ -284,7 +284,7 @@ namespace NordeVel.Tests
         public void AnIncompleteConfigurationIsRefused(string config)
         {
             ScriptedUI ui = new ScriptedUI();
-            FobSyncWorker worker = new FobSyncWorker(new DesfireTransport(null, DesfireMode.A), new UsbWorker(ui, "2.44.4.0"));
+            FobSyncWorker worker = new FobSyncWorker(new DesfireTransport(null, DesfireMode.Front), new UsbWorker(ui, "2.44.4.0"));
             FobInfo fob = new FobInfo(new DeviceId(new byte[] { 90, 2, 1, 0, 0x5A, 0, 0, 1 }, 0), "Fob", 2.95, 0, false);
             FobConfigResult result = worker.ConfigureFob(new FobReply("{\"success\":true,\"config\":{" + config + "}"), fob);
             Assert.False(result.IsSuccess());
@@ -296,7 +296,7 @@ namespace NordeVel.Tests
         {
             using (ServerStandIn server = Server())
             {
-                ServerHeaders headers = new ServerHeaders(0) { DisplayName = server.Url + "CyberAuditWeb/", Account = "Default", AuthToken = "not-issued", CommSerial = "E0A1B2C3D" };
+                ServerHeaders headers = new ServerHeaders(0) { BaseUrl = server.Url + "CyberAuditWeb/", Account = "Default", AuthToken = "not-issued", CommSerial = "E0A1B2C3D" };
                 HttpStatusException error = Assert.Throws<HttpStatusException>(() => new FobServerClient(headers).LookupFob("5A0201005A000001"));
                 Assert.Equal(555, error.HttpStatus);
             }

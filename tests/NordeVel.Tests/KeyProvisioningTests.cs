@@ -345,18 +345,18 @@ namespace NordeVel.Tests
                 UsbWorker worker = new UsbWorker(ui, "2.44.4.0");
                 ui.Worker = worker;
                 IrEncoderDevice io = new IrEncoderDevice(new DeviceLink(DeviceLink.Find(324).GetPath()), ms => { });
-                App.Credentials.DeviceId key = io.Fetch(true);
+                App.Credentials.DeviceId key = io.GetKeyId(true);
                 KeyProvisioner provisioner = new KeyProvisioner(key, io, worker);
-                KeyClient keyClient = io.Process(key);
+                KeyClient keyClient = io.CreateKeyClient(key);
 
-                Assert.StartsWith("POST /endpoint/key/events ", Encoding.ASCII.GetString(keyClient.GetStatus()));
+                Assert.StartsWith("POST /endpoint/key/events ", Encoding.ASCII.GetString(keyClient.GetNextRequest()));
                 RequestDescriptor request = (RequestDescriptor)Call(provisioner, "parseRequest", Encoding.ASCII.GetBytes(
                     "put events HTTP/1.1\r\nHost: key\r\nX-Dup: 1\r\nX-Dup:  2 \r\nContent-Length: 9\r\nConnection: close\r\n: none\r\n\r\n"));
                 Assert.Equal("put", request.method);
                 Assert.Equal("/events", request.Path);
                 Assert.Equal(new Dictionary<string, string> { { "x-dup", "2" } }, request.headers);
                 Assert.Equal(8 + 3 * 8, request.data.Length);
-                Assert.Equal(3, new ConfigRecord(request.data).Checksum);
+                Assert.Equal(3, new ConfigRecord(request.data).EventCount);
                 Exception bad = Assert.ThrowsAny<Exception>(() => Call(provisioner, "parseRequest", Encoding.ASCII.GetBytes("no request line\r\n")));
                 Assert.Equal("Unable to parse request method and URI", bad.Message);
 
@@ -369,7 +369,7 @@ namespace NordeVel.Tests
                 RawHttpResponse config = new RawHttpResponse { httpStatus = 200, httpStatusText = "OK" };
                 config.data = Encoding.UTF8.GetBytes("{\"account\": 4242, \"pad\": \"" + new string('x', 4200) + "\"}");
                 Assert.Empty((byte[])Call(provisioner, "pushResponseToKeyAndReadNextRequest", config));
-                Assert.Equal(4242, keyClient.GetStatusCode());
+                Assert.Equal(4242, keyClient.GetAccountNumber());
             }
             finally
             {

@@ -291,18 +291,18 @@ namespace NordeVel.Tests
         {
             HttpResponse reply = new HttpResponse { RequestUrl = "https://server/x.do", StatusCode = 555, ResponseText = "12 UNKNOWN_ISSUE_NUMBER" };
             ServerStatusException refused = Assert.Throws<ServerStatusException>(() => reply.ThrowIfFailed());
-            Assert.Equal(Symbol.UpperG, refused.Status);
+            Assert.Equal(ServerStatus.UnknownIssueNumber, refused.Status);
             Assert.Equal(I18N._T("unknown.issue.number"), refused.Message);
-            Assert.Equal(Symbol.UpperX, new HttpResponse { StatusCode = 555, ResponseText = "46 CELLNODE_AUTHENTICATION_FAIL" }.GetLockError());
-            Assert.Equal(Symbol.LowerI, new HttpResponse { StatusCode = 555, ResponseText = "17 TRANSITION_DENIED" }.GetLockError());
+            Assert.Equal(ServerStatus.CellNodeAuthenticationFailed, new HttpResponse { StatusCode = 555, ResponseText = "46 CELLNODE_AUTHENTICATION_FAIL" }.GetServerStatus());
+            Assert.Equal(ServerStatus.TransitionDenied, new HttpResponse { StatusCode = 555, ResponseText = "17 TRANSITION_DENIED" }.GetServerStatus());
 
             reply.ResponseText = "99 NEW_REFUSAL";
             refused = Assert.Throws<ServerStatusException>(() => reply.ThrowIfFailed());
-            Assert.Equal(Symbol.DoubleUpperB, refused.Status);
+            Assert.Equal(ServerStatus.Unknown, refused.Status);
             Assert.Equal("99 NEW_REFUSAL", refused.Message);
 
             HttpResponse failed = new HttpResponse { StatusCode = 500, ResponseText = "12 UNKNOWN_ISSUE_NUMBER" };
-            Assert.Equal(Symbol.DoubleUpperB, failed.GetLockError());
+            Assert.Equal(ServerStatus.Unknown, failed.GetServerStatus());
             HttpStatusException error = Assert.Throws<HttpStatusException>(() => failed.ThrowIfFailed());
             Assert.IsNotType<ServerStatusException>(error);
             Assert.Equal(500, error.HttpStatus);

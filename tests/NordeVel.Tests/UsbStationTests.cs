@@ -218,7 +218,7 @@ namespace NordeVel.Tests
                 Packet reply = NewSession(link).SendCommand(request);
                 Assert.StartsWith("POST /endpoint/key/events", Encoding.ASCII.GetString(reply.Payload, 2, reply.Payload.Length - 2));
                 Assert.True(reply.Payload.Length > 40);
-                station.Reset();
+                station.Disconnect();
                 station = Open(out link);
                 Assert.Equal(11, station.GetVersion().FirmwareVersion);
             }
@@ -267,17 +267,17 @@ namespace NordeVel.Tests
             HidStation station = Open(out link);
             try
             {
-                Assert.Null(station.Fetch(300));
+                Assert.Null(station.WaitForKey(300));
                 Station("0A1B2C3D", "{ \"key\": " + Key + " }");
-                Assert.Equal("K1A2B3C4D", station.Fetch(3000).ToSerialString('K'));
+                Assert.Equal("K1A2B3C4D", station.WaitForKey(3000).ToSerialString('K'));
                 // Acked: the station does not send it again.
                 Assert.Null(link.ReadReport(800));
-                Assert.False(station.Validate(300));
+                Assert.False(station.WaitForKeyRemoval(300));
 
                 Station("0A1B2C3D", "{}");
                 // The drain before a command takes the key-off event.
                 station.Transmit(new byte[] { 0x0A, 0x1B, 0x2C, 0x3D });
-                Assert.True(station.Validate(0));
+                Assert.True(station.WaitForKeyRemoval(0));
                 Assert.Null(link.ReadReport(800));
             }
             finally

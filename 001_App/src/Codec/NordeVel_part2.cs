@@ -198,7 +198,7 @@ namespace Codec
 			CellNodeSessionFactory factory = new CellNodeSessionFactory();
 			// so now, do comm-serial+auth-token -> catalog
 			ServerHeaders headers = new ServerHeaders(servicePointId);
-			headers.DisplayName = ByteConverter.NormalizeUrl(ui.ServerURL);
+			headers.BaseUrl = ByteConverter.NormalizeUrl(ui.ServerURL);
 			headers.Account = ui.ServerAccount;
 			headers.CommSerial = ui.NordeVel2CommID;
 			// The first request goes out without a token, because the token is looked up by the
@@ -218,7 +218,7 @@ namespace Codec
 		private String FetchAccountGuid(ServerSessionBase session)
 		{
 			ServerHeaders headers = session.GetConfig();
-			ApiRequest req = new ApiRequest(headers.DisplayName + "/CyberAuditWeb/services/cellnode/getServerProperties.do");
+			ApiRequest req = new ApiRequest(headers.BaseUrl + "/CyberAuditWeb/services/cellnode/getServerProperties.do");
 			req.AddParameter("catalog", headers.Account);
 			ServerResponse res = session.Send(req);
 			if (res.StatusCode != 200)
@@ -246,7 +246,7 @@ namespace Codec
 		private void CheckAuthToken(ServerSessionBase session)
 		{
 			ServerHeaders headers = session.GetConfig();
-			ApiRequest req = new ApiRequest(headers.DisplayName + "/CyberAuditWeb/services/cellnode/checkAuthToken.do");
+			ApiRequest req = new ApiRequest(headers.BaseUrl + "/CyberAuditWeb/services/cellnode/checkAuthToken.do");
 			req.Method = "POST";
 			req.ContentType = "application/x-www-form-urlencoded";
 			req.AddFormField("catalog", headers.Account);

@@ -4,15 +4,15 @@ namespace Codec
 	
 	public class ServerHeaders
 	{
-		public string DisplayName;
+		public string BaseUrl;
 		public string CommSerial;
 		public string AuthToken;
 		public string Account;
-		public int ProtocolVersion;
+		public int ServicePointId;
 		
 		public ServerHeaders(int servicePointId)
 		{
-			ProtocolVersion = servicePointId;
+			ServicePointId = servicePointId;
 		}
 		
 		/// <summary>

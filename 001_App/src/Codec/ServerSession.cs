@@ -76,7 +76,7 @@ namespace Codec
 			return eventWaiter.WaitFor(Category.DigitsEntered).Code;
 		}
 		
-		private string getAuthToken(DeviceId device)
+		private string getCommId(DeviceId device)
 		{
 			// Which comm ID is used depends on the device kind. USB keys and NordeVel2 devices
 			// use comm IDs configured in the UI, and any other device uses its own display string.
@@ -127,7 +127,7 @@ namespace Codec
 			
 			if (device != null)
 			{
-				string commKey = this.getAuthToken(device);
+				string commKey = this.getCommId(device);
 				string transitionCode = CredentialStore.GetTransitionCode(client.Properties.AccountGuid);
 				string authCode = client.AutoTransition(commKey, transitionCode);
 				if (authCode != null)
@@ -166,7 +166,7 @@ namespace Codec
 				}
 				catch (ServerStatusException ex)
 				{
-					if (ex.Status != Symbol.UpperG)
+					if (ex.Status != ServerStatus.UnknownIssueNumber)
 					{
 						throw;
 					}
@@ -185,7 +185,7 @@ namespace Codec
 				}
 				catch (ServerStatusException ex)
 				{
-					if (ex.Status == Symbol.UpperG || ex.Status == Symbol.LowerI)
+					if (ex.Status == ServerStatus.UnknownIssueNumber || ex.Status == ServerStatus.TransitionDenied)
 					{
 						continue;
 					}
@@ -386,7 +386,7 @@ namespace Codec
 		
 		public ServerHeaders GetSessionInfo(DeviceId device)
 		{
-			return this.OpenSession(device, false).BuildRequest();
+			return this.OpenSession(device, false).BuildHeaders();
 		}
 		
 		public KeyServiceClient CreateAuditClient(DeviceId device)
@@ -426,7 +426,7 @@ namespace Codec
 		public SessionResult OpenServerLink(DeviceId device, bool codeIsValid)
 		{
 			SessionResult res = new SessionResult() { Session = this.OpenSession(device, codeIsValid) };
-			res.Client = new KeyServiceClient(res.Session.BuildRequest());
+			res.Client = new KeyServiceClient(res.Session.BuildHeaders());
 			
 			return res;
 		}

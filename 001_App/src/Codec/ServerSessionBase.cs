@@ -31,9 +31,9 @@ namespace Codec
 			return this._cfg;
 		}
 		
-		public string a()
+		public string GetBaseUrl()
 		{
-			return this._cfg.DisplayName;
+			return this._cfg.BaseUrl;
 		}
 		
 		/// <summary>
@@ -41,7 +41,7 @@ namespace Codec
 		/// </summary>
 		public string GetUrlPrefix()
 		{
-			string url = this._cfg.DisplayName.TrimEnd('/');
+			string url = this._cfg.BaseUrl.TrimEnd('/');
 			if (url.EndsWith("/CyberAuditWeb"))
 			{
 				url = url.Substring(0, url.Length - "/CyberAuditWeb".Length);
@@ -51,11 +51,11 @@ namespace Codec
 		
 		protected bool _ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
 		{
-			if (errors == SslPolicyErrors.None || CertificateTrust.IsTrusted(this._cfg.DisplayName, certificate))
+			if (errors == SslPolicyErrors.None || CertificateTrust.IsTrusted(this._cfg.BaseUrl, certificate))
 			{
 				return true;
 			}
-			this.firstFailure = new CertificateMismatch(this._cfg.DisplayName, certificate);
+			this.firstFailure = new CertificateMismatch(this._cfg.BaseUrl, certificate);
 			return false;
 		}
 		
@@ -85,7 +85,7 @@ namespace Codec
 				request.ContentType = req.ContentType ?? "application/x-www-form-urlencoded";
 			}
 			
-			NetworkSupport.ServicePointGuard.Assign(request, this._cfg.ProtocolVersion);
+			NetworkSupport.ServicePointGuard.Assign(request, this._cfg.ServicePointId);
 			try
 			{
 				HttpWebResponse response;

@@ -5,7 +5,7 @@ namespace DeviceProtocol {
 	public class Gen2LockConfigPlan {
 		public byte[] Data;
 
-		public static global::DeviceProtocol.Gen2LockConfigPlan sq(byte[] data) {
+		public static global::DeviceProtocol.Gen2LockConfigPlan FromBytes(byte[] data) {
 			return new global::DeviceProtocol.Gen2LockConfigPlan() {
 				Data = data
 			};

@@ -4,6 +4,6 @@ namespace DeviceProtocol {
 	/// as lockPublicInfo.
 	/// </summary>
 	public class Gen2LockInfo {
-		public byte[] ug;
+		public byte[] PublicInfo;
 	}
 }

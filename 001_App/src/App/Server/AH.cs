@@ -15,23 +15,23 @@ namespace App.Server
     /// </summary>
     delegate IrEvent ReaderCallback();
 
-    enum Status
+    enum IrEventKind
     {
-        Minimal, MinimalAlt, Small, SmallAlt, Medium, MediumAlt,
+        Minimal, MinimalAlt, CardScanned, SmallAlt, IrCommandFailed, IrCommandDone,
         /// <summary>
         /// Values jump to 100 and 1000, so neighbouring names are not always neighbouring
         /// numbers; avoid arithmetic across groups.
         /// </summary>
-        Large=100, LargeAlt, Huge, HugeAlt,
-        Maximum=1000, MaximumAlt, Overflow
+        FrontScanButton=100, IrDevice, RearScanButton, HugeAlt,
+        Maximum=1000, CardSession, Error
     }
 
-    public enum Symbol {
-        UpperA, LowerA, UpperB, LowerB, UpperC, LowerC, UpperD, LowerD, UpperE, LowerE, UpperF, LowerF,
-        UpperG, LowerG, UpperH, LowerH, UpperI, LowerI, UpperJ, LowerJ, UpperK, LowerK, UpperL, LowerL,
-        UpperM, LowerM, UpperN, LowerN, UpperO, LowerO, UpperP, LowerP, UpperQ, LowerQ, UpperR, LowerR,
-        UpperS, LowerS, UpperT, LowerT, UpperU, LowerU, UpperV, LowerV, UpperW, LowerW, UpperX, LowerX,
+    public enum ServerStatus {
+        CommunicatorAlreadyExists, CommunicatorNotIssued, KeyNotIssued, LowerB, UnexpectedServerError, LowerC, PinRequired, LowerD, ProgrammingJobNotFound, LowerE, KeyIssueDenied, KeyAlreadyExists,
+        UnknownIssueNumber, KeyBelongsToAnotherDatabase, AccountDoesNotExist, LowerH, UpperI, TransitionDenied, UpperJ, LowerJ, UpperK, KeyTypeMismatch, KeyRequiresNewFirmware, NewLocksDenied,
+        LoginRequired, LowerM, RemoteAccessDisallowed, HttpsRequired, UpperO, WebStationsNotAllowed, UsbStationsNotAllowed, NewPinRequired, UpperQ, LowerQ, UpperR, LowerR,
+        UpperS, ReturnKeyToVault, UpperT, LowerT, MissionAlreadyActive, TooManyLocks, SystemKeyCannotAutoIssue, ServerStarting, UpperW, LowerW, CellNodeAuthenticationFailed, LowerX,
         UpperY, LowerY, UpperZ, LowerZ,
-        DoubleUpperA, DoubleLowerA, DoubleUpperB
+        DoubleUpperA, DoubleLowerA, Unknown
     }
 }

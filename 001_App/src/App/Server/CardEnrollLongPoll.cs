@@ -17,7 +17,7 @@ internal class CardEnrollLongPoll {
 
 	private BlockingQueue<Boolean> wakeQueue;
 
-	private bool final;
+	private bool stopped;
 
 	private string cardData;
 
@@ -37,11 +37,11 @@ internal class CardEnrollLongPoll {
 	}
 
 	private void Run() {
-		while (!final) {
+		while (!stopped) {
 			try {
 				this.PollOnce();
 			} catch (Exception ex) {
-				if (!final) {
+				if (!stopped) {
 					SupportLog.log(ex);
 					lock (this) {
 						lastError = ex;
@@ -65,7 +65,7 @@ internal class CardEnrollLongPoll {
 		int fastReturns = 0;
 		bool firstPoll = true;
 
-		while (!final) {
+		while (!stopped) {
 			stopwatch.Restart();
 			// The first request uses a short 1 s poll so connection errors show quickly; later
 			// requests hold for 15.
@@ -101,7 +101,7 @@ internal class CardEnrollLongPoll {
 	private void WaitFor(int timeout) { wakeQueue.Poll(timeout); }
 
 	public void Stop() {
-		final = true;
+		stopped = true;
 		wakeQueue.Offer(true, -1);
 		// Releases the service point taken in the constructor, so each instance must be stopped
 		// exactly once.
@@ -120,11 +120,11 @@ internal class CardEnrollLongPoll {
 			// failure from reaching the user. Reading clears the stored value, so each outcome is
 			// delivered once.
 			if (lastError != null && errorCount >= 2) {
-				outcome = new IrEvent(Status.Overflow);
+				outcome = new IrEvent(IrEventKind.Error);
 				outcome.Tag = lastError;
 				lastError = null;
 			} else if (cardData != null) {
-				outcome = new IrEvent(Status.MaximumAlt);
+				outcome = new IrEvent(IrEventKind.CardSession);
 				outcome.Tag = cardData;
 				cardData = null;
 			}

@@ -13,13 +13,13 @@ namespace App.Server
     {
         private Nordevel.WorkerContext context;
         private Nordevel.WorkerUpdateUI ui;
-        private EnrollerDevice pi;
+        private EnrollerDevice enroller;
         /// <summary>
         /// True while a key inspected over IR may still be sitting on the enroller.
         /// </summary>
         private bool SuppressRFIDCardDetectMessage;
         
-        private CardEnrollLongPoll pb;
+        private CardEnrollLongPoll longPoll;
         /// <summary>
         /// Seconds to keep the last result on screen before the ready prompt; zero means no delay.
         /// </summary>
@@ -34,7 +34,7 @@ namespace App.Server
         public EnrollmentWorker(Nordevel.WorkerContext workerContext, DeviceLink link)
         {
             context = workerContext;
-            pi = new EnrollerDevice(link, new CancelCallback(workerContext.CheckCancel));
+            enroller = new EnrollerDevice(link, new CancelCallback(workerContext.CheckCancel));
             ui = workerContext.getWUI();
             
             enrollerInitializedSinceLastCtrlCence = true;
@@ -54,7 +54,7 @@ namespace App.Server
                     {
                         if (logMemlog)
                         {
-                            string memlog = pi.GetVersion2();
+                            string memlog = enroller.ReadMemlog();
                             memlog = "Enroller Memlog:\n" + memlog;
                             memlog = memlog.Replace("\n", "\r\n");
                             Nordevel.SupportLog.log(memlog, true,false);
@@ -63,7 +63,7 @@ namespace App.Server
                         context.CheckCancel(0);
                         this.UpdateFooter();
                         this.WaitForKeyRemovalIfNeeded();
-                        pi.SetCurrentKey(null);
+                        enroller.SetCurrentKey(null);
                         // Set by the constructor and after every cancel, so the server connection
                         // and firmware check are repeated after each Ctrl+C.
                         if (enrollerInitializedSinceLastCtrlCence)
@@ -71,11 +71,11 @@ namespace App.Server
                             this.ConnectToServer(false);
                             enrollerInitializedSinceLastCtrlCence = false;
                         }
-                        if (pb == null)
+                        if (longPoll == null)
                         {
-                            pb = new CardEnrollLongPoll(context.getWUI());
-                            pi.eventSource = new ReaderCallback(pb.TakeOutcome);
-                            pb.StartPolling();
+                            longPoll = new CardEnrollLongPoll(context.getWUI());
+                            enroller.eventSource = new ReaderCallback(longPoll.TakeOutcome);
+                            longPoll.StartPolling();
                         }
                         IrEvent evt = null;
                         // After a card is shown, returnToCardDetectMode keeps its details on
@@ -120,9 +120,9 @@ namespace App.Server
             finally
             {
                 // Stops the long poll even when Run exits through an exception.
-                if (pb != null)
+                if (longPoll != null)
                 {
-                    pb.Stop();
+                    longPoll.Stop();
                 }
             }
         }
@@ -130,7 +130,7 @@ namespace App.Server
         {
             // Upgrades only when the device's version compares lower than the server's major.minor
             // pair; an equal or newer device is left alone.
-            if (pi.GetVersion().CompareFirmware(version[0], version[1]) < 0) {
+            if (enroller.GetVersion().CompareFirmware(version[0], version[1]) < 0) {
                 string versionText = version[0] + "." + version[1];
                 ui.wrkProgress(Nordevel.I18N._T("enroller.downloadingFirmware",versionText), "");
                 Byte[] firmware = client.GetUsbDeviceFirmware("enroller");
@@ -140,10 +140,10 @@ namespace App.Server
                 int offset = 0;
                 while (offset < firmware.Length)
                 {
-                    offset = pi.WriteChunk(firmware, offset);
+                    offset = enroller.WriteChunk(firmware, offset);
                     ui.wrkProgressIncrement(offset, firmware.Length);
                 }
-                pi.Finish();
+                enroller.Finish();
                 ui.wrkProgressIncrement(1, 1);
                 // After flashing, the rest of this connection is abandoned through
                 // RetryLaterException, so nothing runs against the old version.
@@ -154,7 +154,7 @@ namespace App.Server
         {
             while (true)
             {
-                IrEvent pending = pi.NextEvent(50);
+                IrEvent pending = enroller.NextEvent(50);
                 if (pending != null)
                 {
                     // Events queued before this wait are drained; only kinds numbered above 1000
@@ -175,7 +175,7 @@ namespace App.Server
             bool firstPoll = true;
             while (true)
             {
-                IrEvent evt = pi.NextEvent(500);
+                IrEvent evt = enroller.NextEvent(500);
                 if (evt != null)
                 {
                     return evt;
@@ -190,7 +190,7 @@ namespace App.Server
                 // before the 5-second value set here can run out.
                 if (firstPoll || pollTimer.ElapsedMilliseconds > 4000)
                 {
-                    pi.SetTimeoutSeconds(5u);
+                    enroller.SetTimeoutSeconds(5u);
                     firstPoll = false;
                     pollTimer.Restart();
                 }
@@ -198,8 +198,8 @@ namespace App.Server
         }
         private ServerHeaders ConnectToServer(bool skipFirmwareCheck = false)
         {
-            ServerSession session = new ServerSession(context, new AppEventWaiter(context, pi));
-            ServerClient client = session.OpenSession(pi.GetVersion(), false);
+            ServerSession session = new ServerSession(context, new AppEventWaiter(context, enroller));
+            ServerClient client = session.OpenSession(enroller.GetVersion(), false);
             this.UpdateFooter();
             if (!skipFirmwareCheck)
             {
@@ -211,7 +211,7 @@ namespace App.Server
                 }
                 this.UpgradeFirmwareIfNeeded(client.Properties.EnrollerFirmware, client);
             }
-            return client.BuildRequest();
+            return client.BuildHeaders();
         }
         private ServerHeaders GetServerHeaders()
         {
@@ -226,8 +226,8 @@ namespace App.Server
         }
         private void UpdateFooter()
         {
-            DeviceId device = pi.GetVersion();
-            string footer = Nordevel.I18N._T("communicator.firmware", pi.ReadName(), device.ToSerialString(' '), device.GetVersionString());
+            DeviceId device = enroller.GetVersion();
+            string footer = Nordevel.I18N._T("communicator.firmware", enroller.GetName(), device.ToSerialString(' '), device.GetVersionString());
             string account = ui.getSettingsFromUI().ServerAccount;
             if (account != null && account.Length > 0) {
                 footer += "\r\n" + Nordevel.I18N._T("settings.account") + " " + account;
@@ -240,22 +240,22 @@ namespace App.Server
 
             switch (evt.Kind)
             {
-                case Status.Small:  // something was scanned
+                case IrEventKind.CardScanned:  // something was scanned
                     this.ShowScannedCard(evt.Data);
                     return;
-                case Status.Large: // user pushed front scan button
+                case IrEventKind.FrontScanButton: // user pushed front scan button
                     this.InspectFrontDevice();
                     return;
-                case Status.Huge: // user pushed rear scan button
+                case IrEventKind.RearScanButton: // user pushed rear scan button
                     this.InspectRearDevice();
                     return;
-                case Status.LargeAlt: // sleeping
+                case IrEventKind.IrDevice: // sleeping
                     this.InspectIRDevice();
                     return;
-                case Status.MaximumAlt: // application specific event
+                case IrEventKind.CardSession: // application specific event
                     this.IssueCards((string)evt.Tag);
                     return;
-                case Status.Overflow: // exception
+                case IrEventKind.Error: // exception
                     // Exceptions raised on the reader's side arrive as events and are rethrown
                     // here so the catches in Run handle them.
                     throw (Exception)evt.Tag;
@@ -268,7 +268,7 @@ namespace App.Server
 
         private void ShowScannedCard(byte[] serialNo)
         {
-            pi.SendBuffer(DesfireScripts.BuildPingScript());
+            enroller.SendBuffer(DesfireScripts.BuildPingScript());
             if (ui.getSettingsFromUI().reverseRFIDBytes) {
                 Nordevel.SupportLog.log("Reversing RFID", true, false);
                 // The bytes are reversed before they are logged and sent to the server, so the
@@ -287,12 +287,12 @@ namespace App.Server
         private void InspectIRDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            DeviceId keyId = pi.ReadKeySerial(3);
+            DeviceId keyId = enroller.ReadKeySerial(3);
             // Set before inspection so that, if the loop is re-entered while the key is still
             // present, the user is asked to remove it first.
             SuppressRFIDCardDetectMessage = true;
-            pi.SetCurrentKey(keyId);
-            KeyProvisioner inspector = new KeyProvisioner(keyId, pi, context);
+            enroller.SetCurrentKey(keyId);
+            KeyProvisioner inspector = new KeyProvisioner(keyId, enroller, context);
             try {
                 inspector.Provision();
                 this.WaitForKeyRemoval();
@@ -310,7 +310,7 @@ namespace App.Server
 
         private void WaitForKeyRemovalIfNeeded()
         {
-            if (SuppressRFIDCardDetectMessage && pi.TryReadKeySerial() != null)
+            if (SuppressRFIDCardDetectMessage && enroller.TryReadKeySerial() != null)
             {
                 ui.wrkShowWarning(Nordevel.I18N._T("please.remove.key"));
                 this.WaitForKeyRemoval();
@@ -321,7 +321,7 @@ namespace App.Server
 
         private void WaitForKeyRemoval()
         {
-            while (pi.TryReadKeySerial() != null)
+            while (enroller.TryReadKeySerial() != null)
             {
                 context.CheckCancel(500);
             }
@@ -330,30 +330,30 @@ namespace App.Server
         private void InspectFrontDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            DeviceId lockId = pi.ReadLockSerial(3);
+            DeviceId lockId = enroller.ReadLockSerial(3);
             // Supported lock models get the battery-lock setup; every other device is synced as a
             // fob over DesFire mode A.
             if (ProductCodes.IsSupportedModel(lockId.ProductId))
             {
-                new BatteryLockSetup(lockId, pi, context).Run();
+                new BatteryLockSetup(lockId, enroller, context).Run();
                 return;
             }
-            new FobSyncWorker(new DesfireTransport(pi, DesfireMode.A), context).SyncFob();
+            new FobSyncWorker(new DesfireTransport(enroller, DesfireMode.Front), context).SyncFob();
         }
 
         private void InspectRearDevice()
         {
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
-            new FobSyncWorker(new DesfireTransport(pi, DesfireMode.B), context).SyncFob();
+            new FobSyncWorker(new DesfireTransport(enroller, DesfireMode.Rear), context).SyncFob();
         }
 
         private void IssueCards(string session)
         {
             // Issuing cards replaces the long poll with direct reader polling; Run starts a new
             // long poll on its next pass because longPoll is null.
-            pb.Stop();
-            pb = null;
-            pi.eventSource = new ReaderCallback(pi.PollEvent);
+            longPoll.Stop();
+            longPoll = null;
+            enroller.eventSource = new ReaderCallback(enroller.PollEvent);
             CardServiceClient client = new CardServiceClient(this.GetServerHeaders(), session);
             try
             {
@@ -383,7 +383,7 @@ namespace App.Server
                     }
                     if (result.Result == 1)
                     {
-                        pi.SendBuffer(DesfireScripts.BuildWriteScript());
+                        enroller.SendBuffer(DesfireScripts.BuildCardRejectedScript());
                         ui.wrkShowWarning(result.ErrorMessage);
                         this.WaitWithPolling(4000, false);
                         continue;
@@ -409,7 +409,7 @@ namespace App.Server
                                 msg = Nordevel.I18N._T("desfire.err.memfull");
                             }
 
-                            pi.SendBuffer(DesfireScripts.BuildWriteScript());
+                            enroller.SendBuffer(DesfireScripts.BuildCardRejectedScript());
                             ui.wrkShowWarning(msg);
                             // The failure is reported to the server before waiting, and then a new
                             // tap is requested.
@@ -445,7 +445,7 @@ namespace App.Server
             try
             {
                 Nordevel.SupportLog.log("Creating desfire AppID 0x" + app.AppId.ToString("X"), true, false);
-                pi.CreateApp(app);
+                enroller.CreateApp(app);
             }
             catch (DesfireException createError)
             {
@@ -461,7 +461,7 @@ namespace App.Server
                     try
                     {
                         Nordevel.SupportLog.log("App already exists, confirm authenticate", true, false);
-                        pi.Authenticate(auth);
+                        enroller.Authenticate(auth);
                         Nordevel.SupportLog.log("success",true,false);
                         return signature;
                     }
@@ -484,10 +484,10 @@ namespace App.Server
                     failure = null;
                     
                     Nordevel.SupportLog.log("Delete app because wrong key", true, false);
-                    pi.DeleteApp(app.AppId, app.AppIdBytes);
+                    enroller.DeleteApp(app.AppId, app.AppIdBytes);
 
                     Nordevel.SupportLog.log("Create app anew", true, false);
-                    pi.CreateApp(app);
+                    enroller.CreateApp(app);
                 }
             }
             // Any remaining stored failure (an error code other than 274 or 275) skips this block
@@ -495,7 +495,7 @@ namespace App.Server
             if (failure == null)
             {
                 Nordevel.SupportLog.log("Confirm authenticate", true, false);
-                pi.Authenticate(auth);
+                enroller.Authenticate(auth);
                 Nordevel.SupportLog.log("success",true,false);
                 return signature;
             }
@@ -504,7 +504,7 @@ namespace App.Server
 
         private void ShowCardAccepted(string cardText)
         {
-            pi.SendBuffer(DesfireScripts.BuildAuthScript());
+            enroller.SendBuffer(DesfireScripts.BuildCardAcceptedScript());
             ui.wrkGeneric(Nordevel.I18N._T("enroller.cardAccepted", cardText), Nordevel.Properties.Resources.key_ready);
             this.WaitWithPolling(4000, true);
         }
@@ -513,21 +513,21 @@ namespace App.Server
         {
             if (poll)
             {
-                pi.SetTimeoutSeconds(5u);
+                enroller.SetTimeoutSeconds(5u);
             }
             System.Diagnostics.Stopwatch timer = new System.Diagnostics.Stopwatch();
             timer.Start();
             int sincePoll = 0;
             while (timer.ElapsedMilliseconds < milliseconds)
             {
-                pi.NextEvent(500);
+                enroller.NextEvent(500);
                 sincePoll += 500;
                 // With polling on, the reader timeout is renewed every 6 waits of 500 ms.
                 // sincePoll counts nominal waits, not elapsed time.
                 if (sincePoll >= 3000 && poll)
                 {
                     sincePoll = 0;
-                    pi.SetTimeoutSeconds(5u); // poll for card
+                    enroller.SetTimeoutSeconds(5u); // poll for card
                 }
             }
         }
@@ -537,7 +537,7 @@ namespace App.Server
             ui.wrkGeneric(Nordevel.I18N._T("enroller.readyIssueCard"), Nordevel.Properties.Resources.card_issue_mode);
             // Queued events are drained first so a tap from before this prompt is not taken as the
             // new card.
-            while (pi.NextEvent(50) != null)
+            while (enroller.NextEvent(50) != null)
             {
                 context.CheckCancel(0);
             }
@@ -547,12 +547,12 @@ namespace App.Server
             do
             {
                 client.SignalReady();
-                pi.SendBuffer(DesfireScripts.BuildAppCreateScript());                // invite taps
-                pi.SetTimeoutSeconds(5u);      // poll for card
+                enroller.SendBuffer(DesfireScripts.BuildInviteTapScript());                // invite taps
+                enroller.SetTimeoutSeconds(5u);      // poll for card
                 context.CheckCancel(0);
-                evt = pi.NextEvent(2000);
+                evt = enroller.NextEvent(2000);
             }
-            while (evt == null || evt.Kind != Status.Small);
+            while (evt == null || evt.Kind != IrEventKind.CardScanned);
             return evt.Data;
         }
     }
@@ -563,21 +563,21 @@ namespace App.Server
             builder.WriteHeader(42, 250, 242);
             return builder;
         }
-        public static PacketBuilder BuildAppCreateScript() { // invite taps
+        public static PacketBuilder BuildInviteTapScript() { // invite taps
             PacketBuilder builder = new PacketBuilder();
             builder.WriteHeader(38, 40, 210);
             builder.WriteHeader(0, 40, 194);
             builder.WriteHeader(38, 40, 226);
             return builder;
         }
-        public static PacketBuilder BuildAuthScript() { // Card accepted
+        public static PacketBuilder BuildCardAcceptedScript() { // Card accepted
             PacketBuilder builder = new PacketBuilder();
             builder.WriteHeader(40, 140, 2);
             builder.WriteHeader(45, 240, 242);
             builder.WriteHeader(0, 500, 242);
             return builder;
         }
-        public static PacketBuilder BuildWriteScript() { // Card rejected
+        public static PacketBuilder BuildCardRejectedScript() { // Card rejected
             PacketBuilder builder = new PacketBuilder();
             builder.WriteHeader(38, 140, 113);
             builder.WriteHeader(32, 400, 113);

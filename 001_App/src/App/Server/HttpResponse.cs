@@ -29,7 +29,7 @@ namespace App.Server
         /// <summary>
         /// The server's status code of a 555 reply; DoubleUpperB when there is none.
         /// </summary>
-        public Symbol GetLockError()
+        public ServerStatus GetServerStatus()
         {
             int code;
             if (this.StatusCode == ServerStatusHttpCode && this.ResponseText != null && int.TryParse(this.ResponseText.Trim().Split()[0], out code))
@@ -47,7 +47,7 @@ namespace App.Server
             }
             if (this.StatusCode == ServerStatusHttpCode)
             {
-                Symbol status = this.GetLockError();
+                ServerStatus status = this.GetServerStatus();
                 string message = ServerStatusHelper.ToMessage(status);
                 if (message == null)
                 {

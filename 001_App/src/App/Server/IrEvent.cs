@@ -10,7 +10,7 @@ namespace App.Server
         /// The data length is one byte from the packet; anything over 46 is treated as corruption.
         /// </summary>
         private const int MaxDataLength = 46;
-        public Status Kind;
+        public IrEventKind Kind;
         public byte[] Data;
         public Stopwatch ReceivedAt;
         public object Tag;
@@ -21,28 +21,28 @@ namespace App.Server
                 throw new ProtocolException("corrupt enroller event");
             Data = new byte[length];
             Array.Copy(packet, offset + 2, Data, 0, length);
-            Kind = (Status) packet[offset];
+            Kind = (IrEventKind) packet[offset];
             // For SmallAlt events the first data byte chooses the final kind; with zero-length
             // data this read throws.
-            if (Kind == Status.SmallAlt) {
+            if (Kind == IrEventKind.SmallAlt) {
                 switch (Data[0])
                 {
                     case 0x45: // E
-                        Kind = Status.Large;
+                        Kind = IrEventKind.FrontScanButton;
                         break;
                     case 0x46: // F
-                        Kind = Status.Huge;
+                        Kind = IrEventKind.RearScanButton;
                         break;
                     case 0x76: // v
-                        Kind = Status.LargeAlt;
+                        Kind = IrEventKind.IrDevice;
                         break;
                     default:
-                        Kind = Status.HugeAlt;
+                        Kind = IrEventKind.HugeAlt;
                         break;
                 }
             }
         }
-        internal IrEvent(Status kind)
+        internal IrEvent(IrEventKind kind)
         {
             Kind = kind;
         }
@@ -51,7 +51,7 @@ namespace App.Server
         /// Terminal events end an IR command; IrCommandFailed marks a failed one.
         /// </summary>
         internal bool IsTerminal() {
-            return Kind == Status.MediumAlt || Kind == Status.Medium;
+            return Kind == IrEventKind.IrCommandDone || Kind == IrEventKind.IrCommandFailed;
         }
     }
 }

@@ -45,13 +45,13 @@ namespace App.Server
             this.accountName = name;
         }
 
-        public ServerHeaders BuildRequest()
+        public ServerHeaders BuildHeaders()
         {
             ServerHeaders headers = new ServerHeaders(0);
-            headers.DisplayName = ByteConverter.NormalizeUrl(this.baseUrl);
-            if (!headers.DisplayName.EndsWith("/"))
+            headers.BaseUrl = ByteConverter.NormalizeUrl(this.baseUrl);
+            if (!headers.BaseUrl.EndsWith("/"))
             {
-                headers.DisplayName += "/";
+                headers.BaseUrl += "/";
             }
             headers.CommSerial = this.CommId;
             headers.Account = this.accountName;
@@ -527,21 +527,21 @@ namespace App.Server
         internal Gen2LockConfigPlan GetGen2LockConfigPlan(Gen2LockInfo lockInfo, string loginNumber)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
-            parameters.Add("lockPublicInfo", lockInfo.ug);
+            parameters.Add("lockPublicInfo", lockInfo.PublicInfo);
             if (loginNumber != null && loginNumber.Length > 0)
             {
                 parameters.Add("loginNumber", loginNumber);
             }
             HttpResponse result = this.Post("services/cellnode/getGen2LockConfigPlan.do", parameters);
             result.ThrowIfFailed();
-            return Gen2LockConfigPlan.sq(result.ResponseBytes);
+            return Gen2LockConfigPlan.FromBytes(result.ResponseBytes);
         }
 
         internal void SaveGen2LockEvents(byte[] eventData, string downloaderSerial, Gen2LockInfo lockInfo)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("eventData", eventData);
-            parameters.Add("lockPublicInfo", lockInfo.ug);
+            parameters.Add("lockPublicInfo", lockInfo.PublicInfo);
             parameters.Add("downloaderSerial", downloaderSerial);
             this.Post("services/cellnode/saveGen2LockEvents.do", parameters).ThrowIfFailed();
         }
@@ -550,7 +550,7 @@ namespace App.Server
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("programmerID", programmerId);
-            parameters.Add("lockPublicInfo", lockInfo.ug);
+            parameters.Add("lockPublicInfo", lockInfo.PublicInfo);
             this.Post("services/cellnode/finishGen2LockConfig.do", parameters).ThrowIfFailed();
         }
 
@@ -579,7 +579,7 @@ namespace App.Server
             {
                 return true;
             }
-            if (result.GetLockError() == Symbol.UpperX)
+            if (result.GetServerStatus() == ServerStatus.CellNodeAuthenticationFailed)
             {
                 return false;
             }
@@ -605,7 +605,7 @@ namespace App.Server
                 }
                 return text;
             }
-            if (result.GetLockError() == Symbol.LowerI)
+            if (result.GetServerStatus() == ServerStatus.TransitionDenied)
             {
                 return null;
             }

@@ -4,68 +4,68 @@ namespace App.Server
 
     public class ServerStatusHelper
     {
-        public static Symbol FromCode(int code)
+        public static ServerStatus FromCode(int code)
         {
             if (code < 0 || code >= 54)
             {
-                return Symbol.DoubleUpperB;
+                return ServerStatus.Unknown;
             }
-            return (Symbol)code;
+            return (ServerStatus)code;
         }
 
-        public static string ToMessage(Symbol status)
+        public static string ToMessage(ServerStatus status)
         {
             switch (status)
             {
-                case Symbol.UpperA:
+                case ServerStatus.CommunicatorAlreadyExists:
                     return I18N._T("communicator.already.exists.on.server");
-                case Symbol.LowerA:
+                case ServerStatus.CommunicatorNotIssued:
                     return I18N._T("communicator.has.not.been.issued");
-                case Symbol.UpperB:
+                case ServerStatus.KeyNotIssued:
                     return I18N._T("key.has.not.been.issued");
-                case Symbol.UpperC:
+                case ServerStatus.UnexpectedServerError:
                     return I18N._T("unexpected.server.side.error");
-                case Symbol.UpperD:
+                case ServerStatus.PinRequired:
                     return I18N._T("pin.required");
-                case Symbol.UpperE:
+                case ServerStatus.ProgrammingJobNotFound:
                     return I18N._T("programming.job.not.found");
-                case Symbol.UpperF:
+                case ServerStatus.KeyIssueDenied:
                     return I18N._T("key.issue.denied");
-                case Symbol.LowerF:
+                case ServerStatus.KeyAlreadyExists:
                     return I18N._T("key.already.exists.on.server");
-                case Symbol.UpperG:
+                case ServerStatus.UnknownIssueNumber:
                     return I18N._T("unknown.issue.number");
-                case Symbol.LowerG:
+                case ServerStatus.KeyBelongsToAnotherDatabase:
                     return I18N._T("key.belongs.to.another.database");
-                case Symbol.UpperH:
+                case ServerStatus.AccountDoesNotExist:
                     return I18N._T("account.does.not.exist.on.server");
-                case Symbol.LowerK:
+                case ServerStatus.KeyTypeMismatch:
                     return I18N._T("key.type.mismatch");
-                case Symbol.UpperL:
+                case ServerStatus.KeyRequiresNewFirmware:
                     return I18N._T("key.requires.new.firmware");
-                case Symbol.LowerL:
+                case ServerStatus.NewLocksDenied:
                     return I18N._T("server.denied.addition.of.new.locks");
-                case Symbol.UpperM:
+                case ServerStatus.LoginRequired:
                     return I18N._T("login.required");
-                case Symbol.UpperN:
+                case ServerStatus.RemoteAccessDisallowed:
                     return I18N._T("remote.access.is.disallowed.by.server");
-                case Symbol.LowerN:
+                case ServerStatus.HttpsRequired:
                     return I18N._T("server.requires.secure.https.connection");
-                case Symbol.LowerO:
+                case ServerStatus.WebStationsNotAllowed:
                     return I18N._T("server.does.not.allow.web.stations");
-                case Symbol.UpperP:
+                case ServerStatus.UsbStationsNotAllowed:
                     return I18N._T("server.does.not.allow.usb.stations");
-                case Symbol.LowerP:
+                case ServerStatus.NewPinRequired:
                     return I18N._T("user.must.create.new.pin");
-                case Symbol.LowerS:
+                case ServerStatus.ReturnKeyToVault:
                     return I18N._T("please.return.key.to.vault");
-                case Symbol.UpperU:
+                case ServerStatus.MissionAlreadyActive:
                     return I18N._T("user.already.has.an.active.mission");
-                case Symbol.LowerU:
+                case ServerStatus.TooManyLocks:
                     return I18N._T("too.many.locks");
-                case Symbol.UpperV:
+                case ServerStatus.SystemKeyCannotAutoIssue:
                     return I18N._T("system.key.cannot.be.used.to.auto.issue.communicator");
-                case Symbol.LowerV:
+                case ServerStatus.ServerStarting:
                     return I18N._T("server.has.not.finished.starting");
                 default:
                     return null;

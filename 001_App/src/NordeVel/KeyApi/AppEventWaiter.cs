@@ -36,7 +36,7 @@ namespace NordeVel.KeyApi
 					}
 				}
 				
-				cardReader.Close();
+				cardReader.Poll();
 			}
 		}
 	}

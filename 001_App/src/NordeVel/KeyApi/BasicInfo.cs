@@ -11,15 +11,15 @@ namespace NordeVel.KeyApi
     {
         public DeviceId Key;
         public int BatteryVoltage;
-        public int HardwareRevision;
-        public int FirmwareRevision;
+        public int RadioMajor;
+        public int RadioMinor;
         public bool IsLithium;
         public bool IsCharging;
         public bool IsPaired;
-        public bool IsAvailable;
-        public bool IsConfigured;
-        public bool HasFeature;
-        public bool IsConnected;
+        public bool InSession;
+        public bool HasCommPassword;
+        public bool IsUnlocked;
+        public bool IsBatteryLow;
 
         public int GetBatteryPercent()
         {

@@ -10,7 +10,7 @@ namespace NordeVel.KeyApi
     /// </summary>
     public class ConfigRecord
     {
-        public int Checksum;
+        public int EventCount;
 
         public ConfigRecord(byte[] data)
         {
@@ -19,7 +19,7 @@ namespace NordeVel.KeyApi
             {
                 throw new FormatException("not an event upload");
             }
-            Checksum = ByteConverter.ToUInt16(data, 4);
+            EventCount = ByteConverter.ToUInt16(data, 4);
         }
     }
 }

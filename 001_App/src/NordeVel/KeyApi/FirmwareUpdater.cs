@@ -18,7 +18,7 @@ namespace NordeVel.KeyApi
         Nordevel.WorkerContext _context;
         Nordevel.WorkerUpdateUI _wui;
         DeviceSession _comm;
-        KeyServiceClient _bootloader;
+        KeyServiceClient _server;
         DeviceId _dev_info;
 
         public FirmwareUpdater(Nordevel.WorkerContext context, DeviceLink com)
@@ -39,14 +39,14 @@ namespace NordeVel.KeyApi
 
             _dev_info = _comm.GetVersion();
 
-            _wui.wrkUpdateFooter(I18N._T("communicator.firmware", _comm.ReadName(), _dev_info.ToSerialString(' '), _dev_info.GetVersionString()), null);
+            _wui.wrkUpdateFooter(I18N._T("communicator.firmware", _comm.GetName(), _dev_info.ToSerialString(' '), _dev_info.GetVersionString()), null);
 
             // --- check for upgrades or additions ---
 
             ServerSession session = new ServerSession(_context, this);
             // _server must exist before check_for_add and the firmware check, which both go
             // through it.
-            _bootloader = session.CreateAuditClient(_dev_info);
+            _server = session.CreateAuditClient(_dev_info);
 
             // Registration comes before the firmware offer, so the station is known to the server
             // before anything is written to it.
@@ -87,12 +87,12 @@ namespace NordeVel.KeyApi
             // dev_info_log opens a fresh one.
             _comm.SoftReset();
 
-            _comm.Reset(); // close
+            _comm.Disconnect(); // close
             _comm = null;
 
             // The server is told the station is complete only after every step and the reset
             // succeeded.
-            _bootloader.CompleteStation(_dev_info);
+            _server.CompleteStation(_dev_info);
 
             seq_base++;
             _wui.wrkProgressIncrement(seq_base, seq_max);
@@ -106,7 +106,7 @@ namespace NordeVel.KeyApi
         {
             // --- if addition is required, do it now ---
 
-            if(!_bootloader.CheckStationExists(_dev_info))
+            if(!_server.CheckStationExists(_dev_info))
             {
                 // addition required
 
@@ -123,7 +123,7 @@ namespace NordeVel.KeyApi
                     throw new UserFacingException(I18N._T("canceled"));
 
                 _wui.wrkProgress(I18N._T("websta2.add.adding"), "");
-                _bootloader.AddStation(_dev_info, ret.Token);
+                _server.AddStation(_dev_info, ret.Token);
             }
         }
 
@@ -143,7 +143,7 @@ namespace NordeVel.KeyApi
                 // device being unplugged; the exception is the normal exit.
                 do
                 {
-                    _comm.Close();
+                    _comm.Poll();
                     _context.CheckCancel(1000);
                 }
                 while (true);
@@ -189,7 +189,7 @@ namespace NordeVel.KeyApi
 
         bool check_for_fw_upgrade()
         {
-            FirmwareInfo pkg = _bootloader.GetFirmware(_dev_info);
+            FirmwareInfo pkg = _server.GetFirmware(_dev_info);
 
             if (pkg != null)
             {
@@ -197,7 +197,7 @@ namespace NordeVel.KeyApi
                 _comm.SendFirmware(pkg.FirmwareImage, _wui);
 
                 // cannot reboot right away because HW may need to apply delayed flash erases
-                _comm.Reset(); // close
+                _comm.Disconnect(); // close
 
                 _wui.wrkProgress(I18N._T("websta2.fw.applying"), I18N._T("websta2.fw.applyingPleaseWait"));
 
@@ -217,7 +217,7 @@ namespace NordeVel.KeyApi
 
         UpdatePlan saved_config_for(DeviceId dev_info)
         {
-            byte[] data = _bootloader.GetConfigPlan(dev_info);
+            byte[] data = _server.GetConfigPlan(dev_info);
             UpdatePlan plan = new UpdatePlan();
             plan.Parse(data);
 

@@ -24,7 +24,7 @@ namespace NordeVel.KeyApi
         /// <summary>
         /// The sequence number of the request sent last, which its lock result carries.
         /// </summary>
-        public ushort NextSequence()
+        public ushort LastSequence()
         {
             return sequence;
         }
@@ -47,17 +47,17 @@ namespace NordeVel.KeyApi
             return new LockSummary { Serial = id.GetSerialBytes(), IsUnconfigured = d[8] == 0, LockType = id.GetLockType() };
         }
 
-        public void Unlock()
+        public void ReloadLock()
         {
             Call(0xFF55, new byte[0]);
         }
 
-        public void Disconnect()
+        public void ReleaseLock()
         {
             Call(0xFF56, new byte[0]);
         }
 
-        public void WriteData(byte[] json)
+        public void SendUnifiedConfig(byte[] json)
         {
             Call(0xFF5A, json);
         }
@@ -67,24 +67,24 @@ namespace NordeVel.KeyApi
             Call(0xFF57, U32((int)ByteConverter.ToUnixTime(time)));
         }
 
-        public void SetLockKeys(LockSummary summary, byte[] pass, byte[] gen1Info)
+        public void ProgramGen1Lock(LockSummary summary, byte[] pass, byte[] gen1Info)
         {
             Call(0xFF51, LockArgs(summary, ByteConverter.Concat(pass, gen1Info)));
         }
 
-        public void SetUnlockKey(LockSummary summary, byte[] pass)
+        public void DownloadGen1Events(LockSummary summary, byte[] pass)
         {
             Call(0xFF52, LockArgs(summary, pass));
         }
 
-        public byte[] ReadEvent(LockSummary summary, ushort seqNum)
+        public byte[] ReadResultData(LockSummary summary, ushort seqNum)
         {
             byte[] seq = new byte[2];
             ByteConverter.WriteUInt16(seqNum, seq, 0);
             return Call(0xFF54, LockArgs(summary, seq));
         }
 
-        public void SetAdminKey(LockSummary summary, byte[] pass)
+        public void ReadGen1LockStatus(LockSummary summary, byte[] pass)
         {
             Call(0xFF53, LockArgs(summary, pass));
         }
@@ -94,7 +94,7 @@ namespace NordeVel.KeyApi
             Call(0xFF58, LockArgs(summary, secret));
         }
 
-        public void ClearLock(LockSummary summary)
+        public void SendLockFirmware(LockSummary summary)
         {
             Call(0xFF5B, LockArgs(summary, null));
         }
@@ -104,7 +104,7 @@ namespace NordeVel.KeyApi
             return Call(0xFF59, LockArgs(summary, U32(offset)));
         }
 
-        public byte[] GetLockState(LockSummary summary)
+        public byte[] GetLockPublicInfo(LockSummary summary)
         {
             return Call(0xFF5C, LockArgs(summary, null));
         }

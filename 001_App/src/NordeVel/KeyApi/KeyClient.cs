@@ -120,36 +120,36 @@ namespace NordeVel.KeyApi
             BasicInfo info = new BasicInfo();
             info.Key = new DeviceId(d, 0);
             info.BatteryVoltage = ByteConverter.ToUInt16(d, 8);
-            info.HardwareRevision = d[10];
-            info.FirmwareRevision = d[11];
+            info.RadioMajor = d[10];
+            info.RadioMinor = d[11];
             info.IsLithium = (d[12] & 1) != 0;
             info.IsCharging = (d[12] & 2) != 0;
             info.IsPaired = (d[12] & 4) != 0;
-            info.IsAvailable = (d[12] & 8) != 0;
-            info.IsConfigured = (d[12] & 16) != 0;
-            info.HasFeature = (d[12] & 32) != 0;
-            info.IsConnected = (d[12] & 64) != 0;
+            info.InSession = (d[12] & 8) != 0;
+            info.HasCommPassword = (d[12] & 16) != 0;
+            info.IsUnlocked = (d[12] & 32) != 0;
+            info.IsBatteryLow = (d[12] & 64) != 0;
             return info;
         }
 
-        public void RefreshInfo()
+        public void EndInspection()
         {
             Call(0xFF21, new byte[0]);
         }
 
-        public void SetEnabled(bool sendExitMessage)
+        public void EndSession(bool sendExitMessage)
         {
             Call(0xFF22, new byte[] { (byte)(sendExitMessage ? 1 : 0) });
         }
 
-        public VersionInfo GetVersion()
+        public VersionInfo GetScriptInfo()
         {
             byte[] d = Call(0xFF23, new byte[0]);
             VersionInfo info = new VersionInfo();
-            info.Version = d[0];
-            info.IsEnabled = d[1] != 0;
-            info.Uptime = (int)ByteConverter.ToUInt32(d, 2);
-            info.Code = ByteConverter.Slice(d, 6, d.Length);
+            info.Slot = d[0];
+            info.HasPass = d[1] != 0;
+            info.ScriptVersion = (int)ByteConverter.ToUInt32(d, 2);
+            info.Crc = ByteConverter.Slice(d, 6, d.Length);
             return info;
         }
 
@@ -158,12 +158,12 @@ namespace NordeVel.KeyApi
             return (int)ByteConverter.ToUInt32(Call(0xFF24, U32(authSlot)), 0);
         }
 
-        public void Reset()
+        public void RestartScript()
         {
             Call(0xFF25, new byte[0]);
         }
 
-        public int GetStatusCode()
+        public int GetAccountNumber()
         {
             return (int)ByteConverter.ToUInt32(Call(0xFF26, new byte[0]), 0);
         }
@@ -173,32 +173,32 @@ namespace NordeVel.KeyApi
             Call(0xFF27, Encoding.UTF8.GetBytes(dstInfo));
         }
 
-        public void WaitIdle()
+        public void CleanUpStorage()
         {
             Call(0xFF39, new byte[0]);
         }
 
-        public byte[] GetStatus()
+        public byte[] GetNextRequest()
         {
             return Call(0xFF28, new byte[0]);
         }
 
-        public byte[] ReadMemory(int offset)
+        public byte[] ReadRequestBody(int offset)
         {
             return Call(0xFF29, U32(offset));
         }
 
-        public void SetHeader(string responseHead)
+        public void SendResponseHead(string responseHead)
         {
             Call(0xFF2A, Encoding.ASCII.GetBytes(responseHead));
         }
 
-        public byte[] WriteBlock(byte[] block, int offset)
+        public byte[] WriteResponseBody(byte[] block, int offset)
         {
             return Call(0xFF2B, U32(offset, block));
         }
 
-        public void SetName(string text)
+        public void SendHttpFailure(string text)
         {
             Call(0xFF2C, Encoding.UTF8.GetBytes(text));
         }
@@ -224,22 +224,22 @@ namespace NordeVel.KeyApi
             }
         }
 
-        public byte[] GetInfo()
+        public byte[] GetUnlockChallenge()
         {
             return Call(0xFF31, new byte[0]);
         }
 
-        public void SetKey(byte[] unlockResponse)
+        public void UnlockKey(byte[] unlockResponse)
         {
             Call(0xFF32, unlockResponse);
         }
 
-        public void SetPower(int authSlot)
+        public void ErasePasswords(int authSlot)
         {
             Call(0xFF33, U32(authSlot));
         }
 
-        public string ReadText()
+        public string ReadSyslog()
         {
             byte[] text = new byte[0];
             for (byte[] part = Call(0xFF34, U32(0)); part.Length > 0; part = Call(0xFF34, U32(text.Length)))
@@ -251,11 +251,11 @@ namespace NordeVel.KeyApi
 
         public string ReadLastLines(int count)
         {
-            string[] lines = ReadText().Split('\n');
+            string[] lines = ReadSyslog().Split('\n');
             return string.Join("\n", lines, Math.Max(0, lines.Length - count), Math.Min(count, lines.Length));
         }
 
-        public int WriteSegment(byte[] image, int offset)
+        public int WriteFirmwarePart(byte[] image, int offset)
         {
             return WritePart(0xFF30, image, offset, true);
         }
@@ -271,78 +271,78 @@ namespace NordeVel.KeyApi
             return offset + request.Payload.Length;
         }
 
-        public void UploadKcg(byte[] image, ProgressCallback progress)
+        public void UploadRadioFirmware(byte[] image, ProgressCallback progress)
         {
             Upload(0xFF35, image, progress);
         }
 
-        public void SetOption(int slot, bool erase, int authSlot)
+        public void PrepareScriptSlot(int slot, bool erase, int authSlot)
         {
             Call(0xFF36, ByteConverter.Concat(new byte[] { (byte)slot, (byte)(erase ? 1 : 0) }, U32(authSlot)));
         }
 
-        public int WriteChunk(byte[] script, int offset)
+        public int WriteScriptPart(byte[] script, int offset)
         {
             return WritePart(0xFF37, script, offset, false);
         }
 
-        public void Restart()
+        public void EndScriptWrite()
         {
             Call(0xFF38, new byte[0]);
         }
 
-        public void SetParameter(int slot, int authSlot)
+        public void RunScriptSlot(int slot, int authSlot)
         {
             Call(0xFF3A, ByteConverter.Concat(new byte[] { (byte)slot }, U32(authSlot)));
         }
 
-        public byte[] ReadPending()
+        public byte[] GetWifiBundleCrc()
         {
             byte[] crc = Call(0xFF3B, new byte[0]);
             return crc.Length == 0 ? null : crc;
         }
 
-        public void Flush()
+        public void EraseWifiBundle()
         {
             Call(0xFF3C, new byte[0]);
         }
 
-        public int WriteUpdateChunk(byte[] bundle, int offset)
+        public int WriteWifiBundlePart(byte[] bundle, int offset)
         {
             return WritePart(0xFF3D, bundle, offset, false);
         }
 
-        public void Abort()
+        public void EndWifiBundleWrite()
         {
             Call(0xFF3E, new byte[0]);
         }
 
-        public void StopUpdate()
+        public void StopRadio()
         {
             Call(0xFF3F, new byte[0]);
         }
 
-        public void CommitUpdate()
+        public void EnterRadioUpdateMode()
         {
             Call(0xFF40, new byte[0]);
         }
 
-        public void VerifyUpdate()
+        public void CheckRadioUpdateMode()
         {
             Call(0xFF41, new byte[0]);
         }
 
-        public void UploadFirmware(byte[] image, ProgressCallback progress)
+        public void UploadRadioImage(byte[] image, ProgressCallback progress)
         {
             Upload(0xFF42, image, progress);
         }
 
-        public void ResetUpdate()
+        public void RestartRadio()
         {
             Call(0xFF43, new byte[0]);
         }
 
-        public void StartUpdate()
+        public void StartRadio()
         {
             Call(0xFF44, new byte[0]);
         }

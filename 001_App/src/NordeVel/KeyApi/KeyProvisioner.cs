@@ -21,7 +21,7 @@ namespace NordeVel.KeyApi {
             this.device = key;
             this.issueOrMissionNumber = key.ToSerialString('K');
             this.workerContext = workerContext;
-            this.keyClient = io.Process(key);
+            this.keyClient = io.CreateKeyClient(key);
             this.authenticationCacheSlotForInspection = 46414561;
         }
 
@@ -29,7 +29,7 @@ namespace NordeVel.KeyApi {
         /// Busy or Idle is chosen by the inspecting flag. A lithium key adds Charging, or Linked
         /// when paired and not charging.
         /// </summary>
-        private void isInspecting(bool inspecting, int timeout) {
+        private void setLeds(bool inspecting, int timeout) {
             LockFlags flags = LockFlags.None;
             if (inspecting) {
                 flags |= LockFlags.Busy;
@@ -66,11 +66,11 @@ namespace NordeVel.KeyApi {
             io.SetEnabled(deviceState.IsLithium);
             // For a lithium key, an open connection counts as charging, so setLeds sets the
             // Charging flag.
-            if (deviceState.IsLithium && !deviceState.IsCharging && io.IsOpen()) {
+            if (deviceState.IsLithium && !deviceState.IsCharging && io.IsKeyWired()) {
                 deviceState.IsCharging = true;
             }
 
-            isInspecting(true, 30);
+            setLeds(true, 30);
 
             var hardwareDeviceSerialNumber = device.GetSerialBytes();
             var coreDeviceSerialNumber = deviceState.Key.GetSerialBytes();
@@ -83,34 +83,34 @@ namespace NordeVel.KeyApi {
 
             device = deviceState.Key;
 
-            if (deviceState.IsAvailable) {
-                keyClient.SetEnabled(false);
+            if (deviceState.InSession) {
+                keyClient.EndSession(false);
             }
             this.updateKeyInfo(null);
 
             // Peek at what the state of the CyberKey script is.
-            VersionInfo scriptInfo = keyClient.GetVersion();
-            bool haveKeyScript = scriptInfo.Version > 0;
+            VersionInfo scriptInfo = keyClient.GetScriptInfo();
+            bool haveKeyScript = scriptInfo.Slot > 0;
             // Stays 0 when there is no script or the account cannot be read, and is sent to the
             // server as such.
             int keyAccountNumber = 0;
             if (haveKeyScript) {
                 // Only a script that has a pass and returns 1 from that register is accepted. Any
                 // other script stops provisioning with a user message.
-                bool isFenmenexScript = scriptInfo.IsEnabled && keyClient.ReadRegister(authenticationCacheSlotForInspection) == 1;
+                bool isFenmenexScript = scriptInfo.HasPass && keyClient.ReadRegister(authenticationCacheSlotForInspection) == 1;
                 Nordevel.SupportLog.log(
-                    "Script Ver " + scriptInfo.Uptime + "; bytecode fnum " +
-                    scriptInfo.Version + "; bytecode CRC " +
-                    ByteConverter.ToHex(scriptInfo.Code, false, -1, -1) + "; have SCRIPT_PASS " + scriptInfo.IsEnabled +
+                    "Script Ver " + scriptInfo.ScriptVersion + "; bytecode fnum " +
+                    scriptInfo.Slot + "; bytecode CRC " +
+                    ByteConverter.ToHex(scriptInfo.Crc, false, -1, -1) + "; have SCRIPT_PASS " + scriptInfo.HasPass +
                     "; is Fenmenex SCRIPT_PASS " + isFenmenexScript, true, false);
                 try {
-                    keyClient.Reset();
+                    keyClient.RestartScript();
                 } catch (KeyScriptException r) {
                     Nordevel.SupportLog.log("Key script was down! Reason: " + r.Message, true, false);
                 }
                 if (isFenmenexScript) {
                     try {
-                        keyAccountNumber = keyClient.GetStatusCode();
+                        keyAccountNumber = keyClient.GetAccountNumber();
                         Nordevel.SupportLog.log("Key account number is " + keyAccountNumber, true, false);
                     } catch (KeyScriptException r) {
                         Nordevel.SupportLog.log("Unable to determine key account due to: " + r.Message, true, false);
@@ -140,7 +140,7 @@ namespace NordeVel.KeyApi {
 
             Nordevel.SupportLog.log("Plan " + string.Join(",", plan.PlanCodes), true, false);
 
-            if (deviceState.IsConfigured) Nordevel.SupportLog.log("Key enforces comm-password", true, false);
+            if (deviceState.HasCommPassword) Nordevel.SupportLog.log("Key enforces comm-password", true, false);
 
             this.updateKeyFirmware();
             this.updateBluetoothRadioFirmware();
@@ -153,7 +153,7 @@ namespace NordeVel.KeyApi {
             }
 
             wui.wrkProgress(Nordevel.I18N._T("checking.key.script"), "");
-            var checkScript = srv.CheckKeyScript(device, scriptInfo.Uptime, scriptInfo.Code);
+            var checkScript = srv.CheckKeyScript(device, scriptInfo.ScriptVersion, scriptInfo.Crc);
 
             // A server reported as too old cannot serve product 118 and up. For older products the
             // script is resent only when its version or CRC differs from the server's cached
@@ -162,14 +162,14 @@ namespace NordeVel.KeyApi {
                 if (device.ProductId >= 118) {
                     throw new UserFacingException(Nordevel.I18N._T("your.server.needs.to.be.upgraded.before.it.can.support.this.type.of.cyberkey"));
                 }
-                bool upToDate = haveKeyScript && scriptInfo.Uptime == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Code, serverInfo.KeyScriptCrc);
+                bool upToDate = haveKeyScript && scriptInfo.ScriptVersion == serverInfo.KeyScriptVersion && System.Linq.Enumerable.SequenceEqual(scriptInfo.Crc, serverInfo.KeyScriptCrc);
                 if (!upToDate) {
                     wui.wrkProgress(Nordevel.I18N._T("downloading.key.script"), "v" + serverInfo.KeyScriptVersion);
                     var script = srv.GetKeyScript();
-                    this.sendKeyScript(scriptInfo.Version, serverInfo.KeyScriptVersion, script);
+                    this.sendKeyScript(scriptInfo.Slot, serverInfo.KeyScriptVersion, script);
                 }
             } else if (checkScript.IsScriptAvailable) {
-                this.sendKeyScript(scriptInfo.Version, checkScript.ScriptVersion, checkScript.ScriptBytecode);
+                this.sendKeyScript(scriptInfo.Slot, checkScript.ScriptVersion, checkScript.ScriptBytecode);
             }
             if(device.ProductId == 114) {
                 this.uploadWifiBundle();
@@ -220,7 +220,7 @@ namespace NordeVel.KeyApi {
                     if (cmdInfo.MustCreateNewPin) {
                         this.askSetNewPin(cmdInfo);
                     } else if (cmdInfo.MustVerifyPin) {
-                        this.gotPinNumber(cmdInfo);
+                        this.askVerifyPin(cmdInfo);
                     }
                 } else {
                     this.updateKeyInfo(null);
@@ -237,7 +237,7 @@ namespace NordeVel.KeyApi {
                 // step's result.
                 didDisableCyberkey = configureWith.StartsWith("DISABLE");
                 var result = this.configure(configureWith, plan.PlanAccountId);
-                didDisableCyberkey = didDisableCyberkey || result.IsSet;
+                didDisableCyberkey = didDisableCyberkey || result.IsDisabled;
                 if (didDisableCyberkey && stepNum < plan.PlanCodes.Length - 1) {
                     this.stopBeingInspected(didDisableCyberkey);
                     workerContext.CheckCancel(1500);
@@ -247,18 +247,18 @@ namespace NordeVel.KeyApi {
             wui.wrkProgress(Nordevel.I18N._T("optimize.key.memory"), "");
             System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
             sw.Start();
-            keyClient.WaitIdle();
+            keyClient.CleanUpStorage();
             Nordevel.SupportLog.log("StorageGC took " + sw.ElapsedMilliseconds + "ms", true, false);
             this.stopBeingInspected(didDisableCyberkey);
         }
 
         private void unlockWifiOrBluetooth() {
             BasicInfo ds = keyClient.GetBasicInfo();
-            if (ds.IsConfigured && !ds.HasFeature) {
+            if (ds.HasCommPassword && !ds.IsUnlocked) {
                 Nordevel.SupportLog.log("unlock-cyberkey", true, false);
                 // The first 4 bytes of the challenge must be the key's serial before the challenge
                 // goes to the server.
-                byte[] challenge = keyClient.GetInfo();
+                byte[] challenge = keyClient.GetUnlockChallenge();
                 if (!System.Linq.Enumerable.SequenceEqual(ByteConverter.Slice(challenge, 0, 4), device.GetSerialBytes()))
                     throw new System.Exception("incorrect key serial in auth challenge");
                 byte[] unlockResult = null;
@@ -273,19 +273,19 @@ namespace NordeVel.KeyApi {
                 bool unlocked = false;
                 if(unlockResult != null) {
                     try {
-                        keyClient.SetKey(unlockResult);
+                        keyClient.UnlockKey(unlockResult);
                         unlocked = true;
                     } catch (KeyScriptException r) {
                         // Error 119 falls through to erasing the passwords; any other key error
                         // propagates.
-                        if (r.A != 119) throw;
+                        if (r.Code != 119) throw;
                     }
                 }
                 if (!unlocked) {
                     Nordevel.SupportLog.log(
                         "Cyberkey has unknown comm-password. Erasing passwords to unlock the key.",
                         true, false);
-                    keyClient.SetPower(this.authenticationCacheSlotForInspection);
+                    keyClient.ErasePasswords(this.authenticationCacheSlotForInspection);
                 }
             }
         }
@@ -295,7 +295,7 @@ namespace NordeVel.KeyApi {
             wui.wrkProgress(Nordevel.I18N._T("readingKeySyslog"), "");
 
             // Continuation lines are indented under the log entry.
-            string data = keyClient.ReadText().Replace("\n", "\r\n    ");
+            string data = keyClient.ReadSyslog().Replace("\n", "\r\n    ");
 
             Nordevel.SupportLog.log("--- CyberKey syslog " + device.ToSerialString('K') + " v" + device.GetVersionString() + " PID " + device.ProductId + " --- ", true, false);
             Nordevel.SupportLog.log(data, true, false);
@@ -324,7 +324,7 @@ namespace NordeVel.KeyApi {
             srv.CreatePin(cmdInfo.KeyId, newPin);
         }
 
-        private void gotPinNumber(KeyInfo cmdInfo) {
+        private void askVerifyPin(KeyInfo cmdInfo) {
             string entered_pin = null;
             var wui = workerContext.getWUI();
             wui.wrkProgress(Nordevel.I18N._T("verifying.pin"), cmdInfo.PersonName);
@@ -365,7 +365,7 @@ namespace NordeVel.KeyApi {
             // Segmented writes are tried first. If the key rejects them, writing restarts from
             // offset 0 in raw chunks.
             try {
-                pos = keyClient.WriteSegment(image, 0);
+                pos = keyClient.WriteFirmwarePart(image, 0);
                 useSegments = true;
                 Nordevel.SupportLog.log("Using SPT_WriteKeyFirmware", true, false);
             } catch (BadPacketException) {
@@ -377,15 +377,15 @@ namespace NordeVel.KeyApi {
             while (pos < image.Length) {
                 workerContext.CheckCancel(0);
                 if (useSegments) {
-                    pos = keyClient.WriteSegment(image, pos);
+                    pos = keyClient.WriteFirmwarePart(image, pos);
                 } else {
                     pos = keyClient.WriteRawChunk(image, pos);
                 }
                 wui.wrkProgressIncrement(pos, image.Length);
             }
-            bool reconnects = io.TryComplete();
+            bool reconnects = io.ReconnectsAfterFirmware();
             if (reconnects) {
-                io.Reset();
+                io.Disconnect();
             }
             wui.wrkProgress(Nordevel.I18N._T("applying.firmware"), "");
             wui.wrkProgressIncrement(0, 25);
@@ -399,10 +399,10 @@ namespace NordeVel.KeyApi {
                 if (reconnects && attempt > 10) {
                     if (((UsbSmartKey)io).Reconnect()) {
                         workerContext.CheckCancel(125);
-                        upgraded = io.Fetch(true);
+                        upgraded = io.GetKeyId(true);
                     }
                 } else if (attempt >= 18) {
-                    upgraded = io.Fetch(true);
+                    upgraded = io.GetKeyId(true);
                 }
             }
             wui.wrkProgressIncrement(25, 25);
@@ -414,7 +414,7 @@ namespace NordeVel.KeyApi {
             this.updateKeyInfo(null);
             workerContext.CheckCancel(1500);
             // A new client is needed because device now holds the upgraded key.
-            keyClient = io.Process(device);
+            keyClient = io.CreateKeyClient(device);
         }
 
         private void updateBluetoothRadioFirmware() {
@@ -429,11 +429,11 @@ namespace NordeVel.KeyApi {
             }
             // A reported 0.0 means the radio version is unknown, so it cannot be compared with the
             // target.
-            if (deviceState.HardwareRevision == 0 && deviceState.FirmwareRevision == 0) {
+            if (deviceState.RadioMajor == 0 && deviceState.RadioMinor == 0) {
                 throw new System.Exception("blue4 radio version is unknown");
             }
             FirmwareVersion target = serverInfo.FirmwareByProductId[radioProductId];
-            if (!target.IsNewerThan(deviceState.HardwareRevision, deviceState.FirmwareRevision)) {
+            if (!target.IsNewerThan(deviceState.RadioMajor, deviceState.RadioMinor)) {
                 return;
             }
             var wui = workerContext.getWUI();
@@ -443,7 +443,7 @@ namespace NordeVel.KeyApi {
             string versionText = target.ToString();
             wui.wrkProgress(Nordevel.I18N._T("btfwupd.working", versionText), "");
             wui.wrkProgressIncrement(0, 100);
-            keyClient.UploadKcg(image, new ProgressCallback(wui.wrkProgressIncrement));
+            keyClient.UploadRadioFirmware(image, new ProgressCallback(wui.wrkProgressIncrement));
             System.Threading.Thread.Sleep(250);
             wui.wrkProgress(Nordevel.I18N._T("applying.firmware", versionText), "");
             // After the upload there is a 6 s wait, then up to 6 polls one second apart, about 12
@@ -451,12 +451,12 @@ namespace NordeVel.KeyApi {
             System.Threading.Thread.Sleep(6000);
             for (int attempt = 0; attempt < 6; attempt++) {
                 deviceState = keyClient.GetBasicInfo();
-                if (deviceState.HardwareRevision == target.Major && deviceState.FirmwareRevision == target.Minor) {
+                if (deviceState.RadioMajor == target.Major && deviceState.RadioMinor == target.Minor) {
                     return;
                 }
                 System.Threading.Thread.Sleep(1000);
             }
-            Nordevel.SupportLog.log("BT radio update failed. Key reports version " + deviceState.HardwareRevision + "." + deviceState.FirmwareRevision, true, false);
+            Nordevel.SupportLog.log("BT radio update failed. Key reports version " + deviceState.RadioMajor + "." + deviceState.RadioMinor, true, false);
             Nordevel.SupportLog.log("SyslogTail:\r\n" + keyClient.ReadLastLines(8), true, false);
             throw new UserFacingException(Nordevel.I18N._T("btfwupd.failed"));
         }
@@ -474,22 +474,22 @@ namespace NordeVel.KeyApi {
             string verstr = "v" + version;
             wui.wrkProgress(Nordevel.I18N._T("sending.key.script"), verstr);
             wui.wrkProgressIncrement(0, scriptBytes.Length);
-            keyClient.SetOption(slot, true, this.authenticationCacheSlotForInspection);
+            keyClient.PrepareScriptSlot(slot, true, this.authenticationCacheSlotForInspection);
             int pos = 0;
             while (pos < scriptBytes.Length) {
                 workerContext.CheckCancel(0);
-                pos = keyClient.WriteChunk(scriptBytes, pos);
+                pos = keyClient.WriteScriptPart(scriptBytes, pos);
                 wui.wrkProgressIncrement(pos, scriptBytes.Length);
             }
             wui.wrkProgress(Nordevel.I18N._T("starting.key.script"), "");
-            keyClient.Restart();
-            keyClient.SetParameter(slot, this.authenticationCacheSlotForInspection);
+            keyClient.EndScriptWrite();
+            keyClient.RunScriptSlot(slot, this.authenticationCacheSlotForInspection);
             workerContext.CheckCancel(1000);
-            keyClient.Reset();
+            keyClient.RestartScript();
         }
 
         private void uploadWifiBundle() {
-            byte[] current = keyClient.ReadPending();
+            byte[] current = keyClient.GetWifiBundleCrc();
             byte[] expected = serverInfo.WifiKeyVbunHeaderCrc;
             // The bundle is reloaded only when the key's header CRC is missing or differs from the
             // server's.
@@ -499,22 +499,22 @@ namespace NordeVel.KeyApi {
                 byte[] bundle = srv.GetWifiKeyVbun();
                 wui.wrkProgress(Nordevel.I18N._T("loading.wifi.bundle"), "");
                 wui.wrkProgressIncrement(0, bundle.Length);
-                keyClient.Flush();
+                keyClient.EraseWifiBundle();
                 int pos = 0;
                 while (pos < bundle.Length) {
-                    pos = keyClient.WriteUpdateChunk(bundle, pos);
+                    pos = keyClient.WriteWifiBundlePart(bundle, pos);
                     wui.wrkProgressIncrement(pos, bundle.Length);
                 }
-                keyClient.Abort();
+                keyClient.EndWifiBundleWrite();
             }
         }
 
         private void stopBeingInspected(bool disabled) {
-            keyClient.RefreshInfo();
+            keyClient.EndInspection();
             deviceState = keyClient.GetBasicInfo();
             // Removable only for a lithium key on an open connection. The disabled message takes
             // precedence over both success messages.
-            bool removable = deviceState.IsLithium && io.IsOpen();
+            bool removable = deviceState.IsLithium && io.IsKeyWired();
             string msg;
             if (disabled) {
                 msg = Nordevel.I18N._T("key.disabled");
@@ -525,7 +525,7 @@ namespace NordeVel.KeyApi {
             }
             workerContext.getWUI().wrkKeyReady(msg, disabled);
             io.SetEnabled(removable);
-            isInspecting(false, 360);
+            setLeds(false, 360);
         }
 
         /// <summary>
@@ -575,7 +575,7 @@ namespace NordeVel.KeyApi {
             int byteOffset = 0;
             while (true) {
                 workerContext.CheckCancel(0);
-                byte[] chunk = keyClient.ReadMemory(byteOffset);
+                byte[] chunk = keyClient.ReadRequestBody(byteOffset);
                 if (chunk.Length == 0) break;
                 ms.Write(chunk, 0, chunk.Length);
                 byteOffset += chunk.Length;
@@ -612,7 +612,7 @@ namespace NordeVel.KeyApi {
                 sb.Append("\r\n");
             }
             sb.Append("\r\n");
-            keyClient.SetHeader(sb.ToString());
+            keyClient.SendResponseHead(sb.ToString());
             var wui = workerContext.getWUI();
             // The progress total is the body length plus 5%, e.g. 10000 bytes gives 10500, so the
             // bar only fills after the closing empty write below.
@@ -629,7 +629,7 @@ namespace NordeVel.KeyApi {
                 if (outgoingBuffer == null || outgoingBuffer.Length != sendBuf)
                     outgoingBuffer = new byte[sendBuf];
                 System.Array.Copy(hresp.data, byteOffset, outgoingBuffer, 0, sendBuf);
-                var readreq = keyClient.WriteBlock(outgoingBuffer, byteOffset);
+                var readreq = keyClient.WriteResponseBody(outgoingBuffer, byteOffset);
                 if (readreq.Length != 0)
                     return readreq;
                 byteOffset = byteOffset + sendBuf;
@@ -637,7 +637,7 @@ namespace NordeVel.KeyApi {
             }
             // An empty block at the final offset ends the body and collects the key's next
             // request, or an empty array if there is none.
-            var result = keyClient.WriteBlock(new byte[0], byteOffset);
+            var result = keyClient.WriteResponseBody(new byte[0], byteOffset);
             wui.wrkProgressIncrement(totalBytesOut, totalBytesOut);
             return result;
         }
@@ -674,7 +674,7 @@ namespace NordeVel.KeyApi {
                 res = Nordevel.I18N._T("checking.key.clock");
             } else if(path.EndsWith("/lockdownload") || path.EndsWith("/Gen2LockDownload")) {
                 res = Nordevel.I18N._T("processing.lock.download");
-                bar = this.getEndpointFromKeyEventBuffer(hro.data);
+                bar = this.getLockSerialFromKeyEventBuffer(hro.data);
             } else {
                 res = Nordevel.I18N._T("making.request");
             }
@@ -687,7 +687,7 @@ namespace NordeVel.KeyApi {
         internal void EnsureSession() {
             deviceState = keyClient.GetBasicInfo();
             this.updateKeyInfo(null);
-            isInspecting(false, 360);
+            setLeds(false, 360);
 
             // The server client is created only once, in quiet mode; the key's status is reported
             // on every call.
@@ -705,7 +705,7 @@ namespace NordeVel.KeyApi {
         /// Buffers of 14 bytes or fewer show "?". Otherwise bytes 4, 5, 6 and 8 are shown in hex
         /// behind "L".
         /// </summary>
-        private string getEndpointFromKeyEventBuffer(byte[] buf) {
+        private string getLockSerialFromKeyEventBuffer(byte[] buf) {
             if (buf.Length > 14) {
                 byte[] serialBytes = new byte[4];
                 serialBytes[0] = buf[4];
@@ -724,7 +724,7 @@ namespace NordeVel.KeyApi {
         /// </summary>
         private int countEvents(byte[] data) {
             try {
-                return new ConfigRecord(data).Checksum;
+                return new ConfigRecord(data).EventCount;
             } catch (System.Exception e) {
                 Nordevel.SupportLog.log("Unable to parse event upload header!", true, false);
                 Nordevel.SupportLog.log(e);
@@ -739,7 +739,7 @@ namespace NordeVel.KeyApi {
         private StatusFlags configure(string configure_with, int accountNumber) {
             StatusFlags result = new StatusFlags();
             workerContext.getWUI().wrkProgress(Nordevel.I18N._T("beginning.http.pass.through"), "");
-            byte[] raw_req = keyClient.GetStatus();
+            byte[] raw_req = keyClient.GetNextRequest();
             RequestDescriptor keyRequest;
             RawHttpResponse responseData;
             string confError = null;
@@ -775,7 +775,7 @@ namespace NordeVel.KeyApi {
                 // same name.
                 keyRequest.headers["configurewith"] = configure_with;
                 keyRequest.headers["account"] = accountNumber + "";
-                Nordevel.SupportLog.log("Pass-Through: " + keyRequest.method + " " + srv.a() +
+                Nordevel.SupportLog.log("Pass-Through: " + keyRequest.method + " " + srv.GetBaseUrl() +
                     keyRequest.Path.Substring(1) + 
                     "  Content-Length " + keyRequest.data.Length + " bytes", true, false);
                 responseData = null;
@@ -785,7 +785,7 @@ namespace NordeVel.KeyApi {
                 } finally {
                     if (responseData == null) {
                         try {
-                            keyClient.SetName("NordeVel pass-through problem.");
+                            keyClient.SendHttpFailure("NordeVel pass-through problem.");
                         } catch (System.Exception e) {
                             Nordevel.SupportLog.log("Unable to sendHttpFail: " + e.Message, true, false);
                         }
@@ -800,7 +800,7 @@ namespace NordeVel.KeyApi {
                         if (responseData.httpStatus == 500) {
                             var errmsg = responseData.GetErrorMessage();
                             if (errmsg != null) {
-                                keyClient.SetName("error message from server");
+                                keyClient.SendHttpFailure("error message from server");
                                 throw new UserFacingException(errmsg);
                             }
                         }
@@ -829,7 +829,7 @@ namespace NordeVel.KeyApi {
                 // A "telldisabled" header on any response marks the key as disabled for the
                 // caller.
                 if (responseData.headers.ContainsKey("telldisabled")) {
-                    result.IsSet = true;
+                    result.IsDisabled = true;
                 }
             }
             if (confError != null) throw new UserFacingException(confError);
@@ -855,7 +855,7 @@ namespace NordeVel.KeyApi {
         /// wait goes on.
         /// </summary>
         public AppEvent WaitFor(Category category) {
-            bool keyGone = io.Fetch(false) == null;
+            bool keyGone = io.GetKeyId(false) == null;
             bool expectsDisconnect = device.GetSerialNumber() == 0u;
             System.Diagnostics.Stopwatch sw = null;
             if (category == Category.PrimaryValue) {
@@ -874,7 +874,7 @@ namespace NordeVel.KeyApi {
                     if (sr.Type == category) return sr;
                     workerContext.HandleAppEvent(sr);
                 }
-                keyGone = io.Validate(50);
+                keyGone = io.WaitForKeyRemoval(50);
             }
         }
 
@@ -882,7 +882,7 @@ namespace NordeVel.KeyApi {
             if (io is EnrollerDevice) {
                 workerContext.getWUI().wrkProgress(Nordevel.I18N._T("reconnectingToIRCyberKey"), "");
                 var lpio = (EnrollerDevice)io;
-                DeviceId k = lpio.Fetch(false);
+                DeviceId k = lpio.GetKeyId(false);
                 DeviceId kd = lpio.TryReadKeySerial();
                 // Waits up to 10 s, polling every 500 ms, for the serial; the serial must match
                 // the connected key.
@@ -933,14 +933,14 @@ namespace NordeVel.KeyApi {
                 rb = new Nordevel.UIBatteryInfo();
                 rb.percent = deviceState.GetBatteryPercent();
                 rb.tooltipMessage = voltageString + "v";
-                if (deviceState.IsConnected) rb.tooltipMessage += " " + Nordevel.I18N._T("low");
+                if (deviceState.IsBatteryLow) rb.tooltipMessage += " " + Nordevel.I18N._T("low");
             }
 
             string keyInfo = device.GetVersionString();
             if(deviceState != null) {
                 // The radio version is shown only when it is not 0.0.
-                if(deviceState.HardwareRevision != 0 || deviceState.FirmwareRevision != 0) {
-                    keyInfo += "/" + deviceState.HardwareRevision + "." + deviceState.FirmwareRevision;
+                if(deviceState.RadioMajor != 0 || deviceState.RadioMinor != 0) {
+                    keyInfo += "/" + deviceState.RadioMajor + "." + deviceState.RadioMinor;
                 }
             }
 
@@ -982,15 +982,15 @@ namespace NordeVel.KeyApi {
             wui.wrkProgress(statustxt, "");
             wui.wrkProgressIncrement(0, 1);
 
-            keyClient.StopUpdate();
+            keyClient.StopRadio();
             workerContext.CheckCancel(1000);
-            keyClient.CommitUpdate();
-            keyClient.VerifyUpdate();
+            keyClient.EnterRadioUpdateMode();
+            keyClient.CheckRadioUpdateMode();
             workerContext.CheckCancel(0); // Check for user cancel
 
-            keyClient.UploadFirmware(newFirmware, new ProgressCallback(wui.wrkProgressIncrement));
-            keyClient.ResetUpdate();
-            keyClient.StartUpdate();
+            keyClient.UploadRadioImage(newFirmware, new ProgressCallback(wui.wrkProgressIncrement));
+            keyClient.RestartRadio();
+            keyClient.StartRadio();
 
             this.clearCoreBluetoothUpdateRequest();
             wui.wrkProgressIncrement(1, 1);

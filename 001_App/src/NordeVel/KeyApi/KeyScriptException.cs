@@ -7,11 +7,11 @@ namespace NordeVel.KeyApi
     /// </summary>
     public class KeyScriptException : Exception
     {
-        public int A;
+        public int Code;
 
         public KeyScriptException(int code, string message) : base(message)
         {
-            A = code;
+            Code = code;
         }
     }
 }

@@ -25,13 +25,13 @@ namespace NordeVel.KeyApi
             DeviceId comm = io.GetVersion();
             while (true)
             {
-                wui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", io.ReadName(), comm.ToSerialString(' '), comm.GetVersionString()), null);
+                wui.wrkUpdateFooter(Nordevel.I18N._T("communicator.firmware", io.GetName(), comm.ToSerialString(' '), comm.GetVersionString()), null);
                 wui.wrkShowInfo(Nordevel.I18N._T("please.insert.key"));
                 DeviceId key = null;
                 while (key == null)
                 {
                     context.CheckCancel(0);
-                    key = io.Fetch(500);
+                    key = io.WaitForKey(500);
                 }
                 try
                 {
@@ -48,7 +48,7 @@ namespace NordeVel.KeyApi
                     wui.wrkShowInfo(Nordevel.I18N._T("please.remove.key"));
                 }
                 // Validate is true once the key has been taken off.
-                while (!io.Validate(125))
+                while (!io.WaitForKeyRemoval(125))
                 {
                     context.CheckCancel(0);
                 }

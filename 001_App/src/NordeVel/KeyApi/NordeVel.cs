@@ -30,7 +30,7 @@ namespace NordeVel.KeyApi
 
 		public ServerInfo GetServerInfo()
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getServerInfo");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getServerInfo");
 
 			req.AddParameter("NordeVelAPIVer", 90);
 
@@ -42,7 +42,7 @@ namespace NordeVel.KeyApi
 
 		public DateTime GetFenmenexTime()
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/fenmenex_time");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/wifi/fenmenex_time");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -56,7 +56,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetKeyScript()
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyScript");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getKeyScript");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -66,7 +66,7 @@ namespace NordeVel.KeyApi
 
 		internal KeyScriptResult CheckKeyScript(DeviceId keyInfo, int botScriptVer, byte[] botScriptCRC)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/checkKeyScript");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/wifi/checkKeyScript");
 
 			req.AddParameter("keyPID", keyInfo.ProductId);
 			req.AddParameter("keyFWMaj", keyInfo.FirmwareMajor);
@@ -106,7 +106,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetKeyFirmware(int productId)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyFirmware");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getKeyFirmware");
 
 			req.AddParameter("productId", productId.ToString() + "");
 
@@ -119,7 +119,7 @@ namespace NordeVel.KeyApi
 
 		internal byte[] GetWifiKeyVbun()
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getWifiKeyVbun");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getWifiKeyVbun");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -132,7 +132,7 @@ namespace NordeVel.KeyApi
 
 		public string FindKeyNumber(string digits)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/findKeyNumber");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/findKeyNumber");
 
 			req.AddParameter("digits", digits);
 
@@ -147,7 +147,7 @@ namespace NordeVel.KeyApi
 
 		public byte[] UnlockCyberKey(byte[] challenge)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/unlockCyberkey");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/unlockCyberkey");
 
 			req.Method = "POST";
 			req.AddFormField("challenge", ByteConverter.ToHex(challenge, false));
@@ -163,7 +163,7 @@ namespace NordeVel.KeyApi
 			return res.Data;
 		}
 
-		private HttpWebResponse MakeZRequest(string fullUrl, RequestDescriptor dRequest, int timeo = -1)
+		private HttpWebResponse SendPassThroughRequest(string fullUrl, RequestDescriptor dRequest, int timeo = -1)
 		{
 			// Turning off Expect: 100-continue avoids the extra round trip and the wait for an
 			// interim reply before the body is sent.
@@ -229,12 +229,12 @@ namespace NordeVel.KeyApi
 		{
 			// The base address ends with a slash, so the leading '/' of the path is dropped to
 			// avoid a doubled slash.
-			string url = _cfg.DisplayName + requestObject.Path.Substring(1); // strip over '/' of '/rest/...'
+			string url = _cfg.BaseUrl + requestObject.Path.Substring(1); // strip over '/' of '/rest/...'
 			HttpWebResponse response;
 
 			try
 			{
-				response = MakeZRequest(url, requestObject, DEFAULT_TIMEOUT);
+				response = SendPassThroughRequest(url, requestObject, DEFAULT_TIMEOUT);
 			}
 			catch (WebException e)
 			{
@@ -305,7 +305,7 @@ namespace NordeVel.KeyApi
 
 		public CommunicatorInfo GetCommunicatorInfo()
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getCommunicatorInfo");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getCommunicatorInfo");
 
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -315,7 +315,7 @@ namespace NordeVel.KeyApi
 
 		public string GetDstInfo(string zone)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/wifi/dstInfo");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/wifi/dstInfo");
 
 			req.AddParameter("zone", zone);
 
@@ -327,7 +327,7 @@ namespace NordeVel.KeyApi
 
 		public KeyInfo GetKeyInfo(string serial)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyInfo");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getKeyInfo");
 
 			req.AddParameter("keyID", serial);
 
@@ -342,7 +342,7 @@ namespace NordeVel.KeyApi
 
 		public KeyPlan GetKeyPlan(string serial, int accountId)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getKeyPlan");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getKeyPlan");
 
 			req.AddParameter("key_serial", serial);
 			req.AddParameter("key_account_id", accountId);
@@ -366,7 +366,7 @@ namespace NordeVel.KeyApi
 
 		public string GetPinDelay(int personId)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/getPINDelay");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/getPINDelay");
 			req.AddParameter("personID", personId);
 			ServerResponse res = Send(req);
 			// A 404 means the server has no PIN-delay endpoint and yields an empty message instead
@@ -403,7 +403,7 @@ namespace NordeVel.KeyApi
 			String pinCRCHex = "00000000" + crc.ToString("X");
 			pinCRCHex = pinCRCHex.Substring(pinCRCHex.Length - 8); // last 8 chars
 
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/verifyPIN") { Method = "POST" };
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/verifyPIN") { Method = "POST" };
 			req.AddFormField("keyID", keyId);
 			req.AddFormField("pinCRCHex", pinCRCHex);
 
@@ -415,7 +415,7 @@ namespace NordeVel.KeyApi
 
 		public void CreatePin(String keyId, String pinDigits)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/createPIN") { Method = "POST" };
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/createPIN") { Method = "POST" };
 			req.AddFormField("keyID", keyId);
 			req.AddFormField("pinDigits", pinDigits);
 			ServerResponse res = Send(req);
@@ -433,7 +433,7 @@ namespace NordeVel.KeyApi
 
 		public FirmwareInfo GetFirmware(DeviceId sta)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/getFirmware");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/websta2/getFirmware");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -456,7 +456,7 @@ namespace NordeVel.KeyApi
 
 		public bool CheckStationExists(DeviceId sta)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/checkExists");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/websta2/checkExists");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			// Only the STATION_DOES_NOT_EXIST API error maps to false; any other failure is
@@ -481,7 +481,7 @@ namespace NordeVel.KeyApi
 			ws["name"] = name;
 
 			String json = SimpleJson.SimpleJson.SerializeObject(ws);
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/add");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/websta2/add");
 			req.Method = "PUT";
 			req.ContentType = "application/json";
 			AddStaInfoToWXStation(req, sta);
@@ -492,7 +492,7 @@ namespace NordeVel.KeyApi
 
 		public byte[] GetConfigPlan(DeviceId sta)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/getConfigPlan");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/websta2/getConfigPlan");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -503,7 +503,7 @@ namespace NordeVel.KeyApi
 
 		public void CompleteStation(DeviceId sta)
 		{
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/websta2/complete");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/websta2/complete");
 			AddStaInfoToWXStation(req, sta);
 			ServerResponse res = Send(req);
 			res.ThrowIfError();
@@ -520,7 +520,7 @@ namespace NordeVel.KeyApi
 				",\"pid\": " + key.ProductId + "" +
 				",\"fw_major\": " + key.FirmwareMajor + "" +
 				",\"fw_minor\": " + key.FirmwareMinor + "}")) + "}";
-			ApiRequest req = new ApiRequest(_cfg.DisplayName + "endpoint/services/nordevel/reportStatus");
+			ApiRequest req = new ApiRequest(_cfg.BaseUrl + "endpoint/services/nordevel/reportStatus");
 			req.Method = "POST";
 			req.AddFormField("json_data", jsonData);
 			ServerResponse res = Send(req);

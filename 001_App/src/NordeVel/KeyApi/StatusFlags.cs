@@ -5,6 +5,6 @@ namespace NordeVel.KeyApi
     /// </summary>
     public class StatusFlags
     {
-        public bool IsSet;
+        public bool IsDisabled;
     }
 }

@@ -6,9 +6,9 @@ namespace NordeVel.KeyApi
     /// </summary>
     public class VersionInfo
     {
-        public int Version;
-        public int Uptime;
-        public byte[] Code;
-        public bool IsEnabled;
+        public int Slot;
+        public int ScriptVersion;
+        public byte[] Crc;
+        public bool HasPass;
     }
 }

@@ -4,8 +4,8 @@ namespace App.Server.Faults {
 /// the transport finds at that reader.
 /// </summary>
 internal enum DesfireMode {
-	A,
-	B,
+	Front,
+	Rear,
 	Fob,
 	Lock
 }

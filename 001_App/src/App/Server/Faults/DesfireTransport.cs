@@ -199,7 +199,7 @@ internal class DesfireTransport {
 	}
 
 	private byte[] Exchange(int operation, byte[] data) {
-		return ((ILockSession)device).SendCommandShort(FobCommand, operation, reader == DesfireMode.B ? 1 : 0, data).Payload;
+		return ((ILockSession)device).SendCommandShort(FobCommand, operation, reader == DesfireMode.Rear ? 1 : 0, data).Payload;
 	}
 
 	/// <summary>

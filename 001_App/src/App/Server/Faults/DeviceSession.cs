@@ -24,12 +24,12 @@ namespace App.Server.Faults
             this.token_handler = token_handler;
         }
 
-        public void Reset()
+        public void Disconnect()
         {
             com.Close();
         }
 
-        public void Close()
+        public void Poll()
         {
             // info log
 
@@ -231,25 +231,25 @@ namespace App.Server.Faults
             return ReadInfo().Id;
         }
 
-        public string ReadName()
+        public string GetName()
         {
             return Nordevel.I18N._T("websta2.productName");
         }
 
         //------------------------------
 
-        public DeviceId Fetch(bool force = false)
+        public DeviceId GetKeyId(bool force = false)
         {
             return null;
         }
 
-        public DeviceId Fetch(int timeout)
+        public DeviceId WaitForKey(int timeout)
         {
             Thread.Sleep(timeout);
             return null;
         }
 
-        public bool Validate(int timeout)
+        public bool WaitForKeyRemoval(int timeout)
         {
             Thread.Sleep(timeout);
             return false;
@@ -265,12 +265,12 @@ namespace App.Server.Faults
         {
         }
 
-        public bool IsOpen()
+        public bool IsKeyWired()
         {
             return false;
         }
 
-        public bool TryComplete()
+        public bool ReconnectsAfterFirmware()
         {
             return false;
         }
@@ -278,13 +278,13 @@ namespace App.Server.Faults
 
         //-----------------------------
 
-        public KeyClient Process(DeviceId id)
+        public KeyClient CreateKeyClient(DeviceId id)
         {
             // not supported
             throw new NotSupportedException();
         }
 
-        public KeyDeviceRegisters Evaluate(DeviceId id)
+        public KeyDeviceRegisters CreateKeyRegisters(DeviceId id)
         {
             throw new NotSupportedException();
         }

@@ -60,7 +60,7 @@ namespace App.Server.Faults
         public IrEvent PollEvent() {
             return null;
         }
-        public void Reset()
+        public void Disconnect()
         {
             link.Close();
         }
@@ -349,7 +349,7 @@ namespace App.Server.Faults
             return null; // we timed out
         }
 
-        public void Close()
+        public void Poll()
         {
             // no-op for this device
         }
@@ -374,7 +374,7 @@ namespace App.Server.Faults
             return WaitForEvent(timeoutMs, new EventPredicate(this.IsNotTerminal));
         }
 
-        public DeviceId Fetch(int delayMs)
+        public DeviceId WaitForKey(int delayMs)
         {
             Thread.Sleep(delayMs);
             return null;
@@ -387,7 +387,7 @@ namespace App.Server.Faults
         /// With no current key this reports success at once; otherwise it waits delayMs and reports
         /// failure.
         /// </summary>
-        public bool Validate(int delayMs)
+        public bool WaitForKeyRemoval(int delayMs)
         {
             // match reader behavior
             if (currentKey == null) {
@@ -397,7 +397,7 @@ namespace App.Server.Faults
             return false;
         }
 
-        public DeviceId Fetch(bool refresh = false)
+        public DeviceId GetKeyId(bool refresh = false)
         {
             if (refresh) {
                 currentKey = ReadKeySerial(DefaultAttempts);
@@ -405,17 +405,17 @@ namespace App.Server.Faults
             return currentKey;
         }
 
-        public string ReadName()
+        public string GetName()
         {
             return "RFID Enroller";
         }
 
-        public bool TryComplete()
+        public bool ReconnectsAfterFirmware()
         {
             return false;
         }
 
-        public bool IsOpen()
+        public bool IsKeyWired()
         {
             return false;
         }
@@ -525,7 +525,7 @@ namespace App.Server.Faults
             ushort seqCheck = ByteConverter.ToUInt16(ev.Data, 0);
             if (seqCheck != seqNum)
                 throw new ProtocolException("IR event seqNum mismatch (" + seqCheck + " != " + seqNum + ")");
-            if (ev.Kind == Status.Medium) {
+            if (ev.Kind == IrEventKind.IrCommandFailed) {
                 throw new EnrollerException(DescribeIrError(ev.Data));
             }
             byte[] payload;
@@ -569,7 +569,7 @@ namespace App.Server.Faults
             throw lastError;
         }
 
-        public DeviceFrame Encode(int command, int status, int address, byte[] data = null, int minLength = 0, int timeout = -1)
+        public DeviceFrame SendCommand(int command, int status, int address, byte[] data = null, int minLength = 0, int timeout = -1)
         {
             // set parameters and add it to the queue
             IrCommandRequest p = new IrCommandRequest();
@@ -610,7 +610,7 @@ namespace App.Server.Faults
 
         public DeviceFrame SendCommandShort(int command, int status, int address, byte[] data = null, int timeout = -1)
         {
-            return Encode(command, status, address, data, 2, timeout);
+            return SendCommand(command, status, address, data, 2, timeout);
         }
 
         public byte[] ReadEndpoint(ConfigOption option, int offset, int length) {
@@ -634,12 +634,12 @@ namespace App.Server.Faults
         public CancelCallback GetStep() {
             return cancelCallback;
         }
-        public KeyClient Process(DeviceId key)
+        public KeyClient CreateKeyClient(DeviceId key)
         {
             return new KeyClient(this, key);
         }
 
-        public KeyDeviceRegisters Evaluate(DeviceId key) {
+        public KeyDeviceRegisters CreateKeyRegisters(DeviceId key) {
             throw new UserFacingException(I18N._T("unsupported.key.type"));
         }
 
@@ -830,7 +830,7 @@ namespace App.Server.Faults
             SendWithRetry(param, DefaultAttempts);
         }
 
-        public string GetVersion2()
+        public string ReadMemlog()
         {
             Packet param = new Packet(0, 0);
             param.Type = 11;

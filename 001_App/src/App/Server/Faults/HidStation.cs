@@ -119,13 +119,13 @@ namespace App.Server.Faults
         /// <summary>
         /// Restarts the station and closes the link: it comes back as a new device.
         /// </summary>
-        public void Reset()
+        public void Disconnect()
         {
             Send(Reboot);
             link.Close();
         }
 
-        public string ReadName()
+        public string GetName()
         {
             return "USB Station";
         }
@@ -133,13 +133,13 @@ namespace App.Server.Faults
         /// <summary>
         /// The key on the station, or null. Force (or nothing known yet) asks the key itself.
         /// </summary>
-        public DeviceId Fetch(bool force = false)
+        public DeviceId GetKeyId(bool force = false)
         {
             if (force || keyOn == null || keyOn == true && key == null)
             {
                 try
                 {
-                    key = Process(null).GetBasicInfo().Key;
+                    key = CreateKeyClient(null).GetBasicInfo().Key;
                 }
                 catch (CodedException)
                 {
@@ -157,10 +157,10 @@ namespace App.Server.Faults
         /// <summary>
         /// Waits up to timeout ms for a key to be put on and returns it, or null.
         /// </summary>
-        public DeviceId Fetch(int timeout)
+        public DeviceId WaitForKey(int timeout)
         {
             Stopwatch waited = Stopwatch.StartNew();
-            while (Fetch(false) == null && waited.ElapsedMilliseconds < timeout)
+            while (GetKeyId(false) == null && waited.ElapsedMilliseconds < timeout)
             {
                 WaitEvent(timeout - (int)waited.ElapsedMilliseconds);
             }
@@ -170,7 +170,7 @@ namespace App.Server.Faults
         /// <summary>
         /// Waits up to timeout ms for the key to be taken off; true once it is.
         /// </summary>
-        public bool Validate(int timeout)
+        public bool WaitForKeyRemoval(int timeout)
         {
             Stopwatch waited = Stopwatch.StartNew();
             while (keyOn != false && waited.ElapsedMilliseconds < timeout)
@@ -189,7 +189,7 @@ namespace App.Server.Faults
             }
         }
 
-        public void Close()
+        public void Poll()
         {
             link.Close();
         }
@@ -204,22 +204,22 @@ namespace App.Server.Faults
             // no-op for this device
         }
 
-        public bool IsOpen()
+        public bool IsKeyWired()
         {
             return false;
         }
 
-        public bool TryComplete()
+        public bool ReconnectsAfterFirmware()
         {
             return false;
         }
 
-        public KeyClient Process(DeviceId id)
+        public KeyClient CreateKeyClient(DeviceId id)
         {
             return new KeyClient(session, id);
         }
 
-        public KeyDeviceRegisters Evaluate(DeviceId id)
+        public KeyDeviceRegisters CreateKeyRegisters(DeviceId id)
         {
             throw new UserFacingException(Nordevel.I18N._T("unsupported.key.type"));
         }

@@ -15,14 +15,14 @@ namespace App.Server.Faults
 
 		LockSummary TryReadLock();
 
-		bool IsLockInserted();
+		bool IsLockRemoved();
 
 		void ReloadLock();
 
-		byte[] ConfigureLock(byte[] password, ProgressCallback progress);
+		byte[] ReadLockEvents(byte[] password, ProgressCallback progress);
 
 		LockCommandResult ConfigureLockWithPassword(byte[] password, byte[] config);
 
-		ResponseData DecodeResult(byte[] password);
+		ResponseData ReadLockStatus(byte[] password);
 	}
 }

@@ -26,7 +26,7 @@ namespace App.Server.Faults
 			this.idPollTimer = new Stopwatch();
 		}
 
-		public void Reset()
+		public void Disconnect()
 		{
 			this.link.Close();
 		}
@@ -39,7 +39,7 @@ namespace App.Server.Faults
 		{
 		}
 
-		public bool TryComplete()
+		public bool ReconnectsAfterFirmware()
 		{
 			return false;
 		}
@@ -232,7 +232,7 @@ namespace App.Server.Faults
 		/// <summary>
 		/// Does not check the echoed address, and reports access denied as a connection failure.
 		/// </summary>
-		public DeviceFrame Encode(int command, int status, int address, byte[] payload = null, int minLength = 0, int timeout = -1)
+		public DeviceFrame SendCommand(int command, int status, int address, byte[] payload = null, int minLength = 0, int timeout = -1)
 		{
 			try
 			{
@@ -382,12 +382,12 @@ namespace App.Server.Faults
 			return this.deviceId;
 		}
 
-		public void Close()
+		public void Poll()
 		{
 			this.link.ReadReport(1);
 		}
 
-		public string ReadName()
+		public string GetName()
 		{
 			return "IR Encoder 10";
 		}
@@ -749,7 +749,7 @@ namespace App.Server.Faults
 			}
 		}
 
-		public bool IsOpen()
+		public bool IsKeyWired()
 		{
 			return false;
 		}
@@ -799,7 +799,7 @@ namespace App.Server.Faults
 		/// Pads the call to the full timeout when no key answers, which keeps the polling rate
 		/// steady.
 		/// </summary>
-		public DeviceId Fetch(int timeout)
+		public DeviceId WaitForKey(int timeout)
 		{
 			this.timer.Restart();
 			this.RefreshKeyId();
@@ -815,7 +815,7 @@ namespace App.Server.Faults
 			return null;
 		}
 
-		public DeviceId Fetch(bool force = false)
+		public DeviceId GetKeyId(bool force = false)
 		{
 			if (force)
 			{
@@ -829,7 +829,7 @@ namespace App.Server.Faults
 		/// Returns true only when the key is absent on two checks 333 ms apart. Otherwise it sleeps
 		/// out the rest of the timeout and returns false.
 		/// </summary>
-		public bool Validate(int timeout)
+		public bool WaitForKeyRemoval(int timeout)
 		{
 			this.timer.Restart();
 			this.RefreshKeyId();
@@ -851,12 +851,12 @@ namespace App.Server.Faults
 			return false;
 		}
 
-		public KeyClient Process(DeviceId id)
+		public KeyClient CreateKeyClient(DeviceId id)
 		{
 			return new KeyClient(this, id);
 		}
 
-		public KeyDeviceRegisters Evaluate(DeviceId id)
+		public KeyDeviceRegisters CreateKeyRegisters(DeviceId id)
 		{
 			return new KeyDeviceRegisters(new StatusLogger(this), this);
 		}
@@ -987,7 +987,7 @@ namespace App.Server.Faults
 			return this.waiter;
 		}
 
-		public const int FirmwareVersion = 324;
+		public const int ProductId = 324;
 
 		public const int MaxPayloadSize = 2560;
 

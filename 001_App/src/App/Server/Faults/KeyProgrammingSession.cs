@@ -91,7 +91,7 @@ namespace App.Server.Faults
 
 			// The lock-out event may have been drained while a command ran, so the lock is also
 			// asked for now and then.
-			for (int i = 1; !programmer.IsLockInserted(); i++)
+			for (int i = 1; !programmer.IsLockRemoved(); i++)
 			{
 				context.CheckCancel(0);
 				if (i % 4 == 0 && programmer.ReadLockSummary() == null)
@@ -129,8 +129,8 @@ namespace App.Server.Faults
 			byte[] password = record.HeaderBytes();
 			if (!summary.IsUnconfigured)
 			{
-				byte[] events = programmer.ConfigureLock(password, ui.wrkProgressIncrement);
-				ResponseData status = programmer.DecodeResult(password);
+				byte[] events = programmer.ReadLockEvents(password, ui.wrkProgressIncrement);
+				ResponseData status = programmer.ReadLockStatus(password);
 				server.SaveLockStatus(ByteConverter.Concat(status.Data, events));
 			}
 			ui.wrkProgress(I18N._T("lockprog.configuring"), lockName);
@@ -156,13 +156,13 @@ namespace App.Server.Faults
 			LockSession key = programmer as LockSession;
 			ui.wrkProgress(I18N._T("lockprog.reading"), lockName);
 			Gen2LockInfo info = new Gen2LockInfo();
-			info.ug = key != null ? key.ReadPayload() : Gen2("gen2ReadInfo", Gen2ReadInfo, 0, null);
+			info.PublicInfo = key != null ? key.ReadPublicInfo() : SendGen2Frame("gen2ReadInfo", Gen2ReadInfo, 0, null);
 			Gen2LockConfigPlan plan = server.GetGen2LockConfigPlan(info, null);
-			int count = key != null ? key.ReadCount() : (int)ByteConverter.ToUInt32(Gen2("gen2EventCount", Gen2EventCount, 0, null), 0);
+			int count = key != null ? key.ReadCount() : (int)ByteConverter.ToUInt32(SendGen2Frame("gen2EventCount", Gen2EventCount, 0, null), 0);
 			MemoryStream events = new MemoryStream();
 			for (int i = 0; i < count; i++)
 			{
-				byte[] record = key != null ? key.ReadEvent(i) : Gen2("gen2ReadEvent", Gen2ReadEvent, i, null);
+				byte[] record = key != null ? key.ReadEvent(i) : SendGen2Frame("gen2ReadEvent", Gen2ReadEvent, i, null);
 				events.Write(record, 0, record.Length);
 				ui.wrkProgressIncrement(i + 1, count);
 			}
@@ -174,12 +174,12 @@ namespace App.Server.Faults
 			}
 			else
 			{
-				Gen2("gen2UnifiedConfig", Gen2ApplyConfig, 0, plan.Data);
+				SendGen2Frame("gen2UnifiedConfig", Gen2ApplyConfig, 0, plan.Data);
 			}
 			server.FinishGen2LockConfig(info, hwSerial);
 		}
 
-		private byte[] Gen2(string name, int operation, int index, byte[] data)
+		private byte[] SendGen2Frame(string name, int operation, int index, byte[] data)
 		{
 			PacketFrame frame = new PacketFrame(name, Gen2Command, operation);
 			frame.Address = index;

@@ -544,7 +544,7 @@ namespace App.Server.Faults
 			return null;
 		}
 
-		public bool IsLockInserted()
+		public bool IsLockRemoved()
 		{
 			DeviceFrame frame = this.ExecuteQuick(LandeRenProgrammer.LockCommandClass, 500);
 			return frame != null && frame.Status == LandeRenProgrammer.EventLockOut;
@@ -572,7 +572,7 @@ namespace App.Server.Faults
 			this.DrainInput(timeout);
 		}
 
-		public byte[] ConfigureLock(byte[] password, ProgressCallback progress)
+		public byte[] ReadLockEvents(byte[] password, ProgressCallback progress)
 		{
 			return new LockController(this, this.GetDeviceId()).ReadEvents(password, progress);
 		}
@@ -597,7 +597,7 @@ namespace App.Server.Faults
 			return new LockCommandResult(LockCommandResult.ResultCode.Code85, "lockResp=" + response.SubKind.ToString());
 		}
 
-		public ResponseData DecodeResult(byte[] password)
+		public ResponseData ReadLockStatus(byte[] password)
 		{
 			return new LockController(this, this.GetDeviceId()).ReadStatus(password);
 		}

@@ -18,7 +18,7 @@ namespace App.Server.Faults
 		{
 			// BaseUrl is used as the URL prefix, so it must end with a slash for the path to
 			// join correctly.
-			baseUrl = headers.DisplayName + "services/battlock/";
+			baseUrl = headers.BaseUrl + "services/battlock/";
 		}
 
 		public string GetDefaultAccount()

@@ -32,7 +32,7 @@ namespace App.Server.Faults
 			cancelCallback = cancel;
 			// Driver is built from the version read off the channel at construction, so it is
 			// fixed for the life of the session.
-			Driver = rtLock.Process(rtLock.GetVersion());
+			Driver = rtLock.CreateKeyClient(rtLock.GetVersion());
 		}
 
 		public void ApplyLockSummary(LockSummary summary)
@@ -47,12 +47,12 @@ namespace App.Server.Faults
 
 		public string GetName()
 		{
-			return Channel.ReadName();
+			return Channel.GetName();
 		}
 
 		public void Disconnect()
 		{
-			Channel.Reset();
+			Channel.Disconnect();
 		}
 
 		/// <summary>
@@ -69,7 +69,7 @@ namespace App.Server.Faults
 
 		public void Flush()
 		{
-			Driver.SetEnabled(sendExitMessage: true);
+			Driver.EndSession(sendExitMessage: true);
 		}
 
 		/// <summary>
@@ -79,7 +79,7 @@ namespace App.Server.Faults
 		/// </summary>
 		private LockCommandResult AwaitResult(LockCommandCode cmd, int responseTimeout)
 		{
-			ushort expSeqNum = Driver.NextSequence();
+			ushort expSeqNum = Driver.LastSequence();
 			RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(responseTimeout);
 			if (lockEvent == null)
 			{
@@ -108,13 +108,13 @@ namespace App.Server.Faults
 
 		public LockCommandResult ConfigureLockWithPassword(byte[] pass, byte[] gen1PacketInfo)
 		{
-			Driver.SetLockKeys(lockSummary, pass, gen1PacketInfo);
+			Driver.ProgramGen1Lock(lockSummary, pass, gen1PacketInfo);
 			return AwaitResult(LockCommandCode.Gen1ProgramLock, 3000);
 		}
 
-		public byte[] ConfigureLock(byte[] password, ProgressCallback progress)
+		public byte[] ReadLockEvents(byte[] password, ProgressCallback progress)
 		{
-			Driver.SetUnlockKey(lockSummary, password);
+			Driver.DownloadGen1Events(lockSummary, password);
 			// Event download gets the longest wait here, 8000 ms against 2000 to 3000 for the
 			// other commands.
 			LockCommandResult result = AwaitResult(LockCommandCode.Gen1DownloadEvents, 8000);
@@ -130,12 +130,12 @@ namespace App.Server.Faults
 				throw new CommunicationException();
 			}
 			// The reply's sequence number selects the data to read back.
-			return Driver.ReadEvent(lockSummary, result.SeqNum);
+			return Driver.ReadResultData(lockSummary, result.SeqNum);
 		}
 
-		public ResponseData DecodeResult(byte[] pass)
+		public ResponseData ReadLockStatus(byte[] pass)
 		{
-			Driver.SetAdminKey(lockSummary, pass);
+			Driver.ReadGen1LockStatus(lockSummary, pass);
 			LockCommandResult result = AwaitResult(LockCommandCode.Gen1ReadLockStatus, 2000);
 			SupportLog.log("gen1ReadLockStatus result: " + result, logToLog: true);
 			if (result.Status == LockCommandResult.ResultCode.Code189)
@@ -146,7 +146,7 @@ namespace App.Server.Faults
 			{
 				throw new CommunicationException();
 			}
-			byte[] status = Driver.ReadEvent(lockSummary, result.SeqNum);
+			byte[] status = Driver.ReadResultData(lockSummary, result.SeqNum);
 			// A lock status block must be exactly 49 bytes for ResponseData.
 			if (status.Length != 49)
 			{
@@ -162,17 +162,17 @@ namespace App.Server.Faults
 
 		public void ReloadLock()
 		{
-			Driver.Unlock();
+			Driver.ReloadLock();
 		}
 
 		public void Release()
 		{
-			Driver.Disconnect();
+			Driver.ReleaseLock();
 		}
 
 		public void ApplyUnifiedConfig(byte[] jsonBytes)
 		{
-			Driver.WriteData(jsonBytes);
+			Driver.SendUnifiedConfig(jsonBytes);
 			LockCommandResult result = AwaitResult(LockCommandCode.Gen2LockUnifiedConfig, 2500);
 			SupportLog.log("Gen2LockUnifiedConfig result: " + result, logToLog: true);
 			if (result.Status != LockCommandResult.ResultCode.Success)
@@ -181,7 +181,7 @@ namespace App.Server.Faults
 			}
 		}
 
-		public void SendData(byte[] pass)
+		public void SetSecret(byte[] pass)
 		{
 			Driver.SetSecret(lockSummary, pass);
 		}
@@ -193,8 +193,8 @@ namespace App.Server.Faults
 		/// </summary>
 		public void SendFirmware(ProgressCallback progress)
 		{
-			Driver.ClearLock(lockSummary);
-			ushort expSeqNum = Driver.NextSequence();
+			Driver.SendLockFirmware(lockSummary);
+			ushort expSeqNum = Driver.LastSequence();
 			while (true)
 			{
 				RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(2000);
@@ -258,17 +258,17 @@ namespace App.Server.Faults
 			return record;
 		}
 
-		public byte[] ReadPayload()
+		public byte[] ReadPublicInfo()
 		{
-			return Driver.GetLockState(lockSummary);
+			return Driver.GetLockPublicInfo(lockSummary);
 		}
 
-		public byte[] ReadData()
+		public byte[] ReadStatus()
 		{
 			return Driver.GetLockStatus(lockSummary);
 		}
 
-		public void Flush2()
+		public void ActivateLock()
 		{
 			Driver.ActivateLock(lockSummary);
 		}
@@ -295,7 +295,7 @@ namespace App.Server.Faults
 		/// Only a Heartbeat within 500 ms counts as inserted. Each probe consumes one event from
 		/// the channel.
 		/// </summary>
-		public bool IsLockInserted()
+		public bool IsLockRemoved()
 		{
 			RealtimeLockEvent lockEvent = Channel.WaitForLockEvent(500);
 			if (lockEvent != null && lockEvent.EventKind == RealtimeLockEvent.LockEventKind.Heartbeat)

@@ -5,11 +5,11 @@ namespace App.Server.Faults
 
 public class ServerStatusException : HttpStatusException
     {
-        public ServerStatusException(string url, Symbol status, string message) : base(url, message, -1)
+        public ServerStatusException(string url, ServerStatus status, string message) : base(url, message, -1)
         {
             this.Status = status;
         }
 
-        public Symbol Status;
+        public ServerStatus Status;
     }
 }

@@ -13,7 +13,7 @@ namespace App.Server.Faults
         {
         }
 
-        public override string ReadName()
+        public override string GetName()
         {
             return "USB Key";
         }

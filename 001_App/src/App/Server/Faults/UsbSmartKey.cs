@@ -77,18 +77,18 @@ namespace App.Server.Faults
         /// </summary>
         public DeviceId GetVersion()
         {
-            return Fetch(false);
+            return GetKeyId(false);
         }
 
         /// <summary>
         /// Closes the link; a key that restarts comes back through Reconnect.
         /// </summary>
-        public void Reset()
+        public void Disconnect()
         {
             link.Close();
         }
 
-        public virtual string ReadName()
+        public virtual string GetName()
         {
             return "USB-C Key";
         }
@@ -96,11 +96,11 @@ namespace App.Server.Faults
         /// <summary>
         /// The key's id, read from the key once (again with force).
         /// </summary>
-        public DeviceId Fetch(bool force = false)
+        public DeviceId GetKeyId(bool force = false)
         {
             if (force || key == null)
             {
-                key = Process(null).GetBasicInfo().Key;
+                key = CreateKeyClient(null).GetBasicInfo().Key;
             }
             return key;
         }
@@ -108,12 +108,12 @@ namespace App.Server.Faults
         /// <summary>
         /// The key is always there while it is plugged in.
         /// </summary>
-        public DeviceId Fetch(int timeout)
+        public DeviceId WaitForKey(int timeout)
         {
-            return Fetch(false);
+            return GetKeyId(false);
         }
 
-        public void Close()
+        public void Poll()
         {
             link.Close();
         }
@@ -122,7 +122,7 @@ namespace App.Server.Faults
         /// The key is taken away by unplugging it, which makes the read throw; until then this
         /// waits up to timeout ms and is false.
         /// </summary>
-        public bool Validate(int timeout)
+        public bool WaitForKeyRemoval(int timeout)
         {
             PollFor(timeout);
             return false;
@@ -138,22 +138,22 @@ namespace App.Server.Faults
             // no-op for this device
         }
 
-        public bool IsOpen()
+        public bool IsKeyWired()
         {
             return true;
         }
 
-        public bool TryComplete()
+        public bool ReconnectsAfterFirmware()
         {
             return true;
         }
 
-        public KeyClient Process(DeviceId id)
+        public KeyClient CreateKeyClient(DeviceId id)
         {
             return new KeyClient(session, id);
         }
 
-        public KeyDeviceRegisters Evaluate(DeviceId id)
+        public KeyDeviceRegisters CreateKeyRegisters(DeviceId id)
         {
             throw new UserFacingException(Nordevel.I18N._T("unsupported.key.type"));
         }

@@ -19,10 +19,10 @@ namespace App.Server.Faults
 		private Nordevel.WorkerUpdateUI workerUI;
 		private Thread workerThread = null;
 		private bool workerStopped = false;
-		private Stopwatch waitForDismissButton;
+		private Stopwatch massStorageCheckTimer;
 		private BlockingQueue<AppEvent> appEvents;
 		private string nordeVelVersionString;
-		private int waitForErrorDismissOrKeyOutAndMassStorage = 0;
+		private int errorWaitProductId = 0;
 		
 		public UsbWorker(Nordevel.WorkerUpdateUI pWorkerUI, string pNordeVelVersionString)
 		{
@@ -31,7 +31,7 @@ namespace App.Server.Faults
 			// while a stop request gives up after 250 ms.
 			appEvents = new BlockingQueue<AppEvent>(4);
 			nordeVelVersionString = pNordeVelVersionString;
-			waitForDismissButton = new Stopwatch();
+			massStorageCheckTimer = new Stopwatch();
 		}
 		
 		public string getNordeVelVersionString()
@@ -98,7 +98,7 @@ namespace App.Server.Faults
 					if (clearLastErrorHeader)
 					{
 						clearLastErrorHeader = false;
-						errorHeaderHide();
+						waitForErrorDismissOrKeyOut();
 						lastErrorHeaderIsTransient = true;
 					}
 					
@@ -151,15 +151,15 @@ namespace App.Server.Faults
 					{
 						// Mass storage cleanup runs at most every 5 s, unless a device has stopped
 						// the timer to force a check right away.
-						if (waitForDismissButton.IsRunning == false || waitForDismissButton.ElapsedMilliseconds > 5000)
+						if (massStorageCheckTimer.IsRunning == false || massStorageCheckTimer.ElapsedMilliseconds > 5000)
 						{
 							new StationUpgrader(this).UpgradeDevices();
-							waitForDismissButton.Restart();
+							massStorageCheckTimer.Restart();
 						}
 						
 						// Cleared before the query and set again in workerProcessHardware, so
 						// waitForErrorDismissOrKeyOut waits only on the device that was being handled.
-						waitForErrorDismissOrKeyOutAndMassStorage = 0;
+						errorWaitProductId = 0;
 						
 						List<DeviceInfo> devices = DeviceLink.Query(workableWUSBDevices);
 						if (devices.Count == 0)
@@ -269,7 +269,7 @@ namespace App.Server.Faults
 			}
 			
 			bool lockProgramming = getSettingsFromUI().useUSBKeyForLockProgramming;
-			if (lockProgramming && !deviceSupportsKeyOutProgramming(usbhw.GetProductId()))
+			if (lockProgramming && !deviceSupportsLockProgramming(usbhw.GetProductId()))
 			{
 				throw new UserFacingException(Nordevel.I18N._T("usbcLockProg.notSupportedForThisDevice"));
 			}
@@ -279,7 +279,7 @@ namespace App.Server.Faults
 			DeviceLink link = new DeviceLink(usbhw.GetPath());
 			// Remembers the product ID so a later error wait can watch for this device being
 			// removed.
-			waitForErrorDismissOrKeyOutAndMassStorage = usbhw.GetProductId();
+			errorWaitProductId = usbhw.GetProductId();
 			try
 			{
 				switch (usbhw.GetProductId())
@@ -287,7 +287,7 @@ namespace App.Server.Faults
 				case 374:
 					Nordevel.SupportLog.log("Found USB Station 176 - forcing immediate mass storage check");
 					
-					waitForDismissButton.Stop();
+					massStorageCheckTimer.Stop();
 					workerUI.wrkShowInfo(Nordevel.I18N._T("detected.usb.station.with.old.firmware"));
 					
 					CheckCancel(250);
@@ -345,7 +345,7 @@ namespace App.Server.Faults
 			}
 		}
 		
-		private bool deviceSupportsKeyOutProgramming(int pid)
+		private bool deviceSupportsLockProgramming(int pid)
 		{
 			switch (pid)
 			{
@@ -427,7 +427,7 @@ namespace App.Server.Faults
 			}
 		}
 		
-		private static bool keyOutCommKeyGood(int pid)
+		private static bool canWaitForKeyOut(int pid)
 		{
 			return pid == 328 ||
 				pid == 324;
@@ -438,7 +438,7 @@ namespace App.Server.Faults
 		/// key to be removed; for other devices it waits until the device is unplugged. If neither
 		/// applies, it waits for an explicit dismissal.
 		/// </summary>
-		private void errorHeaderHide()
+		private void waitForErrorDismissOrKeyOut()
 		{
 			System.Diagnostics.Stopwatch sw1 = new System.Diagnostics.Stopwatch();
 			sw1.Start();
@@ -447,14 +447,14 @@ namespace App.Server.Faults
 				if (isButtonPressOrEvent(500)) { return; }
 			}
 			
-			if (waitForErrorDismissOrKeyOutAndMassStorage != 0)
+			if (errorWaitProductId != 0)
 			{
-				int affectedDeviceType = waitForErrorDismissOrKeyOutAndMassStorage;
-				waitForErrorDismissOrKeyOutAndMassStorage = 0;
+				int affectedDeviceType = errorWaitProductId;
+				errorWaitProductId = 0;
 				DeviceInfo findHW = DeviceLink.Find(affectedDeviceType);
 				if (findHW != null)
 				{
-					if (keyOutCommKeyGood(affectedDeviceType))
+					if (canWaitForKeyOut(affectedDeviceType))
 					{
 						Nordevel.SupportLog.log("Reconnecting to USB device for key-out wait");
 						DeviceLink link = null;
@@ -476,9 +476,9 @@ namespace App.Server.Faults
 							// Waits on the key only if one is present now. Errors while
 							// reconnecting are logged and fall through to the dismissal wait;
 							// a stop or cancel is passed on.
-							if (frameSource != null && frameSource.Fetch(true) != null)
+							if (frameSource != null && frameSource.GetKeyId(true) != null)
 							{
-								while (!frameSource.Validate(125) && !isButtonPressOrEvent(10)) ;
+								while (!frameSource.WaitForKeyRemoval(125) && !isButtonPressOrEvent(10)) ;
 								
 								return;
 							}
@@ -581,7 +581,7 @@ namespace App.Server.Faults
 				Nordevel.SupportLog.log(ByteConverter.ToHex(ByteConverter.Digest(firmware), false, -1, -1));
 				station.WriteFirmware(firmware);
 				workerUI.wrkProgress(Nordevel.I18N._T("waiting.for.reboot"), "");
-				station.Reset();
+				station.Disconnect();
 				CheckCancel(11000);
 				throw new CanceledException();
 			}
@@ -604,7 +604,7 @@ namespace App.Server.Faults
 					offset = encoder.SendFirmwareChunk(firmware, offset);
 					workerUI.wrkProgressIncrement(offset, firmware.Length);
 				}
-				encoder.Reset();
+				encoder.Disconnect();
 				workerUI.wrkProgress(Nordevel.I18N._T("waiting.for.reboot"), "");
 				CheckCancel(11000);
 				throw new CanceledException();
