@@ -341,8 +341,8 @@ namespace Stubs.Hid
         }
 
         /// <summary>
-        /// mr = cmd | sub &lt;&lt; 8 | addr &lt;&lt; 16, payload the IR data. Ping (0xFE) is answered when
-        /// anything is in front; every other command goes to what is there. The outcome event
+        /// Param1 = cmd | sub &lt;&lt; 8 | addr &lt;&lt; 16, payload the IR data. Ping (0xFE) is answered
+        /// when anything is in front; every other command goes to what is there. The outcome event
         /// starts with the request's sequence: failure (kind 4) [seq][1 SyncFail][0] when nothing
         /// answers; success (kind 5) [seq][reply seq = addr][reply], or just [seq] when the reply is
         /// longer than an event holds and is fetched with command 6.
@@ -412,9 +412,9 @@ namespace Stubs.Hid
         }
 
         /// <summary>
-        /// mr the app id; the payload starts with uid12 ([length][UID], the UID in either byte
-        /// order). a=3 CreateApp [uid12][key16][n][file settings n], a=6 Authenticate
-        /// [uid12][keyNo][0 0 0][key16] (confirmed with B = 20331), a=4 DeleteApp [uid12].
+        /// Param1 the app id; the payload starts with uid12 ([length][UID], the UID in either byte
+        /// order). Status=3 CreateApp [uid12][key16][n][file settings n], Status=6 Authenticate
+        /// [uid12][keyNo][0 0 0][key16] (confirmed with Param2 = 20331), Status=4 DeleteApp [uid12].
         /// </summary>
         private void Desfire(Packet req, Packet reply)
         {
@@ -523,7 +523,8 @@ namespace Stubs.Hid
     /// <summary>
     /// Something in front of the enroller's IR window (an IR key, a fob, a battery lock), there while
     /// its field is in the enroller's state. Its simulation answers the IR commands the enroller
-    /// relays (EnrollerDevice: SmartPackets 0x10/0xD5, lock serial 0x31/2, Encode/SendCommandShort).
+    /// relays (EnrollerDevice: SmartPackets 0x10/0xD5, lock serial 0x31/2,
+    /// SendCommand/SendCommandShort).
     /// </summary>
     internal abstract class IrDevice
     {

@@ -7,11 +7,13 @@
 //                                               // state; null when the value is absent, null or
 //                                               // false, i.e. no key is there
 //   DeviceId id = key.Id;                       // its 8-byte id
-//   Packet reply = key.Answer(request);         // request: Packet mp 85, ms the SmartPacket type, b
-//                                               // the sequence, mt [type u16]...; reply: mp 32, ms
-//                                               // the reply type, b the sequence, mt [reply type]...
-//                                               // (a raw firmware write, mp 80, gets mp 32, or 225
-//                                               // refused; null for another mp: no answer)
+//   Packet reply = key.Answer(request);         // request: Packet Type 85, Sequence the SmartPacket
+//                                               // type, SmartSequence the sequence, Payload [type
+//                                               // u16]...; reply: Type 32, Sequence the reply type,
+//                                               // SmartSequence the sequence, Payload [reply
+//                                               // type]... (a raw firmware write, Type 80, gets
+//                                               // Type 32, or 225 refused; null for another Type:
+//                                               // no answer)
 // In front of the enroller's IR window the key is SimulatedIrKey (its "irKey" field holds it).
 // One serial is one key for the whole process: what it keeps (its configuration, the events it
 // sent) lasts when it is taken off and put back, or shown to another device.

@@ -16,9 +16,10 @@ namespace Stubs.Hid
     /// entry's "serial" being the key's serial and the product code the low byte of the product id
     /// unless given. A request is a Packet (24-byte header, payload and its CRC) over 64-byte
     /// reports; a SmartPacket (85) goes to the key, other types to Handle. The reply is 32, or 224
-    /// (error text) or 225 (error code in a) for a refused one, with the request's type in C and
-    /// its b. Events (64) are sent one at a time and repeated every 500 ms until acked (33 with the
-    /// event's ms). The legacy key answers nothing for its first second after it is plugged in.
+    /// (error text) or 225 (error code in Status) for a refused one, with the request's type in
+    /// Timeout and its SmartSequence. Events (64) are sent one at a time and repeated every 500 ms
+    /// until acked (33 with the event's Sequence). The legacy key answers nothing for its first
+    /// second after it is plugged in.
     /// "noisy": n spoils the header CRC of every n-th reply. A request that repeats the one before
     /// it byte for byte (a resend, same sequence number) gets the reply it had again and is not
     /// carried out twice, unless the state file was read again in between.
@@ -170,7 +171,7 @@ namespace Stubs.Hid
         }
 
         /// <summary>
-        /// Queues an event (type 64) for the host; its ms is set here.
+        /// Queues an event (type 64) for the host; its Sequence is set here.
         /// </summary>
         protected void Raise(Packet e)
         {

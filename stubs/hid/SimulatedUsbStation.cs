@@ -15,9 +15,9 @@ namespace Stubs.Hid
     /// in SimulatedKey; absent, null or false: none); the entry's "serial" is its serial (8 hex
     /// digits; missing or 00000000 is an invalid serial). Requests: 3 its id [product 0x48]
     /// [version][0][0][serial 4]; 4 write the serial [4 bytes], kept until it is unplugged; 7 a
-    /// firmware chunk (mr offset, B total length); 8 restart, running a whole written image from
-    /// then on, at the version in the image's name ("HIDStation10" is 10), until "version" is
-    /// edited. A key put on or taken off is an event with a = 1 or 0.
+    /// firmware chunk (Param1 offset, Param2 total length); 8 restart, running a whole written
+    /// image from then on, at the version in the image's name ("HIDStation10" is 10), until
+    /// "version" is edited. A key put on or taken off is an event with Status = 1 or 0.
     /// </summary>
     internal class SimulatedUsbStation : SimulatedUsbKey
     {

@@ -1,6 +1,7 @@
 // Stand-in, not part of the product: the simulated web station 2 (USB product id 343) behind
 // stubs/hid/NativeMethods.cs. It answers the command protocol that
-// 001_App/src/App/Server/Faults/DeviceSession.cs speaks (commands laid out by Codec.T).
+// 001_App/src/App/Server/Faults/DeviceSession.cs speaks (commands laid out by
+// Codec.WebStationCommand).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,5 @@
 // Stand-in for the management server's card service (not part of the product): the calls of the
-// client's CardServiceClient under /CyberAuditWeb/services/comm-direct/card/ (shared/notes/server.md 4 C),
+// client's CardServiceClient under /CyberAuditWeb/services/comm-direct/card/,
 // answered from the "cards" key of the data file:
 //   "appID"        the DesFire app the server writes on cards (hex), "metadata" its file settings (hex);
 //   "known"        the cards: "uid" (hex, as the client sends it), "displayID", "type", "holder" (whom

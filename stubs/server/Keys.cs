@@ -1,5 +1,5 @@
 // Stand-in for the management server (not part of the product): the key calls of the client's
-// KeyServiceClient (shared/notes/server.md 4 B) under /CyberAuditWeb/endpoint/services/nordevel/
+// KeyServiceClient under /CyberAuditWeb/endpoint/services/nordevel/
 // and .../wifi/, and the requests keys send through the client's pass-through (from
 // stubs/hid/SimulatedKey.cs: POST endpoint/key/events, GET endpoint/key/config), answered from the
 // "keyService" key of the data file:

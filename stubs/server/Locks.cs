@@ -1,5 +1,5 @@
 // Stand-in for the management server (not part of the product): the lock-programming calls of
-// the client's KeyProgrammingSession (shared/notes/server.md 4 A: addProgrammerKey,
+// the client's KeyProgrammingSession (addProgrammerKey,
 // getLockProgrammerFirmware, getLockConfig, saveLockStatus, getGen2LockConfigPlan,
 // saveGen2LockEvents, finishGen2LockConfig), answered from the "lockProgramming" key of the data:
 //   "programmerFirmware": the version of the image offered to lock programmers (none: no image);

@@ -1,5 +1,5 @@
 // Stand-in for the management server (not part of the product): the configuration of web stations
-// seen as USB drives (shared/notes/server.md 4 A, getWebStationConfig / confirmWebStationConfig).
+// seen as USB drives (getWebStationConfig / confirmWebStationConfig).
 using System.Text;
 using System.Text.Json.Nodes;
 

@@ -1,5 +1,5 @@
 // Stand-in for the management server (not part of the product): the web station 2 calls of the
-// client's KeyServiceClient (shared/notes/server.md 4 B, nordevel/websta2/*), answered from the
+// client's KeyServiceClient (nordevel/websta2/*), answered from the
 // "websta2" key of the data file:
 //   "firmware": the version offered to stations running an older one (the image is made here);
 //   "plan": the configuration plan steps { "name", "service", "seq", "text" } ("{name}" in the

@@ -156,8 +156,8 @@ namespace Codec
 			string issuanceCode = null;
 			AuthResponse authResponse = null;
 			
-			// A preset issue password is tried once before any prompt. UpperG only means falling
-			// through to the prompt; any other status ends the method.
+			// A preset issue password is tried once before any prompt. UnknownIssueNumber only means
+			// falling through to the prompt; any other status ends the method.
 			if (ByteConverter.IsNullOrEmpty(uniquePortableDeviceLink) == false)
 			{
 				try
@@ -173,8 +173,8 @@ namespace Codec
 				}
 			}
 			
-			// Keeps prompting until the server issues a key. UpperG and LowerI let the user retry,
-			// and cancelling turns into a user-facing "not issued" error.
+			// Keeps prompting until the server issues a key. UnknownIssueNumber and TransitionDenied
+			// let the user retry, and cancelling turns into a user-facing "not issued" error.
 			while (authResponse == null)
 			{
 				wrkCtx.CheckCancel(0);

@@ -4,10 +4,10 @@ namespace Nordevel
 
     /// <summary>
     /// The window as the worker sees it. Every member is called from a worker thread. A prompt
-    /// returns at once; the user's answer comes back as an AppEvent: digits as SecondaryAltValue
-    /// (Code), a confirm as QuaternaryValue (Confirmed), an error dismissal as QuaternaryAltValue,
-    /// a folder as SenaryAltValue (Data), a proxy login as SeptenaryValue (Extra, Text), a text as
-    /// OctonaryAltValue (Token).
+    /// returns at once; the user's answer comes back as an AppEvent: digits as DigitsEntered
+    /// (Code), a confirm as Confirmation (Confirmed), an error dismissal as ErrorDismissed, a
+    /// folder as FolderChosen (Data), a proxy login as ProxyLogin (Extra, Text), a text as
+    /// TextEntered (Token).
     /// </summary>
     public interface WorkerUpdateUI : SettingsFromUIFetcher
     {

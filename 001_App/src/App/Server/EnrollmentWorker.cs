@@ -203,8 +203,8 @@ namespace App.Server
             this.UpdateFooter();
             if (!skipFirmwareCheck)
             {
-                // A server that reports no akc version cannot be used with this device, so the
-                // session stops here.
+                // A server that reports no enroller firmware version cannot be used with this
+                // device, so the session stops here.
                 if (client.Properties.EnrollerFirmware == null)
                 {
                     throw new UserFacingException(Nordevel.I18N._T("serverTooOldForDevice"));
@@ -332,7 +332,7 @@ namespace App.Server
             ui.wrkProgress(Nordevel.I18N._T("enroller.inspectIRDevice"), "");
             DeviceId lockId = enroller.ReadLockSerial(3);
             // Supported lock models get the battery-lock setup; every other device is synced as a
-            // fob over DesFire mode A.
+            // fob through the front reader.
             if (ProductCodes.IsSupportedModel(lockId.ProductId))
             {
                 new BatteryLockSetup(lockId, enroller, context).Run();

@@ -27,7 +27,7 @@ namespace App.Server
         public byte[] ResponseBytes { get; set; }
 
         /// <summary>
-        /// The server's status code of a 555 reply; DoubleUpperB when there is none.
+        /// The server's status code of a 555 reply; Unknown when there is none.
         /// </summary>
         public ServerStatus GetServerStatus()
         {

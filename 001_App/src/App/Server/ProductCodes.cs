@@ -3,7 +3,7 @@ using System;
 namespace App.Server
 {
     /// <summary>
-    /// Product codes (DeviceId.mk) of the devices the enroller handles.
+    /// Product codes (DeviceId.ProductId) of the devices the enroller handles.
     /// </summary>
     static class ProductCodes
     {

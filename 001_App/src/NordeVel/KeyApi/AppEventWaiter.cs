@@ -4,7 +4,7 @@ namespace NordeVel.KeyApi
 	using Codec;
 	
 	/// <summary>
-	/// Waits for a UI event while a card reader is open. The reader is closed after every 2 s poll
+	/// Waits for a UI event while a card reader is open. The reader is polled after every 2 s wait
 	/// and after each other event that is handled.
 	/// </summary>
 	internal class AppEventWaiter : IEventWaiter

@@ -5,10 +5,10 @@ using App.Credentials;
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// Talks to a key in SmartPackets: a request is Packet type 85 with the SmartPacket type in ms,
-    /// a sequence number in b and a payload that starts with the 2-byte type; the reply is type 32
-    /// with the reply type in ms and a payload that starts with it. The transport is the
-    /// communicator the key sits on. Integers are little-endian.
+    /// Talks to a key in SmartPackets: a request is Packet type 85 with the SmartPacket type in
+    /// Sequence, a sequence number in SmartSequence and a payload that starts with the 2-byte type;
+    /// the reply is type 32 with the reply type in Sequence and a payload that starts with it. The
+    /// transport is the communicator the key sits on. Integers are little-endian.
     ///
     /// Replies: 0xFF00 done [data]; 0xFF01 refused [code u16][UTF-8 text] (KeyScriptException);
     /// 0xFF02 basic info; 0xFF03 unknown type (BadPacketException).
@@ -28,8 +28,8 @@ namespace NordeVel.KeyApi
     /// 0xFF39 storage clean-up (sent as the type alone)
     /// Key maintenance; a part is at most 2048 bytes and its reply is the next offset u32:
     /// 0xFF30 key firmware part [offset u32][total u32][bytes] (a key that takes only raw writes
-    ///        answers 0xFF03; a raw write is Packet type 80 with mr the offset, B the total and the
-    ///        bytes as payload); the key restarts on a whole image
+    ///        answers 0xFF03; a raw write is Packet type 80 with Param1 the offset, Param2 the total
+    ///        and the bytes as payload); the key restarts on a whole image
     /// 0xFF31 unlock challenge -> [serial 4][random]; 0xFF32 unlock [answer] (refused 119 when
     ///        wrong); 0xFF33 erase the comm passwords [auth slot u32]
     /// 0xFF34 syslog [offset u32] -> [up to 2048 bytes of LF-separated text; empty at the end]

@@ -3,7 +3,7 @@ using App.Credentials;
 namespace NordeVel.KeyApi
 {
     /// <summary>
-    /// Register access to a key that does not speak SmartPackets (IFrameSource.Evaluate).
+    /// Register access to a key that does not speak SmartPackets (IFrameSource.CreateKeyRegisters).
     /// </summary>
     public class KeyDeviceRegisters
     {

@@ -64,7 +64,7 @@ namespace NordeVel.KeyApi {
             deviceState = keyClient.GetBasicInfo();
 
             io.SetEnabled(deviceState.IsLithium);
-            // For a lithium key, an open connection counts as charging, so setLeds sets the
+            // For a lithium key, a wired key counts as charging, so setLeds sets the
             // Charging flag.
             if (deviceState.IsLithium && !deviceState.IsCharging && io.IsKeyWired()) {
                 deviceState.IsCharging = true;
@@ -355,7 +355,7 @@ namespace NordeVel.KeyApi {
             byte[] image = srv.GetKeyFirmware(device.ProductId);
             string versionText = Nordevel.I18N._T("to", device.GetVersionString(), target.ToString());
             // The image must carry the product id at offset 32 and the target major and minor at
-            // 128 and 129. The cast keeps only the low 8 bits of mk.
+            // 128 and 129. The cast keeps only the low 8 bits of ProductId.
             if (image[32] != (byte)device.ProductId || image[128] != (byte)target.Major || image[129] != (byte)target.Minor) {
                 throw new System.Exception("Server gave wrong firmware file");
             }
@@ -512,7 +512,7 @@ namespace NordeVel.KeyApi {
         private void stopBeingInspected(bool disabled) {
             keyClient.EndInspection();
             deviceState = keyClient.GetBasicInfo();
-            // Removable only for a lithium key on an open connection. The disabled message takes
+            // Removable only for a lithium key that is a wired key. The disabled message takes
             // precedence over both success messages.
             bool removable = deviceState.IsLithium && io.IsKeyWired();
             string msg;
@@ -851,8 +851,8 @@ namespace NordeVel.KeyApi {
 
         /// <summary>
         /// A PrimaryValue wait gives up after 5 s with CanceledException. A key that is gone throws
-        /// AccessDeniedException unless I() is 0. Events of other categories are handled and the
-        /// wait goes on.
+        /// AccessDeniedException unless GetSerialNumber() is 0. Events of other categories are
+        /// handled and the wait goes on.
         /// </summary>
         public AppEvent WaitFor(Category category) {
             bool keyGone = io.GetKeyId(false) == null;
@@ -957,9 +957,9 @@ namespace NordeVel.KeyApi {
         private void updateOldBluetoothRadio() {
             var wui = workerContext.getWUI();
             byte[] newFirmware = Nordevel.Properties.Resources.RN4871_v145;
-            // The C() type needs firmware 11 or later and the d() type 6 or later. The request
-            // flag is cleared when the update is refused, declined or done, so it is not offered
-            // again.
+            // The HasOldRadioC() type needs firmware 11 or later and the HasOldRadioD() type 6 or
+            // later. The request flag is cleared when the update is refused, declined or done, so it
+            // is not offered again.
             if (device.HasOldRadioC() && device.FirmwareMajor < 11) {
                 this.clearCoreBluetoothUpdateRequest();
                 throw new UserFacingException(Nordevel.I18N._T("btfwupd.keyFirmwareTooOld", 11 + ".0"));

@@ -47,7 +47,7 @@ namespace NordeVel.KeyApi
                     // Cancel, or the end of a syslog capture: this key is done until it is taken off.
                     wui.wrkShowInfo(Nordevel.I18N._T("please.remove.key"));
                 }
-                // Validate is true once the key has been taken off.
+                // WaitForKeyRemoval is true once the key has been taken off.
                 while (!io.WaitForKeyRemoval(125))
                 {
                     context.CheckCancel(0);

@@ -289,8 +289,9 @@ namespace NordeVel.KeyApi
 
             if (iPacket.PayloadLength > 0)
             {
-                // The buffer holds the payload plus a 2-byte checksum trailer. With mq = 10 it has
-                // 12 bytes: the checksum covers bytes 0 to 9 and is stored at offset 10.
+                // The buffer holds the payload plus a 2-byte checksum trailer. With
+                // PayloadLength = 10 it has 12 bytes: the checksum covers bytes 0 to 9 and is
+                // stored at offset 10.
                 byte[] iData = new byte[(int) iPacket.PayloadLength + 2];
 
                 // Bytes after the header that arrived with the first read are used first. The

@@ -49,8 +49,8 @@ namespace NordeVel.KeyApi
 		}
 
 		/// <summary>
-		/// Returns the first device in current whose A() matches none in before, or null if every
-		/// device was already known.
+		/// Returns the first device in current whose GetPath() matches none in before, or null if
+		/// every device was already known.
 		/// </summary>
 		private DeviceInfo FindNewDevice(List<DeviceInfo> before, List<DeviceInfo> current)
 		{

@@ -75,7 +75,8 @@ namespace App.Server.Faults
             // timeout.
             iTimeout = 250;
             iCursor = 0;
-            // Counts attempts, starting at 1, so sSend.a is the total number of tries allowed.
+            // Counts attempts, starting at 1, so sSend.MaxAttempts is the total number of tries
+            // allowed.
             iResponseRetries = 1;
 
             // send data

@@ -160,7 +160,7 @@ namespace App.Server.Faults
             if (response.PayloadLength > 0)
             {
                 // The payload header gives the data length; the two extra bytes are the CRC that
-                // follows it, e.g. mq = 10 means 12 bytes to collect.
+                // follows it, e.g. PayloadLength = 10 means 12 bytes to collect.
                 int payloadLen = (int)response.PayloadLength + 2; // have to add 2 to include the CRC
                 // The first HID packet carries a 24-byte header, so only the remainder holds
                 // payload bytes.
@@ -209,7 +209,7 @@ namespace App.Server.Faults
 
         /// <summary>
         /// Per-attempt timeouts: IR commands (type 5) use 100 ms because the IR result arrives
-        /// later as an event; a request-specific timeout C in 1..5000 ms gets 75 ms of margin;
+        /// later as an event; a request-specific Timeout in 1..5000 ms gets 75 ms of margin;
         /// otherwise 400 ms.
         /// </summary>
         private Packet SendWithRetry(Packet request, int attempts)
@@ -259,7 +259,7 @@ namespace App.Server.Faults
 
         /// <summary>
         /// Returns null on success, or the error with retry set for sequence mismatches and
-        /// transient card errors. Type 224 carries a text error; 225 carries a code in field a and
+        /// transient card errors. Type 224 carries a text error; 225 carries a code in Status and
         /// optional text.
         /// </summary>
         private ProtocolException CheckResponse(Packet request, Packet response, out bool retry)
@@ -804,8 +804,8 @@ namespace App.Server.Faults
         }
         /// <summary>
         /// Sends at most MaxPayloadLength bytes starting at offset and returns the next offset;
-        /// e.g. 10000 bytes at offset 8192 sends 1808 and returns 10000. B always carries the total
-        /// length.
+        /// e.g. 10000 bytes at offset 8192 sends 1808 and returns 10000. Param2 always carries the
+        /// total length.
         /// </summary>
         public int WriteChunk(byte[] data, int offset)
         {
@@ -888,7 +888,7 @@ namespace App.Server.Faults
             ByteConverter.WriteBytes(payload, request.AuthKey, ref idx);
             param.Payload = payload;
             var rsp = SendWithRetry(param, DefaultAttempts);
-            // The station confirms authentication with this reply code in B; any other value
+            // The station confirms authentication with this reply code in Param2; any other value
             // counts as failure even though the packet was accepted.
             if (rsp.Param2 != 20331) // reply code
             {

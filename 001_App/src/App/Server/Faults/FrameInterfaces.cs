@@ -15,7 +15,7 @@ namespace App.Server.Faults
         void Poll();
         bool WaitForKeyRemoval(int timeout);
         /// <summary>
-        /// Defaults: timeout -1, mask LockFlags.A, interval 250.
+        /// Defaults: timeout -1, mask LockFlags.None, interval 250.
         /// </summary>
         void Configure(LockFlags flags, int timeout = -1, LockFlags mask = LockFlags.None, int interval = 250);
         void SetEnabled(bool enabled);

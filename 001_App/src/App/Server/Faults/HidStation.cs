@@ -10,13 +10,13 @@ namespace App.Server.Faults
     /// <summary>
     /// USB (HID) station (PID 328) that a key is put on. It speaks the Packet protocol through a
     /// ProtocolSession: its own commands, and SmartPackets (type 85) that it relays to the key on
-    /// it. It reports a key put on or taken off as an event (a = 1 or 0), repeated until acked.
+    /// it. It reports a key put on or taken off as an event (Status = 1 or 0), repeated until acked.
     /// </summary>
     public class HidStation : IFrameSource
     {
         // Packet types of the USB station and the USB keys. Replies are 32 (done), 224 (error
-        // text) or 225 (error code in a, text in the payload), with the request's type in C and
-        // its b. Events are 64, acked with 33 carrying the event's ms.
+        // text) or 225 (error code in Status, text in the payload), with the request's type in
+        // Timeout and its SmartSequence. Events are 64, acked with 33 carrying the event's Sequence.
         private const int ReadId = 3;
         private const int WriteSerial = 4;
         private const int FirmwareChunk = 7;

@@ -486,8 +486,8 @@ namespace App.Server.Faults
 
 		/// <summary>
 		/// Waits 66, 132, 198... ms before successive retries. A CodedException is retried only
-		/// when its A() check holds and Reconnect finds the key again; otherwise it is rethrown at
-		/// once.
+		/// when its IsTimeout() check holds and Reconnect finds the key again; otherwise it is
+		/// rethrown at once.
 		/// </summary>
 		private byte[] TransferSmallWithRetry(byte area, ushort address, byte length, bool read, byte[] data = null, int attempts = 5)
 		{
@@ -548,8 +548,8 @@ namespace App.Server.Faults
 		}
 
 		/// <summary>
-		/// When the key ID's mk value is 111, the endpoint calls use the framed memory transfer
-		/// instead of small transfers.
+		/// When the key ID's ProductId value is 111, the endpoint calls use the framed memory
+		/// transfer instead of small transfers.
 		/// </summary>
 		private bool IsFastLink()
 		{

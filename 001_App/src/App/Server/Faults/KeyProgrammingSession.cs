@@ -12,7 +12,7 @@ namespace App.Server.Faults
 	/// Programs locks with a lock programmer or a USB-C key, between the device and the server.
 	/// A run registers the device with the server, updates the programmer's firmware when the
 	/// server has a newer image, then serves one lock: waits for it, programs it and waits until
-	/// it is taken out. A lock of type 2 (LockSummary.ka) is a second-generation lock, whose
+	/// it is taken out. A lock of type 2 (LockSummary.LockType) is a second-generation lock, whose
 	/// server plan is a JSON configuration the device applies whole; any other is programmed the
 	/// first-generation way with the server's password and 128-byte configuration.
 	/// </summary>

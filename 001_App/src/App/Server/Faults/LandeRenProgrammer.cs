@@ -141,8 +141,8 @@ namespace App.Server.Faults
 		}
 
 		/// <summary>
-		/// After the 8-byte header, the body wait is capped at 100 ms. A body is read only when tx
-		/// is zero and the length is positive.
+		/// After the 8-byte header, the body wait is capped at 100 ms. A body is read only when
+		/// ErrorCode is zero and the length is positive.
 		/// </summary>
 		private PacketFrame ReceiveFrame(int timeout)
 		{
@@ -176,9 +176,9 @@ namespace App.Server.Faults
 		}
 
 		/// <summary>
-		/// Tries up to request.tz times within 5 s overall, draining input before each retry.
-		/// Malformed replies are always retried. PacketFrame.A decides whether a reply is an error
-		/// and whether it may be retried.
+		/// Tries up to request.MaxAttempts times within 5 s overall, draining input before each
+		/// retry. Malformed replies are always retried. PacketFrame.CheckResponse decides whether a
+		/// reply is an error and whether it may be retried.
 		/// </summary>
 		public PacketFrame SendFrameWithRetry(PacketFrame request, int mode)
 		{
@@ -459,7 +459,8 @@ namespace App.Server.Faults
 
 		/// <summary>
 		/// The image must be 131586 bytes with the expected header and product bytes. It is sent in
-		/// 2560-byte frames (51 full and one of 1026) with the bank in b and the low 16 bits in C.
+		/// 2560-byte frames (51 full and one of 1026) with the bank in Status and the low 16 bits in
+		/// Address.
 		/// </summary>
 		public void ProgramFirmware(byte[] firmware, ProgressCallback progress, CancelCallback waiter)
 		{

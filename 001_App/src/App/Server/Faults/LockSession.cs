@@ -73,9 +73,9 @@ namespace App.Server.Faults
 		}
 
 		/// <summary>
-		/// Takes the next sequence number before waiting, so it must run right after the command is
-		/// sent and only once per command. An Alarm event carries the reply; a Heartbeat means the
-		/// lock was removed; any other kind is logged and treated as a communication failure.
+		/// Takes the last request's sequence number before waiting, so it must run right after the
+		/// command is sent. An Alarm event carries the reply; a Heartbeat
+		/// means the lock was removed; any other kind is logged and treated as a communication failure.
 		/// </summary>
 		private LockCommandResult AwaitResult(LockCommandCode cmd, int responseTimeout)
 		{
@@ -292,7 +292,7 @@ namespace App.Server.Faults
 		}
 
 		/// <summary>
-		/// Only a Heartbeat within 500 ms counts as inserted. Each probe consumes one event from
+		/// Only a Heartbeat within 500 ms counts as removed. Each probe consumes one event from
 		/// the channel.
 		/// </summary>
 		public bool IsLockRemoved()

@@ -9,7 +9,7 @@ namespace App.Server.Faults
     /// The lock side of the USB-C key. Lock events are event packets whose status is 16 plus the
     /// RealtimeLockEvent.LockEventKind: 16 Alarm (payload: a LockCommandResult), 17 Heartbeat (the
     /// lock was taken out), 18 Session (a lock was put in; payload [lock id 8][configured u8]),
-    /// 19 Tamper (progress 0 to 100 in mr).
+    /// 19 Tamper (progress 0 to 100 in Param1).
     /// </summary>
     public partial class UsbSmartKey
     {

@@ -512,7 +512,7 @@ namespace App.Server.Faults
 		}
 		
 		/// <summary>
-		/// Checks for a dismissal, waiting up to maxWaitMs milliseconds. TertiaryValue events are
+		/// Checks for a dismissal, waiting up to maxWaitMs milliseconds. UserCancel events are
 		/// dropped instead of raising UserCanceledException; other events are handled and may
 		/// throw.
 		/// </summary>
